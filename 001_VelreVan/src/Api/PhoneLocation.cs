@@ -1,0 +1,6 @@
+namespace VelreVan.Api;
+
+/// <summary>
+/// Локация.
+/// </summary>
+public sealed record PhoneLocation(string Id, string Name);

@@ -1,0 +1,14 @@
+namespace VelreVan.Board;
+
+/// <summary>
+/// History figures a wall cell can show.
+/// </summary>
+public enum WallHistoryMetric
+{
+    Answered,
+    Missed,
+    Abandoned,
+    SlaPct,
+    AsaSec,
+    CsatAvg,
+}

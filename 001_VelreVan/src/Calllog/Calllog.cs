@@ -1,0 +1,111 @@
+using System.Diagnostics.CodeAnalysis;
+using Garvora.Core.Json;
+using VelreVan;
+using VelreVan.Api;
+using VelreVan.Api.Model;
+using VelreVan.Calls;
+
+namespace VelreVan.Calllog;
+
+public enum HistoryTail
+{
+    None,
+    CloudMore,
+    Offline,
+}
+
+public enum RecState
+{
+    None,
+
+    Loading,
+
+    Ready,
+
+    Unavailable,
+
+    Offline,
+
+    Failed,
+
+    OwnOff,
+}
+
+public enum RecWhere
+{
+    None,
+
+    OnPbx,
+
+    OnPbxUntil,
+
+    InArchive,
+
+    ArchiveOffline,
+}
+
+/// <summary>
+/// There is only one member, so any unset NoStartReason reads as OwnTranscript.
+/// </summary>
+public enum NoStartReason
+{
+    OwnTranscript,
+}
+
+/// <summary>
+/// An unset TranscribeError reads as Forbidden.
+/// </summary>
+public enum TranscribeError
+{
+    Forbidden,
+
+    NoAudio,
+
+    Offline,
+
+    Failed,
+}
+
+/// <summary>
+/// An unset NoAccessReason reads as ShareWithoutTranscript.
+/// </summary>
+public enum NoAccessReason
+{
+    ShareWithoutTranscript,
+
+    Denied,
+
+    Server,
+}
+
+/// <summary>
+/// An unset CallOutcomeKind reads as Special.
+/// </summary>
+public enum CallOutcomeKind
+{
+    Special,
+
+    YouAnswered,
+
+    Colleague,
+
+    PhoneOffline,
+
+    CallerHungUp,
+
+    BusyNotOffered,
+
+    NotReached,
+
+    Status,
+}
+
+[ExcludeFromCodeCoverage]
+public interface IPbxCalllogStore
+{
+    string Load(PbxCalllogPlace place);
+
+    void Save(PbxCalllogPlace place, string json);
+
+    void DeleteAll();
+}

@@ -1,0 +1,11 @@
+namespace VelreVan.Calls;
+
+public enum ConsultPurpose
+{
+    /// <summary>
+    /// Why a consult leg was opened.
+    /// </summary>
+    Transfer,
+    Park,
+    AddParticipant,
+}

@@ -1,0 +1,4 @@
+namespace VelreVan.Device;
+
+/// Why this device lost its place.
+public enum PlaceLossReason { LocationDeleted, StaffRemoved, DeviceRevoked }

@@ -1,0 +1,15 @@
+using VelreVan.Api.Model;
+
+namespace VelreVan.Device;
+
+/// <summary>
+/// PlaceLossReason has no none member, so an unset reason reads as LocationDeleted.
+/// </summary>
+public enum PlaceLossReason
+{
+    LocationDeleted,
+
+    StaffRemoved,
+
+    DeviceRevoked,
+}

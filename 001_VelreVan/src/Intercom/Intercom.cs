@@ -1,0 +1,85 @@
+using System.Diagnostics.CodeAnalysis;
+using Garvora.Core.Json;
+using VelreVan.Api;
+using VelreVan.Api.Model;
+using VelreVan.Calls;
+using Garvora.Voip.Media;
+
+namespace VelreVan.Intercom;
+
+public enum CallIntercomPhase
+{
+    Idle,
+    Waiting,
+    Connected,
+    Failed,
+}
+
+public enum LangOfferKind { Switch, Same }
+
+public enum LangClass { Human, Expected, Detected }
+
+[ExcludeFromCodeCoverage]
+public interface ICallIntercomHost
+{
+    string DeviceLabel { get; }
+
+    void Hangup(string callId);
+
+    void ShowStand();
+
+    void ShowStaff(string standDeviceId);
+
+    void ShowTalk(TalkSession session);
+}
+
+/// <summary>
+/// An unset IntercomFix reads as None.
+/// </summary>
+public enum IntercomFix
+{
+    None,
+    TopUp,
+    Settings,
+    Retry,
+    SetAddress,
+}
+
+public enum IntercomTalkState
+{
+    Idle,
+    Talking,
+    PeerTalking,
+}
+
+public enum KioskLayoutKind
+{
+    Compact,
+    Medium,
+    Wide,
+}
+
+/// <summary>
+/// An unset KioskPhase reads as Loading.
+/// </summary>
+public enum KioskPhase
+{
+    Loading,
+    Unavailable,
+    Unbound,
+    Pairing,
+    Idle,
+    Live,
+    Offline,
+    Paused,
+}
+
+/// <summary>
+/// An unset KioskPinOutcome reads as Ok, not as Wrong.
+/// </summary>
+public enum KioskPinOutcome
+{
+    Ok,
+    Wrong,
+    Paused,
+}

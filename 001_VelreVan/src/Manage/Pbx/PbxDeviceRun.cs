@@ -1,0 +1,11 @@
+namespace VelreVan.Manage.Pbx;
+
+/// <summary>
+/// The device's OWN diagnostic run (MANAGE §5.17 #10): what the polled operators.deviceDiag request records.
+/// </summary>
+public sealed record PbxDeviceRun(string? At, string? Mode, string? Verdict, string? RequestId, IReadOnlyList<string> Problems, int Steps, int Failed);
+
+/// <summary>
+/// One problem found on the device. <paramref name="Side"/> stays a raw token.
+/// </summary>
+public sealed record PbxDeviceProblem(string Code, string Severity, string Side);

@@ -1,0 +1,53 @@
+using System.Net.Sockets;
+using Garvora.Core.Http;
+using Garvora.Core.Json;
+using VelreVan.Api;
+using CoreJ = Garvora.Core.Json.GarvoraJson;
+using ApiJ = VelreVan.Api.Model;
+
+namespace VelreVan.Manage.Pbx;
+
+/// <summary>
+/// An unset PbxErrorAction reads as Show.
+/// </summary>
+public enum PbxErrorAction
+{
+    Show,
+    FieldError,
+    ReloadCanon,
+    ReloadSetup,
+    ConfirmForce,
+    Blocked,
+    OpenWeb,
+    CloseForm,
+    Relogin,
+    Retry,
+    Bug,
+}
+
+/// <summary>
+/// An unset PbxRole reads as Owner, not as Self.
+/// </summary>
+public enum PbxRole
+{
+    Owner,
+    Writer,
+    Reader,
+    Self,
+}
+
+public enum PbxRevMode
+{
+    None,
+    Send,
+    Required,
+    ExpectedRevision,
+}
+
+public enum PbxStep
+{
+    Idle,
+    Running,
+    Ok,
+    Fail,
+}

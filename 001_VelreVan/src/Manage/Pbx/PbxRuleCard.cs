@@ -1,0 +1,24 @@
+using Garvora.Core.Json;
+using VelreVan.Api.Model;
+
+namespace VelreVan.Manage.Pbx;
+
+/// <summary>
+/// An unset PbxRuleCard reads as Translate.
+/// </summary>
+public enum PbxRuleCard
+{
+    Translate,
+
+    Intercom,
+
+    Recording,
+
+    Presence,
+
+    Connection,
+
+    Security,
+
+    Hours,
+}

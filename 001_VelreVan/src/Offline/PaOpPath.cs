@@ -1,0 +1,6 @@
+namespace VelreVan.Offline;
+
+/// <summary>
+/// Pbx is zero, so an unset path reads as Pbx.
+/// </summary>
+public enum PaOpPath { Pbx, Cloud }

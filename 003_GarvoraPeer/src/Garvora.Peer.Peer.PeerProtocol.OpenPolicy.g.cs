@@ -1,0 +1,3 @@
+namespace Garvora.Peer;
+
+public sealed record OpenPolicy(bool StrangersShow = false, bool PairWindow = false);

@@ -1,0 +1,51 @@
+namespace Garvora.Voip;
+
+/// <summary>
+/// The relay-side handle a connected peer reattaches through after a
+/// transport drop: its session id, transport generation, the opaque resume
+/// token, and the high-water `(Seq, Gen)` and last op of its outbound log.
+/// </summary>
+public sealed record RelayGrant(
+    string SessionId,
+    long Gen,
+    string ResumeToken,
+    ulong LastSeq,
+    long LastGen,
+    string? LastOp);
+
+/// <summary>
+/// The client's resume failure surface: whether the relay marked the failure
+/// resumable, and the error it gave.
+/// </summary>
+public sealed record RelayGrantFailure(bool Resumable, string? Error);
+
+/// <summary>
+/// The outcome of a grant request. Exactly one branch is present: a `Grant`
+/// on admit, or a `Failure` when the relay refused the attach.
+/// </summary>
+public sealed record RelayGrantResult(RelayGrant? Grant, RelayGrantFailure? Failure)
+{
+    /// <summary>
+    /// Success carries only the grant; Failure is always null on this branch, so callers can test
+    /// either field.
+    /// </summary>
+    public static RelayGrantResult Ok(RelayGrant g) => new(g, null);
+    /// <summary>
+    /// Failure carries only the refusal; Grant is always null here, keeping exactly one branch
+    /// present.
+    /// </summary>
+    public static RelayGrantResult Fail(RelayGrantFailure f) => new(null, f);
+}
+
+/// <summary>What a relay socket's end meant, once the transport failure itself was consumed.</summary>
+public abstract record RelaySocketEnd
+{
+    /// <summary>
+    /// The attach was refused. `Status` is `null` when the close gave no
+    /// status code.
+    /// </summary>
+    public sealed record Rejected(int? Status) : RelaySocketEnd;
+
+    /// <summary>The transport closed.</summary>
+    public sealed record Closed : RelaySocketEnd;
+}
