@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 
-using Garvora.Auth;
 
 using VelreVan.Api;
 using VelreVan.UiModel;

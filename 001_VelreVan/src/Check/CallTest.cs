@@ -1,9 +1,7 @@
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using VelreVan.Calls;
-using VelreVan.Check.Model;
 using VelreVan.Diag;
-using VelreVan.Model;
 using VelreVan.UiModel;
 using Garvora.Voip;
 

@@ -1,4 +1,4 @@
-using VelreVan.Calls.VoiceQuality;
+using static VelreVan.Calls.VoiceQuality;
 
 namespace VelreVan.Check;
 

@@ -1,4 +1,4 @@
-using VelreVan.Calls.VoiceQuality;
+using static VelreVan.Calls.VoiceQuality;
 using VelreVan.UiModel;
 
 namespace VelreVan.Diag;

@@ -1,9 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
-using Garvora.Core.Json;
 using VelreVan.Api;
-using VelreVan.Api.Model;
 using VelreVan.Calls;
-using Garvora.Voip.Media;
 
 namespace VelreVan.Intercom;
 
@@ -15,11 +12,8 @@ public enum CallIntercomPhase
     Failed,
 }
 
-public enum LangOfferKind { Switch, Same }
-
 public enum LangClass { Human, Expected, Detected }
 
-[ExcludeFromCodeCoverage]
 public interface ICallIntercomHost
 {
     string DeviceLabel { get; }
@@ -31,18 +25,6 @@ public interface ICallIntercomHost
     void ShowStaff(string standDeviceId);
 
     void ShowTalk(TalkSession session);
-}
-
-/// <summary>
-/// An unset IntercomFix reads as None.
-/// </summary>
-public enum IntercomFix
-{
-    None,
-    TopUp,
-    Settings,
-    Retry,
-    SetAddress,
 }
 
 public enum IntercomTalkState

@@ -242,7 +242,7 @@ public static class IntercomAdmin
 }
 
 /// <summary>Вид предложения в журнале разговора: зафиксировать язык или вернуть прежний.</summary>
-public enum LangOfferKind { Lock, Revert }
+public enum LangOfferKind { Switch, Same }
 
 /// <summary>Предложение смены языка в журнале разговора.</summary>
 public sealed record LangLockOffer(string Id, LangOfferKind Kind, string Lang, string From, long At, bool Collapsed);

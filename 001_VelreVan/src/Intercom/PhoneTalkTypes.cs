@@ -1,4 +1,3 @@
-using VelreVan.Api.Model;
 
 namespace VelreVan.Intercom;
 
@@ -139,7 +138,7 @@ public enum IntercomMicState
 /// </summary>
 public interface IIntercomSecrets
 {
-    (string Id, string Token)? Load(string ownerId, string locationId);
+    (string DeviceId, string Secret)? Load(string ownerId, string locationId);
 
     void Save(string ownerId, string locationId, string deviceId, string secret);
 }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-using Garvora.Auth;
 using Garvora.Voip;
 using Garvora.Voip.Cloud;
 using Garvora.Voip.Intercom;

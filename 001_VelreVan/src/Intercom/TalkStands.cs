@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Garvora.Core.Audio;
 
 namespace VelreVan.Intercom;
 
