@@ -3,10 +3,8 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Garvora.Core;
-using Garvora.Core.Json;
 using Garvora.Peer;
 using VelreVan.Api;
-using VelreVan.Api.Model;
 
 namespace VelreVan.Calls;
 
@@ -30,7 +28,6 @@ public enum LocalLineStatus
     AuthFailed,
 }
 
-[ExcludeFromCodeCoverage]
 public interface IPaMediaOutput
 {
     void Play(Stream source, string mime);
@@ -109,7 +106,6 @@ public enum RecordPhase
     Stopping,
 }
 
-[ExcludeFromCodeCoverage]
 public interface IRecordBackend
 {
     Task<PhoneMyRecord> MyRecordAsync(string commandId, CancellationToken ct);

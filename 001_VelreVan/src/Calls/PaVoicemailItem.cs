@@ -1,8 +1,5 @@
 using System.Text.Json;
-using VelreVan.Audio;
 using VelreVan.Board;
-using VelreVan.Reducers;
-using VelreVan.Store;
 
 namespace VelreVan.Calls;
 

@@ -3,36 +3,6 @@ using Garvora.Voip.Local;
 
 namespace VelreVan.LocalSip;
 
-public enum LampSource
-{
-    /// Die Lampen eines anderen Telefons am selben Konto, aus dessen Verzeichnis.
-    /// Ziel ist die Rufnummer des Eintrags.
-    Peer,
-
-    /// Kontakt aus der Rollup, nur Anzeige: folgt dem Namen des Eigners mit, nie dem
-    /// der Zeile.
-    Contact,
-
-    /// Eine nummerierte Zeile: hier wird gewählt umgestellt und umbenannt.
-    Line,
-
-    /// Steht im Rechner der Zeile und ist keine, z.B. der Parkplatz: aufs Abo,
-    /// nicht auf die Zeile, die das Telefon zurückruft.
-    Local,
-}
-
-/// LampFilter ist die Ableitung der Sicht, nicht ihr Zustand.
-/// Nichts zu beachten hält das Board leer statt im Idle auf einem neuen Kontakt zu zeigen.
-public enum LampFilter
-{
-    People,
-    Services,
-    InCall,
-    Free,
-    Devices,
-    Me,
-}
-
 public static class LampBoard
 {
     /// View steht roh bis hier: LINE_TALKING nach einer Probe ohne Probeanruf ist noch

@@ -1,4 +1,3 @@
-using VelreVan.BackgroundWork;
 
 namespace VelreVan.LocalSip;
 

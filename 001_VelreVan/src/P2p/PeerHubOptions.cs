@@ -5,7 +5,6 @@ using Garvora.Core.Platform;
 using Garvora.Peer;
 using VelreVan;
 using Garvora.Voip.Cloud;
-using Garvora.Voip.Connections;
 
 namespace VelreVan.P2p
 {

@@ -100,12 +100,6 @@ public sealed record RingAssetsState(
 }
 
 /// <summary>
-/// The final ring signal id the server resolved for one kind, with its source.
-/// "builtin" = plain sound. Compare ids for equality.
-/// </summary>
-public sealed record RingKindView(string Signal, string Source);
-
-/// <summary>
 /// One resolved signal's display/fallback row.
 /// </summary>
 public sealed record RingAsset(string Id, string Source, string Url, string Sha256, long Bytes, string? Fallback, string? Title);
