@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
-using Garvora.Core.Json;
 using VelreVan.Api;
 
 namespace VelreVan.Board

@@ -1,6 +1,5 @@
 using VelreVan;
 using VelreVan.Api;
-using VelreVan.Api.Model;
 
 namespace VelreVan.Board;
 

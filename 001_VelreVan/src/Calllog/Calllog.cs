@@ -1,8 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
-using Garvora.Core.Json;
 using VelreVan;
 using VelreVan.Api;
-using VelreVan.Api.Model;
 using VelreVan.Calls;
 
 namespace VelreVan.Calllog;
@@ -100,12 +98,3 @@ public enum CallOutcomeKind
     Status,
 }
 
-[ExcludeFromCodeCoverage]
-public interface IPbxCalllogStore
-{
-    string Load(PbxCalllogPlace place);
-
-    void Save(PbxCalllogPlace place, string json);
-
-    void DeleteAll();
-}

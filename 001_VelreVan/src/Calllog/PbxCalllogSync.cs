@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using VelreVan.Api;
-using VelreVan.Config;
 using Garvora.Voip;
 
 namespace VelreVan.Calllog;

@@ -36,23 +36,6 @@ public abstract record TranscriptView
     public sealed record LoadFailed(bool Offline) : TranscriptView;
 }
 
-/// <summary>
-/// Why the transcript can't be read.
-/// </summary>
-public enum NoAccessReason
-{
-    /// <summary>The caller's deny scopes hide the transcript.</summary>
-    Denied,
-
-    /// <summary>A non-owner participant's share scopes lack the transcript.</summary>
-    ShareWithoutTranscript,
-
-    /// <summary>
-    /// The server refused the body fetch although the cached list allowed it.
-    /// </summary>
-    Server,
-}
-
 public static class TranscriptLogic
 {
     public const string ScopeTranscript = "transcript";
@@ -234,11 +217,3 @@ public static class TranscriptLogic
            || (v is TranscriptView.Expired && hasAudio));
 }
 
-/// <summary>
-/// Why starting is a dead end — see <see cref="TranscriptLogic.NoStart"/>.
-/// </summary>
-public enum NoStartReason
-{
-    /// <summary>The transcript of one's own voice, which the server refuses.</summary>
-    OwnTranscript,
-}

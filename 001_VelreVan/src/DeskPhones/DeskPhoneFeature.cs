@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using VelreVan.Devices;
-using VelreVan.Hid;
-using VelreVan.Platforms;
 
 namespace VelreVan.DeskPhones;
 

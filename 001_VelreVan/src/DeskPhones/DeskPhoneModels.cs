@@ -9,5 +9,3 @@ public enum DeskPhoneDialPolicy { Off, Open, Pin }
 /// <summary>What the notice did to the local setting.</summary>
 public enum DeskPhoneNoticeResult { Detached, NotMine, Failed }
 
-/// <summary>How the phone device claim ended.</summary>
-public enum FreePhoneClaimStage { Ready, Busy, Done, Already, Failed, Refused }

@@ -1,4 +1,3 @@
-using Garvora.Core.Json;
 using VelreVan.Api;
 using VelreVan.Device;
 

@@ -1,10 +1,8 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using Garvora.Core.Json;
 using VelreVan;
 using VelreVan.Api;
-using VelreVan.Api.Model;
 using VelreVan.Cache;
 
 namespace VelreVan.Home;

@@ -3,19 +3,6 @@ using System;
 namespace VelreVan.Home;
 
 /// <summary>
-/// Which presence emission is executed.
-/// </summary>
-public enum PresenceExecKind
-{
-    /// <summary>Not executed.</summary>
-    None,
-    /// <summary>Executed as a presence pulse.</summary>
-    Pulse,
-    /// <summary>Executed as a button press.</summary>
-    ButtonPress,
-}
-
-/// <summary>
 /// A prepared execution of one presence emission.
 /// </summary>
 public readonly record struct PresenceExec : IEquatable<PresenceExec>

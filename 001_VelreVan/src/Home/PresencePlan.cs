@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Garvora.Core;
-using VelreVan.Productivity;
 
 namespace VelreVan.Home;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Garvora.Core;
-using VelreVan.Productivity;
 
 namespace VelreVan.Home;
 

@@ -37,6 +37,13 @@ public enum PresenceExecKind
     /// Conflict is kept apart from Failed for a change that met a different one made elsewhere.
     /// </summary>
     Conflict,
+    Staged,
+    /// <summary>
+    /// Woken through Already count as already executed by the port (PresenceRow relies on the order).
+    /// </summary>
+    Woken,
+    MaybeDone,
+    Already,
 }
 
 /// <summary>

@@ -1,7 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using Garvora.Core.Json;
 using VelreVan.Api;
-using VelreVan.Api.Model;
 
 namespace VelreVan.MyPlan;
 

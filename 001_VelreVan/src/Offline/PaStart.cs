@@ -6,11 +6,6 @@ using Garvora.Voip;
 
 namespace VelreVan.Offline;
 
-/// <summary>
-/// Anything not Info or Waiting is shown as Error, including the case with no banner.
-/// </summary>
-public enum PaBannerTone { Info, Waiting, Error }
-
 public sealed record PaStartBanner(
     string? PrimaryId, string? PrimaryText, PaBannerTone Tone,
     IReadOnlyList<(string Id, string Text)> Chips);

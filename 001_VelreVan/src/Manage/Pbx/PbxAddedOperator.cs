@@ -1,4 +1,3 @@
-using VelreVan.Core.Manage;
 
 namespace VelreVan.Manage.Pbx
 {

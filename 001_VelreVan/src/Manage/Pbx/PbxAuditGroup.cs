@@ -1,7 +1,4 @@
-using Garvora.Core.Http;
 using VelreVan.Api;
-using Garvora.Core.Json;
-using ApiJ = VelreVan.Api.Model;
 
 namespace VelreVan.Manage.Pbx;
 

@@ -1,8 +1,6 @@
 using System.Net.Sockets;
 using System.Security.Authentication;
-using Garvora.Core.Json;
 using VelreVan.Api;
-using ApiJ = VelreVan.Api.Model;
 
 namespace VelreVan.Manage.Pbx;
 

@@ -1,9 +1,5 @@
 using System.Net.Sockets;
-using Garvora.Core.Http;
-using Garvora.Core.Json;
 using VelreVan.Api;
-using CoreJ = Garvora.Core.Json.GarvoraJson;
-using ApiJ = VelreVan.Api.Model;
 
 namespace VelreVan.Manage.Pbx;
 

@@ -1,7 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Garvora.Core.Http;
-using CoreJ = Garvora.Core.Json.GarvoraJson;
-using ApiJ = VelreVan.Api.Model;
 
 namespace VelreVan.Manage.Pbx;
 

@@ -1,8 +1,4 @@
-using Garvora.Core.Http;
-using Garvora.Core.Json;
 using VelreVan.Api;
-using CoreJ = Garvora.Core.Json.GarvoraJson;
-using ApiJ = VelreVan.Api.Model;
 
 namespace VelreVan.Manage.Pbx;
 

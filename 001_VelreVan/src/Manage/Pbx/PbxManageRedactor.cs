@@ -2,7 +2,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using VelreVan.Core.Manage;
 
 namespace VelreVan.Manage.Pbx
 {

@@ -1,5 +1,3 @@
-using Garvora.Core.Json;
-using VelreVan.Api.Model;
 
 namespace VelreVan.Manage.Pbx;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using VelreVan.Core.Manage;
 
 namespace VelreVan.Manage.Pbx
 {

@@ -1,5 +1,3 @@
-using CoreJ = Garvora.Core.Json.GarvoraJson;
-using ApiJ = VelreVan.Api.Model;
 
 namespace VelreVan.Manage.Pbx;
 

@@ -1,8 +1,3 @@
-using Garvora.Core.Json;
-using VelreVan.Api.Model;
-using Garvora.Core.Http;
-using CoreJ = Garvora.Core.Json.GarvoraJson;
-using ApiJ = VelreVan.Api.Model;
 
 namespace VelreVan.Manage.Pbx;
 
