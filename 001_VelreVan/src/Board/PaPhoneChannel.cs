@@ -4,28 +4,6 @@ using Garvora.Voip;
 
 namespace VelreVan.Board;
 
-public interface IPaPhoneChannel
-{
-    bool Has(string feature);
-    bool HasSession { get; }
-    long? PbxWallMs { get; }
-    IDisposable Hold();
-    void Watch(string key, IReadOnlySet<string> topics, IPaTopicListener listener);
-    void WatchLine(string key, IReadOnlySet<string> topics, IPaTopicListener listener);
-    void Request(string op, JsonObject a, Action<PaOutcome> cb);
-    void UploadDiag(string kind, byte[] bytes, Action<PaOutcome> cb);
-    int Uploads { get; }
-    event Action<string>? Changed;
-
-    /// <summary>
-    /// Default for implementations without downloads: reports NotSent at once through the callback.
-    /// </summary>
-    void Download(string fileRef, long offset, IPaDownloadSink sink, Action<PaOutcome> cb) =>
-        cb(new PaOutcome.NotSent("unavailable"));
-
-    void CancelDownload(uint streamId) { }
-}
-
 public static class PaPhoneChannelCalls
 {
     public static Task<PaOutcome> CallAsync(this IPaPhoneChannel ch, string op, JsonObject a)
