@@ -80,7 +80,7 @@ public sealed class PersonSession
             }
 
             Store.Marker = sub;
-            return new(marker, sub, restoring);
+            return PersonGuard.Decide(marker, sub, restoring, Store.Pending.Count > 0);
         }
         finally
         {

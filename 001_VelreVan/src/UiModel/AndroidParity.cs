@@ -2,8 +2,6 @@ namespace VelreVan.UiModel;
 
 public enum PhoneLiveAssistSpeaker { Operator, Guest }
 
-public enum PhoneLiveAssistCapture { Off, Attaching, On, Failed }
-
 public enum PhoneLiveAssistCaptureAction { Attach, Detach, None }
 
 public enum PhoneLiveAssistCaptureBy { Point, Board, Own }
@@ -16,24 +14,7 @@ public enum PhoneLiveAssistChipState { Hidden, Consent, Available }
 
 public enum PhoneLiveAssistPlatform { Android, Ios, Windows, Extension, Web }
 
-public enum PhoneLiveAssistQualityField
-{
-    Score, LossIn, LossOut, Jitter, Rtt, Concealed, Codec, BitrateIn, BitrateOut, Route, Encryption
-}
-
-/// <summary>
-/// Excellent is zero: an unset level reads as Excellent, not Poor.
-/// </summary>
-public enum PhoneLiveAssistQualityLevel { Excellent, Good, Poor }
-
 public enum PhoneLiveAssistRemember { None, Device, ViewMode }
-
-/// <summary>
-/// Direct is zero, so an unset route reads as Direct, not Unknown.
-/// </summary>
-public enum PhoneLiveAssistRoute { Direct, TurnUdp, TurnTcp, TurnTls, Unknown }
-
-public enum PhoneLiveAssistToggle { Noise, Transcript, Coach }
 
 public static class PhoneSwipeSpec
 {

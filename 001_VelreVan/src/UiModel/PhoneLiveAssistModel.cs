@@ -305,13 +305,13 @@ public static class PhoneLiveAssistModel
         // Noise is on only when the platform allows it, the engine exists, and the user has chosen
         // it. Consent plays no part in it.
         var noise = NoiseNotOn.Contains(i.Platform) || !i.VoiceFxAvailable || !i.VoiceFxUserChoice
-            ? PhoneLiveAssistChipState.Off
+            ? PhoneLiveAssistChipState.Hidden
             : PhoneLiveAssistChipState.Available;
         // Rights, the call-assist switch and the law all gate before consent does. Without one of
-        // them the chip is Off, not NeedsConsent, so no consent prompt is offered.
+        // them the chip is Hidden, not Consent, so no consent prompt is offered.
         var assist = !i.CoachRight || !i.CallAssist || !i.LawAllowed
-            ? PhoneLiveAssistChipState.Off
-            : i.Consent ? PhoneLiveAssistChipState.Available : PhoneLiveAssistChipState.NeedsConsent;
+            ? PhoneLiveAssistChipState.Hidden
+            : i.Consent ? PhoneLiveAssistChipState.Available : PhoneLiveAssistChipState.Consent;
         return new PhoneLiveAssistChips(noise, assist, assist);
     }
 

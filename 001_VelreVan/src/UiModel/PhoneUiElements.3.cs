@@ -411,7 +411,7 @@ public enum PhoneUiElement
 /// Holds the single lookup from element to group. Keep it in step with PhoneUiElement, because
 /// nothing checks at compile time that every member is covered.
 /// </summary>
-public static class PhoneUiElements
+public static partial class PhoneUiElements
 {
     /// <summary>
     /// Extension method that returns the screen group owning an element. The group is set member by

@@ -6,7 +6,7 @@ namespace VelreVan.UiModel;
 /// Static holder for the Control extension. It keeps no state, so the category depends only on the
 /// element passed in, and repeated calls for the same element always give the same result.
 /// </summary>
-public static class PhoneUiElements
+public static partial class PhoneUiElements
 {
     /// <summary>
     /// Maps each element to one of three categories: Fixed, Toggle or Mode. For example, CallCore

@@ -6,7 +6,7 @@ namespace VelreVan.UiModel;
 /// <summary>
 /// Maps each independently choosable phone element to the ordered modes it accepts.
 /// </summary>
-public static class PhoneUiElements
+public static partial class PhoneUiElements
 {
     public static IReadOnlyList<PhoneUiMode> Modes(this PhoneUiElement element) => element switch
     {

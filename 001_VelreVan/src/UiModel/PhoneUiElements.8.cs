@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace VelreVan.UiModel;
 
 /// <summary>Ready replies per <see cref="PhoneUiElement"/> (defined in v1.2).</summary>
-public static class PhoneUiElements
+public static partial class PhoneUiElements
 {
     /// <summary>Which phone modes do not hide <paramref name="v"/>.</summary>
     public static IReadOnlyList<PhoneMode> PhoneModes(this PhoneUiElement v) => v switch

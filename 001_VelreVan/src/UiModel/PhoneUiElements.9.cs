@@ -24,7 +24,7 @@ public static partial class PhoneUiElements
         // in All. A new entry that breaks this order would be the only one that does. Only
         // DialRecent and DialFavorites set an item limit, and only HomeRingingNow, CallCallerCard,
         // CallCoach and CallQuality set a display mode. Every other entry passes just the
-        // visibility flag and leaves LimitDefault and ModeDefault at the values PhoneUiDefault
+        // visibility flag and leaves Limit and Mode at the values PhoneUiDefault
         // declares for them.
         switch (e)
         {
@@ -316,9 +316,9 @@ public static partial class PhoneUiElements
             // one does not carry over to the other.
             case PhoneUiElement.HomeRingingNow: return preset switch
             {
-                PhoneUiPreset.Simple => new(true, ModeDefault: PhoneUiMode.RingMine),
-                PhoneUiPreset.Normal => new(true, ModeDefault: PhoneUiMode.RingAll),
-                PhoneUiPreset.All => new(true, ModeDefault: PhoneUiMode.RingAll),
+                PhoneUiPreset.Simple => new(true, Mode: PhoneUiMode.RingMine),
+                PhoneUiPreset.Normal => new(true, Mode: PhoneUiMode.RingAll),
+                PhoneUiPreset.All => new(true, Mode: PhoneUiMode.RingAll),
                 _ => throw new ArgumentOutOfRangeException(nameof(e))
             };
             // The paste action in dial search is visible in every preset.
@@ -335,9 +335,9 @@ public static partial class PhoneUiElements
             // separately.
             case PhoneUiElement.DialRecent: return preset switch
             {
-                PhoneUiPreset.Simple => new(false, LimitDefault: 3),
-                PhoneUiPreset.Normal => new(true, LimitDefault: 3),
-                PhoneUiPreset.All => new(true, LimitDefault: 3),
+                PhoneUiPreset.Simple => new(false, Limit: 3),
+                PhoneUiPreset.Normal => new(true, Limit: 3),
+                PhoneUiPreset.All => new(true, Limit: 3),
                 _ => throw new ArgumentOutOfRangeException(nameof(e))
             };
             // The limit is 4 in every preset, but the section is shown only in All. Normal hides
@@ -345,9 +345,9 @@ public static partial class PhoneUiElements
             // stay visible in every preset, so this switch affects only the dial screen.
             case PhoneUiElement.DialFavorites: return preset switch
             {
-                PhoneUiPreset.Simple => new(false, LimitDefault: 4),
-                PhoneUiPreset.Normal => new(false, LimitDefault: 4),
-                PhoneUiPreset.All => new(true, LimitDefault: 4),
+                PhoneUiPreset.Simple => new(false, Limit: 4),
+                PhoneUiPreset.Normal => new(false, Limit: 4),
+                PhoneUiPreset.All => new(true, Limit: 4),
                 _ => throw new ArgumentOutOfRangeException(nameof(e))
             };
             // Line readiness on the dial screen appears only in All. The line-selection entries
@@ -632,9 +632,9 @@ public static partial class PhoneUiElements
             // three presets start in different modes.
             case PhoneUiElement.CallCallerCard: return preset switch
             {
-                PhoneUiPreset.Simple => new(true, ModeDefault: PhoneUiMode.Menu),
-                PhoneUiPreset.Normal => new(true, ModeDefault: PhoneUiMode.Brief),
-                PhoneUiPreset.All => new(true, ModeDefault: PhoneUiMode.BriefExpandable),
+                PhoneUiPreset.Simple => new(true, Mode: PhoneUiMode.Menu),
+                PhoneUiPreset.Normal => new(true, Mode: PhoneUiMode.Brief),
+                PhoneUiPreset.All => new(true, Mode: PhoneUiMode.BriefExpandable),
                 _ => throw new ArgumentOutOfRangeException(nameof(e))
             };
             // Visible in every preset, with a different mode under each one: Menu for Simple,
@@ -642,9 +642,9 @@ public static partial class PhoneUiElements
             // and stays visible in every preset.
             case PhoneUiElement.CallCoach: return preset switch
             {
-                PhoneUiPreset.Simple => new(true, ModeDefault: PhoneUiMode.Menu),
-                PhoneUiPreset.Normal => new(true, ModeDefault: PhoneUiMode.Button),
-                PhoneUiPreset.All => new(true, ModeDefault: PhoneUiMode.OneExpanded),
+                PhoneUiPreset.Simple => new(true, Mode: PhoneUiMode.Menu),
+                PhoneUiPreset.Normal => new(true, Mode: PhoneUiMode.Button),
+                PhoneUiPreset.All => new(true, Mode: PhoneUiMode.OneExpanded),
                 _ => throw new ArgumentOutOfRangeException(nameof(e))
             };
             // Visible, with the BriefScore mode, in every preset. It sets a mode without varying
@@ -652,9 +652,9 @@ public static partial class PhoneUiElements
             // CallQualitySheet further down stays visible in every preset.
             case PhoneUiElement.CallQuality: return preset switch
             {
-                PhoneUiPreset.Simple => new(true, ModeDefault: PhoneUiMode.BriefScore),
-                PhoneUiPreset.Normal => new(true, ModeDefault: PhoneUiMode.BriefScore),
-                PhoneUiPreset.All => new(true, ModeDefault: PhoneUiMode.BriefScore),
+                PhoneUiPreset.Simple => new(true, Mode: PhoneUiMode.BriefScore),
+                PhoneUiPreset.Normal => new(true, Mode: PhoneUiMode.BriefScore),
+                PhoneUiPreset.All => new(true, Mode: PhoneUiMode.BriefScore),
                 _ => throw new ArgumentOutOfRangeException(nameof(e))
             };
             // PbxWall, WallScreen, PbxConsole and the Console* entries are visible in every

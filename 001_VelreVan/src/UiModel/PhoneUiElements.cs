@@ -5,7 +5,7 @@ namespace VelreVan.UiModel;
 /// <summary>
 /// Renders <see cref="PhoneUiElement"/> as its wire id.
 /// </summary>
-public static class PhoneUiElements
+public static partial class PhoneUiElements
 {
     /// <summary>
     /// Maps each PhoneUiElement to its fixed dotted id, written as an area, a dot, then the element

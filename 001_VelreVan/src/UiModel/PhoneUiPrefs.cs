@@ -35,7 +35,7 @@ public sealed record PhoneUiPrefs(
         // Elements without a control ignore any stored override, even if the map was built by
         // hand.
         var def = PhoneUiElements.Default(element, Preset);
-        var raw = PhoneUiElements.Control(element) == PhoneUiControl.None
+        var raw = PhoneUiElements.Control(element) == PhoneUiControl.Fixed
             ? null
             : Overrides.GetValueOrDefault(element);
         // On and Mode fall back to the default one by one. A toggle override has only On and a
