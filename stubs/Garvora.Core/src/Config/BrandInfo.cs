@@ -10,7 +10,7 @@ public enum BrandCircuit
 
 /// <summary>
 /// A brand: its id (<see cref="Domain"/>), API origin, admin web origin and socket URL, the circuit it runs in and
-/// the sign-in contour it belongs to. Read from the brands settings (see <see cref="Brands"/>).
+/// the sign-in contour it belongs to, its token issuer and its data bucket. Read from the brands settings (see <see cref="Brands"/>).
 /// </summary>
 public sealed record BrandInfo(
     string Domain,
@@ -19,4 +19,5 @@ public sealed record BrandInfo(
     string WsUrl,
     BrandCircuit Circuit,
     string Contour,
-    string Issuer);
+    string Issuer,
+    string DataBucket);

@@ -7,7 +7,8 @@ namespace Garvora.Core.Config;
 /// The brands the program may talk to. They are read once from the settings: the environment variable
 /// <c>GARVORA_BRANDS</c> (a path to a settings file, or the JSON itself), else <c>garvora-brands.json</c> beside the
 /// program. The file is <c>{"default": "...", "brands": [{"domain", "apiBase", "adminWebBase", "wsUrl", "circuit":
-/// "aws"|"yc", "contour", "issuer"}]}</c>; contour defaults to the circuit's name, issuer to apiBase.
+/// "aws"|"yc", "contour", "issuer", "dataBucket"}]}</c>; contour defaults to the circuit's name, issuer to apiBase,
+/// dataBucket to the domain.
 /// </summary>
 public static class Brands
 {
@@ -67,7 +68,8 @@ public static class Brands
                     S("wsUrl") ?? throw new InvalidDataException($"{FileName}: {domain} has no wsUrl"),
                     circuit,
                     S("contour") ?? circuit.ToString().ToLowerInvariant(),
-                    (S("issuer") ?? api).TrimEnd('/')));
+                    (S("issuer") ?? api).TrimEnd('/'),
+                    S("dataBucket") ?? domain));
             }
         var def = root.TryGetProperty("default", out var d) && d.ValueKind == JsonValueKind.String
             ? list.FirstOrDefault(b => string.Equals(b.Domain, d.GetString(), StringComparison.OrdinalIgnoreCase))
