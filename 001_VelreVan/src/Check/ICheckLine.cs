@@ -1,3 +1,4 @@
+using Voip = Garvora.Voip;
 namespace VelreVan.Check;
 public interface ICheckLine
 {

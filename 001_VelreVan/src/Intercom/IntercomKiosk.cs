@@ -154,7 +154,7 @@ public sealed class IntercomKiosk : IDisposable
                 return KioskPhase.Pairing;
             }
 
-            if (v.Pair == IntercomPair.None && !s.HasDevice)
+            if (v.Pair == IntercomPairState.None && !s.HasDevice)
             {
                 return KioskPhase.Unbound;
             }
