@@ -48,7 +48,7 @@ public sealed record IntercomView(
     /// still make two views unequal.
     /// </summary>
     public static readonly IntercomView Empty = new IntercomView(
-        IcomRole.Station, true, false, null, null, IntercomPairState.None, null, false, false,
+        IcomRole.Staff, true, false, null, null, IntercomPairState.None, null, false, false,
         IntercomTalkState.Idle, null, null, IntercomMicState.Off, Array.Empty<IntercomLine>(),
         null, 0, Array.Empty<string>(), false);
 
