@@ -48,6 +48,11 @@ public sealed class ErrorTelemetry
         ev["at"] = DateTimeOffset.UtcNow.ToString("O");
         if (TelemetryBuildInfo.Current?.Sha is { } sha) ev["release"] = sha;
         var line = JsonSerializer.Serialize(ev);
-        lock (_lock) File.AppendAllText(_path, line + Environment.NewLine);
+        // Recording is best effort: a file that can't be written must not replace the error being reported.
+        lock (_lock)
+        {
+            try { File.AppendAllText(_path, line + Environment.NewLine); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        }
     }
 }
