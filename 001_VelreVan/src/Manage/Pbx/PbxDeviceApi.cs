@@ -14,7 +14,7 @@ public static class PbxDeviceApi
 
     /// <summary>The per-operator device report (MANAGE §5.17 #4). <c>ok:false</c> (no_pbx) propagates.</summary>
     public static async Task<PbxDeviceReport> DeviceReportAsync(this PbxManageApi api, PbxScope scope, string connectionId, CancellationToken ct = default) =>
-        PbxDeviceModel.Report(await api.SendAsync("operators.deviceReport", scope, query: Q("connectionId", connectionId), propagateNoPbx: true, ct: ct).ConfigureAwait(false));
+        PbxDeviceModel.Report(await api.SendAsync("operators.deviceReport", scope, query: Q("connectionId", connectionId), ct: ct).ConfigureAwait(false));
 
     /// <summary>The device's registration stability (MANAGE §5.17 #5).</summary>
     public static async Task<PbxStability> StabilityAsync(this PbxManageApi api, PbxScope scope, PbxDeviceRef d, CancellationToken ct = default)
@@ -22,24 +22,24 @@ public static class PbxDeviceApi
         // The null-forgiving id means the caller must fill OperatorId for a legacy ref and
         // ConnectionId otherwise.
         var q = d.Legacy ? Q("operatorId", d.OperatorId!) : Q("connectionId", d.ConnectionId!);
-        return PbxDeviceModel.Stability(await api.SendAsync("operators.regStability", scope, query: q, propagateNoPbx: true, ct: ct).ConfigureAwait(false), d);
+        return PbxDeviceModel.Stability(await api.SendAsync("operators.regStability", scope, query: q, ct: ct).ConfigureAwait(false), d);
     }
 
     /// <summary>The last 6 registration entries (MANAGE §5.17 #8). connectionId-keyed.</summary>
     public static async Task<IReadOnlyList<PbxDeviceRegEvent>> RegHistoryAsync(this PbxManageApi api, PbxScope scope, string connectionId, CancellationToken ct = default)
     {
         var q = new Dictionary<string, string> { ["connectionId"] = connectionId, ["limit"] = "6" };
-        return PbxDeviceModel.History(await api.SendAsync("operators.regHistory", scope, query: q, propagateNoPbx: true, ct: ct).ConfigureAwait(false));
+        return PbxDeviceModel.History(await api.SendAsync("operators.regHistory", scope, query: q, ct: ct).ConfigureAwait(false));
     }
 
     /// <summary>How the device gets pushed (MANAGE §5.17 #11). Keyed by operatorId; the connectionId picks the device's own channel.</summary>
     public static async Task<PbxPushChannel> PushChannelAsync(this PbxManageApi api, PbxScope scope, string operatorId, string connectionId, CancellationToken ct = default) =>
-        PbxDeviceModel.Push(await api.SendAsync("operators.pushChannel", scope, query: Q("operatorId", operatorId), propagateNoPbx: true, ct: ct).ConfigureAwait(false), connectionId);
+        PbxDeviceModel.Push(await api.SendAsync("operators.pushChannel", scope, query: Q("operatorId", operatorId), ct: ct).ConfigureAwait(false), connectionId);
 
     /// <summary>Queue an on-device diagnostic probe (MANAGE §5.17 #10). Returns the queued request's id so the caller can poll it.</summary>
     public static async Task<string?> DeviceDiagAsync(this PbxManageApi api, PbxScope scope, string connectionId, CancellationToken ct = default)
     {
-        JsonElement r = await api.SendAsync("operators.deviceDiag", scope, body: new JsonObject { ["connectionId"] = connectionId }, propagateNoPbx: true, ct: ct).ConfigureAwait(false);
+        JsonElement r = await api.SendAsync("operators.deviceDiag", scope, body: new JsonObject { ["connectionId"] = connectionId }, ct: ct).ConfigureAwait(false);
         // Any other shape, such as a missing request or a non-string id, gives null and nothing to
         // poll.
         return r.ValueKind is JsonValueKind.Object && r.TryGetProperty("request", out JsonElement rq) && rq.ValueKind is JsonValueKind.Object && rq.TryGetProperty("id", out JsonElement id) && id.ValueKind is JsonValueKind.String ? id.GetString() : null;
@@ -51,7 +51,7 @@ public static class PbxDeviceApi
         // A legacy device has no connection, so its reset goes through the operator-wide staff
         // call.
         if (d.Legacy) return await PbxStaffApi.ResetCredentialsAsync(api, scope, d.OperatorId!, ct).ConfigureAwait(false);
-        return Credentials(await api.SendAsync("operators.connectionsReset", scope, body: PbxDeviceModel.ConnectionBody(d), propagateNoPbx: true, ct: ct).ConfigureAwait(false), d.ConnectionId!);
+        return Credentials(await api.SendAsync("operators.connectionsReset", scope, body: PbxDeviceModel.ConnectionBody(d), ct: ct).ConfigureAwait(false), d.ConnectionId!);
     }
 
     /// <summary>
@@ -86,5 +86,5 @@ public static class PbxDeviceApi
     /// <summary>End a device (MANAGE §5.17 #7).</summary>
     public static Task<JsonElement> RevokeDeviceAsync(this PbxManageApi api, PbxScope scope, PbxDeviceRef d, CancellationToken ct = default) =>
         d.Legacy ? PbxStaffApi.RevokeOperatorAsync(api, scope, d.OperatorId!, ct)
-                 : api.SendAsync("operators.connectionsRevoke", scope, body: PbxDeviceModel.ConnectionBody(d), propagateNoPbx: true, ct: ct);
+                 : api.SendAsync("operators.connectionsRevoke", scope, body: PbxDeviceModel.ConnectionBody(d), ct: ct);
 }

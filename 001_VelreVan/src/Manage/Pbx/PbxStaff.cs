@@ -67,7 +67,7 @@ public static class PbxStaffApi
         this PbxManageApi api, PbxScope scope, CancellationToken ct = default)
         => PbxStaffModel.Health(await api
             .SendAsync("operators.deviceHealth", scope, null, null, null,
-                expectVersion: true, ct: ct).ConfigureAwait(false));
+                ct: ct).ConfigureAwait(false));
 
     /// <summary>Every device's registration history + current leg
     /// (operators.regStability) — "registered at what points in time".</summary>
@@ -75,7 +75,7 @@ public static class PbxStaffApi
         this PbxManageApi api, PbxScope scope, CancellationToken ct = default)
         => PbxStaffModel.Registrations(await api
             .SendAsync("operators.regStability", scope, null, null, null,
-                expectVersion: true, ct: ct).ConfigureAwait(false));
+                ct: ct).ConfigureAwait(false));
 
     /// <summary>Is this staff sub registered for translate mode? Decides
     /// whether the app should register at all — a plain staff seat must NOT be
@@ -85,7 +85,7 @@ public static class PbxStaffApi
         this PbxManageApi api, PbxScope scope, string staffSub, CancellationToken ct = default)
         => api.SendAsync("translateAccess.get", scope, null,
             new Dictionary<string, string> { ["sub"] = staffSub },
-            null, expectVersion: true, ct: ct);
+            null, ct: ct);
 
     /// <summary>Create; the provisioning payload (with the initial password and
     /// the ENDPOINT coordinates) comes back exactly once, and the password is
@@ -93,7 +93,7 @@ public static class PbxStaffApi
     public static async Task<PbxAddedOperator> AddOperatorAsync(
         this PbxManageApi api, PbxScope scope, JsonObject body, CancellationToken ct = default)
     {
-        var env = await api.SendAsync("operators.add", scope, body, expectVersion: true, ct: ct)
+        var env = await api.SendAsync("operators.add", scope, body, ct: ct)
             .ConfigureAwait(false);
         // The provisioning fields below are read from otp.Rest, not from env; only otp.Password
         // carries the initial password.
@@ -143,7 +143,7 @@ public static class PbxStaffApi
         // and any operatorId already in there is overwritten. Build a fresh changeset per call
         // when updating several operators.
         fields["operatorId"] = operatorId;
-        return api.SendAsync("operators.update", scope, fields, expectVersion: true, ct: ct);
+        return api.SendAsync("operators.update", scope, fields, ct: ct);
     }
 
     /// <summary>Rename the extension in one server call (operators.rename).</summary>
@@ -154,7 +154,7 @@ public static class PbxStaffApi
         {
             ["operatorId"] = operatorId,
             ["extension"] = extension,
-        }, expectVersion: true, ct: ct);
+        }, ct: ct);
 
     /// <summary>Retire an operator PERMANENTLY — the operator row leaves the
     /// roster (a one-way door, unlike disable).</summary>
@@ -164,7 +164,7 @@ public static class PbxStaffApi
         => api.SendAsync("operators.revoke", scope, new JsonObject
         {
             ["operatorId"] = operatorId,
-        }, expectVersion: true, ct: ct);
+        }, ct: ct);
 
     /// <summary>Per-operator ringing toggle: connectionId selects WHICH of the
     /// operator's connections to switch (account, mobile, or one of N callback
@@ -174,7 +174,7 @@ public static class PbxStaffApi
         bool enabled, CancellationToken ct = default)
         => api.SendAsync("operators.connectionsApply", scope,
             PbxStaffModel.RingToggleBody(operatorId, connectionId, enabled),
-            expectVersion: true, ct: ct);
+            ct: ct);
 
     /// <summary>Email invite (setup.invitations). `operatorId` attaches the
     /// invitation to an EXISTING operator (the roster invite flow) instead of
@@ -190,6 +190,6 @@ public static class PbxStaffApi
         // user instead of attaching the invite to an existing operator.
         if (!string.IsNullOrEmpty(operatorId)) body["operatorId"] = operatorId;
         return api.SendAsync("setup.invitations", scope, body,
-            idempotencyKey: idempotencyKey, expectVersion: true, ct: ct);
+            idempotencyKey: idempotencyKey, ct: ct);
     }
 }

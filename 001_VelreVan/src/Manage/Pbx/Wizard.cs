@@ -23,11 +23,11 @@ public static class PbxWizardApi
     /// <summary>setup.patch — 推进到指定步骤；refs = 向导替你 mint 的资源</summary>
     public static Task<JsonElement> WizardAdvanceAsync(this PbxManageApi api, PbxScope scope, long expectedRevision,
         PbxWizStep step, IReadOnlyDictionary<string, string> refs, CancellationToken ct = default)
-        => api.SendAsync("setup.patch", scope, PbxWizard.PatchBody(step, refs), ifMatch: expectedRevision, ct: ct);
+        => api.SendAsync("setup.patch", scope, PbxWizard.PatchBody(step, refs), expectedRevision: expectedRevision, ct: ct);
 
     /// <summary>setup.ownerExtension — 创建 owner 自己的分机</summary>
     public static Task<JsonElement> WizardOwnerExtensionAsync(this PbxManageApi api, PbxScope scope, long expectedRevision,
-        CancellationToken ct = default) => api.SendAsync("setup.ownerExtension", scope, new JsonObject(), ifMatch: expectedRevision, ct: ct);
+        CancellationToken ct = default) => api.SendAsync("setup.ownerExtension", scope, new JsonObject(), expectedRevision: expectedRevision, ct: ct);
 
     /// <summary>setup.hours — 整体提交营业时间</summary>
     public static Task<JsonElement> WizardHoursAsync(this PbxManageApi api, PbxScope scope, JsonObject body, CancellationToken ct = default)
