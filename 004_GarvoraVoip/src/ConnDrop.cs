@@ -4,16 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace Garvora.Voip;
 
-/// <summary>
-/// Бакеты причин обрыва SIP-соединения — общий словарь телеметрии.
-/// </summary>
-public enum ConnDropReason
-{
-    NetworkChanged, ProcessStart,
-    AddrChanged, KeepaliveTimeout, ServerEof, ConnReset, SocketAborted,
-    ConnTimeout, TlsError, WriteError, ReadError, RegisterTimeout, PushWake,
-}
-
 public static partial class ConnDropReasons
 {
     /// <summary>Токен словаря телеметрии (латиница, snake_case).</summary>

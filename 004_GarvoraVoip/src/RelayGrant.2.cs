@@ -1,25 +1,6 @@
 namespace Garvora.Voip;
 
 /// <summary>
-/// The relay-side handle a connected peer reattaches through after a
-/// transport drop: its session id, transport generation, the opaque resume
-/// token, and the high-water `(Seq, Gen)` and last op of its outbound log.
-/// </summary>
-public sealed record RelayGrant(
-    string SessionId,
-    long Gen,
-    string ResumeToken,
-    ulong LastSeq,
-    long LastGen,
-    string? LastOp);
-
-/// <summary>
-/// The client's resume failure surface: whether the relay marked the failure
-/// resumable, and the error it gave.
-/// </summary>
-public sealed record RelayGrantFailure(bool Resumable, string? Error);
-
-/// <summary>
 /// The outcome of a grant request. Exactly one branch is present: a `Grant`
 /// on admit, or a `Failure` when the relay refused the attach.
 /// </summary>

@@ -11,8 +11,6 @@ public sealed record RelayGrant(string Token, string Url, DateTimeOffset Expires
     public override string ToString() => $"RelayGrant({Url}, {Cloud}, до {ExpiresAt:O})";
 }
 
-public enum RelayGrantFailureKind { Refused, Unauthorized, Unavailable }
-
 public sealed record RelayGrantFailure(RelayGrantFailureKind Kind, string Detail)
 {
     public static RelayGrantFailure Refused(string reason) => new(RelayGrantFailureKind.Refused, reason);

@@ -7,10 +7,6 @@ using System.Text.RegularExpressions;
 
 namespace Garvora.Voip;
 
-/// <summary>Коллбэки потока: <b>OnMessage</b> — разобранный кадр, <b>OnPong</b> — keepalive пустыми строками (<c>CRLFCRLF</c>),
-/// <b>OnClosed</b> — поток закрылся (нормально или с ошибкой). Коллбэки вызываются с фонового потока чтения.</summary>
-public sealed record SipConnectionSink(Action<SipMessage> OnMessage, Action OnPong, Action<Exception?> OnClosed);
-
 /// <summary>Ошибка пути к АТС.
 /// На <see cref="SipTransportErrorKind.Relay"/> — несёт <b>код отказа</b> (<see cref="RelayFailure"/>) и сторону, разорвавшую поток.</summary>
 public sealed class SipTransportException(string message, SipTransportErrorKind kind = SipTransportErrorKind.Generic, Exception? inner = null)

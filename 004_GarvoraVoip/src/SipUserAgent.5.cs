@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using Garvora.Voip.Webex;
 
 namespace Garvora.Voip;
 
@@ -23,42 +22,6 @@ public sealed partial class SipUserAgent : IDisposable
     public static readonly IReadOnlySet<int> LineUnsupportedCodes =
         new HashSet<int> { 403, 404, 405, 488, 489, 501 };
 
-    public sealed partial record Timing
-    {
-        /// <summary>
-        /// 64 times T1, the SIP transaction timeout; that is 32 000 ms when T1 is 500 ms.
-        /// </summary>
-        public int TxTimeoutMs { get; init; } = (int)Sip.T1Ms * 64;
-        public int ReconnectBaseMs { get; init; } = 1_000;
-        public int ReconnectMaxMs { get; init; } = 10_000;
-        public int IdleProbeMs { get; init; } = 3_000;
-        public int ProbeTimeoutMs { get; init; } = 1_500;
-        public int RingingProbeMs { get; init; } = 52_000;
-        public int IncomingMaxRingMs { get; init; } = 30_000;
-        public int StableConnMs { get; init; } = 24_000;
-        public int? KeepaliveMs { get; init; }
-        public int EndedLingerMs { get; init; } = 2_000;
-        public int GlareMinMs { get; init; } = 500;
-        public int GlareMaxMs { get; init; } = 2_000;
-        public int ShutdownLingerMs { get; init; } = 100;
-        public int FreshCredentialsGraceMs { get; init; } = 20_000;
-        public int FreshCredentialsRetryMs { get; init; } = 1_000;
-
-        public int IceDisconnectGraceMs { get; init; } = 12_000;
-        public int IceRestartMaxAttempts { get; init; } = 3;
-        public int IceRestartBudgetMs { get; init; } = 45_000;
-        public int IceStableResetMs { get; init; } = 15_000;
-        public int IceConnectDeadlineMs { get; init; } = 28_000;
-        public int IceRestartRetryMs { get; init; } = 1_500;
-
-        public int TurnWaitMs { get; init; } = 10_000;
-
-        public int TurnRotateLeadMs { get; init; } = 30_000;
-
-        public int LineRetryBaseMs { get; init; } = 500;
-        public int LineRetryMaxMs { get; init; } = 5_000;
-    }
-
     private void RequestIceRestart(CallLeg c, string reason)
     {
         if (!LiveStates.Contains(c.State)) return;
@@ -76,7 +39,7 @@ public sealed partial class SipUserAgent : IDisposable
             if (c.IceSeriesAt == 0) c.IceSeriesAt = now;
             // With the defaults, a series allows 3 counted restarts and must fit in 45 000 ms from
             // the first. The fourth request, or any request after that window, gives up.
-            if (c.IceAttempts >= _timing.IceRestartMaxAttempts || now - c.IceSeriesAt > _timing.IceRestartBudgetMs)
+            if (c.IceAttempts >= _t.IceRestartMaxAttempts || now - c.IceSeriesAt > _t.IceRestartBudgetMs)
             {
                 GiveUpIce(c, reason);
                 return;
@@ -185,7 +148,7 @@ public sealed partial class SipUserAgent : IDisposable
         Emit(new SipUaEvent.Metric(c.Id, m));
     }
 
-    private void RestartExchangeFailed(CallLeg c) => Later(_timing.IceRestartRetryMs, () =>
+    private void RestartExchangeFailed(CallLeg c) => Later(_t.IceRestartRetryMs, () =>
     {
         if (!LiveStates.Contains(c.State) || c.IceState is "connected" or "completed") return;
         RequestIceRestart(c, "no_connect");
@@ -195,11 +158,11 @@ public sealed partial class SipUserAgent : IDisposable
     {
         c.IceConnectTask?.Cancel(); c.IceConnectTask = null;
         if (c.IceState is "connected" or "completed") return;
-        c.IceConnectTask = Later(_timing.IceConnectDeadlineMs, () =>
+        c.IceConnectTask = Later(_t.IceConnectDeadlineMs, () =>
         {
             c.IceConnectTask = null;
             if (!LiveStates.Contains(c.State) || c.IceState is "connected" or "completed") return;
-            _log($"звонок {c.Id}: ICE не сошёлся за {_timing.IceConnectDeadlineMs} мс после обмена ({c.IceState ?? "-"})");
+            _log($"звонок {c.Id}: ICE не сошёлся за {_t.IceConnectDeadlineMs} мс после обмена ({c.IceState ?? "-"})");
             RequestIceRestart(c, "no_connect");
         });
     }
@@ -288,11 +251,11 @@ public sealed partial class SipUserAgent : IDisposable
             // The reset timer is armed only while a series is running. After 15 000 ms of unbroken
             // connection it clears attempts, series start and the give-up flag.
             if (c.IceSeriesAt != 0 && c.IceStableTask == null)
-                c.IceStableTask = Later(_timing.IceStableResetMs, () =>
+                c.IceStableTask = Later(_t.IceStableResetMs, () =>
                 {
                     c.IceStableTask = null;
                     if (c.IceState is not ("connected" or "completed")) return;
-                    _log($"звонок {c.Id}: {_timing.IceStableResetMs / 1000} с на связи — серия ICE restart сброшена");
+                    _log($"звонок {c.Id}: {_t.IceStableResetMs / 1000} с на связи — серия ICE restart сброшена");
                     c.IceAttempts = 0; c.IceSeriesAt = 0; c.IceGaveUp = false;
                 });
         }
@@ -302,7 +265,7 @@ public sealed partial class SipUserAgent : IDisposable
             // A disconnect gets 12 000 ms of grace. The restart fires only if the state is still
             // "disconnected" when the timer runs.
             if (LiveStates.Contains(c.State) && c.IceDiscTask == null)
-                c.IceDiscTask = Later(_timing.IceDisconnectGraceMs, () =>
+                c.IceDiscTask = Later(_t.IceDisconnectGraceMs, () =>
                 {
                     c.IceDiscTask = null;
                     if (c.IceState == "disconnected") RequestIceRestart(c, "disconnected");
@@ -356,7 +319,7 @@ public sealed partial class SipUserAgent : IDisposable
         Emit(new SipUaEvent.Call(c.Id, VoipCallState.Ended, code, reason));
         // The entry stays in _calls as Ended for EndedLingerMs, so lookups in that window still
         // find it.
-        Later(_timing.EndedLingerMs, () =>
+        Later(_t.EndedLingerMs, () =>
         {
             _calls.Remove(c.Id);
             _callOrder.Remove(c.Id);
@@ -385,7 +348,7 @@ public sealed partial class SipUserAgent : IDisposable
         });
         // Teardown waits ShutdownLingerMs after the posted work, so BYE and the unregister can be
         // sent before the connections close. The _isShutdown check makes it run once.
-        _serialQueue.Later(_timing.ShutdownLingerMs, () =>
+        _q.Later(_t.ShutdownLingerMs, () =>
         {
             if (_isShutdown) return;
             _isShutdown = true;
@@ -403,7 +366,7 @@ public sealed partial class SipUserAgent : IDisposable
         });
     }
 
-    public void Drain() => _serialQueue.Drain();
+    public void Drain() => _q.Drain();
 
     public void Dispose()
     {
@@ -412,7 +375,7 @@ public sealed partial class SipUserAgent : IDisposable
         _isShutdown = true;
         _conn?.Close();
         if (_leavingPbx is (var lc, _)) lc.Close();
-        _serialQueue.Dispose();
+        _q.Dispose();
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Garvora.Voip.Media;
 
 namespace Garvora.Voip;
 
@@ -83,11 +82,6 @@ public sealed partial class SipUserAgent : IDisposable
     private long _credentialsSetAt;
     private SipUaEvent? _lastRegEvent;
     private volatile SipUaRegistrationState _regState;
-    private static readonly HashSet<VoipCallState> LiveStates = new[]
-    {
-        VoipCallState.Dialing, VoipCallState.Ringing, VoipCallState.Incoming,
-        VoipCallState.Connected, VoipCallState.OnHold, VoipCallState.Transferring,
-    }.ToHashSet();
 
     internal const string PbxCallIdHeader = "X-Garvora-Call-Id";
 

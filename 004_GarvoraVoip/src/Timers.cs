@@ -2,7 +2,6 @@ namespace Garvora.Voip;
 
 /// Canonical signaling path ids. Wire strings are the cross-language vocabulary
 /// shared with the TypeScript core and the ws-relay — do not rename.
-public enum SignalingPath { DirectTls, DirectTcp, RelayWss, DirectWss }
 
 public static class SignalingPaths
 {

@@ -29,6 +29,9 @@ public sealed class RtcMediaSession : IMediaSession, IEchoProbeMedia
 	public string Id { get; }
 	public bool Video { get; }
 
+	/// <summary>A local ICE candidate line the page gathered (trickle ICE).</summary>
+	public event Action<string>? LocalCandidate;
+
 	internal RtcMediaSession(RtcMediaFactory owner, string id, bool serversConfigured, bool video, MediaCallbacks callbacks)
 	{
 		_owner = owner;
@@ -148,6 +151,25 @@ public sealed class RtcMediaSession : IMediaSession, IEchoProbeMedia
 		if (json.TryGetProperty("ice", out var i) && i.ValueKind == System.Text.Json.JsonValueKind.String)
 			ice = i.GetString();
 		return StatsSummary.Summarize(entries, ice);
+	}
+
+	/// <summary>The page's raw getStats() entries.</summary>
+	public async Task<IReadOnlyList<StatEntry>> RawStatsAsync()
+	{
+		if (IsClosed)
+			throw new VoipException("media closed");
+		var json = await _owner.Call(Cmd("stats")).ConfigureAwait(false);
+		return json.TryGetProperty("entries", out var e) ? StatsSummary.FromJson(e) : [];
+	}
+
+	/// <summary>Hands a remote ICE candidate line (trickle ICE) to the page.</summary>
+	public async Task AddRemoteCandidateAsync(string candidate)
+	{
+		if (IsClosed)
+			return;
+		var cmd = Cmd("candidate");
+		cmd["cand"] = candidate;
+		await _owner.Call(cmd).ConfigureAwait(false);
 	}
 
 	public async Task<bool> EchoArmAsync(EchoProbeSpec spec)
@@ -423,6 +445,8 @@ public sealed class RtcMediaSession : IMediaSession, IEchoProbeMedia
 							gather.OnCandidate(c, u, Clock());
 					}
 					Evaluate();
+					if (c.Length > 0 && !IsClosed)
+						LocalCandidate?.Invoke(c);
 				}
 				break;
 			case "canderr":

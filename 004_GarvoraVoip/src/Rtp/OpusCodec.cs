@@ -1,4 +1,3 @@
-using Garvora.Voip.Sip;
 using Concentus;
 using Concentus.Enums;
 using Concentus.Structs;

@@ -1,5 +1,4 @@
 using System.Net;
-using Garvora.Voip.Sip;
 
 namespace Garvora.Voip.Rtp;
 
