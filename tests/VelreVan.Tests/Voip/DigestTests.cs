@@ -17,10 +17,20 @@ public class DigestTests
         Assert.Contains("opaque=\"5ccc069c403ebaf9f0171e9517f40e41\"", header);
     }
 
-    [Fact]
-    public void RefusesAnAlgorithmOtherThanMd5()
+    [Theory]
+    [InlineData("algorithm=SHA-512-256")]
+    [InlineData("qop=\"auth-int\"")]
+    public void RefusesAChallengeItCannotAnswer(string param)
     {
-        var challenge = Digest.ParseChallenge("Digest realm=\"r\", nonce=\"n\", algorithm=SHA-256");
-        Assert.Throws<NotSupportedException>(() => Digest.Authorization(challenge, "REGISTER", "sip:pbx", "u", "p"));
+        var challenge = Digest.ParseChallenge("Digest realm=\"r\", nonce=\"n\", " + param);
+        Assert.Throws<Digest.UnsupportedDigestException>(() => Digest.Authorization(challenge, "REGISTER", "sip:pbx", "u", "p"));
+    }
+
+    [Fact]
+    public void AnswersTheStrongestOfferedChallenge()
+    {
+        var best = Digest.Strongest(["Digest realm=\"r\", nonce=\"a\"", "Digest realm=\"r\", nonce=\"b\", algorithm=SHA-256"]);
+        Assert.Equal("b", best!["nonce"]);
+        Assert.Contains("algorithm=SHA-256", Digest.Authorization(best, "REGISTER", "sip:pbx", "u", "p"));
     }
 }
