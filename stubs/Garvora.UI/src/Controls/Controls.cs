@@ -24,9 +24,9 @@ public abstract class Controls
 
     /// <summary>A frozen brush of the colour given as 0xAARRGGBB.</summary>
     public static SolidColorBrush Brush(uint argb) =>
-        Frozen(Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
+        Frozen(System.Windows.Media.Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb));
 
-    private static SolidColorBrush Frozen(Color c)
+    private static SolidColorBrush Frozen(System.Windows.Media.Color c)
     {
         var b = new SolidColorBrush(c);
         b.Freeze();
@@ -35,7 +35,7 @@ public abstract class Controls
 
     /// <summary>Small secondary text.</summary>
     public static TextBlock Caption(string? text, double top = 0) =>
-        Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) }, "Garvora.Text.Caption");
+        Colored(Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) }, "Garvora.Text.Caption"), "Garvora.Brand.TextMuted.Brush");
 
     /// <summary>Text in the named text style (a resource key such as "Garvora.Text.Body").</summary>
     public static TextBlock Text(string? text, string? style = "Garvora.Text.Body", double top = 0) =>
@@ -43,7 +43,7 @@ public abstract class Controls
 
     /// <summary>A label above a field or a list.</summary>
     public static TextBlock Label(string? text, double top = 0) =>
-        Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) }, "Garvora.Text.Label");
+        Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) }, "Garvora.Text.Section");
 
     /// <summary>The heading of a group of rows.</summary>
     public static TextBlock GroupLabel(string? text, double top = 0) =>
@@ -66,6 +66,7 @@ public abstract class Controls
     public static Button Button(string? text, bool primary = false, string? testId = null, Action? onClick = null)
     {
         var b = new Button { Content = text ?? "", IsDefault = primary };
+        if (primary) b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.PrimaryButton");
         if (text != null) AutomationProperties.SetName(b, text);
         if (testId != null) b.TestId(testId);
         if (onClick != null) b.Click += (_, _) => onClick();
@@ -76,7 +77,9 @@ public abstract class Controls
     public static Button TextButton(string? text, string? testId = null, Action? onClick = null)
     {
         var b = Button(text, false, testId, onClick);
-        b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.TextButton");
+        b.Background = System.Windows.Media.Brushes.Transparent;
+        b.BorderThickness = new Thickness(0);
+        b.SetResourceReference(TextElement.ForegroundProperty, "Garvora.Brand.Brand.Brush");
         return b;
     }
 
@@ -154,7 +157,7 @@ public abstract class Controls
         return card;
     }
 
-    public static Border Group(string? id, UIElement child, double topMargin = 0) => Group(id, [child], topMargin);
+    public static Border Group(string? id, UIElement? first, params UIElement?[] more) => Group(id, [first!, .. more!]);
 
     /// <summary>A titled card of rows.</summary>
     public static Border Section(string? title, string? id, IEnumerable<UIElement>? children, double topGap = 0)
@@ -225,10 +228,11 @@ public abstract class Controls
         _ => throw new ArgumentException("not a switch row", nameof(row)),
     };
 
-    /// <summary>Gives a radio button the kit's look.</summary>
+    /// <summary>A radio button as a choice row: its content wraps.</summary>
     public static RadioButton Radio(RadioButton radio)
     {
-        radio.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Radio");
+        radio.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+        radio.Margin = new Thickness(0, 4, 0, 4);
         return radio;
     }
 
@@ -242,7 +246,7 @@ public abstract class Controls
             VerticalAlignment = VerticalAlignment.Center,
         };
         var b = new Border { Width = size, Height = size, CornerRadius = new CornerRadius(size / 2), Child = text, BorderThickness = new Thickness(1) };
-        b.SetResourceReference(Border.BorderBrushProperty, "Garvora.Border.Brush");
+        b.SetResourceReference(Border.BorderBrushProperty, "Garvora.Brand.Border.Brush");
         AutomationProperties.SetName(b, name ?? number ?? "");
         return b;
     }
@@ -255,11 +259,16 @@ public abstract class Controls
         return digits.Length > 2 ? digits[^2..] : digits;
     }
 
-    /// <summary>A dot for a presence state; the brush comes from the resource "Garvora.Presence.{presence}".</summary>
+    /// <summary>A dot for a presence state: free, engaged, or neither.</summary>
     public static Ellipse PresenceDot(string? presence, double size = 8)
     {
-        var e = new Ellipse { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center, ToolTip = presence };
-        if (!string.IsNullOrEmpty(presence)) e.SetResourceReference(Shape.FillProperty, "Garvora.Presence." + presence);
+        var e = new Ellipse { Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
+        e.SetResourceReference(Shape.FillProperty, presence switch
+        {
+            "available" or "online" or "open" or "free" => "Garvora.Brand.Success.Brush",
+            "talking" or "busy" or "ringing" or "dnd" or "closed" => "Garvora.Brand.Danger.Brush",
+            _ => "Garvora.Brand.TextMuted.Brush",
+        });
         return e;
     }
 

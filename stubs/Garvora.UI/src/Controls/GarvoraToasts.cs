@@ -28,7 +28,7 @@ public static class GarvoraToasts
             Child = new Border { Child = row, BorderThickness = new Thickness(1) }.TestId("toast"),
         };
         ((Border)popup.Child).SetResourceReference(Border.BackgroundProperty, "Garvora.Brand.Surface.Brush");
-        ((Border)popup.Child).SetResourceReference(Border.BorderBrushProperty, "Garvora.Border.Brush");
+        ((Border)popup.Child).SetResourceReference(Border.BorderBrushProperty, "Garvora.Brand.Border.Brush");
         if (action != null && !string.IsNullOrEmpty(actionText))
         {
             var b = new Button { Content = actionText, Margin = new Thickness(12, 0, 0, 0) }.TestId("toast_action");

@@ -100,7 +100,14 @@ public class StateBanner : Border
         set => _text.Text = value ?? "";
     }
 
-    private void Paint() => SetResourceReference(BackgroundProperty, "Garvora.Banner." + _kind + ".Brush");
+    private void Paint() => SetResourceReference(BackgroundProperty, _kind switch
+    {
+        StateBannerKind.Error or StateBannerKind.Severe => "Garvora.Brand.Danger.Brush",
+        StateBannerKind.Warning or StateBannerKind.Offline or StateBannerKind.Reconnecting => "Garvora.Brand.Warning.Brush",
+        StateBannerKind.Success => "Garvora.Brand.Success.Brush",
+        StateBannerKind.Information => "Garvora.Brand.Info.Brush",
+        _ => "Garvora.Brand.SurfaceAlt.Brush",
+    });
 }
 
 /// <summary>A search field: a text box whose placeholder is its accessible help text.</summary>
