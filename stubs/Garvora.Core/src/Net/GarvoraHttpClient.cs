@@ -15,9 +15,9 @@ public sealed class GarvoraHttpClient
 
     public GarvoraHttpClient(HttpClient http) => _http = http;
 
-    public Task<HttpResult> GetAsync(string url, string? bearerToken = null,
-        IReadOnlyDictionary<string, string>? headers = null, CancellationToken ct = default) =>
-        SendAsync(HttpMethod.Get, url, null, null, bearerToken, headers, ct);
+    /// <summary>An unauthenticated GET.</summary>
+    public Task<HttpResult> GetAsync(string url, CancellationToken ct = default) =>
+        SendAsync(HttpMethod.Get, url, null, null, null, null, ct);
 
     public async Task<HttpResult> SendAsync(HttpMethod method, string url, byte[]? body, string? contentType,
         string? bearerToken, IReadOnlyDictionary<string, string>? headers, CancellationToken ct)

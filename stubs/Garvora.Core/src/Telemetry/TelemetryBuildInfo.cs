@@ -11,16 +11,10 @@ public sealed class TelemetryBuildInfo
 {
     private static readonly Lazy<TelemetryBuildInfo?> Lazy = new(Read);
 
-    private TelemetryBuildInfo(string version, string? sha)
-    {
-        Version = version;
-        Sha = sha;
-    }
+    private TelemetryBuildInfo(string? sha) => Sha = sha;
 
     /// <summary>The running build, or null when the program has no entry assembly.</summary>
     public static TelemetryBuildInfo? Current => Lazy.Value;
-
-    public string Version { get; }
 
     /// <summary>The commit the build was made from, or null when the version carries none.</summary>
     public string? Sha { get; }
@@ -29,9 +23,8 @@ public sealed class TelemetryBuildInfo
     {
         var asm = Assembly.GetEntryAssembly();
         if (asm == null) return null;
-        var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
-                   ?? asm.GetName().Version?.ToString() ?? "0";
+        var info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "";
         var plus = info.IndexOf('+');
-        return plus < 0 ? new(info, null) : new(info[..plus], info[(plus + 1)..]);
+        return new(plus < 0 ? null : info[(plus + 1)..]);
     }
 }
