@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.IO;
 using System.Text;
 using Microsoft.Web.WebView2.Core;
 using Garvora.Voip.Rtc;

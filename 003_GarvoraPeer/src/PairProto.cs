@@ -60,9 +60,9 @@ public static partial class PairProto
 
     /// <summary>Decodes and strictly validates one text payload (SPEC.md §3): any deviation is rejected
     /// with a canonical reason.</summary>
-    public static (Dictionary<string, object?>? Inner, string? Reason) Parse(string json, EnvClass cls = EnvClass.Pair)
+    public static (Dictionary<string, object?>? Inner, string? Reason) Parse(string json, EnvClass? cls = null)
     {
-        return SchemaKit.Parse(json, cls, Schema);
+        return SchemaKit.Parse(json, cls ?? EnvClass.Pair, Schema);
     }
 
     /// <summary>Checks a revealed nonce and key set against the commitment sent earlier.</summary>
@@ -76,20 +76,20 @@ public static partial class PairProto
     /// <summary>The message schemas by type: envelope class and field checks.</summary>
     internal static readonly IReadOnlyDictionary<string, MsgSchema> Schema = new Dictionary<string, MsgSchema>(StringComparer.Ordinal)
     {
-        ["pair.req"] = new(EnvClass.Pair, SchemaKit.F(("name", Name), ("beacon", B32b), ("proof", B32b)), Transient: null),
-        ["pair.ok"] = new(EnvClass.Pair, SchemaKit.F(("name", Name), ("beacon", B32b)), Transient: null),
-        ["pair.hello"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("name", Name), ("commit", B32b)), Transient: null),
-        ["pair.hello2"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("name", Name), ("nonce", B32b)), Transient: null),
-        ["pair.reveal"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("nonce", B32b)), Transient: null),
-        ["pair.confirm"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("beacon", B32b)), Transient: null),
-        ["pair.abort"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("reason", SchemaKit.OneOf("mismatch", "timeout", "user", "limit"))), Transient: null),
-        ["ctl.profile"] = new(EnvClass.Ctl, SchemaKit.F(("name", Name)), Transient: null),
-        ["ctl.unpair"] = new(EnvClass.Ctl, SchemaKit.F(), Transient: null),
-        ["ctl.watch"] = new(EnvClass.Ctl, SchemaKit.F(("ttl", SchemaKit.IntIn(1, 120))), Transient: null),
-        ["ctl.probe"] = new(EnvClass.Ctl, SchemaKit.F(), Transient: null),
+        ["pair.req"] = new(EnvClass.Pair, SchemaKit.F(("name", Name), ("beacon", B32b), ("proof", B32b)), Opt: null),
+        ["pair.ok"] = new(EnvClass.Pair, SchemaKit.F(("name", Name), ("beacon", B32b)), Opt: null),
+        ["pair.hello"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("name", Name), ("commit", B32b)), Opt: null),
+        ["pair.hello2"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("name", Name), ("nonce", B32b)), Opt: null),
+        ["pair.reveal"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("nonce", B32b)), Opt: null),
+        ["pair.confirm"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("beacon", B32b)), Opt: null),
+        ["pair.abort"] = new(EnvClass.Pair, SchemaKit.F(("sid", B16), ("reason", SchemaKit.OneOf("mismatch", "timeout", "user", "limit"))), Opt: null),
+        ["ctl.profile"] = new(EnvClass.Ctl, SchemaKit.F(("name", Name)), Opt: null),
+        ["ctl.unpair"] = new(EnvClass.Ctl, SchemaKit.F(), Opt: null),
+        ["ctl.watch"] = new(EnvClass.Ctl, SchemaKit.F(("ttl", SchemaKit.IntIn(1, 120))), Opt: null),
+        ["ctl.probe"] = new(EnvClass.Ctl, SchemaKit.F(), Opt: null),
         ["ctl.addrs"] = new(EnvClass.Ctl, SchemaKit.F(("a",
-            new FieldCheck(v => v is List<object?> a && a.Count <= 4 && a.All(x => x is string s && AddrRe().IsMatch(s))))), Transient: null),
-        ["ctl.beacon"] = new(EnvClass.Ctl, SchemaKit.F(("beacon", B32b)), Transient: null),
+            new FieldCheck(v => v is List<object?> a && a.Count <= 4 && a.All(x => x is string s && AddrRe().IsMatch(s))))), Opt: null),
+        ["ctl.beacon"] = new(EnvClass.Ctl, SchemaKit.F(("beacon", B32b)), Opt: null),
     };
 
     /// <summary>The consume-on-mismatch limiter (SPEC.md §7.3): per-sender log; the instance lives

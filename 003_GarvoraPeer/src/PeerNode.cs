@@ -208,7 +208,7 @@ public sealed class PeerNode
         var reach = _lanConns.TryGetValue(h, out var c) && !c.Closed ? "lan"
             : _postman?.State == "online" ? "postman" : "none";
         return PresenceProto.LampOf(_views.GetValueOrDefault(h), _exec.NowSec(), reach,
-            reach == "postman" ? _reach.GetValueOrDefault(h) : null, cardless: true);
+            reach == "postman" ? _reach.GetValueOrDefault(h) : null, showStatus: true);
     }
 
     private void EmitLamp(string h)
@@ -285,7 +285,7 @@ public sealed class PeerNode
         {
             foreach (var h in _peers.Keys.ToList()) _store.Remove(h);
             _peers.Clear();
-            _postman?.Stop(reset: true); _postman = null;
+            _postman?.Stop(revoke: true); _postman = null;
             foreach (var k in new[] { "beacon", "replay", "tombs" }) _store.SaveState(k, "");
         });
     }

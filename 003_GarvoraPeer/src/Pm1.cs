@@ -229,6 +229,19 @@ public static class Pm1
 		=> c.Length == 8 && LeadingZeroBits(PowHash(nonce, signPub, c)) >= bits;
 
 	/// <summary>
+	/// Counts an 8-byte big-endian counter up from zero until it passes <see cref="PowOk"/>.
+	/// </summary>
+	public static byte[] PowSolve(byte[] nonce, byte[] signPub, int bits)
+	{
+		var c = new byte[8];
+		for (ulong i = 0; ; i++)
+		{
+			System.Buffers.Binary.BinaryPrimitives.WriteUInt64BigEndian(c, i);
+			if (PowOk(nonce, signPub, c, bits)) return c;
+		}
+	}
+
+	/// <summary>
 	/// ts is written with invariant culture so that signer and verifier produce the same digits.
 	/// The envelope goes in as its SHA-256 hash, not raw.
 	/// </summary>

@@ -162,7 +162,7 @@ public sealed class PostmanClient(
         try
         {
             opened = sockets.Open(new Uri(url), new CloudSocketEvents(
-                onOpen: () => exec.Post(() =>
+                OnOpen: () => exec.Post(() =>
                 {
                     // A socket from an older generation, or one opened after Stop, is closed
                     // rather than greeted.
@@ -172,8 +172,8 @@ public sealed class PostmanClient(
                         ("app", PJson.Obj(("platform", platform), ("ver", ver))),
                         ("guest", guest ? true : null)));
                 }),
-                onText: text => exec.Post(() => { if (my == _gen) OnText(text); }),
-                onClosed: (_, _) => exec.Post(() => { if (my == _gen) OnClosed(); })));
+                OnText: text => exec.Post(() => { if (my == _gen) OnText(text); }),
+                OnClose: (_, _) => exec.Post(() => { if (my == _gen) OnClosed(); })));
             // Socket callbacks go through exec.Post, so they run only after this assignment
             // completes on the same executor.
             _sock = opened;
