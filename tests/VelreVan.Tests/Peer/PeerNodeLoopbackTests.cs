@@ -2,7 +2,8 @@ using System.Collections.Concurrent;
 using System.Net;
 using Garvora.Core.Platform;
 using Garvora.Peer;
-using Garvora.Voip;
+using System.Text.Json.Nodes;
+using Garvora.Voip.Rtc;
 
 namespace VelreVan.Tests.Peer;
 
@@ -35,13 +36,13 @@ public class PeerNodeLoopbackTests
             Assert.Equal(callId, ring.CallId);
             b.Node.Answer(callId);
 
-            var offered = await Wait(b.Media.RemoteOffer.Task);
-            Assert.Equal("v=0 offer from Desk", offered);
-            Assert.Equal("v=0 answer from Laptop", await Wait(a.Media.RemoteAnswer.Task));
-            Assert.Equal("candidate:1 1 udp 2122260223 127.0.0.1 50000 typ host", await Wait(b.Media.RemoteCandidate.Task));
+            Assert.Contains("a=ice-ufrag:Desk", await Wait(b.Page.RemoteOffer.Task));
+            Assert.Contains("a=ice-ufrag:Laptop", await Wait(a.Page.RemoteAnswer.Task));
+            Assert.EndsWith("typ host ufrag Desk", await Wait(b.Page.RemoteCandidate.Task));
 
             await a.Await(u => u.CallId == callId && u.St == "active");
             await b.Await(u => u.CallId == callId && u.St == "active");
+            Assert.Equal(PeerPath.Lan, await Wait(a.Path.Task));
         }
         finally
         {
@@ -98,7 +99,8 @@ public class PeerNodeLoopbackTests
     private sealed class Side : PeerNode.IListener
     {
         public readonly PeerNode Node;
-        public readonly FakeMedia Media;
+        public readonly FakePage Page;
+        public readonly TaskCompletionSource<string> Path = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public readonly TaskCompletionSource<PairedPeer> Paired = new(TaskCreationOptions.RunContinuationsAsynchronously);
         private readonly BlockingCollection<CallOut.Ui> _calls = new();
         private readonly BlockingCollection<PeerNode.SasState> _sas = new();
@@ -106,14 +108,16 @@ public class PeerNodeLoopbackTests
         public Side(string name)
         {
             var secrets = new MemorySecrets();
-            Media = new FakeMedia(name);
-            Node = new PeerNode(SecretP2pIdentity.LoadOrCreate(secrets), new SecretPeerStore(secrets), Media,
+            Page = new FakePage(name);
+            Node = new PeerNode(SecretP2pIdentity.LoadOrCreate(secrets), new SecretPeerStore(secrets),
+                new RtcPeerMediaFactory(new RtcMediaFactory(Page)),
                 new PeerNode.Config { Name = name, Internet = false, LanPort = 0, LanBind = IPAddress.Loopback },
                 this);
         }
 
         public void OnCall(CallOut.Ui ui, string peerHex, bool known) => _calls.Add(ui);
         public void OnPaired(PairedPeer peer) => Paired.TrySetResult(peer);
+        public void OnPath(string callId, string path) => Path.TrySetResult(path);
         public void OnSas(PeerNode.SasState s) => _sas.Add(s);
 
         public Task<CallOut.Ui> Await(Func<CallOut.Ui, bool> match) => Take(_calls, match);
@@ -127,50 +131,53 @@ public class PeerNodeLoopbackTests
         });
     }
 
-    /// <summary>Scripted media: fixed SDP text, one host candidate, and "connected" once both
-    /// descriptions are in place.</summary>
-    private sealed class FakeMedia(string name) : IPeerMediaFactory
+    /// <summary>The media page scripted in the test: fixed SDP per side, one host candidate while
+    /// gathering, "connected" once both descriptions are set, and a host pair in its stats.</summary>
+    private sealed class FakePage(string name) : IRtcHost
     {
-        public readonly string Name = name;
         public readonly TaskCompletionSource<string> RemoteOffer = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public readonly TaskCompletionSource<string> RemoteAnswer = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public readonly TaskCompletionSource<string> RemoteCandidate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public event Action<string>? Message;
 
-        public IPeerMedia Create(IReadOnlyList<IceServer> iceServers, bool relayOnly, IPeerMediaEvents events)
-            => new Session(this, events);
+        private string Sdp(string type) => $"v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\na=ice-ufrag:{name}\r\na=x-{type}\r\n";
 
-        private sealed class Session(FakeMedia f, IPeerMediaEvents events) : IPeerMedia
+        public void Post(string json) => Task.Run(() =>
         {
-            public Task<string> CreateOfferAsync()
+            var m = JsonNode.Parse(json)!.AsObject();
+            string s = (string)m["s"]!;
+            switch ((string)m["op"]!)
             {
-                events.OnLocalCandidate("a=candidate:1 1 udp 2122260223 127.0.0.1 50000 typ host");
-                return Task.FromResult("v=0 offer from " + f.Name);
+                case "offer": Reply(m, Sdp("offer")); break;
+                case "answer": RemoteOffer.TrySetResult((string)m["sdp"]!); Reply(m, Sdp("answer")); break;
+                case "setLocal":
+                    Reply(m, null);
+                    Event("gathering", s, ("state", "gathering"));
+                    Event("cand", s, ("cand", $"candidate:1 1 udp 2122260223 127.0.0.1 50000 typ host ufrag {name}"));
+                    Event("gathering", s, ("state", "complete"));
+                    if ((string)m["type"]! == "answer") Event("ice", s, ("state", "connected"));
+                    break;
+                case "local": Reply(m, Sdp(name == "Desk" ? "offer" : "answer")); break;
+                case "setRemote": RemoteAnswer.TrySetResult((string)m["sdp"]!); Reply(m, null); Event("ice", s, ("state", "connected")); break;
+                case "candidate": RemoteCandidate.TrySetResult((string)m["cand"]!); Reply(m, null); break;
+                case "stats":
+                    Reply(m, JsonNode.Parse("""
+                        {"entries":[{"id":"t","type":"transport","selectedCandidatePairId":"p"},
+                          {"id":"p","type":"candidate-pair","localCandidateId":"l","remoteCandidateId":"r"},
+                          {"id":"l","type":"local-candidate","candidateType":"host","address":"127.0.0.1"},
+                          {"id":"r","type":"remote-candidate","candidateType":"host","address":"127.0.0.1"}]}
+                        """));
+                    break;
             }
+        });
 
-            public Task<string> CreateAnswerAsync(string remoteOffer)
-            {
-                f.RemoteOffer.TrySetResult(remoteOffer);
-                events.OnIceState("connected");
-                return Task.FromResult("v=0 answer from " + f.Name);
-            }
-
-            public Task SetRemoteAnswerAsync(string sdp)
-            {
-                f.RemoteAnswer.TrySetResult(sdp);
-                events.OnIceState("connected");
-                return Task.CompletedTask;
-            }
-
-            public Task AddRemoteCandidateAsync(string candidate)
-            {
-                f.RemoteCandidate.TrySetResult(candidate);
-                return Task.CompletedTask;
-            }
-
-            public void SetMuted(bool muted) { }
-            public Task<SelectedPair> SelectedPairAsync() => Task.FromResult(new SelectedPair("host", "127.0.0.1", "host", "127.0.0.1", null, "p1"));
-            public void Close() { }
+        private void Reply(JsonObject m, JsonNode? v)
+        {
+            if (m["r"] is { } r) Message?.Invoke(new JsonObject { ["r"] = r.GetValue<int>(), ["ok"] = true, ["v"] = v }.ToJsonString());
         }
+
+        private void Event(string ev, string s, (string K, string V) kv)
+            => Message?.Invoke(new JsonObject { ["ev"] = ev, ["s"] = s, [kv.K] = kv.V }.ToJsonString());
     }
 
     private sealed class MemorySecrets : ISecretStore
