@@ -183,9 +183,9 @@ internal sealed class RelaySipConnection : IResumableSipConnection
         if (!Uri.TryCreate(baseUrl.Trim('/') + "?type=phone-sip", UriKind.Absolute, out var uri))
         { SocketFailed(sg, SignalingFailure.Refused("relay_url"), false); return; }
         var events = new RelaySocketEvents(
-            onOpen: () => _q.Post(() => OnSocketOpen(sg)),
-            onText: t => _q.Post(() => OnSocketText(sg, t)),
-            onEnd: e => _q.Post(() => OnSocketEnd(sg, e)));
+            OnOpen: () => _q.Post(() => OnSocketOpen(sg)),
+            OnText: t => _q.Post(() => OnSocketText(sg, t)),
+            OnEnd: e => _q.Post(() => OnSocketEnd(sg, e)));
         // Cleared before the open call so a send during the handshake never writes to a socket
         // that has not opened.
         _socketOpen = false;
@@ -204,9 +204,9 @@ internal sealed class RelaySipConnection : IResumableSipConnection
         switch (_phase)
         {
             case Phase.Opening:
-                // A fresh session always asks for encryption; resuming sends the resume frame
+                // A fresh session always asks to be resumable; resuming sends the resume frame
                 // instead.
-                SendWire(RelayWireFrame.Out("open", sessionId: _sessionId, encrypted: true));
+                SendWire(RelayWireFrame.Out("open", sessionId: _sessionId, resumable: true));
                 break;
             case Phase.Resuming:
                 SendResume();

@@ -249,9 +249,15 @@ public sealed class SignalingRoute {
   /// <summary>The push-prepare deadline while still on primary: the second
   /// attempt starts this long BEFORE the real deadline, one first try must
   /// not spend the whole window.</summary>
-  public (SignalingPath Path, int? AttemptMs) PushPlan(long nowMs) =>
+  public (SignalingMode Mode, int? AttemptMs) PushPlan(long nowMs) =>
       !OnFallback && FallbackPathAt(nowMs) != null
-          ? (Active, Timers.PushPrepareMs) : (Active, null);
+          ? (SignalingMode.VoipPush, Timers.PushPrepareMs) : (SignalingMode.Direct, null);
+
+  /// <summary>VoipPush while on the primary path with a fallback to prepare; Direct otherwise.</summary>
+  public SignalingMode Mode() => !OnFallback && Policy.FallbackPath != null ? SignalingMode.VoipPush : SignalingMode.Direct;
+
+  /// <summary>The path that last registered, or null before any registration.</summary>
+  public SignalingPath? Last => RegisteredPath;
 
   /// <summary>The real push deadline came and the first try did not
   /// register: step to the fallback now.</summary>

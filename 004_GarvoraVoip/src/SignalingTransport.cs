@@ -40,6 +40,12 @@ public enum SignalingFailureKind
 
     /// <summary>No network.</summary>
     NoNetwork,
+
+    /// <summary>An established connection dropped with no failure of its own.</summary>
+    DropNone,
+
+    /// <summary>The connection dropped before it registered.</summary>
+    DropBeforeRegistered,
 }
 
 /// <summary>One failure. Kind says what happened; Refusal names the refusal reason.</summary>

@@ -207,7 +207,7 @@ public sealed class SocketSipConnector(int connectTimeoutMs = 10_000) : ISipConn
                         // With no pin configured, only a chain with no policy errors is accepted.
                         // When a pin is set, the chain errors are ignored and the pin alone
                         // decides.
-                        if (policy.Kind == TlsPin.PolicyKind.None)
+                        if (policy.Kind == TlsPin.PolicyKind.SystemTrust)
                         {
                             return errors == SslPolicyErrors.None;
                         }

@@ -197,7 +197,7 @@ public sealed class SipTransactionLayer
     {
         var client = _clients.GetValueOrDefault(KeyOf(ack.TopViaBranch, "INVITE"));
         if (client is not null && client.St == St.Completed) return; // ACK of a non-2xx: the client transaction already sent it
-        var key = $"{ack.CallId}|{ack.CSeq.Num}|{ack.ToTag ?? ""}";
+        var key = $"{ack.CallId}|{ack.CSeq.Number}|{ack.ToTag ?? ""}";
         _acks2xx[key] = ack;
         // This uses the raw scheduler, so the lock is taken here. The reference check keeps a
         // newer ACK that was memorised under the same key.
@@ -231,7 +231,7 @@ public sealed class SipTransactionLayer
             if (tx.St != St.Proceeding) { Wire(resp); return; } // already finalised: never downgrade
             tx.Last = resp; Wire(resp); _trace($"send:{code}"); SetState(tx, St.Accepted);
             // Waiting for the ACK: retransmit from T1 on (a lost 2xx would otherwise never be ACKed).
-            var akey = $"{resp.CallId}|{resp.CSeq.Num}";
+            var akey = $"{resp.CallId}|{resp.CSeq.Number}";
             tx.AckKey = akey;
             // Unlike the 3xx–6xx path, this retransmission is armed whatever the value of
             // Reliable.
@@ -380,7 +380,7 @@ public sealed class SipTransactionLayer
     {
         var code = resp.StatusCode;
         if (code is >= 200 and <= 299 && resp.CSeq.Method.Equals("INVITE", StringComparison.OrdinalIgnoreCase)
-            && _acks2xx.TryGetValue($"{resp.CallId}|{resp.CSeq.Num}|{resp.ToTag ?? ""}", out var ack))
+            && _acks2xx.TryGetValue($"{resp.CallId}|{resp.CSeq.Number}|{resp.ToTag ?? ""}", out var ack))
         { Wire(ack); return; } // ACK already memorised for this to-tag.
         Up(resp);
     }
@@ -407,7 +407,7 @@ public sealed class SipTransactionLayer
                 // Accepted (2xx trajectory): falls through to the TU.
             }
             // ACK of a sent 2xx: its retransmission stops, the ACK itself passes to the TU.
-            if (_pending2xx.Remove($"{req.CallId}|{req.CSeq.Num}", out var p)) p.Retransmit?.Cancel();
+            if (_pending2xx.Remove($"{req.CallId}|{req.CSeq.Number}", out var p)) p.Retransmit?.Cancel();
             Up(req); _trace("tu:ack");
             return;
         }
@@ -463,7 +463,7 @@ public sealed class SipTransactionLayer
         // The response's To carries the answering leg's tag. The INVITE's To has none.
         ack.Add("To", resp.Header("To") ?? invite.Header("To")!);
         ack.Add("Call-ID", invite.CallId!);
-        ack.Add("CSeq", $"{invite.CSeq.Num} ACK");
+        ack.Add("CSeq", $"{invite.CSeq.Number} ACK");
         foreach (var r in invite.HeaderAll("Route")) ack.Add("Route", r);
         return ack;
     }

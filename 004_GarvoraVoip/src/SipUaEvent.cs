@@ -25,6 +25,9 @@ public abstract record SipUaEvent
     /// <summary>Смена состояния вызова.</summary>
     public sealed record Call(string CallId, VoipCallState State, int? Code = null, string? Reason = null) : SipUaEvent;
 
+    /// <summary>Media of the call is up: <paramref name="Early"/> for early media of an 18x.</summary>
+    public sealed record Connected(string CallId, bool Early = false) : SipUaEvent;
+
     /// <summary>Шаг перевода вызова.</summary>
     public sealed record Transfer(string CallId, int Code, string? Reason, bool ViaNotify) : SipUaEvent;
 

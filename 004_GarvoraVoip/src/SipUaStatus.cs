@@ -123,6 +123,14 @@ public sealed record SipUaAccount
     public MediaTransportPolicy MediaPolicy { get; init; } = MediaTransportPolicy.Legacy;
     /// <summary>Signaling-level media-policy signal to advertise in INVITE/200.</summary>
     public SignalingPolicy SignalingPolicy { get; init; } = SignalingPolicy.None;
+    /// <summary>Precomputed digest HA1 (MD5 of user:realm:password); when set it answers instead of the password.</summary>
+    public string? Ha1 { get; init; }
+    public DtmfMode DtmfMode { get; init; }
+    public MediaProfile MediaProfile { get; init; }
+    /// <summary>The server is a Garvora PBX (phone API over SIP MESSAGE).</summary>
+    public bool GarvoraPbx { get; init; }
+    /// <summary>Registrar host[:port] when it differs from <see cref="Host"/>.</summary>
+    public string? Registrar { get; init; }
 
     /// <summary>Everything that makes two accounts the same AoR. Excludes the fields
     /// the server pushes afterwards (<see cref="IceServers"/>, <see cref="MediaPolicy"/>,
@@ -173,6 +181,9 @@ public sealed record IceServer(
     /// </summary>
     public bool IsUsable(DateTimeOffset now) => ExpiresAt is null || ExpiresAt > now;
 
+    /// <summary>TURN when any url is <c>turn:</c>/<c>turns:</c>, else STUN.</summary>
+    public IceServerKind Kind => Urls.Any(u => u.StartsWith("turn", StringComparison.OrdinalIgnoreCase)) ? IceServerKind.Turn : IceServerKind.Stun;
+
     /// <summary>
     /// Urls compare in order, so the same URLs in a different order are unequal.
     /// </summary>
@@ -199,8 +210,14 @@ public sealed record IceServer(
             + ")";
 }
 
+public enum IceServerKind { Stun, Turn }
+
 public static class IceServerList
 {
+    /// <summary>Expiry of a TURN REST username (<c>unixSeconds:user</c>); null without one.</summary>
+    public static DateTimeOffset? Expiry(this string username) =>
+        long.TryParse(username.Split(':', 2)[0], out var sec) && username.Contains(':') ? DateTimeOffset.FromUnixTimeSeconds(sec) : null;
+
     /// <summary>
     /// The snapshot taken at `now` is a new list, so later expiry does not change it.
     /// </summary>

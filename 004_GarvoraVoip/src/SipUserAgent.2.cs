@@ -47,7 +47,7 @@ public sealed partial class SipUserAgent : IDisposable
         {
             if (eff.FallbackPath == null) return;
             _route = new SignalingRoute(primary, eff, _routeMemory, _networkKey,
-                WallMs(), () => _routeJitter.NextDouble());
+                WallMs(), _routeJitter);
             if (SignalingPaths.IsFallback(_route.Active))
                 _log($"сигнализация: в этой сети работал только резерв — сразу "
                    + SignalingPaths.Wire(_route.Active));
@@ -420,7 +420,7 @@ public sealed partial class SipUserAgent : IDisposable
         else btSeq = seq + 1;
         retry.Set("CSeq", $"{btSeq} {seqMethod}");
         try { retry.Add(authHeader, Digest.Authorization(Digest.ParseChallenge(ch), method, uri,
-                                               acc.AuthUsername ?? acc.Username, acc.Password)); }
+                                               acc.AuthUsername ?? acc.Username, acc.Password, ha1: acc.Ha1)); }
         catch (Exception e) { _log("digest: " + e.Message); return null; }
         // повтор INVITE становится текущим запросом звонка
         if (method == "INVITE" && _calls.TryGetValue(req.CallId, out var fci) && ReferenceEquals(fci.Invite, req)) fci.Invite = retry;
@@ -433,7 +433,7 @@ public sealed partial class SipUserAgent : IDisposable
         var ack = SipMessage.Request("ACK", invite.RequestUri ?? "")
             .Add("Via", via).Add("Max-Forwards", "70")
             .Add("From", from).Add("To", to).Add("Call-ID", invite.CallId)
-            .Add("CSeq", $"{invite.CSeq.Seq} ACK");
+            .Add("CSeq", $"{invite.CSeq.Number} ACK");
         // ACK к не-2xx — с теми же Route, что у INVITE
         foreach (var r in invite.HeaderAll("Route")) ack.Add("Route", r);
         try { _conn?.Send(ack); } catch { }

@@ -306,7 +306,7 @@ public sealed partial class SipUserAgent : IDisposable
                 var early = resp.BodyText; c.EarlySdp = early;
                 Then(c.Media.SetRemoteAnswerAsync(early, true), e => OnRemoteSdpApplied(c, e, () =>
                 {
-                    if (c.State == VoipCallState.EarlyMedia) Emit(new SipUaEvent.Connected(c.Id, early: true));
+                    if (c.State == VoipCallState.EarlyMedia) Emit(new SipUaEvent.Connected(c.Id, Early: true));
                 }));
             }
             else if (c.State == VoipCallState.Calling)

@@ -97,7 +97,7 @@ public sealed partial class SipUserAgent : IDisposable
                 if (code < 200 || gen != s.Gen || !_lineSubs.TryGetValue(s.Key, out var cur) || !ReferenceEquals(cur, s)) return;
                 // Keep our CSeq at least as high as the one the answer carries, so the next
                 // refresh never reuses or goes below a number already sent in this dialog.
-                s.Cseq = Math.Max(s.Cseq, resp.CSeq.seq);
+                s.Cseq = Math.Max(s.Cseq, resp.CSeq.Number);
                 if (code is >= 200 and <= 299)
                 {
                     // Dialog state (To-tag, remote target, route set) is taken only from the first
@@ -278,7 +278,7 @@ public sealed partial class SipUserAgent : IDisposable
             RemoteTag = fromNA.Param("tag"), RemoteUri = fromNA.WithoutParams(), LocalUri = NameAddr.Parse(to).WithoutTag(),
             RouteSet = m.HeaderAll("Record-Route"),
             RemoteTarget = contact != null ? NameAddr.Parse(contact).Uri : fromNA.Uri,
-            RemoteCseq = m.CSeq.seq, Invite = m };
+            RemoteCseq = m.CSeq.Number, Invite = m };
         AddCall(call);
         Reply(m, 100, "Trying");
         Reply(m, 180, "Ringing", call.LocalTag, r => { if (_conn is { } c) r.Add("Contact", $"<{ContactUri(c)}>"); });
@@ -319,7 +319,7 @@ public sealed partial class SipUserAgent : IDisposable
         int gen = ++c.NegGen;
         if (hasOffer)
         {
-            Then(c.Media.CreateAnswerAsync(inv.BodyText), (sdp, e) =>
+            Then(c.Media.CreateAnswerAsync(inv.BodyText, false), (sdp, e) =>
             {
                 // A result from a superseded negotiation or an ended call is rolled back, not
                 // sent.
@@ -428,8 +428,8 @@ public sealed partial class SipUserAgent : IDisposable
     {
         bool upd = m.Method == "UPDATE";  // UPDATE — обмен SDP внутри диалога, как re-INVITE, но без ACK
         // A stale or repeated CSeq on re-INVITE gets 500; UPDATE skips this check.
-        if (m.CSeq.seq <= c.RemoteCseq && !upd) { Reply(m, 500, "Server Internal Error"); return; }   // повтор или устаревший CSeq
-        c.RemoteCseq = m.CSeq.seq;
+        if (m.CSeq.Number <= c.RemoteCseq && !upd) { Reply(m, 500, "Server Internal Error"); return; }   // повтор или устаревший CSeq
+        c.RemoteCseq = m.CSeq.Number;
         if (m.HeaderAll("Contact").FirstOrDefault() is { } mc) c.RemoteTarget = NameAddr.Parse(mc).Uri;
         if (IdentityOf(m) is { } id) Emit(new SipUaEvent.RemoteIdentity(c.Id, id.uri, id.display));
         // An UPDATE without SDP only refreshes the target and identity; no negotiation is started.
@@ -452,6 +452,7 @@ public sealed partial class SipUserAgent : IDisposable
                 r.Add("Allow", Allow);
                 r.Body = Encoding.UTF8.GetBytes(sdp);
                 Send(r);
+                c.PendingOfferIn200 = true;
                 AwaitAck(c, gen);  // ответ на наш оффер придёт в ACK
             });
         }
@@ -482,6 +483,8 @@ public sealed partial class SipUserAgent : IDisposable
 
     private void OnAck(CallLeg c, SipMessage m)
     {
+        // An ACK to a 200 that answered the offer ends that exchange.
+        if (c.AwaitingAck) { c.AwaitingAck = false; if (!c.PendingOfferIn200) { FinishNegotiation(c); PushAudioState(c); } }
         // Only an ACK we expect to carry the answer to our 200 offer is processed here.
         if (!c.PendingOfferIn200) return;
         c.PendingOfferIn200 = false;
@@ -592,7 +595,7 @@ public sealed partial class SipUserAgent : IDisposable
             .Add("From", from)
             .Add("To", to)
             .Add("Call-ID", inv.CallId)
-            .Add("CSeq", $"{inv.CSeq.seq} CANCEL");
+            .Add("CSeq", $"{inv.CSeq.Number} CANCEL");
         foreach (var rt in inv.HeaderAll("Route")) cancel.Add("Route", rt);
         try { _conn?.Send(cancel); } catch { }    // отмена — без гарантий: вызов снимается в любом случае
     }

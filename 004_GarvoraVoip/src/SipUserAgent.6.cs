@@ -48,6 +48,10 @@ public sealed partial class SipUserAgent : IDisposable
     public int TurnRotateLeadMs { get; init; } = 60_000;
     public int LineRetryBaseMs { get; init; } = 5000;
     public int LineRetryMaxMs { get; init; } = 300_000;
+    /// <summary>Share of the refresh interval that <see cref="RefreshAfterSec"/> gives which is waited before re-registering.</summary>
+    public int ExpiresThresholdPercent { get; init; } = 100;
+    /// <summary>A REGISTER granted without any challenge is checked again after this long.</summary>
+    public int SuspiciousGrantRecheckSec { get; init; } = 60;
   }
 
   /// <summary>
@@ -138,6 +142,8 @@ public sealed partial class SipUserAgent : IDisposable
     public bool PathReported;
     public bool PendingOfferIn200;
     public bool ReferInFlight;
+    public string? LocalSdp;
+    public bool AwaitingAck;
     public string Id { get; }
     public bool Outgoing { get; }
     public IMediaSession Media { get; }
@@ -153,11 +159,11 @@ public sealed partial class SipUserAgent : IDisposable
       Outgoing = outgoing;
       Media = media;
       Video = video;
-      // The starting state follows only from direction: outgoing legs begin as Dialing, incoming
-      // ones as IncomingRinging.
+      // The starting state follows only from direction: outgoing legs begin as Calling, incoming
+      // ones as Incoming.
       State = outgoing
-        ? VoipCallState.Dialing
-        : VoipCallState.IncomingRinging;
+        ? VoipCallState.Calling
+        : VoipCallState.Incoming;
       // The local tag is drawn once per leg and the field is readonly, so it cannot change for the
       // life of the leg.
       LocalTag = Digest.Token(6);

@@ -266,7 +266,8 @@ public sealed partial class SipUserAgent : IDisposable
             });
         }
 
-        Open(() => _connector.Open(acc.Host, acc.Port, acc.Transport == SipTransportKind.Tls, acc.TlsPinSha256, sink, _log));
+        Open(() => acc.Transport == SipTransportKind.Udp ? _connector.OpenUdp(acc.Host, acc.Port, sink, _log)
+            : _connector.Open(acc.Host, acc.Port, acc.Transport == SipTransportKind.Tls, acc.TlsPinSha256, sink, _log));
 
         void Open(Func<ISipConnection> open) => ThreadPool.QueueUserWorkItem(_ =>
         {

@@ -11,9 +11,9 @@ public sealed class TracingRelayConnector(IRelayConnector inner, Action<string> 
     public ISipConnection Open(SignalingFallbackSpec spec, SipConnectionSink sink, Action<string> log)
     {
         var traced = new SipConnectionSink(
-            onMessage: m => { trace("<<< " + TracingSipConnector.Redact(m)); sink.OnMessage(m); },
-            onPong: sink.OnPong,
-            onClosed: sink.OnClosed);
+            OnMessage: m => { trace("<<< " + TracingSipConnector.Redact(m)); sink.OnMessage(m); },
+            OnPong: sink.OnPong,
+            OnClosed: sink.OnClosed);
         // The stream line is written after the inner open, since the protocol and local address
         // are only known then.
         var c = inner.Open(spec, traced, log);

@@ -307,9 +307,9 @@ public sealed class CloudLine : IDisposable
                 try
                 {
                     var sock = _sockets.Open(uri, new CloudSocketEvents(
-                        onOpen: () => Deliver(id, "open"),
-                        onMessage: text => Deliver(id, "message", data: text),
-                        onClose: (code, reason) =>
+                        OnOpen: () => Deliver(id, "open"),
+                        OnText: text => Deliver(id, "message", data: text),
+                        OnClose: (code, reason) =>
                         {
                             // The id is dropped before the close is delivered, so later send or
                             // close from the page for it is ignored.

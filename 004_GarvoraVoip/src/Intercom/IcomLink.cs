@@ -677,7 +677,7 @@ namespace Garvora.Voip.Intercom
                     return;
                 }
                 lock (_lock) _checkFails = 0;
-                LineProbe?.Invoke(check ? IcomLineProbe.Local : IcomLineProbe.Opened);
+                LineProbe?.Invoke(check ? IcomLineProbe.Checked : IcomLineProbe.Joined);
                 if (m.TryGetProperty("icom", out var b)) ApplyView(b, joined: true, keepTalk: check);
                 bool? want;
                 lock (_lock) want = _cfg.Role == IcomRole.Point ? _wantMode : null;

@@ -19,6 +19,8 @@ namespace Garvora.Voip.Intercom;
 /// <param name="StaffLang">The staff station's language choice; <c>null</c> when none chosen.</param>
 /// <param name="PeerTalk">A second staff device holds the talk lock.</param>
 /// <param name="Label">The label for the code field.</param>
+/// <param name="Ll">This side declared the icomll1 extension (language offers).</param>
+/// <param name="PeerLl">The peer declared icomll1 too.</param>
 public sealed record IcomLinkState(
     IcomLinkStatus Status,
     string? Code,
@@ -33,7 +35,9 @@ public sealed record IcomLinkState(
     string? GuestLangSource,
     string? StaffLang,
     bool PeerTalk,
-    string? Label)
+    string? Label,
+    bool Ll = false,
+    bool PeerLl = false)
 {
     /// <summary>The initial, idle state.</summary>
     public static readonly IcomLinkState Off = new(

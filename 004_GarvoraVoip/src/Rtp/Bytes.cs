@@ -31,4 +31,8 @@ public static class Bytes
 	/// Accepts either case; throws FormatException on odd length or non-hex characters.
 	/// </summary>
 	public static byte[] Unhex(string s) => Convert.FromHexString(s);
+
+	public static byte[] Concat(ReadOnlySpan<byte> a, ReadOnlySpan<byte> b) => [.. a, .. b];
+
+	public static byte[] Concat(ReadOnlySpan<byte> a, ReadOnlySpan<byte> b, ReadOnlySpan<byte> c) => [.. a, .. b, .. c];
 }

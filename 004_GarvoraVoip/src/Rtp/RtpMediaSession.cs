@@ -824,7 +824,7 @@ public sealed class RtpMediaSession : IMediaSession, RtpAudioHub.IOwner
 		var ctx = rx.Srtp;
 		if (ctx != null)
 		{
-			try { var u = ctx.UnprotectRtcp(b); if (u == null) return; plain = u.Value.Plain; }
+			try { var u = ctx.UnprotectRtcp(b); if (u == null) return; plain = u.Value.rtcp; }
 			catch (SrtpAuthException) { Interlocked.Increment(ref _authFail); return; }
 			catch (RtpException) { return; }
 		}
@@ -1092,7 +1092,7 @@ public sealed class RtpMediaSession : IMediaSession, RtpAudioHub.IOwner
 				// SR has arrived yet.
 				var dlsr = _lastSrArrivalMs == 0 ? 0 : (uint)((now - _lastSrArrivalMs) * 65536 / 1000);
 				blocks.Add(new ReportBlock(Ssrc: (uint)inSsrc, FractionLost: frac,
-					Lost: (int)Math.Clamp(_stats.Lost, -8388608, 8388607), ExtHighSeq: (uint)_stats.ExtendedMax,
+					CumulativeLost: (int)Math.Clamp(_stats.Lost, -8388608, 8388607), ExtHighestSeq: (uint)_stats.ExtendedMax,
 					Jitter: (uint)_jitter.Jitter, Lsr: _lastSrMiddle, Dlsr: dlsr));
 			}
 		}

@@ -300,7 +300,7 @@ public static class Sdp
         return new Negotiation.Ok(codec,
             tePt is null ? null : new SdpTelephoneEvent(tePt.Value, me.Fmtp.GetValueOrDefault(tePt.Value) ?? "0-15"),
             dtmfMode, answerDir, canSend, canRecv, isHold, RemoteAddr(me), ptime, srtp,
-            selectedMedia, audioIndex: audioIdx);
+            selectedMedia, AudioIndex: audioIdx);
     }
 
     /// <summary>RFC 4733: telephone-event собственный на каждый clock codec'а: 101 для 8000 Гц,
