@@ -9,6 +9,6 @@ public static class IntercomAutoStart
     /// not while loading, only when available and paired, not when the error is a missing media backend, and not
     /// after the user explicitly turned it off.</summary>
     public static bool Should(IntercomView v, bool turnedOffByUser) =>
-        v is { Role: IcomRole.Stand, Loading: false, Available: true, Mode: false, Pair: IntercomPairState.Paired }
+        v is { Role: IcomRole.Point, Loading: false, Available: true, Mode: false, Pair: IntercomPairState.Paired }
         && v.Error != "media" && !turnedOffByUser;
 }

@@ -286,7 +286,7 @@ public sealed class IntercomSession : IDisposable
         if (_role != IcomRole.Staff) return;
         var link = _link;
         // Turning the mode on requires a paired link. Turning it off is always allowed.
-        if (on && link is not { State.Status: IcomLinkStatus.Paired }) return;
+        if (on && link is not { State.Status: IcomLinkStatus.Joined }) return;
         _mode = on;
         link?.SetMode(on);
         if (on)
@@ -357,7 +357,7 @@ public sealed class IntercomSession : IDisposable
             // A release, a second press during the start, or a press without a paired link only
             // records _pttWant. Only a fresh press on a paired link begins the start, and the
             // counter value it takes identifies this attempt.
-            if (!down || _modeStarting || _link is not { State.Status: IcomLinkStatus.Paired }) return;
+            if (!down || _modeStarting || _link is not { State.Status: IcomLinkStatus.Joined }) return;
             _modeStarting = true;
             var req = Interlocked.Increment(ref _modeReq);
             Publish(v => v with {ModeStarting = true});
@@ -588,10 +588,10 @@ public sealed class IntercomSession : IDisposable
             }
             if (_disposed) return;
             var link = _link;
-            if (link?.State is { Status: IcomLinkStatus.Failed })
+            if (link?.State is { Status: IcomLinkStatus.Refused })
             { link.Reconnect(); return; }
             // Линия закрыта не своим stop — встаём заново.
-            if (_link?.State is { Status: IcomLinkStatus.Closed } s
+            if (_link?.State is { Status: IcomLinkStatus.Ended } s
                 && s.EndedReason != "stopped")
                 EnsureLink(d.DeviceId, secret);
         }
@@ -619,10 +619,10 @@ public sealed class IntercomSession : IDisposable
         IcomLink? link;
         IntercomDevice? d;
         lock (_lock) { link = _link; d = _device; }
-        if (link is not null && link.State.Status != IcomLinkStatus.Closed)
+        if (link is not null && link.State.Status != IcomLinkStatus.Ended)
         {
             // Health is reset before reconnecting, and the current paired status is passed along.
-            lock (_lock) _health.Reset(link.State.Status == IcomLinkStatus.Paired);
+            lock (_lock) _health.Reset(link.State.Status == IcomLinkStatus.Joined);
             SyncLost();
             link.Reconnect();
         }
@@ -692,7 +692,7 @@ public sealed class IntercomSession : IDisposable
             // old link is disposed and replaced, and the peer state is reset so the first epoch of
             // the new link counts as a change.
             if (_link is { } e && e.Config.PairDeviceId == pairDeviceId
-                && e.Config.Secret == secret && e.State.Status != IcomLinkStatus.Closed) return;
+                && e.Config.Secret == secret && e.State.Status != IcomLinkStatus.Ended) return;
             _link?.Dispose();
             link = new IcomLink(new IcomConfig(
                 _place.WsUrl, _place.Brand, IcomConfig.SocketDeviceId(_place.InstallId),
@@ -733,23 +733,23 @@ public sealed class IntercomSession : IDisposable
     {
         // joined is true only on the transition into Paired, so the staff language hint is re-sent
         // once per join.
-        var joined = s.Status == IcomLinkStatus.Paired && !_linkJoined;
+        var joined = s.Status == IcomLinkStatus.Joined && !_linkJoined;
         // A drop is recorded only when a link that was already joined falls back. Connection
         // attempts before the first join do not count.
-        if (_linkJoined && s.Status is IcomLinkStatus.Connecting or IcomLinkStatus.Reconnecting or IcomLinkStatus.Failed)
+        if (_linkJoined && s.Status is IcomLinkStatus.Connecting or IcomLinkStatus.Offline or IcomLinkStatus.Refused)
         { lock (_lock) _health.Drop(_time.GetUtcNow().ToUnixTimeMilliseconds()); }
-        _linkJoined = s.Status == IcomLinkStatus.Paired;
+        _linkJoined = s.Status == IcomLinkStatus.Joined;
         if (joined && _role == IcomRole.Staff && _mode && StaffLangHint() is { } hint && s.StaffLang != hint)
             _link?.SetLang(hint, "staff");
-        if (s.Status == IcomLinkStatus.Closed && _role == IcomRole.Staff)
+        if (s.Status == IcomLinkStatus.Ended && _role == IcomRole.Staff)
             lock (_lock) _device = s.EndedReason == "replaced" ? _device : null;
-        if (s.Status == IcomLinkStatus.Closed && _role == IcomRole.Point && s.EndedReason == "stopped")
+        if (s.Status == IcomLinkStatus.Ended && _role == IcomRole.Point && s.EndedReason == "stopped")
             // Штатный stop: стойка забывает пару.
             ForgetPoint();
-        else if (s.Status == IcomLinkStatus.Closed && _role == IcomRole.Point)
+        else if (s.Status == IcomLinkStatus.Ended && _role == IcomRole.Point)
             ScheduleRejoin(s.EndedReason);
 
-        if (s.Status == IcomLinkStatus.Failed && _role == IcomRole.Point &&
+        if (s.Status == IcomLinkStatus.Refused && _role == IcomRole.Point &&
             s.Code is "not_paired" or "forbidden")
             _ = VerifyPairAsync();
         WatchLine(s);
@@ -768,8 +768,8 @@ public sealed class IntercomSession : IDisposable
         if (_role == IcomRole.Point) _media.PeerTalking(s.PeerTalk);
         // The staff mode is dropped only when the link is closed or has failed. A transient
         // reconnect leaves the mode on.
-        if (_role == IcomRole.Staff && (s.Status != IcomLinkStatus.Paired))
-            if (_mode && s.Status is IcomLinkStatus.Closed or IcomLinkStatus.Failed)
+        if (_role == IcomRole.Staff && (s.Status != IcomLinkStatus.Joined))
+            if (_mode && s.Status is IcomLinkStatus.Ended or IcomLinkStatus.Refused)
             { _mode = false; StopMedia(); }
         SyncPeer(s);
         Retarget();
@@ -781,7 +781,7 @@ public sealed class IntercomSession : IDisposable
     {
         // Presence also requires _mediaOn. Starting media therefore calls SyncPeer again, and
         // StopMedia resets _peerPresent and _peerEpoch so the next start sends the peer afresh.
-        var present = s.Status == IcomLinkStatus.Paired && s.PeerPresent && _mediaOn;
+        var present = s.Status == IcomLinkStatus.Joined && s.PeerPresent && _mediaOn;
         // Nothing is sent unless presence flips, or the epoch changes while the peer stays
         // present. Repeated link updates therefore do not rebuild the peer.
         if (present == _peerPresent && (!present || s.MediaEpoch == _peerEpoch)) return;
@@ -824,14 +824,14 @@ public sealed class IntercomSession : IDisposable
         var hasDevice = d is not null && (d.Paired || _role == IcomRole.Point);
         // The lost timer is cleared when the link is paired, idle or closed, or when there is no
         // usable device.
-        if (s.Status == IcomLinkStatus.Paired || !hasDevice || s.Status is IcomLinkStatus.Idle or IcomLinkStatus.Closed)
+        if (s.Status == IcomLinkStatus.Joined || !hasDevice || s.Status is IcomLinkStatus.Off or IcomLinkStatus.Ended)
         {
             lock (_lock) { _lostTimer?.Dispose(); _lostTimer = null; _offLost = false; }
             SyncLost();
             return;
         }
         // A failed link is shown as lost at once, without the LineLostAfter delay.
-        if (s.Status == IcomLinkStatus.Failed)
+        if (s.Status == IcomLinkStatus.Refused)
         {
             lock (_lock) { _lostTimer?.Dispose(); _lostTimer = null; _offLost = true; }
             SyncLost();
@@ -848,8 +848,8 @@ public sealed class IntercomSession : IDisposable
                 lock (t._lock)
                 {
                     t._lostTimer?.Dispose(); t._lostTimer = null;
-                    if (t._link?.State.Status is IcomLinkStatus.Connecting or IcomLinkStatus.Reconnecting
-                        or IcomLinkStatus.Failed) t._offLost = true;
+                    if (t._link?.State.Status is IcomLinkStatus.Connecting or IcomLinkStatus.Offline
+                        or IcomLinkStatus.Refused) t._offLost = true;
                 }
                 t.SyncLost();
             }, this, LineLostAfter, Timeout.InfiniteTimeSpan);
@@ -862,8 +862,8 @@ public sealed class IntercomSession : IDisposable
         {
             switch (probe)
             {
-                case IcomLineProbe.Lost: _health.Miss(); break;
-                case IcomLineProbe.Back: _health.Joined(); break;
+                case IcomLineProbe.Missed: _health.Miss(); break;
+                case IcomLineProbe.Joined: _health.Joined(); break;
                 case IcomLineProbe.Checked: _health.Checked(); break;
             }
         }
@@ -875,7 +875,7 @@ public sealed class IntercomSession : IDisposable
         bool lost;
         lock (_lock)
             lost = _device is { } d && (d.Paired || _role == IcomRole.Point)
-                && _link?.State.Status is not (null or IcomLinkStatus.Idle or IcomLinkStatus.Closed)
+                && _link?.State.Status is not (null or IcomLinkStatus.Off or IcomLinkStatus.Ended)
                 && (_offLost || _health.Poor);
 
         // View is read without the lock here. Publish compares again under the lock, so a stale
@@ -1473,7 +1473,7 @@ public sealed class IntercomSession : IDisposable
             var prev = _lastGuest;
             _lastGuest = (s.GuestLang, s.GuestLangSource);
             // Предложение стойки теряет смысл вне режима или без линии.
-            if (_peerOffer is not null && (!s.Mode || s.Status != IcomLinkStatus.Paired)) { _peerOffer = null; changed = true; }
+            if (_peerOffer is not null && (!s.Mode || s.Status != IcomLinkStatus.Joined)) { _peerOffer = null; changed = true; }
             // Гость сменил язык, выбранный оператором, — оператор видит уведомление.
             if (s.GuestLangSource == "picked" && prev.Source == "by_staff"
                 && prev.Lang is { } pv && s.GuestLang is { } cv && !LangLock.Same(pv, cv))
@@ -1505,7 +1505,7 @@ public sealed class IntercomSession : IDisposable
         // stand to None.
         var pair = d is null ? IntercomPairState.None
             : d.Paired || _role != IcomRole.Staff
-                ? s is { Status: IcomLinkStatus.Paired, PeerPresent: true } ? IntercomPairState.Paired : IntercomPairState.PeerOffline
+                ? s is { Status: IcomLinkStatus.Joined, PeerPresent: true } ? IntercomPairState.Paired : IntercomPairState.PeerOffline
                 : IntercomPairState.None;
         var peerAway = PeerAwayNow(pair);
         if (_role == IcomRole.Point && d is { Paired: false }) pair = IntercomPairState.None;
