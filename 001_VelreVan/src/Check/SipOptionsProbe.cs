@@ -37,10 +37,10 @@ public static class SipOptionsProbe
             if (tls)
             {
                 var policy = Garvora.Voip.TlsPin.PolicyOf(pin);
-                // With a pin policy other than AUTO, the pin decides alone and ordinary chain or
-                // name errors are ignored; under AUTO only a fully valid chain passes.
+                // With a pin policy other than SystemTrust, the pin decides alone and ordinary chain or
+                // name errors are ignored; under SystemTrust only a fully valid chain passes.
                 var ssl = new System.Net.Security.SslStream(stream, false,
-                    (_, cert, _, errors) => policy.Kind != Garvora.Voip.TlsPin.PolicyKind.AUTO
+                    (_, cert, _, errors) => policy.Kind != Garvora.Voip.TlsPin.PolicyKind.SystemTrust
                         ? Garvora.Voip.TlsPin.Decide(cert?.GetRawCertData(), policy).Accept
                         : errors == System.Net.Security.SslPolicyErrors.None);
                 await ssl.AuthenticateAsClientAsync(new() { TargetHost = host }, cts.Token);

@@ -42,7 +42,7 @@ public static class TalkPeer {
 
     /// <summary>送信側の状態。</summary>
     public static TalkMicState MicState(TalkMicInput i)
-        => i.Mode == TalkMode.PushToTalk
+        => i.Mode == TalkMode.Ptt
             ? (i.PttDown || (i.PttUpAt is { } r && i.Now < r + PttTailMs))
                 ? (OtherHolds(i) ? TalkMicState.FloorBusy : TalkMicState.Talking)
                 : TalkMicState.Idle
@@ -60,7 +60,7 @@ public static class TalkPeer {
     /// not talking, release only if held.
     /// </summary>
     public static TalkFloorAction FloorWant(TalkFloorInput i) {
-        if (i.Mode == TalkMode.PushToTalk ? i.PttDown : i.Speaking)
+        if (i.Mode == TalkMode.Ptt ? i.PttDown : i.Speaking)
             return !i.Held
                 ? i.LastOnAt is { } a && i.Now - a < FloorRetryMs ? TalkFloorAction.None : TalkFloorAction.On
                 : i.LastOnAt is { } b && !(i.Now - b >= FloorRefreshMs) ? TalkFloorAction.None : TalkFloorAction.On;

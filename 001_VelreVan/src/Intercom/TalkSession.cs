@@ -268,7 +268,7 @@ public sealed class TalkSession : IDisposable
         {
             // Ticks that arrive after leaving, ending or losing the link do nothing.
             if (!_joined || _ended != null) return;
-            act = TalkPeer.FloorWant(new TalkFloorInput(now, _handsfree ? TalkMode.HandsFree : TalkMode.Ptt,
+            act = TalkPeer.FloorWant(new TalkFloorInput(now, _handsfree ? TalkMode.Handsfree : TalkMode.Ptt,
                 _ptt, _speaking, _held, _lastOnAt));
             // The time of the last On is kept and fed back into FloorWant on the next tick.
             if (act == TalkFloorAction.On) _lastOnAt = now;
