@@ -16,6 +16,15 @@ public class StackPage : UserControl
 
     public string? Title { get => (string?)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
 
+    private FrameworkElement? _actions;
+
+    /// <summary>The page's own buttons, shown at the right of the bar over it.</summary>
+    public FrameworkElement? Actions
+    {
+        get => _actions;
+        set { _actions = value; Stack?.RefreshTexts(); }
+    }
+
     /// <summary>The stack the page is on, or null while it is on none.</summary>
     public PageStack? Stack { get; internal set; }
 
@@ -40,6 +49,7 @@ public class PageStack : ContentControl
     private readonly Button _back = new() { Margin = new Thickness(4), Padding = new Thickness(8, 2, 8, 2) };
     private readonly TextBlock _title = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0), TextTrimming = TextTrimming.CharacterEllipsis };
     private readonly ContentControl _page = new() { Focusable = false };
+    private readonly ContentControl _actions = new() { Focusable = false, VerticalAlignment = VerticalAlignment.Center };
     private UIElement? _root;
 
     public PageStack()
@@ -48,6 +58,8 @@ public class PageStack : ContentControl
         var bar = new DockPanel();
         _back.Click += (_, _) => GoBack();
         bar.Children.Add(_back.TestId("stack_back"));
+        DockPanel.SetDock(_actions, Dock.Right);
+        bar.Children.Add(_actions);
         bar.Children.Add(_title.TestId("stack_title"));
         DockPanel.SetDock(bar, Dock.Top);
         _frame.Children.Add(bar);
@@ -116,6 +128,13 @@ public class PageStack : ContentControl
         _back.Content = UiStrings.Back;
         System.Windows.Automation.AutomationProperties.SetName(_back, UiStrings.Back);
         _title.Text = Top?.Title ?? "";
+        var actions = Top?.Actions;
+        if (!ReferenceEquals(_actions.Content, actions))
+        {
+            // An element shows in one place only: it leaves the page it was last shown over.
+            _actions.Content = null;
+            _actions.Content = actions is { Parent: null } ? actions : null;
+        }
     }
 
     /// <summary>Back, as the Back button does it: the top page may refuse.</summary>

@@ -18,6 +18,9 @@ public static class TestIdExtensions
     public static string? TestIdOf(this DependencyObject element) =>
         element.GetValue(AutomationProperties.AutomationIdProperty) is string { Length: > 0 } id ? id : null;
 
+    /// <summary>Paints the element's text with the brush under the resource key and returns it.</summary>
+    public static T Colored<T>(this T element, string? brushKey) where T : FrameworkElement => Controls.Colored(element, brushKey);
+
     /// <summary>Sets the name that screen readers announce and returns the element.</summary>
     public static T A11yName<T>(this T element, string? name) where T : DependencyObject
     {
