@@ -35,7 +35,7 @@ public static class PresencePath
     /// disconnected on a PA line that keeps a registrar ⇒ the Wait route.</summary>
     public static bool Warming(PaCapabilities c) =>
         c.Connected
-            ? c.State is PaCapabilities.Kind.Unknown or PaCapabilities.Kind.Warmup
+            ? c.State is PaCapabilities.Kind.Unknown or PaCapabilities.Kind.Probing
             : c.State == PaCapabilities.Kind.Pa && c.Registrar is not null;
 
     /// <summary>
@@ -49,7 +49,7 @@ public static class PresencePath
         (Warming(c) ? Route.Wait : Route.Cloud,
             c.Connected ? (c.State switch
             {
-                PaCapabilities.Kind.Cloud => "legacy" + (c.Reason is { } r ? ":" + r : ""),
+                PaCapabilities.Kind.Legacy => "legacy" + (c.Reason is { } r ? ":" + r : ""),
                 PaCapabilities.Kind.Pa => "no_feature",
                 _ => "probing",
             }) : "not_connected");

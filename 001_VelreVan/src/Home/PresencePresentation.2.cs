@@ -475,7 +475,7 @@ public static class PresencePresentation
         var d = caps.DndAvailable ? inp.Facts.Dnd : false;
         var here = p != false && d != true;
         return new PresencePlan(
-            PresencePlanKind.Apply, false, null,
+            PresencePlanKind.Command, false, null,
             r.AaArmed, r.Requests,
             ActionFor(button, b.Current, here),
             r.Requests.Any(q => q.ViaServiceCall),

@@ -4,7 +4,7 @@ using Garvora.Core;
 
 namespace VelreVan.Home;
 
-public sealed record PresenceHeading(string Key, IReadOnlyDictionary<string, string> Vars, bool Stale);
+public sealed record PresenceHeading(string Key, IReadOnlyDictionary<string, string>? Vars = null, bool Stale = false);
 
 /// <summary>
 /// Vars may be null, unlike PresenceHeading.Vars, so readers must handle a missing dictionary.

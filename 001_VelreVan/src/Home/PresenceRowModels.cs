@@ -57,7 +57,7 @@ public enum PresenceTone { Accent, Warm, Neutral }
 public enum QueueMemberState { Off, Paused, OffHours, Active }
 
 /// What one of the switch lines does when tapped.
-public enum PresenceInteraction { Command, Refresh, CheckResult, Explain, Disabled }
+public enum PresenceInteraction { Command, Refresh, CheckResult, Explain, Disabled, AlreadySending }
 
 /// <summary>
 /// These are the states of a change saved only on the device, such as the auto-answer switch.
@@ -75,9 +75,9 @@ public enum PresencePhase
     Idle,
     Sending,
     /// <summary>
-    /// AwaitingPbx means the request was sent and the phone system has not yet confirmed it.
+    /// Accepted means the request was sent and the phone system has not yet confirmed it.
     /// </summary>
-    AwaitingPbx,
+    Accepted,
     SavingLocal,
     QueuedOffline,
     NeedsConfirm,
@@ -88,6 +88,7 @@ public enum PresencePhase
     Failed,
     Conflict,
     Done,
+    Expired,
 }
 
 /// What one switch is shown next to.

@@ -8,8 +8,8 @@ public sealed record ManageRequest(ManagePurpose Purpose, string LocationId,
                                    string? Section = null)
 {
     /// <summary>
-    /// Only Settings resolves to the Setup page; every other purpose opens Manage.
+    /// Only Setup resolves to the Setup page; every other purpose opens Manage.
     /// </summary>
-    public ManagePage Page => Purpose == ManagePurpose.Settings
+    public ManagePage Page => Purpose == ManagePurpose.Setup
         ? ManagePage.Setup : ManagePage.Manage;
 }

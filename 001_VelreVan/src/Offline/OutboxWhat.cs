@@ -23,12 +23,12 @@ public static class OutboxItems
                     using var doc = JsonDocument.Parse(a.Payload);
                     // This is Schedule only when change and change.schedule are both objects;
                     // otherwise it is Connection.
-                    return new(doc.RootElement.TryGetProperty("change", out var ch) && ch.ValueKind == JsonValueKind.Object && ch.TryGetProperty("schedule", out var s) && s.ValueKind == JsonValueKind.Object ? OutboxWhat.Schedule : OutboxWhat.Connection);
+                    return new(doc.RootElement.TryGetProperty("change", out var ch) && ch.ValueKind == JsonValueKind.Object && ch.TryGetProperty("schedule", out var s) && s.ValueKind == JsonValueKind.Object ? OutboxWhat.Hours : OutboxWhat.Connection);
                 }
                 // When QueuedWrite.Of gives null, the break falls through to the generic Change
                 // item. An empty label falls back to the phone.
                 case "caller.save": if (QueuedWrite.Of(a) is {} cw) return new(cw.Mode switch { "note" => OutboxWhat.Note, "link" => OutboxWhat.CrmLink, _ => OutboxWhat.Contact }, cw.Label.Length > 0 ? cw.Label : cw.Phone); break;
-                case "phonebook.number": if (QueuedWrite.Of(a) is { } bw) return new(OutboxWhat.LocalDirectory, bw.Name is { Length: > 0 } n ? n : bw.Phone); break;
+                case "phonebook.number": if (QueuedWrite.Of(a) is { } bw) return new(OutboxWhat.BookName, bw.Name is { Length: > 0 } n ? n : bw.Phone); break;
             }
         }
         catch (JsonException) { }

@@ -51,10 +51,10 @@ public sealed class PaCloudCircuit
         {
             lock (_lock)
             {
-                // A running probe reports Unreachable, not Down, even though the circuit is still
+                // A running probe reports Degraded, not Down, even though the circuit is still
                 // open.
                 if (_closedUntil != 0 && _probing == 0) return PaCloudState.Down;
-                return _failures > 0 || _probing > 0 ? PaCloudState.Unreachable : PaCloudState.Healthy;
+                return _failures > 0 || _probing > 0 ? PaCloudState.Degraded : PaCloudState.Ok;
             }
         }
     }

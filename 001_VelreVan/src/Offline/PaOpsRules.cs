@@ -149,7 +149,7 @@ public static class PaOpsRules
 
     /// <summary>The one PBX-RPC route predicate (design §11.2): connected PBX line with the verb.</summary>
     public static bool PbxRoute(PaCapabilities? c, PaOpRequest r) =>
-        c is { State: PaCapabilities.Kind.Pbx, Connected: true }
+        c is { State: PaCapabilities.Kind.Pa, Connected: true }
         && r.Feature is { } f && c.Features.Contains(f);
 
     /// <summary>The durable task store's shape — intents only, never a command wire; secrets live

@@ -59,7 +59,7 @@ public sealed record PaOpResult(
         }
     }
 
-    public bool Refused => Phase is PaOpPhase.Denied or PaOpPhase.Conflict or PaOpPhase.Failed;
+    public bool Refused => Phase is PaOpPhase.Conflict or PaOpPhase.Failed;
 }
 
 public sealed class PaOpException(PaOpResult result) : IOException(result.Code, result.Error)

@@ -150,7 +150,7 @@ public sealed record PaOpIntent(string Key, string Op, string Args, string Field
     /// <summary>Still to be settled?</summary>
     [System.Text.Json.Serialization.JsonIgnore]
     public bool Open =>
-        Phase is PaOpPhase.Flight or PaOpPhase.Queued;
+        Phase is PaOpPhase.Sending or PaOpPhase.Pending;
 
     /// <summary>
     /// Reparsed on every read, so edits to the returned object are never kept; unparseable or

@@ -67,12 +67,14 @@ public static class PaSelfProjection
         if (e is null || v is null)
             return e;
         PhoneDndControl? dc = Dnd(e.DndControl, v);
-        var r = e with { DndControl = dc, SelfPause = Pause(e.SelfPause, v) };
         // The flat bool follows the fact first, then a settled control, and keeps the cloud bool
         // while a change is still pending.
-        r.Dnd = v.Fact?.Dnd ?? (dc is not null && !dc.Pending ? dc.On : e.Dnd);
-        r.PresenceAllow = Allow(e.PresenceAllow, v);
-        return r;
+        return e with
+        {
+            DndControl = dc, SelfPause = Pause(e.SelfPause, v),
+            Dnd = v.Fact?.Dnd ?? (dc is not null && !dc.Pending ? dc.On : e.Dnd),
+            PresenceAllow = Allow(e.PresenceAllow, v),
+        };
     }
 
     /// <summary>The presence-allowed overlay: each flag exists only when BOTH sides concur — the

@@ -20,7 +20,8 @@ public sealed record PendingAction(
     string State = PendingAction.StatePending,
     string? LastError = null,
     long NextAttemptAt = 0,
-    string? Detail = null)
+    string? Detail = null,
+    string? Overlay = null)
 {
     /// <summary>
     /// These strings are what the State column holds, so renaming them changes what existing rows
@@ -33,6 +34,11 @@ public sealed record PendingAction(
     /// Any State other than "rejected", including an unknown value, reads as not rejected.
     /// </summary>
     public bool Rejected => State == StateRejected;
+
+    /// <summary>
+    /// A row that still waits and carries an overlay is shown ahead of the server (<see cref="OfflineQueue.Project"/>).
+    /// </summary>
+    public bool Projected => Overlay is not null && !Rejected;
 }
 
 /// <summary>What a send did with one queued action — the three things a row can do next.</summary>

@@ -95,9 +95,9 @@ public sealed class PhoneActions
         var mark = Api.PaPbxReads.MarkOf(Api.PhoneJson.Str(p, "status") ?? "");
         if (mark is null) return false;
         var r = await pa(PaOpRequest.CallbackMark(callRef, caseRev, mark), ct).ConfigureAwait(false);
-        // Only the PBX path in phase Sent, Answered or Applied counts as delivered. Every other
+        // Only the PBX path in phase Pending or Applied counts as delivered. Every other
         // path or phase returns false, so the caller falls back to the ordinary status call.
-        return r.Path == PaOpPath.Pbx && r.Phase is PaOpPhase.Sent or PaOpPhase.Answered or PaOpPhase.Applied;
+        return r.Path == PaOpPath.Pbx && r.Phase is PaOpPhase.Pending or PaOpPhase.Applied;
     }
 
     /// Queued save of one connection. The change's base is the connection's rev as read at edit

@@ -68,19 +68,19 @@ public abstract record PhoneContextResult
     {
         if (o.ValueKind != JsonValueKind.Object) return null;
 
-        var accountKind = PhoneSsAccountKind.Of(Phone.Api.PhoneJson.Str(o, "accountKind"));
+        var accountKind = PhoneSsAccountKind.Of(Api.PhoneJson.Str(o, "accountKind"));
         // A missing or unrecognised accountKind rejects the whole body rather than guessing a
         // kind.
         if (accountKind == null) return null;
 
-        var caps = Phone.Api.PhoneJson.Obj(o, "capabilities");
-        var commerce = Phone.Api.PhoneJson.Obj(o, "commercePolicy");
+        var caps = Api.PhoneJson.Obj(o, "capabilities");
+        var commerce = Api.PhoneJson.Obj(o, "commercePolicy");
         // A missing commercePolicy or routes list yields no routes. Ids that
         // PhoneSsCommerceRoute.Of does not map are dropped further down.
         var routeIds = commerce.HasValue
-            ? Phone.Api.PhoneJson.Strings(commerce.Value, "routes") ?? new List<string>()
+            ? Api.PhoneJson.Strings(commerce.Value, "routes") ?? new List<string>()
             : new List<string>();
-        var pbx = Phone.Api.PhoneJson.Obj(o, "pbx");
+        var pbx = Api.PhoneJson.Obj(o, "pbx");
 
         // A capability is granted only by an explicit JSON true under its lowercased name. A
         // missing capabilities object grants none.
@@ -88,28 +88,28 @@ public abstract record PhoneContextResult
             accountKind,
             Enum.GetValues<PhoneSsCapability>()
                 .Where(c => caps.HasValue &&
-                    Phone.Api.PhoneJson.Bool(caps.Value, CapabilityId(c)) == true)
+                    Api.PhoneJson.Bool(caps.Value, CapabilityId(c)) == true)
                 .ToHashSet(),
             PhoneSsCommerceMode.Of(commerce.HasValue
-                ? Phone.Api.PhoneJson.Str(commerce.Value, "mode")
+                ? Api.PhoneJson.Str(commerce.Value, "mode")
                 : null),
             routeIds.Select(PhoneSsCommerceRoute.Of)
                 .OfType<PhoneSsCommerceRoute>()
                 .ToHashSet(),
             Flags(o),
             PhoneSsPbxState.Of(pbx.HasValue
-                ? Phone.Api.PhoneJson.Str(pbx.Value, "state")
+                ? Api.PhoneJson.Str(pbx.Value, "state")
                 : null));
 
-        var oid = pbx.HasValue ? Phone.Api.PhoneJson.Str(pbx.Value, "orderId") : null;
+        var oid = pbx.HasValue ? Api.PhoneJson.Str(pbx.Value, "orderId") : null;
         // An orderId outside 1–128 letters, digits, '_' or '-' becomes null, while orderState and
         // vmState are kept.
         var order = pbx.HasValue ? new PhonePbxDetail(
             oid is { Length: > 0 } && OrderIdRe.IsMatch(oid) ? oid : null,
-            Phone.Api.PhoneJson.Str(pbx.Value, "orderState"),
-            Phone.Api.PhoneJson.Str(pbx.Value, "vmState")) : null;
+            Api.PhoneJson.Str(pbx.Value, "orderState"),
+            Api.PhoneJson.Str(pbx.Value, "vmState")) : null;
 
-        var program = commerce.HasValue ? Phone.Api.PhoneJson.Str(commerce.Value, "program") : null;
+        var program = commerce.HasValue ? Api.PhoneJson.Str(commerce.Value, "program") : null;
 
         // Program must start with a lowercase letter and be 2–64 characters long, so "ab" passes
         // and "a" or "Ab" becomes null.
@@ -117,15 +117,15 @@ public abstract record PhoneContextResult
             context,
             order,
             program is { Length: > 0 } && ProgramRe.IsMatch(program) ? program : null,
-            Phone.Api.PhoneJson.Str(o, "nextAction"),
-            Phone.Api.PhoneJson.Str(o, "ownerId"),
-            commerce.HasValue ? Phone.Api.PhoneJson.Str(commerce.Value, "reason") : null);
+            Api.PhoneJson.Str(o, "nextAction"),
+            Api.PhoneJson.Str(o, "ownerId"),
+            commerce.HasValue ? Api.PhoneJson.Str(commerce.Value, "reason") : null);
     }
 
     public static HashSet<PhoneSsFlag> Flags(JsonElement o)
     {
         var set = new HashSet<PhoneSsFlag>();
-        if (Phone.Api.PhoneJson.Bool(o, "nativeManage") == true)
+        if (Api.PhoneJson.Bool(o, "nativeManage") == true)
             set.Add(PhoneSsFlag.NativeManage);
         return set;
     }

@@ -115,6 +115,12 @@ public sealed class PhoneSsEntry {
     /// <summary>
     /// Settings stay readable while Suspended. Wizard and Team need Active.
     /// </summary>
+    /// <summary>
+    /// The native PBX hub view (<see cref="Manage.Pbx.PbxHubModel.Native"/>); not a row of its own, so it
+    /// stays out of <see cref="All"/>.
+    /// </summary>
+    public static readonly PhoneSsEntry PmHubView = new("pm.hubView", PhoneSsScreen.Manage, ["owner", "staff"], [PhoneSsCapability.Read], null, null, [PhoneSsPbxState.Active, PhoneSsPbxState.Suspended], "ssManageTitle");
+
     public static readonly PhoneSsEntry ManageSettings = new("manage.settings", PhoneSsScreen.Manage, ["owner", "staff"], [PhoneSsCapability.Read], null, null, [PhoneSsPbxState.Active, PhoneSsPbxState.Suspended], "ssSettingsTitle");
     // Team life (invite / key regenerate) is gated by the invite capability.
     public static readonly PhoneSsEntry ManageTeam = new("manage.team", PhoneSsScreen.Manage, ["owner", "staff"], [PhoneSsCapability.Invite], null, null, [PhoneSsPbxState.Active], "ssTeamTitle");

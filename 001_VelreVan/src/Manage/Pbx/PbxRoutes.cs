@@ -93,6 +93,21 @@ public sealed record PbxRouteRule(
     /// <summary>A rule naming neither lines nor trunks matches every call.</summary>
     public bool IsGeneral => LineIds.Count == 0 && TrunkIds.Count == 0;
 
+    /// <summary>
+    /// One rule of the canon's <c>routing</c> list; null for anything that is not an object. Targets
+    /// and the window are read by <see cref="CollectTargets"/> and <see cref="WindowOf"/>.
+    /// </summary>
+    public static PbxRouteRule? Parse(System.Text.Json.JsonElement o)
+    {
+        if (o.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
+        var trunks = new List<string>(); var lines = new List<string>();
+        CollectTargets(o, trunks, lines);
+        return new PbxRouteRule(PhoneJson.Str(o, "id"), PhoneJson.Str(o, "name"), PhoneJson.Bool(o, "enabled") ?? true,
+            PhoneJson.Str(o, "action") ?? "", lines, trunks, WindowOf(PhoneJson.Obj(o, "window")),
+            PhoneJson.Bool(o, "byCaller") == true, PhoneJson.Bool(o, "dispatch") == true,
+            PhoneJson.Bool(o, "conditionLost") == true, PhoneJson.Str(o, "complexKind"), o.Clone());
+    }
+
     private static PbxHoursWindow? WindowOf(System.Text.Json.JsonElement? o)
     {
         System.Text.Json.JsonElement j; if (o is not { } o0 ||

@@ -219,8 +219,7 @@ public static class PbxRulesModel
             PhoneJson.Long(r, "rev"));
         // A missing windowSec reads as 5 and the value is clamped to 3..8, so 10 becomes 8 and 1
         // becomes 3.
-        w.WindowSec = Math.Clamp(PhoneJson.Obj(r, "settings") is { } s ? PhoneJson.Int(s, "windowSec") ?? 5 : 5, 3, 8);
-        return w;
+        return w with { WindowSec = Math.Clamp(PhoneJson.Obj(r, "settings") is { } s ? PhoneJson.Int(s, "windowSec") ?? 5 : 5, 3, 8) };
     }
 
     /// <summary>Connection card from canon.get. Self-service toggles read true when absent, up to

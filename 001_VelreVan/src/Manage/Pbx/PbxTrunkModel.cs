@@ -16,11 +16,11 @@ public static class PbxTrunkModel
 	/// </summary>
 	public static PbxTrunkStatus Status(PbxTrunk t, PbxTrunkItem? item) => !t.Enabled ? new("pmTrkSwitchedOff", PbxLevel.Unknown, null, null, false, true)
 		: t.Register ? item?.Registered is null ? new("pmTrkNotChecked", PbxLevel.Unknown)
-			: item.Registered.Value ? new("pmTrkRegistered", item.OutboundRefusing ? PbxLevel.Warning : PbxLevel.Ok)
+			: item.Registered.Value ? new("pmTrkRegistered", item.OutboundRefusing ? PbxLevel.Warn : PbxLevel.Ok)
 			: new("pmRefusedReason", PbxLevel.Error, RefusalKey(item.RegErrorCode, item.RegErrorKind), item.RegErrorCode,
 				string.Equals(item.State, "Stopped", StringComparison.OrdinalIgnoreCase))
 		: new PbxTrunkStatus("pmTrkIpAccess",
-			item?.OutboundRefusing == true ? PbxLevel.Warning : PbxLevel.Ok);
+			item?.OutboundRefusing == true ? PbxLevel.Warn : PbxLevel.Ok);
 
 	// The supplier refused us — tell the reason, not merely “error”.
 	public static string RefusalKey(int? code, string? kind) =>
