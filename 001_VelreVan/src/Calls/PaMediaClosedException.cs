@@ -9,4 +9,6 @@ public sealed class PaMediaClosedException : IOException
     /// Why the stream closed.
     /// </summary>
     public string Reason { get; }
+
+    public PaMediaClosedException(string reason) : base(reason) => Reason = reason;
 }
