@@ -1,5 +1,6 @@
 using Garvora.Voip.Blf;
 using Garvora.Voip.Local;
+using Voip = Garvora.Voip;
 
 namespace VelreVan.LocalSip;
 
