@@ -38,7 +38,7 @@ public sealed record PhoneCallView(
     string? FreePhone = null,
     string? CloudCallId = null,
     CloudOrigin? CloudOrigin = null,
-    CloudPathBadge CloudPath = CloudPathBadge.None,
+    CloudPathBadge CloudPath = CloudPathBadge.Hidden,
     // Id of the local line this call runs on; null while idle.
     string? LocalLineId = null,
     // The other party's key tag and its verification grade; null when nobody was verified.

@@ -607,7 +607,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
                 v = new PhoneCallView(id, false, c.CallerExt ?? "", c.CallerName, state,
                     _now(), state == VoipCallState.Established ? _now() : null,
                     Muted: mine && s.Muted, HeldLocal: false, Source: "cloud", Answering: answering,
-                    PbxCallId: c.CallId, CloudOrigin: c.Origin, CloudPath: mine ? badge : CloudPathBadge.None);
+                    PbxCallId: c.CallId, CloudOrigin: c.Origin, CloudPath: mine ? badge : CloudPathBadge.Hidden);
                 _calls[id] = v;
                 changed = true;
                 // A new cloud call rings only if it is not already being answered; Changed is
@@ -630,7 +630,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
                     Muted = mine ? s.Muted : v.Muted,
                     Name = c.CallerName ?? v.Name,
                     CloudOrigin = c.Origin ?? v.CloudOrigin,
-                    CloudPath = mine ? badge : CloudPathBadge.None,
+                    CloudPath = mine ? badge : CloudPathBadge.Hidden,
                 };
                 if (next != v)
                 {
@@ -652,7 +652,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
             var end = reason == "answered_elsewhere" ? "CANCEL answered elsewhere" : "cloud: " + reason;
             _recent.Insert(0, v with
             {
-                State = VoipCallState.Ended, EndReason = end, Answering = false, CloudPath = CloudPathBadge.None,
+                State = VoipCallState.Ended, EndReason = end, Answering = false, CloudPath = CloudPathBadge.Hidden,
             });
             // Recent is kept newest first and cut to RecentLimit (50).
             if (_recent.Count > RecentLimit) _recent.RemoveRange(RecentLimit, _recent.Count - RecentLimit);
