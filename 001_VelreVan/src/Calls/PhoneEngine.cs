@@ -1418,7 +1418,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
                 .ToList();
         var keys = others.Select(PhoneDeviceConnector.LineKey).ToHashSet(StringComparer.Ordinal);
         var changed = false;
-        foreach (var l in _side.Values.Where(l => !keys.Contains(l.Key)).ToList())
+        foreach (var l in _side.Values.Where(l => !keys.Contains(l.Key) && !_localLines.ContainsKey(l.Key)).ToList())
         {
             DropSide(l);
             changed = true;

@@ -87,7 +87,7 @@ public sealed class LocalSipHub
 	/// <summary>Состояния линий от движка, а пока их нет — из хранилища.</summary>
 	public IReadOnlyList<LocalLineView> States =>
 		_engine?.LocalLineStates is { Count: > 0 } live ? live :
-		new List<LocalLineView>(Store.List().Select(l => new LocalLineView(l, l.Enabled ? LocalLineStatus.Counting : LocalLineStatus.Retired)));
+		new List<LocalLineView>(Store.List().Select(l => new LocalLineView(l, l.Enabled ? LocalLineStatus.Registering : LocalLineStatus.Disabled)));
 
 	/// <summary>Линия для исходящего: первая зарегистрированная.</summary>
 	public LocalLine? DefaultLine => States.FirstOrDefault(s => s.Registered)?.Line;
