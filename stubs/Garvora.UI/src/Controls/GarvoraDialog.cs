@@ -57,6 +57,13 @@ public class GarvoraDialog : ContentControl
 
     internal event Action<bool>? Closing;
 
+    /// <summary>Makes the dialog ready to be shown (again).</summary>
+    internal void Opening()
+    {
+        _closed = false;
+        Result = false;
+    }
+
     public override void OnApplyTemplate()
     {
         base.OnApplyTemplate();

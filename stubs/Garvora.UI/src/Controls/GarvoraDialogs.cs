@@ -14,6 +14,7 @@ public static class GarvoraDialogs
     public static Task<bool> ShowAsync(DependencyObject? owner, GarvoraDialog dialog)
     {
         var done = new TaskCompletionSource<bool>();
+        dialog.Opening();
         var ownerWindow = owner == null ? null : owner as Window ?? Window.GetWindow(owner);
         var host = DialogHost.For(ownerWindow);
         var window = new Window

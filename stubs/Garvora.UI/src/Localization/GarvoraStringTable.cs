@@ -71,14 +71,14 @@ public sealed class GarvoraStringTable
         catch (FormatException) { return text; }
     }
 
-    /// <summary>The languages this table has texts for (its neutral language first).</summary>
+    /// <summary>The languages this table has texts for: its neutral language (the one its keys
+    /// read in when it ships no text) and each language it ships resources for.</summary>
     public IEnumerable<string> Languages()
     {
+        yield return NeutralLanguage;
         if (_missing) yield break;
-        bool any;
-        try { any = _resources.GetResourceSet(CultureInfo.InvariantCulture, true, false) != null; }
+        try { _resources.GetResourceSet(CultureInfo.InvariantCulture, true, false); }
         catch (MissingManifestResourceException) { _missing = true; yield break; }
-        if (any) yield return NeutralLanguage;
         foreach (var c in CultureInfo.GetCultures(CultureTypes.NeutralCultures))
         {
             if (c.Equals(CultureInfo.InvariantCulture) || c.TwoLetterISOLanguageName == NeutralLanguage) continue;
