@@ -67,7 +67,7 @@ private IDisposable? _tickTimer;
     private readonly System.Collections.Generic.OrderedDictionary<string, PaRpc.Pending> _pending = new(StringComparer.Ordinal);
     private volatile PaCapabilities _caps = new PaCapabilities();
     private readonly string _idPrefix = NewIdPrefix();
-    private PaDiscovery.State _disc = new PaDiscovery.State(Connected: false, TransientSinceMs: default(long?));
+    private PaDiscovery.State _disc = new PaDiscovery.State(PaSeen: false, TransientSinceMs: default(long?));
     private readonly System.Collections.Generic.OrderedDictionary<string, (IReadOnlySet<string> Topics, IPaTopicListener Listener)> _watchers = new(StringComparer.Ordinal);
     private HashSet<string> _watchSentTopics = new HashSet<string>();
     private int _dropped;
@@ -687,7 +687,7 @@ private IDisposable? _tickTimer;
                                     // Only when recovery asks for an op.get is one sent. Otherwise
                                     // the request stays pending with no timer until a response
                                     // arrives or the give-up time passes.
-                                    if (PaRecovery.Deadline(p.Op, transmitted: true, p.Id, p.SentAtMs, _loop.NowMs()) is PaRecovery.Step.OpGet)
+                                    if (PaRecovery.Deadline(p.Op, mutating: true, p.Id, p.SentAtMs, _loop.NowMs()) is PaRecovery.Step.OpGet)
                                     {
                                         SendOpGet(p);
                                         return;
@@ -1080,7 +1080,7 @@ private IDisposable? _tickTimer;
     {
         _log("garvora.phone: АТС без PA (" + reason + ") — прежний путь");
         // Discovery state is reset, so a later probe starts without transient history.
-        _disc = new PaDiscovery.State(Connected: false, TransientSinceMs: default(long?));
+        _disc = new PaDiscovery.State(PaSeen: false, TransientSinceMs: default(long?));
         CancelHelloRetry();
         SetCaps(_caps with
         {

@@ -107,7 +107,7 @@ public sealed record TransportTrust(string Tenant, string Key, IReadOnlyList<str
 }
 
 /// <summary>FAIL-CLOSED ошибки сбора/проверки транспортного манифеста (§16.5.1).</summary>
-public sealed class TransportManifestException : Exception
+public sealed class TransportManifestException(string code, string message) : Exception(message)
 {
-    public string Code { get; }
+    public string Code { get; } = code;
 }
