@@ -1,5 +1,4 @@
 using System;
-using VelreVan.Messaging;
 
 namespace VelreVan.Api
 {

@@ -2,11 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace VelreVan.Api;
 
-/// <summary>Спільний тип вибірки історії — за один день або за період.</summary>
-public interface IBoardHistorySet
-{
-}
-
 /// <summary>Агрегат board-ендпоінта за поточний день.</summary>
 /// <param name="Day">День, за який агрегат.</param>
 /// <param name="Tz">Часовий пояс дня.</param>

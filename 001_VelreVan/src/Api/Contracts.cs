@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Garvora.Core.Json;
-using VelreVan.Api.Model;
 using Garvora.Voip;
 
 namespace VelreVan.Api;
@@ -16,24 +15,6 @@ public interface IPaReadPort
     bool Has(string feature);
 
     Task<PaOutcome> CallAsync(string op, JsonObject a);
-}
-
-public interface IPaDataLine
-{
-    PaCapabilities Capabilities { get; }
-
-    void Request(string op, JsonObject a, Action<PaOutcome> cb);
-
-    void Watch(string key, IReadOnlySet<string> topics, IPaTopicListener listener);
-
-    void RefreshHello();
-}
-
-public interface IPaCallsPort
-{
-    bool Live();
-
-    Task<PaOutcome> PageAsync(string cursor, int limit);
 }
 
 public interface IPaJournalPort
@@ -53,25 +34,4 @@ public interface IPaJournalPort
         string cursor,
         string before = null,
         int want = 20);
-}
-
-public interface IBoardHistorySet
-{
-    BoardHistoryDigits Total { get; }
-
-    IReadOnlyDictionary<string, BoardHistoryDigits> Queues { get; }
-
-    IReadOnlyDictionary<string, int> Agents { get; }
-}
-
-/// <summary>
-/// None is the first member, so an unset PhonePlaceBlock reads as None.
-/// </summary>
-public enum PhonePlaceBlock
-{
-    None,
-    NoExtension,
-    SelfServiceDisabled,
-    DeviceLimit,
-    DeviceDisabled,
 }

@@ -1,11 +1,8 @@
-using VelreVan.Pa;
 using VelreVan.Offline;
 using Garvora.Voip;
 using Garvora.Core.Models;
-using Garvora.Peer.Rendezvous;
 using Garvora.Auth;
 using VelreVan.Api;
-using VelreVan.Model;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -1,4 +1,3 @@
-using VelreVan.Pa;
 using VelreVan.Offline;
 using Garvora.Voip;
 using Garvora.Core.Models;
@@ -41,7 +40,7 @@ public static class PaTime
     /// Время без смещения считается UTC.</summary>
     public static long? Ms(string s) =>
         s is not null
-        && Voip.PaWire.Time.IsMatch(s)
+        && PaWire.Time.IsMatch(s)
         && DateTimeOffset.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset t)
             ? t.ToUnixTimeMilliseconds()

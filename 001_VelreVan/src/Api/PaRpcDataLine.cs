@@ -1,4 +1,3 @@
-using VelreVan.Pa;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

@@ -68,6 +68,8 @@ public sealed record PhoneCallback(
     public int ContentRev { get; init; }
     /// <summary>Базовый телефон, гейт готовности и лимит попыток внутренних/auto исходящих.</summary>
     public PhoneTaskPreparation? Preparation { get; init; }
+    public string? PaCallRef { get; init; }
+    public string? PaCaseRev { get; init; }
 }
 
 /// <summary>Оператор кейса. Sub — стабильная идентичность, Name только вторичная подпись.</summary>

@@ -31,7 +31,7 @@ using Garvora.Voip.Cloud;
 /// shared <see cref="GarvoraHttpClient"/>.
 ///
 /// <para>A non-2xx response throws <see cref="PhoneApiException"/>; success returns normally.</para></summary>
-public sealed class PhoneApi
+public sealed partial class PhoneApi
 {
     private readonly GarvoraHttpClient http;
     private readonly Func<string> apiRoot;

@@ -159,4 +159,5 @@ public sealed record PhoneDeviceConnectResult(
     PhoneDeviceTls? Tls = null,
     PhoneTransportPolicy? TransportPolicy = null,
     PhoneCalllogFeature? Calllog = null,
-    PhonePbxDirect? PbxDirect = null);
+    PhonePbxDirect? PbxDirect = null,
+    string? PaAuthzRev = null);

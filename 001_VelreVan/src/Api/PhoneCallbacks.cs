@@ -1,6 +1,5 @@
 using Garvora.Core;
 using Garvora.Core.Api;
-using VelreVan.Models;
 
 namespace VelreVan.Api;
 
@@ -20,6 +19,8 @@ public sealed record PhoneCallbacks(
 
     public int Preparing { get; init; }
     public bool Unchanged { get; init; }
+    /// <summary>The list came from the PBX (source "pbx").</summary>
+    public bool Pbx { get; init; }
 
     /// <summary>
     /// A positive Open count wins; zero or negative falls back to counting items whose Open flag is

@@ -22,4 +22,5 @@ public sealed record PhoneDeviceStatus(
     PhoneDiagRequest? DiagRequest = null,
     string? RingSetHash = null,
     PhoneCalllogFeature? Calllog = null,
-    PhonePbxDirect? PbxDirect = null);
+    PhonePbxDirect? PbxDirect = null,
+    string? PaAuthzRev = null);

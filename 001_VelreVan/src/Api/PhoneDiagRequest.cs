@@ -5,7 +5,7 @@ namespace VelreVan.Api {
         string Id,
         long? AtMs = null,
         long? ExpiresAtMs = null,
-        string Kind = KindChecks) {
+        string Kind = PhoneDiagRequest.KindChecks) {
         /// <summary>
         /// Kind defaults to KindChecks; the string values are compared as given.
         /// </summary>

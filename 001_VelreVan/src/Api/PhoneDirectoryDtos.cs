@@ -29,7 +29,8 @@ public sealed record PhoneDirectory(
     string? SourceAt = null,
     IReadOnlyList<PhoneRingingBlock>? Ringing = null,
     IReadOnlyList<PhoneMyCall>? MyCalls = null,
-    string? AnsweredByDisplay = null);
+    string? AnsweredByDisplay = null,
+    IReadOnlyList<VelreVan.Calls.PhoneLineHint>? LineHints = null);
 
 /// <summary>
 /// Kind defaults to empty rather than null, so a party always has a non-null kind even when none

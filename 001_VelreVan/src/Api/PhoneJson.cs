@@ -133,8 +133,7 @@ public static partial class PhoneJson {
             }).OfType<PhoneMyNumber>().ToList();
             // The candidate is kept only when its normalized last4 has exactly four digits. "12"
             // drops it.
-            var cj = l.Obj("connect");
-            var connect = cj is null ? null
+            var connect = l.Obj("connect") is not { } cj ? null
                 : new PhoneConnectOffer(
                     cj.Bool("available") ?? false, cj.Str("reason"),
                     cj.Obj("candidate") is { } cand && Last4(cand.Str("last4")) is { Length: 4 } c4 ? c4 : null,
@@ -177,8 +176,8 @@ public static partial class PhoneJson {
 
     /// <summary>Шаг трейса {kind|type|event, at, …}.</summary>
     public static PhonePbxTraceStep TraceStep(JsonElement t) => new(
-        Event: t.Str("kind") ?? t.Str("type") ?? t.Str("event") ?? "",
-        At: t.TimeMs("at"),
+        Kind: t.Str("kind") ?? t.Str("type") ?? t.Str("event") ?? "",
+        AtMs: t.TimeMs("at"),
         Extension: t.Str("extension"), Name: t.Str("name"),
         Result: t.Str("result") ?? t.Str("status"),
         Detail: t.Str("detail"), Action: t.Str("action"), App: t.Str("app"), Mode: t.Str("mode"),
@@ -236,11 +235,11 @@ public static partial class PhoneJson {
             AudioUrl: o.Str("audioUrl"),
             AudioUrlExpiresInSec: o.Int("audioUrlExpiresInSec"),
             Stt: isRec && r!.Value.Obj("stt") is { } stt ? SttJob(stt) : null,
-            TextsDays: isRec && r!.Value.Obj("retention") is { } ret && (ret.Int("textsExpired") ?? 0) > 0
+            TextsExpiredDays: isRec && r!.Value.Obj("retention") is { } ret && (ret.Int("textsExpired") ?? 0) > 0
                 ? ret.Int("textsDays") : null,
-            Grants: access?.Objects("shares").Select(Scopes).FirstOrDefault(),
-            Denies: access?.Objects("denies").Select(Scopes).FirstOrDefault(),
-            OwnStt: o.Bool("ownTranscript") ?? false);
+            MyShareScopes: access?.Objects("shares").Select(Scopes).FirstOrDefault(),
+            MyDenyScopes: access?.Objects("denies").Select(Scopes).FirstOrDefault(),
+            OwnTranscript: o.Bool("ownTranscript") ?? false);
     }
 
     /// <summary>
@@ -347,7 +346,7 @@ public static partial class PhoneJson {
             Generation: p.Int("generation") ?? 0, RequestedBy: p.Str("requestedBy"),
             DeadlineAtMs: p.Long("deadlineAtMs") is > 0 and var d ? d : null,
             ReleasedAtMs: p.Long("releasedAtMs") is > 0 and var rl ? rl : null,
-            ErrorCode: p.Str("errorCode"), FieldOrigin: origins, CallbackWishText: wish is { Length: > 0 } ? wish : null,
+            ErrorCode: p.Str("errorCode"), FieldOrigin: origins, CallbackWish: wish is { Length: > 0 } ? wish : null,
             Empty: sugg?.Str("empty"));
     }
 
@@ -434,11 +433,11 @@ public static partial class PhoneJson {
             Connections: o.Objects("connections").Select(MyConnection).ToList(),
             Unreadable: o.Bool("unreadable") ?? false, MaxWindows: o.Int("maxWindows"),
             // без desiredRev — не ждём; executorRev нет или отстаёт — ждём применения.
-            PendingApply: desired is { } d && (executor is not { } e || e < d),
+            ApplyPending: desired is { } d && (executor is not { } e || e < d),
             PersonalPlan: Plan(o.Obj("personalPlan")), DirectPlan: Plan(o.Obj("directPlan")),
             PlanLimits: pl is { } lim ? new PhonePlanLimits(lim.Int("slotSec") ?? 5, lim.Int("maxSlots") ?? 24) : null,
             CanEditPlan: o.Obj("rights")?.Bool("plan") ?? false,
-            CanEditDevices: o.Obj("rights")?.Bool("devices"));
+            CanConnectDevices: o.Obj("rights")?.Bool("devices"));
     }
 
     /// <summary>Без slots → null; строки без connectionId отбрасываются.</summary>
@@ -528,7 +527,7 @@ public static partial class PhoneJson {
     /// </summary>
     public static BoardSnapshot BoardSnapshot(JsonElement o) => new(
         LocationId: o.Str("locationId"),
-        At: o.TimeMs("at"),
+        AtMs: o.TimeMs("at"),
         Rev: o.Long("rev") ?? o.Long("seq"),
         Calls: o.Objects("calls").Select(BoardCall).OfType<BoardCall>().ToList(),
         Extensions: o.Objects("extensions").Select(BoardExtension).OfType<BoardExtension>().ToList(),
@@ -568,15 +567,15 @@ public static partial class PhoneJson {
     public static BoardCall? BoardCall(JsonElement o) => o.Str("id") is { } id
         ? new(Id: id, Direction: o.Str("direction") ?? "inbound",
             From: BoardPartyOf(o.Obj("from")), To: BoardPartyOf(o.Obj("to")),
-            LineLabel: o.Str("lineLabel"), StartedAt: o.TimeMs("startedAt"),
-            AnsweredAt: o.TimeMs("answeredAt"), State: o.Str("state") ?? "ringing",
+            LineLabel: o.Str("lineLabel"), StartedAtMs: o.TimeMs("startedAt"),
+            AnsweredAtMs: o.TimeMs("answeredAt"), State: o.Str("state") ?? "ringing",
             QueueName: o.Str("queueName"),
             TalkingWith: BoardLegOf(o.Obj("talkingWith")),
             Legs: o.Objects("legs").Select(l => BoardLegOf(l))
                 .OfType<BoardLeg>().ToList(),
             Recording: o.Bool("recording"), CoachAttached: o.Obj("coach")?.Bool("attached"),
-            Quality: BoardQualityOf(o.Obj("quality")?.Obj("from")),
-            WithQuality: BoardQualityOf(o.Obj("quality")?.Obj("with")))
+            QualityFrom: BoardQualityOf(o.Obj("quality")?.Obj("from")),
+            QualityWith: BoardQualityOf(o.Obj("quality")?.Obj("with")))
         : null;
 
     public static BoardExtension? BoardExtension(JsonElement o) => o.Str("extension") is { } ext
@@ -621,7 +620,7 @@ public static partial class PhoneJson {
         // to it.
         return new BoardState(
             Snapshot: o.Obj("snapshot") is { } s ? BoardSnapshot(s) : null,
-            ReceivedAt: o.TimeMs("receivedAt"), IsOwner: isOwner,
+            ReceivedAtMs: o.TimeMs("receivedAt"), IsOwner: isOwner,
             Rights: BoardRights(o.Obj("rights"), isOwner),
             Modes: modes,
             MyExtension: sip?.Str("myExtension"),
@@ -631,7 +630,7 @@ public static partial class PhoneJson {
                         op.Str("kind"), op.Bool("noAccount") ?? false)
                     : null).OfType<BoardOperator>().ToList(),
             Features: sip?.Strings("features") ?? Array.Empty<string>(),
-            Presence: sip?.Obj("presenceControl") is { } pc
+            PresenceControl: sip?.Obj("presenceControl") is { } pc
                 ? new BoardPresenceControl(
                     pc.Bool("pause") ?? false, pc.Bool("dnd") ?? false,
                     pc.Bool("dndTimer") ?? false, pc.Bool("reasons") ?? false,
@@ -640,12 +639,12 @@ public static partial class PhoneJson {
             LocationId: o.Str("locationId"),
             Generation: o.Long("generation"),
             Sequence: o.Long("sequence") is { } sq and >= 0 ? sq : null,
-            ProducedAt: o.TimeMs("producedAt"),
+            ProducedAtMs: o.TimeMs("producedAt"),
             PauseReasons: (sip?.Obj("agentShift")?.Objects("reasons") ?? Enumerable.Empty<JsonElement>())
                 .Select(r => r.Str("id") is { } id
                     ? new BoardPauseReason(id, r.Str("label"), r.Str("code")) : null)
                 .OfType<BoardPauseReason>().ToList(),
-            RequireReason: sip?.Obj("agentShift")?.Bool("requireReason") ?? false);
+            PauseReasonRequired: sip?.Obj("agentShift")?.Bool("requireReason") ?? false);
     }
 
     /// <summary>

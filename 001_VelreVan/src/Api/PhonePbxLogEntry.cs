@@ -77,8 +77,14 @@ public sealed record PhonePbxLogEntry(
     /// <summary>Identifier of the line used for the call.</summary>
     string? LineId = null,
     /// <summary>Number of the line used for the call.</summary>
-    string? LineNumber = null)
+    string? LineNumber = null,
+    string? PaRef = null,
+    VelreVan.Calllog.PaRecLocal? RecLocal = null)
 {
+    public string? FromNumber { get; init; }
+    public string? FromName { get; init; }
+    public string? LocalExt { get; init; }
+
     /// <summary>True if the call was not answered by a colleague, has a missed status,
     /// was not outbound and I was not the caller.</summary>
     public bool IsMissed => Special is null

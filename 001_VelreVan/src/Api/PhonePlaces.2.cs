@@ -112,7 +112,7 @@ public static class PhonePlaces
             Block: allowed ? PhonePlaceBlock.None : block,
             MaxDevices: connect is { } cm ? PhoneJson.Int(cm, "maxDevices") ?? 0 : 0,
             Devices: connect is { } cd ? PhoneJson.Int(cd, "devices") ?? 0 : 0,
-            ThisDevice: PhoneJson.Obj(p, "thisDevice") is { } td && PhoneJson.Bool(td, "connected") == true,
+            ThisDeviceConnected: PhoneJson.Obj(p, "thisDevice") is { } td && PhoneJson.Bool(td, "connected") == true,
             // M107: each row carries its own ownerId; older documents defaulted from the top level.
             OwnerId: (PhoneJson.Str(p, "ownerId") is { Length: > 0 } o ? o : topOwner) ?? "",
             OwnerName: PhoneJson.Str(p, "ownerName")?.Trim() is { Length: > 0 } on ? on : null);

@@ -30,6 +30,12 @@ public sealed record PhonePlace(
     public string Key => OwnerId.Length > 0
         ? $"{OwnerId}:{LocationId}"
         : LocationId;
+
+    /// <summary>The brand (contour) whose API lists this place; "" for the main one until discovery sets it.</summary>
+    public string Brand { get; init; } = "";
+
+    /// <summary>Identity across brands: the <see cref="PlaceRef"/> key of brand, owner and location.</summary>
+    public string PlaceKey => PlaceRef.Of(Brand, OwnerId, LocationId).Key;
 }
 
 /// <summary>

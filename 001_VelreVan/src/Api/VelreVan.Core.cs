@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Garvora.Voip.Api;
-using Garvora.Voip.Backend;
 
 namespace VelreVan.Api {
 

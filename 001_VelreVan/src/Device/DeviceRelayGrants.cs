@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using VelreVan.Api;
 using Garvora.Voip;
-using Garvora.Voip.Ssaw;
 
 namespace VelreVan.Device;
 

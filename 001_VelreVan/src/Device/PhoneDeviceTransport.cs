@@ -1,5 +1,6 @@
 using VelreVan.Api;
 using Garvora.Voip;
+using Voip = Garvora.Voip;
 
 namespace VelreVan.Device;
 

@@ -1,4 +1,3 @@
-using VelreVan.Api.Model;
 
 namespace VelreVan.Device;
 

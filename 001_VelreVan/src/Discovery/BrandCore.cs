@@ -1,6 +1,5 @@
 using Garvora.Core.Json;
 using VelreVan.Api;
-using VelreVan.Api.Model;
 
 namespace VelreVan.Discovery;
 

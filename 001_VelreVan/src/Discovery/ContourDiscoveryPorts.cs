@@ -5,13 +5,13 @@ namespace VelreVan.Discovery;
 /// <summary>Porte concrète au-dessus de Brands/ContourSessions/consentement — voir MULTICONNEXION §1/§7/§8.</summary>
 public sealed class ContourDiscoveryPorts : IDiscoveryPorts
 {
-    private readonly Auth.Sessions.ContourSessions _sessions;
+    private readonly Garvora.Auth.Sessions.ContourSessions _sessions;
     private readonly Func<BrandCtx, PhoneApi> _apiFor;
-    private readonly Func<Core.Config.BrandCircuit, CloudConsent> _consent;
+    private readonly Func<Garvora.Core.Config.BrandCircuit, CloudConsent> _consent;
     private readonly Func<IReadOnlySet<string>>? _dismissed;
 
-    public ContourDiscoveryPorts(Auth.Sessions.ContourSessions sessions,
-        Func<BrandCtx, PhoneApi> apiFor, Func<Core.Config.BrandCircuit, CloudConsent> consent,
+    public ContourDiscoveryPorts(Garvora.Auth.Sessions.ContourSessions sessions,
+        Func<BrandCtx, PhoneApi> apiFor, Func<Garvora.Core.Config.BrandCircuit, CloudConsent> consent,
         Func<IReadOnlySet<string>>? dismissed = null)
     { _sessions = sessions; _apiFor = apiFor; _consent = consent; _dismissed = dismissed; }
 
@@ -21,11 +21,11 @@ public sealed class ContourDiscoveryPorts : IDiscoveryPorts
 
     public BrandCtx? CtxOf(string brand)
     {
-        var info = Core.Config.Brands.ByDomain(brand); // BrandInfo.Domain = identifiant.yml:brand
+        var info = Garvora.Core.Config.Brands.ByDomain(brand); // BrandInfo.Domain = identifiant.yml:brand
         return info is null ? null : BrandCtx.Of(info, Tokens);
     }
 
-    public IReadOnlyList<Auth.Sessions.ContourSession> Sessions() => _sessions.Sessions();
+    public IReadOnlyList<Garvora.Auth.Sessions.ContourSession> Sessions() => _sessions.Sessions();
 
     public async Task<ReachResult> ReachAsync(string contour, string viaBrand, CancellationToken ct)
     {
@@ -43,12 +43,12 @@ public sealed class ContourDiscoveryPorts : IDiscoveryPorts
     /// <summary>
     /// Without consent the credentials never reach the sessions; the caller gets NotAllowed.
     /// </summary>
-    public Task<Auth.Sessions.AdditionalResult> SignInPasswordAsync(string contour, string email,
+    public Task<Garvora.Auth.Sessions.AdditionalResult> SignInPasswordAsync(string contour, string email,
         string password, CancellationToken ct) => Allowed(contour)
-        ? _sessions.SignInAdditionalAsync(contour, new Auth.Sessions.AdditionalCredential.Password(email, password), ct)
-        : Task.FromResult<Auth.Sessions.AdditionalResult>(new Auth.Sessions.AdditionalResult.NotAllowed());
+        ? _sessions.SignInAdditionalAsync(contour, new Garvora.Auth.Sessions.AdditionalCredential.Password(email, password), ct)
+        : Task.FromResult<Garvora.Auth.Sessions.AdditionalResult>(new Garvora.Auth.Sessions.AdditionalResult.NotAllowed());
 
-    public CloudConsent Consent(Core.Config.BrandCircuit cloud) => _consent(cloud);
+    public CloudConsent Consent(Garvora.Core.Config.BrandCircuit cloud) => _consent(cloud);
 
     // Absent hors UI (tests, héritage) : « aucun écartement ».
     public IReadOnlySet<string> Dismissed() => _dismissed?.Invoke() ?? new HashSet<string>();
@@ -58,8 +58,8 @@ public sealed class ContourDiscoveryPorts : IDiscoveryPorts
     /// retiré ⇒ ne pas même interroger.</summary>
     private bool Allowed(string contour)
     {
-        var main = Auth.Contour.Contours.CircuitOf(_sessions.MainContour());
-        var c = Auth.Contour.Contours.CircuitOf(contour);
+        var main = Garvora.Auth.Contour.Contours.CircuitOf(_sessions.MainContour());
+        var c = Garvora.Auth.Contour.Contours.CircuitOf(contour);
         // Allowed when the contour has no circuit or shares the main session's circuit; any other
         // circuit needs consent exactly Granted. If the main contour has no circuit, every contour
         // that has one needs consent.

@@ -50,7 +50,7 @@ public sealed class DiscoveryEngine(IDiscoveryPorts ports) {
         // Без основного входа ничего нельзя измерить.
         var main = sessions.FirstOrDefault(s => s.Main);
         if (main is null)
-            return new DiscoveryState(Run: false, All: null, CheckedAt: now);
+            return new DiscoveryState(Running: false, Brands: null, At: now);
 
         // Main is set by exact ordinal match against this lowercased domain.
         string mainBrand = main.Brand.Domain.ToLowerInvariant();
@@ -106,7 +106,7 @@ public sealed class DiscoveryEngine(IDiscoveryPorts ports) {
             // circuit never asks.
             if (circuit is { } cloud && cloud != mainCloud) {
                 var consent = ports.Consent(cloud);
-                if (consent != ForeignConsent.Allowed) {
+                if (consent != CloudConsent.Granted) {
                     Complete(contour, BrandStatus.ConsentNeeded);
                     continue;
                 }
@@ -165,7 +165,7 @@ public sealed class DiscoveryEngine(IDiscoveryPorts ports) {
         return Finish();
 
         DiscoveryState Finish() =>
-            new(Run: false, All: Ordered(output.Values, mainBrand), CheckedAt: now);
+            new(Running: false, Brands: Ordered(output.Values, mainBrand), At: now);
 
         void Complete(string contour, BrandStatus status, string? reason = null, string? ticket = null) {
             foreach (var b in Contours.BrandsOf(contour))

@@ -6,11 +6,11 @@ namespace VelreVan.Discovery;
 /// avec des doubles, composé côté application (Garvora.App). MULTICONNEXION.md §5.</summary>
 public interface IDiscoveryPorts
 {
-    IReadOnlyList<Auth.Sessions.ContourSession> Sessions();
+    IReadOnlyList<Garvora.Auth.Sessions.ContourSession> Sessions();
     Task<ReachResult> ReachAsync(string contour, string viaBrand, CancellationToken ct);
-    Task<Auth.Sessions.AdditionalResult> SignInPasswordAsync(string contour, string email, string password,
+    Task<Garvora.Auth.Sessions.AdditionalResult> SignInPasswordAsync(string contour, string email, string password,
         CancellationToken ct);
-    CloudConsent Consent(Core.Config.BrandCircuit cloud);
+    CloudConsent Consent(Garvora.Core.Config.BrandCircuit cloud);
 
     /// <summary>Contours que l'utilisateur a écartés (MULTICONNEXION §4) — partagé avec l'ex-bannière.</summary>
     IReadOnlySet<string> Dismissed() => new HashSet<string>();

@@ -40,7 +40,7 @@ public sealed class PhoneWakeFlow
     {
         // Any push that is not an invite is handled as a cancel for its call_id. It never
         // registers or waits.
-        if (push.Type != PushType.Invite)
+        if (push.Type != CallPushType.Incoming)
         {
             OnCancel(push.CallId);
             return WakePushOutcome.Nothing;
@@ -235,7 +235,7 @@ public sealed record PhoneWakeActivation(CallPush Push, bool Answer)
         var data = PushData.FromLaunch(arg);
         if (data is null ||
             !CallPush.IsCallPush(data) ||
-            CallPush.Parse(data) is not { Type: PushType.Invite } push)
+            CallPush.Parse(data) is not { Type: CallPushType.Incoming } push)
             return null;
 
         // Answer is true only when action is exactly "answer".
