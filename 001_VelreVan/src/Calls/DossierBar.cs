@@ -178,7 +178,7 @@ public static class DossierBar
             if (l.IsRinging) return Ringing;
             // Local and remote hold both show as held; everything else that is active and not
             // ringing counts as active.
-            return l.State is VoipCallState.Held or VoipCallState.LocalHold ? CallHeld : CallActive;
+            return l.State is VoipCallState.HeldLocal or VoipCallState.HeldRemote ? CallHeld : CallActive;
         }
         // answeredHere is checked before any end reason, so a later stamp cannot turn a taken call
         // into missed or answered elsewhere.

@@ -59,7 +59,7 @@ public sealed record PhoneCallView(
 
     // The single label builder every renderer uses: a tagged or spelled line
     // yields `name·line`; otherwise the bare name.
-    public string OneLineName => CallLine.Join(Name ?? Number, Line, LineNumber);
+    public string OneLineName => CallLine.OneLine(Name ?? Number, Line, LineNumber);
 
     /// <summary>True while the call is ringing and not yet being answered.</summary>
     public bool IsRinging => State == VoipCallState.Ringing && !Answering;
@@ -68,7 +68,7 @@ public sealed record PhoneCallView(
     /// Hold on either side still counts as talking. Ringing never does, even while it is being
     /// answered.
     /// </summary>
-    public bool IsTalking => State is VoipCallState.Connected or VoipCallState.LocalHold or VoipCallState.RemoteHold;
+    public bool IsTalking => State is VoipCallState.Connected or VoipCallState.HeldLocal or VoipCallState.HeldRemote;
 
     /// <summary>True when the call ended because it was answered on another device.</summary>
     public bool AnsweredElsewhere => EndReason == "CANCEL answered elsewhere";

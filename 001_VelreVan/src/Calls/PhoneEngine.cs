@@ -268,10 +268,10 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
         switch (state)
         {
             case VoipCallState.Ringing:
-            case VoipCallState.Alerting:
+            case VoipCallState.EarlyMedia:
                 r.Passport.RingAt ??= now;
                 break;
-            case VoipCallState.Established:
+            case VoipCallState.Connected:
                 if (r.ConnectedAt == null)
                 {
                     r.ConnectedAt = now;
@@ -398,7 +398,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
         if (r == null || !_calls.TryGetValue(id, out var v)) return;
         // Hold of either side is passed to the meter, so silence while held is not counted as a
         // media fault.
-        var held = v.HeldLocal || v.State is VoipCallState.Held or VoipCallState.RemoteHeld;
+        var held = v.HeldLocal || v.State is VoipCallState.HeldLocal or VoipCallState.HeldRemote;
         r.Meter.Sample(atMs, s, v.Muted, held);
         r.LastStats = s;
         // No inbound RTP takes priority over a silent mic; the view is patched only when the issue
@@ -598,14 +598,14 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
             // badge.
             var mine = c.Mine && c.Phase != CloudCallPhase.Ended;
             var state = !mine ? VoipCallState.Incoming
-                : c.Phase == CloudCallPhase.Established ? VoipCallState.Established
+                : c.Phase == CloudCallPhase.Established ? VoipCallState.Connected
                 : VoipCallState.Incoming;
             var answering = c.Phase == CloudCallPhase.Answering
                             || (mine && c.Phase == CloudCallPhase.Looking);
             if (!_calls.TryGetValue(id, out var v))
             {
                 v = new PhoneCallView(id, false, c.CallerExt ?? "", c.CallerName, state,
-                    _now(), state == VoipCallState.Established ? _now() : null,
+                    _now(), state == VoipCallState.Connected ? _now() : null,
                     Muted: mine && s.Muted, HeldLocal: false, Source: "cloud", Answering: answering,
                     PbxCallId: c.CallId, CloudOrigin: c.Origin, CloudPath: mine ? badge : CloudPathBadge.Hidden);
                 _calls[id] = v;
@@ -626,7 +626,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
                 var next = v with
                 {
                     State = state, Answering = answering,
-                    ConnectedAt = v.ConnectedAt ?? (state == VoipCallState.Established ? _now() : null),
+                    ConnectedAt = v.ConnectedAt ?? (state == VoipCallState.Connected ? _now() : null),
                     Muted = mine ? s.Muted : v.Muted,
                     Name = c.CallerName ?? v.Name,
                     CloudOrigin = c.Origin ?? v.CloudOrigin,
@@ -1081,7 +1081,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
                 _paHelloOnReg = true;
                 return;
             case SipUaRegistrationState.Unregistered or SipUaRegistrationState.Failed
-                or SipUaRegistrationState.Offline:
+                or SipUaRegistrationState.None:
                 _paLost = true;
                 Pa.OnConnectionLost();
                 return;
@@ -1132,8 +1132,8 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
         _calls[c.CallId] = v with
         {
             State = c.State,
-            ConnectedAt = v.ConnectedAt ?? (c.State == VoipCallState.Established ? _now() : null),
-            HeldLocal = c.State == VoipCallState.Held || (v.HeldLocal && c.State != VoipCallState.Established),
+            ConnectedAt = v.ConnectedAt ?? (c.State == VoipCallState.Connected ? _now() : null),
+            HeldLocal = c.State == VoipCallState.HeldLocal || (v.HeldLocal && c.State != VoipCallState.Connected),
         };
         NoteCallState(c.CallId, c.State);
         Changed?.Invoke();
