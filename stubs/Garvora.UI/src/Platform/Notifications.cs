@@ -1,7 +1,8 @@
 // Stand-in for the maker's Windows platform kit (Garvora.Platform.Notifications): the content of an
 // app notification, its toast XML, its tag, and the launch arguments a click on it brings back.
-// A launch string is "{scheme}:notification?{query}", the query holding the notification's data
-// and, for a button, "action".
+// A launch string is "garvora-{scheme}://notify?{query}" (the form the program's own push parser
+// reads), the query holding the notification's data and, for a button, "action".
+using System.Net;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
@@ -41,12 +42,13 @@ public static class NotificationTag
 
 public static class ToastXml
 {
-    /// <summary>The toast XML of a notification; its launch strings carry the data back.</summary>
+    /// <summary>The toast XML of a notification. A click opens its launch address through the
+    /// app's protocol, so the program gets the data back among its arguments.</summary>
     public static string Build(string scheme, AppNotification n)
     {
         var launch = NotificationLaunch.Encode(scheme, n.Data, null);
         var sb = new StringBuilder();
-        sb.Append("<toast launch=\"").Append(Esc(launch)).Append('"');
+        sb.Append("<toast activationType=\"protocol\" launch=\"").Append(Esc(launch)).Append('"');
         if (n.High) sb.Append(" scenario=\"urgent\"");
         sb.Append("><visual><binding template=\"ToastGeneric\">");
         sb.Append("<text>").Append(Esc(n.Title)).Append("</text>");
@@ -56,7 +58,7 @@ public static class ToastXml
         {
             sb.Append("<actions>");
             foreach (var b in n.Buttons)
-                sb.Append("<action content=\"").Append(Esc(b.Label)).Append("\" activationType=\"foreground\" arguments=\"")
+                sb.Append("<action content=\"").Append(Esc(b.Label)).Append("\" activationType=\"protocol\" arguments=\"")
                   .Append(Esc(NotificationLaunch.Encode(scheme, n.Data, b.Arg))).Append("\"/>");
             sb.Append("</actions>");
         }
@@ -72,31 +74,40 @@ public static class ToastXml
 /// ("" for the notification itself).</summary>
 public sealed record NotificationLaunch(string Type, IReadOnlyDictionary<string, string> Data, string Action)
 {
-    private const string Marker = ":notification?";
+    private const string Host = "notify";
+
+    private static string Prefix(string scheme) => "garvora-" + scheme + ":";
 
     /// <summary>The launch from the program's arguments, or null when none is one of ours.</summary>
-    public static NotificationLaunch? FromArgs(IEnumerable<string>? args, string scheme)
+    public static NotificationLaunch? FromArgs(IEnumerable<string?>? args, string scheme)
     {
-        var prefix = scheme + Marker;
-        var arg = args?.FirstOrDefault(a => a != null && a.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
-        if (arg == null) return null;
-        var data = new Dictionary<string, string>(StringComparer.Ordinal);
-        string action = "";
-        foreach (var part in arg[prefix.Length..].Split('&', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var raw in args ?? [])
         {
-            var eq = part.IndexOf('=');
-            var k = Uri.UnescapeDataString(eq < 0 ? part : part[..eq]);
-            var v = eq < 0 ? "" : Uri.UnescapeDataString(part[(eq + 1)..]);
-            if (k == "action") action = v;
-            else data[k] = v;
+            var s = (raw ?? "").Trim().Trim('"');
+            if (!s.StartsWith(Prefix(scheme), StringComparison.OrdinalIgnoreCase)) continue;
+            var rest = s[Prefix(scheme).Length..].TrimStart('/');
+            var q = rest.IndexOf('?');
+            if (!rest.StartsWith(Host, StringComparison.OrdinalIgnoreCase) || q < 0) continue;
+            var data = new Dictionary<string, string>(StringComparer.Ordinal);
+            var action = "";
+            foreach (var part in rest[(q + 1)..].Split('&', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var eq = part.IndexOf('=');
+                var k = WebUtility.UrlDecode(eq < 0 ? part : part[..eq]);
+                var v = eq < 0 ? "" : WebUtility.UrlDecode(part[(eq + 1)..]);
+                if (k.Length == 0) continue;
+                if (k == "action") action = v;
+                else data[k] = v;
+            }
+            return new NotificationLaunch(data.TryGetValue("type", out var type) ? type : "", data, action);
         }
-        return new NotificationLaunch(data.TryGetValue("type", out var type) ? type : "", data, action);
+        return null;
     }
 
     internal static string Encode(string scheme, IReadOnlyDictionary<string, string> data, string? action)
     {
         var parts = data.Where(kv => kv.Key != "action").Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value)).ToList();
         if (!string.IsNullOrEmpty(action)) parts.Add("action=" + Uri.EscapeDataString(action));
-        return scheme + Marker + string.Join("&", parts);
+        return Prefix(scheme) + "//" + Host + "?" + string.Join("&", parts);
     }
 }
