@@ -97,3 +97,30 @@ internal sealed class RelayInbox
         return outp;
     }
 }
+
+/// <summary>The cloud relay signaling path (<see cref="SignalingPath.RelayWss"/>): each open is one resumable
+/// <see cref="RelaySipConnection"/>, admitted by a grant from <paramref name="grants"/> over a socket from
+/// <paramref name="sockets"/>. A grant still usable is reused unless the relay refused it.</summary>
+public sealed class RelaySipConnector(IRelayGrantSource grants, IRelaySocketFactory sockets,
+    RelaySessionTiming? timing = null, Func<DateTimeOffset>? now = null) : IRelayConnector
+{
+    private readonly Func<DateTimeOffset> _now = now ?? (() => DateTimeOffset.UtcNow);
+    private readonly Lock _lock = new();
+    private RelayGrant? _grant;
+
+    public ISipConnection Open(SignalingFallbackSpec spec, SipConnectionSink sink, Action<string>? log)
+    {
+        var c = new RelaySipConnection(spec, GrantAsync, sockets, sink, log ?? (_ => { }), timing ?? new RelaySessionTiming(), _now);
+        c.Start();
+        return c;
+    }
+
+    private async Task<RelayGrantResult> GrantAsync(bool fresh)
+    {
+        lock (_lock)
+            if (!fresh && _grant is { } g && g.Usable(_now())) return RelayGrantResult.Ok(g);
+        var r = await grants.RelayGrantAsync().ConfigureAwait(false);
+        lock (_lock) _grant = r.Grant;
+        return r;
+    }
+}

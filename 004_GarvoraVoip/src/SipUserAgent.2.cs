@@ -281,6 +281,7 @@ public sealed partial class SipUserAgent : IDisposable
 
     private void SignalingRegistered()
     {
+        if (_conn is { } rc) NoteRegisteredConn(rc);
         if (_route is not { } r)
         {
             PublishPath(_connActual, null);
