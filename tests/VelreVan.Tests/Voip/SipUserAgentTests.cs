@@ -32,6 +32,32 @@ public class SipUserAgentTests
     }
 
     [Fact]
+    public async Task OutgoingCallConnectsOnThe200AndEndsWithBye()
+    {
+        await using var pbx = new LoopbackPbx();
+        using var ua = NewUa(out var events);
+        ua.Register(pbx.Account("secret"));
+        await pbx.ReplyAsync(await pbx.NextAsync(), 200, "OK", r => r.Add("Contact", "<sip:alice@127.0.0.1>;expires=600"));
+
+        var id = ua.Call("bob");
+        var invite = await pbx.NextAsync();
+        Assert.Equal("INVITE", invite.Method);
+        Assert.Contains("m=audio", invite.BodyText);
+        await pbx.ReplyAsync(invite, 180, "Ringing");
+        await pbx.ReplyAsync(invite, 200, "OK", r => r.Add("Contact", "<sip:bob@127.0.0.1>").SetBody("application/sdp",
+            "v=0\r\no=- 2 2 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 40002 RTP/AVP 0\r\na=rtpmap:0 PCMU/8000\r\n"));
+
+        Assert.Equal("ACK", (await pbx.NextAsync()).Method);
+        await events.WaitFor<SipUaEvent.Call>(e => e.CallId == id && e.State == VoipCallState.Connected);
+
+        ua.Hangup(id);
+        var bye = await pbx.NextAsync();
+        Assert.Equal("BYE", bye.Method);
+        Assert.Contains("tag=pbx1", bye.Header("To"));
+        await events.WaitFor<SipUaEvent.Call>(e => e.CallId == id && e.State == VoipCallState.Ended);
+    }
+
+    [Fact]
     public async Task AnsweringAnOfferWithNoCommonCodecRepliesWithTheNegotiationStatus()
     {
         await using var pbx = new LoopbackPbx();
