@@ -34,8 +34,8 @@ public sealed class WindowsContactBook
             // RequestAsync, while both denial kinds point the user to OpenSettings.
             return AppCapability.Create("contacts").CheckAccess() switch
             {
-                AppCapabilityAccessStatus.Allowed => PhoneBookAccess.Granted,
-                AppCapabilityAccessStatus.UserPromptRequired => PhoneBookAccess.NotDetermined,
+                AppCapabilityAccessStatus.Allowed => PhoneBookAccess.Allowed,
+                AppCapabilityAccessStatus.UserPromptRequired => PhoneBookAccess.Ask,
                 AppCapabilityAccessStatus.DeniedBySystem or AppCapabilityAccessStatus.DeniedByUser => PhoneBookAccess.Denied,
                 _ => PhoneBookAccess.Unavailable,
             };
@@ -72,7 +72,7 @@ public sealed class WindowsContactBook
         if (!force && _items is not null) return _items;
         // With access gone, the cache is cleared so a stale list never outlives revoked
         // permission; the declared non-null result is then null.
-        if (Access() != PhoneBookAccess.Granted)
+        if (Access() != PhoneBookAccess.Allowed)
         {
             _items = null;
             return _items!;
