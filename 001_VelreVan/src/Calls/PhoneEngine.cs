@@ -1537,7 +1537,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
         state.Changed += () => _dispatch(LinkChanged);
         if (o.Sockets is { } sockets)
             _phoneSession = new PaPhoneSession(
-                () => Pa.Capabilities.State == PaCapabilities.Kind.Ready ? Pa.Line : null,
+                () => Pa.Capabilities.State == PaCapabilities.Kind.Pa ? Pa.Line : null,
                 () => state.Endpoint("pa-wss-v1", _connector.Account?.Credentials.RegistrarHost),
                 sockets, null, _log, "windows", null, null);
         Pa.CapabilitiesChanged += c => _dispatch(() => LinkCapabilities(c));
@@ -1599,7 +1599,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
 
     private void LinkCapabilities(PaCapabilities c)
     {
-        if (_link is not { } link || c.State != PaCapabilities.Kind.Ready) return;
+        if (_link is not { } link || c.State != PaCapabilities.Kind.Pa) return;
         link.NoteFeatures(c.Features);
         if (c.Has("pa-turn-v1")) RefreshLocalIce();
         if (c.Has("pa-rpc-v1")) RequestDeviceData();
@@ -1609,7 +1609,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
 
     private void RequestDeviceData()
     {
-        if (Pa.Capabilities.State != PaCapabilities.Kind.Ready) return;
+        if (Pa.Capabilities.State != PaCapabilities.Kind.Pa) return;
         Pa.Line.Request("device.get", null, o =>
         {
             if (o is PaOutcome.Ok ok) _dispatch(() => OfferDeviceData(ok.Data));
@@ -1630,7 +1630,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
     private void RefreshLocalIce()
     {
         // Only one ice.get request at a time, and only when the exchange reports TURN support.
-        if (_iceInFlight || Pa.Capabilities is not { State: PaCapabilities.Kind.Ready } caps
+        if (_iceInFlight || Pa.Capabilities is not { State: PaCapabilities.Kind.Pa } caps
                          || !caps.Has("pa-turn-v1"))
             return;
         _iceInFlight = true;

@@ -19,12 +19,12 @@ public sealed record LampRow(
 {
     public BlfLamp.State State => View.State;
 
-    public bool Free => View.State == BlfLamp.State.Free;
+    public bool Free => View.State == BlfLamp.State.IDLE;
 
     /// <summary>
     /// Dnd does not count as being in a call.
     /// </summary>
-    public bool InCall => View.State is BlfLamp.State.Ringing or BlfLamp.State.Talking or BlfLamp.State.Held;
+    public bool InCall => View.State is BlfLamp.State.RINGING or BlfLamp.State.BUSY or BlfLamp.State.HOLD;
 }
 
 /// ADR-078 Seat N/M. Hält, was von einer fremden Zeile als Lampe da ist.
@@ -54,7 +54,7 @@ public sealed class LocalLampTracker
 
     public BlfLamp.View View(string lineId, string target) =>
         _slots.TryGetValue(Key(lineId, target), out var s) ? ViewOf(s)
-            : new(BlfLamp.State.Unknown, null, false, null, null);
+            : new(BlfLamp.State.UNKNOWN, null, false, null, null);
 
     public string? Peer(string lineId, string target) =>
         _slots.TryGetValue(Key(lineId, target), out var s) ? s.Peer : null;
@@ -85,15 +85,15 @@ public sealed class LocalLampTracker
         // value but Had set the lamp is Stale.
         var st = s.Dialog switch
         {
-            "ringing" => BlfLamp.State.Ringing,
-            "talking" => BlfLamp.State.Talking,
-            "free" => s.Presence == "closed" ? BlfLamp.State.Offline : BlfLamp.State.Free,
-            _ when s.DialogUnsupported && s.Presence == null => BlfLamp.State.Unsupported,
-            _ => s.Presence == "open" ? BlfLamp.State.Free
-                : s.Presence == "closed" ? BlfLamp.State.Offline
-                : s.Had ? BlfLamp.State.Stale : BlfLamp.State.Unknown
+            "ringing" => BlfLamp.State.RINGING,
+            "talking" => BlfLamp.State.BUSY,
+            "free" => s.Presence == "closed" ? BlfLamp.State.OFFLINE : BlfLamp.State.IDLE,
+            _ when s.DialogUnsupported && s.Presence == null => BlfLamp.State.UNSUPPORTED,
+            _ => s.Presence == "open" ? BlfLamp.State.IDLE
+                : s.Presence == "closed" ? BlfLamp.State.OFFLINE
+                : s.Had ? BlfLamp.State.STALE : BlfLamp.State.UNKNOWN
         };
-        return new(st, st == BlfLamp.State.Ringing ? s.Direction : null);
+        return new(st, st == BlfLamp.State.RINGING ? s.Direction : null);
     }
 
     private static string Key(string lineId, string target) => lineId + "/" + target;

@@ -21,15 +21,15 @@ public static class LampBoard
     /// Texttafel aus dem Takt.
     public static string LabelKey(BlfLamp.State s) => s switch
     {
-        BlfLamp.State.Free => "SaLampIdle",
-        BlfLamp.State.Ringing => "SaLampRinging",
-        BlfLamp.State.Talking => "SaLampBusy",
-        BlfLamp.State.Held => "SaLampHold",
-        BlfLamp.State.Dnd => "SaLampDnd",
-        BlfLamp.State.Offline => "SaLampOffline",
-        BlfLamp.State.Stale => "SaLampStale",
-        BlfLamp.State.Unsupported => "SaLampUnsupported",
-        BlfLamp.State.Forbidden => "SaLampForbidden",
+        BlfLamp.State.IDLE => "SaLampIdle",
+        BlfLamp.State.RINGING => "SaLampRinging",
+        BlfLamp.State.BUSY => "SaLampBusy",
+        BlfLamp.State.HOLD => "SaLampHold",
+        BlfLamp.State.DND => "SaLampDnd",
+        BlfLamp.State.OFFLINE => "SaLampOffline",
+        BlfLamp.State.STALE => "SaLampStale",
+        BlfLamp.State.UNSUPPORTED => "SaLampUnsupported",
+        BlfLamp.State.FORBIDDEN => "SaLampForbidden",
         _ => "SaLampUnknown",
     };
 
@@ -72,13 +72,13 @@ public static class LampBoard
             // unless includeMe is set.
             var st = (e.InCall == true ? "talking" : e.Presence) switch
             {
-                "free" => BlfLamp.State.Free,
-                "ringing" => BlfLamp.State.Ringing,
-                "busy" or "talking" => BlfLamp.State.Talking,
-                "hold" => BlfLamp.State.Held,
-                "dnd" => BlfLamp.State.Dnd,
-                "offline" => BlfLamp.State.Offline,
-                _ => BlfLamp.State.Unknown,
+                "free" => BlfLamp.State.IDLE,
+                "ringing" => BlfLamp.State.RINGING,
+                "busy" or "talking" => BlfLamp.State.BUSY,
+                "hold" => BlfLamp.State.HOLD,
+                "dnd" => BlfLamp.State.DND,
+                "offline" => BlfLamp.State.OFFLINE,
+                _ => BlfLamp.State.UNKNOWN,
             };
             // The key is "garvora:" plus the extension, so two entries with one extension share a
             // key. An empty name shows the extension. Any kind other than "person", null included,
@@ -88,7 +88,7 @@ public static class LampBoard
                 Target: e.Extension, Name: e.Name.Length > 0 ? e.Name : e.Extension, LineId: null,
                 Domain: domain,
                 // ADR-100-1: Bedienwerte rechnet die BLF-Maschine, nicht das Verzeichnis.
-                View: new BlfLamp.View(st, st == BlfLamp.State.Ringing ? e.Direction ?? "recipient" : null),
+                View: new BlfLamp.View(st, st == BlfLamp.State.RINGING ? e.Direction ?? "recipient" : null),
                 IsService: e.Kind != "person",
                 Me: e.Me);
         })];
@@ -115,14 +115,14 @@ public static class LampBoard
     /// </summary>
     public static BlfLamp.State PeerState(string? lamp) => lamp switch
     {
-        "IDLE" => BlfLamp.State.Free,
-        "RINGING" => BlfLamp.State.Ringing,
-        "BUSY" => BlfLamp.State.Talking,
-        "HOLD" => BlfLamp.State.Held,
-        "DND" => BlfLamp.State.Dnd,
-        "OFFLINE" => BlfLamp.State.Offline,
-        "STALE" => BlfLamp.State.Stale,
-        _ => BlfLamp.State.Unknown,
+        "IDLE" => BlfLamp.State.IDLE,
+        "RINGING" => BlfLamp.State.RINGING,
+        "BUSY" => BlfLamp.State.BUSY,
+        "HOLD" => BlfLamp.State.HOLD,
+        "DND" => BlfLamp.State.DND,
+        "OFFLINE" => BlfLamp.State.OFFLINE,
+        "STALE" => BlfLamp.State.STALE,
+        _ => BlfLamp.State.UNKNOWN,
     };
 
     public static BlfActions.Pickup PickupOf(LocalLine l) =>
