@@ -18,14 +18,6 @@ using IntercomApi = VelreVan.Intercom.IntercomHub;
 
 namespace VelreVan.Ui;
 
-public static class IntercomPointPage
-{
-    public static void Open(PhoneShell shell, bool open = false)
-    {
-        IntercomKioskWindow.Open(shell, open);
-    }
-}
-
 public sealed partial class IntercomGuestCodePage : StackPage
 {
     private readonly PhoneShell _shell;
