@@ -483,8 +483,7 @@ public sealed partial class SipUserAgent : IDisposable
 
     private void OnAck(CallLeg c, SipMessage m)
     {
-        // An ACK to a 200 that answered the offer ends that exchange.
-        if (c.AwaitingAck) { c.AwaitingAck = false; if (!c.PendingOfferIn200) { FinishNegotiation(c); PushAudioState(c); } }
+        c.AwaitingAck = false;
         // Only an ACK we expect to carry the answer to our 200 offer is processed here.
         if (!c.PendingOfferIn200) return;
         c.PendingOfferIn200 = false;

@@ -103,12 +103,15 @@ public sealed partial class SipUserAgent
         ArmIceConnectDeadline(c);
     }
 
-    /// <summary>The incoming call is answered: our 200 goes out now and waits for its ACK.</summary>
+    /// <summary>The incoming call is answered: our 200 goes out now and waits for its ACK. When the 200
+    /// answers the INVITE's offer the exchange is over once it is sent.</summary>
     private void CallCert(CallLeg c)
     {
         c.AwaitingAck = true;
         CallConnected(c);
         Emit(new SipUaEvent.Connected(c.Id));
+        var gen = c.NegGen;
+        if (c.Invite is { Body.Length: > 0 }) Post(() => { if (gen == c.NegGen && c.State != VoipCallState.Ended) FinishNegotiation(c); });
     }
 
     /// <summary>The remote SDP of an 18x (early media) or of the 2xx was applied. While the INVITE
