@@ -20,7 +20,7 @@ internal static class IncomingActions
             row.Add(Top(CallButtons.Big("transfer", Kit.Blue, PhoneStrings.Transfer, "call_deflect", deflect)));
         }
         row.Add(Top(CallButtons.Big("phone", Kit.Green, PhoneStrings.Answer, "call_answer", answer)));
-        return row.Panel.TestId(PhoneUiElements.Id(PhoneUiElement.IncomingActions));
+        return row.Panel.TestId(PhoneUiElements.Id(PhoneUiElement.CallIncomingActions));
     }
 
     // Decline with a chevron: the primary button stays the primary button (single tap = decline), the chevron
@@ -46,7 +46,7 @@ internal static class IncomingActions
         chevron.MinHeight = 0;
         chevron.ToolTip = PhoneStrings.IncDeclineCb;
         chevron.A11yName(PhoneStrings.IncDeclineCb);
-        chevron.TestId(PhoneUiElements.Id(PhoneUiElement.IncomingDeclineMenu));
+        chevron.TestId(PhoneUiElements.Id(PhoneUiElement.CallDeclineCallback));
 
         var wrap = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
         var grid = Top(wrap);

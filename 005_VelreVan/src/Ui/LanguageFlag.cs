@@ -42,7 +42,7 @@ internal static class LanguageFlag
         // The shared effect is frozen, so one instance can serve every image.
         image.Effect = Hairline;
         RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
-        image.TestId(PhoneUiElements.Id(PhoneUiElement.FlagImage));
+        image.TestId(PhoneUiElements.Id(PhoneUiElement.LanguageFlag));
         AutomationProperties.SetName(image, "");
         return image;
     }

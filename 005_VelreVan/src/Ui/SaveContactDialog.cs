@@ -44,7 +44,7 @@ internal sealed class SaveContactDialog : GarvoraDialog
         SecondaryTestId = "save_contact_cancel";
 
         var body = new StackPanel { MaxWidth = 460 }.TestId(PhoneUiElements.Id(
-            PhoneUiElement.SaveContactDialog));
+            PhoneUiElement.ContactsSaveContact));
         if (state.NoteMode)
         {
             NoteFields(body, state);
@@ -105,8 +105,8 @@ internal sealed class SaveContactDialog : GarvoraDialog
 
         body.Children.Add(Kit.Label(PhoneStrings.SaveWhere, 12));
         body.Children.Add(Place(PhoneStrings.SaveToBusiness,
-            PhoneStrings.SaveToBusinessHint, s.Place == SavePlace.Corporate,
-            "save_contact_business", SavePlace.Corporate));
+            PhoneStrings.SaveToBusinessHint, s.Place == SavePlace.Business,
+            "save_contact_business", SavePlace.Business));
         body.Children.Add(Place(PhoneStrings.SaveToMine, PhoneStrings.SaveToMineHint,
             s.Place == SavePlace.Mine, "save_contact_mine", SavePlace.Mine));
     }

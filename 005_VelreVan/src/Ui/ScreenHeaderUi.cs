@@ -27,7 +27,7 @@ internal static class ScreenHeaderUi
 
             // The id a button exposes in UIA.
             string id = a.Action == "settings"
-                ? PhoneUiElements.Id(PhoneUiElement.SettingsButton)
+                ? PhoneUiElements.Id(PhoneUiElement.GlobalSettingsButton)
                 : a.TestId ?? PhoneScreens.Id(screen.Screen) + "_" + a.Action;
 
             System.Windows.Controls.Button b;
