@@ -4,7 +4,11 @@ using Garvora.Auth.Sessions;
 using Garvora.Core.Net;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
+using Garvora.Peer;
+using Garvora.Voip.Rtc;
+using Garvora.Voip.Windows;
 using VelreVan.Calls;
+using VelreVan.P2p;
 
 namespace VelreVan.Ui;
 
@@ -23,8 +27,11 @@ public sealed record PhoneDataLayout(string Root, string Logs)
 /// The phone's parts, created and joined once at start: the log, the sign-in sessions, the stores under
 /// the app's data folder, and the hooks the windows set.
 /// </summary>
-public sealed class PhoneHost
+public sealed class PhoneHost : IDisposable
 {
+    private readonly FileSecretStore _secrets;
+    private nint _rtcParent;
+
     /// <summary>The SIP User-Agent, also shown in About.</summary>
     public static string UserAgent => "VelreVan/" + Program.Version;
 
@@ -42,7 +49,17 @@ public sealed class PhoneHost
         Directory.CreateDirectory(layout.Root);
         Log = new FileCoreLog(Path.Combine(layout.Logs, "phone.log"));
         var http = new GarvoraHttpClient();
-        Auth = new AuthServices(new ContourSessions(http, new FileSecretStore(Path.Combine(layout.Root, "secrets"))), http);
+        _secrets = new FileSecretStore(Path.Combine(layout.Root, "secrets"));
+        Auth = new AuthServices(new ContourSessions(http, _secrets), http);
+        Peer = new PeerHub(new PeerHubOptions
+        {
+            Dir = Path.Combine(layout.Root, "p2p"),
+            Secrets = () => _secrets,
+            // The node starts only after EnablePeerAsync has the media page running.
+            Media = () => new RtcPeerMediaFactory(Media ?? throw new InvalidOperationException("media not started")),
+            DefaultName = () => Environment.MachineName,
+            Log = m => Log.Info("p2p", m),
+        });
     }
 
     public PhoneDataLayout Layout { get; }
@@ -53,6 +70,12 @@ public sealed class PhoneHost
     public AuthServices Auth { get; }
 
     public WakeTraces WakeTraces { get; } = new();
+
+    /// <summary>The WebRTC media of the hidden WebView2 page; null until a window hands in its parent.</summary>
+    public RtcMediaFactory? Media { get; private set; }
+
+    /// <summary>Calls between the user's own devices.</summary>
+    public PeerHub Peer { get; }
 
     /// <summary>The signed-in person's subject, known after <see cref="CurrentSubAsync"/>; null when nobody is.</summary>
     public string? Sub { get; private set; }
@@ -84,10 +107,37 @@ public sealed class PhoneHost
         return Sub;
     }
 
+    /// <summary>Starts the media page once, in a hidden WebView2 under <paramref name="rtcParentHwnd"/>.</summary>
+    private async Task<RtcMediaFactory> MediaAsync(nint rtcParentHwnd)
+    {
+        _rtcParent = rtcParentHwnd;
+        if (Media is { } media) return media;
+        var rtc = await WebView2RtcHost.CreateAsync(rtcParentHwnd, Path.Combine(Layout.Root, "webview2"), m => Log.Info("rtc", m));
+        return Media ??= new RtcMediaFactory(rtc, m => Log.Info("rtc", m));
+    }
+
+    /// <summary>Turns the calls between own devices on and starts their node; false when it could not start.</summary>
+    public async Task<bool> EnablePeerAsync(nint rtcParentHwnd)
+    {
+        await MediaAsync(rtcParentHwnd);
+        if (!Peer.Enabled) Peer.Update(s => s with { Enabled = true });
+        else Peer.Start();
+        return Peer.Enabled && !Peer.State.KeyError;
+    }
+
+    /// <summary>The same from a page, under the media parent the window handed in last.</summary>
+    public Task<bool> EnablePeerFromUiAsync() => EnablePeerAsync(_rtcParent);
+
     /// <summary>Ends the main session.</summary>
     public async Task SignOutAsync()
     {
         await Auth.Sessions.SignOutAsync();
         Sub = null;
+    }
+
+    public void Dispose()
+    {
+        Peer.Dispose();
+        Media?.Dispose();
     }
 }

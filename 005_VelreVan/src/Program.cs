@@ -35,6 +35,7 @@ public static partial class Program
         host.Log.Info("start", "VelreVan " + Version);
         ShowWindow(app, host, args);
         app.Run();
+        host.Dispose();
     }
 
     /// <summary>Creates the phone window, shows it for <paramref name="args"/> and hands it later starts' arguments.</summary>
