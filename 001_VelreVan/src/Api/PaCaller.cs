@@ -19,6 +19,10 @@ public sealed record PaCallerReply(string CallRef, string Status, string? Src = 
     /// </summary>
     public bool Revokes => Status == Unavailable && Reason is "rights" or "deleted";
 
+    /// <summary>The lookup key of an early (pre-callRef) caller ask, made from the SIP Call-ID so it
+    /// never collides with a real callRef.</summary>
+    public static string EarlyRef(string sipCallId) => "early:" + sipCallId;
+
     public static PaCallerReply? Parse(JsonObject o)
     {
         var callRef = PaWire.Str(o, "callRef");

@@ -204,9 +204,9 @@ public sealed class PaDataHub : IPaCallsPort, IPaJournalPort, IPaReadPort
         // Without a scope, lease recording and expiry are skipped; only the reset is published.
         if (s == null) { Changed?.Invoke(); return; }
         // A lease grant is recorded for the offline verdict.
-        if (caps.State == PaCapabilities.Kind.Lease) RecordLease(s, caps);
+        if (caps.State == PaCapabilities.Kind.Pa) RecordLease(s, caps);
         // A revoke, or an authz revision change: the caller cache content died.
-        bool profileChanged = caps.State == PaCapabilities.Kind.Revoked;
+        bool profileChanged = caps.Reason == "revoked";
         lock (_lock)
         {
             string? rev = caps.AuthzRev;
@@ -232,7 +232,7 @@ public sealed class PaDataHub : IPaCallsPort, IPaJournalPort, IPaReadPort
                 if (_active) WatchLocked(line, s);
                 else UnwatchLocked();
             }
-            else if (caps.State == PaCapabilities.Kind.Revoked)
+            else if (caps.Reason == "revoked")
             {
                 // A revoke drops the directory; any other loss keeps it as a cache.
                 UnwatchLocked();

@@ -7,7 +7,7 @@ namespace VelreVan.Api;
 
 /// <summary>Turns a "pa.ring" event into the phone's PBX ringing push, parsed by the same rules as any other ringing push.</summary>
 public static class PaRing {
-    public static PhonePbxRinging? ToPush(string locationId, string rev, JsonObject data) {
+    public static PhonePbxRinging? ToPush(string locationId, string rev, JsonObject data, bool liveExtras = false, string? epoch = null) {
         if (data["ringing"] is not JsonArray arr) return null;
         // The ringing array is deep-cloned because a JsonNode can have only one parent and it
         // still belongs to the incoming data.
@@ -18,6 +18,7 @@ public static class PaRing {
         if (data["answeredByDisplay"] is { } a) d["answeredByDisplay"] = a.DeepClone();
         // Round-tripping through JSON text lets the standard ringing-push parser apply its usual
         // validation.
-        return PhoneJson.PbxRinging(d.ToJsonString(PaWire.Json));
+        // The PA line's live extras and epoch are not in the push body; they ride on the result.
+        return PhoneJson.PbxRinging(d.ToJsonString(PaWire.Json)) is { } push ? push with { LiveExtras = liveExtras, Epoch = epoch } : null;
     }
 }

@@ -93,7 +93,7 @@ public sealed class PbxManageApi
         JsonElement o = await SendAsync("status.get", scope, ct: ct).ConfigureAwait(false);
         long? rev = PhoneJson.Long(o, "rev")
             ?? throw new PbxManageException(200, new PbxResolvedError(
-                "bad_response", "pmErrGeneric", PbxErrorAction.Bug), null, "status.get");
+                "bad_response", "pmErrGeneric", PbxErrorAction.Bug, null), null, "status.get");
         PbxCanon canon = new(scope.LocationId, rev.Value, o);
         Canon.Accept(canon);
         // The store's value after Accept is returned. The freshly parsed canon is used only if the
@@ -290,7 +290,7 @@ public sealed class PbxManageApi
                 // Only a rev cached for the same location is reused as baseRev. Otherwise one
                 // extra status.get runs first, which also refreshes the canon. A baseRev the
                 // caller already put in the body is sent as given.
-                case PbxRevMode.LiveSnapshot or PbxRevMode.CanonLoadAtomic when !payload.ContainsKey("baseRev"):
+                case PbxRevMode.Send or PbxRevMode.Required when !payload.ContainsKey("baseRev"):
                     long? baseRev = Canon.Current is { } cur && cur.LocationId == scope.LocationId
                         ? cur.Rev : null;
                     if (baseRev is null) baseRev = (await StatusAsync(scope, ct).ConfigureAwait(false)).Rev;
@@ -374,7 +374,7 @@ public sealed class PbxManageApi
         // through the contract.
         if (token is null) {
             Journal?.Invoke("pbx " + ep.Id + " -> not signed in" + (ctx is null ? "" : " (" + ctx.BrandDomain + ")"));
-            throw new PbxManageException(401, Contract.Resolve(401), null, ep.Id);
+            throw new PbxManageException(401, Contract.Resolve(401, null), null, ep.Id);
         }
         // The brand token is checked after the null check, so a missing token always ends in 401
         // first.
@@ -414,7 +414,7 @@ public sealed class PbxManageApi
             // A 2xx response with unparsable JSON shows the same message key as a generic 400,
             // with the Bug action.
             PbxResolvedError generic = new("bad_response",
-                Contract.Resolve(400).Key, PbxErrorAction.Bug);
+                Contract.Resolve(400, null).Key, PbxErrorAction.Bug, null);
             throw new PbxManageException(r.StatusCode, generic, null, ep.Id);
         }
         finally {

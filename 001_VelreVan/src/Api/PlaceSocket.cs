@@ -51,7 +51,7 @@ namespace VelreVan.Api
         /// <summary>The owner scope of a place: a contour place by the contour's subject, a bare place by the main token's claims.</summary>
         public static string? OwnerParam(BrandCtx? ctx, string? placeOwner, string? mainToken, string? contourSub)
             => ctx is not null
-                ? CoachLiveClient.OwnerParam(placeOwner, owner: null, sub: contourSub)
+                ? CoachLiveClient.OwnerParam(placeOwner, tokenOwner: null, sub: contourSub)
                 : CoachLiveClient.OwnerParam(placeOwner, Garvora.Core.Net.Jwt.Claim(mainToken, "custom:ownerId"), Garvora.Core.Net.Jwt.Claim(mainToken, "sub"));
     }
 }

@@ -62,7 +62,7 @@ public sealed class BrandHub
         var main = MainBrand;
         // The main brand is always shown. Error brands are shown only if they have rows.
         return State.All.Where(o => o.Brand == main || o.Status == BrandStatus.Connected
-                || o.Status is BrandStatus.NeedsSignIn or BrandStatus.PasswordNeeded or BrandStatus.Disconnected
+                || o.Status is BrandStatus.NeedsSignIn or BrandStatus.Disconnected
                 || (o.Status == BrandStatus.Error && o.RowsOrEmpty.Count > 0))
             .ToList();
     }
@@ -212,7 +212,7 @@ public sealed class BrandHub
 
     /// <summary>Предлагать ли вход в бренд — только когда он ждёт пароля или входа.</summary>
     public static bool SignInOffered(BrandOutcome? o) =>
-        o?.Status is BrandStatus.PasswordNeeded or BrandStatus.NeedsSignIn;
+        o?.Status is BrandStatus.NeedsSignIn;
 
     /// <summary>Отключить бренд: отметить его, показать строку «Отключён» без строк и выйти
     /// из его контура, если тот не основной и на нём не осталось подключённых брендов.</summary>
@@ -356,7 +356,7 @@ public sealed class BrandHub
             var all = new List<PhonePlace>();
             try
             {
-                var batches = DiscoveryPlaces.OwnerBatches(o);
+                var batches = DiscoveryPlaces.OwnerBatches(o, exclude: "");
                 // With no owner batches, one request is made with no key filter.
                 if (batches.Count == 0) batches = new[] { (IReadOnlyList<string>)Array.Empty<string>() };
                 foreach (var keys in batches)

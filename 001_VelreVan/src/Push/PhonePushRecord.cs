@@ -18,4 +18,5 @@ public sealed record PhonePushRecord(
     string Token,
     long AtMs,
     string? HealthKey = null,
-    string? PhonesKey = null);
+    string? PhonesKey = null,
+    string? Brand = null);

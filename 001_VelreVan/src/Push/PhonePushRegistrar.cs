@@ -322,6 +322,29 @@ public sealed partial class PhonePushRegistrar
             account.OwnerId, account.LocationId, account.ConnectionId, _appId, _appVersion,
             _locale(), ct, h?.ToJson(), places);
 
+    /// <summary>One installation PUT for an owner group: success is Registered, a refusal by the
+    /// cloud (4xx) Rejected, and an offline or server failure Failed.</summary>
+    private async Task<PhonePushSyncResult> RegisterAsync(OwnerPlaces g, string provider, string token,
+        PhonePushHealth? h, CancellationToken ct)
+    {
+        try
+        {
+            await PutAsync(g.Primary, provider, token, h, g.Places, ct).ConfigureAwait(false);
+            _log($"канал пробуждения зарегистрирован (кабинет {g.OwnerId})");
+            return PhonePushSyncResult.Registered;
+        }
+        catch (PhoneApiException ex) when (ex.Status is >= 400 and < 500)
+        {
+            _log($"канал пробуждения отклонён: {ex.Status} {ex.Code}");
+            return PhonePushSyncResult.Rejected;
+        }
+        catch (PhoneApiException ex)
+        {
+            _log($"канал пробуждения не зарегистрирован: {ex.Status} {ex.Code}");
+            return PhonePushSyncResult.Failed;
+        }
+    }
+
     private async Task<PhonePushHealth?> ReadHealthAsync(CancellationToken ct)
     {
         if (_health is null) return null;

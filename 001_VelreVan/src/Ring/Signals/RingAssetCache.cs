@@ -4,6 +4,8 @@ using System.Security.Cryptography;
 
 public sealed class RingFileHttpException : IOException
 {
+    public RingFileHttpException(int status) : base("HTTP " + status) => Status = status;
+
     public int Status { get; }
 }
 
