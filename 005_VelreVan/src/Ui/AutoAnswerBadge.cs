@@ -42,7 +42,7 @@ public sealed class AutoAnswerBadge : ContentControl
         icon.SetResourceReference(ForegroundProperty, "Garvora.Brand.Brand.Brush");
         row.Children.Add(icon);
         row.Children.Add(new TextBlock { Text = PhoneStrings.AaOnBadge, VerticalAlignment = VerticalAlignment.Center });
-        var button = Kit.TextButton(PhoneStrings.AaOnBadge, PhoneUiElements.Id(PhoneUiElement.HomeAutoAnswerBadge), () => _shell.Pages.Push(new Settings.SoundPage(_shell)));
+        var button = Kit.TextButton(PhoneStrings.AaOnBadge, PhoneUiElements.Id(PhoneUiElement.GlobalAutoAnswerBadge), () => _shell.Pages.Push(new Settings.SoundPage(_shell)));
         // The row with the icon replaces the text content that TextButton was given.
         button.Content = row;
         button.Margin = new Thickness(-14, 0, 0, 0);

@@ -21,7 +21,7 @@ public sealed class BlfPage : PhonePage
     /// Store.Any() is read once here and not re-checked later.
     /// </summary>
     public BlfPage(PhoneShell shell) : base(shell, PhoneScreen.Directory,
-        $"{PhoneUiElements.Id(PhoneUiElement.Blf)}-page")
+        $"{PhoneUiElements.Id(PhoneUiElement.BlfBoard)}-page")
         => Body.Children.Add(new BlfView(shell.Host,
             () => LampBoard.FromDirectory(
                 Ring.RingHub.Of(shell).DirectoryView().Item1?.Items ?? [], "", false),
@@ -79,7 +79,7 @@ public sealed class LampEditPage : PhonePage
 
     protected override string? PageTitle => _row is null ? PhoneStrings.SaLampAdd : PhoneStrings.SaActEdit;
 
-    public LampEditPage(PhoneHost host, PhoneShell shell, LampRow? row) : base(host, PhoneScreen.Device, $"{PhoneUiElements.Id(PhoneUiElement.LampRow)}-page", showStack: shell.Stack)
+    public LampEditPage(PhoneHost host, PhoneShell shell, LampRow? row) : base(host, PhoneScreen.Device, $"{PhoneUiElements.Id(PhoneUiElement.BlfEdit)}-page", showStack: shell.Stack)
     {
         _row = row;
         // 60 matches the limit shown in the caption and in the save error.

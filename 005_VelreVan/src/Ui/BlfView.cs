@@ -93,7 +93,7 @@ public sealed class BlfView : UserControl
         // If the selected filter has become hidden, for example after the last peer is removed,
         // fall back to All so the table is not filtered by an invisible chip.
         if (!FilterShown(_filter)) _filter = LampFilter.All;
-        var toolbar = new WrapPanel().TestId(PhoneUiElements.Id(PhoneUiElement.BlfEssentialToolbar));
+        var toolbar = new WrapPanel().TestId(PhoneUiElements.Id(PhoneUiElement.BlfFilters));
         string? toolsId = _opt.KindsId;
         // The grouped kinds panel exists only when the owner supplies KindsId and at least the Sip
         // or P2p chip is visible. All, Sip and P2p then go into it, and the remaining chips go
@@ -121,7 +121,7 @@ public sealed class BlfView : UserControl
         _root.Children.Add(layout);
 
         var visible = LampBoard.Filter(all, _filter);
-        var table = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.BlfTable));
+        var table = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.BlfBoard));
         if (peers.Count > 0) table.Children.Add(P2pUi.PeerLampsMarker());
         // The owner's Empty callback gets the query and whether a filter other than All is active.
         // The fallback shows the SIP hint only when local mode has no rows at all, and otherwise
@@ -221,7 +221,7 @@ public sealed class BlfView : UserControl
     /// <see cref="Commands"/>. Garvora-Zeilen kann der Besitzer selbst bauen.</summary>
     private UIElement Row(LampRow r)
     {
-        string id = PhoneUiElements.Id(PhoneUiElement.BlfRow) + "-" + r.Key;
+        string id = PhoneUiElements.Id(PhoneUiElement.BlfSwipeActions) + "-" + r.Key;
         BlfActions.Result actions = ActionsOf(r);
         IReadOnlyList<RowAction> commands = Commands(r, actions);
         GestureSettings g = _host.Prefs.Gestures;
@@ -263,13 +263,13 @@ public sealed class BlfView : UserControl
         // These empty elements exist only to carry test IDs for the row's capabilities.
         if (commands.Any(c => c.Id == "pickup"))
             // Marker: Lampe mit Übernahme.
-            row.Children.Add(new FrameworkElement().TestId(PhoneUiElements.Id(PhoneUiElement.BlfDivert)));
+            row.Children.Add(new FrameworkElement().TestId(PhoneUiElements.Id(PhoneUiElement.BlfPickup)));
         // Marker: lokale Leitungslampe.
         if (r.Source == LampSource.OspStore)
-            row.Children.Add(new FrameworkElement().TestId(PhoneUiElements.Id(PhoneUiElement.BlfLineLamp)));
+            row.Children.Add(new FrameworkElement().TestId(PhoneUiElements.Id(PhoneUiElement.BlfBoard)));
         // Marker: Blindtransfer möglich.
         if (actions.Actions.Contains("transferBlind"))
-            row.Children.Add(new FrameworkElement().TestId(PhoneUiElements.Id(PhoneUiElement.BlfTransferLamp)));
+            row.Children.Add(new FrameworkElement().TestId(PhoneUiElements.Id(PhoneUiElement.BlfTransfer)));
         content = row;
         return RowActions.Wrap(content, id, r.Name, right, leftAction, g, commands, false);
     }

@@ -25,12 +25,12 @@ internal static class BrandRows
     /// <see cref="PhoneUiElements"/>.</summary>
     public static string Anchor(PhoneUiElement e, string? brand = null) => e switch
     {
-        PhoneUiElement.MbBrandRow => "places-brand-" + brand,
-        PhoneUiElement.MbBrandStatus => "places-brand-status-" + brand,
-        PhoneUiElement.MbLimit => "places-limit",
-        PhoneUiElement.MbRuConsent => "places-ru-consent",
-        PhoneUiElement.MbAnswerBrand => "incoming-brand",
-        PhoneUiElement.MbCallBrand => "call-brand",
+        PhoneUiElement.PlacesBrandGroup => "places-brand-" + brand,
+        PhoneUiElement.PlacesBrandStatus => "places-brand-status-" + brand,
+        PhoneUiElement.PlacesLimit => "places-limit",
+        PhoneUiElement.PlacesRuConsent => "places-ru-consent",
+        PhoneUiElement.IncomingBrand => "incoming-brand",
+        PhoneUiElement.CallBrand => "call-brand",
         PhoneUiElement.AccountBrands => brand == null ? "account-brands" : "account-brand-" + brand,
         PhoneUiElement.AccountBrandDisconnect => "account-brand-disconnect-" + brand,
         PhoneUiElement.AccountBrandReconnect => "account-brand-reconnect-" + brand,
@@ -63,12 +63,12 @@ internal static class BrandRows
         // The brand block header. It carries the status text as its name, the status line, and the
         // sign-in and Reconnect controls when they are offered.
         StackPanel stack = new() { Margin = new Thickness(0, 18, 0, 0) };
-        TextBlock name = Kit.Label(brand).TestId(Anchor(PhoneUiElement.MbBrandRow, brand));
+        TextBlock name = Kit.Label(brand).TestId(Anchor(PhoneUiElement.PlacesBrandGroup, brand));
         stack.Children.Add(name);
         string? text = StatusText(o, searching);
         if (text != null)
         {
-            TextBlock status = Kit.Caption(text).TestId(Anchor(PhoneUiElement.MbBrandStatus, brand));
+            TextBlock status = Kit.Caption(text).TestId(Anchor(PhoneUiElement.PlacesBrandStatus, brand));
             // Coloured only outside a search, because during a search the line shows the searching
             // words even for a brand whose outcome is Error.
             if (o?.Status == BrandStatus.Error && !searching)
@@ -180,7 +180,7 @@ internal static class BrandRows
     /// <summary>The "N places on · M" caption (MbPlacesLimit, both counts),
     /// anchored as the limit element.</summary>
     public static UIElement Limit(int on, int total) =>
-        Kit.Caption(PhoneStrings.MbPlacesLimit(on, total), top: 8).TestId(Anchor(PhoneUiElement.MbLimit));
+        Kit.Caption(PhoneStrings.MbPlacesLimit(on, total), top: 8).TestId(Anchor(PhoneUiElement.PlacesLimit));
 
     /// <summary>The consent footer: MbConsentQuestion with the brands'
     /// names joined into it, MbConsentHint under it, and a Yes button /
@@ -189,12 +189,12 @@ internal static class BrandRows
     {
         StackPanel panel = new() { Margin = new Thickness(0, 12, 0, 0) };
         // The brands are joined with ", ", so ["A", "B"] becomes "A, B" inside the question.
-        panel.Children.Add(Kit.Text(PhoneStrings.MbConsentQuestion(string.Join(", ", brands)), "Garvora.Text.Body").TestId(Anchor(PhoneUiElement.MbRuConsent)));
+        panel.Children.Add(Kit.Text(PhoneStrings.MbConsentQuestion(string.Join(", ", brands)), "Garvora.Text.Body").TestId(Anchor(PhoneUiElement.PlacesRuConsent)));
         panel.Children.Add(Kit.Caption(PhoneStrings.MbConsentHint, top: 4));
         StackPanel row = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         // The Yes and No ids are the consent anchor plus "-yes" and "-no".
-        row.Children.Add(Kit.Button(PhoneStrings.MbConsentYes, primary: false, testId: Anchor(PhoneUiElement.MbRuConsent) + "-yes", onClick: yes));
-        Button n = Kit.TextButton(PhoneStrings.MbConsentNo, Anchor(PhoneUiElement.MbRuConsent) + "-no", no);
+        row.Children.Add(Kit.Button(PhoneStrings.MbConsentYes, primary: false, testId: Anchor(PhoneUiElement.PlacesRuConsent) + "-yes", onClick: yes));
+        Button n = Kit.TextButton(PhoneStrings.MbConsentNo, Anchor(PhoneUiElement.PlacesRuConsent) + "-no", no);
         n.Margin = new Thickness(12, 0, 0, 0);
         row.Children.Add(n);
         panel.Children.Add(row);

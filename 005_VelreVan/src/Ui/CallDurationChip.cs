@@ -26,7 +26,7 @@ internal static class CallDurationChip
         // The variable is declared first so the click lambda can capture it. The lambda only runs
         // on a click, which comes after the assignment.
         Button b = null!;
-        b = Kit.TextButton("", PhoneUiElements.Id(PhoneUiElement.DossierChip), () => Show(b, tip));
+        b = Kit.TextButton("", PhoneUiElements.Id(PhoneUiElement.CallDossierButton), () => Show(b, tip));
         b.Content = Kit.Caption(label, 0);
         b.Padding = new Thickness(4, 0, 4, 0);
         b.MinHeight = 24;

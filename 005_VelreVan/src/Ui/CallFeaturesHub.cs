@@ -261,7 +261,7 @@ internal sealed class CallFeaturesHub
             {
                 var picker = new StackPanel().TestId("dial.waysLine");
                 picker.Children.Add(Kit.Label(PhoneStrings.LwLine, 10));
-                var list = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.WaysLines));
+                var list = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.DialWaysLine));
                 if (CallWays.Searchable(lines))
                 {
                     var search = new TextBox { Text = query, Margin = new Thickness(0, 4, 0, 4), MinHeight = 32 }.TestId("line_search");
@@ -658,7 +658,7 @@ internal sealed class CallFeaturesHub
     /// </summary>
     public FrameworkElement DefaultLineRow()
     {
-        var host = new ContentControl().TestId(PhoneUiElements.Id(PhoneUiElement.DefaultLineRow));
+        var host = new ContentControl().TestId(PhoneUiElements.Id(PhoneUiElement.DialDefaultLine));
         void Publish()
         {
             if (DefaultLineSetting.Of(Lines) is not { } s)
@@ -894,11 +894,11 @@ internal sealed class CallFeaturesHub
         bool idle = Calls is { } f && f.ConsultFor(c.Id) == null
             && (Engine is not { } e || !e.Calls.Any(x => x.Id != c.Id && x.IsActive));
         if (Calls is { } calls && Lines.Conference && idle && c.IsTalking)
-            menu.Items.Add(Item(PhoneStrings.AddParticipant, PhoneUiElements.Id(PhoneUiElement.CallMoreAddParticipant),
+            menu.Items.Add(Item(PhoneStrings.AddParticipant, PhoneUiElements.Id(PhoneUiElement.CallAddParticipant),
                 () => view.OpenAddParticipant(c)));
         // Park is offered only outside conferences, neither as host nor as a room call.
         if (Calls is { } calls2 && Lines.ParkSupported && idle && c.IsTalking && calls2.HostRoom(c.Id) == null && !calls2.IsRoomCall(c))
-            menu.Items.Add(Item(PhoneStrings.Park, PhoneUiElements.Id(PhoneUiElement.CallMorePark),
+            menu.Items.Add(Item(PhoneStrings.Park, PhoneUiElements.Id(PhoneUiElement.CallPark),
                 () =>
                 {
                     if (calls2.StartPark(c.Id) is { } t)
@@ -907,7 +907,7 @@ internal sealed class CallFeaturesHub
                         Toast(PhoneStrings.OtherCallFirst);
                 }));
         if (c.IsTalking && Recorder.State(c.Id).CanStart)
-            menu.Items.Add(Item(PhoneStrings.Record, PhoneUiElements.Id(PhoneUiElement.CallMoreRecord), () => _ = RecordSheetAsync(c)));
+            menu.Items.Add(Item(PhoneStrings.Record, PhoneUiElements.Id(PhoneUiElement.CallRecord), () => _ = RecordSheetAsync(c)));
     }
 
     private static MenuItem Item(string text, string testId, Action act)

@@ -158,7 +158,7 @@ public sealed class CallHelpPage : PhonePage
 
         // Each pass rebuilds the whole body from scratch, so every card reflects the latest state.
         _body.Children.Clear();
-        _body.Children.Add(SummaryCard(summary, rowFix, PhoneUiElements.Id(PhoneUiElement.CheckSummary)));
+        _body.Children.Add(SummaryCard(summary, rowFix, PhoneUiElements.Id(PhoneUiElement.HelpSummary)));
         _body.Children.Add(QualityCardView.Build(run?.Loop, won, active, soundAllowed ? StartSound : null));
         var check = Kit.Button(PhoneStrings.CheckConnection, true, "help-run-check",
             () => Open(new CheckPage(Shell, true)));
@@ -177,7 +177,7 @@ public sealed class CallHelpPage : PhonePage
 
         _body.Children.Add(Kit.Group(null,
         [
-            Kit.Disclosure(PhoneStrings.TechDetails, PhoneUiElements.Id(PhoneUiElement.TroubleCodes),
+            Kit.Disclosure(PhoneStrings.TechDetails, PhoneUiElements.Id(PhoneUiElement.GlobalTechDetails),
                 () =>
                 {
                     var panel = new StackPanel { Margin = new Thickness(16, 0, 16, 0) };

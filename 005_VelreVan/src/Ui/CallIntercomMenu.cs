@@ -97,7 +97,7 @@ internal sealed class CallIntercomMenu : ICallIntercomHost {
       state.MaxWidth = 320;
       body.Children.Add(state.TestId("call-intercom-state"));
     }
-    var item = new MenuItem { Header = body }.TestId(PhoneUiElements.Id(PhoneUiElement.CallIntercomMenu))
+    var item = new MenuItem { Header = body }.TestId(PhoneUiElements.Id(PhoneUiElement.CallIntercom))
       .A11yName(sub is null ? PhoneStrings.CtrIcCallMenu : $"{PhoneStrings.CtrIcCallMenu}. {sub}");
     /* Недоступный пункт виден, но приглушён — прятать его нельзя, это первое, что пользователь прощупывает на линии сервиса. */
     if(!ui.Enabled) {

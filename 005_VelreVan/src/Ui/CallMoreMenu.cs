@@ -46,7 +46,7 @@ internal static class CallMoreMenu {
       if(s.IceState is { } ice) lines.Add("ICE: " + ice);
     }
     // Null stats leave no lines, and the dialog shows "—".
-    var body = Kit.Text(lines.Count == 0 ? "—" : string.Join("\n", lines), "Garvora.Text.Body").TestId(PhoneUiElements.Id(PhoneUiElement.TechText));
+    var body = Kit.Text(lines.Count == 0 ? "—" : string.Join("\n", lines), "Garvora.Text.Body").TestId(PhoneUiElements.Id(PhoneUiElement.GlobalTechDetails));
     await GarvoraDialogs.ShowAsync(anchor, new GarvoraDialog {
       Title = PhoneStrings.TechDetails, Content = body,
       PrimaryText = PhoneStrings.Done, ShowSecondary = false,

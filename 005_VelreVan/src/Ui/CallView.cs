@@ -250,17 +250,17 @@ public sealed class CallView : UserControl
         }
         else _top.Children.Add(new Border { Height = narrow ? 4 : 16 });
         _top.Children.Add(Centered(Kit.Text(label ?? main.Number, "Garvora.Text.Headline")));
-        if (label != null && view.Visible(PhoneUiElement.CallNumber, true, true))
-            _top.Children.Add(Centered(Kit.Caption(main.Number)).TestId(PhoneUiElements.Id(PhoneUiElement.CallNumber)));
+        if (label != null && view.Visible(PhoneUiElement.CallNumberUnderName, true, true))
+            _top.Children.Add(Centered(Kit.Caption(main.Number)).TestId(PhoneUiElements.Id(PhoneUiElement.CallNumberUnderName)));
         if (!checkCall && _shell.Host.CallBrandLine(main) is { } brandLine)
             _top.Children.Add(BrandRows.Line(brandLine,
-                main.State == VoipCallState.Ringing ? PhoneUiElement.CallBrandLineTalking : PhoneUiElement.CallBrandLine));
+                main.State == VoipCallState.Ringing ? PhoneUiElement.CallLine : PhoneUiElement.CallBrand));
         if (!checkCall && CallLineRow.For(main) is { } lineRow)
             _top.Children.Add(lineRow.TestId(PhoneUiElements.Id(PhoneUiElement.CallLine)));
         if (!checkCall && GreetingHintRow.For(IncomingCallerHub.Of(_shell).GreetingHint(main)) is { } greetRow)
         {
             greetRow.HorizontalAlignment = HorizontalAlignment.Center;
-            _top.Children.Add(greetRow.TestId(PhoneUiElements.Id(PhoneUiElement.GreetingHint)));
+            _top.Children.Add(greetRow.TestId(PhoneUiElements.Id(PhoneUiElement.CallGreetingHint)));
         }
         if (!checkCall && CloudLineUi.OriginRows(main) is { } originCard)
             _top.Children.Add(originCard);
@@ -286,7 +286,7 @@ public sealed class CallView : UserControl
         // A line-level reconnect outranks a media reconnect, and only one reconnect banner is
         // shown.
         if (Engine.Line.Reconnecting && main.IsTalking)
-            _top.Children.Add(Banner(StateBannerKind.Reconnecting, PhoneStrings.Reconnecting).TestId(PhoneUiElements.Id(PhoneUiElement.ReconnectBanner)));
+            _top.Children.Add(Banner(StateBannerKind.Reconnecting, PhoneStrings.Reconnecting).TestId(PhoneUiElements.Id(PhoneUiElement.CallCriticalStates)));
         else if (main.MediaReconnecting && main.IsActive)
             _top.Children.Add(Banner(StateBannerKind.Reconnecting, PhoneStrings.Reconnecting).TestId("call_media_reconnecting"));
         // A media fault the call reports — shown only while the call is live and not on hold.
@@ -318,11 +318,11 @@ public sealed class CallView : UserControl
             SoundCheckTick();
         }
         // The call-quality row, gated by its view setting, while talking and not on hold.
-        if (view.Visible(PhoneUiElement.SettingsCallQuality, true, true) && main.IsTalking && !main.HeldLocal)
+        if (view.Visible(PhoneUiElement.CallQuality, true, true) && main.IsTalking && !main.HeldLocal)
         {
             var qr = _quality.Root;
             (qr.Parent as Panel)?.Children.Remove(qr);
-            _top.Children.Add(qr.TestId(PhoneUiElements.Id(PhoneUiElement.SettingsCallQuality)));
+            _top.Children.Add(qr.TestId(PhoneUiElements.Id(PhoneUiElement.CallQuality)));
         }
         if (CloudLineUi.PathBadge(main, () => OpenSheet(new CallQualitySheet(() => { CloseSheet(); Render(); }))) is { } badge)
             _top.Children.Add(badge);
@@ -343,10 +343,10 @@ public sealed class CallView : UserControl
         }
         if (!main.IsRinging && !checkCall && !p2p
             && SecretarySummary(main) is { } summaryCard)
-            _top.Children.Add(summaryCard.TestId(PhoneUiElements.Id(PhoneUiElement.SecretarySummary)));
+            _top.Children.Add(summaryCard.TestId(PhoneUiElements.Id(PhoneUiElement.CallSecretarySummary)));
         if (!main.IsRinging && !p2p
             && features.CallRows(this, main) is FrameworkElement featureRow)
-            _top.Children.Add(featureRow.TestId(PhoneUiElements.Id(PhoneUiElement.CallTranslateLine)));
+            _top.Children.Add(featureRow.TestId(PhoneUiElements.Id(PhoneUiElement.CallTranslate)));
         if (!main.IsRinging && !checkCall && !p2p)
         {
             var xlate = CallTranslateHub.Of(_shell);
@@ -449,7 +449,7 @@ public sealed class CallView : UserControl
             more = CallButtons.Action("more", PhoneStrings.More, open: false, enabled: true,
                 testId: "call_more", () => OpenMore(main, more!));
             grid.Children.Add(more);
-            _actionsSlot.Content = grid.TestId(PhoneUiElements.Id(PhoneUiElement.CallControls));
+            _actionsSlot.Content = grid.TestId(PhoneUiElements.Id(PhoneUiElement.CallCore));
         }
 
         _bottomSlot.Content = CallButtons.Big("callEnd", Kit.Red, PhoneStrings.End,
@@ -545,8 +545,8 @@ public sealed class CallView : UserControl
         SoundCheckTick();
         // The quality row refreshes with the timer; held / ringing calls show no reading.
         var q = c.IsTalking ? Engine.QualityOf(c.Id) : null;
-        if (c.IsTalking && _shell.View.Visible(PhoneUiElement.SettingsCallQuality, true, true))
-            _quality.Update(q, _shell.View.Setting(PhoneUiElement.SettingsCallQuality).Mode);
+        if (c.IsTalking && _shell.View.Visible(PhoneUiElement.CallQuality, true, true))
+            _quality.Update(q, _shell.View.Setting(PhoneUiElement.CallQuality).Mode);
         // An open quality sheet receives null figures while the call is held or not talking, so it
         // shows no reading.
         if (_sheet is CallQualitySheet set) set.Update(c.IsTalking && !c.HeldLocal ? q?.Figures : null);
@@ -624,11 +624,11 @@ public sealed class CallView : UserControl
     {
         // A number of 5 characters or fewer is skipped, so "12345" is hidden and "123456" is
         // shown.
-        if (!view.Visible(PhoneUiElement.CallerCard, true, true) || c.Number.Length <= 5 || c.Number.StartsWith('*'))
+        if (!view.Visible(PhoneUiElement.CallCallerCard, true, true) || c.Number.Length <= 5 || c.Number.StartsWith('*'))
             return;                          // short/service numbers render nothing
         (_card.Parent as Panel)?.Children.Remove(_card);
         _card.Margin = new Thickness(0, 12, 0, 0);
-        _top.Children.Add(_card.TestId(PhoneUiElements.Id(PhoneUiElement.CallerCard)));
+        _top.Children.Add(_card.TestId(PhoneUiElements.Id(PhoneUiElement.CallCallerCard)));
         // The dossier is built once per number. Later renders only re-attach _card.
         // OnCallerChanged clears _cardFor to force a rebuild.
         if (_cardFor == c.Number) return;

@@ -274,7 +274,7 @@ public sealed class CallsView : UserControl, IScreenHeader
         // The missed banner appears only in the unfiltered, all-numbers view.
         if (missed.Count > 0 && _filter == LogFilter.All && _number is null)
             _list.Children.Add(new StateBanner { Kind = Garvora.UI.Theme.StateBannerKind.Missed, Text = $"{PhoneStrings.FilterMissed}: {missed.Count}" }
-                .TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CalllogMissedBanner)));
+                .TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallsMissedNotice)));
         if (log?.NoExtension == true)
             _list.Children.Add(Kit.Caption(PhoneStrings.NoWorkNumber));
         if (_filter == LogFilter.CallBack)
@@ -311,7 +311,7 @@ public sealed class CallsView : UserControl, IScreenHeader
         if (_shell.Data.LogOfflineFromMs is not { } from) return;
         var date = System.DateTimeOffset.FromUnixTimeMilliseconds(from).ToLocalTime()
             .ToString("d", System.Globalization.CultureInfo.CurrentCulture);
-        _list.Children.Add(Kit.Caption(PhoneStrings.LsrEarlierOffline(date), 8).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.OfflineHint)));
+        _list.Children.Add(Kit.Caption(PhoneStrings.LsrEarlierOffline(date), 8).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallsHistorySource)));
     }
 
     private void RenderCallbacks(IReadOnlyList<Calllog.CallAttempts.Row> rows, PhoneUiPrefs view)
@@ -511,14 +511,14 @@ public sealed class CallsView : UserControl, IScreenHeader
             whenText.VerticalAlignment = VerticalAlignment.Center;
             meta.Children.Add(whenText);
         }
-        if (view.Visible(UiModel.PhoneUiElement.CallRowDuration) &&
+        if (view.Visible(UiModel.PhoneUiElement.CallsDuration) &&
             CallDurationChip.Of(e.DurationSec) is { } durationChip)
             meta.Children.Add(durationChip);
-        if (view.Visible(UiModel.PhoneUiElement.CallRowRecord) && e.Recorded)
+        if (view.Visible(UiModel.PhoneUiElement.CallsRecordingMark) && e.Recorded)
         {
             var mic = new Garvora.UI.Controls.GarvoraIcon { Glyph = "\uE720", FontSize = 14 };
             mic.SetResourceReference(TextBlock.ForegroundProperty, "Garvora.Brand.Brand.Brush");
-            var micBtn = Kit.TextButton("", UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallRowRecord),
+            var micBtn = Kit.TextButton("", UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallsRecordingMark),
                 () => OpenDetail(new LogItem.Server(e), focusRecording: true));
             micBtn.Content = mic;
             micBtn.Padding = new Thickness(6, 0, 6, 0);
@@ -539,9 +539,9 @@ public sealed class CallsView : UserControl, IScreenHeader
             texts.Children.Add(lineCaption);
         }
         // Answered-by is shown only when the call was not answered by a colleague.
-        if (view.Visible(UiModel.PhoneUiElement.CallRowAnsweredBy) && e.AnsweredByColleague is null && e.AnsweredBy is { } ringer)
+        if (view.Visible(UiModel.PhoneUiElement.CallsWhoAnswered) && e.AnsweredByColleague is null && e.AnsweredBy is { } ringer)
             texts.Children.Add(Kit.Caption(PhoneStrings.WorkAnsweredByLabel + ": " + PbxTraceText.Party(ringer, b))
-                .TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallRowAnsweredBy)));
+                .TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallsWhoAnswered)));
         var menu = RowMenu(num, name, e);
         var actions = new StackPanel
         {
@@ -555,9 +555,9 @@ public sealed class CallsView : UserControl, IScreenHeader
                 e.IsMissed ? PhoneStrings.FilterCallBack : PhoneStrings.Call,
                 "callback_" + e.CallId,
                 () => _shell.Dial(phone, name)));
-        actions.Children.Add(ColleagueRow.MoreButton(menu).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallRowMore)));
+        actions.Children.Add(ColleagueRow.MoreButton(menu).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallsRowMenu)));
         var rowButton = Clickable(
-            Line(texts, actions).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallRow)),
+            Line(texts, actions).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallsRowBasics)),
             "pbx_" + e.CallId,
             head.Text,
             () => OpenDetail(new LogItem.Server(e)));
@@ -629,7 +629,7 @@ public sealed class CallsView : UserControl, IScreenHeader
         whenText.VerticalAlignment = VerticalAlignment.Center;
         meta.Children.Add(whenText);
         // Duration is hidden for live calls and for calls that never connected.
-        if (!IsLive(c) && c.Connected && view.Visible(UiModel.PhoneUiElement.CallRowDuration) &&
+        if (!IsLive(c) && c.Connected && view.Visible(UiModel.PhoneUiElement.CallsDuration) &&
             CallDurationChip.Of(c.DurationSec) is { } durationChip)
             meta.Children.Add(durationChip);
         texts.Children.Add(meta);
@@ -646,10 +646,10 @@ public sealed class CallsView : UserControl, IScreenHeader
                 PhoneStrings.Call,
                 "callback_local_" + c.Id,
                 () => _shell.Dial(c.Number, c.Name)));
-            actions.Children.Add(ColleagueRow.MoreButton(menu).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallRowMore)));
+            actions.Children.Add(ColleagueRow.MoreButton(menu).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallsRowMenu)));
         }
         var rowButton = Clickable(
-            Line(texts, actions).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallRow)),
+            Line(texts, actions).TestId(UiModel.PhoneUiElements.Id(UiModel.PhoneUiElement.CallsRowBasics)),
             "local_" + c.Id,
             head.Text,
             () => OpenDetail(new LogItem.Local(c)));

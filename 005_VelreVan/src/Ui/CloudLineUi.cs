@@ -38,7 +38,7 @@ internal static class CloudLineUi
         // identically to screen readers.
         AutomationProperties.SetName(box, StateText(s));
         // Узел статуса облачной линии в дереве настроек.
-        return box.TestId(PhoneUiElements.Id(PhoneUiElement.CloudStateRow));
+        return box.TestId(PhoneUiElements.Id(PhoneUiElement.SettingsCloudLine));
     }
 
     // Чип происхождения звонка: «Облако ↗» ведёт к окну маршрута, «напрямую»
@@ -67,7 +67,7 @@ internal static class CloudLineUi
         AutomationProperties.SetName(chip, cloud ? PhoneStrings.ClPathDirectA11y : PhoneStrings.ClPathCloudA11y);
         // What the click opens is left to the caller's delegate.
         chip.Click += (_, _) => openQuality();
-        return chip.TestId(PhoneUiElements.Id(PhoneUiElement.CloudPathBadge));
+        return chip.TestId(PhoneUiElements.Id(PhoneUiElement.CallPathBadge));
     }
 
     // «Звонок с сайта · /prices» над именем — только для облачного звонка.
@@ -96,7 +96,7 @@ internal static class CloudLineUi
             panel.Children.Add(tb.TestId(i == 0 && c.CloudOrigin?.Page is { Length: > 0 }
                 ? "cloud-origin-page" : "cloud-origin-choice"));
         }
-        return panel.TestId(PhoneUiElements.Id(PhoneUiElement.CloudOrigin));
+        return panel.TestId(PhoneUiElements.Id(PhoneUiElement.CallCloudOrigin));
     }
 }
 
@@ -109,7 +109,7 @@ public sealed class CloudLineHomeRow : System.Windows.Controls.ContentControl
     {
         _shell = shell;
         Margin = new Thickness(4, 8, 0, 0);
-        this.TestId(PhoneUiElements.Id(PhoneUiElement.CloudStateHome));
+        this.TestId(PhoneUiElements.Id(PhoneUiElement.HomeCloudLine));
         // Subscribing on Loaded and unsubscribing on Unloaded keeps a row that has left the tree
         // from being held by the engine event. Update runs at once to show the current state.
         Loaded += (_, _) =>

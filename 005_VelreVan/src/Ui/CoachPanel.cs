@@ -77,7 +77,7 @@ internal sealed class CoachPanel
     /// <summary>Whether the CRM guest card shows for this call: the element is visible and the number is a real
     /// one rather than a short or service code.</summary>
     private bool CrmCardShown(PhoneCallView c) =>
-        _shell.View.Visible(PhoneUiElement.CallGuest, defaultIfUnset: true, defaultIfNotApplicable: true)
+        _shell.View.Visible(PhoneUiElement.CallCoach, defaultIfUnset: true, defaultIfNotApplicable: true)
         && c.Number.Length > 5 && !c.Number.StartsWith('*');
 
     private PhoneUiMode Mode()

@@ -62,7 +62,7 @@ internal static class ColleagueRow
         {
             string st = PresenceText(e);
             // «в разговоре с hh:mm» — не в компактном режиме; время приходит с сервера, показ в локали устройства.
-            if (!compact && p.Visible(PhoneUiElement.ColleagueSinceTime, true, true) && e.Since is { } since && live
+            if (!compact && p.Visible(PhoneUiElement.ContactsColleagueSince, true, true) && e.Since is { } since && live
                 && System.DateTimeOffset.TryParse(since, System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.AssumeUniversal, out System.DateTimeOffset sinceAt))
             {
@@ -90,7 +90,7 @@ internal static class ColleagueRow
         g.Children.Add(more);
         if (e.Me)
         {
-            g.TestId(PhoneUiElements.Id(PhoneUiElement.MeBlock));
+            g.TestId(PhoneUiElements.Id(PhoneUiElement.HomeIdentity));
         }
         // The accessible name carries the presence text, so screen readers hear status without the
         // dot.
@@ -109,7 +109,7 @@ internal static class ColleagueRow
             ToolTip = PhoneStrings.More, VerticalAlignment = VerticalAlignment.Center   // garvora-ok(in)
         };
         more.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.IconButton");
-        more.TestId(PhoneUiElements.Id(PhoneUiElement.ColleagueRowMenu));
+        more.TestId(PhoneUiElements.Id(PhoneUiElement.ContactsRowMenu));
         AutomationProperties.SetName(more, PhoneStrings.More);
         more.Click += (_, _) => Open(menu, more);
         return more;

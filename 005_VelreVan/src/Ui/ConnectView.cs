@@ -261,7 +261,7 @@ public sealed class ConnectView : C.UserControl
         // therefore follow the grouping of the current render.
         bool grouped = desks.Count > 1; _grouped = grouped;
         if (!grouped && running)
-            _body.Children.Add(Kit.Caption(PhoneStrings.MbStatusSearching, 8).TestId(BrandRows.Anchor(PhoneUiElement.BrdProgress, main)));
+            _body.Children.Add(Kit.Caption(PhoneStrings.MbStatusSearching, 8).TestId(BrandRows.Anchor(PhoneUiElement.PlacesBrandStatus, main)));
 
         foreach (string brand in desks)
         {
@@ -649,7 +649,7 @@ public sealed class ConnectView : C.UserControl
                         () => ConnectAsync([place]));
                 }
             });
-            remove.TestId(PhoneUiElements.Id(PhoneUiElement.DeviceDisconnect));
+            remove.TestId(PhoneUiElements.Id(PhoneUiElement.DevicesDisconnect));
             _body.Children.Add(Kit.Row(null, d.Label.Length > 0 ? d.Label : d.Platform, d.LastSeenAt, remove));
         }
         // Goes back to the list without reloading. The failed place keeps its error.

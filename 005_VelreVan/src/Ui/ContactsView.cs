@@ -229,11 +229,11 @@ public sealed class ContactsView : UserControl, IScreenHeader
         new BlfView(_shell.Host, ColleagueLamps, local, p => _shell.Pages.Push(p), (n, l) => BlfPage.Dial(_shell, this, n, l), new BlfBoardOptions
         {
             Embedded = true, // the tab's <see cref="ScrollViewer" /> carries the page
-            KindsId = PhoneUiElements.Id(PhoneUiElement.FilterKinds),
+            KindsId = PhoneUiElements.Id(PhoneUiElement.ContactsKindFilters),
             FilterId = f => f switch
             {
-                LampFilter.Talking => PhoneUiElements.Id(PhoneUiElement.FilterTalking),
-                LampFilter.Directory => PhoneUiElements.Id(PhoneUiElement.FilterDirectory),
+                LampFilter.Talking => PhoneUiElements.Id(PhoneUiElement.ContactsInCallFilter),
+                LampFilter.Directory => PhoneUiElements.Id(PhoneUiElement.ContactsKindFilters),
                 LampFilter.Inactive => "contacts_filter_service",
                 _ => "contacts_filter_" + f.ToString().ToLowerInvariant(),
             },
@@ -241,8 +241,8 @@ public sealed class ContactsView : UserControl, IScreenHeader
             // Each filter follows the visibility of its element in the current mode.
             FilterShown = f => f switch
             {
-                LampFilter.Discovered or LampFilter.Inactive => _shell.View.Visible(PhoneUiElement.FilterKinds),
-                LampFilter.Talking => _shell.View.Visible(PhoneUiElement.FilterTalking),
+                LampFilter.Discovered or LampFilter.Inactive => _shell.View.Visible(PhoneUiElement.ContactsKindFilters),
+                LampFilter.Talking => _shell.View.Visible(PhoneUiElement.ContactsInCallFilter),
                 // Only with a directory that is live or being refreshed.
                 LampFilter.Directory => RingHub.Of(_shell).DirectoryView() is ({ } d, var refreshing) && (d.Live is not false || refreshing),
                 _ => true,
@@ -306,7 +306,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
     private IEnumerable<UIElement> Trailing()
     {
         if (ConferenceRooms.HasRooms(_shell.Data.Directory))
-            yield return PhoneChips.Assist(PhoneStrings.ContactsConferences, "contacts", PhoneUiElements.Id(PhoneUiElement.ConferencesEntry),
+            yield return PhoneChips.Assist(PhoneStrings.ContactsConferences, "contacts", PhoneUiElements.Id(PhoneUiElement.ContactsConferences),
                                           () => ConferencesUi.OpenAsync(_shell)).With(c => c.Margin = new Thickness(8, 0, 0, 0));
         yield return PhoneChips.Assist(PhoneStrings.SaBlfFullScreen, "contacts", "contacts_blf", () => _shell.Pages.Push(new BlfPage(_shell)))
                                .With(c => c.Margin = new Thickness(8, 0, 0, 0));
@@ -378,7 +378,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
                 ? new RowAction("edit", PhoneStrings.Edit, () => EditAsync(c))
                 : null;
             // The contact id is appended so each row's id is distinct.
-            stack.Children.Add(RowActions.Wrap((FrameworkElement)row, PhoneUiElement.MyContactRow.Id() + "-" + c.Id, c.Name, call, edit, g));
+            stack.Children.Add(RowActions.Wrap((FrameworkElement)row, PhoneUiElement.ContactsSwipeActions.Id() + "-" + c.Id, c.Name, call, edit, g));
         }
     }
 
@@ -422,7 +422,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
         var name = new TextBox { Text = c?.Name ?? "", MaxLength = 200, MinHeight = 32 }.TestId("my_contact_name");
         var number = new TextBox { Text = c?.Number ?? "", MaxLength = 64, MinHeight = 32 }.TestId("my_contact_number");
         var second = new TextBox { Text = c?.SecondaryNumber ?? "", MaxLength = 64, MinHeight = 32 }.TestId("my_contact_number2");
-        var description = new TextBox { Text = c?.Description ?? "", MaxLength = 2000, MinHeight = 64, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap }.TestId(PhoneUiElement.ContactDescription.Id());
+        var description = new TextBox { Text = c?.Description ?? "", MaxLength = 2000, MinHeight = 64, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap }.TestId(PhoneUiElement.ContactsMyDescription.Id());
 
         var panel = new StackPanel();
         foreach (var (label, box) in new[]
@@ -480,7 +480,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
                                      .With(x => x.Margin = new Thickness(0, 8, 0, 0)));
             }
 
-            list.Children.Add(Kit.Card(gate, 0).TestId(PhoneUiElement.WindowsContactsGate.Id()));
+            list.Children.Add(Kit.Card(gate, 0).TestId(PhoneUiElement.ContactsPhoneBookAccess.Id()));
             return;
         }
 

@@ -82,7 +82,7 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         if (DeviceUi.CanEdit(r))
         {
             actions.Children.Add(DeviceUi.EditButton(r, actionsLive, () => Then(() => DeviceUi.EditAsync(shell, r)))
-                .TestId(PhoneUiElements.Id(PhoneUiElement.DeviceEdit)));
+                .TestId(PhoneUiElements.Id(PhoneUiElement.DevicesEdit)));
         }
         else
         {
@@ -93,7 +93,7 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         if (r.Disconnect != DeviceIcon.None)
         {
             actions.Children.Add(DeviceUi.DisconnectButton(r, actionsLive, () => Then(() => DeviceUi.DisconnectAsync(shell, r)))
-                .TestId(PhoneUiElements.Id(PhoneUiElement.DeviceDisconnect)));
+                .TestId(PhoneUiElements.Id(PhoneUiElement.DevicesDisconnect)));
         }
 
         // Only one status caption shows: a disconnect in progress outranks the reason there is

@@ -124,7 +124,7 @@ public sealed class DeviceReportSection : ContentControl
 
         // One card around the summary, one around the remote journal.
         var page = new StackPanel();
-        page.Children.Add(Kit.Card(box).TestId(PhoneUiElements.Id(PhoneUiElement.ReportSection)));
+        page.Children.Add(Kit.Card(box).TestId(PhoneUiElements.Id(PhoneUiElement.GlobalDeviceReport)));
         page.Children.Add(Kit.Card(remote, padding: 8).TestId("report.remote"));
 
         Content = page;

@@ -315,7 +315,7 @@ internal static class DeviceUi
         var full = string.Join(", ", new[] { r.Name, r.Badge is { } bd ? BadgeText(bd) : null, TypeName(r.Kind), StatusText(r.Status), reason, last }
             .Where(x => x is not null));
 
-        var target = CallsView.Clickable(row, PhoneUiElements.Id(PhoneUiElement.DevicesOpenButton), full, () => DeviceDetailsDialog.OpenAsync(shell, r));
+        var target = CallsView.Clickable(row, PhoneUiElements.Id(PhoneUiElement.DevicesRow), full, () => DeviceDetailsDialog.OpenAsync(shell, r));
         AutomationProperties.SetHelpText(target, PhoneStrings.DevicesOpenA11y(r.Name));
 
         var grid = new Grid { MinHeight = 56 };    // a full ≥48dp target
@@ -329,14 +329,14 @@ internal static class DeviceUi
             // so neither acts on data the server may no longer hold.
             var edit = EditButton(r, !stale && !dis, () => EditAsync(shell, r));
             Grid.SetColumn(edit, 1);
-            grid.Children.Add(edit.TestId(PhoneUiElements.Id(PhoneUiElement.DevicesEditButton)));
+            grid.Children.Add(edit.TestId(PhoneUiElements.Id(PhoneUiElement.DevicesEdit)));
         }
         if (r.Disconnect != DeviceIcon.None)
         {
             // every other action on a stale row is disabled: this one only later resolves against the server
             var button = DisconnectButton(r, !stale && !dis, () => DisconnectAsync(shell, r));
             Grid.SetColumn(button, 2);
-            grid.Children.Add(button.TestId(PhoneUiElements.Id(PhoneUiElement.DevicesDisconnectButton)));
+            grid.Children.Add(button.TestId(PhoneUiElements.Id(PhoneUiElement.DevicesDisconnect)));
         }
         return grid.TestId(PhoneUiElements.Id(PhoneUiElement.DevicesRow));
     }
@@ -426,7 +426,7 @@ internal static class DeviceUi
             PrimaryText = PhoneStrings.AppDisconnect, SecondaryText = PhoneStrings.AppCancel,
             ShowSecondary = true, IsDestructive = true,
             // not the generic button tag — a UI test could otherwise confirm <b>every</b> dialog with one answer
-            PrimaryTestId = PhoneUiElements.Id(PhoneUiElement.DevicesDisconnectConfirmButton),
+            PrimaryTestId = PhoneUiElements.Id(PhoneUiElement.DevicesDisconnectConfirm),
         };
         // The in-flight check is repeated after the dialog, because another press may have started
         // a disconnect while this one waited for confirmation.

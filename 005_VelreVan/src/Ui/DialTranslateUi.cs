@@ -103,7 +103,7 @@ internal sealed class DialTranslateUi
         Button = PhoneChips.FieldIcon(
             Glyph,
             PhoneStrings.DtButton,
-            PhoneUiElements.Id(PhoneUiElement.DialTranslateButton),
+            PhoneUiElements.Id(PhoneUiElement.DialTranslate),
             OnClick);
 
         // Replaces the chip's own content with the layered icon and badge.

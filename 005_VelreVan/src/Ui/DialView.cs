@@ -62,13 +62,13 @@ public sealed class DialView : UserControl, IScreenHeader
         _ways.LineChanged += UpdateCallButton;
         _translate = new DialTranslateUi(shell);
         _ways.TranslateLang = _translate.LangFor;
-        _ways.Readiness.TestId(PhoneUiElements.Id(PhoneUiElement.SccpReadiness));
+        _ways.Readiness.TestId(PhoneUiElements.Id(PhoneUiElement.DialLineReadiness));
 
         var people = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom };
         people.Children.Add(_colleagueHits);
         people.Children.Add(_contactHits.TestId("dial_contact_hit"));
-        people.Children.Add(_recent.TestId(PhoneUiElements.Id(PhoneUiElement.RecentCalls)));
-        people.Children.Add(_favorites.TestId(PhoneUiElements.Id(PhoneUiElement.Favorites)));
+        people.Children.Add(_recent.TestId(PhoneUiElements.Id(PhoneUiElement.DialRecent)));
+        people.Children.Add(_favorites.TestId(PhoneUiElements.Id(PhoneUiElement.DialFavorites)));
         var saver = SaveContactFlow.DialEntry(shell, _input);
         saver.HorizontalAlignment = HorizontalAlignment.Left;
         people.Children.Add(saver.TestId("dial_save_contact"));
@@ -80,7 +80,7 @@ public sealed class DialView : UserControl, IScreenHeader
         people.Children.Add(_emptyHint.TestId("dial_empty_hint"));
         _secondaryScroll.Content = people;
 
-        _input.TestId(PhoneUiElements.Id(PhoneUiElement.DialField));
+        _input.TestId(PhoneUiElements.Id(PhoneUiElement.DialSearchPaste));
         AutomationProperties.SetName(_input, PhoneStrings.NameOrNumber);
         _input.SetResourceReference(Control.ForegroundProperty, "Garvora.Brand.TextPrimary.Brush");
         _input.TextChanged += (_, _) => OnTyped();
@@ -502,18 +502,18 @@ public sealed class DialView : UserControl, IScreenHeader
         _recent.Content = null;
         _favorites.Content = null;
 
-        if (Empty && prefs.Visible(PhoneUiElement.RecentCalls))
+        if (Empty && prefs.Visible(PhoneUiElement.DialRecent))
         {
             // Recents use the stored limit, 5 by default.
-            var limit = prefs.Setting(PhoneUiElement.RecentCalls).Limit ?? 5;
+            var limit = prefs.Setting(PhoneUiElement.DialRecent).Limit ?? 5;
             var recent = RecentNumbers().Take(limit).ToList();
             _recent.Content = recent.Count == 0 ? null : PhoneChips.Row(
                 recent.Select(r => PhoneChips.Suggestion(r.Name ?? r.Number,
                     PhoneChips.Icon("history", true, 8), "dial_recent_" + r.Number, () => Fill(r.Number))));
         }
-        if (Empty && prefs.Visible(PhoneUiElement.Favorites))
+        if (Empty && prefs.Visible(PhoneUiElement.DialFavorites))
         {
-            var favorites = ColleagueOrderUi.Favorites(_shell, prefs.Setting(PhoneUiElement.Favorites).Limit);
+            var favorites = ColleagueOrderUi.Favorites(_shell, prefs.Setting(PhoneUiElement.DialFavorites).Limit);
             _favorites.Content = favorites.Count == 0 ? null : PhoneChips.Row(
                 favorites.Select(f =>
                 {

@@ -80,7 +80,7 @@ internal sealed class DialWaysPanel
         var line = LineReadiness.Of(_shell.Host.Engine?.Line, connection is not null, extension?.Enabled ?? true, _shell.Data.Offline, mine);
         // The readiness banner is always shown when there is no line, even if the view hides it,
         // because it then explains why no call route is offered.
-        if (_shell.View.Visible(PhoneUiElement.CallReadiness) || line.NoLine)
+        if (_shell.View.Visible(PhoneUiElement.DialLineReadiness) || line.NoLine)
         {
             Readiness.Content = new StateBanner
             {
@@ -115,7 +115,7 @@ internal sealed class DialWaysPanel
                 // Busy while the active connect step is not terminal; with no active connect the
                 // pattern fails and the button stays enabled.
                 var busy = Hub.Connect.Active?.Step is { Terminal: false };
-                var action = Kit.Button(body, true, PhoneUiElements.Id(PhoneUiElement.ConnectLine), () => Hub.StartConnectAsync(number));
+                var action = Kit.Button(body, true, PhoneUiElements.Id(PhoneUiElement.DialConnectManual), () => Hub.StartConnectAsync(number));
                 action.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
                 action.MinHeight = 44;
                 action.Margin = new Thickness(0, 4, 0, 4);

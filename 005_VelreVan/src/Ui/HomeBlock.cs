@@ -74,7 +74,7 @@ internal sealed class ProblemBanner : HomeBlock
             ? Kit.TextButton(PhoneStrings.AppReconnect, "problem_reconnect", () => Shell.Host.Engine?.ReregisterAsync(TimeSpan.FromSeconds(10)))
             // Переподключение не поможет — справка.
             : Kit.TextButton(PhoneStrings.CheckConnection, "problem_check", () => CallHelpPage.Open(Shell));
-        Content = HomeKit.Alert("\uE783", "Garvora.Brand.Danger.Brush", Kit.Text(text, "Garvora.Text.Title"), action).TestId(PhoneUiElements.Id(PhoneUiElement.LineProblem));
+        Content = HomeKit.Alert("\uE783", "Garvora.Brand.Danger.Brush", Kit.Text(text, "Garvora.Text.Title"), action).TestId(PhoneUiElements.Id(PhoneUiElement.GlobalConnectionProblem));
     }
 }
 
@@ -94,7 +94,7 @@ internal sealed class RingPlanBanner : HomeBlock
         Content = notice switch
         {
             RingPlanNotice.Blocked => Blocker(),
-            RingPlanNotice.OnLine => Kit.Caption(PhoneStrings.RpGroupOnlyDirect).TestId(PhoneUiElements.Id(PhoneUiElement.RingPlanNote)),
+            RingPlanNotice.OnLine => Kit.Caption(PhoneStrings.RpGroupOnlyDirect).TestId(PhoneUiElements.Id(PhoneUiElement.GlobalRingPlanBanner)),
             _ => null,
         };
     }
@@ -109,6 +109,6 @@ internal sealed class RingPlanBanner : HomeBlock
             fix = Kit.TextButton(PhoneStrings.PlanOpen, "myplan-open", () => MyPlanFlow.OpenAsync(Shell));
         else
             stack.Children.Add(Kit.Text(PhoneStrings.ChkProbNotInRingPlanFix, "Garvora.Text.Body", 4));
-        return HomeKit.Alert("\uE783", "Garvora.Brand.Danger.Brush", stack, fix).TestId(PhoneUiElements.Id(PhoneUiElement.RingPlanNote));
+        return HomeKit.Alert("\uE783", "Garvora.Brand.Danger.Brush", stack, fix).TestId(PhoneUiElements.Id(PhoneUiElement.GlobalRingPlanBanner));
     }
 }

@@ -21,7 +21,7 @@ internal sealed class HoursCard(PhoneShell shell, bool always = false, bool plan
         var conn = Home.Connections;
         // With always set, the section's visibility setting is ignored, but missing connection
         // data or HomeRules.ShowConnections still hides the card.
-        if (!always && !Shell.View.Visible(PhoneUiElement.MyHoursSection)
+        if (!always && !Shell.View.Visible(PhoneUiElement.HomeHours)
             || conn is null || !HomeRules.ShowConnections(conn))
         {
             Content = null;
@@ -67,7 +67,7 @@ internal sealed class HoursCard(PhoneShell shell, bool always = false, bool plan
 
         if (planEntry && MyPlanFlow.Show(conn)) stack.Children.Add(PlanEntry(Shell, conn));
 
-        Content = Kit.Card(stack, Top).TestId(PhoneUiElement.MyHoursSection.Id());
+        Content = Kit.Card(stack, Top).TestId(PhoneUiElement.HomeHours.Id());
     }
 
     /// <summary>כפתור הכניסה למסלול, בתוך כרטיס השעות.</summary>
@@ -95,7 +95,7 @@ internal sealed class HoursCard(PhoneShell shell, bool always = false, bool plan
         };
         System.Windows.Automation.AutomationProperties.SetName(btn, PhoneStrings.PlanEntry);
         btn.Click += (_, _) => MyPlanFlow.OpenAsync(shell);
-        return btn.TestId(PhoneUiElement.MyPlanEntry.Id());
+        return btn.TestId(PhoneUiElement.SettingsMyPlan.Id());
     }
 
     private Task Edit(PhoneMyConnection conn, PhoneMyConnections c) => EditAsync(Shell, conn, c);
@@ -164,7 +164,7 @@ internal sealed class PlanEntryCard(PhoneShell shell) : HomeBlock(shell)
         if (!MyPlanFlow.Show(c)) { Content = null; return; }
         var row = Kit.NavRow(PhoneStrings.PlanEntry,
             c.ApplyPending ? PhoneStrings.PlanApplying : PhoneStrings.PlanEntryHint,
-            PhoneUiElement.MyPlanEntry.Id(), () => MyPlanFlow.OpenAsync(Shell));
+            PhoneUiElement.SettingsMyPlan.Id(), () => MyPlanFlow.OpenAsync(Shell));
         Content = Kit.Group(null, [row]);
     }
 }
@@ -211,7 +211,7 @@ internal sealed class DevicesCard : HomeBlock
 
     protected override void Render()
     {
-        if ((!_always && !Shell.View.Visible(PhoneUiElement.MyDevicesSection)) || Shell.Host.Connector.Account is not { } account)
+        if ((!_always && !Shell.View.Visible(PhoneUiElement.HomeDevices)) || Shell.Host.Connector.Account is not { } account)
         {
             Content = null;
             return;
@@ -232,7 +232,7 @@ internal sealed class DevicesCard : HomeBlock
         stack.Children.Add(Kit.Text(PhoneStrings.MyNumberDevices, "Garvora.Text.Title"));
         // Content is assigned before the body is filled, so each early return below still leaves
         // the card and its title on screen.
-        Content = Kit.Card(stack, Top).TestId(PhoneUiElement.MyDevicesSection.Id());
+        Content = Kit.Card(stack, Top).TestId(PhoneUiElement.HomeDevices.Id());
         if (now.AccessLost) { stack.Children.Add(Kit.Caption(PhoneStrings.DevicesAccessLost, 6)); return; }
 
         if (now.Loading)
@@ -291,7 +291,7 @@ internal sealed class DevicesCard : HomeBlock
             var toggle = Kit.TextButton(_expanded
                     ? PhoneStrings.DevicesCollapse
                     : PhoneStrings.DevicesShowAll(rows.Count),
-                PhoneUiElement.MyDevicesToggle.Id(), () => { _expanded = !_expanded; Render(); });
+                PhoneUiElement.DevicesShowAll.Id(), () => { _expanded = !_expanded; Render(); });
             toggle.HorizontalAlignment = HorizontalAlignment.Left;
             stack.Children.Add(toggle);
         }

@@ -63,7 +63,7 @@ internal sealed class StatusHeader : HomeBlock
         // ", or empty, in which case the home tab name is used instead.
         var footer = string.Join(" · ", new[] { account?.LocationName, inner == null ? null : PhoneStrings.InternalNumber(inner) }
             .Where(x => !string.IsNullOrEmpty(x)));
-        Content = TaskGroup.Of(panel, PhoneUiElements.Id(PhoneUiElement.Profile), footer.Length > 0 ? footer : PhoneStrings.TabHome);
+        Content = TaskGroup.Of(panel, PhoneUiElements.Id(PhoneUiElement.HomeIdentity), footer.Length > 0 ? footer : PhoneStrings.TabHome);
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ internal sealed class ReadinessRow : HomeBlock
         var row = HomeKit.FlatButton(content, 48);
         row.Margin = new Thickness(-12, 0, -12, 0);
         row.Padding = new Thickness(12, 4, 12, 4);
-        row.TestId(PhoneUiElements.Id(PhoneUiElement.Connection));
+        row.TestId(PhoneUiElements.Id(PhoneUiElement.HomeCheckConnection));
         AutomationProperties.SetHelpText(row, PhoneStrings.CheckConnection);
         row.Click += (_, _) => CallHelpPage.Open(Shell);
         _row = row;
@@ -237,7 +237,7 @@ internal sealed class CallbacksRow : HomeBlock
         card.Padding = new Thickness(0);
         Content = card;
         // The test id is set after the card is built; it applies to the row, not the card.
-        row.TestId(PhoneUiElements.Id(PhoneUiElement.Callbacks));
+        row.TestId(PhoneUiElements.Id(PhoneUiElement.HomeCallbacks));
     }
 }
 
@@ -324,8 +324,8 @@ internal sealed class QueuesCard : HomeBlock
     protected override void Render()
     {
         var layout = Shell.View;
-        var inMy = _always || layout.Visible(PhoneUiElement.MyQueues, true, true);
-        var inWork = _always || layout.Visible(PhoneUiElement.Workstates, true, true);
+        var inMy = _always || layout.Visible(PhoneUiElement.HomeQueueLoad, true, true);
+        var inWork = _always || layout.Visible(PhoneUiElement.HomePresenceButtons, true, true);
         var queues = Home.Queues;
         // The card is hidden when neither section is visible in the layout or the rules say there
         // are no queues to show.
@@ -364,7 +364,7 @@ internal sealed class QueuesCard : HomeBlock
         }
         // If the member section is visible the card takes its id; otherwise it takes the
         // work-states id.
-        Content = Kit.Card(panel, Top).TestId(PhoneUiElements.Id(inMy ? PhoneUiElement.MyQueues : PhoneUiElement.Workstates));
+        Content = Kit.Card(panel, Top).TestId(PhoneUiElements.Id(inMy ? PhoneUiElement.HomeQueueLoad : PhoneUiElement.HomePresenceButtons));
     }
 
     /// <summary>

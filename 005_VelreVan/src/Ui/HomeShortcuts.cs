@@ -16,7 +16,7 @@ namespace VelreVan.Ui;
 /// <summary>Действия из меню значка на панели задач.</summary>
 public static class HomeShortcuts
 {
-    public const PhoneUiElement Element = PhoneUiElement.HomeShortcuts;
+    public const PhoneUiElement Element = PhoneUiElement.HomeAppShortcuts;
 
     // Что уже лежит в списке перехода — то же меню публиковать повторно не нужно.
     static string _published = "";
@@ -107,7 +107,7 @@ public static class HomeShortcuts
         var quick = new DndQuick(dnd, dndSupported, dndPending, dndRequested, me?.PresenceAllow?.Dnd is not false);
         var colleagues = ColleagueOrderUi.Favorites(shell).Select(d => (d.Extension, d.Name)).ToList();
         var plan = ShortcutPlan.Of(host.Connector.Account is not null, quick,
-            shell.View.Visible(PhoneUiElement.Favorites), colleagues,
+            shell.View.Visible(PhoneUiElement.HomeFavorites), colleagues,
             me?.Extension ?? host.Connector.Account?.Extension, host.Connector.Account?.LocationId);
         Apply(plan, host);
     }

@@ -139,10 +139,10 @@ public sealed class HomeView : UserControl, IScreenHeader
     // Избранные коллеги с кнопкой выбора в заголовке.
     UIElement? FavoritesCard()
     {
-        if (!_shell.View.Visible(PhoneUiElement.Favorites)) return null;
+        if (!_shell.View.Visible(PhoneUiElement.HomeFavorites)) return null;
         // The favourites list is capped by the view setting's limit, while the taskbar list uses
         // the uncapped favourites.
-        var all = ColleagueOrderUi.Favorites(_shell, _shell.View.Setting(PhoneUiElement.Favorites).Limit);
+        var all = ColleagueOrderUi.Favorites(_shell, _shell.View.Setting(PhoneUiElement.HomeFavorites).Limit);
         var col = new StackPanel();
         var header = new DockPanel();
         var pick = Kit.TextButton(PhoneStrings.ChooseColleagues, "choose_colleagues", () => _ = ColleagueOrderUi.OpenPickerAsync(_shell, Render));
@@ -155,7 +155,7 @@ public sealed class HomeView : UserControl, IScreenHeader
         if (all.Count == 0) col.Children.Add(Kit.Text(PhoneStrings.AddColleaguesHint, "Garvora.Text.Body", 4));
         foreach (var d in all)
             col.Children.Add(ColleagueRow.Build(_shell, d, canEdit: true));
-        var group = Ui.Tasks.TaskGroup.Of(col, PhoneUiElements.Id(PhoneUiElement.Favorites), PhoneStrings.Favorites);
+        var group = Ui.Tasks.TaskGroup.Of(col, PhoneUiElements.Id(PhoneUiElement.HomeFavorites), PhoneStrings.Favorites);
         group.SetResourceReference(StyleProperty, "Garvora.Card");
         group.Padding = new Thickness(16, 8, 8, 12);
         return group;

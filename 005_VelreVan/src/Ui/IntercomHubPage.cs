@@ -35,7 +35,7 @@ public sealed class IntercomHubPage : StackPage
     {
         _shell = shell; _hub = hub;
         Title = PhoneStrings.CtrIsHubTitle;
-        _root.TestId("icom-hub").Children.Add(_body.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomHubBody)));
+        _root.TestId("icom-hub").Children.Add(_body.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomHub)));
         Content = new ScrollViewer
         {
             Focusable = false, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -158,7 +158,7 @@ public sealed class IntercomHubPage : StackPage
         if (_hub.StandsLoaded is false)
             rows.Children.Add(Kit.Caption(PhoneStrings.CtrIcConnecting, 8));
         foreach (var r in row.Rows) rows.Children.Add(StandRow(r));
-        lines.Add(rows.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomStandList)));
+        lines.Add(rows.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomStands)));
         if (row.Place is not null)
         {
             var place = Kit.Button(PhoneStrings.CtrIsPlaceStand, row.Rows.Count == 0, "icom-place-stand",

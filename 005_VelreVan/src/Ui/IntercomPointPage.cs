@@ -81,7 +81,7 @@ public sealed class IntercomPointPage : StackPage
         var muted = Kit.Text("● " + PS.Table.Get(IntercomKeys.LabelKey(v.Mic)));
         muted.SetResourceReference(TextBlock.ForegroundProperty,
             v.Mic == IntercomMicState.Hot ? "Garvora.Brand.Success.Brush" : "Garvora.Text.Secondary.Brush");
-        _body.Children.Add(muted.TestId(PhoneUiElements.Id(PhoneUiElement.IcPointMic)));
+        _body.Children.Add(muted.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomPointMic)));
 
         if (v.Code is { } code)
         {
@@ -94,7 +94,7 @@ public sealed class IntercomPointPage : StackPage
             box.Children.Add(Kit.Text(PS.CtrIcPairCode(code), "Garvora.Text.Title", 12).TestId("icom-point-code"));
             if (v.CodeExpiresAt > 0)
                 box.Children.Add(Kit.Caption(IntercomCode.Countdown(IntercomCode.SecondsLeft(v.CodeExpiresAt, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())), 4));
-            _body.Children.Add(box.TestId(PhoneUiElements.Id(PhoneUiElement.IcPointCode)));
+            _body.Children.Add(box.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomPointPairCode)));
             // While a pairing code is shown, the disclosure, feed and picker are withheld.
             return;
         }
@@ -103,13 +103,13 @@ public sealed class IntercomPointPage : StackPage
         {
             var d = Kit.Text(_discloseSeen ? PS.CtrIcDisclosure : string.Join("\n", v.Disclose.Count > 0 ? v.Disclose : new System.Collections.Generic.List<string> { PS.CtrIcDisclosure }), _discloseSeen ? "Garvora.Text.Caption" : "Garvora.Text.Body", 12);
             d.TextWrapping = TextWrapping.Wrap;
-            _body.Children.Add(d.TestId(PhoneUiElements.Id(PhoneUiElement.IcPointDisclose)));
+            _body.Children.Add(d.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomPointDisclosure)));
             // After the first render in Mode the full disclosure lines collapse to the short
             // caption text on every later re-render.
             _discloseSeen = true;
         }
 
-        _body.Children.Add(IntercomUi.Feed(v.Feed, inPoint: true, PhoneUiElements.Id(PhoneUiElement.IcPointFeed)));
+        _body.Children.Add(IntercomUi.Feed(v.Feed, inPoint: true, PhoneUiElements.Id(PhoneUiElement.IntercomPointFeed)));
 
         var picker = new StackPanel { Margin = new Thickness(0, 16, 0, 0) };
         picker.Children.Add(Kit.Label(PS.CtrIcPointPick));
@@ -117,6 +117,6 @@ public sealed class IntercomPointPage : StackPage
         // picker on its automatic choice.
         picker.Children.Add(IntercomUi.LangList(v.PeerLangSource == "picked" ? v.PeerLang : null,
             l => s.PickGuestLang(l), true, "icom-point-langs", "icom-point-auto"));
-        _body.Children.Add(picker.TestId(PhoneUiElements.Id(PhoneUiElement.IcPointLang)));
+        _body.Children.Add(picker.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomPointLang)));
     }
 }

@@ -58,7 +58,7 @@ public sealed class IntercomSoloPage : StackPage
         dock.Children.Add(_sides.TestId("icom-solo-feed"));
         dock.TestId("icom-solo");
         var border = new IdBorder { Padding = new Thickness(16, 12, 20, 16), Child = dock };
-        Content = border.TestId(PhoneUiElements.Id(PhoneUiElement.CtrIcomSoloPage));
+        Content = border.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomSolo));
         Render();
     }
 

@@ -341,7 +341,7 @@ public sealed class IntercomStaffPage : StackPage
                 _top.Children.Add(IntercomBlocks.StopReason(PhoneStrings.CtrIcGwOver,
                     guest is { Available: true } ? PhoneStrings.CtrIcGuestNext : null,
                     () => { hub.DismissGuestEnded(); IntercomGuestCodePage.Open(_shell); }, hub.DismissGuestEnded));
-            if (_codeOpen) _top.Children.Add(PairBox(v, PhoneUiElements.Id(PhoneUiElement.IntercomActivationEntry)));
+            if (_codeOpen) _top.Children.Add(PairBox(v, PhoneUiElements.Id(PhoneUiElement.IntercomEntry)));
             if (!onFreshReuse && !_codeOpen)
             {
                 // пристрою нема, а ми зверху — до хаба; інакше чекаємо
@@ -394,7 +394,7 @@ public sealed class IntercomStaffPage : StackPage
         }
 
         var langRow = Kit.NavRow(v.PeerLang is { Length: > 0 } l ? PhoneStrings.CtrIsGuestLang(IntercomUi.LangName(l)) : PhoneStrings.CtrIsGuestLangAuto,
-            null, PhoneUiElements.Id(PhoneUiElement.IntercomGuestLang), () => { _picking = true; Render(); }, null);
+            null, PhoneUiElements.Id(PhoneUiElement.IntercomPeerLang), () => { _picking = true; Render(); }, null);
         langRow.Margin = new Thickness(0, 12, 0, 0);
         _top.Children.Add(langRow);
 
@@ -431,7 +431,7 @@ public sealed class IntercomStaffPage : StackPage
         // кнопку вимкнено під час тримання — відпускаємо
         if (!_talk.IsEnabled && _held) Release();
 
-        _bottom.Children.Add(IntercomUi.Feed(v.Feed, false, PhoneUiElements.Id(PhoneUiElement.IntercomStaffFeed)));
+        _bottom.Children.Add(IntercomUi.Feed(v.Feed, false, PhoneUiElements.Id(PhoneUiElement.IntercomFeed)));
         _bottom.Children.Add(More(s, v, guest));
     }
 
@@ -453,7 +453,7 @@ public sealed class IntercomStaffPage : StackPage
             _ => IntercomUi.PairText(v.PairShown, v.DeviceLabel),
         };
         if (v.PairShown == IntercomPairState.OtherPaired) ok = false;
-        var text = Kit.Text(stateText, "Garvora.Text.Body", 0).TestId(PhoneUiElements.Id(PhoneUiElement.IntercomStatusDevice));
+        var text = Kit.Text(stateText, "Garvora.Text.Body", 0).TestId(PhoneUiElements.Id(PhoneUiElement.IntercomMode));
         text.TextWrapping = TextWrapping.Wrap;
         if (!ok) text.SetResourceReference(TextBlock.ForegroundProperty, "Garvora.Brand.Danger.Brush");
         // The polite live setting lets screen readers announce status changes without
@@ -506,7 +506,7 @@ public sealed class IntercomStaffPage : StackPage
                 if (_hub?.Entry.Owner == true)
                     act(PhoneStrings.CtrIsSettings, "icom-more-settings", () =>
                         IntercomSimpleUi.OpenAdmin(_shell, "/intercom/?modal=icom-settings"));
-                return col.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomStaffMore));
+                return col.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomMore));
             },
             _moreOpen, open => _moreOpen = open);
     }

@@ -165,7 +165,7 @@ internal static class IntercomUi
         if (!g.Available) b.Opacity = 0.45;
         var hold = new Border { Child = b, VerticalAlignment = VerticalAlignment.Center };
         if (wide) hold.HorizontalAlignment = HorizontalAlignment.Stretch;
-        return hold.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomGuestQrEntry));
+        return hold.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomGuestQr));
     }
 
     /// <summary>Запертая кнопка гостя — полная причина одним диалогом.</summary>

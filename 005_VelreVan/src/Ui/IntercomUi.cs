@@ -87,7 +87,7 @@ public sealed partial class IntercomGuestCodePage : StackPage
         _shell = shell;
         _hub = hub;
         Title = PhoneStrings.CtrIcGuestQr;
-        this.TestId(PhoneUiElements.Id(PhoneUiElement.IcomGuestCode));
+        this.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomGuestCode));
         _scan.TestId("icom-guest-code-scan").A11yName(PhoneStrings.CtrIcGuestScan);
         AutomationProperties.SetLiveSetting(_scan, AutomationLiveSetting.Polite);
         _ttl.TestId("icom-guest-code-ttl");
@@ -345,7 +345,7 @@ public sealed class IntercomActiveStrip : ContentControl
         Border envelope = new() { Child = row, Padding = new Thickness(12, 4, 8, 4), CornerRadius = new CornerRadius(8) };
         envelope.SetResourceReference(Border.BackgroundProperty, "Garvora.Brand.Success.Brush");
         AutomationProperties.SetName(envelope, label);
-        Content = envelope.TestId(PhoneUiElements.Id(PhoneUiElement.IcomActiveStrip));
+        Content = envelope.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomActiveBar));
         Visibility = Visibility.Visible;
     }
 

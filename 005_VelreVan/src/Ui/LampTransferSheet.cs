@@ -64,7 +64,7 @@ internal sealed class LampTransferSheet : UserControl
         foreach (var r in lamps)
         {
             rows.Add(Kit.NavRow(r.Name, $"{r.Target} · {PhoneStrings.Table.Get(LampBoard.LabelKey(r.State))}",
-                $"{PhoneUiElements.Id(PhoneUiElement.LampRow)}-{r.Target}",
+                $"{PhoneUiElements.Id(PhoneUiElement.BlfTransfer)}-{r.Target}",
                 () => transfer(r.Target)));
         }
         if (rows.Count > 0)

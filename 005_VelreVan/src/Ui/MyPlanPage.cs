@@ -40,7 +40,7 @@ public sealed class MyPlanPage : StackPage
         _draft = MyPlanEditor.Draft(source, thisConnectionId);
         Editable = source.CanEditPlan;
         Title = PhoneStrings.PlanEntry;
-        this.TestId(PhoneUiElements.Id(PhoneUiElement.MyPlanView));
+        this.TestId(PhoneUiElements.Id(PhoneUiElement.SettingsMyPlan));
         _save = Kit.Button(PhoneStrings.PlanSave, primary: true, id: "myplan-save", () => MyPlanFlow.SaveAsync(_shell, this));
         _save.MinHeight = 44;
         var saveBar = new Border { Padding = new Thickness(16, 8, 20, 12), BorderThickness = new Thickness(0, 1, 0, 0), Child = _save };

@@ -54,7 +54,7 @@ public sealed class PhoneShell : UserControl
         RingHub.Of(this); // the ring controller attaches now
         foreach (var tab in Enum.GetValues<PhoneTab>()) _nav.Items.Add(TabItem(tab));
         _nav.Mode = NavMode.Rail; // code-set, not persisted
-        _nav.TestId(PhoneUiElements.Id(PhoneUiElement.TabBar));
+        _nav.TestId(PhoneUiElements.Id(PhoneUiElement.GlobalTabs));
         _nav.SelectionChanged += (_, e) => ShowTab(e.Current?.TestId);
         // The tab header: title on the left, the tab's actions at the right. It is a root page's
         // header, so it disappears with the call view.
@@ -72,9 +72,9 @@ public sealed class PhoneShell : UserControl
         page.Children.Add(_tabContent);
         _stack.Root = page;
         _stack.Changed += (_, _) => { RenderNav(); RenderCallBar(); };
-        _state.TestId(PhoneUiElements.Id(PhoneUiElement.Presence));
+        _state.TestId(PhoneUiElements.Id(PhoneUiElement.GlobalPresenceText));
         _callBar.SetResourceReference(Border.BackgroundProperty, "Garvora.Brand.Brand.Brush");
-        _callBar.TestId(PhoneUiElements.Id(PhoneUiElement.CallBar));
+        _callBar.TestId(PhoneUiElements.Id(PhoneUiElement.GlobalCallBar));
         _callBar.Invoked += ShowCalls; // the call widget above the tab nav returns to the call view
         var top = new StackPanel();
         top.Children.Add(_banners);

@@ -397,7 +397,7 @@ public sealed class PhoneWindow : Window
         lang.VerticalAlignment = VerticalAlignment.Top;
         lang.Margin = new Thickness(0, 8, 12, 0);
         grid.Children.Add(lang);
-        var sip = Kit.TextButton(PhoneStrings.SaOnbOwnSip, PhoneUiElements.Id(PhoneUiElement.OwnSipLink), () => stack.Push(new SipAccountPage(_host, null, _ => Dispatcher.BeginInvoke((Action)ShowSipMode))));
+        var sip = Kit.TextButton(PhoneStrings.SaOnbOwnSip, PhoneUiElements.Id(PhoneUiElement.GlobalSipOnboarding), () => stack.Push(new SipAccountPage(_host, null, _ => Dispatcher.BeginInvoke((Action)ShowSipMode))));
         sip.ToolTip = PhoneStrings.SaOnbOwnSipHint;
         sip.HorizontalAlignment = HorizontalAlignment.Center;
         sip.VerticalAlignment = VerticalAlignment.Bottom;
@@ -765,7 +765,7 @@ public sealed class PhoneWindow : Window
 
     private void ShowIncomingWindow(PhoneCallView call, bool dossier = false)
     {
-        var open = dossier || _host.View.Visible(PhoneUiElement.IncomingDossier, true, true);
+        var open = dossier || _host.View.Visible(PhoneUiElement.CallDossierOpen, true, true);
         // A second call for the same id reuses the window and can only open its dossier.
         if (_incoming.TryGetValue(call.Id, out var shown))
         {

@@ -15,7 +15,7 @@ internal static class RemindLaterUi
         if (!ReminderBook.Offer(e)) return;
         var reminders = ContactsHub.Of(shell).Reminders;
         var remind = new MenuItem { Header = PhoneStrings.RemindLater };
-        remind.TestId(PhoneUiElements.Id(PhoneUiElement.CallRemindLater));
+        remind.TestId(PhoneUiElements.Id(PhoneUiElement.ColleagueRemindLater));
         remind.Click += (_, _) => Remind(shell, e.Extension, e.Name);
         menu.Items.Add(remind);
 
@@ -39,7 +39,7 @@ internal static class RemindLaterUi
         // Null means no button: callers have to handle a missing control for entries that can't
         // take a reminder.
         if (!ReminderBook.Offer(e)) return null;
-        return Kit.TextButton("⏰ " + PhoneStrings.RemindLater, PhoneUiElements.Id(PhoneUiElement.CallRemindLater), () =>
+        return Kit.TextButton("⏰ " + PhoneStrings.RemindLater, PhoneUiElements.Id(PhoneUiElement.ColleagueRemindLater), () =>
         {
             Remind(shell, e.Extension, e.Name);
             after?.Invoke();

@@ -172,7 +172,7 @@ internal static class SaveContactFlow
         // An existing target makes the entry add a note instead of creating a contact.
         var added = SaveContactLogic.EntryTarget(card) != null;
         var item = new MenuItem { Header = added ? PhoneStrings.AddNote : PhoneStrings.SaveContact };
-        item.TestId(PhoneUiElements.Id(PhoneUiElement.CallSaveContact));
+        item.TestId(PhoneUiElements.Id(PhoneUiElement.ContactsSaveContact));
         // The task isn't awaited; the click handler returns while the dialog is still open.
         item.Click += (_, _) => OpenAsync(shell, phone, name, card);
         return item;
@@ -183,7 +183,7 @@ internal static class SaveContactFlow
         var phone = SaveContactLogic.ExternalNumber(number);
         if (phone is null) return null;
         var added = SaveContactLogic.EntryTarget(card) != null;
-        return Kit.TextButton(added ? PhoneStrings.AddNote : PhoneStrings.SaveContact, PhoneUiElements.Id(PhoneUiElement.CallSaveContact), () =>
+        return Kit.TextButton(added ? PhoneStrings.AddNote : PhoneStrings.SaveContact, PhoneUiElements.Id(PhoneUiElement.ContactsSaveContact), () =>
         {
             before?.Invoke();
             OpenAsync(shell, phone, name, card);

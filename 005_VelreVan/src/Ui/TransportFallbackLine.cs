@@ -17,7 +17,7 @@ public sealed class TransportFallbackLine : ContentControl
     {
         _shell = shell;
         Margin = new System.Windows.Thickness(4, 8, 0, 0);
-        this.TestId(PhoneUiElements.Id(PhoneUiElement.TransportFallbackLine));
+        this.TestId(PhoneUiElements.Id(PhoneUiElement.GlobalTransportFallback));
         // Subscribes on Loaded and unsubscribes on Unloaded so the engine does not hold on to
         // controls that are gone. Update runs at once so the first state shows. If there is no
         // engine at load time, no subscription is made.
