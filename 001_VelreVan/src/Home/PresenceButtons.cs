@@ -113,7 +113,7 @@ public static class PresenceButtons
 
         PresenceButtonView Btn(PresenceButton b, bool pressed)
             => DeniedByAdmin(s, b)
-                ? new(pressed, Enabled: false, Denied: true)
+                ? new(pressed, Enabled: false, DisabledByAdmin: true)
                 : new(pressed, CanSend(s, RequestsFor(s, b).Reqs), false);
 
         var onSite = Btn(PresenceButton.OnSite, onsitePressed);
@@ -173,11 +173,11 @@ public static class PresenceButtons
 
     /// <summary>The applied auto-answer mode follows the presence view: All
     /// only while AA would be lit with the configured mode as the armed flag,
-    /// otherwise Manual.</summary>
+    /// otherwise Off.</summary>
     public static AutoAnswerSettings Effective(AutoAnswerSettings settings, PresenceState? state)
         => state is null ? settings : settings with
         {
             Mode = View(state with { AaArmed = settings.Mode == AutoAnswerMode.All }).AutoAnswerActive
-                ? AutoAnswerMode.All : AutoAnswerMode.Manual,
+                ? AutoAnswerMode.All : AutoAnswerMode.Off,
         };
 }
