@@ -56,7 +56,7 @@ public sealed class PbxManageContract
         => new(null, _transportNetwork.Key, _transportNetwork.Action, null);
 
     // СТР. 4-9 resolve. body = тело ответа или null (пусто/нераспарсилось)
-    public PbxResolvedError Resolve(int status, JsonElement? body)
+    public PbxResolvedError Resolve(int status, JsonElement? body = null)
     {
         // Status 0 means no HTTP reply, so any body is ignored and the network branch is taken.
         if (status == 0) return Offline();

@@ -37,4 +37,4 @@ public sealed record PbxResolvedError(
     string Code,
     string Key,
     PbxErrorAction Action,
-    PbxErrorEntry Entry);
+    PbxErrorEntry? Entry = null);
