@@ -276,9 +276,9 @@ public sealed class BoardReducer
         var status = DeniedCode != null
             ? BoardStatus.Denied
             : !_held || LocationId == null
-                ? BoardStatus.NotResponsible
+                ? BoardStatus.Idle
                 : _snapshot == null && _state == null
-                    ? BoardStatus.Opening
+                    ? BoardStatus.Loading
                     : BoardStatus.Ready;
         // A denied view carries no data and no rights, and it reports the denial code as its
         // error. Its resync flag is forced off to match NeedsResync.

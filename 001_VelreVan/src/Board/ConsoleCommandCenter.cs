@@ -120,18 +120,18 @@ public sealed class ConsoleCommandCenter
                 {
                     // Without a selfPause object in the cloud body, build the state locally and
                     // mark it queued unless it was already applied.
-                    var sp = cloud?.Obj("selfPause")?.SelfPause()
-                          ?? new PhoneSelfPause(p.On, null, null, 0, Queued: !emulated, Known: true);
+                    var sp = (cloud?.Obj("selfPause") is { } spj ? Api.PhoneJson.SelfPause(spj) : null)
+                          ?? new PhoneSelfPause(p.On, null, null, 0, Pending: !emulated, Supported: true);
                     return new ConsoleCommandOutcome(
-                        emulated || cloud?.Obj("selfPause") is { } x && !x.SelfPause().Pending,
+                        emulated || cloud?.Obj("selfPause") is { } x && !Api.PhoneJson.SelfPause(x).Pending,
                         null, sp, null);
                 }
                 case ConsoleCommand.Dnd d:
                 {
-                    var dc = cloud?.Obj("dndControl")?.DndControl()
-                          ?? new PhoneDndControl(d.On, null, null, Queued: !emulated, Known: true);
+                    var dc = (cloud?.Obj("dndControl") is { } dcj ? Api.PhoneJson.DndControl(dcj) : null)
+                          ?? new PhoneDndControl(d.On, null, null, Pending: !emulated, Supported: true);
                     return new ConsoleCommandOutcome(
-                        emulated || cloud?.Obj("dndControl") is { } x && !x.DndControl().Pending, null, null, dc);
+                        emulated || cloud?.Obj("dndControl") is { } x && !Api.PhoneJson.DndControl(x).Pending, null, null, dc);
                 }
                 // Ready reports no completion, so later observed views settle it.
                 default: // Ready
@@ -144,7 +144,7 @@ public sealed class ConsoleCommandCenter
             {
                 var self = p.Own
                     ? await api.SetMyPauseAsync(ownerId, locationId, p.On, p.Reason, ct)
-                    : (await api.BoardPresenceAsync(ownerId, locationId, p.Ext, paused: p.On, reason: p.Reason, ct: ct)).SelfPause;
+                    : (await api.BoardPresenceAsync(ownerId, locationId, p.Ext, pause: p.On, pauseReason: p.Reason, ct: ct)).SelfPause;
                 // Success needs a final, non-pending state that matches the requested value; only
                 // the agent's own state is returned.
                 return new ConsoleCommandOutcome(self is not null && !self.Pending && self.Paused == p.On,
@@ -162,7 +162,7 @@ public sealed class ConsoleCommandCenter
                 await api.BoardOwnWrapupReadyAsync(ownerId, locationId, r.CallId, ct);
                 return new ConsoleCommandOutcome(false);
             case ConsoleCommand.Ready r:
-                await api.BoardPresenceAsync(ownerId, locationId, r.Ext, ct: ct, callId: r.CallId);
+                await api.BoardPresenceAsync(ownerId, locationId, r.Ext, ct: ct, readyCallId: r.CallId);
                 return new ConsoleCommandOutcome(false);
             case ConsoleCommand.Reserve rev:
                 // Reserve counts as complete as soon as the call returns.
@@ -173,7 +173,7 @@ public sealed class ConsoleCommandCenter
                 return new ConsoleCommandOutcome(false);
             default:
                 // Non-terminal error for unknown command types.
-                throw new ConsoleCommandError("not_supported", terminal: false);
+                throw new ConsoleCommandError("not_supported");
         }
     }
 

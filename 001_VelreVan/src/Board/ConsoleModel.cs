@@ -56,9 +56,9 @@ public static class ConsoleModel
                 if (!rights.Coach) return card;
                 var acts = new List<ConsoleCallAction>();
                 if (card.CoachAttached) acts.Add(new(ConsoleCallActionKind.Transcript, null, true, null, null));
-                // Standalone is set only when no coach is attached yet. It is part of the command
+                // Attach is set only when no coach is attached yet. It is part of the command
                 // key, so the status lookup matches that mode.
-                var coachCmd = new ConsoleCommand.Coach(c.Id, Standalone: !card.CoachAttached);
+                var coachCmd = new ConsoleCommand.Coach(c.Id, Attach: !card.CoachAttached);
                 _ = commands.TryGetValue(coachCmd.Key, out var coachSt);
                 var eligible = fresh;
                 string? dis = fresh ? null : "brdStale";
@@ -72,7 +72,7 @@ public static class ConsoleModel
                 // An in-flight command always disables the action and clears the reason. The
                 // pending status is shown instead of a stale or policy message.
                 if (coachSt?.InFlight == true) { eligible = false; dis = null; }
-                acts.Add(new(card.CoachAttached ? ConsoleCallActionKind.Coach : ConsoleCallActionKind.Listen,
+                acts.Add(new(card.CoachAttached ? ConsoleCallActionKind.CoachDetach : ConsoleCallActionKind.CoachAttach,
                     coachCmd, eligible, dis, coachSt));
                 return card with { CallActions = acts };
             }).ToList();
@@ -249,8 +249,8 @@ public static class ConsoleModel
         if (c.State is "ringing" or "queue")
         {
             var wait = Sec(start, nowMs);
-            // The tone is Warn from 30 s of waiting and Bad from 60 s.
-            return new(wait, true, null, wait >= 60 ? WallTone.Bad : wait >= 30 ? WallTone.Warn : WallTone.Neutral);
+            // The tone is Warn from 30 s of waiting and Alert from 60 s.
+            return new(wait, true, null, wait >= 60 ? WallTone.Alert : wait >= 30 ? WallTone.Warn : WallTone.Neutral);
         }
         if (c.State == "talking")
         {

@@ -39,9 +39,8 @@ public static class MonitorGate
         {
             var reason = PolicyReason(view.State, m);
             if (reason != null) return new MonitorModeOption(m, false, reason);
-            // Whisper to phone is the one mode that does not require the employee to be in a
-            // talking call with someone.
-            if (m != PhoneSsMonitorMode.WhisperToPhone && !employeeTalking)
+            // Every mode requires the employee to be in a talking call with someone.
+            if (!employeeTalking)
                 return new MonitorModeOption(m, false, "brdMonNeedsTalk");
             return new MonitorModeOption(m, true, null);
         }).ToList();

@@ -152,6 +152,9 @@ public static class MonitorText
     public static string Label(PhoneSsMonitorMode mode, Func<string, string> text) =>
         text("brdMonNow").Replace("{mode}", text(MonitorModes.LabelKey(mode)), StringComparison.Ordinal);
 
+    /// <summary>Whether a call row's name is a monitor row, by its caller name or its shown label.</summary>
+    public static bool IsMonitorName(string? name, Func<string, string>? text = null) => ModeOfDisplayName(name, text) is not null;
+
     /// <summary>The name a call row should be shown under, or null when it is not a monitor.</summary>
     public static string? DisplayName(string? rawName, Func<string, string> text)
     {

@@ -38,7 +38,7 @@ public sealed class MonitorSessionBook(Func<string, string>? text = null)
 			.Where(m => m.SupervisorConnectionId == target.ConnectionId)
 			.Select(m => m.Id).ToHashSet() ?? [];
 		var next = new MonitorSessionState(callId, target, mode, MonitorPhase.Requesting, idempotencyKey,
-			view.Epoch, nowMs, nowMs, Ignored: ignored);
+			view.Epoch, nowMs, nowMs, IgnoredMonitorIds: ignored);
 		Session = next;
 		return new MonitorEffect.SendStart(StartRequest(next));
 	}

@@ -34,6 +34,21 @@ public static partial class PaBoardCommands
     public static JsonObject Result(PaOutcome.Ok ok) =>
         ok.Data["result"] as JsonObject ?? ok.Data;
 
+    /// <summary>
+    /// A local failure in the board's terms: the scope codes the board reports as revoked read as 403,
+    /// any other definitive rejection as 400; a reply that never came is a retryable status 0.
+    /// </summary>
+    public static MonitorFailure Failure(PaOutcome o) => o switch
+    {
+        PaOutcome.Failed f => new MonitorFailure(
+            f.Code is "target_revoked" or "target_forbidden" or "session_not_owned" ? 403 : 400, f.Code,
+            f.Details?["reason"] is JsonValue r && r.TryGetValue<string>(out var reason) ? reason : null,
+            Retryable: f.RetryAfterMs is not null),
+        PaOutcome.Unknown u => new MonitorFailure(0, u.Reason, Retryable: true),
+        PaOutcome.NotSent n => new MonitorFailure(0, n.Reason, Retryable: true),
+        _ => MonitorFailure.Network,
+    };
+
     public static JsonObject StartArgs(MonitorStartRequest r) => new()
     {
         ["kind"] = "monitor.start", ["callId"] = r.CallId, ["mode"] = MonitorModes.Id(r.Mode),

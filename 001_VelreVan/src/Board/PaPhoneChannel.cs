@@ -48,7 +48,7 @@ public sealed class PaPhoneChannel : IPaPhoneChannel
         pa.CapabilitiesChanged += c =>
         {
             // Restarts only when someone holds, but subscribers hear every capability change.
-            if (c.State == PaCapabilities.Kind.Ready)
+            if (c.State == PaCapabilities.Kind.Pa)
                 lock (_lock)
                     if (_holders > 0) _session?.Start();
             Raise("caps");
@@ -89,7 +89,7 @@ public sealed class PaPhoneChannel : IPaPhoneChannel
     /// Server wall clock only while capabilities are Ready; null otherwise.
     /// </summary>
     public long? PbxWallMs =>
-        _pa?.Capabilities.State == PaCapabilities.Kind.Ready ? _pa.Line.ServerWallMs : null;
+        _pa?.Capabilities.State == PaCapabilities.Kind.Pa ? _pa.Line.ServerWallMs : null;
 
     public IDisposable Hold()
     {

@@ -211,10 +211,8 @@ public static class WallModel
         if (elapsedMs <= 0 || v.Status != BoardStatus.Ready) return v;
         // An unknown age stays unknown and so reads stale.
         var age = v.DataAgeMs + elapsedMs;
-        var aged = v with { DataAgeMs = age };
         // Stale is sticky: an already stale view never turns fresh here.
-        aged.Stale = v.Stale || !age.HasValue || age.Value > StaleMs;
-        return aged;
+        return v with { DataAgeMs = age, Stale = v.Stale || !age.HasValue || age.Value > StaleMs };
     }
 
     private static WallQueueView QueueView(string gext, string name, WallLiveQueue? q, BoardMetrics? m,

@@ -190,14 +190,14 @@ public sealed class CallDetailModel
                 return id;
             }
             Set(s => s with { RecState = cloud.OwnTranscriptsOff
-                ? RecState.OwnOff : RecState.Locked });
+                ? RecState.OwnOff : RecState.Unavailable });
         }
         catch (PhoneApiException e)
         {
-            // In this lookup, 401 and 403 mean Locked; any other HTTP failure means Blind.
+            // In this lookup, 401 and 403 mean Unavailable; any other HTTP failure means Failed.
             Set(s => s with { RecState = e.Offline
                 ? RecState.Offline
-                : (e.Status is 401 or 403 ? RecState.Locked : RecState.Blind) });
+                : (e.Status is 401 or 403 ? RecState.Unavailable : RecState.Failed) });
         }
         return null;
     }
@@ -223,9 +223,9 @@ public sealed class CallDetailModel
         }
         catch (PhoneApiException e)
         {
-            // In this fetch, 403 and 404 mean Locked.
+            // In this fetch, 403 and 404 mean Unavailable.
             RecState st = e.Offline ? RecState.Offline
-                : (e.Status is 403 or 404 ? RecState.Locked : RecState.Blind);
+                : (e.Status is 403 or 404 ? RecState.Unavailable : RecState.Failed);
             Set(s => s with { RecState = st });
             return null;
         }
@@ -296,10 +296,10 @@ public sealed class CallDetailModel
         // Order: offline, then 403, then the no-audio codes, else Other. There is no error
         // whenever a job exists.
         TranscribeError? error = job != null ? null
-            : (err?.Offline == true ? TranscribeError.Network
-            : (err?.Status == 403 ? TranscribeError.NotOwner
+            : (err?.Offline == true ? TranscribeError.Offline
+            : (err?.Status == 403 ? TranscribeError.Forbidden
             : (err != null && PhoneApi.NoAudioCodes.Contains(err.Code) ? TranscribeError.NoAudio
-            : TranscribeError.Other)));
+            : TranscribeError.Failed)));
         // A failed start keeps the previous job.
         Set(s => s with { Transcribing = false, SttJob = job ?? s.SttJob, TranscribeError = error });
         if (job != null) StartPolling();

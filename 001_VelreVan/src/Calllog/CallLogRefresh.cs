@@ -37,7 +37,7 @@ public static class CallLogRefresh
         if (fetchedAtMs is not { } fetched) return Array.Empty<LocalCall>();
         // With fetched = 100_000, calls ending at 80_000 or later qualify, unless they ended more
         // than 600_000 ms before now.
-        return LocalLogMerge.Unmatched(local, server, unansweredHadPeer: true)
+        return LocalLogMerge.Unmatched(local, server, complete: true)
             .Where(l => l.EndMs >= fetched - SlackMs && !(nowMs - l.EndMs > MaxAgeMs)).ToList();
     }
 

@@ -74,10 +74,10 @@ public static class PaJournalRoutes
         rec?.State switch
         {
             "spooled" => RecWhere.OnPbx,
-            "uploaded" when rec.UntilMs is null => RecWhere.Cloud,
-            "uploaded" => RecWhere.Pbx,                        // copy still kept on the PBX
-            "evicted" when cloudOnline => RecWhere.CloudLookup,
-            "evicted" => RecWhere.Gone,
+            "uploaded" when rec.UntilMs is null => RecWhere.InArchive,
+            "uploaded" => RecWhere.OnPbxUntil,                       // copy still kept on the PBX
+            "evicted" when cloudOnline => RecWhere.InArchive,
+            "evicted" => RecWhere.ArchiveOffline,
             _ => RecWhere.None,
         };
     

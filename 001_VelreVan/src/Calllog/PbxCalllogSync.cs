@@ -89,9 +89,9 @@ public static partial class PbxCalllogSync
             Truncated = prev.Truncated || env.Truncated,
             Extensions = env.Extensions is { Count: > 0 } e ? e : prev.Extensions,
             WindowDays = env.WindowDays is > 0 and var d ? d : prev.WindowDays,
+            // §6.6: erst mit dem letzten Blatt gilt der Stand als synchronisiert.
+            SyncedAt = env.More ? prev.SyncedAt : nowMs,
         };
-        // §6.6: erst mit dem letzten Blatt gilt der Stand als synchronisiert.
-        next.SyncedAt = env.More ? prev.SyncedAt : nowMs;
         return next;
     }
 

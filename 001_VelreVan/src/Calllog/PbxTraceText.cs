@@ -107,7 +107,7 @@ public static class PbxTraceText
                                 ("reason", s.Detail is { } qReason ? w.QueueLeaveReason(qReason) ?? qReason : null),
                                 ("position", s.Position ?? 0),
                                 ("wait", WaitText(s.WaitSec ?? 0, w.Texts))),
-                                Alert: action == "abandon" || action == "timeout");
+                                Warn: action == "abandon" || action == "timeout");
                         }))(),
         "transfer" => ((System.Func<TraceLine>)(() => {
                         // A null result is not a failure; only an explicit result other than
@@ -119,11 +119,11 @@ public static class PbxTraceText
                             ("to", Party(s.To, w)));
                         // A failed transfer appends its result code, worded where the texts have
                         // it, after a colon.
-                        return new TraceLine(failed ? $"{line}: {w.TransferResult(s.Result) ?? s.Result}" : line, Alert: failed);
+                        return new TraceLine(failed ? $"{line}: {w.TransferResult(s.Result) ?? s.Result}" : line, Warn: failed);
                     }))(),
         "release"  => new(w.Word("stepRelease")),
-        "blocked"  => new(w.Word("blocked"), Alert: true),
-        "legcap"   => new(w.Word("legCap"), Alert: true),
+        "blocked"  => new(w.Word("blocked"), Warn: true),
+        "legcap"   => new(w.Word("legCap"), Warn: true),
         "app" when s.App == "linecheck" => ((System.Func<TraceLine>)(() =>
             {
                 // Echo test / listen period — the verdict code worded, then the detail.
@@ -131,7 +131,7 @@ public static class PbxTraceText
                     .Where(x => !string.IsNullOrEmpty(x)));
                 // Only a "good" or "fair" verdict is quiet; any other verdict raises an alert, and
                 // no verdict at all raises none.
-                return new TraceLine(line, Alert: s.Result is not null && s.Result is not ("good" or "fair"));
+                return new TraceLine(line, Warn: s.Result is not null && s.Result is not ("good" or "fair"));
             }))(),
         "app"      => new($"{w.StepApp(s.App) ?? s.App}{(s.Detail is { } d ? ": " + d : "")}"),
         "dial"     => new($"{w.Word("stepDial")}{(s.TimeoutSec is int sec ? " (" + PhoneTexts.FillTemplate(w.Word("stepDialTimeout"), ("n", sec)) + ")" : "")}{(s.Result is { } dr ? " — " + w.Word("stepDialResult") + ": " + PhoneTexts.FillTemplate(w.DialResult(dr) ?? dr, ("guest", guest)) : "")}",

@@ -54,7 +54,7 @@ public static class ShortcutPlan
             .Select((f, i) => new ShortcutSpec(
                 Id: "fav_" + f.Extension,
                 ShortcutSpec.Kinds.Favorite,
-                Order: 3 + i,
+                Rank: 3 + i,
                 Extension: f.Extension,
                 Name: string.IsNullOrWhiteSpace(f.Name) ? f.Extension : f.Name,
                 LocationId: locationId)));

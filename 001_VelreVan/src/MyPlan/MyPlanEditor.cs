@@ -168,7 +168,7 @@ public static class MyPlanEditor
             return new MyPlanEdit(d, false, false);
 
         if (on && !CellAllowed(dd, side, connectionId, k))
-            return new MyPlanEdit(d, Changed: false, Refused: true);
+            return new MyPlanEdit(d, Changed: false, Denied: true);
 
         // Setting a cell to the value it already has reports no change and returns the original
         // draft, so a no-op on a following direct block does not end following.

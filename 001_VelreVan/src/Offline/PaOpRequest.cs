@@ -12,7 +12,7 @@ namespace VelreVan.Offline;
 /// <param name="Cloud">Optional best-effort cloud mark (null = none).</param>
 /// <param name="Field">Optimistic-UI field id for status-probe coalescing, or null.</param>
 public sealed record PaOpRequest(
-    string Op, string Key, JsonObject Args, PaCloudCall? Cloud, string? Field = null)
+    string Op, string Key, JsonObject Args, PaCloudCall? Cloud = null, string? Field = null)
 {
     /// <summary>A terminal hangup must never be stranded behind a dead link.</summary>
     public bool SafeStop => Op == "call.cancel"

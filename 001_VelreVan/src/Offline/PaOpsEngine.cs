@@ -85,7 +85,7 @@ public sealed class PaOpsEngine
         lock (_lock)
         {
             line = _line;
-            online = line is not null && c is { State: PaCapabilities.Kind.Connected, Connected: true };
+            online = line is not null && c is { State: PaCapabilities.Kind.Pa, Connected: true };
             // Live is cleared only when the line stops being online; it is set again only by a
             // successful self.get or a self.changed frame.
             if (!online && _view.Live) _view = _view with { Live = false };
@@ -341,7 +341,7 @@ public sealed class PaOpsEngine
                         var cur = View.Self ?? baseState;
                         var self = intent.Op == "self.set" ? cur?.With(Req(intent), rev) : null;
                         Resolve(intent, PaOpPhase.Applied, self: self);
-                        return new PaOpResult(PaOpPhase.Applied, PaOpPath.Pbx, Result: result, OpId: NonEmpty(intent.Id));
+                        return new PaOpResult(PaOpPhase.Applied, PaOpPath.Pbx, Data: result, OpId: NonEmpty(intent.Id));
                     case PaOpPhase.Pending:
                         Resolve(intent, PaOpPhase.Pending);
                         _ = PollPbxAsync(intent);
@@ -358,7 +358,7 @@ public sealed class PaOpsEngine
                             return await ConflictAsync(line, intent, code!).ConfigureAwait(false);
                         Resolve(intent, PaOpPhase.Failed, code);
                         return new PaOpResult(PaOpPhase.Failed, PaOpPath.Pbx, code ?? "unavailable",
-                            Reason: PaWire.Str(err?["details"] as JsonObject, "reason"),
+                            Detail: PaWire.Str(err?["details"] as JsonObject, "reason"),
                             OpId: NonEmpty(intent.Id));
                 }
             case PaOutcome.Failed f when IsUnknown(f.Code):
@@ -371,7 +371,7 @@ public sealed class PaOpsEngine
                 return Fail(PaOpPath.Pbx, f) with { OpId = NonEmpty(intent.Id) };
             case PaOutcome.Unknown u:
                 Resolve(intent, PaOpPhase.Unknown, "indeterminate");
-                return new PaOpResult(PaOpPhase.Unknown, PaOpPath.Pbx, "indeterminate", Reason: u.Reason, OpId: NonEmpty(intent.Id));
+                return new PaOpResult(PaOpPhase.Unknown, PaOpPath.Pbx, "indeterminate", Detail: u.Reason, OpId: NonEmpty(intent.Id));
             default:
                 // Запрос не ушёл: черновик снимается, вызывающий идёт в облако.
                 Mutate(v => v.IntentMap.TryGetValue(intent.Key, out var kept) && kept.Id == intent.Id
@@ -457,7 +457,7 @@ public sealed class PaOpsEngine
         {
             case "spend_limit":
                 Resolve(intent, PaOpPhase.Failed, e.Code);
-                return new PaOpResult(PaOpPhase.Failed, PaOpPath.Cloud, e.Code, Reason: reason, Error: e);
+                return new PaOpResult(PaOpPhase.Failed, PaOpPath.Cloud, e.Code, Detail: reason, Error: e);
             case "policy_changed":
                 Resolve(intent, PaOpPhase.Conflict, e.Code);
                 return new PaOpResult(PaOpPhase.Conflict, PaOpPath.Cloud, e.Code, Error: e);
@@ -470,7 +470,7 @@ public sealed class PaOpsEngine
                 Drop(intent);
                 return new PaOpResult(PaOpPhase.Failed, PaOpPath.Cloud,
                     e.Offline ? "offline" : e.Code.Length > 0 ? e.Code : "http_" + e.Status,
-                    Reason: reason, Offline: e.Offline, Error: e);
+                    Detail: reason, Offline: e.Offline, Error: e);
         }
     }
 
@@ -480,7 +480,7 @@ public sealed class PaOpsEngine
         {
             // An answer without a PA part counts as applied at once; there is nothing to track.
             Drop(intent);
-            return new PaOpResult(PaOpPhase.Applied, PaOpPath.Cloud, Answer: a);
+            return new PaOpResult(PaOpPhase.Applied, PaOpPath.Cloud, Cloud: a);
         }
 
         var phase = PaOpsRules.PhaseOfState(p.State);
@@ -492,7 +492,7 @@ public sealed class PaOpsEngine
         // Only self.set is polled, and polls pass poll: false so they never start a second poll.
         if (poll && phase == PaOpPhase.Pending && r.Op == "self.set") _ = PollCloudAsync(r, intent, pa);
         return new PaOpResult(phase, PaOpPath.Cloud, phase is PaOpPhase.Applied or PaOpPhase.Pending ? null : code ?? p.State,
-            Answer: a, OpId: op?.Id);
+            Cloud: a, OpId: op?.Id);
     }
 
     /// <summary>Сверка всех открытых намерений с АТС на подключённой линии.</summary>
@@ -509,7 +509,7 @@ public sealed class PaOpsEngine
             open = _view.IntentMap.Values.Where(i => i.Id.Length > 0 && (i.Open || i.Phase == PaOpPhase.Unknown)).ToList();
         }
 
-        if (line is not { Capabilities: { State: PaCapabilities.Kind.Connected, Connected: true } })
+        if (line is not { Capabilities: { State: PaCapabilities.Kind.Pa, Connected: true } })
             return;
 
         // One at a time in order, so no two lookups for the same journal run at once.
@@ -541,7 +541,7 @@ public sealed class PaOpsEngine
                         return await ConflictAsync(line, i, code!).ConfigureAwait(false);
                     Resolve(i, PaOpPhase.Failed, code);
                     return new PaOpResult(PaOpPhase.Failed, i.Path, code ?? "unavailable",
-                        Reason: PaWire.Str(err?["details"] as JsonObject, "reason"), OpId: i.Id);
+                        Detail: PaWire.Str(err?["details"] as JsonObject, "reason"), OpId: i.Id);
                 }
 
                 if (phase == PaOpPhase.Conflict)
@@ -551,7 +551,7 @@ public sealed class PaOpsEngine
                 var self = phase == PaOpPhase.Applied && i.Op == "self.set" ? View.Self?.With(Req(i), rev) : null;
                 Resolve(i, phase, phase == PaOpPhase.Unknown ? "indeterminate" : null, self);
                 return new PaOpResult(phase, i.Path, phase == PaOpPhase.Unknown ? "indeterminate" : null,
-                    Result: d["result"] as JsonObject, OpId: i.Id);
+                    Data: d["result"] as JsonObject, OpId: i.Id);
             default:
                 // Covers an Ok with no state: the stored phase is returned unchanged.
                 return new PaOpResult(i.Phase, i.Path, i.Code, OpId: i.Id, Reused: true);

@@ -207,7 +207,7 @@ public sealed class PhoneActions
         };
         if (description != null) payload["description"] = description;
         var enqueued = await Queue.EnqueueAsync(me, KindPhonebook,
-            "book:" + locationId + ":" + Digits(phone), payload.ToJsonString(), upsert: true).ConfigureAwait(false);
+            "book:" + locationId + ":" + Digits(phone), payload.ToJsonString(), replace: true).ConfigureAwait(false);
         if (enqueued is { })
             Kick();
         return enqueued;

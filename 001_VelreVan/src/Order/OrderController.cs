@@ -932,10 +932,10 @@ public sealed class OrderController(
         }
         return o.State switch
         {
-            "awaiting_payment" when WalletCovers(s) => OrderStage.UseBalance,
+            "awaiting_payment" when WalletCovers(s) => OrderStage.Review,
             "awaiting_payment" when o.PaymentStatus == "pending" || s.Payment?.State == "pending" =>
-                OrderStage.AwaitingPayment,
-            "awaiting_payment" => OrderStage.AttentionPayment,
+                OrderStage.Checking,
+            "awaiting_payment" => OrderStage.TopUp,
             "ready_to_activate" => OrderStage.Activate,
             "provisioning" or "failed_retryable" => OrderStage.Provisioning,
             "active" => OrderStage.Active,

@@ -59,8 +59,8 @@ public abstract record CallbackCaseResult
 
     public static Ok FromJson(JsonElement o)
     {
-        var item = o.Obj("item")?.CallbackItem();
-        var list = o.Callbacks();
+        var item = o.Obj("item") is { } i ? PhoneJson.CallbackItem(i) : null;
+        var list = PhoneJson.Callbacks(o);
         // "== true" turns an absent or null flag into false.
         var created = o.Bool("created") == true;
         var merged = o.Bool("merged") == true;

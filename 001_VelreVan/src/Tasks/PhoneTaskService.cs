@@ -128,7 +128,7 @@ public sealed class PhoneTaskService {
         // the pattern, gets a fresh one.
         var staged = !string.IsNullOrWhiteSpace(d.RequestId) && CallbackTaskDraft.RequestIdPattern.IsMatch(d.RequestId!)
             ? d : d with { RequestId = PhoneApi.NewRequestId() };
-        var queued = Outbox.SubmitInFlight(TaskOutbox.CreateKey(staged), sub, s.OwnerId, body: staged.Json());
+        var queued = Outbox.SubmitInFlight(TaskOutbox.CreateKey(staged), sub, s.OwnerId, "", staged.Json());
         log?.Invoke(queued ? "заведение: на диске, форма закрыта" : "заведение: на диск не легло");
         return queued ? staged : null;
     }
@@ -163,7 +163,7 @@ public sealed class PhoneTaskService {
             Put(scope with { LocationId = d.LocationId }, ok.List);
         } else if (result is CallbackCaseResult.RetryLater && scope.Sub != null) {
             // A retry-later create is queued under the same create key as the staged entry.
-            Outbox.Submit(TaskOutbox.CreateKey(d), scope.Sub, scope.OwnerId, body: @case);
+            Outbox.Submit(TaskOutbox.CreateKey(d), scope.Sub, scope.OwnerId, "", @case);
         }
         return result;
     }

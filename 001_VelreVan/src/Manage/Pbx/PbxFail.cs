@@ -35,8 +35,8 @@ public enum PbxRole
 public enum PbxRevMode
 {
     None,
-    Send,
-    Required,
+    LiveSnapshot,
+    CanonLoadAtomic,
     ExpectedRevision,
 }
 

@@ -5,4 +5,4 @@ namespace VelreVan.Manage.Pbx;
 /// translation key of the hint, <paramref name="WhyKey"/> the key of the
 /// underlying reason.
 /// </summary>
-public sealed record PbxTranslateLine(string Key, string WhyKey);
+public sealed record PbxTranslateLine(string Key, string? WhyKey = null);

@@ -53,12 +53,12 @@ public static class PbxTrunkApi
     /// <summary>Run the Trunk Diagnosis battery (<c>trunks.diagRun</c>): returns the command id
     /// to poll.</summary>
     public static async Task<string?> RunTrunkDiagAsync(this PbxManageApi api, PbxScope scope, string trunkId, CancellationToken ct = default)
-        => Str(await api.SendAsync("trunks.diagRun", scope, new JsonObject { ["trunkId"] = trunkId }, ct: ct).ConfigureAwait(false), "commandId");
+        => PhoneJson.Str(await api.SendAsync("trunks.diagRun", scope, new JsonObject { ["trunkId"] = trunkId }, ct: ct).ConfigureAwait(false), "commandId");
 
     /// <summary>The latest durable diagnosis — `trunks.diagGet` (<c>trunkId</c> as a QUERY
     /// argument).</summary>
     public static async Task<PbxTrunkDiag?> TrunkDiagAsync(this PbxManageApi api, PbxScope scope, string trunkId, CancellationToken ct = default)
-        => PbxTrunkDiag.Parse(Obj(await api.SendAsync("trunks.diagGet", scope, query: Q(trunkId), ct: ct).ConfigureAwait(false), "diag"));
+        => PbxTrunkDiag.Parse(PhoneJson.Obj(await api.SendAsync("trunks.diagGet", scope, query: Q(trunkId), ct: ct).ConfigureAwait(false), "diag"));
 
     /// <summary>The registration-history tab (<c>operators.regHistory</c>, <c>trunkId</c> as a
     /// QUERY argument).</summary>
@@ -77,10 +77,10 @@ public static class PbxTrunkApi
     {
         // The reply's vm object is looked up first, so a missing vm gives null rather than a
         // failed read of staticIp.
-        var vm = Obj(await api.SendAsync("vm.status", scope, ct: ct).ConfigureAwait(false), "vm");
+        var vm = PhoneJson.Obj(await api.SendAsync("vm.status", scope, ct: ct).ConfigureAwait(false), "vm");
         // The result type still allows null when vm is present, so callers handle null in both
         // cases.
-        return vm is null ? null : Str(vm.Value, "staticIp");
+        return vm is null ? null : PhoneJson.Str(vm.Value, "staticIp");
     }
 
     /// <summary>

@@ -79,71 +79,71 @@ public sealed class PbxTrunkDiag
         Line(b, "Finished", FinishedAt);
         if (DurationSec is { } dur) Line(b, "Duration", dur + " s");
 
-        if (Obj(_doc, "machine") is { } m)
+        if (PhoneJson.Obj(_doc, "machine") is { } m)
         {
             b.Append("\n## PBX\n");
-            Line(b, "Egress IP", Str(m, "egressIp"));
-            Line(b, "Advertised IP", Str(m, "advertisedIp"));
-            Line(b, "Hostname", Str(m, "hostname"));
-            Line(b, "User-Agent", Str(m, "userAgent"));
-            var transports = Strings(m, "transports");
+            Line(b, "Egress IP", PhoneJson.Str(m, "egressIp"));
+            Line(b, "Advertised IP", PhoneJson.Str(m, "advertisedIp"));
+            Line(b, "Hostname", PhoneJson.Str(m, "hostname"));
+            Line(b, "User-Agent", PhoneJson.Str(m, "userAgent"));
+            var transports = PhoneJson.Strings(m, "transports");
             Line(b, "Transports", transports is { Count: > 0 } ? string.Join(", ", transports) : null);
         }
-        if (Obj(_doc, "target") is { } t)
+        if (PhoneJson.Obj(_doc, "target") is { } t)
         {
             b.Append("\n## Provider\n");
             // The port is appended only when present, as "host:5060"; with neither value the empty
             // string skips the bullet.
-            Line(b, "Host", string.Join(":", new[] { Str(t, "host"), Int(t, "port")?.ToString(CultureInfo.InvariantCulture) }.Where(x => x != null)));
-            Line(b, "Transport", Str(t, "transport"));
-            Line(b, "Proxy", Str(t, "proxy"));
-            Line(b, "Login", Str(t, "username"));
-            Line(b, "Auth login", Str(t, "authUsername"));
-            Line(b, "From domain", Str(t, "fromDomain"));
-            Line(b, "Probed address", Str(t, "ip"));
+            Line(b, "Host", string.Join(":", new[] { PhoneJson.Str(t, "host"), PhoneJson.Int(t, "port")?.ToString(CultureInfo.InvariantCulture) }.Where(x => x != null)));
+            Line(b, "Transport", PhoneJson.Str(t, "transport"));
+            Line(b, "Proxy", PhoneJson.Str(t, "proxy"));
+            Line(b, "Login", PhoneJson.Str(t, "username"));
+            Line(b, "Auth login", PhoneJson.Str(t, "authUsername"));
+            Line(b, "From domain", PhoneJson.Str(t, "fromDomain"));
+            Line(b, "Probed address", PhoneJson.Str(t, "ip"));
         }
-        if (Obj(_doc, "options") is { } o)
+        if (PhoneJson.Obj(_doc, "options") is { } o)
         {
             b.Append("\n## SIP OPTIONS\n");
             // A code with an empty reason trims to just "200"; without a code the error is shown,
             // else "—", so the section always has an Answer.
             Line(b, "Answer",
-                Int(o, "code") is { } c ? (c + " " + Str(o, "reason")).Trim() : Str(o, "error") ?? "—");
-            Line(b, "Time", Int(o, "ms") is { } ms ? ms + " ms" : null);
-            Line(b, "Seen as", Str(o, "seenAs"));
-            Line(b, "Server", Str(o, "server"));
-            Line(b, "Call-ID", Str(o, "callId"));
+                PhoneJson.Int(o, "code") is { } c ? (c + " " + PhoneJson.Str(o, "reason")).Trim() : PhoneJson.Str(o, "error") ?? "—");
+            Line(b, "Time", PhoneJson.Int(o, "ms") is { } ms ? ms + " ms" : null);
+            Line(b, "Seen as", PhoneJson.Str(o, "seenAs"));
+            Line(b, "Server", PhoneJson.Str(o, "server"));
+            Line(b, "Call-ID", PhoneJson.Str(o, "callId"));
         }
-        if (Obj(_doc, "registration") is { } r)
+        if (PhoneJson.Obj(_doc, "registration") is { } r)
         {
             b.Append("\n## REGISTER\n");
-            Line(b, "State", Str(r, "state"));
-            if (Obj(r, "regError") is { } re)
-                Line(b, "Last error", string.Join(" · ", new[] { Int(re, "code")?.ToString(CultureInfo.InvariantCulture), Str(re, "kind"), Str(re, "since") }.Where(x => x != null)));
+            Line(b, "State", PhoneJson.Str(r, "state"));
+            if (PhoneJson.Obj(r, "regError") is { } re)
+                Line(b, "Last error", string.Join(" · ", new[] { PhoneJson.Int(re, "code")?.ToString(CultureInfo.InvariantCulture), PhoneJson.Str(re, "kind"), PhoneJson.Str(re, "since") }.Where(x => x != null)));
         }
-        if (Obj(_doc, "ping") is { } p)
+        if (PhoneJson.Obj(_doc, "ping") is { } p)
         {
             b.Append("\n## Ping\n");
-            Line(b, "Target", Str(p, "target"));
+            Line(b, "Target", PhoneJson.Str(p, "target"));
             // Always written, with missing counts as 0, e.g. "0/0 (loss 0%)".
-            Line(b, "Received", $"{Int(p, "received") ?? 0}/{Int(p, "sent") ?? 0} (loss {Int(p, "lossPct") ?? 0}%)");
-            if (Int(p, "avgMs") is { } avg) Line(b, "Avg", avg + " ms");
-            Line(b, "Error", Str(p, "error"));
+            Line(b, "Received", $"{PhoneJson.Int(p, "received") ?? 0}/{PhoneJson.Int(p, "sent") ?? 0} (loss {PhoneJson.Int(p, "lossPct") ?? 0}%)");
+            if (PhoneJson.Int(p, "avgMs") is { } avg) Line(b, "Avg", avg + " ms");
+            Line(b, "Error", PhoneJson.Str(p, "error"));
         }
-        if (Obj(_doc, "trace") is { } tr)
+        if (PhoneJson.Obj(_doc, "trace") is { } tr)
         {
             // Only an explicit true reads as reached; a missing flag reports "not reached".
-            b.Append("\n## Traceroute › ").Append(Str(tr, "target") ?? "")
-             .Append(Bool(tr, "reached") == true ? " (reached)" : " (not reached)").Append('\n');
-            foreach (var h in Objects(tr, "hops"))
+            b.Append("\n## Traceroute › ").Append(PhoneJson.Str(tr, "target") ?? "")
+             .Append(PhoneJson.Bool(tr, "reached") == true ? " (reached)" : " (not reached)").Append('\n');
+            foreach (var h in PhoneJson.Objects(tr, "hops"))
             {
                 // A hop without a TTL shows 0 and one without an address shows "*".
-                b.Append("- ").Append(Int(h, "ttl") ?? 0).Append(' ').Append(Str(h, "ip") ?? "*");
-                if (Int(h, "ms") is { } hm) b.Append(' ').Append(hm).Append(" ms");
+                b.Append("- ").Append(PhoneJson.Int(h, "ttl") ?? 0).Append(' ').Append(PhoneJson.Str(h, "ip") ?? "*");
+                if (PhoneJson.Int(h, "ms") is { } hm) b.Append(' ').Append(hm).Append(" ms");
                 b.Append('\n');
             }
         }
-        if (Strings(_doc, "sipLog") is { Count: > 0 } log)
+        if (PhoneJson.Strings(_doc, "sipLog") is { Count: > 0 } log)
         {
             b.Append("\n## SIP log\n```\n");
             // Log lines bypass Line, so each is scrubbed here.
@@ -168,16 +168,16 @@ public sealed class PbxTrunkDiag
     {
         // Returns null for a missing or non-object body, or one without an "id", so a half-formed
         // snapshot never becomes a diagnostic with an empty key.
-        if (doc is not { ValueKind: JsonValueKind.Object } d || Str(d, "id") is not { } id) return null;
+        if (doc is not { ValueKind: JsonValueKind.Object } d || PhoneJson.Str(d, "id") is not { } id) return null;
 
         // A disagreement between the advertised and the egress IP is shown as an attention.
         var findings = new List<PbxDiagFinding>();
         // Any failure outranks any attention; with neither, the tone is "success" only if OPTIONS
         // got a 2xx or the trunk is registered, otherwise "neutral".
         bool fail = false, attn = false;
-        var machine = Obj(d, "machine");
-        var advertised = machine is { } mm ? Str(mm, "advertisedIp") : null;
-        var egress = machine is { } me ? Str(me, "egressIp") : null;
+        var machine = PhoneJson.Obj(d, "machine");
+        var advertised = machine is { } mm ? PhoneJson.Str(mm, "advertisedIp") : null;
+        var egress = machine is { } me ? PhoneJson.Str(me, "egressIp") : null;
         // Needs both addresses; the egress-error finding is an else, so it never appears next to a
         // mismatch.
         if (advertised is not null && egress is not null && advertised != egress)
@@ -186,66 +186,66 @@ public sealed class PbxTrunkDiag
                 "IP: " + advertised + " ≠ " + egress, null, null));
             attn = true;
         }
-        else if (machine is { } me2 && Str(me2, "egressError") is not null)
+        else if (machine is { } me2 && PhoneJson.Str(me2, "egressError") is not null)
         {
             findings.Add(new PbxDiagFinding("egressUnknown", "IP: ?", null, null));
             attn = true;
         }
 
-        var dns = Objects(d, "dns").ToList();
+        var dns = PhoneJson.Objects(d, "dns").ToList();
         // A name counts as failed when it carries an error or its "answers" is missing, not an
         // array, or empty.
-        var failedNames = dns.Where(x => Str(x, "error") is not null
-            || Prop(x, "answers") is not { ValueKind: JsonValueKind.Array } a
+        var failedNames = dns.Where(x => PhoneJson.Str(x, "error") is not null
+            || PhoneJson.Prop(x, "answers") is not { ValueKind: JsonValueKind.Array } a
             || a.GetArrayLength() == 0).ToList();
         if (dns.Count > 0 && failedNames.Count > 0)
         {
             findings.Add(new PbxDiagFinding("dnsFailed",
-                "DNS: " + string.Join(", ", failedNames.Select(x => Str(x, "name") ?? "")) + " ✕",
+                "DNS: " + string.Join(", ", failedNames.Select(x => PhoneJson.Str(x, "name") ?? "")) + " ✕",
                 null, null));
             // Only a total DNS failure fails the test: 2 of 3 names failing is an attention, 3 of
             // 3 a failure.
             if (failedNames.Count == dns.Count) fail = true; else attn = true;
         }
-        if (Obj(d, "route") is { } route && Str(route, "error") is not null)
+        if (PhoneJson.Obj(d, "route") is { } route && PhoneJson.Str(route, "error") is not null)
         {
             findings.Add(new PbxDiagFinding("routeFailed", "route: ✕", null, null));
             attn = true;
         }
-        if (Obj(d, "tcp") is { } tcp)
+        if (PhoneJson.Obj(d, "tcp") is { } tcp)
         {
             // A missing "ok" counts as a failed connect; the TLS check is only reached after a
             // successful connect.
-            if (Bool(tcp, "ok") != true)
+            if (PhoneJson.Bool(tcp, "ok") != true)
             {
                 findings.Add(new PbxDiagFinding("tcpFailed",
-                    ("TCP " + Str(tcp, "addr") + ": ✕ " + Str(tcp, "error")).Trim(), null, null));
+                    ("TCP " + PhoneJson.Str(tcp, "addr") + ": ✕ " + PhoneJson.Str(tcp, "error")).Trim(), null, null));
                 fail = true;
             }
-            else if (Obj(tcp, "tls") is { } tls && Str(tls, "verifyError") is { } tlsErr)
+            else if (PhoneJson.Obj(tcp, "tls") is { } tls && PhoneJson.Str(tls, "verifyError") is { } tlsErr)
             {
                 findings.Add(new PbxDiagFinding("tlsVerify", "TLS: " + tlsErr, null, null));
                 fail = true;
             }
         }
-        if (Obj(d, "ping") is { } ping)
+        if (PhoneJson.Obj(d, "ping") is { } ping)
         {
             // A missing "received" counts as 0, so no reply wins over a loss figure.
-            if (Str(ping, "error") is not null || (Int(ping, "received") ?? 0) == 0)
+            if (PhoneJson.Str(ping, "error") is not null || (PhoneJson.Int(ping, "received") ?? 0) == 0)
             {
                 findings.Add(new PbxDiagFinding("pingNoReply",
-                    $"ping: 0/{Int(ping, "sent") ?? 0}", null, null));
+                    $"ping: 0/{PhoneJson.Int(ping, "sent") ?? 0}", null, null));
                 attn = true;
             }
-            else if (Int(ping, "lossPct") is > 0)
+            else if (PhoneJson.Int(ping, "lossPct") is > 0)
             {
                 // A loss of 0 or a missing loss gives no finding.
-                findings.Add(new PbxDiagFinding("pingLoss", $"ping: −{Int(ping, "lossPct")}%", null, null));
+                findings.Add(new PbxDiagFinding("pingLoss", $"ping: −{PhoneJson.Int(ping, "lossPct")}%", null, null));
                 attn = true;
             }
         }
-        var options = Obj(d, "options");
-        var optionsCode = options is { } opt0 ? Int(opt0, "code") : null;
+        var options = PhoneJson.Obj(d, "options");
+        var optionsCode = options is { } opt0 ? PhoneJson.Int(opt0, "code") : null;
         // False when OPTIONS is absent, so only a 2xx answer can lift the tone to "success".
         var optionsOk = optionsCode is >= 200 and <= 299;
         if (options is not null)
@@ -263,11 +263,11 @@ public sealed class PbxTrunkDiag
                 attn = true;
             }
         }
-        if (Obj(d, "qualify") is { } q)
+        if (PhoneJson.Obj(d, "qualify") is { } q)
         {
-            var qStatus = Str(q, "status") ?? "";
+            var qStatus = PhoneJson.Str(q, "status") ?? "";
             // Status is compared case-insensitively; an empty status with an error shows as "✕".
-            if (Str(q, "error") is not null || qStatus.Equals("Unavail", StringComparison.OrdinalIgnoreCase)
+            if (PhoneJson.Str(q, "error") is not null || qStatus.Equals("Unavail", StringComparison.OrdinalIgnoreCase)
                 || qStatus.Equals("Unreachable", StringComparison.OrdinalIgnoreCase))
             {
                 findings.Add(new PbxDiagFinding("qualifyUnreachable",
@@ -275,28 +275,28 @@ public sealed class PbxTrunkDiag
                 attn = true;
             }
         }
-        var reg = Obj(d, "registration");
-        var regState = (reg is { } rg ? Str(rg, "state") : null) ?? "";
+        var reg = PhoneJson.Obj(d, "registration");
+        var regState = (reg is { } rg ? PhoneJson.Str(rg, "state") : null) ?? "";
         // A trunk whose target says `register` false is not expected to register, so
         // not being registered is its normal state.
-        var target = Obj(d, "target");
+        var target = PhoneJson.Obj(d, "target");
         // Registration is expected unless a target exists and says "register" is false; a missing
         // target still expects it.
-        var regImposed = target is not { } tg || Bool(tg, "register") != false;
+        var regImposed = target is not { } tg || PhoneJson.Bool(tg, "register") != false;
         var regOk = regState.Equals("Registered", StringComparison.OrdinalIgnoreCase);
         if (regImposed && reg is { } r0 && !regOk)
         {
             // A regError with no code is not a challenge, so it ends up as a rejection; a state
             // like an in-progress one with no error adds nothing.
-            var rob = Obj(r0, "regError");
-            var code = rob is { } ro ? Int(ro, "code") : null;
+            var rob = PhoneJson.Obj(r0, "regError");
+            var code = rob is { } ro ? PhoneJson.Int(ro, "code") : null;
             var challenge = code is 401 or 407;
             // A refused or ended registration, an error, a stopped binding or any error
             // code other than a challenge is one finding, with the code shown.
-            if (RegFailed.IsMatch(regState) || Str(r0, "error") is not null
-                || (rob is { } rs && (Bool(rs, "stopped") == true || !challenge)))
+            if (RegFailed.IsMatch(regState) || PhoneJson.Str(r0, "error") is not null
+                || (rob is { } rs && (PhoneJson.Bool(rs, "stopped") == true || !challenge)))
             {
-                findings.Add(new PbxDiagFinding("regRejected", null, PbxTrunkModel.RefusalKey(code, rob is { } roe ? Str(roe, "kind") : null), code));
+                findings.Add(new PbxDiagFinding("regRejected", null, PbxTrunkModel.RefusalKey(code, rob is { } roe ? PhoneJson.Str(roe, "kind") : null), code));
                 fail = true;
             }
             // A bare 401/407 challenge is only an attention.
@@ -306,7 +306,7 @@ public sealed class PbxTrunkDiag
                 attn = true;
             }
         }
-        if (Obj(d, "trace") is { } trace && Bool(trace, "reached") != true)
+        if (PhoneJson.Obj(d, "trace") is { } trace && PhoneJson.Bool(trace, "reached") != true)
         {
             findings.Add(new PbxDiagFinding("traceNotReached", "traceroute: ✕", null, null));
             attn = true;
@@ -317,12 +317,12 @@ public sealed class PbxTrunkDiag
         // Rounds to the nearest second: 1499 ms gives 1 s, 1500 ms gives 2 s; a missing or
         // non-positive duration gives null. The element is cloned so it outlives the JsonDocument
         // it came from.
-        var dur = Long(d, "durationMs");
+        var dur = PhoneJson.Long(d, "durationMs");
         return new PbxTrunkDiag(
             id,
-            Str(d, "state") ?? "",
-            Str(d, "startedAt")!,
-            Str(d, "finishedAt"),
+            PhoneJson.Str(d, "state") ?? "",
+            PhoneJson.Str(d, "startedAt")!,
+            PhoneJson.Str(d, "finishedAt"),
             dur > 0 ? (int)((dur.Value + 500) / 1000) : null,
             findings,
             tone,

@@ -620,7 +620,7 @@ public static class PbxWizard
     // A moved revision, an action asking for a reload or a resave, or what the route tool reloads on
     public static bool Reloads(Exception e) => e is PbxManageException p
         && (p.Code == "revision_conflict"
-            || p.Action is PbxErrorAction.Reload or PbxErrorAction.Resave
+            || p.Action is PbxErrorAction.ReloadCanon or PbxErrorAction.ReloadSetup
             || PbxRoutes.Reloads(e));
 
     // HH:mm, 00:00 to 23:59
