@@ -21,8 +21,8 @@ public static class CoreLogExtensions
     public static void Info(this ICoreLog log, string category, string message) =>
         log.Write(CoreLogLevel.Info, category, message);
 
-    public static void Warn(this ICoreLog log, string category, string message) =>
-        log.Write(CoreLogLevel.Warning, category, message);
+    public static void Warn(this ICoreLog log, string category, string message, Exception? error = null) =>
+        log.Write(CoreLogLevel.Warning, category, message, error);
 
     public static void Error(this ICoreLog log, string category, string message, Exception? error = null) =>
         log.Write(CoreLogLevel.Error, category, message, error);
