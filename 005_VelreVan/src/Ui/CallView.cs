@@ -419,34 +419,34 @@ public sealed class CallView : UserControl
                 Rows = 2,
             };
             grid.Children.Add(CallButtons.Action(main.Muted ? "micOff" : "mic", PhoneStrings.Mic,
-                open: main.Muted, enabled: talking || dialing,
+                on: main.Muted, enabled: talking || dialing,
                 testId: "call_mic", () => Engine.Mute(main.Id, !main.Muted),
                 liveText: main.Muted ? PhoneStrings.MicOff : PhoneStrings.MicOn,
                 tip: main.Muted ? PhoneStrings.MicTurnOn : PhoneStrings.MicTurnOff));
-            grid.Children.Add(CallButtons.Action("audio", PhoneStrings.Audio, open: false, enabled: true,
+            grid.Children.Add(CallButtons.Action("audio", PhoneStrings.Audio, on: false, enabled: true,
                 testId: "call_audio", () => AudioMenuAsync()));
             // The keypad also opens during early media, but never on a peer-to-peer call.
-            grid.Children.Add(CallButtons.Action("dialpad", PhoneStrings.Keypad, open: false,
+            grid.Children.Add(CallButtons.Action("dialpad", PhoneStrings.Keypad, on: false,
                 enabled: !p2p && (talking || main.State == VoipCallState.Early),
                 "call_keypad", () => { _keypad = true; Render(); }, tip: PhoneStrings.KeypadInCall));
             // Hold is disabled for a room host.
             grid.Children.Add(CallButtons.Action(main.HeldLocal ? "resume" : "hold",
                 main.HeldLocal ? PhoneStrings.Resume : PhoneStrings.Hold,
-                open: main.HeldLocal,
+                on: main.HeldLocal,
                 enabled: talking && !roomHost,
                 "call_hold", () => Engine.Hold(main.Id, !main.HeldLocal),
                 liveText: main.HeldLocal ? PhoneStrings.YouPutOnHold : null));
             // Transfer shows as open while a transfer sheet is up, and is disabled during a
             // consult.
             grid.Children.Add(CallButtons.Action("transfer", PhoneStrings.Transfer,
-                open: _sheet is CallTransferSheet { IsAdd: false } or LampTransferSheet,
+                on: _sheet is CallTransferSheet { IsAdd: false } or LampTransferSheet,
                 enabled: !p2p && talking && consult == null && !roomHost,
                 testId: "call_transfer", () => OpenTransfer(main)));
             // The «⋯» menu.
             Button? more = null;
             // `more` is declared null first so the click lambda can refer to the button it belongs
             // to. By the time a click runs, the assignment has happened, so `more!` is set.
-            more = CallButtons.Action("more", PhoneStrings.More, open: false, enabled: true,
+            more = CallButtons.Action("more", PhoneStrings.More, on: false, enabled: true,
                 testId: "call_more", () => OpenMore(main, more!));
             grid.Children.Add(more);
             _actionsSlot.Content = grid.TestId(PhoneUiElements.Id(PhoneUiElement.CallCore));
@@ -486,8 +486,8 @@ public sealed class CallView : UserControl
 
         // Two equal buttons in a shared two-column grid.
         var grid = new UniformGrid2(2);
-        var connect = Kit.Button(PhoneStrings.ConnectWith(consult.Name ?? consult.Number), open: false,
-            testId: "consult_join", action: () =>
+        var connect = Kit.Button(PhoneStrings.ConnectWith(consult.Name ?? consult.Number), primary: false,
+            testId: "consult_join", onClick: () =>
             {
                 GarvoraToasts.Show(this,
                     Engine.TransferAttended(held.Id, consult.Id) ? PhoneStrings.Transferring(held.Name ?? held.Number) : PhoneStrings.TransferFailedOnLine);
@@ -495,7 +495,7 @@ public sealed class CallView : UserControl
         // The attended transfer can start only once the consult leg is answered.
         connect.IsEnabled = consult.IsTalking;
         // Going back ends the consult leg, resumes the held caller and forgets the consult id.
-        var back = Kit.Button(PhoneStrings.ReturnToCaller, open: false, testId: "consult_return", action: () =>
+        var back = Kit.Button(PhoneStrings.ReturnToCaller, primary: false, testId: "consult_return", onClick: () =>
         {
             Engine.Hangup(consult.Id);
             Engine.Hold(held.Id, false);
@@ -759,7 +759,7 @@ public sealed class CallView : UserControl
                     GarvoraToasts.Show(this, PhoneStrings.Transferring(c.Name ?? c.Number));
                 Render();
             },
-            CloseSheet, note: NoteSender(c)));
+            CloseSheet, sendNote: NoteSender(c)));
     }
 
     /// <summary>Forwards a ringing call: the same sheet in continue mode.</summary>
@@ -777,8 +777,8 @@ public sealed class CallView : UserControl
                     GarvoraToasts.Show(this, PhoneStrings.Transferring(name ?? number));
                 Render();
             },
-            CloseSheet, continueMode: true,
-            includeActive: Engine.CanDeflectAny(c.Id)));
+            CloseSheet, deflect: true,
+            deflectAny: Engine.CanDeflectAny(c.Id)));
     }
 
     /// <summary>Add a participant: the transfer screen's pick starts a consult dial on the
@@ -794,7 +794,7 @@ public sealed class CallView : UserControl
             if (id != null) { _consultId = id; _callId = c.Id; Render(); return; }
             GarvoraToasts.Show(this, PhoneStrings.OtherCallFirst);
         }, (_, _) => CloseSheet(),
-        CloseSheet, header: PhoneStrings.WhomToAdd));
+        CloseSheet, addTitle: PhoneStrings.WhomToAdd));
     }
 
     /// <summary>Shows the consult panel for a dialed consult leg.</summary>

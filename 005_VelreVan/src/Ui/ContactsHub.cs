@@ -135,7 +135,7 @@ internal sealed class AiConsentStore(PhoneShell shell)
     /// <summary>
     /// Signed out reads as Unset, so Ask and ShouldPrompt judge it as undecided.
     /// </summary>
-    public AiConsentState State => Host.Sub is { } sub ? Host.Prefs.AiConsentOf(sub) : AiConsentState.Unset;
+    public AiConsentState State => Host.Sub is { } sub ? Host.Prefs.AiConsentOf(sub) : AiConsentState.Unknown;
 
     /// <summary>Whether Coach is on for this staff, as last reported by the
     /// server.</summary>
@@ -204,7 +204,7 @@ internal sealed class AiConsentStore(PhoneShell shell)
     {
         // A snooze is written only while the state is Unset, so it never overwrites a recorded
         // grant or denial. Signed out, nothing is stored.
-        if (Host.Sub is not { } sub || State != AiConsentState.Unset)
+        if (Host.Sub is not { } sub || State != AiConsentState.Unknown)
             return;
 
         Host.Prefs.SnoozeAiConsent(sub, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
@@ -247,7 +247,7 @@ internal sealed class AiConsentStore(PhoneShell shell)
         // clock the snooze uses.
         Host.Prefs.SetAiConsent(
             sub,
-            granted ? AiConsentState.Granted : AiConsentState.Denied,
+            granted ? AiConsentState.Granted : AiConsentState.Declined,
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
         Changed?.Invoke();

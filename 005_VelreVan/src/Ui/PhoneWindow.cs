@@ -28,7 +28,6 @@ using System.Windows.Threading;
 using VelreVan.Ui.SelfServe;
 using Garvora.UI.Controls;
 using Garvora.UI.Localization;
-using Kit = Garvora.UI.Controls.Controls;
 using VelreVan.Ui.P2p;
 using VelreVan.Ui.SipMode;
 using VelreVan.Order;
