@@ -19,6 +19,20 @@ public sealed partial class PhoneApi
         CancellationToken ct = default)
         => PostAsync("/sip/intercom/enable", Scoped(ownerId, locationId, body), Ok, ct);
 
+    /// <summary>Open a pairing window for a stand; an open stand (<paramref name="open"/>) is
+    /// entered without a code. An empty label is not sent.</summary>
+    public Task<IntercomDevice> IntercomPairStartAsync(string ownerId, string locationId,
+        string deviceId, string? label, CancellationToken ct, bool open)
+    {
+        var b = new JsonObject
+        {
+            ["locationId"] = locationId, ["ownerId"] = ownerId, ["deviceId"] = deviceId,
+        };
+        if (!string.IsNullOrEmpty(label)) b["label"] = label;
+        if (open) b["open"] = true;
+        return PostAsync("/sip/intercom/pair/start", b, IntercomDevice.Parse, ct);
+    }
+
     /// <summary>Mint or renew the guest code of a guest device; an empty label is not sent.</summary>
     public Task<IntercomDevice> IntercomGuestStartAsync(string ownerId, string locationId,
         string deviceId, bool renew, string? uiLang, CancellationToken ct = default, string? label = null)

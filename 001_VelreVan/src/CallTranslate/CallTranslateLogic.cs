@@ -42,8 +42,8 @@ namespace VelreVan.CallTranslate
             // kind was asked for. It still draws attention.
             TranslateButtonUi On(PhoneTranslateButton kind) =>
                 canTurnOn
-                    ? new TranslateButtonUi(kind, Enabled: true, Attention: true)
-                    : new TranslateButtonUi(PhoneTranslateButton.TurnOn, Enabled: false, Attention: true);
+                    ? new TranslateButtonUi(kind, Enabled: true, TurnOn: true)
+                    : new TranslateButtonUi(PhoneTranslateButton.TurnOn, Enabled: false, TurnOn: true);
 
             // This check runs before stuck and failed, so no retry is ever offered while a request
             // is in flight.
@@ -51,16 +51,16 @@ namespace VelreVan.CallTranslate
             {
                 if (sending is true)
                 {
-                    return new TranslateButtonUi(PhoneTranslateButton.TurningOn, Enabled: false, Attention: true);
+                    return new TranslateButtonUi(PhoneTranslateButton.TurningOn, Enabled: false, TurnOn: true);
                 }
 
                 // A null sending means an open is still being read, so the label follows the
                 // card's state. The button is disabled either way.
                 return sending is false
-                    ? new TranslateButtonUi(PhoneTranslateButton.TurningOff, Enabled: false, Attention: false)
+                    ? new TranslateButtonUi(PhoneTranslateButton.TurningOff, Enabled: false, TurnOn: false)
                     : PhoneTranslateStates.IsActive(state)
-                        ? new TranslateButtonUi(PhoneTranslateButton.TurnOff, Enabled: false, Attention: false)
-                        : new TranslateButtonUi(PhoneTranslateButton.TurnOn, Enabled: false, Attention: true);
+                        ? new TranslateButtonUi(PhoneTranslateButton.TurnOff, Enabled: false, TurnOn: false)
+                        : new TranslateButtonUi(PhoneTranslateButton.TurnOn, Enabled: false, TurnOn: true);
             }
 
             // This retry goes through On, so it still needs canTurnOn. The stuck-stop retry below
@@ -72,7 +72,7 @@ namespace VelreVan.CallTranslate
 
             if (stuck && state == PhoneTranslateState.Stopping)  // offer the same retry
             {
-                return new TranslateButtonUi(PhoneTranslateButton.Retry, Enabled: true, Attention: false);
+                return new TranslateButtonUi(PhoneTranslateButton.Retry, Enabled: true, TurnOn: false);
             }
 
             // The last change failed while the card still shows the old state.
@@ -82,7 +82,7 @@ namespace VelreVan.CallTranslate
                 // gated by canTurnOn. A failed turn-off retries without attention.
                 return f
                     ? On(PhoneTranslateButton.Retry)
-                    : new TranslateButtonUi(PhoneTranslateButton.Retry, Enabled: true, Attention: false);
+                    : new TranslateButtonUi(PhoneTranslateButton.Retry, Enabled: true, TurnOn: false);
             }
 
             // Off, Stopped and every state not listed here fall to the default and read as TurnOn.
@@ -390,7 +390,7 @@ namespace VelreVan.CallTranslate
                     ("live", _) => PhoneTranslateState.Live,
                     ("connecting", not PhoneTranslateState.Stopping) => PhoneTranslateState.Starting,
                     ("connecting", _) => PhoneTranslateState.Stopping,
-                    ("error", PhoneTranslateState.Live) => PhoneTranslateState.Retrying,
+                    ("error", PhoneTranslateState.Live) => PhoneTranslateState.Starting,
                     ("error", _) => PhoneTranslateState.Error,
                     ("stopped", _) => sc.Side is null ? PhoneTranslateState.Off : status.State,
                     _ => status.State,
@@ -449,9 +449,9 @@ namespace VelreVan.CallTranslate
             // GuestLangClass marks an answer that carries the guest-lane fields. Without it those
             // fields count as absent, not as cleared.
             var guest = got.GuestLangClass is not null;
-            // Only Starting and Retrying keep an offer or warning. Any other answered state, Live
-            // included, clears both.
-            var active = got.State is PhoneTranslateState.Starting or PhoneTranslateState.Retrying;
+            // Only Starting keeps an offer or warning. Any other answered state, Live included,
+            // clears both.
+            var active = got.State is PhoneTranslateState.Starting;
 
             // State and SameLang always come from the answer. TrunkId follows SourceId, so a new
             // source brings its trunk even when that trunk is null.
@@ -543,7 +543,7 @@ namespace VelreVan.CallTranslate
 
         // ---- the stopped card --------------------------------------------
 
-        /// <summary>What the card says about a <see cref="PhoneTranslateState.Stopped"/>
+        /// <summary>What the card says about a stopped (<see cref="PhoneTranslateState.Off"/>)
         /// or failed call, or about a failed side of a live one. Reasons not in the
         /// table, or the one already dismissed, give nothing.</summary>
         public static TranslateStopUi StopReason(TranslateStatus status, string dismissed = null)
@@ -570,8 +570,8 @@ namespace VelreVan.CallTranslate
                 };
             }
 
-            // Off and the in-between states show no reason.
-            if (status.State is not (PhoneTranslateState.Stopped or PhoneTranslateState.Error))
+            // The in-between states show no reason.
+            if (status.State is not (PhoneTranslateState.Off or PhoneTranslateState.Error))
             {
                 return null;
             }

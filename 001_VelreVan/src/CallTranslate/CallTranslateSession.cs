@@ -31,12 +31,11 @@ public sealed class CallTranslateSession
         Ui = new TranslateUi(
             CallId: _callId,
             Status: null,
-            DefaultGuest: "auto",
             DefaultMy: CallTranslateLogic.DefaultMyLang(_memory.MyLang, _uiTag(), null),
             Busy: false,
             Switching: false,
             MessageKey: null,
-            PickedGuest: null,
+            PickedGuest: "auto",
             CloseArmed: false);
     }
 
@@ -193,7 +192,7 @@ public sealed class CallTranslateSession
         var st = ui.Status;
         if (st is null || st.Reason == PhoneTranslateReason.NoCall)
             return 3;
-        if (AutoExpected && st.State == PhoneTranslateState.Offering
+        if (AutoExpected && st.State == PhoneTranslateState.Off
             && _firstPollMs is { } firstPollMs
             && (_now() - firstPollMs) < 20_000)
             return 2;

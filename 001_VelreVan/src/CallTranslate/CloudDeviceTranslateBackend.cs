@@ -147,7 +147,7 @@ public sealed class CloudDeviceTranslateBackend : ITranslateBackend, IDisposable
         // With no server snapshot, Available is false.
         var avail = server is { } s ? PhoneJson.Bool(s, "available") == true : (bool?)null;
         var reason = server is { } s2 ? PhoneJson.Str(s2, "reason") : null;
-        return new TranslateStatus(Available: avail == true, ReasonId: reason, CallId: callId, State: state,
+        return new TranslateStatus(Available: avail == true, ReasonId: reason, CallRef: callId, State: state,
             StaffLang: (view is { } v1 ? PhoneJson.Str(v1, "myLang") : null)
                 ?? (server is { } s1 ? PhoneJson.Str(s1, "staffLang") : null),
             GuestLang: peerChosen ?? "auto",
@@ -155,7 +155,7 @@ public sealed class CloudDeviceTranslateBackend : ITranslateBackend, IDisposable
             GuestLangClass: peerChosen != null ? "human" : view is { } v3 ? PhoneJson.Str(v3, "peerClass") ?? "auto" : "auto",
             Offer: on ? view is { } v4 ? TranslateOffer.Parse(PhoneJson.Obj(v4, "offer")) : null : null,
             StopReasonId: on ? null : view is { } v5 ? PhoneJson.Str(v5, "stopReason") : null,
-            SameWindowOpen: on && phase == "same_lang");
+            SameLang: on && phase == "same_lang");
     }
 
     /// <summary>Newest guest transcript text from a cloud view: the last received line's 'dst'.</summary>

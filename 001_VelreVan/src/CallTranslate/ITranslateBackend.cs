@@ -17,16 +17,16 @@ namespace VelreVan.CallTranslate
         /// </summary>
         Task<TranslateStatus> SetAsync(
             string callRef, bool on, string staffLang, string guestLang, string uiTag,
-            CancellationToken ct);
+            CancellationToken ct = default);
 
         /// <summary>The staff answers an <see cref="TranslateFrame.OfferMade"/>.
         /// <paramref name="offerId"/> null answers the one on screen.</summary>
-        Task<TranslateStatus> AnswerOfferAsync(string callRef, string offerId, bool accept, CancellationToken ct)
+        Task<TranslateStatus> AnswerOfferAsync(string callRef, string offerId, bool accept, CancellationToken ct = default)
             => Task.FromException<TranslateStatus>(new Api.PhoneApiException(409, "offer_gone", "offer_gone", null));
 
         /// <summary>"Continue" on <see cref="TranslateFrame.Warned"/>. Without a
         /// backend that supports it the answer is a 409 <c>no_warn</c>.</summary>
-        Task<TranslateStatus> ExtendAsync(string callRef, CancellationToken ct)
+        Task<TranslateStatus> ExtendAsync(string callRef, CancellationToken ct = default)
             => Task.FromException<TranslateStatus>(new Api.PhoneApiException(409, "no_warn", "no_warn", null));
     }
 }

@@ -36,7 +36,7 @@ public static class IntercomEntryRules
     public static IntercomEntryView State(IntercomEntryInput i)
     {
         // Only the available branches use this; blocked views always hide the QR.
-        IntercomEntryQr qr = !i.HasGuest ? IntercomEntryQr.Hidden : (i.GuestAvailable ? IntercomEntryQr.GuestOn : IntercomEntryQr.GuestOff);
+        IntercomEntryQr qr = !i.HasGuest ? IntercomEntryQr.Hidden : (i.GuestAvailable ? IntercomEntryQr.On : IntercomEntryQr.Dimmed);
         if (!i.Available)
         {
             string? reason = string.IsNullOrEmpty(i.Reason) ? null : i.Reason;

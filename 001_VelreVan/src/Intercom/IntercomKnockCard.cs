@@ -14,11 +14,11 @@ public sealed record IntercomKnockCard(
   public static readonly IntercomKnockCard None = new(IntercomKnockState.None);
 
   // A knock that is still in progress.
-  public bool Live => State is IntercomKnockState.Render or IntercomKnockState.Settling;
+  public bool Live => State is IntercomKnockState.Ringing or IntercomKnockState.Accepting;
 
   // Terminal, with a line explaining how it ended.
-  public bool Note => State is IntercomKnockState.Answered or IntercomKnockState.Neglected
-                       or IntercomKnockState.Refused;
+  public bool Note => State is IntercomKnockState.Taken or IntercomKnockState.Gone
+                       or IntercomKnockState.Revoked;
 
   public JsonObject ToJson() {
     var o = new JsonObject { ["state"] = IntercomKnockRules.Name(State) };

@@ -274,7 +274,7 @@ public sealed class IntercomKnockHub : IDisposable
 		{
 			// ExpiresAt is compared in server time; ids in _done are never queued again.
 			if (_disposed || now >= k.ExpiresAt || _done.ContainsKey(k.Id)) return;
-			if (Card.Id == k.Id && Card.State != IntercomKnockState.Idle) return;
+			if (Card.Id == k.Id && Card.State != IntercomKnockState.None) return;
 			if (_queue.Any(q => q.Info.Id == k.Id)) return;
 			// GotAt uses local time, not server time, because the reconcile grace is measured on
 			// the local clock.
@@ -341,7 +341,7 @@ public sealed class IntercomKnockHub : IDisposable
 				&& local - _cardSeenAt >= ReconcileGraceMs)
 			{
 				_done[Card.Id] = Card.ExpiresAt;
-				ApplyLocked(IntercomKnockEvent.Closed(Card.Id, "", accepted: false));
+				ApplyLocked(IntercomKnockEvent.Closed(Card.Id, "", mine: false));
 				changed = true;
 			}
 			else
@@ -415,7 +415,7 @@ public sealed class IntercomKnockHub : IDisposable
 			_queue.RemoveAll(q => now >= q.Info.ExpiresAt);
 			// This loops because Reduce may leave the card Idle on a Rang; the next queued knock
 			// is then tried.
-			while (Card.State == IntercomKnockState.Idle && _queue.Count > 0)
+			while (Card.State == IntercomKnockState.None && _queue.Count > 0)
 			{
 				var (info, gotAt) = _queue[0];
 				_queue.RemoveAt(0);
@@ -435,7 +435,7 @@ public sealed class IntercomKnockHub : IDisposable
 	/// <summary>Таймер нужен, пока есть карточка или очередь. Вызывать под _lock.</summary>
 	private void EnsureTickLocked()
 	{
-		if (!_disposed && (Card.State != IntercomKnockState.Idle || _queue.Count > 0))
+		if (!_disposed && (Card.State != IntercomKnockState.None || _queue.Count > 0))
 		{
 			_tick ??= _time.CreateTimer(_ => Tick(), null, TickEvery, TickEvery);
 		}

@@ -122,9 +122,9 @@ public sealed class IntercomKnockLink : IDisposable
         try
         {
             ws = _sockets.Open(_cfg.SocketUri(), new CloudSocketEvents(
-                Opened: () => _ = OnOpen(gen),
-                Text: t => OnText(gen, t),
-                Closed: (c, r) => OnClose(gen, c, r)));
+                OnOpen: () => _ = OnOpen(gen),
+                OnText: t => OnText(gen, t),
+                OnClose: (c, r) => OnClose(gen, c, r)));
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {

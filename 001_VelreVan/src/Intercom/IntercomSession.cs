@@ -446,13 +446,13 @@ public sealed class IntercomSession : IDisposable
         var saved = _secrets?.Load(_place.OwnerId, _place.LocationId);
         // The saved id is reused when one exists. Otherwise the id is derived from the install id,
         // so it stays the same across new pairings.
-        var deviceId = saved?.Id ?? PointDeviceId(_place.InstallId);
+        var deviceId = saved?.DeviceId ?? PointDeviceId(_place.InstallId);
         IntercomDevice? d = null;
         if (saved is { } s)
         {
             try
             {
-                d = await _api.IntercomDeviceAsync(_place.OwnerId, _place.LocationId, s.Id, s.Secret, ct).ConfigureAwait(false);
+                d = await _api.IntercomDeviceAsync(_place.OwnerId, _place.LocationId, s.DeviceId, s.Secret, ct).ConfigureAwait(false);
                 _secret = s.Secret;
                 // A saved device that is off, that is not a point, that is pairing without a code,
                 // or that is not open when an open stand is requested is discarded, and a new
@@ -1088,7 +1088,7 @@ public sealed class IntercomSession : IDisposable
         try
         {
             var t = await _api.IntercomTokenAsync(_place.OwnerId, _place.LocationId,
-                d.DeviceId, true, null, _secret).ConfigureAwait(false);
+                d.DeviceId, true, null, _secret, null).ConfigureAwait(false);
             _tokenEpoch = t.Epoch;
             if (t.TargetLang.Length == 0) return null;
             _stash = (t.TargetLang, t.Body);
@@ -1511,8 +1511,8 @@ public sealed class IntercomSession : IDisposable
         if (_role == IcomRole.Point && d is { Paired: false }) pair = IntercomPairState.None;
 
         var peerTalk = s?.PeerTalk == true || _dcPeerTalk;
-        var talk = _role == IcomRole.Staff && _ptt ? IntercomTalkState.Self
-            : peerTalk ? IntercomTalkState.Peer : IntercomTalkState.Idle;
+        var talk = _role == IcomRole.Staff && _ptt ? IntercomTalkState.Talking
+            : peerTalk ? IntercomTalkState.PeerTalking : IntercomTalkState.Idle;
 
         var guest = IntercomLang.GuestTarget(s?.GuestLang, s?.GuestLangSource,
             s?.GuestLangSource == "detected" ? s.GuestLang : null, _policy?.DefaultGuestLang);

@@ -46,7 +46,7 @@ public sealed class SoloHub : IDisposable
         _log = log ?? (_ => { });
 
         Ui = new SoloUi(false, null, null, null, null, null, null,
-            Probing: false, null, GuestFacing: true, Plan: null, PeerChosen: null);
+            Probing: false, null, GuestFacing: true, Plan: null);
         Devices = [];
     }
 

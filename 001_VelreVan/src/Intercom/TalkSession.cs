@@ -725,7 +725,7 @@ public sealed class TalkSession : IDisposable
             {
                 // Being online outranks a decline. A member who is neither is away.
                 TalkPresence st = _present.Contains(m.Id) ? TalkPresence.OnLine
-                    : _declined.Contains(m.Id) ? TalkPresence.Declined : TalkPresence.Away;
+                    : _declined.Contains(m.Id) ? TalkPresence.Declined : TalkPresence.OffLine;
                 // The shown name falls back from label to extension to member id.
                 return new TalkMemberView(m.Id, (m.Label is { Length: > 0 } l ? l : m.Ext) ?? m.Id, m.Ext,
                     _langs.GetValueOrDefault(m.Id) ?? m.Lang, st, m.Id == _me, _floor == m.Id);
