@@ -15,7 +15,7 @@ public sealed record CallTestOutcome(CheckStatus Status, string Key, CheckText L
         if (LossPct is { } p) metrics["lossPct"] = p;
         if (JitterMs is { } j) metrics["jitterMs"] = j;
         if (RttMs is { } r) metrics["rttMs"] = r;
-        return new(PhoneCheckStep.Media, Status, Detail)
+        return new(PhoneCheckStep.Media, Status, Detail, [])
         {
             Texts = [Line],
             Hint = HintKey is { } h ? CheckText.Of(h) : null,

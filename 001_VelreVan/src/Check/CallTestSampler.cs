@@ -45,13 +45,13 @@ public sealed class CallTestSampler
         // stale value would repeat in every interval and RTT falls back to the pair RTT.
         var fresh = (s.RemoteFractionLost is not null || s.RemoteRttMs is not null)
                     && (s.RemoteReports is not { } rr || b.RemoteReports is not { } rr0 || rr > rr0);  // 受信報告 (RTCP SR/RR) が伸びた (件数が無ければ新しいとみなす)
-        return new(In: Kbps(s.BytesReceived, b.BytesReceived, s.PacketsReceived, b.PacketsReceived),
-            Out: Kbps(s.BytesSent, b.BytesSent, s.PacketsSent, b.PacketsSent),
-            LossPct: r + l <= 0 ? null : l * 100.0 / (r + l),          // 受信側集計。差分を正とする
-            RemoteLossPct: fresh ? s.RemoteFractionLost * 100.0 : null,  // 相手の申告 (報告が新しいときだけ)
+        return new(RxKbps: Kbps(s.BytesReceived, b.BytesReceived, s.PacketsReceived, b.PacketsReceived),
+            TxKbps: Kbps(s.BytesSent, b.BytesSent, s.PacketsSent, b.PacketsSent),
+            RxLossPct: r + l <= 0 ? null : l * 100.0 / (r + l),          // 受信側集計。差分を正とする
+            TxLossPct: fresh ? s.RemoteFractionLost * 100.0 : null,  // 相手の申告 (報告が新しいときだけ)
             JitterMs: r <= 0 ? null : s.JitterMs,
             RttMs: (fresh ? s.RemoteRttMs : null) ?? s.PairRttMs,
-            Media: s.MediaPath is { } m ? MediaPaths.Wire(m) : null);
+            MediaPath: s.MediaPath is { } m ? MediaPaths.Wire(m) : null);
     }
 
     private void Rebase(MediaStats? s, long atMs) { _base = s; _baseAt = atMs; }

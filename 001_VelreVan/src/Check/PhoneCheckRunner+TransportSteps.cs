@@ -193,13 +193,13 @@ public sealed partial class PhoneCheckRunner
     {
         var relay = await probes.Relay(ct).ConfigureAwait(false);
         if (relay is null || relay.TurnUnavailable || !relay.HasTurn)
-            return TurnVerdict.Of(null, null, null, waitSeconds: 5);
+            return TurnVerdict.Of(null, null, null, waitSec: 5);
         const int timeoutMs = 5000;
         // Any TURN server decides the verdict; the 443-only set, when there is one, is the second row.
         var anyTurn = probes.ProbeRelay(relay.Servers, timeoutMs, ct);
         var servers = relay.TurnsOnly;
         var rebind = servers is not null ? probes.ProbeRelay(servers, timeoutMs, ct) : Task.FromResult<RelayProbeResult?>(null);
         var any = await anyTurn.ConfigureAwait(false);
-        return TurnVerdict.Of(any, await rebind.ConfigureAwait(false), relay.CloudHealth, waitSeconds: 5);
+        return TurnVerdict.Of(any, await rebind.ConfigureAwait(false), relay.CloudHealth, waitSec: 5);
     }
 }

@@ -52,7 +52,7 @@ public sealed class SoundCheck
         if (r.NoEcho) return HelpRowResult.NeedsFix;
         var q = r.Quality;
         if (q is null) return HelpRowResult.CouldNotVerify;
-        return (int)q.Level > (int)VoiceQuality.EstimateLevel.Ok
+        return (int)q.Level > (int)VoiceQuality.Level.Good
             ? HelpRowResult.NeedsFix
             : HelpRowResult.Works;
     }

@@ -48,7 +48,7 @@ public static class QualityCard
     public static VoiceQuality.Estimate? OfCheck(PhoneCheckRun? run)
     {
         var m = run is null ? null : NetworkMetrics(run);
-        return m is null ? null : VoiceQuality.OfNetwork(m.RttMs, m.JitterMs, m.LossPct);
+        return m is null ? null : VoiceQuality.OfNetwork(m.RttMs, m.JitterMs, [m.LossPct]);
     }
 
     /// <summary>Выбор, откуда взять оценку и настоящая ли речь прошла по линии.</summary>
