@@ -14,6 +14,8 @@ namespace VelreVan.Coach;
 /// </summary>
 public sealed class CoachAuthRejectedException : IOException
 {
+    public CoachAuthRejectedException(int status) : base($"coach socket refused: {status}") => Status = status;
+
     /// <summary>Status of the refusal.</summary>
     public int Status { get; }
 }

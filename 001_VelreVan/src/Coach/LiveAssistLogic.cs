@@ -136,7 +136,7 @@ public static class LiveAssistLogic
         // an error.
         var key = feed.Nudges.Active;
         return key != null && PhoneLiveAssistModel.Nudges.TryGetValue(key, out var items)
-            ? [.. items.Select(i => new LiveChecklistItem(i.Id, i.Label, CoachFeed.Done(feed.Nudges, i.Id)))]
+            ? [.. items.Select(i => new LiveChecklistItem(i.Id, i.Key, CoachFeed.Done(feed.Nudges, i.Id)))]
             : [];
     }
 

@@ -87,7 +87,7 @@ public sealed record LiveAssistUi
             {
                 Attaching = false,
                 CommandId = null,
-                Server = call?.Capture ?? new MyCoachCapture("on", Source: "own"),
+                Server = call?.Capture ?? new MyCoachCapture("on", By: "own"),
             };
         }
         if (m.Command?.State is "failed")

@@ -395,7 +395,7 @@ public sealed class CallIntercomHub : IDisposable {
 
     private async Task StartTalkAsync( PhoneCallView c, string ext ) {
         try {
-            TalkStartResult r = await _talk!.StartAsync( ext ).ConfigureAwait( false );
+            TalkStartResult r = await _talk!.StartAsync( ext, null ).ConfigureAwait( false );
             if( r.Session is { } s )
                 Watch( c.Id, s );
             else {
