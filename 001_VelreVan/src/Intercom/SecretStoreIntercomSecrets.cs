@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Core.Platform;
-using VelreVan.Settings;
 namespace VelreVan.Intercom
 {
 
