@@ -128,6 +128,9 @@ public sealed class PhoneHost : IDisposable
     /// <summary>The same from a page, under the media parent the window handed in last.</summary>
     public Task<bool> EnablePeerFromUiAsync() => EnablePeerAsync(_rtcParent);
 
+    /// <summary>The main session's id token, for the intercom's own links; throws when nobody is signed in.</summary>
+    public Task<string> IntercomTokenAsync(CancellationToken ct) => Auth.Sessions.CurrentIdTokenAsync(ct);
+
     /// <summary>Ends the main session.</summary>
     public async Task SignOutAsync()
     {
