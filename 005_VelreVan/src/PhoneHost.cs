@@ -7,7 +7,9 @@ using Garvora.Core.Support;
 using Garvora.Peer;
 using Garvora.Voip.Rtc;
 using Garvora.Voip.Windows;
+using VelreVan.Cache;
 using VelreVan.Calls;
+using VelreVan.Offline;
 using VelreVan.P2p;
 
 namespace VelreVan.Ui;
@@ -51,6 +53,9 @@ public sealed class PhoneHost : IDisposable
         var http = new GarvoraHttpClient();
         _secrets = new FileSecretStore(Path.Combine(layout.Root, "secrets"));
         Auth = new AuthServices(new ContourSessions(http, _secrets), http);
+        Pa = new PaLocalProfile(new FilePaProfileStore(Path.Combine(layout.Root, "pa-profile.json")));
+        // A cached copy of PBX data is read only under the grant the PA lease gives.
+        Cache = new PhoneCache(new FilePhoneCacheStore(Path.Combine(layout.Root, "cache")), copyAllowed: Pa.Allows);
         Peer = new PeerHub(new PeerHubOptions
         {
             Dir = Path.Combine(layout.Root, "p2p"),
@@ -70,6 +75,15 @@ public sealed class PhoneHost : IDisposable
     public AuthServices Auth { get; }
 
     public WakeTraces WakeTraces { get; } = new();
+
+    /// <summary>This device's PA binding and lease, kept across starts.</summary>
+    public PaLocalProfile Pa { get; }
+
+    /// <summary>Whether the cloud is reachable, for the PA's offline mode.</summary>
+    public PaCloudCircuit Circuit { get; } = new();
+
+    /// <summary>Cached directory, log and reference data under the data folder.</summary>
+    public PhoneCache Cache { get; }
 
     /// <summary>The WebRTC media of the hidden WebView2 page; null until a window hands in its parent.</summary>
     public RtcMediaFactory? Media { get; private set; }
