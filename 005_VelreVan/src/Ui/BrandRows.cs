@@ -41,13 +41,13 @@ internal static class BrandRows
     /// <summary>One brand's status line: the searching text while the
     /// search runs and this brand has not been found yet, otherwise the
     /// words for its outcome; null when there is nothing to show.</summary>
-    public static string? StatusText(BrandOutcome? o, bool searching) => searching && o?.Status != BrandStatus.Found
+    public static string? StatusText(BrandOutcome? o, bool searching) => searching && o?.Status != BrandStatus.Connected
             ? PhoneStrings.MbStatusSearching
             : o?.Status switch
             {
-                BrandStatus.NoPhone => PhoneStrings.MbStatusNoPlaces,
-                BrandStatus.NoSession => PhoneStrings.MbStatusNoAccount,
-                BrandStatus.NeedsSignin => PhoneStrings.MbStatusNeedsSignin,
+                BrandStatus.NoPlaces => PhoneStrings.MbStatusNoPlaces,
+                BrandStatus.NoAccount => PhoneStrings.MbStatusNoAccount,
+                BrandStatus.NeedsSignIn => PhoneStrings.MbStatusNeedsSignin,
                 BrandStatus.LinkRequired => PhoneStrings.MbStatusLinkRequired(o.Brand),
                 BrandStatus.Error => PhoneStrings.MbStatusError,
                 BrandStatus.Disconnected => PhoneStrings.MbBrandDisconnected(o.Brand),
@@ -132,7 +132,7 @@ internal static class BrandRows
             error.Visibility = Visibility.Collapsed;
             BrandSignIn r;
             try { r = await submit(pass); }
-            catch (Exception ex) when (ex is not OperationCanceledException) { r = BrandSignIn.LoginError; }
+            catch (Exception ex) when (ex is not OperationCanceledException) { r = BrandSignIn.Error; }
             // The button is restored before the result is checked, so the form is usable again
             // after any outcome.
             busy = false;
@@ -148,8 +148,8 @@ internal static class BrandRows
             }
             // Only BadCredentials and NoSession get their own words; every other result shows
             // MbStatusError.
-            error.Text = r == BrandSignIn.BadCredentials ? PhoneStrings.AppBadCredentials
-                : r == BrandSignIn.NoSession ? PhoneStrings.MbStatusNoAccount : PhoneStrings.MbStatusError;
+            error.Text = r == BrandSignIn.WrongPassword ? PhoneStrings.AppBadCredentials
+                : r == BrandSignIn.NoAccount ? PhoneStrings.MbStatusNoAccount : PhoneStrings.MbStatusError;
             // The name is reset to the new words so a screen reader announces them, not a stale
             // error.
             AutomationProperties.SetName(error, error.Text);

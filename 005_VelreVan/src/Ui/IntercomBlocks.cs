@@ -27,7 +27,7 @@ internal static class IntercomBlocks
         var stack = new StackPanel();
 
         var peer = Lang(o.From);
-        var offerText = o.Kind == LangOfferKind.Surprise
+        var offerText = o.Kind == LangOfferKind.Same
             ? PhoneStrings.CtrOfferSame
             : PhoneStrings.CtrOfferSwitch(Lang(o.Lang));
         stack.Children.Add(Kit.Text(offerText, "Garvora.Text.Body"));
@@ -35,7 +35,7 @@ internal static class IntercomBlocks
         var buttons = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         // Surprise offers use the fixed same-language texts; invites name the target language on
         // yes and the speaker's language on no.
-        bool sale = o.Kind == LangOfferKind.Surprise;
+        bool sale = o.Kind == LangOfferKind.Same;
         var yes = Kit.Button(sale ? PhoneStrings.CtrOfferSameYes : PhoneStrings.CtrOfferSwitchYes(Lang(o.Lang)),
             primary: true, testId: "icom-lang-offer-yes", onClick: () => answer(true));
         // Right and bottom margins keep the buttons apart when the WrapPanel breaks them onto a
@@ -50,7 +50,7 @@ internal static class IntercomBlocks
 
         // The caption is shown only for an invite with a known speaker; a null or empty From drops
         // it.
-        if (o.Kind == LangOfferKind.Invite && o.From is { Length: > 0 })
+        if (o.Kind == LangOfferKind.Switch && o.From is { Length: > 0 })
             stack.Children.Add(Kit.Caption(PhoneStrings.CtrOfferContinues(peer)));
 
         var card = Kit.Card(stack);
@@ -66,7 +66,7 @@ internal static class IntercomBlocks
     public static FrameworkElement Chip(LangLockOffer o, Action open)
     {
         // A surprise names the speaker's language, an invite the offered one.
-        var name = o.Kind == LangOfferKind.Surprise ? Lang(o.From) : Lang(o.Lang);
+        var name = o.Kind == LangOfferKind.Same ? Lang(o.From) : Lang(o.Lang);
         var chip = Kit.Button(PhoneStrings.CtrOfferChip(name), false, "icom-lang-offer-chip", open);
         chip.Margin = new Thickness(0, 6, 0, 0);
         AutomationProperties.SetName(chip, PhoneStrings.CtrOfferChipA11y(name));
