@@ -93,8 +93,8 @@ internal sealed class RingPlanBanner : HomeBlock
         var notice = Shell.Host.Connector.Account == null ? RingPlanNotice.None : HomeRules.RingPlan(Shell.Host.Connector.LastStatus?.RingPlan);
         Content = notice switch
         {
-            RingPlanNotice.Blocked => Blocker(),
-            RingPlanNotice.OnLine => Kit.Caption(PhoneStrings.RpGroupOnlyDirect).TestId(PhoneUiElements.Id(PhoneUiElement.GlobalRingPlanBanner)),
+            RingPlanNotice.NotIncluded => Blocker(),
+            RingPlanNotice.GroupOnlyDirect => Kit.Caption(PhoneStrings.RpGroupOnlyDirect).TestId(PhoneUiElements.Id(PhoneUiElement.GlobalRingPlanBanner)),
             _ => null,
         };
     }

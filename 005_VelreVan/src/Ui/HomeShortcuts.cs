@@ -44,12 +44,12 @@ public static class HomeShortcuts
     {
         switch (kind)
         {
-            case QuickKind.OpenDial: shell.OpenTab(PhoneTab.Dial); break;
-            case QuickKind.OpenMessages: shell.OpenTab(PhoneTab.Messages); break;
-            case QuickKind.OpenSettings: shell.OpenTab(PhoneTab.Settings); break;
+            case QuickKind.Dial: shell.OpenTab(PhoneTab.Dial); break;
+            case QuickKind.Colleagues: shell.OpenTab(PhoneTab.Contacts); break;
+            case QuickKind.Home: shell.OpenTab(PhoneTab.Home); break;
             case QuickKind.DndOn:
             case QuickKind.DndOff:
-                shell.OpenTab(PhoneTab.Settings);
+                shell.OpenSettings();
                 // Fire-and-forget: SetDnd reports every outcome through toasts itself, so the task
                 // is not awaited here.
                 _ = SetDnd(shell, kind == QuickKind.DndOn);

@@ -672,13 +672,13 @@ public sealed class PhoneWindow : Window
             case WakeInviteAction.Answer:
                 AnswerCall(call.Id);
                 return;
-            case WakeInviteAction.Reject:
+            case WakeInviteAction.RejectBusy:
                 _host.Engine?.Reject(call.Id, true);
                 return;
-            case WakeInviteAction.Decline:
+            case WakeInviteAction.RejectDecline:
                 _host.Engine?.Reject(call.Id, false);
                 return;
-            case WakeInviteAction.DeclineEverywhere:
+            case WakeInviteAction.RejectDeclineAll:
                 _host.Engine?.DeclineAll(call.Id, true);
                 return;
         }
@@ -965,7 +965,7 @@ public sealed class PhoneWindow : Window
             _ = shell.Data.RefreshLogAsync(null);
             return;
         }
-        if (action == PbxEventAction.OpenAaAbsent)
+        if (action == PbxEventAction.AaAbsent)
         {
             if (AaAbsentEvent.OfPush(ev) is { } absent) shell.Data.OnAaAbsent(absent);
             shell.OpenTab(PhoneTab.Home);

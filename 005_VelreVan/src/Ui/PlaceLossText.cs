@@ -16,7 +16,7 @@ internal static class PlaceLossText
     /// operator knows whether someone removed them or the place went away.</summary>
     public static string Reason(PlaceLoss loss) => loss.Reason switch
     {
-        PlaceLossReason.PlaceDeleted => PhoneStrings.BrdPlaceLostDeleted,
+        PlaceLossReason.LocationDeleted => PhoneStrings.BrdPlaceLostDeleted,
         PlaceLossReason.StaffRemoved => PhoneStrings.BrdPlaceLostStaffRemoved,
         _ => PhoneStrings.BrdPlaceLostDeviceRevoked,
     };

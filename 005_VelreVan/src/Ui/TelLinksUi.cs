@@ -30,8 +30,8 @@ public static class TelLinksUi
     /// <summary>Словами — чем занят тел:.</summary>
     public static string StateText(TelLinkStatus s) => s.State switch
     {
-        TelLinkState.OurApp => PhoneStrings.TelLinksHandled,
-        TelLinkState.CanAsk => PhoneStrings.TelLinksAsk,
+        TelLinkState.Handled => PhoneStrings.TelLinksHandled,
+        TelLinkState.Ask => PhoneStrings.TelLinksAsk,
         _ => s.App is { } n
             ? PhoneStrings.TelLinksOther(n)
             : PhoneStrings.TelLinksOtherApp,
