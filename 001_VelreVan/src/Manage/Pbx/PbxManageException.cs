@@ -16,22 +16,6 @@ public sealed class PbxManageException : IOException
     public JsonElement? Details { get; }
 
     /// <summary>
-    /// One failed call: the HTTP status (0 offline), the error the contract resolved, the reply body
-    /// and the endpoint. Details are the body's error details (<see cref="PbxManageContract.CodeOf"/>).
-    /// </summary>
-    public PbxManageException(int status, PbxResolvedError error, JsonElement? body, string? endpointId)
-        : base(error.Key)
-    {
-        Status = status;
-        Code = error.Code;
-        Key = error.Key;
-        Action = error.Action;
-        EndpointId = endpointId;
-        Body = body;
-        Details = PbxManageContract.CodeOf(body).Details;
-    }
-
-    /// <summary>
     /// Offline depends only on Status, not on Code.
     /// </summary>
     public bool Offline => Status == 0;
