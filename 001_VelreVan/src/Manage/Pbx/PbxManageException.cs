@@ -15,6 +15,20 @@ public sealed class PbxManageException : IOException
     public JsonElement? Body { get; }
     public JsonElement? Details { get; }
 
+    /// <summary>One failed manage call: the HTTP status (0 offline), the contract's resolution of it,
+    /// the parsed reply body and the endpoint id; the details come from the body's error object.</summary>
+    public PbxManageException(int status, PbxResolvedError resolved, JsonElement? body, string? endpointId)
+        : base(resolved.Key)
+    {
+        Status = status;
+        Code = resolved.Code;
+        Key = resolved.Key;
+        Action = resolved.Action;
+        EndpointId = endpointId;
+        Body = body;
+        Details = PbxManageContract.CodeOf(body).Details;
+    }
+
     /// <summary>
     /// Offline depends only on Status, not on Code.
     /// </summary>
