@@ -94,6 +94,15 @@ public sealed class PeerHub : PeerNode.IListener, IDisposable
         lock (_lock) return _paired.Where(p => p.Hex == hex).Select(DeviceOf).FirstOrDefault();
     }
 
+    /// <summary>The paired devices as lamps of the lamp board (target "p2p:" + key); none while the feature is off.</summary>
+    public IReadOnlyList<LampRow> Rows()
+    {
+        if (!Enabled) return [];
+        lock (_lock)
+            return [.. _paired.Select(DeviceOf).Select(d => new LampRow("p2p:" + d.Hex, LampSource.Peer,
+                "p2p:" + d.Hex, d.Shown, Settings.LineKey, "", new BlfLamp.View(d.Lamp), Peer: d.Reach))];
+    }
+
     /// <summary>Calls a paired device; null when the node is off or the device is not paired.</summary>
     public string? Call(string hex)
     {
