@@ -22,7 +22,7 @@ public static class GarvoraToasts
         var popup = new Popup
         {
             PlacementTarget = target,
-            Placement = PlacementMode.Bottom,
+            Placement = PlacementMode.Center,
             AllowsTransparency = false,
             StaysOpen = true,
             Child = new Border { Child = row, BorderThickness = new Thickness(1) }.TestId("toast"),
@@ -35,7 +35,8 @@ public static class GarvoraToasts
             b.Click += (_, _) => { popup.IsOpen = false; action(); };
             row.Children.Add(b);
         }
-        if (target is FrameworkElement fe) popup.VerticalOffset = -fe.ActualHeight / 4;
+        // Centred across the target, near its bottom edge.
+        if (target is FrameworkElement fe) popup.VerticalOffset = Math.Max(0, fe.ActualHeight / 2 - 48);
         var timer = new DispatcherTimer { Interval = ShownFor };
         timer.Tick += (_, _) => { timer.Stop(); popup.IsOpen = false; };
         popup.IsOpen = true;
