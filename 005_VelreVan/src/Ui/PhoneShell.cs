@@ -9,6 +9,8 @@ using Garvora.UI.Localization;
 using Garvora.UI.Navigation;
 using Garvora.UI.Theme;
 using Garvora.Voip;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 using static VelreVan.Strings.PhoneStrings;
 
