@@ -117,9 +117,6 @@ public static class PaWire
         "ring.snapshot", "board.snapshot", "board.today",
     };
 
-    // Events of the watch itself, not of a topic.
-    private static readonly HashSet<string> ControlTopics = new(StringComparer.Ordinal) { "watch.heartbeat", "state.reset" };
-
     /// <summary>A topic the phone can watch.</summary>
     public static bool IsTopic(string topic) => Topics.ContainsKey(topic);
 
@@ -192,7 +189,8 @@ public static class PaWire
                 if (!ok.GetValue<bool>() && Str(f["err"] as JsonObject, "code") is null) return new PaParsed.Bad("bad_frame", "err", id);
                 return new PaParsed.Ok(f);
             case "ev" when dir == PaDir.S2C:
-                if (Str(f, "topic") is not { } topic || !IsTopic(topic) && !ControlTopics.Contains(topic))
+                // Topics not watched (and the watch's own heartbeat and reset) are sorted out by the reducer.
+                if (Str(f, "topic") is not { } topic || !OpName.IsMatch(topic))
                     return new PaParsed.Bad("bad_frame", "topic");
                 if (f["data"] is not (null or JsonObject)) return new PaParsed.Bad("bad_frame", "data");
                 return new PaParsed.Ok(f);
