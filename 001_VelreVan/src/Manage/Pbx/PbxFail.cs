@@ -35,8 +35,8 @@ public enum PbxRole
 public enum PbxRevMode
 {
     None,
-    LiveSnapshot,
-    CanonLoadAtomic,
+    Send,
+    Required,
     ExpectedRevision,
 }
 

@@ -135,8 +135,8 @@ public sealed class PbxManageContract
     /// </summary>
     private static PbxRevMode ParseRev(string? s) => s switch
     {
-        "required" => PbxRevMode.CanonLoadAtomic,
-        "send" => PbxRevMode.LiveSnapshot,
+        "required" => PbxRevMode.Required,
+        "send" => PbxRevMode.Send,
         "expectedRevision" => PbxRevMode.ExpectedRevision,
         _ => PbxRevMode.None
     };
