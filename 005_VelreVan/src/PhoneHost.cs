@@ -7,6 +7,7 @@ using Garvora.Core.Support;
 using Garvora.Peer;
 using Garvora.Voip.Rtc;
 using Garvora.Voip.Windows;
+using VelreVan.Api;
 using VelreVan.Cache;
 using VelreVan.Calls;
 using VelreVan.Offline;
@@ -53,6 +54,9 @@ public sealed class PhoneHost : IDisposable
         var http = new GarvoraHttpClient();
         _secrets = new FileSecretStore(Path.Combine(layout.Root, "secrets"));
         Auth = new AuthServices(new ContourSessions(http, _secrets), http);
+        // The API root is the signed-in brand's, from the brand settings.
+        Api = new PhoneApi(http, () => Auth.Sessions.Brand.ApiBase, IdTokenAsync);
+        PbxManage = new PbxManageApi(http, () => Auth.Sessions.Brand.ApiBase, IdTokenAsync, PbxManageApi.AppFor(Program.Version));
         Pa = new PaLocalProfile(new FilePaProfileStore(Path.Combine(layout.Root, "pa-profile.json")));
         // A cached copy of PBX data is read only under the grant the PA lease gives.
         Cache = new PhoneCache(new FilePhoneCacheStore(Path.Combine(layout.Root, "cache")), copyAllowed: Pa.Allows);
@@ -75,6 +79,12 @@ public sealed class PhoneHost : IDisposable
     public AuthServices Auth { get; }
 
     public WakeTraces WakeTraces { get; } = new();
+
+    /// <summary>The cloud API of the phone.</summary>
+    public PhoneApi Api { get; }
+
+    /// <summary>The PBX manage plane of the cloud API.</summary>
+    public PbxManageApi PbxManage { get; }
 
     /// <summary>This device's PA binding and lease, kept across starts.</summary>
     public PaLocalProfile Pa { get; }
@@ -141,6 +151,13 @@ public sealed class PhoneHost : IDisposable
 
     /// <summary>The same from a page, under the media parent the window handed in last.</summary>
     public Task<bool> EnablePeerFromUiAsync() => EnablePeerAsync(_rtcParent);
+
+    /// <summary>The main session's id token; null when nobody is signed in.</summary>
+    private async Task<string?> IdTokenAsync(CancellationToken ct)
+    {
+        try { return await Auth.Sessions.CurrentIdTokenAsync(ct); }
+        catch (UnauthorizedAccessException) { return null; }
+    }
 
     /// <summary>The main session's id token, for the intercom's own links; throws when nobody is signed in.</summary>
     public Task<string> IntercomTokenAsync(CancellationToken ct) => Auth.Sessions.CurrentIdTokenAsync(ct);
