@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
-using VelreVan.Manage.Device;
 using VelreVan.Manage.Pbx;
 using VelreVan.Strings;
 using VelreVan.Ui.SelfServe;

@@ -5,7 +5,7 @@ using System.Windows.Threading;
 using VelreVan.Manage.Pbx;
 using VelreVan.Ui.SelfServe;
 using Garvora.UI.Controls;
-using static VelreVan.Ui.SelfServe.Kit;
+using static Garvora.UI.Controls.Controls;
 
 namespace VelreVan.Ui.PbxManage;
 

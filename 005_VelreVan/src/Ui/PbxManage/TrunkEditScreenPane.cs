@@ -33,7 +33,7 @@ internal sealed class TrunkEditScreenPane
 
 	public bool HasPassword => _password?.Present == true;
 
-	public void Open(Manage.PbxTrunk trunk)
+	public void Open(Manage.Pbx.PbxTrunk trunk)
 	{
 		_password?.Wipe();
 		_replacing = false;

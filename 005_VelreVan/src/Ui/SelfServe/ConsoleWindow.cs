@@ -13,7 +13,6 @@ using VelreVan.UiModel;
 using Garvora.UI.Controls;
 using Garvora.UI.Controls.Layouts;
 using Garvora.UI.Strings;
-using static VelreVan.Ui.SelfServe.SsCommon;
 
 namespace VelreVan.Ui.SelfServe;
 

@@ -6,7 +6,6 @@ using VelreVan.Calls;
 using VelreVan.Manage;
 using VelreVan.SelfServe;
 using VelreVan.Strings;
-using VelreVan.Ui.Shell;
 using Garvora.UI.Localization;
 using Garvora.UI.Primitives;
 using Garvora.UI.Recipes;
