@@ -1,4 +1,3 @@
-using VelreVan.Settings;
 
 namespace VelreVan.Home;
 
