@@ -1,4 +1,6 @@
 using Garvora.Voip;
+using VelreVan.DeskPhones;
+using VelreVan.Diag;
 
 namespace VelreVan.Calls;
 

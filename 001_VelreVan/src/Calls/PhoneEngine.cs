@@ -379,10 +379,10 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
                     $"звонок {e.CallId}: переход звука {s.From ?? "—"} → {s.To} ({s.Reason}): {s.Result}");
                 if (p != null) p.MediaSwitches++;
                 TransportSwitchEvent sw = new(
-                    Policy: s.PolicyId, Plane: "media",
+                    PolicyId: s.PolicyId ?? "", Layer: TransportReport.LayerMedia,
                     From: s.From, To: s.To, Reason: s.Reason,
-                    Attempt: 0, GlobalAttempt: 1, Result: s.Result, RecoveryMs: s.RecoveryMs,
-                    NetworkChanged: true, NetworkType: null, At: _now().ToUnixTimeMilliseconds());
+                    NetworkGeneration: 0, Attempt: 0, Result: s.Result, RecoveryMs: s.RecoveryMs,
+                    CallAffected: true, RelayClose: null, At: _now().ToUnixTimeMilliseconds());
                 // Media switches go into the same persisted list as signaling switches and are
                 // saved right away.
                 _switches = TransportReport.Append(SignalingSwitches, sw, sw.At);
@@ -598,10 +598,10 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
             // badge.
             var mine = c.Mine && c.Phase != CloudCallPhase.Ended;
             var state = !mine ? VoipCallState.Incoming
-                : c.Phase == CloudCallPhase.Established ? VoipCallState.Connected
+                : c.Phase == CloudCallPhase.Active ? VoipCallState.Connected
                 : VoipCallState.Incoming;
             var answering = c.Phase == CloudCallPhase.Answering
-                            || (mine && c.Phase == CloudCallPhase.Looking);
+                            || (mine && c.Phase == CloudCallPhase.Connecting);
             if (!_calls.TryGetValue(id, out var v))
             {
                 v = new PhoneCallView(id, false, c.CallerExt ?? "", c.CallerName, state,
