@@ -74,8 +74,8 @@ public sealed class CallFeatures
         // method put on.
         bool wasHeld = held.HeldLocal;
         if (!wasHeld) _legs.Hold(heldId, true);
-        // The consult is dialed with replaces set to the held leg.
-        var consult = _legs.Dial(target, name, null, replaces: heldId);
+        // The consult is dialed on the held leg's line.
+        var consult = _legs.Dial(target, name, null, sameLineAs: heldId);
         if (consult == null)
         {
             if (!wasHeld) _legs.Hold(heldId, false);
@@ -139,7 +139,7 @@ public sealed class CallFeatures
 
     /// <summary>Ein Sprung zaehlt ab dem Beschluss (↔ isPending) bis zum Bestaetigen mit.</summary>
     public bool Merging(string callId) =>
-        _merges.Any(m => m.Owns(callId) && m.Phase <= MergePhase.Confirming);
+        _merges.Any(m => m.Owns(callId) && m.Phase <= MergePhase.Referring);
 
     /// <summary>Zusammenfuehren geht nur nach einem hergestellten Rueckruf.</summary>
     public bool CanMerge(string heldId, PhoneCallView consult, bool conferenceSupported) =>
@@ -173,9 +173,9 @@ public sealed class CallFeatures
         // Raumgruendung: den Rueckruf halten, bis der Raum steht.
         _legs.Hold(consultId, true);
         var newRoom = PbxIdentity.NewRoom(_random);
-        // The room dial replaces the held leg; the held party and the consult are referred in
+        // The room is dialed on the held leg's line; the held party and the consult are referred in
         // later by the merge steps.
-        var host = _legs.Dial(newRoom, RoomName, null, replaces: heldId);
+        var host = _legs.Dial(newRoom, RoomName, null, sameLineAs: heldId);
         if (host == null)
         {
             _legs.Hold(consultId, false);

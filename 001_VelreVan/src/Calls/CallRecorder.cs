@@ -97,8 +97,8 @@ public sealed partial class CallRecorder {
     }
 
     public async Task StopAsync(string callId) {
-        // StartPending included: a call ending mid-start must put an optimistic recording back down, or the widget keeps showing it
-        if (!_calls.TryGetValue(callId, out var e) || e.Ui.Session.Phase is not (RecordPhase.StartPending or RecordPhase.Recording)) {
+        // Starting included: a call ending mid-start must put an optimistic recording back down, or the widget keeps showing it
+        if (!_calls.TryGetValue(callId, out var e) || e.Ui.Session.Phase is not (RecordPhase.Starting or RecordPhase.Recording)) {
             return;
         }
         // Our own Start response id comes first; the observed call record is only the fallback.
@@ -120,6 +120,26 @@ public sealed partial class CallRecorder {
     }
 
     public int? Seconds(string callId) => State(callId).Session.Seconds(_now());
+
+    // One reading: the server's calls and the pending command's outcome, matched to this call and folded into the session
+    private async Task PollAsync(string callId, string? remoteNumber, int localTalking) {
+        PhoneMyRecord my;
+        try {
+            my = await _backend.MyRecordAsync(State(callId).Session.CommandId!, CancellationToken.None);
+        } catch (Exception ex) when (ex is not OperationCanceledException) {
+            Put(callId, x => x with { InFlight = false });
+            return;
+        }
+        var e    = _calls.TryGetValue(callId, out var cur) ? cur : new Entry(CallRecordState.Empty);
+        var id   = e.Ui.Session.CallId ?? e.Server?.CallId;
+        var call = (id is null ? null : my.CallList.FirstOrDefault(c => c.CallId == id))
+                   ?? RecordMatch.Call(remoteNumber ?? "", localTalking, my.CallList);
+        var step = e.Ui.Session.Observe(call, my.Command, _now());
+        Put(callId, x => x with { Ui = new CallRecordState(step.Session, call?.Policy ?? my.Policy), Server = call, InFlight = false });
+        if (step.Event is { } ev) {
+            Event?.Invoke(callId, ev);
+        }
+    }
 
     private void Put(string callId, Func<Entry, Entry> f) {
         // A missing entry, for example one removed by a tick for another call, is recreated from

@@ -190,7 +190,7 @@ public sealed class PaLinkState
         // Errors are returned as code strings, and null means the manifest was accepted.
         if (trust is null) return "no_trust";            // манифест без рукопожатия не принять
         var accepted = TransportManifests.TryVerify(token, trust, _now());
-        var why = accepted.Error;
+        var why = accepted.Code;
         if (why is not null || accepted.Manifest is not { } m)
         {
             _log($"прямой канал: манифест ({from}) отвергнут — {why}");

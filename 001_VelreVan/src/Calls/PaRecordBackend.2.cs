@@ -44,7 +44,7 @@ public sealed class PaRecordBackend : IRecordBackend
         if (commandId is not null)
             lock (_lock)
                 if (_commands.TryGetValue(commandId, out var recorded))
-                    return new PhoneMyRecord(false, recorded);
+                    return new PhoneMyRecord(recorded);
         return await cloud.MyRecordAsync(commandId, ct).ConfigureAwait(false);
     }
 
@@ -78,18 +78,18 @@ public sealed class PaRecordBackend : IRecordBackend
                     opId, result.Phase == PaOpPhase.Applied ? "done" : "queued");
         }
         // Here callId is a non-null string, so the response carries the caller's id, not the ref.
-        return new PhoneRecordCommand(callId ?? cref, opId, result.Data!.Str("notice"));
+        return new PhoneRecordCommand(callId ?? cref, opId, PaWire.Str(result.Data, "notice"));
     }
 
     public PhoneOnDemandRecording OnDemandOf(JsonObject d, bool start)
     {
-        var k = d.Str("recording");
+        var k = PaWire.Str(d, "recording");
         // An unknown or missing state falls back to the requested action.
         var mode = k switch { "recording" or "point" => "recording", "consent" => "consent",
             "off" or "stopped" or "ended" => "stopped", _ => start ? "recording" : "stopped" };
         // Receipt time while recording — on-demand is observable at the MOMENT OF RECEIPT.
-        var since = PaTime.Ms(d.Str("since")) ?? (mode == "recording" ? _now() : (long?)null);
-        return new PhoneOnDemandRecording(mode, since, d.Str("notice"), null);
+        var since = PaTime.Ms(PaWire.Str(d, "since")) ?? (mode == "recording" ? _now() : (long?)null);
+        return new PhoneOnDemandRecording(mode, since, PaWire.Str(d, "notice"), null);
     }
 
     // A cloud refusal surfaces as the PhoneApiException the cloud would have thrown, so the HTTP

@@ -166,14 +166,14 @@ public sealed class PaVoicemailSource
         return new PaVoicemailItem(
             Mailbox: mailbox,
             Message: message,
-            At: PhoneJson.TimeMs(e, "at") ?? 0,
+            AtMs: PhoneJson.TimeMs(e, "at") ?? 0,
             DurationSec: Math.Max(0, PhoneJson.Int(e, "durationSec") ?? 0),
             Caller: PhoneJson.Str(e, "caller"),
             Heard: PhoneJson.Bool(e, "heard") ?? false,
             MessageRev: rev,
             Archive: a,
             Local: local,
-            File: local ? PhoneJson.Str(e, "file") : null);
+            FileRef: local ? PhoneJson.Str(e, "file") : null);
     }
 
     private static Page? Parse(JsonObject data)

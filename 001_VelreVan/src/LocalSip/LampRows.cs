@@ -55,9 +55,9 @@ public static class LampBoard
         // Local rows dial with the sip scheme and all others with garvora; a row without a line
         // falls back to "garvora" as line base.
         return BlfActions.Of(row.View,
-            scheme: row.Source == LampSource.Local ? "sip" : "garvora",
+            source: row.Source == LampSource.Local ? "sip" : "garvora",
             target: row.Target, domain: row.Domain,
-            lineBase: row.LineId ?? "garvora", ownCall: ownCall, pickup: pickup);
+            lampLineId: row.LineId ?? "garvora", call: ownCall, pickup: pickup);
     }
 
     /// Die eigene Registrierung rutscht raus: angerufen, umbenannt, entfernt wird von
@@ -102,13 +102,13 @@ public static class LampBoard
     /// zweite Buchhaltung: Aufzeichnung des Pseudonyms ist Aufgabe der Haltung, auch wo
     /// das Namensamt aushilft.
     public static BlfActions.Result PeerActions(LampRow row) => new(
-        actions: ["call", "edit", "remove"],
-        texts: new Dictionary<string, string>(),
-        argumentScheme: "call",
-        disambiguate: null,
+        Actions: ["call", "edit", "remove"],
+        Disabled: new Dictionary<string, string>(),
+        SwipeRight: "call",
+        SwipeLeft: null,
         // Rang 2, §101 Muster 05. Die Haltung beschriftet das „Anrufen", die Lampen
         // sind ihr Testfeld (ADR-101-4), und hier ruft man immer den Hörer zurück.
-        dial: new BlfActions.Dial(row.Target, null, null, null));
+        Dial: new BlfActions.Dial(row.Target, null, null, null));
 
     /// <summary>
     /// Only exact upper-case names match; anything else, null included, is Unknown.
