@@ -13,8 +13,8 @@ namespace VelreVan.Ui.PbxManage;
 internal sealed class PmRouteSection
 {
     private readonly PbxHub _hub;
-    private readonly Func<Phone.SelfServe.PhoneSsContext> _ctx;
-    private readonly Func<Phone.Manage.Pbx.PbxOverview> _overview;
+    private readonly Func<VelreVan.SelfServe.PhoneSsContext> _ctx;
+    private readonly Func<VelreVan.Manage.Pbx.PbxOverview> _overview;
     private readonly PmRouteHost _host;
     private readonly RoutesScreenPane _list;
     private readonly RouteInboundScreenPane _inbound;
@@ -36,8 +36,8 @@ internal sealed class PmRouteSection
         new(StringComparer.Ordinal);
 
     public PmRouteSection(PbxHub hub,
-        Func<Phone.SelfServe.PhoneSsContext> ctx,
-        Func<Phone.Manage.Pbx.PbxOverview> overview,
+        Func<VelreVan.SelfServe.PhoneSsContext> ctx,
+        Func<VelreVan.Manage.Pbx.PbxOverview> overview,
         PmRouteHost host)
     {
         _hub = hub;
@@ -181,7 +181,7 @@ internal sealed class PmRouteSection
         };
     }
 
-    private Phone.Api.PbxManageApi Api => _hub.Host.PbxManage;
+    private VelreVan.Api.PbxManageApi Api => _hub.Host.PbxManage;
 
     private PbxScope? Scope()
     {

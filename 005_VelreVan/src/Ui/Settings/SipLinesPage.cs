@@ -130,7 +130,7 @@ public sealed class SipLinesPage(PhoneHost host, Action? wiped = null)
 internal static class SipLineText
 {
     /// <summary>Состояние линии человеческим текстом — один источник и для строки списка, и для карточки.</summary>
-    public static string State(Phone.Calls.LocalLineView s) => s.Status switch
+    public static string State(VelreVan.Calls.LocalLineView s) => s.Status switch
     {
         LocalLineStatus.Failed => s.Code is { } c ? PhoneStrings.SaLineFailed(c.ToString(
             System.Globalization.CultureInfo.InvariantCulture)) : PhoneStrings.SaLineFailed(s.Reason ?? "—"),
@@ -138,7 +138,7 @@ internal static class SipLineText
     };
 
     /// <summary>«Зарегистрирована» / «1 · Х; 2 · Y» — сколько линий и в каком состоянии.</summary>
-    public static string Count(IReadOnlyList<Phone.Calls.LocalLineView> states)
+    public static string Count(IReadOnlyList<VelreVan.Calls.LocalLineView> states)
         => states.Count == 1 ? State(states[0])
            : string.Join("; ", states.Select(s => s.Line.Title + ": " + State(s)));
 
