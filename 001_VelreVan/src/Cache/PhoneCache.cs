@@ -57,6 +57,8 @@ public sealed class PhoneCache(IPhoneCacheStore store, Func<long>? now = null, F
     /// Number cards carry the "ncard" prefix and so expire like other personal data.
     /// </summary>
     public static string NumberCardKey(string owner, string loc, string digits) => $"ncard:{owner}:{loc}:{digits}";
+    /// <summary>A number's caller card (the CRM counterparty the office screens and the save dialog share).</summary>
+    public static string CallerCardKey(string owner, string loc, string digits) => $"card:{owner}:{loc}:{digits}";
 
     /// <summary>Stale-while-revalidate onto an observer: the cached copy (canonical JSON at a timestamp) is
     /// published immediately via onCopy (Refreshing); the fetch then runs. A fresh success stores the
@@ -198,6 +200,9 @@ public sealed class PhoneCache(IPhoneCacheStore store, Func<long>? now = null, F
             return null;
         }
     }
+
+    /// <summary>The stored JSON text under the key as it is, unparsed; null on a miss or when the host vetoes the key's scope.</summary>
+    public string? PeekRaw(string key) => CopyAllowed(key) ? store.Get(key)?.Json : null;
 
     /// <summary>Stores raw JSON under the key, stamped with the current time.</summary>
     public void Put(string key, string raw) => store.Put(key, raw, _now());

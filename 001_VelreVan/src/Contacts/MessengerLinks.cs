@@ -26,9 +26,9 @@ public static class MessengerLinks
         new("zalo", "Zalo", false, MessengerMode.Link,
             Desktop, null, "https://zalo.me/{national}", false, "84"),
         new("sms", "SMS", false, MessengerMode.Link,
-            ["android", "ios"], "sms:+{digits}"),
+            ["android", "ios"], "sms:+{digits}", null),
         new("facetime", "FaceTime", false, MessengerMode.Link,
-            ["ios"], "facetime-audio:+{digits}")
+            ["ios"], "facetime-audio:+{digits}", null)
     ];
 
     public static IReadOnlyList<Messenger> For(string platform) =>
@@ -147,8 +147,8 @@ public static class MessengerLinks
 
         var iso = regionIso.ToUpperInvariant();
         // Falls back to the region's shortest zone code. A region with no zone gives null.
-        return ItuCode(Calls.CallerExtras.Zones.Where(z => z.Iso == iso)
-            .OrderBy(z => z.Code.Length).Select(z => z.Code).FirstOrDefault());
+        return ItuCode(Calls.CallerExtras.Zones.Where(z => z.Country == iso)
+            .OrderBy(z => z.Cc.Length).Select(z => z.Cc).FirstOrDefault());
     }
 
     public static MessengerTarget Target(Messenger m, string digits)

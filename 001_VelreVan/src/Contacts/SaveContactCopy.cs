@@ -44,9 +44,9 @@ public static class SaveContactCopy
         var knownCard = cache.Peek(PhoneCache.CallerCardKey(ownerId, locationId, number), PhoneJson.CallerCard);
         var numberCard = cache.Peek(PhoneCache.NumberCardKey(ownerId, locationId, number), PhoneJson.NumberCard);
         // The newer of the two cached cards wins, and a tie goes to the caller card.
-        var card = knownCard is not null && (numberCard is null || knownCard.Value.at >= numberCard.Value.at)
-            ? knownCard.Value.value
-            : numberCard?.value?.Caller;
+        var card = knownCard is not null && (numberCard is null || knownCard.Value.FetchedAtMs >= numberCard.Value.FetchedAtMs)
+            ? knownCard.Value.Value
+            : numberCard?.Value?.Caller;
         return SaveContactLogic.EntryTarget(card);
     }
 

@@ -50,13 +50,13 @@ public static class SaveContactLogic
             null,
             false);
         // Note mode needs both a target on the entry and permission to save to the business base.
-        // Without that permission, Place also falls back to My, even when there is no target.
+        // Without that permission, Place also falls back to Mine, even when there is no target.
         var businessAllowed = req.Target is not null && state.BusinessAllowed;
         return state with
         {
             NoteMode = businessAllowed,
             Target = businessAllowed ? req.Target : null,
-            Place = state.BusinessAllowed ? SavePlace.Business : SavePlace.My,
+            Place = state.BusinessAllowed ? SavePlace.Business : SavePlace.Mine,
         };
     }
 

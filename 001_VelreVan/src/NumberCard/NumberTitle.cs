@@ -9,10 +9,10 @@ namespace VelreVan.NumberCard;
 /// </summary>
 public static class NumberTitle
 {
-   public static (string Name, PhonePbxLogEntry Outbound) Names(
-      PhonePbxLogEntry e, NumberNameMemo memo, string baseName)
+   public static (string? Name, PhonePbxLogEntry Outbound) Names(
+      PhonePbxLogEntry e, NumberNameMemo memo, string? baseName = null)
    {
-      var number = e.ExternalNumber();
+      var number = LogPeer.ExternalNumber(e);
       if (number is null)
          return (baseName, e); // внутренняя линия — имя из нумерации, по номеру не ищут
 

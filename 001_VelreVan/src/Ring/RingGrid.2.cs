@@ -252,12 +252,12 @@ public static class RingGrid
             var past = to <= cur;
             var live = from <= cur && cur < to;
             cells[i] = status switch {
-                GridRowStatus.Answered => past || live ? GridCell.Done : GridCell.Gave,
+                GridRowStatus.Answered => past || live ? GridCell.Answered : GridCell.Past,
                 GridRowStatus.Done => GridCell.Past,
                 GridRowStatus.Skipped => GridCell.Blocked,
-                GridRowStatus.Ringing => live ? GridCell.Live : past ? GridCell.Gave : GridCell.Soon,
-                GridRowStatus.Soon => reason is not null && !past ? GridCell.Held
-                    : past ? GridCell.Gave : GridCell.Soon,
+                GridRowStatus.Ringing => live ? GridCell.Now : past ? GridCell.Past : GridCell.Soon,
+                GridRowStatus.Soon => reason is not null && !past ? GridCell.Blocked
+                    : past ? GridCell.Past : GridCell.Soon,
                 _ => GridCell.Empty,
             };
         }

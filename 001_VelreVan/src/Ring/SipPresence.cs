@@ -44,7 +44,7 @@ public static class SipPresence
     /// <summary>Cloud directory freshness: the directory is not marked offline and its last
     /// confirmation is at most 30 s old.</summary>
     public static bool CloudFresh(PhoneDirectory? dir, FreshnessNote? note, long nowMs)
-        => dir != null && dir.Live != false && note != null && note.Kind == FreshnessKind.Overdue && note.AtMs is { } ms && nowMs - ms <= 30_000L;
+        => dir != null && dir.Live != false && note != null && note.Kind == FreshnessKind.Updated && note.AtMs is { } ms && nowMs - ms <= 30_000L;
 
     /// <summary>Own point of view on a person's SIP presence (pure): talking → in-call,
     /// ringing → `ringing` with direction, line closed → offline, free/open → free (or own DND).

@@ -253,6 +253,26 @@ public sealed partial class RingSignals(PhoneApi api, string root, Func<PhoneDev
     }
 #pragma warning restore CA1062
 
+    /// <summary>A full set from the server for an account: swapped in whole, written to its state file,
+    /// the current account's files fetched in the background. Changed fires when the state differs from
+    /// the known one (<see cref="RingAssetsState.SameAs"/>), or always when <paramref name="always"/>.</summary>
+    private RingAssetsState Apply(string key, RingAssetsState state, bool always)
+    {
+        RingAssetsState? prev;
+        lock (_lock)
+        {
+            prev = _states.GetValueOrDefault(key);
+            _states = new Dictionary<string, RingAssetsState>(_states) { [key] = state };
+        }
+        Directory.CreateDirectory(_stateDir);
+        File.WriteAllText(StateFile(key), RingAssetsJson.ToJson(state).ToJsonString());
+        Prune();
+        if (account() is { } a && KeyOf(a.OwnerId, a.LocationId) == key)
+            _ = DownloadAsync(a, state, CancellationToken.None);
+        if (always || !state.SameAs(prev)) Changed?.Invoke();
+        return state;
+    }
+
     /// <summary>Из кэша убираем файлы, на которые не ссылается ни одно известное состояние.</summary>
     private void Prune()
     {
