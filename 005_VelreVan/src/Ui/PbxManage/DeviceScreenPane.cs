@@ -140,12 +140,12 @@ internal sealed class DeviceScreenPane
         var diag = PbxDeviceModel.DiagState(d, r, v.Phase, v.Busy, v.Ctx, v.Overview);
         // While results are being polled, the same button shows a waiting label. DiagState decides
         // whether it is enabled.
-        string diagLabel = v.Phase == PbxDiagPhase.Polling ? SsText.T("pmDevWaiting") : SsText.T("pmDevCheck");
+        string diagLabel = v.Phase == PbxDiagPhase.Waiting ? SsText.T("pmDevWaiting") : SsText.T("pmDevCheck");
         actions.Children.Add(PmKit.Action(diagLabel, diag, PhoneUiElements.Id(PhoneUiElement.PmDiagnostic),
             full: true, run: _a.Diag, why: _a.Why));
         actions.Children.Add(Kit.Caption(SsText.T("pmDevCheckHint"), 2));
         // The timeout error is shown only in the TimedOut phase and clears once the phase changes.
-        if (v.Phase == PbxDiagPhase.TimedOut)
+        if (v.Phase == PbxDiagPhase.Timeout)
             actions.Children.Add(PmKit.Error(SsText.T("pmDevTimeout"), "pm_device_diag_timeout"));
 
         var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };

@@ -8,10 +8,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using VelreVan.Manage.Pbx;
 using VelreVan.SelfServe;
-using VelreVan.Ui.PhoneShell;
 using VelreVan.Ui.SelfServe;
 using VelreVan.UiModel;
-using VelreVan.Ui.Screens;
 using Garvora.UI.Controls;
 using Garvora.UI.Themes;
 

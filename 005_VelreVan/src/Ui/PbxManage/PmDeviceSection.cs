@@ -184,7 +184,7 @@ internal sealed class PmDeviceSection
     // POST только ставит задачу; отчёт добирает опрос. Секция остановлена — опрос прекращается.
     private async Task DiagAsync()
     {
-        if (_busy || _phase == VelreVan.Manage.Pbx.PbxDiagPhase.Checking)
+        if (_busy || _phase == VelreVan.Manage.Pbx.PbxDiagPhase.Waiting)
         {
             return;
         }
@@ -237,7 +237,7 @@ internal sealed class PmDeviceSection
             return;
         }
 
-        _phase = VelreVan.Manage.Pbx.PbxDiagPhase.Checking;
+        _phase = VelreVan.Manage.Pbx.PbxDiagPhase.Waiting;
         Render();
         // Bumping _diagGen makes any earlier poll loop exit at its next check. Stop bumps it too.
         var gen = ++_diagGen;
@@ -265,9 +265,9 @@ internal sealed class PmDeviceSection
             // The phase is derived from the request id, the start time, the latest report and the
             // current time. The loop keeps polling only while it stays Checking.
             _phase = VelreVan.Manage.Pbx.PbxDeviceModel.DiagPhase(requestId, started, rep, DateTimeOffset.UtcNow);
-            if (_phase != VelreVan.Manage.Pbx.PbxDiagPhase.Checking)
+            if (_phase != VelreVan.Manage.Pbx.PbxDiagPhase.Waiting)
             {
-                if (_phase == VelreVan.Manage.Pbx.PbxDiagPhase.TimedOut)
+                if (_phase == VelreVan.Manage.Pbx.PbxDiagPhase.Timeout)
                 {
                     // A timeout is not kept as a phase. The section returns to Idle before
                     // reloading.

@@ -21,7 +21,7 @@ internal sealed record PmDeviceView(
     PbxPushChannel Push,
     TimeZoneInfo Zone,
     bool Loading = false,
-    PbxDiagPhase Phase = PbxDiagPhase.Compact,
+    PbxDiagPhase Phase = PbxDiagPhase.Idle,
     bool Busy = false,
     string? Message = null,
     string? Error = null,

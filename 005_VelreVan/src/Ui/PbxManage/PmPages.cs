@@ -28,7 +28,7 @@ public enum PmDiagCard { None, AuditLog, VAdmin, Version, Ops, Friends, Me, Prob
 
 /// <summary>What a <see cref="PmDiagPage"/> closes over: where to read state, and what a tile does.</summary>
 internal sealed record PmDiagHost(
-    Func<PmDeskPage?> Top, Action<UIElement> ShowCard, Action<string> Why, Action<string> OpenAdmin,
+    Func<PmDeskPage?> Top, Action<System.Windows.UIElement> ShowCard, Action<string> Why, Action<string> OpenAdmin,
     Action<PbxOpen> Open, Action Revoked, Action ThisPhone);
 
 /// <summary>Everything a diag tile needs to state its own state, on one reading.</summary>

@@ -1,8 +1,6 @@
 using VelreVan.Manage.Pbx;
-using VelreVan.Manage.Pbx.Rules;
 using VelreVan.SelfServe;
 using VelreVan.Ui.SelfServe;
-using VelreVan.Ui.UiShared;
 using Garvora.UI.Controls;
 using System.Text.Json.Nodes;
 using System.Windows;

@@ -870,7 +870,7 @@ internal sealed class PmTrunkSection
             // The password is sent and no longer on screen, so protection can end.
             Protect(false);
             SetAdd(v => v with { Saving = false, TrunkId = id, Step = PmAddStep.Check, Register = form.Register,
-                Saved = PbxStep.Done, Answers = PbxStep.Waiting, Registered = PbxStep.Waiting, FailKey = null,
+                Saved = PbxStep.Ok, Answers = PbxStep.Running, Registered = PbxStep.Running, FailKey = null,
                 FixKey = null, AppliedAfter = null });
             _selected = id;
             // Reloads the list so the new trunk appears, without redrawing the wizard through

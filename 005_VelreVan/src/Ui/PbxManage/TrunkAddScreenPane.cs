@@ -5,12 +5,9 @@ using System.Windows.Controls;
 using VelreVan.Manage.Pbx;
 using VelreVan.SelfServe;
 using VelreVan.Ui.SelfServe;
-using VelreVan.Ui.Shell;
 using VelreVan.UiModel;
 using Garvora.UI.Controls;
 using Garvora.UI.Controls.Icons;
-using Kit = VelreVan.Ui.Shell.PhoneUiKit;
-using PmKit = VelreVan.Ui.SelfServe.SelfServeUiKit;
 
 namespace VelreVan.Ui.PbxManage;
 
@@ -163,7 +160,7 @@ internal sealed class TrunkAddScreenPane
             body.Children.Add(CheckRow(SsText.T("pmTrkProbeOk"), v.Answers, "pm_trunk_add_check_answers"));
             body.Children.Add(CheckRow(SsText.T(v.Register ? "pmTrkRegistered" : "pmTrkIpAccess"),
                 v.Registered, "pm_trunk_add_check_registered"));
-            if (v.Registered == PbxStep.Checking)
+            if (v.Registered == PbxStep.Running)
                 body.Children.Add(Kit.Caption(SsText.T(v.Applying ? "pmPbxApplying" : "pmTrkWaitReport"), 4));
             // Time until the change was applied, in whole seconds.
             if (v.AppliedAfter is { } ms)
@@ -171,7 +168,7 @@ internal sealed class TrunkAddScreenPane
                     Math.Round(ms.TotalSeconds).ToString(CultureInfo.InvariantCulture) + " s", 4)
                     .TestId("pm_trunk_add_check_ms"));
             // The PBX's own verdict, named in words a person can act on.
-            if (v.Registered == PbxStep.Failed)
+            if (v.Registered == PbxStep.Fail)
             {
                 if (v.FailKey is { } fk)
                     body.Children.Add(PmKit.Error(SsText.F("pmRefusedReason",
@@ -183,10 +180,10 @@ internal sealed class TrunkAddScreenPane
                     body.Children.Add(Kit.Button(SsText.T("pmTrkFixData"), false, "pm_trunk_add_fix", _a.FixData));
                 body.Children.Add(Kit.Caption(SsText.T("pmTrkLeftSaved"), 4));
             }
-            bool done = v.Registered is PbxStep.Ok or PbxStep.Failed
-                || v.Answers == PbxStep.Failed;
+            bool done = v.Registered is PbxStep.Ok or PbxStep.Fail
+                || v.Answers == PbxStep.Fail;
             // While a check is still running there is nothing to retry.
-            bool waiting = v.Registered == PbxStep.Checking || v.Answers == PbxStep.Checking
+            bool waiting = v.Registered == PbxStep.Running || v.Answers == PbxStep.Running
                 || (v.Saved == PbxStep.Ok && !done);
             PbxElementState act = waiting ? PbxElementState.Off("pmWhyBusy") : PbxHubModel.State("trunk.test", v.Ctx, v.Overview);
             body.Children.Add(PmKit.Action(SsText.T("pmRetry"), act,
@@ -307,9 +304,9 @@ internal sealed class TrunkAddScreenPane
         IdDock row = new IdDock { Margin = new Thickness(0, 4, 0, 0) }.TestId(testId);
         (string mark, string brush) = state switch
         {
-            PbxStep.Checking => ("…", "Garvora.Brand.TextMuted.Brush"),
+            PbxStep.Running => ("…", "Garvora.Brand.TextMuted.Brush"),
             PbxStep.Ok => ("✓", "Garvora.Brand.Brand.Brush"),
-            PbxStep.Failed => ("✕", "Garvora.Brand.Danger.Brush"),
+            PbxStep.Fail => ("✕", "Garvora.Brand.Danger.Brush"),
             _ => ("○", "Garvora.Brand.TextMuted.Brush")
         };
         TextBlock icon = Kit.Colored(Kit.Text(mark, "Garvora.Text.Body"), brush);

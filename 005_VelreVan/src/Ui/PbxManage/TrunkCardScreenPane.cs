@@ -1,9 +1,5 @@
-using VelreVan.Auth;
-using VelreVan.Manage.Directory;
 using VelreVan.Manage.Pbx;
-using VelreVan.Manage.Users;
 using VelreVan.SelfServe;
-using VelreVan.Ui.Common;
 using VelreVan.Ui.SelfServe;
 using VelreVan.UiModel;
 using Garvora.UI.Controls;
