@@ -9,7 +9,6 @@ using VelreVan.Contacts;
 using VelreVan.Home;
 using VelreVan.Offline;
 using VelreVan.Strings;
-using VelreVan.Ui.Frames;
 using VelreVan.Ui.Ring;
 using VelreVan.Ui.SelfServe;
 using VelreVan.Ui.Tasks;

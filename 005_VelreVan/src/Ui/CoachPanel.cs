@@ -7,7 +7,6 @@ using VelreVan.Coach;
 using VelreVan.Strings;
 using VelreVan.UiModel;
 using Garvora.UI.Controls;
-using Garvora.Voip.Windows.Controls;
 
 namespace VelreVan.Ui;
 
