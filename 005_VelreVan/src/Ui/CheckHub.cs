@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 using VelreVan.Api;
 using VelreVan.Calls;
 using VelreVan.Check;
-using VelreVan.Connectors;
+using Voip = Garvora.Voip;
 using Garvora.Core.Support;
 
 namespace VelreVan.Ui;

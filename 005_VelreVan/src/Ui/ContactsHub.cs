@@ -305,7 +305,7 @@ internal sealed class PhoneReminders(PhoneShell shell)
     /// stacked — the caller is returning the phone, and two timers for the one
     /// person is how nobody knows which is live.</remarks>
     public string? Remind(string extension, string name,
-        VelreVan.Contacts.ReminderWhy why = VelreVan.Contacts.ReminderWhy.Returning)
+        VelreVan.Contacts.ReminderWhy why = VelreVan.Contacts.ReminderWhy.Busy)
     {
         // A reminder needs both a signed-in user and a location on screen to be filed under.
         // Without either, nothing is stored and null tells the caller there is nothing to show.

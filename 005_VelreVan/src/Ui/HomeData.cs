@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
 using Garvora.Core.Support;
-using Garvora.Peer.Platform;
 using VelreVan.Api;
 using VelreVan.Cache;
 using VelreVan.Device;

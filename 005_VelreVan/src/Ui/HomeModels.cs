@@ -10,7 +10,6 @@ using VelreVan.Cache;
 using VelreVan.Calls;
 using VelreVan.Device;
 using VelreVan.Home;
-using VelreVan.Overview;
 using VelreVan.Strings;
 using VelreVan.Ui.Tasks;
 using VelreVan.UiModel;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using VelreVan.Strings;
 using VelreVan.Intercom;
 using Garvora.Platform.Notifications;
-using VelreVan.Ui.Pages;
 
 namespace VelreVan.Ui;
 

@@ -5,7 +5,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using VelreVan.Strings;
 using VelreVan.Intercom;
-using VelreVan.Ui.Pages;
 using VelreVan.UiModel;
 using Garvora.UI.Controls;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using VelreVan.Intercom;
 using VelreVan.Strings;
-using VelreVan.Ui.Pages;
 using Garvora.Voip.Intercom;
 using WpfOrientation = System.Windows.Controls.Orientation;
 

@@ -48,7 +48,7 @@ internal static class RemindLaterUi
 
     public static void Remind(PhoneShell shell, string extension, string name)
     {
-        var error = ContactsHub.Of(shell).Reminders.Remind(extension, name, ReminderWhy.Manual);
+        var error = ContactsHub.Of(shell).Reminders.Remind(extension, name, ReminderWhy.Later);
         // A non-null result is a refusal from the book, shown as a toast; nothing is retried.
         if (error != null) GarvoraToasts.Show(shell, error);
     }

@@ -40,8 +40,8 @@ internal sealed class ReminderToast
         // Any other reason gives a null body, so the toast shows just the title and the button.
         var body = r.Why switch
         {
-            ReminderWhy.Manual => PhoneStrings.RemindNotifBody(r.Name),
-            ReminderWhy.WakeMissed => PhoneStrings.WakeMissedTitle,
+            ReminderWhy.Later => PhoneStrings.RemindNotifBody(r.Name),
+            ReminderWhy.Missed => PhoneStrings.WakeMissedTitle,
             _ => null,
         };
         try
@@ -65,7 +65,7 @@ internal sealed class ReminderToast
             // id without '/' removes nothing.
             var parts = id.Split('/', 2);
             if (parts.Length == 2)
-                _presenter?.Remove(ReminderNotice.Tag(new ColleagueReminder(parts[0], parts[1], "", 0, ReminderWhy.Manual, false)), Group);
+                _presenter?.Remove(ReminderNotice.Tag(new ColleagueReminder(parts[0], parts[1], "", 0, ReminderWhy.Later, false)), Group);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
