@@ -149,6 +149,13 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
         return v.Outgoing ? Rec(id)?.Passport.CallRef : v.PbxCallId;
     }
 
+    /// <summary>
+    /// The SIP Call-ID of a call that still rings: the agent's call id is its Call-ID. Cloud calls have
+    /// none, and an answered call is no longer early.
+    /// </summary>
+    public string? EarlySipCallIdOf(string callId) =>
+        !IsCloud(callId) && _calls.TryGetValue(callId, out var v) && v.IsRinging ? callId : null;
+
     public string? PaCallRefFor(string? serverCallId)
     {
         var talking = _calls.Values.Where(c => c.IsTalking).ToList();
