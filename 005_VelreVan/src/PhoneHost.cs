@@ -1,17 +1,31 @@
 using System.IO;
+using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Auth.Sessions;
+using Garvora.Core.Config;
 using Garvora.Core.Net;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
 using Garvora.Peer;
+using Garvora.Voip;
 using Garvora.Voip.Rtc;
 using Garvora.Voip.Windows;
 using VelreVan.Api;
+using VelreVan.Board;
 using VelreVan.Cache;
+using VelreVan.Calllog;
 using VelreVan.Calls;
+using VelreVan.DeskPhones;
+using VelreVan.Device;
+using VelreVan.Diag;
+using VelreVan.Discovery;
+using VelreVan.Intercom;
+using VelreVan.LocalSip;
 using VelreVan.Offline;
 using VelreVan.P2p;
+using VelreVan.Session;
+using VelreVan.Settings;
+using VelreVan.UiModel;
 
 namespace VelreVan.Ui;
 
@@ -33,7 +47,13 @@ public sealed record PhoneDataLayout(string Root, string Logs)
 public sealed class PhoneHost : IDisposable
 {
     private readonly FileSecretStore _secrets;
+    private readonly ContourSessions _contours;
+    private readonly GarvoraHttpClient _http;
+    private readonly CallReporter _reports;
     private nint _rtcParent;
+    private SipUserAgent? _ua;
+    private PhoneUiRole _role = PhoneUiRole.Unknown;
+    private DiscoveryCredential? _heldCredential;
 
     /// <summary>The SIP User-Agent, also shown in About.</summary>
     public static string UserAgent => "VelreVan/" + Program.Version;
@@ -51,15 +71,72 @@ public sealed class PhoneHost : IDisposable
         Layout = layout;
         Directory.CreateDirectory(layout.Root);
         Log = new FileCoreLog(Path.Combine(layout.Logs, "phone.log"));
-        var http = new GarvoraHttpClient();
+        var http = _http = new GarvoraHttpClient();
         _secrets = new FileSecretStore(Path.Combine(layout.Root, "secrets"));
-        Auth = new AuthServices(new ContourSessions(http, _secrets), http);
+        _contours = new ContourSessions(http, _secrets);
+        Auth = new AuthServices(_contours, http);
         // The API root is the signed-in brand's, from the brand settings.
         Api = new PhoneApi(http, () => Auth.Sessions.Brand.ApiBase, IdTokenAsync);
         PbxManage = new PbxManageApi(http, () => Auth.Sessions.Brand.ApiBase, IdTokenAsync, PbxManageApi.AppFor(Program.Version));
+        Prefs = new PhonePrefs(Path.Combine(layout.Root, PhonePrefs.FileName));
         Pa = new PaLocalProfile(new FilePaProfileStore(Path.Combine(layout.Root, "pa-profile.json")));
         // A cached copy of PBX data is read only under the grant the PA lease gives.
         Cache = new PhoneCache(new FilePhoneCacheStore(Path.Combine(layout.Root, "cache")), copyAllowed: Pa.Allows);
+        Connector = new PhoneDeviceConnector(Api, new PhoneDeviceStore(_secrets), log: m => Log.Info("device", m),
+            profile: Pa, circuit: Circuit);
+        Person = new PersonSession(new PersonStore(Path.Combine(layout.Root, PersonStore.FileName)), new PersonPorts(
+            Line: () => Connector.Account is { } a ? (a.OwnerId, a.LocationId, Connector.DeviceId) : null,
+            Disconnect: async (p, ct) => (await Api.DeviceDisconnectAsync(p.OwnerId, p.LocationId, p.DeviceId,
+                PhoneApi.NewRequestId(), ct)).Ok,
+            DropLine: () => { Engine?.HangupAll(); Connector.Forget(); },
+            Personal: sub =>
+            [
+                WipeStep.Sync("prefs", () => Prefs.ForgetPersonal(sub)),
+                WipeStep.Sync("cache", Cache.Clear),
+                WipeStep.Sync("calllog", Calllog.Clear),
+                WipeStep.Sync("ops", Ops.Clear),
+            ],
+            Lines: () => Connector.Lines.Select(a => (a.OwnerId, a.LocationId, Connector.DeviceId)).ToList()),
+            m => Log.Info("person", m));
+        BrandHub = new BrandHub(_contours, ctx => new PhoneApi(http, () => ctx.ApiBase,
+                async ct => await ctx.TokenAsync(false, ct)),
+            Path.Combine(layout.Root, "brands.json"), m => Log.Info("brands", m));
+        Calllog = new PbxCalllogPush(new JsonFilePbxCalllogStore(Path.Combine(layout.Root, "calllog")),
+            () => Sub is { } sub && Connector.Account is { } a
+                ? new PbxCalllogBinding(sub, a.OwnerId, a.LocationId, a.Transport.Calllog?.Push ?? false, a.Brand)
+                : null,
+            log: m => Log.Info("calllog", m));
+        PaData = new PaDataHub(
+            () => Sub is { } sub && Connector.Account is { } a
+                ? new PaDataScope(sub, a.OwnerId, a.LocationId, PhoneDeviceConnector.BindingOf(a))
+                : null,
+            Pa, Cache, Calllog, log: m => Log.Info("pa", m));
+        Ops = new PaOpsEngine(() => Sub is { } sub && Connector.Account is { } a ? sub + "|" + PhoneDeviceConnector.LineKey(a) : null,
+            new ApiPaOpsCloud(this), new FilePaOpsStore(Path.Combine(layout.Root, "pa-ops.json")), log: m => Log.Info("pa-ops", m));
+        Claims = new FreePhoneClaims((r, ct) => Api.MyDeskPhoneClaimAsync(r, ct),
+            call => Engine?.PlaceOf(call.Id) is { } place && Connector.Find(place) is { } a ? (a.OwnerId, a.LocationId) : null);
+        Local = new LocalSipHub(new LocalLineStore(layout.Root, new LocalLineSecrets(_secrets, "secret", persistent: true)),
+            _ => new SipUserAgent(new StartedMedia(this), m => Log.Info("sip-local", m)), m => Log.Info("sip-local", m));
+        Intercom = new IntercomHub(Api, IntercomPlaceAsync, () => Media, IntercomTokenAsync,
+            new SecretStoreIntercomSecrets(_secrets), m => Log.Info("icom", m));
+        Talk = new TalkHub(Api, IntercomPlaceAsync, () => Media, IdTokenAsync, log: m => Log.Info("talk", m));
+        Solo = new SoloHub(Api, IntercomPlaceAsync, () => Media,
+            () => new SoloDeviceChoice(Prefs.AudioInput, Prefs.AudioOutput, Prefs.SoloGuestInput, Prefs.SoloGuestOutput),
+            () => Prefs.Language, m => Log.Info("solo", m));
+        var outboxPath = Path.Combine(layout.Root, "call-reports.json");
+        _reports = new CallReporter(
+            new CallReportOutbox(() => File.Exists(outboxPath) ? File.ReadAllText(outboxPath) : null,
+                json => File.WriteAllText(outboxPath, json)),
+            (body, ct) => Api.DeviceCallReportAsync(body, ct),
+            rk => Connector.Lines.FirstOrDefault(a => a.ConnectionId == rk) is { } a
+                ? new CallReportBinding(a.OwnerId, a.LocationId, Connector.DeviceId, a.ConnectionId)
+                : null,
+            async ct => Connector.Account is { } a
+                ? (await Api.DeviceStatusDatedAsync(a.OwnerId, a.LocationId, Connector.DeviceId, ct)).ServerDate
+                : null,
+            () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            () => Environment.TickCount64,
+            m => Log.Info("report", m));
         Peer = new PeerHub(new PeerHubOptions
         {
             Dir = Path.Combine(layout.Root, "p2p"),
@@ -69,6 +146,7 @@ public sealed class PhoneHost : IDisposable
             DefaultName = () => Environment.MachineName,
             Log = m => Log.Info("p2p", m),
         });
+        View = PhoneUiPrefs.Initial(_role);
     }
 
     public PhoneDataLayout Layout { get; }
@@ -86,6 +164,9 @@ public sealed class PhoneHost : IDisposable
     /// <summary>The PBX manage plane of the cloud API.</summary>
     public PbxManageApi PbxManage { get; }
 
+    /// <summary>The settings of this PC, in the data folder.</summary>
+    public PhonePrefs Prefs { get; }
+
     /// <summary>This device's PA binding and lease, kept across starts.</summary>
     public PaLocalProfile Pa { get; }
 
@@ -95,11 +176,59 @@ public sealed class PhoneHost : IDisposable
     /// <summary>Cached directory, log and reference data under the data folder.</summary>
     public PhoneCache Cache { get; }
 
+    /// <summary>This PC's places (lines) at the PBX.</summary>
+    public PhoneDeviceConnector Connector { get; }
+
+    /// <summary>The signed-in person's traces on this PC: arrival, sign-out and revocation.</summary>
+    public PersonSession Person { get; }
+
+    /// <summary>The brands (contours) of the same login, found by discovery.</summary>
+    public BrandHub BrandHub { get; }
+
+    /// <summary>The PBX call log pushed over the phone line.</summary>
+    public PbxCalllogPush Calllog { get; }
+
+    /// <summary>The PA data of the active place: directory, state, callers.</summary>
+    public PaDataHub PaData { get; }
+
+    /// <summary>Availability operations through the PA with the cloud as fallback.</summary>
+    public PaOpsEngine Ops { get; }
+
+    /// <summary>The PA phone channel the board, monitor and coach use.</summary>
+    public PaPhoneChannel PaChannel { get; } = new();
+
+    /// <summary>Claims of a free desk phone for a ringing call.</summary>
+    public FreePhoneClaims Claims { get; }
+
+    /// <summary>The SIP lines the user enters for servers of their own.</summary>
+    public LocalSipHub Local { get; }
+
+    /// <summary>The intercom of the active place.</summary>
+    public IntercomHub? Intercom { get; }
+
+    /// <summary>The intercom rooms of the active place.</summary>
+    public TalkHub? Talk { get; }
+
+    /// <summary>The stand-alone intercom with a second speaker.</summary>
+    public SoloHub? Solo { get; }
+
     /// <summary>The WebRTC media of the hidden WebView2 page; null until a window hands in its parent.</summary>
     public RtcMediaFactory? Media { get; private set; }
 
+    /// <summary>The call engine; null until a window starts it.</summary>
+    public PhoneEngine? Engine { get; private set; }
+
     /// <summary>Calls between the user's own devices.</summary>
     public PeerHub Peer { get; }
+
+    /// <summary>What the windows show, for the signed-in person.</summary>
+    public PhoneUiPrefs View { get; private set; }
+
+    /// <summary><see cref="View"/> changed.</summary>
+    public event Action? ViewChanged;
+
+    /// <summary>The main session was revoked or erased on the contour's side; the argument is whose it was.</summary>
+    public event Action<string>? SessionRevoked;
 
     /// <summary>The signed-in person's subject, known after <see cref="CurrentSubAsync"/>; null when nobody is.</summary>
     public string? Sub { get; private set; }
@@ -109,6 +238,9 @@ public sealed class PhoneHost : IDisposable
 
     /// <summary>The brand of the main session (the default brand before sign-in).</summary>
     public string MainBrand => Auth.Sessions.Brand.Domain;
+
+    /// <summary>Whether the places of this login come from more than one brand.</summary>
+    public bool MultiBrand => BrandHub.MultiBrand(Connector.Lines.Select(a => a.Brand ?? ""));
 
     /// <summary>Runs an action on the UI thread (set by the window).</summary>
     public Action<Action> OnUi { get; set; } = run => run();
@@ -131,6 +263,142 @@ public sealed class PhoneHost : IDisposable
         return Sub;
     }
 
+    // ── the view ──
+
+    /// <summary>Sets and keeps the view of the signed-in person.</summary>
+    public void SetView(PhoneUiPrefs view)
+    {
+        View = view;
+        if (Sub is { } sub) Prefs.SaveView(sub, view);
+        ViewChanged?.Invoke();
+    }
+
+    /// <summary>The view kept on this PC for the signed-in person, under the role last known.</summary>
+    public void LoadViewLocal()
+    {
+        if (Sub is not { } sub) return;
+        View = Prefs.View(sub, _role);
+        ViewChanged?.Invoke();
+    }
+
+    /// <summary>The role from the cloud, and the view under it.</summary>
+    public async Task LoadViewAsync()
+    {
+        _role = PhoneRoles.RoleOf(await Api.StaffMeAsync());
+        LoadViewLocal();
+    }
+
+    // ── brands and places ──
+
+    /// <summary>Looks for the brands of this login; a password given is held for a second pass after a consent.</summary>
+    public async Task StartBrandsAsync(DiscoveryCredential? credential = null)
+    {
+        if (credential != null) _heldCredential = credential;
+        var state = await BrandHub.RunAsync(_heldCredential);
+        if (BrandHub.ConsentQuestion() == null) _heldCredential = null;
+        Log.Info("brands", "поиск: " + state.All.Count);
+    }
+
+    /// <summary>Forgets the password held for the consent question.</summary>
+    public void DropHeldCredential() => _heldCredential = null;
+
+    /// <summary>Disconnects a brand: its session and its places on this PC.</summary>
+    public async Task DisconnectBrandAsync(string brand)
+    {
+        foreach (var a in Connector.Lines.Where(a => BrandOfPlace(a.OwnerId, a.LocationId) == brand).ToList())
+            await Connector.DisconnectAsync(PhoneDeviceConnector.LineKey(a));
+        await BrandHub.DisconnectBrandAsync(brand);
+    }
+
+    /// <summary>The brand a place of this PC belongs to; null when the place is not connected here.</summary>
+    public string? BrandOfPlace(string ownerId, string locationId) =>
+        Connector.Lines.FirstOrDefault(a => a.OwnerId == ownerId && a.LocationId == locationId) is { } a
+            ? string.IsNullOrEmpty(a.Brand) ? BrandHub.MainBrand ?? MainBrand : a.Brand
+            : null;
+
+    /// <summary>The owner to name in a request when it is not the signed-in account's own; else null.</summary>
+    public string? ForeignOwner(string ownerId, string? locationId = null)
+    {
+        var token = Auth.Sessions.LastKnownIdToken;
+        var own = token == null ? null : Jwt.Claim(token, "custom:ownerId") ?? Jwt.Claim(token, "sub");
+        return own == null || own == ownerId ? null : ownerId;
+    }
+
+    /// <summary>The brand line shown with a call when the places come from more than one brand.</summary>
+    public string? CallBrandLine(PhoneCallView call)
+    {
+        if (!MultiBrand || Engine?.PlaceOf(call.Id) is not { } place || Connector.Find(place) is not { } a) return null;
+        return BrandOfPlace(a.OwnerId, a.LocationId);
+    }
+
+    /// <summary>The places this PC may connect to, of the main brand and of the others found.</summary>
+    public async Task<PhonePlacesResult?> PlacesAsync()
+    {
+        var client = new PhoneSsClient(PhoneSsClient.WindowsChannel, Program.Version, Prefs.Language);
+        var main = await Api.PhonePlacesAsync(Connector.DeviceId, client);
+        var others = await BrandHub.OtherPlacesAsync(Connector.DeviceId, client);
+        return main with
+        {
+            Places = [.. main.Places, .. others.SelectMany(b => b.Value.Select(p => p with { Brand = b.Key }))],
+        };
+    }
+
+    /// <summary>The locations of the signed-in account, for a server without the places list.</summary>
+    public async Task<IReadOnlyList<PhoneLocation>> LocationsAsync()
+    {
+        var owner = await Auth.Sessions.CurrentOwnerIdAsync() ?? "";
+        var sub = await CurrentSubAsync() ?? "";
+        return await PhoneLocations.LoadAsync(owner, sub, async key =>
+        {
+            try { return await Auth.Storage.DownloadTextAsync(Auth.Sessions.Brand.DataBucket, key); }
+            catch (System.Net.Http.HttpRequestException) { return null; }
+        }, () => Api.StaffMeAsync());
+    }
+
+    /// <summary>Connects this PC to a place; <paramref name="asView"/> makes it the active one.</summary>
+    public Task<ConnectOutcome> ConnectPlaceAsync(string ownerId, PhoneLocation location, string brand, string label, bool asView) =>
+        Connector.ConnectAsync(ownerId, location, label, asView: asView);
+
+    // ── calls ──
+
+    /// <summary>Starts the media page under the window and the call engine over it.</summary>
+    public async Task<PhoneEngine> StartEngineAsync(nint rtcParentHwnd, Action<Action> ui)
+    {
+        await MediaAsync(rtcParentHwnd);
+        return StartSipEngine(ui);
+    }
+
+    /// <summary>The call engine; its calls take their media from the page once a window has started it.</summary>
+    public PhoneEngine StartSipEngine(Action<Action> ui)
+    {
+        OnUi = ui;
+        if (Engine is { } running) return running;
+        var ua = _ua = new SipUserAgent(new StartedMedia(this), m => Log.Info("sip", m));
+        var engine = new PhoneEngine(ua, Connector, UserAgent, ui, m => Log.Info("engine", m),
+            calls: new PhoneCallOptions { Outbox = _reports.Outbox, Traces = WakeTraces },
+            lines: _ => new SipUserAgent(new StartedMedia(this), m => Log.Info("sip", m)));
+        PaData.Attach(engine.Pa);
+        Ops.Attach(engine.Pa);
+        PaChannel.Attach(null, engine.Pa);
+        Calllog.Sender = ua.SendPhoneRpc;
+        Local.Attach(engine);
+        return Engine = engine;
+    }
+
+    /// <summary>Starts the media page for the calls between own devices, and their node when they are on.</summary>
+    public async Task StartPeerAsync(nint rtcParentHwnd, PhoneEngine engine)
+    {
+        try
+        {
+            await MediaAsync(rtcParentHwnd);
+            if (Peer.Enabled) Peer.Start();
+        }
+        catch (Exception e) { Log.Warn("p2p", "старт: " + e.Message); }
+    }
+
+    /// <summary>Sends the reports of finished calls that wait in the outbox.</summary>
+    public Task FlushCallReportsAsync() => _reports.FlushAsync();
+
     /// <summary>Starts the media page once, in a hidden WebView2 under <paramref name="rtcParentHwnd"/>.</summary>
     private async Task<RtcMediaFactory> MediaAsync(nint rtcParentHwnd)
     {
@@ -152,19 +420,48 @@ public sealed class PhoneHost : IDisposable
     /// <summary>The same from a page, under the media parent the window handed in last.</summary>
     public Task<bool> EnablePeerFromUiAsync() => EnablePeerAsync(_rtcParent);
 
-    /// <summary>The main session's id token; null when nobody is signed in.</summary>
+    // ── the PA ──
+
+    /// <summary>The active place's own PBX record (self.get) over the PA; null without a PA answer.</summary>
+    public Task<JsonObject?> PaMyAsync() => PaPbxReads.MyAsync(PaData);
+
+    // ── the intercom ──
+
+    /// <summary>The intercom's place: the active place under the main brand.</summary>
+    private Task<IntercomPlace?> IntercomPlaceAsync(CancellationToken ct)
+    {
+        var brand = Auth.Sessions.Brand;
+        return Task.FromResult(Connector.Account is { } a
+            ? new IntercomPlace(a.OwnerId, a.LocationId, Auth.Sessions.WsUrl, brand.Domain,
+                brand.Circuit.ToString().ToLowerInvariant(), Connector.DeviceId, Prefs.Language)
+            : null);
+    }
+
+    // ── the session ──
+
+    /// <summary>The main session's id token; null when nobody is signed in. A session that ends under a signed-in
+    /// person was revoked on the contour's side.</summary>
     private async Task<string?> IdTokenAsync(CancellationToken ct)
     {
         try { return await Auth.Sessions.CurrentIdTokenAsync(ct); }
-        catch (UnauthorizedAccessException) { return null; }
+        catch (UnauthorizedAccessException)
+        {
+            if (Sub is { } who && !await Auth.Sessions.IsSignedInAsync())
+            {
+                Sub = null;
+                SessionRevoked?.Invoke(who);
+            }
+            return null;
+        }
     }
 
     /// <summary>The main session's id token, for the intercom's own links; throws when nobody is signed in.</summary>
     public Task<string> IntercomTokenAsync(CancellationToken ct) => Auth.Sessions.CurrentIdTokenAsync(ct);
 
-    /// <summary>Ends the main session.</summary>
+    /// <summary>Ends the main session: every line of this PC is disconnected and the person's traces wiped.</summary>
     public async Task SignOutAsync()
     {
+        await Person.SignOutAsync(Sub);
         await Auth.Sessions.SignOutAsync();
         Sub = null;
     }
@@ -172,6 +469,26 @@ public sealed class PhoneHost : IDisposable
     public void Dispose()
     {
         Peer.Dispose();
+        Intercom?.Dispose();
+        Talk?.Dispose();
+        Solo?.Dispose();
+        Engine?.Dispose();
         Media?.Dispose();
+    }
+
+    /// <summary>The media page's factory, for a user agent created before the page runs.</summary>
+    private sealed class StartedMedia(PhoneHost host) : IMediaFactory
+    {
+        public IMediaSession Create(IReadOnlyList<IceServer> iceServers, bool video, bool relayOnly, MediaCallbacks callbacks) =>
+            (host.Media ?? throw new InvalidOperationException("media not started")).Create(iceServers, video, relayOnly, callbacks);
+    }
+
+    /// <summary>The availability operations' cloud path: the PA write of the active place.</summary>
+    private sealed class ApiPaOpsCloud(PhoneHost host) : IPaOpsCloud
+    {
+        public Task<PhonePaAnswer> SendAsync(PaCloudCall call, PhonePaArgs pa, CancellationToken ct) =>
+            host.Connector.Account is { } a
+                ? host.Api.MyPaAsync(call.Path, a.OwnerId, a.LocationId, call.Body, pa, ct)
+                : throw new InvalidOperationException("no place");
     }
 }

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using VelreVan.Calls;
+using VelreVan.Ui;
 using Garvora.Core.Support;
 
 namespace VelreVan.Platform.Headset;
@@ -163,7 +164,7 @@ internal sealed class HeadsetHub : IDisposable
             // other handlers of this window.
             handled = true;
             if (_host.Prefs.MediaKeyAnswer)
-                Execute(e, HeadsetControl.Decide(HeadsetSignal.MediaButton, _state), "медиа-клавиша");
+                Execute(e, HeadsetControl.Decide(HeadsetSignal.Toggle, _state), "медиа-клавиша");
         }
         return nint.Zero;
     }
