@@ -955,6 +955,12 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
         UaOf(id).Reject(id, busy);
     }
 
+    /// <summary>
+    /// Declines the ringing call on every device of the line, whether the push asked for it or the user did:
+    /// 603 Decline is SIP's global refusal, so the exchange stops ringing the other devices too.
+    /// </summary>
+    public void DeclineAll(string id, bool fromPush) => Reject(id, false);
+
     public void Hangup(string id)
     {
         if (CloudAct(id, (l, c) =>
