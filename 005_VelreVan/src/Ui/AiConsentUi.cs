@@ -1,3 +1,4 @@
+using Garvora.Core.Support;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;

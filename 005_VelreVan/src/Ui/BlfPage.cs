@@ -20,7 +20,7 @@ public sealed class BlfPage : PhonePage
     /// A null directory list becomes an empty one, so the board starts empty instead of throwing.
     /// Store.Any() is read once here and not re-checked later.
     /// </summary>
-    public BlfPage(PhoneShell shell) : base(shell, PhoneScreen.Directory,
+    public BlfPage(PhoneShell shell) : base(shell, PhoneScreen.Blf,
         $"{PhoneUiElements.Id(PhoneUiElement.BlfBoard)}-page")
         => Body.Children.Add(new BlfView(shell.Host,
             () => LampBoard.FromDirectory(
@@ -79,7 +79,7 @@ public sealed class LampEditPage : PhonePage
 
     protected override string? PageTitle => _row is null ? PhoneStrings.SaLampAdd : PhoneStrings.SaActEdit;
 
-    public LampEditPage(PhoneHost host, PhoneShell shell, LampRow? row) : base(host, PhoneScreen.Device, $"{PhoneUiElements.Id(PhoneUiElement.BlfEdit)}-page", showStack: shell.Stack)
+    public LampEditPage(PhoneHost host, LampRow? row) : base(host, PhoneScreen.Blf, $"{PhoneUiElements.Id(PhoneUiElement.BlfEdit)}-page")
     {
         _row = row;
         // 60 matches the limit shown in the caption and in the save error.

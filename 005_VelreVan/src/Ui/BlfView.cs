@@ -85,20 +85,20 @@ public sealed class BlfView : UserControl
         var all = _garvora().Concat(_local ? _host.Local.Rows() : []).Concat(peers).Where(r =>
             q.Length == 0 || r.Name.Contains(q, StringComparison.CurrentCultureIgnoreCase) || r.Target.Contains(q, StringComparison.Ordinal)).ToList();
 
-        // Parsed as (f != Peers || peers.Count > 0) ? owner choice : false. The Peers chip is
+        // Parsed as (f != Devices || peers.Count > 0) ? owner choice : false. The Devices chip is
         // hidden while there are no peers; every other chip is shown unless the owner's
         // FilterShown says otherwise.
         bool FilterShown(LampFilter f) =>
-            f != LampFilter.Peers || peers.Count > 0 ? _opt.FilterShown?.Invoke(f) ?? true : false;
+            f != LampFilter.Devices || peers.Count > 0 ? _opt.FilterShown?.Invoke(f) ?? true : false;
         // If the selected filter has become hidden, for example after the last peer is removed,
         // fall back to All so the table is not filtered by an invisible chip.
         if (!FilterShown(_filter)) _filter = LampFilter.All;
         var toolbar = new WrapPanel().TestId(PhoneUiElements.Id(PhoneUiElement.BlfFilters));
         string? toolsId = _opt.KindsId;
-        // The grouped kinds panel exists only when the owner supplies KindsId and at least the Sip
-        // or P2p chip is visible. All, Sip and P2p then go into it, and the remaining chips go
+        // The grouped kinds panel exists only when the owner supplies KindsId and at least the People
+        // or Devices chip is visible. All, People and Devices then go into it, and the remaining chips go
         // straight onto the toolbar.
-        var tools = toolsId is not null && (FilterShown(LampFilter.Sip) || FilterShown(LampFilter.P2p))
+        var tools = toolsId is not null && (FilterShown(LampFilter.People) || FilterShown(LampFilter.Devices))
             ? new StackPanel { Orientation = Orientation.Horizontal }.TestId(toolsId) : null;
         if (tools is not null) toolbar.Children.Add(tools);
         foreach (var f in Enum.GetValues<LampFilter>())
@@ -106,7 +106,7 @@ public sealed class BlfView : UserControl
             if (!FilterShown(f)) continue;
             var chip = PhoneChips.Filter(PhoneStrings.Table.Get(LampBoard.FilterKey(f)), _filter == f, FilterId(f), "blf-filter",
                 () => { _filter = f; Render(); });
-            if (tools is not null && f is LampFilter.All or LampFilter.Sip or LampFilter.P2p) tools.Children.Add(chip);
+            if (tools is not null && f is LampFilter.All or LampFilter.People or LampFilter.Devices) tools.Children.Add(chip);
             else toolbar.Children.Add(chip);
         }
         _root.Children.Add(toolbar);
@@ -144,8 +144,8 @@ public sealed class BlfView : UserControl
         _root.Children.Add(table);
     }
 
-    // Test-ID des Leistenfilters. Peers hat eine feste ID; sonst die des Besitzers oder eine aus dem Filternamen.
-    private string FilterId(LampFilter f) => f == LampFilter.Peers
+    // Test-ID des Leistenfilters. Devices hat eine feste ID; sonst die des Besitzers oder eine aus dem Filternamen.
+    private string FilterId(LampFilter f) => f == LampFilter.Devices
         ? "p2p-lamps-filter" : _opt.FilterId?.Invoke(f) ?? "blf_filter_" + f.ToString().ToLowerInvariant();
 
     /// <summary>Der laufende eigene Vorgang (ID + Leitung). Ohne Gespräch null: Blindtransfer entfällt dann.</summary>
@@ -165,7 +165,7 @@ public sealed class BlfView : UserControl
         // A call without a local line is reported with the line "garvora".
         var claim = own is { } c ? new BlfActions.OwnCall("active", c.Line ?? "garvora") : null;
         // The pickup setting is looked up only for local store lamps; other sources pass null.
-        return LampBoard.Actions(r, claim, r.Source == LampSource.OspStore ? _host.Local.PickupOf(r.LineId) : null);
+        return LampBoard.Actions(r, claim, r.Source == LampSource.Local ? _host.Local.PickupOf(r.LineId) : null);
     }
 
     /// <summary>Die Zeilenbefehle einer Lampe: Anrufen, ggf. Übernahme, Gruppenübernahme, Transfer sowie je nach
@@ -207,7 +207,7 @@ public sealed class BlfView : UserControl
                 if (_host.Peer.Device(hex) is { } d) P2pDevicePage.ConfirmRemove(this, _host.Peer, d);
             }));
         }
-        else if (r.Source == LampSource.OspStore)
+        else if (r.Source == LampSource.Local)
         {
             list.Add(new("edit", PhoneStrings.SaActEdit, () => Edit(r)));
             list.Add(new("remove", PhoneStrings.SaActRemove, () => _host.Local.RemoveLamp(r.LineId, r.Target)));
@@ -227,13 +227,13 @@ public sealed class BlfView : UserControl
         GestureSettings g = _host.Prefs.Gestures;
         // The left gesture yields a command id. leftAction below stays null when no command has
         // that id, for example "pickup" on a lamp without pickup.
-        string? left = FieldGesture.Action(FieldGesture.ListKind.Blf, SwipeDir.Left, new FieldGesture.Item(
+        string? left = FieldGesture.Action(FieldGesture.ListKind.Lamps, SwipeDir.End, new FieldGesture.Item(
             true, null, null, false, r.State.ToString(),
-            commands.Any(c => c.Id == "pickup"), r.Source == LampSource.OspStore), g, OwnCall() is not null
+            commands.Any(c => c.Id == "pickup"), r.Source == LampSource.Local), g, OwnCall() is not null
             && actions.Actions.Contains("transferBlind"));
         // The right gesture only checks whether an action is configured; the command used is
         // always the first one.
-        RowAction? right = FieldGesture.Action(FieldGesture.ListKind.Blf, SwipeDir.Right, new FieldGesture.Item(
+        RowAction? right = FieldGesture.Action(FieldGesture.ListKind.Lamps, SwipeDir.Start, new FieldGesture.Item(
             true, null, null, false, null, false, false), g, false) is not null
             ? commands.FirstOrDefault() : null;
         RowAction? leftAction = left is null ? null : commands.FirstOrDefault(c => c.Id == left);
@@ -246,7 +246,7 @@ public sealed class BlfView : UserControl
             // P2P: Zustand und Erreichbarkeit.
             ? PeerSubtitle(r)
             // Sonst: Zustand, Anrufer beim Klingeln und Name der Leitung.
-            : PhoneStrings.Table.Get(LampBoard.LabelKey(r.State)) + (r.State == BlfLamp.State.Ringing && r.Peer is { Length: > 0 } p ? " · " + PhoneStrings.SaLampRingingFrom(p) : "")
+            : PhoneStrings.Table.Get(LampBoard.LabelKey(r.State)) + (r.State == BlfLamp.State.RINGING && r.Peer is { Length: > 0 } p ? " · " + PhoneStrings.SaLampRingingFrom(p) : "")
               + (r.LineId is { } lid && _host.Local.Store.Find(lid) is { } line ? " · " + line.Title : "");
 
         // Colour follows the lamp state as mapped in Color.
@@ -265,7 +265,7 @@ public sealed class BlfView : UserControl
             // Marker: Lampe mit Übernahme.
             row.Children.Add(new FrameworkElement().TestId(PhoneUiElements.Id(PhoneUiElement.BlfPickup)));
         // Marker: lokale Leitungslampe.
-        if (r.Source == LampSource.OspStore)
+        if (r.Source == LampSource.Local)
             row.Children.Add(new FrameworkElement().TestId(PhoneUiElements.Id(PhoneUiElement.BlfBoard)));
         // Marker: Blindtransfer möglich.
         if (actions.Actions.Contains("transferBlind"))
@@ -312,9 +312,9 @@ public sealed class BlfView : UserControl
     /// </summary>
     private static Brush Color(BlfLamp.State s) => s switch
     {
-        BlfLamp.State.Talking => Kit.Green,
-        BlfLamp.State.Ringing => Kit.Amber,
-        BlfLamp.State.Unavailable or BlfLamp.State.Failed or BlfLamp.State.Blocked => Kit.Red,
+        BlfLamp.State.BUSY => Kit.Green,
+        BlfLamp.State.RINGING => Kit.Amber,
+        BlfLamp.State.OFFLINE or BlfLamp.State.UNSUPPORTED or BlfLamp.State.FORBIDDEN => Kit.Red,
         _ => Kit.Gray
     };
 

@@ -108,8 +108,8 @@ public sealed class CheckPage : PhonePage
         RenderState();
 
         PhoneHost host = Host;
-        var rec = new PhoneCheckRecorder(PhoneCheckMode.Base, null, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        Voip.SipUaAccount? uaAccount = host.Connector.Account?.ToVoip(PhoneHost.UserAgent, host.Prefs.ForceTurnsOnly);
+        var rec = new PhoneCheckRecorder(PhoneCheckMode.Manual, null, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        SipUaAccount? uaAccount = host.Connector.Account?.ToVoip(PhoneHost.UserAgent, host.Prefs.ForceTurnsOnly);
         var spinner = new LoadingBox();
         _steps.Children.Add(spinner);
         // The previous token source is disposed before it is replaced; it is no longer in use
@@ -120,7 +120,7 @@ public sealed class CheckPage : PhonePage
         try
         {
             // шаги появляются по мере выполнения, перед индикатором загрузки
-            results = await new PhoneCheckRunner(CheckView.Probes(host)).RunAsync(PhoneCheckMode.Base, uaAccount, r =>
+            results = await new PhoneCheckRunner(CheckView.Probes(host)).RunAsync(PhoneCheckMode.Manual, uaAccount, r =>
             {
                 rec.Step(r);
                 _reportLines.Add($"[check] {PhoneCheckSteps.Id(r.Step)}={r.Status}" + (r.Detail.Length > 0 ? " · " + r.Detail : ""));
@@ -158,7 +158,7 @@ public sealed class CheckPage : PhonePage
         host.Log.Info("check", string.Join(" ", results.Select(r => $"{PhoneCheckSteps.Id(r.Step)}={r.Status}"))
             + (problems.Count > 0 ? " · " + string.Join(",", problems) : ""));
         // Ok and Skip steps and empty details are left out of the detail line.
-        var detailed = results.Where(r => r.Status is not (CheckStatus.Ok or CheckStatus.Skip) && r.Detail.Length > 0).ToList();
+        var detailed = results.Where(r => r.Status is not (CheckStatus.Ok or CheckStatus.Skipped) && r.Detail.Length > 0).ToList();
         if (detailed.Count > 0)
         {
             host.Log.Info("check", "подробности: " + string.Join("; ", detailed.Select(r => $"{PhoneCheckSteps.Id(r.Step)}: {r.Detail}")));

@@ -184,11 +184,11 @@ public sealed class CheckView : GarvoraDialog
     private static UIElement Row(CheckResult r)
     {
         // Any status other than Ok, Problem or Fail, including Skipped, shows a dash in gray.
-        var mark = r.Status switch { CheckStatus.Ok => "✓", CheckStatus.Problem => "⚠", CheckStatus.Fail => "✕", _ => "–" };
+        var mark = r.Status switch { CheckStatus.Ok => "✓", CheckStatus.Warn => "⚠", CheckStatus.Fail => "✕", _ => "–" };
         var dot = new TextBlock
         {
             Text = mark, Width = 24, FontSize = 16, VerticalAlignment = VerticalAlignment.Center,
-            Foreground = r.Status switch { CheckStatus.Ok => Kit.Green, CheckStatus.Problem => Kit.Amber, CheckStatus.Fail => Kit.Red, _ => Kit.Gray },
+            Foreground = r.Status switch { CheckStatus.Ok => Kit.Green, CheckStatus.Warn => Kit.Amber, CheckStatus.Fail => Kit.Red, _ => Kit.Gray },
         };
         // structured texts are rendered and joined; otherwise the plain Detail is shown
         var note = r.Texts.Count > 0 ? string.Join(r.Separator, r.Texts.Select(x => x.Render(PhoneStrings.Table.Get)))

@@ -31,7 +31,7 @@ internal static class CloudLineUi
         var label = Kit.Caption(PhoneStrings.Table.Get(CloudLineStates.LabelKey(st))).TestId("cloud-line-state");
         // The danger brush is a resource reference rather than a fixed colour, so a theme switch
         // repaints the error label.
-        if (st == CloudLineState.Error) label.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Garvora.Brand.Danger.Brush");
+        if (st == CloudLineState.Offline) label.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Garvora.Brand.Danger.Brush");
         box.Children.Add(label);
         box.Children.Add(Kit.Caption(PhoneStrings.ClLineNoPbx));
         // The automation name reuses the same composite text as the home row, so both read
@@ -130,7 +130,7 @@ public sealed class CloudLineHomeRow : System.Windows.Controls.ContentControl
         if (text is null) { Content = null; Visibility = Visibility.Collapsed; return; }
         var label = Kit.Caption(text);
         // s is non-null here because StateText returned text.
-        if (CloudLineStates.Of(s!.Status) == CloudLineState.Error)
+        if (CloudLineStates.Of(s!.Status) == CloudLineState.Offline)
             label.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Garvora.Brand.Danger.Brush");
         Content = label;
         Visibility = Visibility.Visible;

@@ -16,7 +16,7 @@ internal static class ColleagueRow
 {
     /// <summary>Строка телефонной книги. <c>menu</c> — готовое меню (иначе строится <see cref="MenuFor"/>);
     /// <c>compact</c> — компактный режим (без «в разговоре с …»).</summary>
-    public static UIElement Build(PhoneShell shell, PhoneDirectoryEntry e, bool compact,
+    public static UIElement Build(PhoneShell shell, PhoneDirectoryEntry e, bool compact = false,
         bool? favorite = null, ContextMenu? menu = null)
     {
         PhoneUiPrefs p = shell.View;

@@ -1,3 +1,4 @@
+using Garvora.Core.Support;
 using System.Windows;
 using Garvora.Core.Config;
 using VelreVan.Api;
@@ -128,7 +129,7 @@ public sealed class ConnectView : C.UserControl
                 // Сервер без списка мест: берем отделения, сотрудник не хозяин.
                 _owner = false;
                 IReadOnlyList<PhoneLocation> old = await _host.LocationsAsync();
-                _places = old.Select(l => new PhonePlace(l.Id, l.Name, "unknown", null, null, true))
+                _places = old.Select(l => new PhonePlace(l.Id, l.Name, "unknown", null, null, true, PhonePlaceBlock.None, 0, 0, false))
                              .ToList();
             }
         }
@@ -361,7 +362,7 @@ public sealed class ConnectView : C.UserControl
     /// вход в настройку АТС.</summary>
     private bool OwnerNoNumber(PhonePlace p)
         => _owner && !Connected(p) && p.OwnerId.Length > 0
-           && (_noNumber.Contains(p.Key) || p is { Allowed: false, Block: PhonePlaceBlock.NoExtension or PhonePlaceBlock.Offline });
+           && (_noNumber.Contains(p.Key) || p is { Allowed: false, Block: PhonePlaceBlock.NoExtension });
 
     /// <summary>Одна помощь на место, заводится при первом обращении.</summary>
     private VelreVan.Ui.SelfServe.PbxHub? PlaceHub(PhonePlace p)
@@ -387,7 +388,7 @@ public sealed class ConnectView : C.UserControl
         C.Button setup = Kit.Button(SsText.T(entry.LabelKey), false, "connect-place-setup-" + PlaceTag(p),
                                   () => OpenManageAsync(p, hub));
         setup.HorizontalAlignment = HorizontalAlignment.Left;
-        setup.IsEnabled = entry.Kind != VelreVan.SelfServe.PlaceManageKind.PactBanned && !_busy;
+        setup.IsEnabled = entry.Kind != VelreVan.SelfServe.PlaceManageKind.Off && !_busy;
         down.Children.Add(setup);
         if (entry.WhyKey is { } whyKey)
         {
@@ -411,16 +412,16 @@ public sealed class ConnectView : C.UserControl
         VelreVan.SelfServe.PlaceManageEntry entry =
             VelreVan.SelfServe.PlaceManageEntry.Of(setup);
         // Redraws so the entry shows as disabled once the fetched context bans it.
-        if (entry.Kind == VelreVan.SelfServe.PlaceManageKind.PactBanned)
+        if (entry.Kind == VelreVan.SelfServe.PlaceManageKind.Off)
         {
             if (_listShown) Render();
             return;
         }
 
-        // This stays null when the entry is not ManageVoice, the hub has no location, or the
+        // This stays null when the entry is not Manage, the hub has no location, or the
         // progress fetch fails. OpensWizard then decides without it. Cancellation is not caught.
         bool? unfinished = null;
-        if (entry.Kind == VelreVan.SelfServe.PlaceManageKind.ManageVoice && hub.LocationId is { } locationId)
+        if (entry.Kind == VelreVan.SelfServe.PlaceManageKind.Manage && hub.LocationId is { } locationId)
         {
             try
             {
@@ -438,7 +439,7 @@ public sealed class ConnectView : C.UserControl
 
         if (VelreVan.SelfServe.PlaceManageEntry.OpensWizard(entry.Kind, unfinished))
         {
-            hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Onboarding);
+            hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Setup);
             return;
         }
 

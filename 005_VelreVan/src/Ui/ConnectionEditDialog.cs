@@ -288,7 +288,7 @@ public sealed class ConnectionEditDialog : GarvoraDialog
             return PhoneStrings.AppHoursAlways;
         var names = CultureInfo.CurrentCulture.DateTimeFormat.AbbreviatedDayNames;
         return PhoneStrings.AppHoursWeekly + ": " + string.Join("; ", schedule.Windows.Select(w =>
-            $"{string.Join("·", w.Days.OrderBy(ScheduleRules.WeekPos).Select(d => names[d]))} " +
+            $"{string.Join("·", w.Days.OrderBy(d => ScheduleRules.WeekOrder.ToList().IndexOf(d)).Select(d => names[d]))} " +
             $"{w.From}–{w.To}"));
     }
 

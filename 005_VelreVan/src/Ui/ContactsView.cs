@@ -114,7 +114,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
         };
     }
 
-    public PhoneScreen Screen => PhoneScreen.Colleagues;
+    public PhoneScreen Screen => PhoneScreen.Contacts;
 
     /// <summary>Its one verb stays in the header; the sources sit in the tab strip, not inside the scroll.</summary>
     public Action? HeaderAction(PhoneScreenAction a) => a.Action == "settings" ? _shell.OpenSettings : null;
@@ -150,7 +150,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
     public static string Label(ContactSource s) => s switch
     {
         ContactSource.Mine => PhoneStrings.WorkTabMyContacts,
-        ContactSource.Windows => PhoneStrings.WinTabWindowsContacts,
+        ContactSource.Phone => PhoneStrings.WinTabWindowsContacts,
         _ => PhoneStrings.ContactsColleagues,
     };
 
@@ -171,7 +171,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
             switch (_source)
             {
                 case ContactSource.Mine: RenderMine(q); break;
-                case ContactSource.Windows: RenderBook(q); break;
+                case ContactSource.Phone: RenderBook(q); break;
                 default: RenderColleagues(q); break;
             }
 
@@ -232,19 +232,19 @@ public sealed class ContactsView : UserControl, IScreenHeader
             KindsId = PhoneUiElements.Id(PhoneUiElement.ContactsKindFilters),
             FilterId = f => f switch
             {
-                LampFilter.Talking => PhoneUiElements.Id(PhoneUiElement.ContactsInCallFilter),
-                LampFilter.Directory => PhoneUiElements.Id(PhoneUiElement.ContactsKindFilters),
-                LampFilter.Inactive => "contacts_filter_service",
+                LampFilter.InCall => PhoneUiElements.Id(PhoneUiElement.ContactsInCallFilter),
+                LampFilter.People => PhoneUiElements.Id(PhoneUiElement.ContactsKindFilters),
+                LampFilter.Services => "contacts_filter_service",
                 _ => "contacts_filter_" + f.ToString().ToLowerInvariant(),
             },
             Query = () => _search.Text,
             // Each filter follows the visibility of its element in the current mode.
             FilterShown = f => f switch
             {
-                LampFilter.Discovered or LampFilter.Inactive => _shell.View.Visible(PhoneUiElement.ContactsKindFilters),
-                LampFilter.Talking => _shell.View.Visible(PhoneUiElement.ContactsInCallFilter),
+                LampFilter.Devices or LampFilter.Services => _shell.View.Visible(PhoneUiElement.ContactsKindFilters),
+                LampFilter.InCall => _shell.View.Visible(PhoneUiElement.ContactsInCallFilter),
                 // Only with a directory that is live or being refreshed.
-                LampFilter.Directory => RingHub.Of(_shell).DirectoryView() is ({ } d, var refreshing) && (d.Live is not false || refreshing),
+                LampFilter.People => RingHub.Of(_shell).DirectoryView() is ({ } d, var refreshing) && (d.Live is not false || refreshing),
                 _ => true,
             },
             Trailing = Trailing,
@@ -262,7 +262,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
     /// </summary>
     private IReadOnlyList<LampRow> ColleagueLamps()
     {
-        var dir = RingHub.Of(_shell).DirectoryView().dir;
+        var dir = RingHub.Of(_shell).DirectoryView().Directory;
         if (dir is null) return [];
         // With no Sub there are no favourites. Extensions are compared ordinally, so they must
         // match exactly.
@@ -279,7 +279,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
 
     /// <summary>The directory's row for this extension — kind and ringtone live there, not on the lamp.</summary>
     private PhoneDirectoryEntry? Entry(string @extension) =>
-        RingHub.Of(_shell).DirectoryView().dir?.Items.FirstOrDefault(e => e.Extension == @extension);
+        RingHub.Of(_shell).DirectoryView().Directory?.Items.FirstOrDefault(e => e.Extension == @extension);
 
     private bool IsFavorite(PhoneDirectoryEntry e) => _shell.Host.Sub is { } s && _shell.Host.Prefs.Favorites(s).Contains(e.Extension);
 
@@ -322,7 +322,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
         };
         // "No colleagues" appears only with no query, no active filter and an empty directory;
         // anything else reads as "nobody found".
-        var nobody = q.Length == 0 && !filtered && (RingHub.Of(_shell).DirectoryView().dir?.Items.Count ?? 0) == 0;
+        var nobody = q.Length == 0 && !filtered && (RingHub.Of(_shell).DirectoryView().Directory?.Items.Count ?? 0) == 0;
         panel.Children.Add(new EmptyState { Title = nobody ? PhoneStrings.NoColleagues : PhoneStrings.NobodyFound });
         // Clearing the search is offered only when there is a query to clear.
         if (q.Length > 0)
@@ -371,10 +371,10 @@ public sealed class ContactsView : UserControl, IScreenHeader
             var mine2 = new SwipeRules.Item(true, null, "my", false, null, false, false);
             // Each swipe action exists only when the gesture rules return one for that direction;
             // otherwise null goes to Wrap.
-            var call = SwipeRules.Action(SwipeRules.ListKind.Directory, SwipeDir.Right, mine2, g) is not null
+            var call = SwipeRules.Action(SwipeRules.ListKind.Contacts, SwipeDir.Start, mine2, g) is not null
                 ? new RowAction("call", PhoneStrings.Call, () => _shell.Dial(c.Number, c.Name))
                 : null;
-            var edit = SwipeRules.Action(SwipeRules.ListKind.Directory, SwipeDir.Left, mine2, g) is not null
+            var edit = SwipeRules.Action(SwipeRules.ListKind.Contacts, SwipeDir.End, mine2, g) is not null
                 ? new RowAction("edit", PhoneStrings.Edit, () => EditAsync(c))
                 : null;
             // The contact id is appended so each row's id is distinct.
@@ -465,7 +465,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
         var access = _hub.Book.Access();
 
         // Without Windows' grant the tab shows how to get one: ask, or open the settings after a no.
-        if (access != PhoneBookAccess.Granted)
+        if (access != PhoneBookAccess.Allowed)
         {
             var gate = new StackPanel { Margin = new Thickness(0, 16, 0, 0) };
             gate.Children.Add(Kit.Text(PhoneStrings.WinTabWindowsContacts, "Garvora.Text.Section"));
@@ -526,7 +526,7 @@ public sealed class ContactsView : UserControl, IScreenHeader
     private async Task AllowAsync()
     {
         // OnData runs whatever the answer, so a refusal re-renders into the denied state too.
-        if (await _hub.Book.RequestAsync() == PhoneBookAccess.Granted) await _hub.Book.LoadAsync(true);
+        if (await _hub.Book.RequestAsync() == PhoneBookAccess.Allowed) await _hub.Book.LoadAsync(true);
         OnData();
     }
 

@@ -90,7 +90,7 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         }
 
         // Disconnect: only where there is something to disconnect. A device without a line can only describe why.
-        if (r.Disconnect != DeviceIcon.None)
+        if (r.Disconnect != DeviceIcon.Hidden)
         {
             actions.Children.Add(DeviceUi.DisconnectButton(r, actionsLive, () => Then(() => DeviceUi.DisconnectAsync(shell, r)))
                 .TestId(PhoneUiElements.Id(PhoneUiElement.DevicesDisconnect)));
@@ -102,13 +102,13 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         {
             body.Children.Add(Kit.Caption(PhoneStrings.DevicesDisconnecting, 6));
         }
-        else if (r.Disconnect == DeviceIcon.None)
+        else if (r.Disconnect == DeviceIcon.Hidden)
         {
             // This reads the disconnect reason from the item, so it is shown only when the row
             // offers no disconnect at all.
             body.Children.Add(Kit.Caption(DeviceUi.DisconnectReasonText(item.Actions.Disconnect.Reason), 6));
         }
-        else if (r.Disconnect == DeviceIcon.InUse)
+        else if (r.Disconnect == DeviceIcon.DisabledActiveCall)
         {
             body.Children.Add(Kit.Caption(PhoneStrings.DevicesEndCallFirst, 6));
         }
@@ -124,10 +124,10 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         // The connection: what it is now, when it was last seen, and when the phone was told.
         var connection = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         var status = Kit.Text(DeviceUi.StatusText(r.Status), "Garvora.Text.Body", 0);
-        if (r.Status == DeviceStatus.Connected) Kit.Colored(status, "Garvora.Brand.Success.Brush");
+        if (r.Status == DeviceStatus.Online) Kit.Colored(status, "Garvora.Brand.Success.Brush");
         connection.Children.Add(status);
         // Any device that is not archived gets the no-last-seen caption, whatever its status.
-        if (r.Status != DeviceStatus.Archived) connection.Children.Add(Kit.Caption(PhoneStrings.DevicesNoLastSeen, 0));
+        if (r.Status != DeviceStatus.Disabled) connection.Children.Add(Kit.Caption(PhoneStrings.DevicesNoLastSeen, 0));
         if (DeviceUi.LastCallText(item, zoneName, true) is { } last) connection.Children.Add(Kit.Text(last, "Garvora.Text.Body", 0));
         // The time of the data is shown only when it is stale, as a warning that what follows may
         // be out of date.
@@ -145,7 +145,7 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         // A device counts as scheduled when its hours are not always-on, or when the server
         // reports a next change even without a line schedule.
         var scheduled = r.Connection?.Schedule is { Always: false } || stateS?.NextChangeAt != null;
-        var linked = r.Status != DeviceStatus.Archived;
+        var linked = r.Status != DeviceStatus.Disabled;
         // With no open/closed state from the server, a scheduled device says the time zone is
         // missing rather than guess whether it rings now.
         if (stateS?.OpenNow is { } openNow)

@@ -111,7 +111,7 @@ public sealed class DeviceReportSection : ContentControl
             // amber.
             var (label, tint) = entry.State switch
             {
-                RemoteJournal.States.Sending => (PhoneStrings.RptRemoteRunning, Kit.Gray),
+                RemoteJournal.States.Running => (PhoneStrings.RptRemoteRunning, Kit.Gray),
                 RemoteJournal.States.Sent => (PhoneStrings.RptRemoteSent, Kit.Green),
                 _ => (PhoneStrings.RptRemoteFailed, Kit.Amber),
             };

@@ -89,7 +89,7 @@ public static class DeviceReports
         if (!Datas.TryGetValue(host, out var bound) || !ReferenceEquals(bound, shell.Data))
         {
             Datas.AddOrUpdate(host, shell.Data);
-            shell.Data.AnswerChanged += _ =>
+            shell.Data.AnswerChanged += answer =>
             {
                 // Older PhoneData instances keep their handler; this check silences them once
                 // another data object has replaced them.
@@ -386,7 +386,6 @@ public static class DeviceReports
         // Without an account there is nothing to register against, so no run is recorded.
         if (account is null) return null;
         var recorder = new PhoneCheckRecorder(PhoneCheckMode.Manual, requestId, Now);
-        recorder.Disagree += d => host.Log.Info("probe", "расхождение: " + d.DetailCode);
         var runner = new PhoneCheckRunner(CheckView.Probes(host));
         var results = await runner.RunAsync(PhoneCheckMode.Manual,
             account.ToVoip(PhoneHost.UserAgent, host.Prefs.ForceTurnsOnly), recorder.Step, ct);

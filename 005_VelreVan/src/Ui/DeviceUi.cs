@@ -66,7 +66,7 @@ internal static class DeviceUi
         // An extension with neither an inventory nor a number yields an empty state: no view and
         // no flag set.
         if (ext.DeviceInventory is null && string.IsNullOrEmpty(ext.Extension)) return new(null, false, false, false, false, null);
-        var stale = note is not null && note.Kind == FreshnessKind.Stale;
+        var stale = note is not null && note.Kind == FreshnessKind.CachedCopy;
         // Keyed on what KEEPS the gens valid — owner + location — not on every identity field.
         var key = ctx?.OwnerId + "|" + ctx?.LocationId;
         // The kept order is reused only when both its gen and its owner|location key match; after
@@ -120,7 +120,7 @@ internal static class DeviceUi
     {
         DeviceStatus.Online => PhoneStrings.DevicesOnline,
         DeviceStatus.Offline => PhoneStrings.DevicesOffline,
-        DeviceStatus.Background => PhoneStrings.DevicesBackground,
+        DeviceStatus.WakeReady => PhoneStrings.DevicesBackground,
         DeviceStatus.Disabled => PhoneStrings.DevicesDisabled,   // paused on purpose — not a fault, so no stop sign
         _ => PhoneStrings.DevicesUnknownState,
     };
@@ -301,7 +301,8 @@ internal static class DeviceUi
         }
         if (MyDevices.PhonesOnAccount(r.Item) is { } n)
             text.Children.Add(Kit.Caption(PhoneStrings.DevicesPhonesOnAccount(n)));
-        if (LastCallText(r.Item, timezone, details: false) is { } last) text.Children.Add(Kit.Caption(last));
+        var last = LastCallText(r.Item, timezone, details: false);
+        if (last is not null) text.Children.Add(Kit.Caption(last));
 
         var icon = new GarvoraIcon { Concept = Concept(r.Kind), FontSize = 20, Width = 24,
                                      Margin = new(0, 0, 12, 0) };
@@ -331,7 +332,7 @@ internal static class DeviceUi
             Grid.SetColumn(edit, 1);
             grid.Children.Add(edit.TestId(PhoneUiElements.Id(PhoneUiElement.DevicesEdit)));
         }
-        if (r.Disconnect != DeviceIcon.None)
+        if (r.Disconnect != DeviceIcon.Hidden)
         {
             // every other action on a stale row is disabled: this one only later resolves against the server
             var button = DisconnectButton(r, !stale && !dis, () => DisconnectAsync(shell, r));
@@ -342,7 +343,7 @@ internal static class DeviceUi
     }
 
     /// <summary>Only a row the server marks editable, with a connection to edit, gets the pencil.</summary>
-    public static bool CanEdit(DeviceRow r) => r.Edit == DeviceIcon.Edit && r.Connection is not null;
+    public static bool CanEdit(DeviceRow r) => r.Edit == DeviceIcon.Shown && r.Connection is not null;
 
     /// <summary>The pencil: hours and mode on <i>this row's</i> device, and nothing else opens from it.</summary>
     public static Button EditButton(DeviceRow r, bool enabled, System.Action onClick)
@@ -352,7 +353,7 @@ internal static class DeviceUi
     /// row is disabled, and says why.</summary>
     public static Button DisconnectButton(DeviceRow r, bool enabled, System.Action onClick)
     {
-        var me = r.Disconnect == DeviceIcon.ThisDevice;
+        var me = r.Disconnect == DeviceIcon.DisabledActiveCall;
         // Say so on the control, not only after the press.
         var label = PhoneStrings.DevicesDisconnectA11y(r.Name) + (me ? ". " + PhoneStrings.DevicesEndCallFirst : "");
         // This device's own disconnect button is always disabled, whatever the caller passes.

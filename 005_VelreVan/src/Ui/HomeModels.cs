@@ -56,7 +56,7 @@ internal sealed class StatusHeader : HomeBlock
         var note = home.ExtensionNote;
         // The age line appears only for a note flagged as a warning and only if Freshness returns
         // a line.
-        if (note is { Warning: true } && Freshness.Line(note, maximumLines: 2) is { } ageLine)
+        if (note is { Warning: true } && Freshness.Line(note) is { } ageLine)
             panel.Children.Add(ageLine);
         // Empty parts are dropped, so the footer is the location, the number, both joined by " ·
         // ", or empty, in which case the home tab name is used instead.
@@ -335,7 +335,7 @@ internal sealed class QueuesCard : HomeBlock
         }
         var panel = new StackPanel();
         panel.Children.Add(Kit.Text(PhoneStrings.MyGroups, "Garvora.Text.Title"));
-        if (Freshness.Line(Home.QueuesNote, maximumLines: 2) is { } queuesAge)
+        if (Freshness.Line(Home.QueuesNote) is { } queuesAge)
             panel.Children.Add(queuesAge);
         foreach (var item in queues.Items)
         {

@@ -134,7 +134,7 @@ public static class HomeShortcuts
                     ApplicationPath = exe,
                     IconResourcePath = exe,
                     Arguments = ShortcutPlan.Argument(s),
-                    CustomCategory = s.Kind == ShortcutSpec.Kinds.Colleague ? PhoneStrings.Favorites : null
+                    CustomCategory = s.Kind == ShortcutSpec.Kinds.Favorite ? PhoneStrings.Favorites : null
                 };
                 list.JumpItems.Add(task);
             }
@@ -154,10 +154,10 @@ public static class HomeShortcuts
     // Вторая строка — подсказка к ярлыку.
     static (string Title, string Description) Labels(ShortcutSpec s) => s.Kind switch
     {
-        ShortcutSpec.Kinds.OpenDial => (PhoneStrings.TabDial, PhoneStrings.TabDial),
+        ShortcutSpec.Kinds.Dial => (PhoneStrings.TabDial, PhoneStrings.TabDial),
         ShortcutSpec.Kinds.DndOn => (PhoneStrings.QsDndOn, PhoneStrings.QsDndOn),
         ShortcutSpec.Kinds.DndOff => (PhoneStrings.QsDndOff, PhoneStrings.QsDndOff),
-        ShortcutSpec.Kinds.Dnd => (PhoneStrings.Dnd, PhoneStrings.Dnd),
+        ShortcutSpec.Kinds.DndUnknown => (PhoneStrings.Dnd, PhoneStrings.Dnd),
         ShortcutSpec.Kinds.Colleagues => (PhoneStrings.QsColleagues, PhoneStrings.QsColleagues),
         _ => (s.Name ?? s.Extension ?? "…", PhoneStrings.QsCallTo(s.Name ?? s.Extension))
     };

@@ -154,7 +154,7 @@ public sealed class HomeView : UserControl, IScreenHeader
         col.Children.Add(header);
         if (all.Count == 0) col.Children.Add(Kit.Text(PhoneStrings.AddColleaguesHint, "Garvora.Text.Body", 4));
         foreach (var d in all)
-            col.Children.Add(ColleagueRow.Build(_shell, d, canEdit: true));
+            col.Children.Add(ColleagueRow.Build(_shell, d));
         var group = Ui.Tasks.TaskGroup.Of(col, PhoneUiElements.Id(PhoneUiElement.HomeFavorites), PhoneStrings.Favorites);
         group.SetResourceReference(StyleProperty, "Garvora.Card");
         group.Padding = new Thickness(16, 8, 8, 12);

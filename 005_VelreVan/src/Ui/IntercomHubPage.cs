@@ -123,7 +123,7 @@ public sealed class IntercomHubPage : StackPage
     {
         var g = _hub.Overview?.Policy.Guest;
         var row = Kit.NavRow(PhoneStrings.CtrIsHubGuestPhone, PhoneStrings.CtrIsHubGuestPhoneHint, "icom-hub-guest",
-            () => { if (g?.Available == true) IntercomGuestCodePage.Open(_shell); else _ = GuestWhy(g?.Reason); });
+            () => { if (g?.Available == true) IntercomGuestCodePage.Open(_shell, false); else _ = GuestWhy(g?.Reason); });
         return g?.Available == true ? row : Dim(row, IntercomSimpleUi.Str(IntercomIssueCard.OfGuest(g?.Reason ?? "guest_off", Owner).TextKey));
     }
 
@@ -188,7 +188,7 @@ public sealed class IntercomHubPage : StackPage
     private UIElement StandRow(IntercomStandRow r)
     {
         var outer = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
-        if (r.Tap == IntercomStandTap.Unreachable)
+        if (r.Tap == IntercomStandTap.Connect)
         {
             var connect = Kit.Button(PhoneStrings.CtrIsConnect, true, "icom-stand-connect", () => Connect(r));
             connect.IsEnabled = !_busy;
@@ -202,14 +202,14 @@ public sealed class IntercomHubPage : StackPage
         {
             switch (r.Tap)
             {
-                case IntercomStandTap.Kiosk: IntercomKioskWindow.Open(_shell); break;
-                case IntercomStandTap.Back: IntercomStaffPage.Open(_shell, r.DeviceId); break;
-                case IntercomStandTap.Unreachable: Connect(r); break;
+                case IntercomStandTap.OpenPoint: IntercomKioskWindow.Open(_shell); break;
+                case IntercomStandTap.Open: IntercomStaffPage.Open(_shell, r.DeviceId); break;
+                case IntercomStandTap.Connect: Connect(r); break;
             }
-        }, cell: c => c.TestId("icom-stand-state"));
+        }, trailing: c => c.TestId("icom-stand-state"));
         // Passive rows are never tappable. All rows are disabled while a connect request is in
         // flight.
-        row.IsEnabled = r.Enabled && r.Tap != IntercomStandTap.Passive && !_busy;
+        row.IsEnabled = r.Enabled && r.Tap != IntercomStandTap.Explain && !_busy;
         if (r.Enabled == false) row.Opacity = 0.5;
         outer.Children.Add(row);
         return outer;

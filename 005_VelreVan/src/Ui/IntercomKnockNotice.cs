@@ -1,3 +1,4 @@
+using Garvora.Core.Support;
 using System;
 using System.Collections.Generic;
 using VelreVan.Strings;

@@ -1,3 +1,4 @@
+using Garvora.Core.Support;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -53,6 +54,6 @@ internal static class IntercomKnockUi
         var hub = shell.Host.Knocks; if (hub is null) return;
         // A null result means nothing was accepted, so the intercom screen stays closed.
         if (await hub.AcceptAsync() is null) return;
-        IntercomStaffPage.Open(shell, page: null, focusCall: false);
+        IntercomStaffPage.Open(shell);
     }
 }

@@ -80,7 +80,7 @@ public sealed class IntercomPointPage : StackPage
 
         var muted = Kit.Text("● " + PS.Table.Get(IntercomKeys.LabelKey(v.Mic)));
         muted.SetResourceReference(TextBlock.ForegroundProperty,
-            v.Mic == IntercomMicState.Hot ? "Garvora.Brand.Success.Brush" : "Garvora.Text.Secondary.Brush");
+            v.Mic == IntercomMicState.Listening ? "Garvora.Brand.Success.Brush" : "Garvora.Text.Secondary.Brush");
         _body.Children.Add(muted.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomPointMic)));
 
         if (v.Code is { } code)
@@ -109,7 +109,7 @@ public sealed class IntercomPointPage : StackPage
             _discloseSeen = true;
         }
 
-        _body.Children.Add(IntercomUi.Feed(v.Feed, inPoint: true, PhoneUiElements.Id(PhoneUiElement.IntercomPointFeed)));
+        _body.Children.Add(IntercomUi.Feed(v.Feed, big: true, PhoneUiElements.Id(PhoneUiElement.IntercomPointFeed)));
 
         var picker = new StackPanel { Margin = new Thickness(0, 16, 0, 0) };
         picker.Children.Add(Kit.Label(PS.CtrIcPointPick));

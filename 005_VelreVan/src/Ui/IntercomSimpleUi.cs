@@ -38,7 +38,7 @@ internal static class IntercomSimpleUi
     {
         switch (view.Tap)
         {
-            case IntercomEntryTap.Hub:
+            case IntercomEntryTap.Enable:
                 // The hub opens only after the enable dialog finished with a successful enable.
                 if (await EnableAsync(shell)) IntercomHubPage.Open(shell);
                 break;
@@ -46,21 +46,21 @@ internal static class IntercomSimpleUi
                 // Without an intercom host, the card is built as for a non-owner.
                 await IssueAsync(shell, IntercomIssueCard.Of(view.Arg, shell.Host.Intercom?.Entry.Owner ?? false), PhoneStrings.CtrIcTitle, () => shell.Host.Intercom?.RefreshEntryAsync(), "icom-issue");
                 break;
-            case IntercomEntryTap.Talk when view.Arg is { } target && shell.Host.Talk is { } talk:
+            case IntercomEntryTap.OpenTalk when view.Arg is { } target && shell.Host.Talk is { } talk:
                 var joined = await talk.JoinAsync(target);
                 if (joined.Session is { } session) TalkScreenPage.Open(shell, session);
                 else if (joined.ErrorKey is { } key) GarvoraToasts.Show(shell, TalkUi.Error(key));
                 break;
-            case IntercomEntryTap.Roster:
+            case IntercomEntryTap.OpenTalks:
                 TalkRosterPage.Open(shell);
                 break;
-            case IntercomEntryTap.Staff:
+            case IntercomEntryTap.OpenPair:
                 IntercomHubPage.Open(shell);
                 // The hub is pushed first so the staff page sits above it. Open does nothing if
                 // the hub is already on top.
                 IntercomStaffPage.Open(shell, view.Arg);
                 break;
-            case IntercomEntryTap.Call:
+            case IntercomEntryTap.OpenHub:
                 IntercomHubPage.Open(shell);
                 break;
         }

@@ -340,7 +340,7 @@ public sealed class IntercomStaffPage : StackPage
             if (hub is not null && hub.GuestEnded)
                 _top.Children.Add(IntercomBlocks.StopReason(PhoneStrings.CtrIcGwOver,
                     guest is { Available: true } ? PhoneStrings.CtrIcGuestNext : null,
-                    () => { hub.DismissGuestEnded(); IntercomGuestCodePage.Open(_shell); }, hub.DismissGuestEnded));
+                    () => { hub.DismissGuestEnded(); IntercomGuestCodePage.Open(_shell, false); }, hub.DismissGuestEnded));
             if (_codeOpen) _top.Children.Add(PairBox(v, PhoneUiElements.Id(PhoneUiElement.IntercomEntry)));
             if (!onFreshReuse && !_codeOpen)
             {
@@ -423,7 +423,7 @@ public sealed class IntercomStaffPage : StackPage
         // Border MaxWidth.
         _talk.Width = _talk.Height = side;
         // In mode, disabled while the other side speaks; out of mode, enabled only when paired.
-        _talk.IsEnabled = v.Mode ? v.Talk != IntercomTalkState.OtherSpeaking : v.Pair == IntercomPairState.Paired;
+        _talk.IsEnabled = v.Mode ? v.Talk != IntercomTalkState.PeerTalking : v.Pair == IntercomPairState.Paired;
         _talkState.Text = v.ModeStarting || v.Connecting ? PhoneStrings.CtrIcConnecting
             : v.Mode ? PhoneStrings.Table.Get(IntercomKeys.LabelKey(v.Talk))
             : PhoneStrings.CtrIcTalkHint;
@@ -440,19 +440,19 @@ public sealed class IntercomStaffPage : StackPage
     {
         var dev = v.DeviceLabel is { Length: > 0 } d ? d : PhoneStrings.CtrIcPointTitle;
         var col = new IdStack { Margin = new Thickness(0, 12, 0, 0) };
-        // ok may be cleared by IntercomPointMic.Status through ref; false paints the status in the
+        // ok may be cleared by IntercomPointMic.Status through out; false paints the status in the
         // danger brush.
         bool ok = true;
         var stateText = v.PairShown switch
         {
-            IntercomPairState.OtherPaired => PhoneStrings.CtrIsStandNotOnline(dev),
+            IntercomPairState.PeerOffline => PhoneStrings.CtrIsStandNotOnline(dev),
             IntercomPairState.Paired =>
-                IntercomPointMic.Status(v.PointMic, dev, ref ok) is { } c
+                IntercomPointMic.Status(v.PointMic, dev, out ok) is { } c
                     ? IntercomSimpleUi.Text(c)
                     : PhoneStrings.CtrIsStatusOnline(dev),
             _ => IntercomUi.PairText(v.PairShown, v.DeviceLabel),
         };
-        if (v.PairShown == IntercomPairState.OtherPaired) ok = false;
+        if (v.PairShown == IntercomPairState.PeerOffline) ok = false;
         var text = Kit.Text(stateText, "Garvora.Text.Body", 0).TestId(PhoneUiElements.Id(PhoneUiElement.IntercomMode));
         text.TextWrapping = TextWrapping.Wrap;
         if (!ok) text.SetResourceReference(TextBlock.ForegroundProperty, "Garvora.Brand.Danger.Brush");
@@ -460,7 +460,7 @@ public sealed class IntercomStaffPage : StackPage
         // interrupting.
         AutomationProperties.SetLiveSetting(text, AutomationLiveSetting.Polite);
         col.Children.Add(text);
-        if (v.PairShown == IntercomPairState.OtherPaired)
+        if (v.PairShown == IntercomPairState.PeerOffline)
         {
             var row = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
             row.Children.Add(Kit.TextButton(PhoneStrings.CtrIsOtherStand, "icom-status-other-stand", ToHub));
@@ -498,7 +498,7 @@ public sealed class IntercomStaffPage : StackPage
                 if (guest is not null)
                     act(PhoneStrings.CtrIcGuestQr, "icom-more-guest-qr", () =>
                     {
-                        if (guest.Available) IntercomGuestCodePage.Open(_shell);
+                        if (guest.Available) IntercomGuestCodePage.Open(_shell, false);
                         else IntercomUi.GuestWhy(_shell, guest.Reason, _hub?.Entry.Owner == true);
                     });
                 // Marks a manual stop so auto-start doesn't turn the mode straight back on.

@@ -273,7 +273,7 @@ public sealed class IntercomHomeRow : ContentControl
             () => IntercomSimpleUi.Tap(_shell, view), c => c.TestId("icom-entry-state"));
         // The guest button appears only when the entry QR is not Off and the policy has a guest
         // section.
-        if (view.Qr != IntercomEntryQr.Off && hub.Overview?.Policy.Guest is { } g)
+        if (view.Qr != IntercomEntryQr.Hidden && hub.Overview?.Policy.Guest is { } g)
         {
             var dock = new DockPanel();
             var qb = IntercomUi.GuestQrButton(_shell, g, hub.Entry.Owner, false, true);

@@ -91,9 +91,9 @@ public sealed partial class IntercomGuestCodePage : StackPage
         _scan.TestId("icom-guest-code-scan").A11yName(PhoneStrings.CtrIcGuestScan);
         AutomationProperties.SetLiveSetting(_scan, AutomationLiveSetting.Polite);
         _ttl.TestId("icom-guest-code-ttl");
-        _new = Kit.Button(PhoneStrings.CtrIcNewCode, emphasized: true, id: "icom-guest-code-new", onClick: () => _hub.RenewGuestAsync());
+        _new = Kit.Button(PhoneStrings.CtrIcNewCode, primary: true, testId: "icom-guest-code-new", onClick: () => _hub.RenewGuestAsync());
         _new.Margin = new Thickness(0, 12, 8, 0);
-        Button close = Kit.Button(PhoneStrings.CtrIcGuestClose, id: "icom-guest-code-close", onClick: Close);
+        Button close = Kit.Button(PhoneStrings.CtrIcGuestClose, testId: "icom-guest-code-close", onClick: Close);
         close.Margin = new Thickness(0, 12, 0, 0);
         StackPanel actions = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
         actions.Children.Add(_new);
@@ -182,6 +182,37 @@ public sealed partial class IntercomGuestCodePage : StackPage
             _queued = false;
             Render();
         });
+    }
+
+    /// <summary>
+    /// Draws the code the hub holds: its QR sized to the page (redrawn only when the link or the
+    /// size changes), the time left, the refusal in words or a wait while the server answers.
+    /// </summary>
+    private void Render()
+    {
+        IntercomGuestCode? code = _hub.GuestCode;
+        if (code != null) _seen = true;
+        double size = KioskLayout.QrSize(ActualWidth, ActualHeight);
+        if (code?.Url is { } url)
+        {
+            if (url != _qrFor || size != _qrSize) _qrBox.Child = IntercomUi.Qr(url, size);
+            _qrFor = url;
+            _qrSize = size;
+        }
+        else
+        {
+            _qrFor = null;
+            _qrBox.Child = null;
+            _ttl.Text = "";
+        }
+        _status.Children.Clear();
+        if (code?.Error is { } err)
+            _status.Children.Add(Kit.Colored(Kit.Caption(IntercomUi.ReasonText(err) ?? err, 6), "Garvora.Brand.Danger.Brush"));
+        else if (code is null || code.Busy)
+            _status.Children.Add(new LoadingBox());
+        _new.IsEnabled = code is { Busy: false };
+        RenderInvite();
+        OnTick();
     }
 
     private void OnTick()

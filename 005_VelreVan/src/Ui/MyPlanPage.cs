@@ -41,7 +41,7 @@ public sealed class MyPlanPage : StackPage
         Editable = source.CanEditPlan;
         Title = PhoneStrings.PlanEntry;
         this.TestId(PhoneUiElements.Id(PhoneUiElement.SettingsMyPlan));
-        _save = Kit.Button(PhoneStrings.PlanSave, primary: true, id: "myplan-save", () => MyPlanFlow.SaveAsync(_shell, this));
+        _save = Kit.Button(PhoneStrings.PlanSave, primary: true, testId: "myplan-save", () => MyPlanFlow.SaveAsync(_shell, this));
         _save.MinHeight = 44;
         var saveBar = new Border { Padding = new Thickness(16, 8, 20, 12), BorderThickness = new Thickness(0, 1, 0, 0), Child = _save };
         saveBar.SetResourceReference(Border.BorderBrushProperty, "Garvora.Brand.Border.Brush");
@@ -324,7 +324,7 @@ public sealed class MyPlanPage : StackPage
         panel.Children.Add(Kit.Text(NameOf(c), "Garvora.Text.Body"));
         if (c.Id == _thisConnectionId) panel.Children.Add(Kit.Caption(PhoneStrings.PlanThisPhone, 0));
         var runs = MyPlanEditor.Runs(mask, _draft.SlotSec);
-        panel.Children.Add(Kit.Caption(runs.Count == 0 ? PhoneStrings.PlanRowSilent : string.Join(", ", runs.Select(r => PhoneStrings.PlanRun(r.From, r.Length))), 0));
+        panel.Children.Add(Kit.Caption(runs.Count == 0 ? PhoneStrings.PlanRowSilent : string.Join(", ", runs.Select(r => PhoneStrings.PlanRun(r.From, r.Until))), 0));
         if (!c.Enabled) panel.Children.Add(Kit.Caption(PhoneStrings.PlanRowDisabled, 0));
         if (MyPlanEditor.IsPaid(c)) panel.Children.Add(Kit.Caption(PhoneStrings.PlanRowPaid, 0));
         if (!c.Enabled) panel.Opacity = 0.55;

@@ -76,7 +76,7 @@ internal static class PresenceButtonsRow
 
         PresencePresentationView v = PresencePresentation.Project(input);
         Compose(
-            column, v, shell.View.Size == VelreVan.UiModel.PhoneUiSize.Tablet,
+            column, v, shell.View.Size == VelreVan.UiModel.PhoneUiSize.Larger,
             press: b => Press(shell, act, b),
             footer: does => FooterAction(shell, act, does),
             help: anchor => HelpAsync(shell, anchor));
@@ -269,17 +269,16 @@ internal static class PresenceButtonsRow
         tile.Padding = new Thickness(8, 10, 8, 10);
         tile.HorizontalAlignment = HorizontalAlignment.Stretch;
         tile.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-        // A Menu interaction gets the arrow cursor; every other interaction gets the hand.
-        tile.Cursor = b.Interaction == PresenceInteraction.Menu ? Cursors.Arrow : Cursors.Hand;
+        // A Disabled interaction gets the arrow cursor; every other interaction gets the hand.
+        tile.Cursor = b.Interaction == PresenceInteraction.Disabled ? Cursors.Arrow : Cursors.Hand;
         // The tone is stored in Tag because the shared template binds the tint's ToneProperty to
         // Tag.
         tile.Tag = b.Tone;
-        // An Error tone draws a 2-pixel border. Error has no brush case of its own, so it falls
-        // back to the default border brush.
-        tile.BorderThickness = new Thickness(b.Tone == PresenceTone.Error ? 2 : 1);
+        // An error icon draws a 2-pixel border in the default border brush.
+        tile.BorderThickness = new Thickness(b.Icon == PresenceIcon.Error ? 2 : 1);
         tile.SetResourceReference(Control.BorderBrushProperty,
-            b.Tone == PresenceTone.Available ? "Garvora.Brand.Brand.Brush"
-            : b.Tone == PresenceTone.Warning ? "Garvora.Brand.Warning.Brush" : "Garvora.Brand.Border.Brush");
+            b.Tone == PresenceTone.Accent ? "Garvora.Brand.Brand.Brush"
+            : b.Tone == PresenceTone.Warm ? "Garvora.Brand.Warning.Brush" : "Garvora.Brand.Border.Brush");
         tile.SetResourceReference(Control.BackgroundProperty, "Garvora.Brand.Surface.Brush");
         tile.SetResourceReference(Control.ForegroundProperty, "Garvora.Brand.TextPrimary.Brush");
         tile.TestId(b.Id);
@@ -327,18 +326,18 @@ internal static class PresenceButtonsRow
         }
         (string main, string? corner) = b.Icon switch
         {
-            PresenceIcon.OnSite => (Person, Check),
-            PresenceIcon.Rerouted => (Person, ArrowOut),
-            PresenceIcon.InUse => (Person, Pause),
-            PresenceIcon.OnSiteDnd => (Moon, Blocked),
-            PresenceIcon.OnSiteOnly => (Moon, null),
-            PresenceIcon.Calls => (Handset, Bolt),
-            PresenceIcon.CallsOnly => (Handset, null),
-            PresenceIcon.CallsRerouted => (Handset, Pause),
-            PresenceIcon.Waiting => (Clock, null),
+            PresenceIcon.Here => (Person, Check),
+            PresenceIcon.Away => (Person, ArrowOut),
+            PresenceIcon.CallsPaused => (Person, Pause),
+            PresenceIcon.DndOn => (Moon, Blocked),
+            PresenceIcon.DndOff => (Moon, null),
+            PresenceIcon.AutoOn => (Handset, Bolt),
+            PresenceIcon.AutoOff => (Handset, null),
+            PresenceIcon.AutoPaused => (Handset, Pause),
+            PresenceIcon.Queued => (Clock, null),
             PresenceIcon.Error => (ErrorGlyph, null),
-            PresenceIcon.Dial => (Dialpad, null),
-            PresenceIcon.Retry => (Moon, Cross),
+            PresenceIcon.DeskPhone => (Dialpad, null),
+            PresenceIcon.Unavailable => (Moon, Cross),
             _ => (Question, null)
         };
 
@@ -363,7 +362,7 @@ internal static class PresenceButtonsRow
             disc.SetResourceReference(Border.BackgroundProperty, "Garvora.Brand.Surface.Brush");
             ((Garvora.UI.Controls.GarvoraIcon)disc.Child)
                 .SetResourceReference(TextBlock.ForegroundProperty,
-                    b.Tone == PresenceTone.Warning ? "Garvora.Brand.Warning.Brush" : "Garvora.Brand.Brand.Brush");
+                    b.Tone == PresenceTone.Warm ? "Garvora.Brand.Warning.Brush" : "Garvora.Brand.Brand.Brush");
             g.Children.Add(disc);
         }
         return g;
@@ -415,7 +414,7 @@ internal static class PresenceButtonsRow
         string a11y = string.Join(" ", v.Footer.Lines.Select(l => Fmt(l.Key, l.Vars, FooterVar)));
         // The footer's id depends on the phase: FactId when a fact is shown, OperationId while an
         // operation is in progress.
-        TaskGroup group = TaskGroup.Of(row, v.Phase == PresencePhase.Fact ? FactId : OperationId, a11y);
+        TaskGroup group = TaskGroup.Of(row, v.Phase == PresencePhase.Idle ? FactId : OperationId, a11y);
         // Errors are announced assertively and interrupt speech; everything else is polite.
         AutomationProperties.SetLiveSetting(group,
             v.Footer.Tone == PresenceFooterTone.Error ? AutomationLiveSetting.Assertive : AutomationLiveSetting.Polite);
@@ -432,15 +431,15 @@ internal static class PresenceButtonsRow
         PresencePlan plan = PresencePresentation.PlanPress(input, b);
         switch (plan.Kind)
         {
-            // A Price plan only refreshes the extension; the status does not change.
-            case PresencePlanKind.Price:
+            // A Refresh plan only refreshes the extension; the status does not change.
+            case PresencePlanKind.Refresh:
                 await act(() => data.RefreshExtensionAsync());
                 return;
-            case PresencePlanKind.Disabled:
-                // A Disabled plan always carries a key, which the dialog shows as the explanation.
+            case PresencePlanKind.Explain:
+                // An Explain plan always carries a key, which the dialog shows as the explanation.
                 await InfoAsync(shell, Tr(NameKey(b)), Tr(plan.Key!));
                 return;
-            case PresencePlanKind.Tooltip:
+            case PresencePlanKind.Ignored:
                 return;
         }
 

@@ -19,7 +19,7 @@ internal static class SaveContactFlow
         var hub = ContactsHub.Of(shell);
         var scope = hub.Scope;
         var target = SaveContactLogic.EntryTarget(card);
-        var request = new SaveContactRequest(phone.Trim(), name ?? "", target, scope?.OrganizationId, scope?.BranchId);
+        var request = new SaveContactRequest(phone.Trim(), name ?? "", target, scope?.OwnerId, scope?.LocationId);
         return RunAsync(shell, SaveContactLogic.Initial(request, MyContacts.FindByNumber(hub.Mine, phone)));
     }
 
@@ -32,7 +32,7 @@ internal static class SaveContactFlow
         var scope = hub.Scope;
         // The name is carried over only for a failed create; for a note it stays empty.
         var state = SaveContactLogic.Initial(
-            new SaveContactRequest(write.Phone, write.Mode == "create" ? write.Name ?? "" : "", null, scope?.OrganizationId, scope?.BranchId),
+            new SaveContactRequest(write.Phone, write.Mode == "create" ? write.Name ?? "" : "", null, scope?.OwnerId, scope?.LocationId),
             MyContacts.FindByNumber(hub.Mine, write.Phone));
         state = write.Mode == "note"
             ? state with
@@ -121,7 +121,7 @@ internal static class SaveContactFlow
             var attempt = SaveContactLogic.Attempt(state, PhoneApi.NewRequestId);
             var call = SaveContactLogic.Call(attempt);
             var body = PhoneApi.CallerSaveBody(
-                sc.OrganizationId, sc.BranchId, attempt.Phone.Trim(), call.Mode, call.Name, call.Note, call.CounterpartyId,
+                sc.OwnerId, sc.LocationId, attempt.Phone.Trim(), call.Mode, call.Name, call.Note, call.CounterpartyId,
                 attempt.RequestId ?? "");
             // In note mode the label is the target's name, since the typed name isn't used.
             var label = attempt.NoteMode ? attempt.Target?.Name ?? "" : attempt.Name.Trim();

@@ -215,7 +215,7 @@ public sealed class TalkScreenPage : StackPage
             {
                 string code = g.Code;
                 // Only languages that IsWireLang accepts are offered.
-                if (!Voip.Intercom.IcomLink.IsWireLang(code)) continue;
+                if (!Garvora.Voip.Intercom.IcomLink.IsWireLang(code)) continue;
                 Button b = Kit.TextButton(
                     (code == v.MyLang ? "✓ " : "") + g.SelfName,
                     "talk-lang-" + code,
@@ -237,7 +237,7 @@ public sealed class TalkScreenPage : StackPage
             // Any state other than Online or Declined is shown as offline.
             string presence = m.State switch
             {
-                TalkPresence.Online => PhoneStrings.CtrTkOnLine,
+                TalkPresence.OnLine => PhoneStrings.CtrTkOnLine,
                 TalkPresence.Declined => PhoneStrings.CtrTkDeclined,
                 _ => PhoneStrings.CtrTkOffLine,
             };
@@ -285,7 +285,7 @@ public sealed class TalkScreenPage : StackPage
         // Unten: Mikro-Anzeige, Modus, eigene Sprache, Mitschrift, Beenden-Knopf.
         TextBlock mic = Kit.Text("● " + TalkUi.MicText(v), "Garvora.Text.Body", 6);
         mic.SetResourceReference(TextBlock.ForegroundProperty,
-            v.Mic is TalkMicState.Open or TalkMicState.Talking ? "Garvora.Brand.Success.Brush" : "Garvora.Text.Secondary.Brush");
+            v.Mic is TalkMicState.Listening or TalkMicState.Talking ? "Garvora.Brand.Success.Brush" : "Garvora.Text.Secondary.Brush");
         _bottom.Children.Add(mic.TestId("talk-mic"));
 
         List<UIElement> barItems = [];
