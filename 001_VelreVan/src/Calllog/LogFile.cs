@@ -51,4 +51,14 @@ public sealed record LocalCall(string Id, bool Outgoing, string Number, string N
     /// Multiplying by 1000L keeps the arithmetic in long, so large durations cannot overflow int.
     /// </summary>
     public long EndMs => StartedAtMs + DurationSec * 1000L;
+
+    /// <summary>A call of the engine's recent list as the log keeps it; <paramref name="endedAtMs"/> is
+    /// when it ended here, so a call that never connected has no duration.</summary>
+    public static LocalCall Of(VelreVan.Calls.PhoneCallView c, long endedAtMs)
+    {
+        var connectedMs = c.ConnectedAt?.ToUnixTimeMilliseconds();
+        var duration = connectedMs is { } at && endedAtMs > at ? (int)((endedAtMs - at) / 1000) : 0;
+        return new LocalCall(c.Id, c.Outgoing, c.Number, c.Name ?? "", c.StartedAt.ToUnixTimeMilliseconds(),
+            duration, connectedMs is not null, c.PbxCallId);
+    }
 }

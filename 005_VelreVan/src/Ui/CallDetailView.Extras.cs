@@ -34,7 +34,7 @@ public sealed partial class CallDetailView
             var remind = new MenuItem { Header = PhoneStrings.RemindLater }.TestId("detail_remind");
             remind.Click += (_, _) =>
             {
-                var where = ContactsHub.Of(_shell).Reminders.Remind(number, name ?? number, ReminderWhy.Before);
+                var where = ContactsHub.Of(_shell).Reminders.Remind(number, name ?? number, ReminderWhy.Later);
                 if (where is not null)
                 {
                     GarvoraToasts.Show(this, where);

@@ -45,7 +45,7 @@ public sealed partial class CallDetailView
                 break;
             case TranscriptView.None:
                 inner.Children.Add(Kit.Text(
-                    noStart == NoStartReason.OwnerOff ? PhoneStrings.TrOwnNone : PhoneStrings.TrNone,
+                    noStart == NoStartReason.OwnTranscript ? PhoneStrings.TrOwnNone : PhoneStrings.TrNone,
                     "Garvora.Text.Body").TestId("transcript_none"));
                 break;
             case TranscriptView.Failed f:
@@ -68,7 +68,7 @@ public sealed partial class CallDetailView
             case TranscriptView.NoAccess { Reason: var reason }:
                 inner.Children.Add(Kit.Text(reason switch
                 {
-                    NoAccessReason.NeedsShare => PhoneStrings.TrNoAccessShare,
+                    NoAccessReason.ShareWithoutTranscript => PhoneStrings.TrNoAccessShare,
                     NoAccessReason.Denied => PhoneStrings.TrNoAccessDenied,
                     _ => PhoneStrings.TrNoAccess,
                 }, "Garvora.Text.Body").TestId("transcript_no_access"));
@@ -103,7 +103,7 @@ public sealed partial class CallDetailView
         {
             var error = Kit.Caption(te switch
             {
-                TranscribeError.NoAccess => PhoneStrings.TrNoAccess,
+                TranscribeError.Forbidden => PhoneStrings.TrNoAccess,
                 TranscribeError.NoAudio => PhoneStrings.TrNoAudio,
                 TranscribeError.Offline => PhoneStrings.TrNeedsInternet,
                 _ => PhoneStrings.TrStartFailed,
@@ -178,7 +178,7 @@ public sealed partial class CallDetailView
                 inner.Children.Add(Kit.Text(PhoneStrings.RecordingUnavailable, "Garvora.Text.Body"));
                 break;
             case RecState.Offline:
-            case RecState.LoadFailed:
+            case RecState.Failed:
                 inner.Children.Add(Kit.Text(
                     st.RecState == RecState.Offline ? PhoneStrings.RecordingNeedsInternet : PhoneStrings.RecordingLoadFailed,
                     "Garvora.Text.Body"));

@@ -18,7 +18,7 @@ internal static class CallDurationChip
     public static Button? Of(int durationSec)
     {
         // A zero or negative duration gives no chip, so callers must handle a null result.
-        string? label = durationSec > 0 ? CallsRowMeta.Paren(CallsHub.Texts.Duration(durationSec)) : null;
+        string? label = durationSec > 0 ? "(" + CallsHub.Texts.Duration(durationSec) + ")" : null;
         if (label is null) return null;
 
         string hint = PhoneStrings.LogDurationHint;

@@ -6,6 +6,7 @@ using VelreVan.Offline;
 using VelreVan.Strings;
 using VelreVan.UiModel;
 using Garvora.UI.Controls;
+using Garvora.Core.Support;
 using Garvora.Voip;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -40,7 +41,7 @@ internal sealed class CallFeaturesHub
         // The dispatcher is captured on the creating thread, the UI thread for a window, because
         // Ops.Changed may be raised elsewhere and Changed handlers touch WPF elements.
         var ui = Dispatcher.CurrentDispatcher;
-        host.Ops.Changed += _ =>
+        host.Ops.Changed += view =>
             _ = ui.InvokeAsync(() =>
             {
                 Changed?.Invoke();
@@ -310,9 +311,9 @@ internal sealed class CallFeaturesHub
         await GarvoraDialogs.ShowAsync(this._shell, dialog);
         // The dialog result is ignored: only a way clicked before closing leads to an action, so
         // Cancel or the backdrop does nothing.
-        if (picked is { Kind: CallWayKind.Own } w)
+        if (picked is { Kind: CallWayKind.App } w)
             DialVia(number, name, w.Via, translateLang);
-        else if (picked is { Kind: CallWayKind.Connect } c)
+        else if (picked is { Kind: CallWayKind.Mobile } c)
             await StartConnectAsync(number, c.Via);
     }
 
@@ -341,7 +342,7 @@ internal sealed class CallFeaturesHub
             AutomationProperties.SetName(frozen, announce);
             return frozen.TestId(p.TestId);
         }
-        var b = Kit.Button(name, secondary: false, p.TestId, pick);
+        var b = Kit.Button(name, false, p.TestId, pick);
         b.Content = face;
         b.HorizontalAlignment = HorizontalAlignment.Stretch;
         b.HorizontalContentAlignment = HorizontalAlignment.Left;
@@ -369,7 +370,7 @@ internal sealed class CallFeaturesHub
             AutomationProperties.SetName(frozen, title);
             return frozen.TestId(w.TestId);
         }
-        var b = Kit.Button(title, secondary: false, w.TestId, pick);
+        var b = Kit.Button(title, false, w.TestId, pick);
         b.Content = face;
         b.HorizontalAlignment = HorizontalAlignment.Stretch;
         b.HorizontalContentAlignment = HorizontalAlignment.Left;
@@ -384,7 +385,7 @@ internal sealed class CallFeaturesHub
         if (Engine is not { } engine)
             return;
         // Any call that is talking, ringing or dialing blocks a new dial. Held calls do not block.
-        if (engine.Calls.Any(c => c.IsTalking || c.State is VoipCallState.Ringing or VoipCallState.Dialing))
+        if (engine.Calls.Any(c => c.IsTalking || c.State is VoipCallState.Ringing or VoipCallState.Calling))
         {
             Toast(PhoneStrings.EndCallFirst);
             return;
@@ -519,7 +520,7 @@ internal sealed class CallFeaturesHub
 
     private static Button NumberRow(string text, string testId, Action pick)
     {
-        var row = Kit.Button(text, secondary: false, testId, pick);
+        var row = Kit.Button(text, false, testId, pick);
         row.HorizontalAlignment = HorizontalAlignment.Stretch;
         row.HorizontalContentAlignment = HorizontalAlignment.Left;
         row.MinHeight = 48;
@@ -599,7 +600,7 @@ internal sealed class CallFeaturesHub
         var notice = Kit.Text("", "Garvora.Text.Body", 8).TestId("connect_notice");
         notice.Foreground = Kit.Red;
         // Cancel is fire-and-forget; the dialog reacts to the outcome through Connect.Changed.
-        var cancel = Kit.Button(PhoneStrings.CbCancel, secondary: false, "connect_cancel", () => Connect.CancelAsync());
+        var cancel = Kit.Button(PhoneStrings.CbCancel, false, "connect_cancel", () => Connect.CancelAsync());
         cancel.Margin = new Thickness(0, 12, 0, 0);
         var box = new StackPanel { MaxWidth = 460 };
         foreach (UIElement e in new UIElement[] { title, detail, bar, notice, cancel })
@@ -633,7 +634,7 @@ internal sealed class CallFeaturesHub
             dialog.PrimaryText = step.Terminal ? PhoneStrings.Done : PhoneStrings.SipClose;
             // The timer starts once per sheet; a Render call after it is running does not restart
             // the 6 s count.
-            if (step.Phase is ConnectPhase.Cancelled or ConnectPhase.Failed && !autoHide.IsEnabled)
+            if (step.Phase is ConnectPhase.Failed && !autoHide.IsEnabled)
                 autoHide.Start();
         }
         Connect.Changed += Render;
@@ -847,7 +848,7 @@ internal sealed class CallFeaturesHub
         // The timer reference is dropped before each rebuild, so Tick never writes to a stale
         // TextBlock when no indicator is drawn.
         _recordText = null;   // в меню мог остаться таймер от прошлого рендера
-        if (rs.Session.Phase == RecordPhase.Inactive)
+        if (rs.Session.Phase == RecordPhase.Idle)
             return;
         if (rs.Session.Phase == RecordPhase.Starting)
         {
@@ -860,7 +861,7 @@ internal sealed class CallFeaturesHub
         stop.IsEnabled = rs.Session.Phase != RecordPhase.Stopping; // чтобы не ушёл дважды
         DockPanel.SetDock(stop, Dock.Right);
         row.Children.Add(stop);
-        if (rs.Session.Phase == RecordPhase.Notifying)
+        if (rs.Session.Phase == RecordPhase.Consent)
             row.Children.Add(Kit.Text(PhoneStrings.RecordConsentWait, "Garvora.Text.Body")
                 .TestId("record-consent"));
         else
@@ -885,7 +886,7 @@ internal sealed class CallFeaturesHub
     public bool IsRoomHost(PhoneCallView c) => Calls?.HostRoom(c.Id) is not null;
 
     public string? StartAddParticipant(PhoneCallView c, string target, string? name) =>
-        Calls?.StartConsult(c.Id, target, name, ConsultPurpose.Participant);
+        Calls?.StartConsult(c.Id, target, name, ConsultPurpose.AddParticipant);
 
     public void AddMoreItems(ItemsControl menu, PhoneCallView c, CallView view)
     {
@@ -987,7 +988,7 @@ internal sealed class CallFeaturesHub
             Engine?.Hold(held.Id, false);
             clear();
         }
-        var cancel = Kit.Button(PhoneStrings.ReturnToCaller, secondary: false, "consult_return",
+        var cancel = Kit.Button(PhoneStrings.ReturnToCaller, false, "consult_return",
             Unretained);
         cancel.HorizontalAlignment = HorizontalAlignment.Stretch;
         Button merge;
@@ -995,7 +996,7 @@ internal sealed class CallFeaturesHub
         {
             boxChildren.Children.Add(Kit.Text(T(park.Text), "Garvora.Text.Section", 6)
                 .TestId(park.TestId));
-            merge = Kit.Button(PhoneStrings.Done, secondary: true, "consult_park_done",
+            merge = Kit.Button(PhoneStrings.Done, false, "consult_park_done",
                 () => f.CompletePark(held.Id, consult.Id));
             // Done stays disabled while a park on the held call is already in progress.
             merge.IsEnabled = park.CanComplete && !f.Parking(held.Id);
@@ -1005,7 +1006,7 @@ internal sealed class CallFeaturesHub
             boxChildren.Children.Add(Kit.Text(consult.IsTalking
                     ? PhoneStrings.ConsultTalking(consult.Name ?? consult.Number)
                     : PhoneStrings.ConsultCalling(consult.Name ?? consult.Number), "Garvora.Text.Body"));
-            merge = Kit.Button(PhoneStrings.Merge, secondary: true, "consult_merge",
+            merge = Kit.Button(PhoneStrings.Merge, false, "consult_merge",
                 () => f.Merge(held.Id, consult.Id));
             // Merge is enabled using the same check as MergeButton, including whether the lines
             // support conferences.
@@ -1025,7 +1026,7 @@ internal sealed class CallFeaturesHub
     {
         if (Calls is not { } f || !f.CanMerge(held.Id, consult, Lines.Conference))
             return null;
-        var merge = Kit.Button(PhoneStrings.Merge, secondary: true, "consult_merge",
+        var merge = Kit.Button(PhoneStrings.Merge, false, "consult_merge",
             () => f.Merge(held.Id, consult.Id));
         merge.HorizontalAlignment = HorizontalAlignment.Stretch;
         merge.MinHeight = 44;

@@ -105,10 +105,10 @@ public sealed class CallHelpPage : PhonePage
         else if (line?.State == SipUaRegistrationState.Registered) telephony = HelpRowResult.Works;
         else if (line?.State == SipUaRegistrationState.Failed || line?.Revoked == true || line?.PinMismatch == true)
             telephony = HelpRowResult.NeedsFix;
-        else telephony = online ? HelpRowResult.None : HelpRowResult.CouldNotCheck;
+        else telephony = online ? HelpRowResult.NotDone : HelpRowResult.CouldNotVerify;
 
-        // Stays None when there is no media host, so the row reads as not run rather than failed.
-        var mic = HelpRowResult.None;
+        // Stays NotDone when there is no media host, so the row reads as not run rather than failed.
+        var mic = HelpRowResult.NotDone;
         var media = host.Media;
         if (media != null)
         {
@@ -123,11 +123,11 @@ public sealed class CallHelpPage : PhonePage
             }
             catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or Garvora.Voip.VoipException)
             {
-                mic = HelpRowResult.CouldNotCheck;
+                mic = HelpRowResult.CouldNotVerify;
             }
         }
         var run = _checks.Sound.Run;
-        var sound = run?.Result ?? HelpRowResult.None;
+        var sound = run?.Result ?? HelpRowResult.NotDone;
         var incomingState = _checks.Incoming.State;
         var incoming = incomingState.Result;
         var active = run?.Active ?? false;
@@ -172,7 +172,7 @@ public sealed class CallHelpPage : PhonePage
         _body.Children.Add(_support);
 
         // The question shows while the sound check waits for the answer.
-        if (run is { Phase: SoundCheckPhase.Asking })
+        if (run is { Phase: SoundCheckPhase.Ask })
             _body.Children.Add(AskCard("sound_check_ask"));
 
         _body.Children.Add(Kit.Group(null,
@@ -245,9 +245,9 @@ public sealed class CallHelpPage : PhonePage
 
         var (text, brush) = s.State switch
         {
-            HelpState.Attention => (PhoneStrings.HelpNow, Kit.Red),
-            HelpState.Incomplete => (PhoneStrings.HelpWarnAt(when), Kit.Amber),
-            HelpState.Complete => (PhoneStrings.HelpWorksAt(when), Kit.Green),
+            HelpState.NeedsFix => (PhoneStrings.HelpNow, Kit.Red),
+            HelpState.Warn => (PhoneStrings.HelpWarnAt(when), Kit.Amber),
+            HelpState.Works => (PhoneStrings.HelpWorksAt(when), Kit.Green),
             _ => (PhoneStrings.HelpNotChecked, Kit.Gray),
         };
 
@@ -293,7 +293,7 @@ public sealed class CallHelpPage : PhonePage
         {
             HelpRowResult.Works => (PhoneStrings.CheckWorks, Kit.Green),
             HelpRowResult.NeedsFix => (PhoneStrings.CheckNeedsFix, Kit.Red),
-            HelpRowResult.CouldNotCheck => (PhoneStrings.CheckNotVerified, Kit.Amber),
+            HelpRowResult.CouldNotVerify => (PhoneStrings.CheckNotVerified, Kit.Amber),
             _ => (PhoneStrings.CheckNotRunYet, Kit.Gray),
         };
 

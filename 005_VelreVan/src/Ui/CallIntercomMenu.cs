@@ -6,6 +6,7 @@ using Garvora.Core.Support;
 using VelreVan.Calls;
 using VelreVan.Intercom;
 using VelreVan.Strings;
+using VelreVan.UiModel;
 using Garvora.UI.Controls;
 
 namespace VelreVan.Ui;

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using VelreVan.Calls;
 using VelreVan.Strings;
 using VelreVan.UiModel;
+using Garvora.UI.Controls;
 
 namespace VelreVan.Ui;
 

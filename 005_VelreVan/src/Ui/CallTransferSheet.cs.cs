@@ -353,9 +353,9 @@ internal sealed class CallTransferSheet : UserControl
         if (_addTitle is null && hasActions && !_deflect)
         {
             var acts = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            var now = Kit.Button(PhoneStrings.TrNow, primary: false, id: nowId, () => ShowPending(pick));
+            var now = Kit.Button(PhoneStrings.TrNow, primary: false, testId: nowId, () => ShowPending(pick));
             now.A11yName(PhoneStrings.TransferNow + ": " + who);
-            var ask = Kit.Button(PhoneStrings.TrAsk, primary: true, id: askId, () => _talkFirst(pick.Number, pick.Name));
+            var ask = Kit.Button(PhoneStrings.TrAsk, primary: true, testId: askId, () => _talkFirst(pick.Number, pick.Name));
             ask.A11yName(PhoneStrings.TalkFirst + ": " + who);
             ask.Margin = new Thickness(6, 0, 0, 0);
             acts.Children.Add(now);

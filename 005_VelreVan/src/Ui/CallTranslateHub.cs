@@ -301,10 +301,9 @@ internal sealed class CallTranslateHub
     private void RenderLine()
     {
         TranslateUi? ui = _lineFor is { } id ? For(id)?.Ui : null;
-        // Shown only in an active state or while suspended.
-        if (ui is null || (!PhoneTranslateStates.IsActive(ui.State) && ui.State != PhoneTranslateState.Suspended)) { _line.Visibility = Visibility.Collapsed; return; }
-        // Suspended is shown the same way as a stuck session.
-        bool stuck = ui.Stuck || ui.State == PhoneTranslateState.Suspended;
+        // Shown only in an active state.
+        if (ui is null || !PhoneTranslateStates.IsActive(ui.State)) { _line.Visibility = Visibility.Collapsed; return; }
+        bool stuck = ui.Stuck;
         // Priority: error, switching, same language, live with the guest language, then the
         // state's line key, falling back to its label key.
         _lineText.Text = stuck ? PhoneStrings.CtrLineError
@@ -416,8 +415,8 @@ internal sealed class CallTranslateHub
         var ui = ChipUi(c);
         if (!ui.Visible) return null;
         var chip = PhoneChips.Toggle(ui.Label, ui.On, "call-toggle-translate", ui.A11y, () => TapAsync(c, openSheet));
-        // Retry replaces the text label with a refresh icon.
-        if (ui.State == PhoneTranslateChipState.Retry)
+        // An error (tap to retry) replaces the text label with a refresh icon.
+        if (ui.State == PhoneTranslateChipState.Error)
         {
             chip.Content = new GarvoraIcon { Concept = "refresh", VerticalAlignment = VerticalAlignment.Center };
         }
@@ -426,9 +425,9 @@ internal sealed class CallTranslateHub
             chip.SetResourceReference(Control.ForegroundProperty, "Garvora.Brand.Brand.Brush");
             chip.FontWeight = FontWeights.SemiBold;
         }
-        if (ui.State == PhoneTranslateChipState.Off) chip.Opacity = 0.6;
-        // An Inert tap disables the chip.
-        chip.IsEnabled = ui.Tap != PhoneTranslateChipTap.Inert;
+        if (ui.State == PhoneTranslateChipState.Unavailable) chip.Opacity = 0.6;
+        // A chip with no tap action is disabled.
+        chip.IsEnabled = ui.Tap != PhoneTranslateChipTap.None;
         chip.ToolTip = PhoneStrings.CtrChipHotkey("Ctrl+Shift+T");
         AutomationProperties.SetAcceleratorKey(chip, "Ctrl+Shift+T");
         // Marked handled so the click does not bubble further up.
@@ -458,14 +457,13 @@ internal sealed class CallTranslateHub
         // The chip state is evaluated at tap time, not when the chip was built.
         switch (ChipUi(c).Tap)
         {
-            case PhoneTranslateChipTap.Dialog: openSheet(); return;
-            case PhoneTranslateChipTap.Disable: await s.SetOnAsync(false); break;
-            case PhoneTranslateChipTap.Enable: await s.ChipOnAsync(); break;
-            case PhoneTranslateChipTap.Off:
-                // Off with the mic muted turns translation off. If it can be toggled it is turned
-                // on; otherwise the dialog opens.
-                if (s.Ui.State == PhoneTranslateState.MicMuted) await s.SetOnAsync(false);
-                else if (s.Ui.CanToggle) await s.ChipOnAsync();
+            case PhoneTranslateChipTap.Sheet: openSheet(); return;
+            case PhoneTranslateChipTap.Off: await s.SetOnAsync(false); break;
+            case PhoneTranslateChipTap.On: await s.ChipOnAsync(); break;
+            case PhoneTranslateChipTap.Retry:
+                // A retry turns translation on again if it can be toggled; otherwise the dialog
+                // opens.
+                if (s.Ui.CanToggle) await s.ChipOnAsync();
                 else { openSheet(); return; }
                 break;
             default: return;

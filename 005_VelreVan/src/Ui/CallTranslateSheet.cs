@@ -186,8 +186,8 @@ internal sealed class CallTranslateSheet : UserControl {
       { MessageKey: { } message } => (PhoneStrings.Table.Get(message), true),
       { Stuck: true } => (PhoneStrings.CtrStateError, true),
       { Switching: true } => (PhoneStrings.CtrSwitching, false),
-      { State: PhoneTranslateState.Connecting or PhoneTranslateState.TurningOff } =>
-        (PhoneStrings.Table.Get(PhoneTranslateStates.LabelKey(u.State)), u.State == PhoneTranslateState.TurningOff),
+      { State: PhoneTranslateState.Starting or PhoneTranslateState.Stopping } =>
+        (PhoneStrings.Table.Get(PhoneTranslateStates.LabelKey(u.State)), u.State == PhoneTranslateState.Stopping),
       _ => null
     };
     if (line is not { } l) {

@@ -239,8 +239,8 @@ public sealed class CallView : UserControl
             ?? (main.NameResolved ? main.Name : null);
         // A sound check always shows its own title instead of a caller.
         if (checkCall) label = PhoneStrings.SoundCheck;
-        // With the keypad open or on a narrow panel the avatar is left out.
-        bool narrow = _keypad || _shell.View.Size == PhoneUiSize.Narrow;
+        // With the keypad open the avatar is left out.
+        bool narrow = _keypad;
         if (view.Visible(PhoneUiElement.CallAvatar, true, true) && consult == null && !checkCall && !narrow)
         {
             var avatar = Kit.Avatar(label, main.Number, 96);
@@ -291,7 +291,7 @@ public sealed class CallView : UserControl
             _top.Children.Add(Banner(StateBannerKind.Reconnecting, PhoneStrings.Reconnecting).TestId("call_media_reconnecting"));
         // A media fault the call reports — shown only while the call is live and not on hold.
         if (main.MediaIssue is { } issue && main.IsActive && !main.HeldLocal
-            && main.State != VoipCallState.Remote && !main.MediaReconnecting
+            && main.State != VoipCallState.HeldRemote && !main.MediaReconnecting
             && IssueText(issue) is { } issueText)
             _top.Children.Add(Banner(StateBannerKind.Warning, issueText).TestId("call_media_issue_" + issue));
         if (main.IsRinging && !checkCall)
@@ -396,7 +396,7 @@ public sealed class CallView : UserControl
 
         bool talking = main.IsTalking;
         // These pre-answer states still allow muting the mic.
-        bool dialing = main.State is VoipCallState.Dialing or VoipCallState.Proceeding or VoipCallState.Early;
+        bool dialing = main.State is VoipCallState.Calling or VoipCallState.EarlyMedia;
         bool roomHost = features.IsRoomHost(main);
 
         if (_keypad)
@@ -421,21 +421,21 @@ public sealed class CallView : UserControl
             grid.Children.Add(CallButtons.Action(main.Muted ? "micOff" : "mic", PhoneStrings.Mic,
                 on: main.Muted, enabled: talking || dialing,
                 testId: "call_mic", () => Engine.Mute(main.Id, !main.Muted),
-                liveText: main.Muted ? PhoneStrings.MicOff : PhoneStrings.MicOn,
-                tip: main.Muted ? PhoneStrings.MicTurnOn : PhoneStrings.MicTurnOff));
+                state: main.Muted ? PhoneStrings.MicOff : PhoneStrings.MicOn,
+                actionLabel: main.Muted ? PhoneStrings.MicTurnOn : PhoneStrings.MicTurnOff));
             grid.Children.Add(CallButtons.Action("audio", PhoneStrings.Audio, on: false, enabled: true,
                 testId: "call_audio", () => AudioMenuAsync()));
             // The keypad also opens during early media, but never on a peer-to-peer call.
             grid.Children.Add(CallButtons.Action("dialpad", PhoneStrings.Keypad, on: false,
-                enabled: !p2p && (talking || main.State == VoipCallState.Early),
-                "call_keypad", () => { _keypad = true; Render(); }, tip: PhoneStrings.KeypadInCall));
+                enabled: !p2p && (talking || main.State == VoipCallState.EarlyMedia),
+                "call_keypad", () => { _keypad = true; Render(); }, actionLabel: PhoneStrings.KeypadInCall));
             // Hold is disabled for a room host.
             grid.Children.Add(CallButtons.Action(main.HeldLocal ? "resume" : "hold",
                 main.HeldLocal ? PhoneStrings.Resume : PhoneStrings.Hold,
                 on: main.HeldLocal,
                 enabled: talking && !roomHost,
                 "call_hold", () => Engine.Hold(main.Id, !main.HeldLocal),
-                liveText: main.HeldLocal ? PhoneStrings.YouPutOnHold : null));
+                state: main.HeldLocal ? PhoneStrings.YouPutOnHold : null));
             // Transfer shows as open while a transfer sheet is up, and is disabled during a
             // consult.
             grid.Children.Add(CallButtons.Action("transfer", PhoneStrings.Transfer,
@@ -536,9 +536,9 @@ public sealed class CallView : UserControl
         _status.Text = c.State switch
         {
             VoipCallState.Ringing => c.Answering ? PhoneStrings.Connecting : CallLineRow.IncomingTitle(c),
-            VoipCallState.Dialing or VoipCallState.Proceeding or VoipCallState.Early => PhoneStrings.CallingName(c.Name ?? c.Number),
-            VoipCallState.Held => PhoneStrings.YouPutOnHold,
-            VoipCallState.Remote => PhoneStrings.TheyPutOnHold,
+            VoipCallState.Calling or VoipCallState.EarlyMedia => PhoneStrings.CallingName(c.Name ?? c.Number),
+            VoipCallState.HeldLocal => PhoneStrings.YouPutOnHold,
+            VoipCallState.HeldRemote => PhoneStrings.TheyPutOnHold,
             _ => (c.ConnectedAt is { } t ? PhoneStrings.InCallTimer(Kit.Duration(DateTimeOffset.UtcNow - t)) : PhoneStrings.Connecting),
         };
         PhoneShellFeatures.Features(_shell).Tick(this, c);
@@ -565,7 +565,7 @@ public sealed class CallView : UserControl
         }
         // While measuring there is no countdown. In other phases without LeftSec, both lines keep
         // their previous text.
-        if (run.Phase == SoundCheckPhase.Measure)
+        if (run.Phase == SoundCheckPhase.Measuring)
         {
             _checkLine.Text = PhoneStrings.CqMeasuring;
             _checkLeft.Text = "";
@@ -653,7 +653,7 @@ public sealed class CallView : UserControl
         };
         var dossier = new StackPanel();
         dossier.Children.Add(new VelreVan.Ui.CallerDossierView(hub, number, c.NameResolved ? null : c.Name, c, handlers,
-            new DossierBarInput("none", false, false, false, false, null), false, false));
+            new DossierBarInput("none", false, false, false, null, false), false, false));
         // The save button is added once the caller card has loaded.
         var saveEntries = new WrapPanel();
         dossier.Children.Add(saveEntries);
@@ -667,7 +667,7 @@ public sealed class CallView : UserControl
         // The card load is not awaited by Render. If the screen moved to another number meanwhile,
         // the late result is dropped so no save button lands on the wrong caller.
         if (_cardFor != number) return;
-        if (SaveContactFlow.Button(_shell, number, card: card) is { } saveBtn)
+        if (SaveContactFlow.Button(_shell, number, null, card) is { } saveBtn)
             entries.Children.Add(saveBtn);
     }
 

@@ -235,11 +235,11 @@ public sealed class CallsHub
         {
             case "remind":
                 if (ContactsHub.Of(_shell).Reminders.Remind(
-                        number, name ?? number, ReminderWhy.CallBack) is { } msg)
+                        number, name ?? number, ReminderWhy.Missed) is { } msg)
                     GarvoraToasts.Show(_shell, msg);
                 break;
             case "callback":
-                _shell.ConfirmCall(new CallRequest(number, CallOrigin.User, name, MissedSource));
+                _shell.ConfirmCall(new CallRequest(number, CallOrigin.Tel, name, MissedSource));
                 break;
             default: _shell.OpenTab(PhoneTab.Calls); break;
         }

@@ -424,7 +424,7 @@ public sealed class CallsView : UserControl, IScreenHeader
         // Task callbacks dial through the task hub. Plain callbacks dial directly and are tagged
         // with the missed outcome.
         if (VelreVan.Tasks.CallbackTaskRules.IsTask(cb)) _ = Tasks.TaskHub.Of(_shell).DialAsync(cb);
-        else _shell.Dial(cb.Phone, cb.Name, outcome: "missed");
+        else _shell.Dial(cb.Phone, cb.Name, source: "missed");
     }
 
     private async System.Threading.Tasks.Task Mark(PhoneCallback cb, string status)
@@ -485,7 +485,7 @@ public sealed class CallsView : UserControl, IScreenHeader
         var isConf = LogPeer.IsConference(e);
         var peer = CallAttempts.Outbound(e) ? e.To : e.From;
         var num = e.PeerNumber ?? peer.Number ?? peer.Extension ?? "";
-        var saved = ContactsHub.Of(_shell).Mine.FindByNumber(e.PeerNumber)?.Name;
+        var saved = MyContacts.FindByNumber(ContactsHub.Of(_shell).Mine, e.PeerNumber)?.Name;
         var memo = NumberCardHub.Of(_shell).Names;
         var (number, nameFrom) = NumberCard.NumberTitle.Names(e, memo);
         // Falls back to the party text when no title can be built.

@@ -76,30 +76,30 @@ internal sealed class CoachPanel
     /// <summary>Whether the CRM guest card shows for this call: the element is visible and the number is a real
     /// one rather than a short or service code.</summary>
     private bool CrmCardShown(PhoneCallView c) =>
-        _shell.View.Visible(PhoneUiElement.CallCoach, defaultIfUnset: true, defaultIfNotApplicable: true)
+        _shell.View.Visible(PhoneUiElement.CallCoach, allowed: true, supported: true)
         && c.Number.Length > 5 && !c.Number.StartsWith('*');
 
     private PhoneUiMode Mode()
     {
         var setting = _shell.View.Setting(PhoneUiElement.CallCoach);
-        // A setting that is on but has no mode falls back to Eager.
-        return setting.On ? setting.Mode ?? PhoneUiMode.Eager : PhoneUiMode.Off;
+        // A setting that is on but has no mode falls back to OneExpanded.
+        return setting.On ? setting.Mode ?? PhoneUiMode.OneExpanded : PhoneUiMode.Menu;
     }
 
     private UIElement CoachBlock(CallAssistSession s)
     {
         var mode = Mode();
-        // This relies on Off and Collapsed ordering at or below Collapsed: both show only a button
-        // with the tip count until the user opens it.
-        if (mode <= PhoneUiMode.Collapsed && !_open)
+        // This relies on Menu (the setting off) and Button ordering at or below Button: both show
+        // only a button with the tip count until the user opens it.
+        if (mode <= PhoneUiMode.Button && !_open)
             return Kit.Button(s.Coach.CardList.Count == 0 ? PhoneStrings.WorkCoachTitle : $"{PhoneStrings.WorkCoachTitle} · {s.Coach.CardList.Count}", false,
                 PhoneUiElements.Id(PhoneUiElement.CallCoach), () => { _open = true; Render(); });
         var block = new StackPanel();
         block.Children.Add(Kit.Label(PhoneStrings.WorkCoachTitle + (s.Coach.Preliminary ? " · " + PhoneStrings.Recognizing : ""), 0));
         if (s.Coach.LastGuest is { } guest) block.Children.Add(Kit.Caption($"«{guest}»", 2));
-        // Eager shows only the first tip until opened; the "all tips" link appears only when that
-        // cut hid something.
-        var shownCards = mode == PhoneUiMode.Eager && !_open ? s.Coach.CardList.Take(1).ToList() : s.Coach.CardList;
+        // OneExpanded shows only the first tip until opened; the "all tips" link appears only when
+        // that cut hid something.
+        var shownCards = mode == PhoneUiMode.OneExpanded && !_open ? s.Coach.CardList.Take(1).ToList() : s.Coach.CardList;
         foreach (var t in shownCards) block.Children.Add(TipCard(s, t));
         if (shownCards.Count < s.Coach.CardList.Count) block.Children.Add(Kit.TextButton(PhoneStrings.AllTips, "coach_all_tips",
             () => { _open = true; Render(); }));

@@ -184,7 +184,7 @@ public sealed class DialView : UserControl, IScreenHeader
             var book = ContactsHub.Of(_shell).Book;
             // The address book is loaded only once: only when it has not been read yet and access
             // is granted. The matches are drawn again after the load finishes.
-            if (book.Items is null && book.Access() == PhoneBookAccess.Granted) _ = LoadBookAsync(book);
+            if (book.Items is null && book.Access() == PhoneBookAccess.Allowed) _ = LoadBookAsync(book);
         };
         Unloaded += (_, _) =>
         {
@@ -457,7 +457,7 @@ public sealed class DialView : UserControl, IScreenHeader
         _willDial.Visibility = dialable is null ? Visibility.Collapsed : Visibility.Visible;
         if (q.Length > 0)
         {
-            foreach (var e in Match(q).Take(SuggestionLimit)) _colleagueHits.Children.Add(ColleagueRow.Build(_shell, e));
+            foreach (var e in Match(q).Take(SuggestionLimit)) _colleagueHits.Children.Add(ColleagueRow.Build(_shell, e, false));
             foreach (var c in ContactHits(q)) _contactHits.Children.Add(ContactHitRow(c));
         }
         _contactHits.Visibility = _contactHits.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;

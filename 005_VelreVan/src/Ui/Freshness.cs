@@ -32,7 +32,7 @@ internal static class Freshness
         var text = note.Kind switch
         {
             FreshnessKind.CachedCopy => PhoneStrings.WorkCachedCopy(Time(note.AtMs!.Value)),
-            FreshnessKind.RefreshFailed => Reason(note),
+            FreshnessKind.Failed => Reason(note),
             _ => PhoneStrings.WorkUpdatedAt(Time(note.AtMs!.Value)),
         };
         var block = Kit.Caption(text, top);
@@ -146,7 +146,7 @@ internal static class Freshness
     /// </summary>
     public static async Task AskStaleAsync(PhoneShell shell, AvailabilityIntent stale)
     {
-        var what = stale.Kind == AvailabilityKind.Presence
+        var what = stale.Kind == AvailabilityKind.Pause
             ? stale.On ? PhoneStrings.StepAway : PhoneStrings.ComeBack
             : PhoneStrings.Dnd + ": " + (stale.On ? PhoneStrings.TurnOn : PhoneStrings.TurnOff);
         var dlg = new GarvoraDialog

@@ -168,12 +168,14 @@ public sealed class IncomingCallerHub
         // An already resolved name is not passed as the signaling name, so the pick cannot echo it
         // back as its own source.
         var p = Pick(call.Number, call.NameResolved ? null : call.Name);
+        // A name from the contacts, the book or the CRM counts as resolved.
+        var resolved = p.Name is not null && p.Source is not ("signaling" or "number");
         // A resolved name is kept when the pick only offers the signaling or the number. Otherwise
         // a new record is built only when the name or its resolved flag changed, and the same
         // instance comes back when nothing did.
         return call.NameResolved && p.Source is "signaling" or "number" && call.Name is not null ? call
-            : p.Name != call.Name || p.Resolved != call.NameResolved
-                ? call with { Name = p.Name, NameResolved = p.Resolved }
+            : p.Name != call.Name || resolved != call.NameResolved
+                ? call with { Name = p.Name, NameResolved = resolved }
                 : call;
     }
 

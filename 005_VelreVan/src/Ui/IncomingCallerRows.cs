@@ -111,7 +111,7 @@ internal sealed class IncomingCallerRows
             return;
         }
         var lines = _hub.Lines(_call, _signaling);
-        _title.Text = lines.Name.Title;
+        _title.Text = lines.Name.Shown;
         Set(NameSource, NameSource, lines.NameSource);
         Set(Kind, Kind, lines.Kind);
         Set(Origin, Origin, lines.Kind == null ? lines.Origin : null);
@@ -181,7 +181,7 @@ internal sealed class IncomingCallerRows
     private static string OriginWithoutHub(PhoneCallView call, string source)
     {
         var t = CallsHub.Texts;
-        return CallerExtras.NumberOrigin(call.Number, call.LineNumber, source, perspective: false, t,
+        return CallerExtras.NumberOrigin(call.Number, call.LineNumber, source, locked: false, t,
             iso => CallerExtras.CountryName(iso, t.Language))?.Text;
     }
 

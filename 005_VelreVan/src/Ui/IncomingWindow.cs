@@ -71,7 +71,7 @@ public sealed class IncomingWindow : Window
         if (view.Visible(PhoneUiElement.CallDeclineAll, true, true))
             body.Children.Add(Kit.TextButton(PhoneStrings.IncDeclineAll, PhoneUiElements.Id(PhoneUiElement.CallDeclineAll), declineAll));
         if (allCalls is not null)
-            body.Children.Add(Kit.TextButton(PhoneStrings.CallsWithNumber, "incoming_all_calls", allCalls));
+            body.Children.Add(Kit.TextButton(PhoneStrings.AllCallsWithNumber, "incoming_all_calls", allCalls));
         body.Children.Add(_dossierPanel);
         Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = body };
         if (openDossier) Loaded += (_, _) => OpenDossier(null);
@@ -112,7 +112,7 @@ public sealed class IncomingWindow : Window
             if (ActionOf(h, a) is { } run)
                 actions.Children.Add(Kit.TextButton(PhoneStrings.Table.Get(DossierBar.ResxKey(a)), a, run));
         _dossierPanel.Children.Add(actions);
-        _dossierPanel.Children.Add(Kit.TextButton(PhoneStrings.CallsWithNumber, "dossier_all_calls", h.AllCalls));
+        _dossierPanel.Children.Add(Kit.TextButton(PhoneStrings.AllCallsWithNumber, "dossier_all_calls", h.AllCalls));
         if (!state.KeepOpen && input.Call is DossierBar.CallEnded or DossierBar.CallNone)
             _dossierPanel.Children.Add(Kit.TextButton(Garvora.UI.Strings.UiStrings.Close, "dossier_close", () => { h.Close(); Close(); }));
     }

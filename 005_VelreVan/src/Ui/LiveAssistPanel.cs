@@ -212,14 +212,14 @@ internal sealed class LiveAssistPanel
                 PhoneLiveAssistToggle.Transcript => v.TranscriptOn,
                 _ => v.CoachOn,
             };
-            var tooltip = state == PhoneLiveAssistChipState.NeedsConsent
+            var tooltip = state == PhoneLiveAssistChipState.Consent
                 ? label + ". " + PhoneStrings.LaChipNeedsConsent
                 : on ? PhoneStrings.LaChipStateOn(label) : PhoneStrings.LaChipStateOff(label);
             var button = PhoneChips.Toggle(label, on, PhoneLiveAssistToggles.Anchor(toggle),
                 tooltip, () => _ = TapAsync(toggle));
             // The consent tooltip replaces the one passed in, so hovering shows only the consent
             // note without the label.
-            if (state == PhoneLiveAssistChipState.NeedsConsent)
+            if (state == PhoneLiveAssistChipState.Consent)
                 button.ToolTip = PhoneStrings.LaChipNeedsConsent;
             row.Children.Add(button);
         }
@@ -248,7 +248,7 @@ internal sealed class LiveAssistPanel
             status.TextWrapping = TextWrapping.Wrap;
             // The null-forgiving operator holds because a non-null status key comes only from a
             // non-null view.
-            if (v!.Capture.State == PhoneLiveAssistCapture.Paused)
+            if (v!.Capture.State == PhoneLiveAssistCapture.Failed)
                 Kit.Colored(status, "Garvora.Brand.Danger.Brush");
             _toggles.Children.Add(status.TestId("call-capture-state"));
         }
@@ -268,7 +268,7 @@ internal sealed class LiveAssistPanel
         bool on;
         // A grant ask awaits a dialog; if the session changed meanwhile, the
         // answer no longer applies to it.
-        if (v.Chips.Of(toggle) == PhoneLiveAssistChipState.NeedsConsent)
+        if (v.Chips.Of(toggle) == PhoneLiveAssistChipState.Consent)
         {
             // Declining, or the call's session being swapped out while the dialog was open, ends
             // the tap with nothing changed.
@@ -373,8 +373,8 @@ internal sealed class LiveAssistPanel
 
     private static TextBlock LineView(CoachFeedLine line)
     {
-        // An unrecognised speaker is shown as the system speaker instead of being dropped.
-        var speaker = PhoneLiveAssistSpeakers.Of(line.Speaker) ?? PhoneLiveAssistSpeaker.System;
+        // An unrecognised speaker is shown as the guest instead of being dropped.
+        var speaker = PhoneLiveAssistSpeakers.Of(line.Speaker) ?? PhoneLiveAssistSpeaker.Guest;
         var text = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) };
         var label = new Run(PhoneStrings.Table.Get(PhoneLiveAssistSpeakers.LabelKey(speaker)) + ": ")
         {

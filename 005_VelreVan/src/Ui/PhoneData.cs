@@ -64,7 +64,7 @@ public sealed class PhoneData
         host.Availability.Applied += i => OnUi(() => _ = RefreshExtensionAsync());
         host.Availability.Failed += (i, e) => OnUi(() =>
         {
-            Row.OnQueueFailed(i.Kind == AvailabilityKind.Pause ? PresenceField.Pause : PresenceField.Dnd,
+            Row.OnQueueFailed(i.Kind == AvailabilityKind.Pause ? PresenceField.OnSite : PresenceField.Dnd,
                 ReasonText(e), Retryable(e));
             LastError = $"{e.Status} {e.Code}";
             AvailabilityFailed?.Invoke(e);
@@ -302,7 +302,7 @@ public sealed class PhoneData
         LogFromPbx = false;
         phone.Stats.CountCloud(want);
         var c = await _host.Cache.WatchAsync(PhoneCache.LogKey(want, s.Owner, s.Location), () => _host.Api.PbxLogListRawAsync(s.Owner, s.Location, want, 50), PhoneJson.PbxLogPage,
-            copy => { if (want == LogScope && !(Log?.Scope == want && LogNote is { Kind: FreshnessKind.Live })) { Log = copy.Value; LogNote = FreshnessNote.Of(copy); Changed?.Invoke(); } });
+            copy => { if (want == LogScope && !(Log?.Scope == want && LogNote is { Kind: FreshnessKind.Updated })) { Log = copy.Value; LogNote = FreshnessNote.Of(copy); Changed?.Invoke(); } });
         if (want != LogScope) return;
         LogNote = FreshnessNote.Of(c);
         if (c.Value is not null || c.Forbidden) Log = c.Value;
@@ -373,7 +373,7 @@ public sealed class PhoneData
 
     private PaJournalFeed NewFeed(PaCallsQuery query, (string Owner, string Location) s) =>
         new(query, _host.PaData,
-            (q, before) => { _host.Calllog.Stats.CountCloud(q.Scope); return _host.Api.PbxLogListAsync(s.Owner, s.Location, q, before, 50); },
+            (q, before) => { _host.Calllog.Stats.CountCloud(q.Scope); return _host.Api.PbxLogListAsync(s.Owner, s.Location, q.Scope, before, 50); },
             () => !Offline);
 
     private void ShowFeed(PaJournalFeed feed)
@@ -385,8 +385,8 @@ public sealed class PhoneData
         // "feed" only marks that more pages exist. MoreLogAsync pages through the open feed before
         // it ever reads NextBefore.
         Log = new PhonePbxLogPage(feed.Items.ToList(), feed.CanMore ? "feed" : null, feed.Query.Scope,
-            Extensions: cloud?.Extensions, NoExtension: cloud?.NoExtension ?? false, FetchedAt: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        LogNote = new FreshnessNote(FreshnessKind.Live, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null);
+            Extensions: cloud?.Extensions, NoExtension: cloud?.NoExtension ?? false, AtMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        LogNote = new FreshnessNote(FreshnessKind.Updated, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null);
         Changed?.Invoke();
     }
 
@@ -429,9 +429,9 @@ public sealed class PhoneData
         var items = book.Concat(_older.Where(o => seen.Add(o.CallId))).ToList();
         Log = new PhonePbxLogPage(items,
             _older.Count == 0 ? PbxCalllogSync.CloudBefore(book.LastOrDefault()) : Log?.NextBefore,
-            "mine", st?.Extensions, FetchedAt: fetchedAt);
+            "mine", st?.Extensions, AtMs: fetchedAt);
         // A null time, as when showing peeked copies at start, keeps the previous freshness note.
-        LogNote = fetchedAt is { } t ? new FreshnessNote(FreshnessKind.Live, t, null) : LogNote;
+        LogNote = fetchedAt is { } t ? new FreshnessNote(FreshnessKind.Updated, t, null) : LogNote;
         Changed?.Invoke();
     }
 
@@ -490,7 +490,7 @@ public sealed class PhoneData
         if (result.Cloud?.Body is { ValueKind: JsonValueKind.Object } self && _extension is { } ext)
             _extension = ext with { SelfPause = self.TryGetProperty("selfPause", out var p) ? PhoneJson.SelfPause(p) : new(paused, null, null, 0, true, true) };
         Changed?.Invoke();
-        return Extension?.SelfPause ?? new(paused, null, null, 0, result.Phase is not PaOpPhase.Done, true);
+        return Extension?.SelfPause ?? new(paused, null, null, 0, result.Phase is not PaOpPhase.Applied, true);
     }
 
     public async Task<PhoneDndControl?> SetDndAsync(bool on)
@@ -518,7 +518,7 @@ public sealed class PhoneData
             _extension = ext with { DndControl = dnd, Dnd = dnd.Pending ? ext.Dnd : dnd.On };
         }
         Changed?.Invoke();
-        return Extension?.DndControl ?? new PhoneDndControl(on, null, null, result.Phase is not PaOpPhase.Done, true);
+        return Extension?.DndControl ?? new PhoneDndControl(on, null, null, result.Phase is not PaOpPhase.Applied, true);
     }
 
     public PresenceState? Presence
@@ -537,7 +537,7 @@ public sealed class PhoneData
                 : pause is { Supported: true } ? !pause.Paused : null;
             bool? dndOn = queuedDnd is not null ? queuedDnd.On
                 : dnd is not null ? dnd.On : ext?.Dnd;
-            return new PresenceState(onSite, dndOn, _host.Prefs.AutoAnswer.Mode == AutoAnswerMode.Auto,
+            return new PresenceState(onSite, dndOn, _host.Prefs.AutoAnswer.Mode == AutoAnswerMode.All,
                 pause?.Supported ?? true, dnd?.Supported ?? true, pause?.Pending ?? false, dnd?.Pending ?? false, ext?.PresenceAllow);
         }
     }
@@ -603,15 +603,14 @@ public sealed class PhoneData
             new(
                 OnSite: pause is { Supported: true } ? !pause.Paused : null,
                 Dnd: ext is null ? null : dnd?.On ?? ext.Dnd,
-                OnSitePending: pause?.Pending == true,
+                PausePending: pause?.Pending == true,
                 DndPending: dnd?.Pending == true,
-                ViaService: Offline && !_host.Ops.View.Live && ext is not null,
-                KnownAt: ExtensionNote?.AtMs is { } kn ? LocalTime(kn) : null,
-                PlacesPending: false),
+                Stale: Offline && !_host.Ops.View.Live && ext is not null,
+                ObservedAt: ExtensionNote?.AtMs is { } kn ? LocalTime(kn) : null),
             st.AaArmed,
             PresenceButtons.View(st).AutoAnswerActive,
             new(pause?.Supported != false, dnd?.Supported != false, true,
-                _host.Engine?.Calls.Count > 0 ? PresenceServiceCall.InCall : PresenceServiceCall.Unknown),
+                _host.Engine?.Calls.Count > 0 ? PresenceServiceCall.InCall : PresenceServiceCall.Ready),
             ExecOf(AvailabilityKind.Pause, "self:pause", pause?.Pending == true),
             ExecOf(AvailabilityKind.Dnd, "self:dnd", dnd?.Pending == true),
             st.Allowed);
@@ -625,26 +624,24 @@ public sealed class PhoneData
         // Hides queued intents the row already shows as queued steps. For the pause field, To
         // means on site, so the compared value is inverted.
         return Waiting.Where(i => op is null || !op.Steps.Any(st => st.State == PresenceStepState.Queued
-            && st.Field == PresenceField.Pause == (i.Kind == AvailabilityKind.Pause)
-            && (st.Field == PresenceField.Pause ? !st.To : st.To) == i.On)).ToList();
+            && st.Field == PresenceField.OnSite == (i.Kind == AvailabilityKind.Pause)
+            && (st.Field == PresenceField.OnSite ? !st.To : st.To) == i.On)).ToList();
     }
 
     private PresenceExec ExecOf(AvailabilityKind kind, string key, bool legacyPending)
     {
         // A queued intent outranks any phase reported by the op view.
         if (Scope is { } s && _host.Availability.Of(kind, s.Location) is { } i)
-            return new(i.NeedsConfirm ? PresenceExecKind.Confirm : PresenceExecKind.Queued);
+            return new(i.NeedsConfirm ? PresenceExecKind.NeedsConfirm : PresenceExecKind.Queued);
         if (_host.Ops.View.IntentMap.TryGetValue(key, out var it)) switch (it.Phase)
         {
-            case PaOpPhase.Queued or PaOpPhase.Dispatching:
+            case PaOpPhase.Sending or PaOpPhase.Pending:
                 return new(PresenceExecKind.Pending);
-            case PaOpPhase.LeaseLost:
-                return new(PresenceExecKind.OffSite);
-            case PaOpPhase.TimedOut:
+            case PaOpPhase.Unknown:
                 return new(PresenceExecKind.Unknown);
-            case PaOpPhase.Rejected:
-                var reason = new PaOpResult(PaOpPhase.Rejected, it.Path, it.Code, null, null, null, null, null, false, false, null);
-                return new(PresenceExecKind.Error, ReasonText(reason), RetryableCode(it.Code));
+            case PaOpPhase.Failed:
+                var reason = new PaOpResult(PaOpPhase.Failed, it.Path, it.Code, null, null, null, null, null, false, false, null);
+                return new(PresenceExecKind.Failed, ReasonText(reason), RetryableCode(it.Code));
         }
         return legacyPending ? new(PresenceExecKind.Pending) : PresenceExec.None;
     }
@@ -709,8 +706,8 @@ public sealed class PhoneData
         // ignored entirely.
         if (!_aaGate.Take(e, _host.Connector.Lines.Select(a => a.ConnectionId).ToList(), _host.Prefs.AutoAnswerArmedAtMs)) return;
         _host.Log.Info("aa-absent", $"АТС вернула звонок {e.CallId}: {e.Route ?? "?"}/{e.Reason ?? "?"} — автоответ выключен");
-        // Auto-answer is switched off only from Auto. Other modes stay.
-        if (_host.Prefs.AutoAnswer.Mode is AutoAnswerMode.Auto)
+        // Auto-answer is switched off only from All. Other modes stay.
+        if (_host.Prefs.AutoAnswer.Mode is AutoAnswerMode.All)
             _host.Prefs.AutoAnswer = _host.Prefs.AutoAnswer with { Mode = AutoAnswerMode.Off };
         AaAbsentShown = e;
         Changed?.Invoke();
@@ -803,13 +800,13 @@ public sealed class PhoneData
     {
         if (Scope is not { } s) return;
         if (_host.Cache.Peek(PhoneCache.ExtensionKey(s.Owner, s.Location), PhoneJson.MyExtension) is (var v1, var a1))
-        { Extension = v1; ExtensionNote = new(FreshnessKind.Live, a1, null); }
+        { Extension = v1; ExtensionNote = new(FreshnessKind.Updated, a1, null); }
         if (_host.Cache.Peek(PhoneCache.DirectoryKey(s.Owner, s.Location), PhoneJson.Directory) is (var v2, var a2))
-        { CloudDirectory = v2; DirectoryNote = new(FreshnessKind.Live, a2, null); }
+        { CloudDirectory = v2; DirectoryNote = new(FreshnessKind.Updated, a2, null); }
         // The PBX call log copy, when ready, wins over a cached cloud page.
         if (_host.Calllog.Ready()) ShowStore(null);
         else if (_host.Cache.Peek(PhoneCache.LogKey("mine", s.Owner, s.Location), PhoneJson.PbxLogPage) is (var v3, var a3))
-        { Log = v3; LogNote = new(FreshnessKind.Live, a3, null); }
+        { Log = v3; LogNote = new(FreshnessKind.Updated, a3, null); }
     }
 
     private void OnUi(Action action)
@@ -861,8 +858,8 @@ public sealed class PhoneData
                 {
                     // For on-site requests To means on site, so pause is its inverse.
                     var pause = await _data.SetPauseAsync(!q.To);
-                    return new(pause is null ? PresenceSendOutcome.Queued
-                        : pause.Pending ? PresenceSendOutcome.Pending : PresenceSendOutcome.Applied, null, false, null);
+                    return new(pause is null ? PresenceSendOutcome.Offline
+                        : pause.Pending ? PresenceSendOutcome.Accepted : PresenceSendOutcome.Applied, null, false, null);
                 }
                 if (q.ViaServiceCall)
                 {
@@ -871,18 +868,17 @@ public sealed class PhoneData
                     dial(q.To ? "*78" : "*79");
                     // A zero poll time makes the next row wake read the extension at once.
                     _data._rowPollAt = 0;
-                    return new(PresenceSendOutcome.Pending, null, false, null);
+                    return new(PresenceSendOutcome.Accepted, null, false, null);
                 }
                 var dnd = await _data.SetDndAsync(q.To);
-                return new(dnd is null ? PresenceSendOutcome.Queued
-                    : dnd.Pending ? PresenceSendOutcome.Pending : PresenceSendOutcome.Applied, null, false, null);
+                return new(dnd is null ? PresenceSendOutcome.Offline
+                    : dnd.Pending ? PresenceSendOutcome.Accepted : PresenceSendOutcome.Applied, null, false, null);
             }
             catch (PaOpException e)
             {
                 return e.Result.Phase switch
                 {
-                    PaOpPhase.LeaseLost => new(PresenceSendOutcome.OffSite, e.Result.OpId, false, null),
-                    PaOpPhase.TimedOut => new(PresenceSendOutcome.Unknown, e.Result.OpId, false, null),
+                    PaOpPhase.Unknown => new(PresenceSendOutcome.Unknown, e.Result.OpId, false, null),
                     _ => new(PresenceSendOutcome.Failed, e.Result.OpId, RetryableCode(e.Result.Code), ReasonText(e.Result)),
                 };
             }
@@ -918,7 +914,7 @@ public sealed class PhoneData
             // Re-runs only timed-out ops with an id. Service-code changes are never rechecked
             // here.
             if (q.ViaServiceCall || !_data._host.Ops.View.IntentMap.TryGetValue(key, out var intent)
-                || intent.Phase != PaOpPhase.TimedOut || intent.Id.Length == 0)
+                || intent.Phase != PaOpPhase.Unknown || intent.Id.Length == 0)
                 return;
             try
             {
@@ -933,6 +929,6 @@ public sealed class PhoneData
         public Task RefreshAsync() => _data.RefreshExtensionAsync();
 
         public void WriteAutoAnswer(bool armed) =>
-            _data._host.Prefs.AutoAnswer = _data._host.Prefs.AutoAnswer with { Mode = armed ? AutoAnswerMode.Auto : AutoAnswerMode.Off };
+            _data._host.Prefs.AutoAnswer = _data._host.Prefs.AutoAnswer with { Mode = armed ? AutoAnswerMode.All : AutoAnswerMode.Off };
     }
 }

@@ -10,6 +10,7 @@ using Garvora.UI.Navigation;
 using Garvora.UI.Theme;
 using Garvora.Voip;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using static VelreVan.Strings.PhoneStrings;
@@ -290,7 +291,7 @@ public sealed class PhoneShell : UserControl
         var engine = _host.Engine;
         if (engine == null) return;
         // A new call while another call is up is refused, and the user is told so.
-        if (engine.Calls.Any(c => c.IsTalking || c.State is VoipCallState.Preparing or VoipCallState.Calling))
+        if (engine.Calls.Any(c => c.IsTalking || c.State is VoipCallState.Calling or VoipCallState.EarlyMedia))
         {
             GarvoraToasts.Show(this, EndCallFirst);
             return;
@@ -307,15 +308,14 @@ public sealed class PhoneShell : UserControl
 
     /// <summary>
     /// Handles a call handoff request from deep links or the shell launcher: an emergency number
-    /// shows the in-app emergency dialog (never a SIP call), an open-dial route opens the Dial tab,
-    /// and any other request opens the call confirmation. LAB-SPEC-046-velrevan-v002 SI10.
+    /// shows the in-app emergency dialog (never a SIP call), and any other request opens the call
+    /// confirmation. LAB-SPEC-046-velrevan-v002 SI10.
     /// </summary>
     public void HandleCallRequest(CallRequest r)
     {
         var route = CallRoutes.Of(r, EmergencyCountries());
         switch (route.Kind)
         {
-            case CallRouteKind.OpenDial: OpenDialFromLink(route.Number); return;
             case CallRouteKind.Emergency:
                 TelLinksUi.ShowEmergencyAsync(this, route.Number, _host.Log);
                 return;
@@ -510,8 +510,8 @@ public sealed class PhoneShell : UserControl
             {
                 Kind = view.Tone switch
                 {
-                    PaBannerTone.Normal => StateBannerKind.Information,
-                    PaBannerTone.Warning => StateBannerKind.Warning,
+                    PaBannerTone.Info => StateBannerKind.Information,
+                    PaBannerTone.Waiting => StateBannerKind.Warning,
                     _ => StateBannerKind.Error
                 },
                 Text = primary
@@ -543,7 +543,7 @@ public sealed class PhoneShell : UserControl
             _callView?.Tick();
             return;
         }
-        var who = CallLine.OneLine(call.Name ?? call.Number, call.Line, call.LineNumber);
+        var who = VelreVan.Calls.CallLine.OneLine(call.Name ?? call.Number, call.Line, call.LineNumber);
         // ConnectedAt is subtracted from the current UTC time, so a call connected 90 seconds ago
         // shows a 90-second span; an unanswered call shows Connecting.
         var duration = call.ConnectedAt is { } t ? Kit.Duration(DateTimeOffset.UtcNow - t) : "";

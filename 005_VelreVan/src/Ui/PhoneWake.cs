@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows.Threading;
 using Garvora.Auth.UI;
 using Garvora.Core.Support;
@@ -124,10 +125,10 @@ internal sealed class PhoneWake : IDisposable
             var others = connector.Others
                 .Where(o => !connector.IsRevoked(o))
                 .ToList();
-            // Only AlreadySet leads to verification. Any other result means the registrar already
+            // Only Unchanged leads to verification. Any other result means the registrar already
             // pushed a new registration.
             if (await _registrar.SyncAsync(connector.Account, force, default, others) ==
-                    PhonePushSyncResult.AlreadySet)
+                    PhonePushSyncResult.Unchanged)
             {
                 // The endpoint is unchanged: verify the registration
                 // instead.

@@ -121,7 +121,7 @@ public sealed class PhoneWindow : Window
         // it.
         _host.OnUi = run => { if (Dispatcher.CheckAccess()) run(); else Dispatcher.Invoke(run); };
         _host.DropPush = () => _wake.DropAsync();
-        _host.ResyncPush = () => _wake.SyncAsync(forceUpload: true);
+        _host.ResyncPush = () => _wake.SyncAsync(force: true);
         // Колбэк может прилететь из любого потока.
         _host.RequestSignIn = () => Dispatcher.BeginInvoke(ShowSignIn);
         _host.SessionRevoked += who => Dispatcher.BeginInvoke(() => OnSessionRevokedAsync(who));
@@ -466,7 +466,7 @@ public sealed class PhoneWindow : Window
             ShowShell();
             _maintain.Start();
             await MaintainAsync();
-            await _wake.SyncAsync(forceUpload: false);
+            await _wake.SyncAsync(force: false);
         }
     }
 
@@ -503,7 +503,7 @@ public sealed class PhoneWindow : Window
             await PbxHub.ClosePlacesAsync(SignOutRevokeTimeout, _host.Connector.Account?.LocationId);
             _maintain.Start();
             await MaintainAsync();
-            await _wake.SyncAsync(forceUpload: true);
+            await _wake.SyncAsync(force: true);
         }, SignOutAsync, adding ? () => { ShowShell(); return Task.CompletedTask; } : null);
     }
 
@@ -542,7 +542,7 @@ public sealed class PhoneWindow : Window
         _ = _host.Rings.MaintainAsync();
         try { await engine.MaintainAsync(); }
         catch (Exception e) { _log.Warn("device", "сверка: " + e.Message); }
-        await _wake.SyncAsync(forceUpload: false);
+        await _wake.SyncAsync(force: false);
     }
 
     private void OnWindowReturned()
@@ -581,7 +581,7 @@ public sealed class PhoneWindow : Window
             _host.Rings.AccountChanged();
             ShowShell();
             _ = MaintainAsync();
-            _ = _wake.SyncAsync(forceUpload: true);
+            _ = _wake.SyncAsync(force: true);
         }
         await ShowLossesAsync();
     }
@@ -816,11 +816,11 @@ public sealed class PhoneWindow : Window
         var answeredBy = call == null ? null : RingHub.Current?.Board.Incoming(id, call.RingKey)?.AnsweredBy;
         return new DossierBarInput(
             DossierBar.CallOf(live, recent, false),
-            false,
-            live?.IsRinging == true && (engine?.CanDeflect(id) ?? false),
-            _shell?.Host.Connector.Account != null && SaveContactLogic.ExternalNumber(call?.Number) != null,
-            IncomingCaller.External(call?.Number),
-            answeredBy);
+            Locked: false,
+            Deflect: live?.IsRinging == true && (engine?.CanDeflect(id) ?? false),
+            Tasks: _shell?.Host.Connector.Account != null && SaveContactLogic.ExternalNumber(call?.Number) != null,
+            HasNumber: IncomingCaller.External(call?.Number),
+            AnsweredBy: answeredBy);
     }
 
     private DossierHandlers? DossierFor(PhoneCallView call)
@@ -832,6 +832,19 @@ public sealed class PhoneWindow : Window
         var hasAccount = shell.Host.Connector.Account != null;
         return new DossierHandlers
         {
+            Close = () => { },
+            Answer = () => AnswerCall(call.Id),
+            Decline = () => _host.Engine?.Reject(call.Id, false),
+            DeclineMenu = anchor =>
+            {
+                if (DeclineCallbackMenu.For(shell, call, () => _host.Engine?.Reject(call.Id, false)) is { } choose)
+                    DeclineCallbackMenu.Open(anchor, choose, DeviceTimeZone.IanaId(), () => _screen);
+            },
+            Deflect = () =>
+            {
+                BringToFront();
+                shell.OpenDeflect(call.Id);
+            },
             Mute = on => _host.Engine?.Mute(call.Id, on),
             Audio = () => { _ = AudioPickerAsync(); },
             End = () => _host.Engine?.Hangup(call.Id),
@@ -1052,7 +1065,7 @@ public sealed class PhoneWindow : Window
         if (engine.Calls.FirstOrDefault(c => c.IsActive && c.Place != null) is { } moved)
             GarvoraToasts.Show(this, PhoneStrings.CallStaysAt(moved.Place));
         await MaintainAsync();
-        await _wake.SyncAsync(forceUpload: true);
+        await _wake.SyncAsync(force: true);
     }
 
     public async Task DisconnectViewAsync()
@@ -1077,7 +1090,7 @@ public sealed class PhoneWindow : Window
         {
             ShowShell();
             await MaintainAsync();
-            await _wake.SyncAsync(forceUpload: true);
+            await _wake.SyncAsync(force: true);
         }
     }
 

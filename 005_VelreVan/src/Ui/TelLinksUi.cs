@@ -83,7 +83,7 @@ public static class TelLinksUi
     }
 
     /// <summary>Как настроить — словами.</summary>
-    public static Task HowToAsync(FrameworkElement anchor) => anchor.AlertAsync(
+    public static Task HowToAsync(FrameworkElement anchor) => GarvoraDialogs.AlertAsync(anchor,
         PhoneStrings.TelLinksTitle,
         string.Join("\n\n",
             PhoneStrings.TelLinksHowWindows,

@@ -59,7 +59,7 @@ public sealed class TransportFallbackLine : ContentControl
         // The fallback check comes first, so a fallback path is never shown as Direct or under its
         // wire name.
         var word = SignalingPaths.IsFallback(p) ? PhoneStrings.TransportSignalingBackup
-            : (p == SignalingPath.Direct ? PhoneStrings.TransportSignalingDirect
+            : (p == SignalingPath.DirectTls ? PhoneStrings.TransportSignalingDirect
             : SignalingPaths.Wire(p));
         return PhoneStrings.TransportSignalingRow + ": " + word;
     }

@@ -50,7 +50,7 @@ internal sealed class UiPersonalizationAdapter : IDisposable
         _host.ViewChanged += OnChanged;
         _sync.Settled += OnChanged;
         Render();
-        _sync.SyncNow(report: false);
+        _sync.SyncNow(activation: false);
     }
 
     /// <summary>Файл предпочтений телефона.</summary>
@@ -94,7 +94,7 @@ internal sealed class UiPersonalizationAdapter : IDisposable
     /// Возвращаемый объект тот, кто страницу покидает, обязан убрать.</remarks>
     public static IDisposable? Attach(PhonePage page, PhoneHost host, Panel slot)
     {
-        if (page.Screen != PhoneScreen.Phone) return null;
+        if (page.Screen != PhoneScreen.View) return null;
         var sync = PhoneViewSync.For(host);
         if (sync is null) return null;
         return new UiPersonalizationAdapter(host, slot, sync);
@@ -130,7 +130,7 @@ internal sealed class UiPersonalizationAdapter : IDisposable
         else _anonOptIn = on;
         Render();
         // Only turning opt-in on starts a sync.
-        if (on) _sync.SyncNow(report: false);
+        if (on) _sync.SyncNow(activation: false);
     }
 
     /// <summary>Что панель умеет чинить сама.</summary>
@@ -157,7 +157,7 @@ internal sealed class UiPersonalizationAdapter : IDisposable
         }
         Render();
         // Retry renders first, then syncs; Settled renders again when the sync finishes.
-        if (fix is ProblemFix.Retry) _sync.SyncNow(report: false);
+        if (fix is ProblemFix.Retry) _sync.SyncNow(activation: false);
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using VelreVan.Transfer;
 using VelreVan.Api;
 using VelreVan.Settings;
+using Garvora.Core.Support;
 
 namespace VelreVan.Ui;
 
