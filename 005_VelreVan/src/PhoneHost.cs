@@ -8,6 +8,7 @@ using Garvora.Core.Platform;
 using Garvora.Core.Support;
 using Garvora.Peer;
 using Garvora.Voip;
+using Garvora.Voip.Cloud;
 using Garvora.Voip.Rtc;
 using Garvora.Voip.Windows;
 using VelreVan.Api;
@@ -54,6 +55,7 @@ public sealed class PhoneHost : IDisposable
     private SipUserAgent? _ua;
     private PhoneUiRole _role = PhoneUiRole.Unknown;
     private DiscoveryCredential? _heldCredential;
+    private readonly CancellationTokenSource _life = new();
 
     /// <summary>The SIP User-Agent, also shown in About.</summary>
     public static string UserAgent => "VelreVan/" + Program.Version;
@@ -113,6 +115,13 @@ public sealed class PhoneHost : IDisposable
             Pa, Cache, Calllog, log: m => Log.Info("pa", m));
         Ops = new PaOpsEngine(() => Sub is { } sub && Connector.Account is { } a ? sub + "|" + PhoneDeviceConnector.LineKey(a) : null,
             new ApiPaOpsCloud(this), new FilePaOpsStore(Path.Combine(layout.Root, "pa-ops.json")), log: m => Log.Info("pa-ops", m));
+        Actions = new PhoneActions(send => new OfflineQueue(new JsonFilePendingStore(Path.Combine(layout.Root, "outbox.json")), send),
+            Api, () => Sub);
+        Availability = new AvailabilityQueue(async i =>
+        {
+            if (i.Kind == AvailabilityKind.Dnd) await Api.SetMyDndAsync(i.OwnerId, i.LocationId, i.On);
+            else await Api.SetMyPauseAsync(i.OwnerId, i.LocationId, i.On);
+        });
         Claims = new FreePhoneClaims((r, ct) => Api.MyDeskPhoneClaimAsync(r, ct),
             call => Engine?.PlaceOf(call.Id) is { } place && Connector.Find(place) is { } a ? (a.OwnerId, a.LocationId) : null);
         Local = new LocalSipHub(new LocalLineStore(layout.Root, new LocalLineSecrets(_secrets, "secret", persistent: true)),
@@ -197,6 +206,12 @@ public sealed class PhoneHost : IDisposable
     /// <summary>The PA phone channel the board, monitor and coach use.</summary>
     public PaPhoneChannel PaChannel { get; } = new();
 
+    /// <summary>Actions waiting for the network (call-backs, saved connections, callers), played back in order.</summary>
+    public PhoneActions Actions { get; }
+
+    /// <summary>Pause and Do Not Disturb toggled while offline, played back once the network is back.</summary>
+    public AvailabilityQueue Availability { get; }
+
     /// <summary>Claims of a free desk phone for a ringing call.</summary>
     public FreePhoneClaims Claims { get; }
 
@@ -217,6 +232,9 @@ public sealed class PhoneHost : IDisposable
 
     /// <summary>The call engine; null until a window starts it.</summary>
     public PhoneEngine? Engine { get; private set; }
+
+    /// <summary>The cloud line of the engine, over the media page; null before the signed-in engine starts.</summary>
+    public CloudLine? Cloud => Engine?.Cloud;
 
     /// <summary>Calls between the user's own devices.</summary>
     public PeerHub Peer { get; }
@@ -364,8 +382,18 @@ public sealed class PhoneHost : IDisposable
     /// <summary>Starts the media page under the window and the call engine over it.</summary>
     public async Task<PhoneEngine> StartEngineAsync(nint rtcParentHwnd, Action<Action> ui)
     {
-        await MediaAsync(rtcParentHwnd);
-        return StartSipEngine(ui);
+        var media = await MediaAsync(rtcParentHwnd);
+        var engine = StartSipEngine(ui);
+        if (engine.Cloud == null)
+        {
+            // The cloud line follows the places of this PC: at once, then every ten minutes.
+            var cloud = new CloudLine(media, IdTokenAsync, log: m => Log.Info("cloud", m));
+            engine.AttachCloud(cloud);
+            var service = new PhoneCloudLineService(Api, () => Connector.DeviceId, cloud, m => Log.Info("cloud", m));
+            _ = service.RunAsync(async ct => await Api.PhonePlacesAsync(Connector.DeviceId,
+                new PhoneSsClient(PhoneSsClient.WindowsChannel, Program.Version, Prefs.Language), ct), _life.Token);
+        }
+        return engine;
     }
 
     /// <summary>The call engine; its calls take their media from the page once a window has started it.</summary>
@@ -420,6 +448,16 @@ public sealed class PhoneHost : IDisposable
     /// <summary>The same from a page, under the media parent the window handed in last.</summary>
     public Task<bool> EnablePeerFromUiAsync() => EnablePeerAsync(_rtcParent);
 
+    /// <summary>The place socket of a place: its brand's when the place belongs to another brand, else the main session's.</summary>
+    public PlaceSocket SocketOf(string? ownerId, string locationId)
+    {
+        var brand = ownerId == null ? null : BrandOfPlace(ownerId, locationId);
+        var ctx = brand != null && brand != (BrandHub.MainBrand ?? MainBrand) && Brands.ByDomain(brand) is { } info
+            ? BrandCtx.Of(info, (contour, force, ct) => _contours.IdTokenAsync(contour, force, ct))
+            : null;
+        return PlaceSocket.Of(ctx, () => Auth.Sessions.WsUrl, IdTokenAsync, () => Auth.Sessions.Brand.AdminWebBase);
+    }
+
     // ── the PA ──
 
     /// <summary>The active place's own PBX record (self.get) over the PA; null without a PA answer.</summary>
@@ -468,6 +506,7 @@ public sealed class PhoneHost : IDisposable
 
     public void Dispose()
     {
+        _life.Cancel();
         Peer.Dispose();
         Intercom?.Dispose();
         Talk?.Dispose();
