@@ -62,7 +62,7 @@ sealed class PmVoicemailForm
             var overflow = Kit.Segmented(PbxWizard.OffChoices(defaultOff: true), _draft.Overflow,
                     o => SsText.T(PbxWizard.OffKey(o)),
                     o => { if (o != _draft.Overflow) { _draft = _draft with { Overflow = o }; _changed(); } },
-                    id: "pm_wiz_vm_overflow", suffix: o => "pm_wiz_vm_overflow_" + PbxWizard.Wire(o))
+                    testIdPrefix: "pm_wiz_vm_overflow", tagOf: o => "pm_wiz_vm_overflow_" + PbxWizard.Wire(o))
                 .TestId("pm_wiz_vm_overflow");
             GreyAll(overflow, editable);
             panel.Children.Add(overflow);
@@ -95,7 +95,7 @@ sealed class PmVoicemailForm
                 : PbxWizard.GreetingChoices(vm);
             var row = Kit.Segmented(picks, _draft.Greeting, x => SsText.T(PbxWizard.GreetingKey(x)),
                     x => { if (x != _draft.Greeting) { _draft = _draft with { Greeting = x }; _changed(); } },
-                    id: "pm_wiz_vm_greeting", suffix: x => "pm_wiz_vm_greeting_" + PbxWizard.Wire(x))
+                    testIdPrefix: "pm_wiz_vm_greeting", tagOf: x => "pm_wiz_vm_greeting_" + PbxWizard.Wire(x))
                 .TestId("pm_wiz_vm_greeting");
             GreyAll(row, editable);
             panel.Children.Add(row);

@@ -213,9 +213,8 @@ public sealed class MyDeskPhonesPage : PhonePage
             );
             var del = Kit.Button(
                 PhoneStrings.DphDetach,
-                toast: false,
                 testId: "dph_detach_" + p.PhoneId,
-                action: () => _ = ConfirmDetachAsync(p)
+                onClick: () => _ = ConfirmDetachAsync(p)
             );
             // Only one detach may run at a time, so every row's button is disabled while any
             // detach is in flight. ConfirmDetachAsync checks the same flag again.
@@ -293,7 +292,7 @@ public sealed class MyDeskPhonesPage : PhonePage
         foreach (var e in d.Extensions)
         {
             if (many)
-                yield return Kit.Label(PhoneStrings.DphExt(e.Extension), extraTop: 8);
+                yield return Kit.Label(PhoneStrings.DphExt(e.Extension), top: 8);
             if (!e.BindByDial)
             {
                 yield return Kit.Text(PhoneStrings.DphDialOffMine);
@@ -314,9 +313,8 @@ public sealed class MyDeskPhonesPage : PhonePage
             var row = new WrapPanel { Margin = new Thickness(0, 4, 0, 4) };
             var set = Kit.Button(
                 e.PinSet ? PhoneStrings.DphPinChange : PhoneStrings.DphPinSetAction,
-                toast: false,
                 testId: "dph_pin_edit_" + e.OperatorId,
-                action: () => _ = EditPinAsync(e, d.PinMin, d.PinMax)
+                onClick: () => _ = EditPinAsync(e, d.PinMin, d.PinMax)
             );
             // Every PIN button is disabled while any save is running; SavePinAsync also refuses a
             // second concurrent call.
@@ -397,10 +395,10 @@ public sealed class MyDeskPhonesPage : PhonePage
         var repeatError = Kit.Colored(Kit.Caption("", 2), "Garvora.Brand.Danger.Brush");
         var content = new StackPanel { MinWidth = 300 };
         content.Children.Add(Kit.Caption(PhoneStrings.DphPinHint(min, max)));
-        content.Children.Add(Kit.Text(PhoneStrings.DphPinField, "Garvora.Text.Body", extraTop: 8));
+        content.Children.Add(Kit.Text(PhoneStrings.DphPinField, "Garvora.Text.Body", top: 8));
         content.Children.Add(pin);
         content.Children.Add(pinError);
-        content.Children.Add(Kit.Text(PhoneStrings.DphPinRepeat, "Garvora.Text.Body", extraTop: 8));
+        content.Children.Add(Kit.Text(PhoneStrings.DphPinRepeat, "Garvora.Text.Body", top: 8));
         content.Children.Add(repeat);
         content.Children.Add(repeatError);
         var dialog = new GarvoraDialog

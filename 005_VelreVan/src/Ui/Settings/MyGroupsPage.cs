@@ -1,3 +1,4 @@
+using Garvora.UI.Controls;
 using VelreVan.Api;
 using VelreVan.Home;
 using VelreVan.Strings;
@@ -37,7 +38,7 @@ public sealed class MyGroupsPage : PhonePage
         if (queues is null && !_asked)
         {
             _asked = true;
-            Body.Children.Add(Kit.Caption(UI.Strings.UiStrings.Loading));
+            Body.Children.Add(Kit.Caption(Garvora.UI.Strings.UiStrings.Loading));
             // Первичный запрос — тоже в снимковое хранилище: экран и Главная делят один результат.
             _ = HomeData.For(Shell).RefreshAsync().ContinueWith(
                 _ => Dispatcher.BeginInvoke((Action)Render),

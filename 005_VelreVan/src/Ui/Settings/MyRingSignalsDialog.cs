@@ -246,7 +246,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
                         _oneForAll = one; // вид окна, не сохранения: «наследую все» не сбрасывается переключением вида.
                         Render();
                     },
-                    name: "ring-mode")
+                    testIdPrefix: "ring-mode")
                 .TestId("ring_mode"));
         }
         // Окно «Как вам звонили» — карточка (.design РС-143); «Сейчас у вас» — под ней, отдельной карточкой

@@ -147,9 +147,9 @@ public sealed class SipAccountPage : PhonePage
 
         Body.Children.Add(_error);
         var row = new WrapPanel { Margin = new System.Windows.Thickness(0, 12, 0, 0) };
-        row.Children.Add(Kit.Button(PhoneStrings.SaCheckRegister, testId: "sa_check", click: () => Save(true, true)).With(b => b.Margin = new System.Windows.Thickness(0, 0, 8, 8)));
-        row.Children.Add(Kit.Button(PhoneStrings.SaSaveConnect, primary: true, testId: "sa_save", click: () => Save(true)).With(b => b.Margin = new System.Windows.Thickness(0, 0, 8, 8)));
-        row.Children.Add(Kit.Button(PhoneStrings.SaSaveOffline, testId: "sa_save_offline", click: () => Save(enable: false)).With(b => b.Margin = new System.Windows.Thickness(0, 0, 8, 8)));
+        row.Children.Add(Kit.Button(PhoneStrings.SaCheckRegister, testId: "sa_check", onClick: () => Save(true, true)).With(b => b.Margin = new System.Windows.Thickness(0, 0, 8, 8)));
+        row.Children.Add(Kit.Button(PhoneStrings.SaSaveConnect, primary: true, testId: "sa_save", onClick: () => Save(true)).With(b => b.Margin = new System.Windows.Thickness(0, 0, 8, 8)));
+        row.Children.Add(Kit.Button(PhoneStrings.SaSaveOffline, testId: "sa_save_offline", onClick: () => Save(enable: false)).With(b => b.Margin = new System.Windows.Thickness(0, 0, 8, 8)));
         Body.Children.Add(row);
         Body.Children.Add(_status.TestId("sa_status"));
         ShowState();

@@ -212,7 +212,7 @@ internal sealed class TransferFavoritesEditor : StackPanel
     /// </summary>
     private System.Windows.Controls.Button AddButton(TransferFavoritesList list)
     {
-        var add = Kit.Button(PhoneStrings.XfAdd, primary: false, testId: "xfav-add", run: () =>
+        var add = Kit.Button(PhoneStrings.XfAdd, primary: false, testId: "xfav-add", onClick: () =>
         {
             // The button toggles the add choices open and closed; the panel is rebuilt to show the
             // new state.

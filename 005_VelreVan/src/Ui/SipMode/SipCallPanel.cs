@@ -92,10 +92,10 @@ public sealed class SipCallPanel : UserControl
         }
         if (main.Place is { } line)
         {
-            _body.Children.Add(Center(Kit.Caption(PhoneStrings.SaDialFromLine(line), topMargin: 4)
+            _body.Children.Add(Center(Kit.Caption(PhoneStrings.SaDialFromLine(line), top: 4)
                 .TestId("sip_call_line")));
         }
-        _body.Children.Add(Center(Kit.Caption(StateText(main), topMargin: 8).TestId("sip_call_state")));
+        _body.Children.Add(Center(Kit.Caption(StateText(main), top: 8).TestId("sip_call_state")));
 
         // P2P has no peer to report on a PBX leg, so the leg's own media is
         // what the operator needs to know.
@@ -128,10 +128,10 @@ public sealed class SipCallPanel : UserControl
         if (main.IsRinging && !main.Outgoing)
         {
             _body.Children.Add(Buttons(
-                Kit.Button(PhoneStrings.Answer, primary: true, id: "sip_call_answer",
-                    click: () => engine.Answer(main.Id)),
-                Kit.Button(PhoneStrings.Decline, id: "sip_call_decline",
-                    click: () => engine.Reject(main.Id))));
+                Kit.Button(PhoneStrings.Answer, primary: true, testId: "sip_call_answer",
+                    onClick: () => engine.Answer(main.Id)),
+                Kit.Button(PhoneStrings.Decline, testId: "sip_call_decline",
+                    onClick: () => engine.Reject(main.Id))));
         }
         else
         {
@@ -165,7 +165,7 @@ public sealed class SipCallPanel : UserControl
                 _body.Children.Add(Transfer(main.Id));
             }
 
-            var hangup = Kit.Button(PhoneStrings.End, primary: true, id: "sip_call_hangup", click: () => engine.Hangup(main.Id));
+            var hangup = Kit.Button(PhoneStrings.End, primary: true, testId: "sip_call_hangup", onClick: () => engine.Hangup(main.Id));
             hangup.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "Garvora.Brand.Danger.Brush");
             hangup.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             hangup.Margin = new Thickness(0, 20, 0, 0);
@@ -176,7 +176,7 @@ public sealed class SipCallPanel : UserControl
         var others = active.Where(c => c.Id != main.Id).ToList();
         if (others.Count == 0) { return; }
 
-        _body.Children.Add(Kit.Label(PhoneStrings.TabCalls, topMargin: 20));
+        _body.Children.Add(Kit.Label(PhoneStrings.TabCalls, top: 20));
         foreach (var c in others)
         {
             var actions = new List<UIElement>();
@@ -267,7 +267,7 @@ public sealed class SipCallPanel : UserControl
     /// <summary>The media toggles; wrapped to three a row by the UniformGrid.</summary>
     private static Button Toggle(string text, string id, bool enabled, Action click)
     {
-        var button = Kit.Button(text, id: id, click: click);
+        var button = Kit.Button(text, testId: id, onClick: click);
         button.IsEnabled = enabled;
         button.Margin = new Thickness(4);
         button.MinHeight = 44;
@@ -300,7 +300,7 @@ public sealed class SipCallPanel : UserControl
         var box = new TextBox { MinHeight = 32 }.TestId("sip_transfer_target");
         System.Windows.Automation.AutomationProperties.SetName(box, PhoneStrings.SaActTransferBlind);
         panel.Children.Add(box);
-        panel.Children.Add(Kit.Button(PhoneStrings.SaActTransfer, primary: true, id: "sip_transfer_go", click: () =>
+        panel.Children.Add(Kit.Button(PhoneStrings.SaActTransfer, primary: true, testId: "sip_transfer_go", onClick: () =>
         {
             // A server that cannot do it (another PBX profile) stays documented
             // rather than silent.

@@ -68,7 +68,7 @@ public sealed class SipSettingsPage : PhonePage
             // The block only keeps diag local to this card.
             var diag = Kit.InfoRow(PhoneStrings.SaDiagTitle, PhoneStrings.SaTraceHint);
             diag.TestId(PhoneUiElements.Id(PhoneUiElement.SettingsDiagnostics));
-            Body.Children.Add(Kit.Card(diag, topMargin: 12));
+            Body.Children.Add(Kit.Card(diag, top: 12));
         }
 
         Body.Children.Add(Kit.Group(null, [
@@ -76,6 +76,6 @@ public sealed class SipSettingsPage : PhonePage
                 "sip_settings_sign_in", () => _signIn()),
         ], topMargin: 12));
 
-        Body.Children.Add(Kit.Caption(PhoneStrings.SaSignOutKeepsLocal, topMargin: 12));
+        Body.Children.Add(Kit.Caption(PhoneStrings.SaSignOutKeepsLocal, top: 12));
     }
 }

@@ -33,17 +33,21 @@ public abstract class Controls
         return b;
     }
 
-    /// <summary>Small secondary text.</summary>
-    public static TextBlock Caption(string? text, double top = 0) =>
-        Colored(Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) }, "Garvora.Text.Caption"), "Garvora.Brand.TextMuted.Brush");
+    /// <summary>Small secondary text; <paramref name="padB"/> is the space under it.</summary>
+    public static TextBlock Caption(string? text, double top = 0, double padB = 0) =>
+        Colored(Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, padB) }, "Garvora.Text.Caption"), "Garvora.Brand.TextMuted.Brush");
 
     /// <summary>Text in the named text style (a resource key such as "Garvora.Text.Body").</summary>
     public static TextBlock Text(string? text, string? style = "Garvora.Text.Body", double top = 0) =>
         Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) }, style);
 
-    /// <summary>A label above a field or a list.</summary>
-    public static TextBlock Label(string? text, double top = 0) =>
-        Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) }, "Garvora.Text.Section");
+    /// <summary>A label above a field or a list; a size given overrides the style's font size.</summary>
+    public static TextBlock Label(string? text, double top = 0, double? size = null)
+    {
+        var t = Styled(new TextBlock { Text = text ?? "", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, top, 0, 0) }, "Garvora.Text.Section");
+        if (size is { } s) t.FontSize = s;
+        return t;
+    }
 
     /// <summary>The heading of a group of rows.</summary>
     public static TextBlock GroupLabel(string? text, double top = 0) =>
@@ -62,10 +66,11 @@ public abstract class Controls
         return element;
     }
 
-    /// <summary>A push button; a primary one is the default button of its scope.</summary>
-    public static Button Button(string? text, bool primary = false, string? testId = null, Action? onClick = null)
+    /// <summary>A push button; a primary one is the default button of its scope, a wide one fills the row.</summary>
+    public static Button Button(string? text, bool primary = false, string? testId = null, Action? onClick = null, bool wide = false)
     {
         var b = new Button { Content = text ?? "", IsDefault = primary };
+        if (wide) b.HorizontalAlignment = HorizontalAlignment.Stretch;
         if (primary) b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.PrimaryButton");
         if (text != null) AutomationProperties.SetName(b, text);
         if (testId != null) b.TestId(testId);
@@ -139,11 +144,12 @@ public abstract class Controls
         return p;
     }
 
-    /// <summary>A bordered card around the content.</summary>
-    public static Border Card(UIElement? content = null, double top = 0)
+    /// <summary>A bordered card around the content; a padding given overrides the style's.</summary>
+    public static Border Card(UIElement? content = null, double top = 0, double? padding = null)
     {
         var b = new Border { Child = content, Margin = new Thickness(0, top, 0, 0) };
         b.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Card");
+        if (padding is { } p) b.Padding = new Thickness(p);
         return b;
     }
 
@@ -170,6 +176,8 @@ public abstract class Controls
         return card;
     }
 
+    public static Border Section(string? title, string? id, UIElement? first, params UIElement?[] more) => Section(title, id, [first!, .. more!]);
+
     /// <summary>A titled part that opens and closes; its content is built when it first opens.</summary>
     public static Expander Disclosure(string? title, string? testId, Func<UIElement> content, bool open = false, Action<bool>? onToggle = null)
     {
@@ -182,7 +190,8 @@ public abstract class Controls
         return e;
     }
 
-    /// <summary>One choice out of a few, as a row of toggle buttons.</summary>
+    /// <summary>One choice out of a few, as a row of toggle buttons; the row's test id is the prefix,
+    /// each button's is what <paramref name="tagOf"/> gives for its item.</summary>
     public static WrapPanel Segmented<T>(IReadOnlyList<T> items, T selected, Func<T, string> label, Action<T> onPick,
         string? testIdPrefix = null, Func<T, string?>? tagOf = null)
     {
@@ -192,7 +201,7 @@ public abstract class Controls
         foreach (var item in items)
         {
             var b = new ToggleButton { Content = label(item), IsChecked = EqualityComparer<T>.Default.Equals(item, selected) };
-            if (testId != null && tagOf?.Invoke(item) is { } tag) b.TestId(testId + "_" + tag);
+            if (tagOf?.Invoke(item) is { } itemId) b.TestId(itemId);
             b.Click += (_, _) =>
             {
                 foreach (var other in panel.Children.OfType<ToggleButton>()) other.IsChecked = ReferenceEquals(other, b);
