@@ -231,6 +231,7 @@ public static partial class PhoneUiElements
         "calls.localLog" => PhoneUiElement.CallsLocalLog,
         "settings.backgroundMode" => PhoneUiElement.SettingsBackgroundMode,
         "global.sipBackgroundLimit" => PhoneUiElement.GlobalSipBackgroundLimit,
+        "global.sipSecretMemoryOnly" => PhoneUiElement.GlobalSipSecretMemoryOnly,
         "settings.wipeLocal" => PhoneUiElement.SettingsWipeLocal,
         "settings.localDiagnostics" => PhoneUiElement.SettingsLocalDiagnostics,
         "settings.errorReports" => PhoneUiElement.SettingsErrorReports,

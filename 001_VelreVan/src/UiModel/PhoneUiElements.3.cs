@@ -405,6 +405,11 @@ public enum PhoneUiElement
     /// AccountSignOutAll maps to Global through its own arm.
     /// </summary>
     AccountBrandDisconnect, AccountBrandReconnect, AccountSignOutAll,
+    /// <summary>
+    /// The warning that the SIP line secrets are kept in memory only; maps to Global like
+    /// GlobalSipBackgroundLimit.
+    /// </summary>
+    GlobalSipSecretMemoryOnly,
 }
 
 /// <summary>
@@ -733,6 +738,8 @@ public static partial class PhoneUiElements
                                         => PhoneUiGroup.Call,
 
         PhoneUiElement.AccountSignOutAll => PhoneUiGroup.Global,
+
+        PhoneUiElement.GlobalSipSecretMemoryOnly => PhoneUiGroup.Global,
 
         _ => throw new ArgumentOutOfRangeException(nameof(v)),
     };

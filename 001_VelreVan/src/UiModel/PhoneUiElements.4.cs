@@ -94,7 +94,7 @@ public static partial class PhoneUiElements
             or PhoneUiElement.TalkMode or PhoneUiElement.TalkLang or PhoneUiElement.TalkFeed or PhoneUiElement.TalkStandHost
             or PhoneUiElement.GlobalSipOnboarding or PhoneUiElement.SettingsSipLines or PhoneUiElement.SettingsSipAccount
             or PhoneUiElement.HomeSipLines or PhoneUiElement.CallsLocalLog or PhoneUiElement.SettingsBackgroundMode
-            or PhoneUiElement.GlobalSipBackgroundLimit or PhoneUiElement.SettingsWipeLocal or PhoneUiElement.SettingsLocalDiagnostics
+            or PhoneUiElement.GlobalSipBackgroundLimit or PhoneUiElement.GlobalSipSecretMemoryOnly or PhoneUiElement.SettingsWipeLocal or PhoneUiElement.SettingsLocalDiagnostics
             or PhoneUiElement.SettingsErrorReports or PhoneUiElement.GlobalSwipeActions or PhoneUiElement.CallsSwipeActions
             or PhoneUiElement.CallsHistorySource or PhoneUiElement.CallsRecState or PhoneUiElement.ContactsSwipeActions
             or PhoneUiElement.BlfSwipeActions or PhoneUiElement.SettingsGestures or PhoneUiElement.CallIncomingGesture

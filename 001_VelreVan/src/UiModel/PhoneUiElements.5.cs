@@ -234,6 +234,7 @@ public static partial class PhoneUiElements
 
         PhoneUiElement.SettingsBackgroundMode => PhoneUiCondition.None,
         PhoneUiElement.GlobalSipBackgroundLimit => PhoneUiCondition.OnProblem,
+        PhoneUiElement.GlobalSipSecretMemoryOnly => PhoneUiCondition.OnProblem,
         PhoneUiElement.SettingsWipeLocal => PhoneUiCondition.WhenApplicable,
         PhoneUiElement.SettingsLocalDiagnostics => PhoneUiCondition.None,
         PhoneUiElement.SettingsErrorReports => PhoneUiCondition.None,

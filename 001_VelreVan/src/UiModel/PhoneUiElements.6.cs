@@ -236,6 +236,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.CallsLocalLog => null,
         PhoneUiElement.SettingsBackgroundMode => null,
         PhoneUiElement.GlobalSipBackgroundLimit => null,
+        PhoneUiElement.GlobalSipSecretMemoryOnly => null,
         PhoneUiElement.SettingsWipeLocal => null,
         PhoneUiElement.SettingsLocalDiagnostics => null,
         PhoneUiElement.SettingsErrorReports => null,

@@ -225,6 +225,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.CallsLocalLog => Array.Empty<PhoneUiMode>(),
         PhoneUiElement.SettingsBackgroundMode => Array.Empty<PhoneUiMode>(),
         PhoneUiElement.GlobalSipBackgroundLimit => Array.Empty<PhoneUiMode>(),
+        PhoneUiElement.GlobalSipSecretMemoryOnly => Array.Empty<PhoneUiMode>(),
         PhoneUiElement.SettingsWipeLocal => Array.Empty<PhoneUiMode>(),
         PhoneUiElement.SettingsLocalDiagnostics => Array.Empty<PhoneUiMode>(),
         PhoneUiElement.SettingsErrorReports => Array.Empty<PhoneUiMode>(),

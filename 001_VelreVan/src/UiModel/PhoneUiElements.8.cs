@@ -250,6 +250,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.CallsLocalLog => new[] { PhoneMode.Sip },
         PhoneUiElement.SettingsBackgroundMode => new[] { PhoneMode.Sip },
         PhoneUiElement.GlobalSipBackgroundLimit => new[] { PhoneMode.Sip },
+        PhoneUiElement.GlobalSipSecretMemoryOnly => new[] { PhoneMode.Sip },
         PhoneUiElement.SettingsWipeLocal => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.SettingsLocalDiagnostics => new[] { PhoneMode.Sip },
         PhoneUiElement.SettingsErrorReports => new[] { PhoneMode.Sip },

@@ -1652,6 +1652,13 @@ public static partial class PhoneUiElements
                 PhoneUiPreset.All => new(true),
                 _ => throw new ArgumentOutOfRangeException(nameof(e))
             };
+            case PhoneUiElement.GlobalSipSecretMemoryOnly: return preset switch
+            {
+                PhoneUiPreset.Simple => new(true),
+                PhoneUiPreset.Normal => new(true),
+                PhoneUiPreset.All => new(true),
+                _ => throw new ArgumentOutOfRangeException(nameof(e))
+            };
             case PhoneUiElement.SettingsWipeLocal: return preset switch
             {
                 PhoneUiPreset.Simple => new(true),

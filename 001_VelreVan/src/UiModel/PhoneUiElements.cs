@@ -229,6 +229,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.CallsLocalLog => "calls.localLog",
         PhoneUiElement.SettingsBackgroundMode => "settings.backgroundMode",
         PhoneUiElement.GlobalSipBackgroundLimit => "global.sipBackgroundLimit",
+        PhoneUiElement.GlobalSipSecretMemoryOnly => "global.sipSecretMemoryOnly",
         PhoneUiElement.SettingsWipeLocal => "settings.wipeLocal",
         PhoneUiElement.SettingsLocalDiagnostics => "settings.localDiagnostics",
         PhoneUiElement.SettingsErrorReports => "settings.errorReports",

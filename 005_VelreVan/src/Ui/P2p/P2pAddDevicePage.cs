@@ -30,7 +30,7 @@ public sealed class P2pAddDevicePage : PhonePage
     private bool _addrFocus;
     private string? _message;
 
-    public P2pAddDevicePage(PhoneHost host) : base(host, PhoneScreen.P2pDevices, PhoneUiElements.Id(PhoneUiElement.P2pAddPage)) { }
+    public P2pAddDevicePage(PhoneHost host) : base(host, PhoneScreen.P2pDevices, PhoneUiElements.Id(PhoneUiElement.GlobalP2pAddDevice)) { }
 
     protected override string PageTitle => PhoneStrings.PpAdd;
 
@@ -398,7 +398,7 @@ public sealed class P2pAddDevicePage : PhonePage
                 panel.Children.Add(Cancel(s));
                 break;
         }
-        return Kit.Card(panel, 4).TestId(PhoneUiElements.Id(PhoneUiElement.P2pAddCode));
+        return Kit.Card(panel, 4).TestId(PhoneUiElements.Id(PhoneUiElement.GlobalP2pPairCode));
     }
 
     private Button Cancel(PeerNode.SasState s) => Kit.TextButton(UiStrings.Cancel, "p2p-code-cancel",

@@ -17,7 +17,7 @@ public sealed class P2pSettingsPage : PhonePage
     /// Without an injected callback, enabling goes through the host.
     /// </summary>
     public P2pSettingsPage(PhoneHost host, Func<Task<bool>>? enable = null)
-        : base(host, PhoneScreen.Settings, PhoneUiElements.Id(PhoneUiElement.SettingsOpenPeers))
+        : base(host, PhoneScreen.Settings, PhoneUiElements.Id(PhoneUiElement.SettingsP2p))
         => _enable = enable ?? host.EnablePeerFromUiAsync;
 
     protected override string PageTitle => PhoneStrings.PpSettingsTitle;
@@ -244,7 +244,7 @@ public sealed class P2pDevicePage : PhonePage
         }
         stack.Children.Add(Kit.Card(safetyPanel, 12));
 
-        var diag = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.P2pDiagnosticsButton));
+        var diag = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.SettingsP2pDiagnostics));
         diag.Children.Add(Kit.Button(PhoneStrings.PpCheckDirect, false, "p2p-diag", Check).Tune(b =>
         {
             b.HorizontalAlignment = HorizontalAlignment.Left;
@@ -307,7 +307,7 @@ internal static class P2pControlExtensions
 
 public sealed class P2pPrivacyPage : PhonePage
 {
-    public P2pPrivacyPage(PhoneHost host) : base(host, PhoneScreen.Settings, PhoneUiElements.Id(PhoneUiElement.SettingsPeersPrivacy)) { }
+    public P2pPrivacyPage(PhoneHost host) : base(host, PhoneScreen.Settings, PhoneUiElements.Id(PhoneUiElement.SettingsP2pPrivacy)) { }
     protected override string PageTitle => PhoneStrings.PpSeesTitle;
 
     protected override void Render()

@@ -28,7 +28,7 @@ internal static class P2pUi
     public static System.Windows.FrameworkElement Onboarding(System.Func<Task<bool>> enable, System.Action enabled)
     {
         var panel = new StackPanel { Margin = new System.Windows.Thickness(0, 12, 0, 0) }
-            .TestId(PhoneUiElements.Id(PhoneUiElement.PeerCallButton));
+            .TestId(PhoneUiElements.Id(PhoneUiElement.GlobalP2pOnboarding));
         var button = Kit.Button(PhoneStrings.PpOnbTitle, false, "p2p-onboarding", async () =>
         {
             // The enabled callback runs only when enable returns true.
@@ -66,7 +66,7 @@ internal static class P2pUi
             Margin = new System.Windows.Thickness(0, 4, 0, 0), Child = label,
         };
         chip.SetResourceReference(Border.BackgroundProperty, "Garvora.Brand.SurfaceAlt.Brush");
-        chip.TestId(PhoneUiElements.Id(PhoneUiElement.P2pPathChip));
+        chip.TestId(PhoneUiElements.Id(PhoneUiElement.CallP2pPath));
         // The automation name carries the same text as the label, so assistive tools announce the
         // path or state.
         System.Windows.Automation.AutomationProperties.SetName(chip, path);
@@ -108,7 +108,7 @@ internal static class P2pUi
         }
         row.Children.Add(Kit.TextButton(PhoneStrings.PpAddAfterCall, "p2p-add-after", openAdd));
         panel.Children.Add(row);
-        return Kit.Card(panel, 6).TestId(PhoneUiElements.Id(PhoneUiElement.P2pStranger));
+        return Kit.Card(panel, 6).TestId(PhoneUiElements.Id(PhoneUiElement.CallP2pStranger));
     }
 
     /// <summary>
@@ -125,7 +125,7 @@ internal static class P2pUi
 
     public static System.Windows.FrameworkElement PeerLampsMarker()
     {
-        var panel = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.P2pPeerLamps));
+        var panel = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.BlfPeerLamps));
         panel.Children.Add(new System.Windows.FrameworkElement().TestId("p2p-lamps"));
         return panel;
     }

@@ -21,7 +21,7 @@ internal sealed class DeviceScreenPane
     public const string HeaderBack = "\uE72B";
 
     private readonly PmDeviceActions _a;
-    public StackPanel Root { get; } = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmDeviceScreen));
+    public StackPanel Root { get; } = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmDeviceView));
     public DeviceScreenPane(PmDeviceActions actions) => _a = actions;
 
     /// <summary>Имя устройства и добавочный номер. Для легаси-устройства — строка pmKindApp, иначе метка или платформа через <see cref="PmKit.Platform"/>.</summary>
@@ -83,7 +83,7 @@ internal sealed class DeviceScreenPane
         Root.Children.Add(Info(SsText.T("pmDevPush"), d.App ? PbxDeviceModel.PushLine(v.Push, text) : new PbxDeviceLine(SsText.T("pmWhyNotApp"), PbxLevel.Question), "pm_device_push"));
         // The wake card appears only for app devices, and only when WakeView returns something.
         if (d.App && PbxDeviceModel.WakeView(d, r, v.Push, text, now, age => PbxDeviceModel.WakeAge(age, GarvoraLanguage.Current)) is { } wake)
-            Root.Children.Add(WakeBlock(wake).TestId(PhoneUiElements.Id(PhoneUiElement.PmDeviceWake)));
+            Root.Children.Add(WakeBlock(wake).TestId(PhoneUiElements.Id(PhoneUiElement.ManageDeviceWake)));
 
         // Разрешения из отчёта; у устройства без приложения — одна строка «не приложение».
         var perms = new StackPanel();
@@ -141,7 +141,7 @@ internal sealed class DeviceScreenPane
         // While results are being polled, the same button shows a waiting label. DiagState decides
         // whether it is enabled.
         string diagLabel = v.Phase == PbxDiagPhase.Waiting ? SsText.T("pmDevWaiting") : SsText.T("pmDevCheck");
-        actions.Children.Add(PmKit.Action(diagLabel, diag, PhoneUiElements.Id(PhoneUiElement.PmDiagnostic),
+        actions.Children.Add(PmKit.Action(diagLabel, diag, PhoneUiElements.Id(PhoneUiElement.PmDeviceDiag),
             full: true, run: _a.Diag, why: _a.Why));
         actions.Children.Add(Kit.Caption(SsText.T("pmDevCheckHint"), 2));
         // The timeout error is shown only in the TimedOut phase and clears once the phase changes.
@@ -152,14 +152,14 @@ internal sealed class DeviceScreenPane
         var reset = PbxDeviceModel.ActionState("device.resetPassword", v.Busy, v.Ctx, v.Overview);
         // One action, keyed on device.resetPassword, serves both states. On a disabled device it
         // is labelled as re-enabling instead of issuing a new password.
-        row.Children.Add(PmKit.Action(SsText.T(d.Enabled ? "pmNewPassword" : "pmEnableBack"), reset, PhoneUiElements.Id(PhoneUiElement.PmNewPassword),
+        row.Children.Add(PmKit.Action(SsText.T(d.Enabled ? "pmNewPassword" : "pmEnableBack"), reset, PhoneUiElements.Id(PhoneUiElement.PmDeviceResetPassword),
             run: _a.ResetPassword, why: _a.Why));
         // Disconnect is offered only for an enabled device. A disabled one shows just the
         // re-enable action.
         if (d.Enabled)
         {
             // «Отключить» — цветом опасного действия из ресурса Garvora.Brand.Danger.Brush.
-            var revoke = PmKit.Action(SsText.T("pmDevDisconnect"), PbxDeviceModel.ActionState("device.revoke", v.Busy, v.Ctx, v.Overview), PhoneUiElements.Id(PhoneUiElement.PmRevoke),
+            var revoke = PmKit.Action(SsText.T("pmDevDisconnect"), PbxDeviceModel.ActionState("device.revoke", v.Busy, v.Ctx, v.Overview), PhoneUiElements.Id(PhoneUiElement.PmDeviceRevoke),
                 run: _a.Revoke, why: _a.Why);
             // The danger colour is applied only when the action comes back as a Button. Any other
             // element keeps its default foreground.

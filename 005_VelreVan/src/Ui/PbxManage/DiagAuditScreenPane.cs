@@ -47,7 +47,7 @@ internal sealed class DiagAuditScreenPane
         Root.Children.Clear();
         Root.Children.Add(PmKit.Title(SsText.T("pmDiagAuditTitle")));
 
-        var list = new IdStack { Margin = new Thickness(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PbxDiagAuditList));
+        var list = new IdStack { Margin = new Thickness(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmDiagAudit));
         Root.Children.Add(list);
         list.Children.Add(Kit.Caption(SsText.T("pmAuditSection")));
         list.Children.Add(Kit.Segmented(Groups, s.AuditGroup,

@@ -32,7 +32,7 @@ internal sealed class DiagScreenPane
         _a = actions;
         _supportButton = supportButton;
         Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }
-            .TestId(PhoneUiElements.Id(PhoneUiElement.ManagePbx + 1));
+            .TestId(PhoneUiElements.Id(PhoneUiElement.PmDiagView));
     }
 
     public StackPanel Root { get; }
@@ -194,7 +194,7 @@ internal sealed class DiagScreenPane
 
         // This phone.
         var me = s.S("diag.thisPhone");
-        var fix = Kit.NavRow(SsText.T("pmDiagThisPhone"), PhoneStrings.CallHelp, PhoneUiElements.Id(PhoneUiElement.PbxCallHelp), _a.ThisPhone);
+        var fix = Kit.NavRow(SsText.T("pmDiagThisPhone"), PhoneStrings.CallHelp, PhoneUiElements.Id(PhoneUiElement.PmDiagThisPhone), _a.ThisPhone);
         PmKit.Grey(fix, me);
         links.Children.Add(fix);
 

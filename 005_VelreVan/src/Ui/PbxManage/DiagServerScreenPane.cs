@@ -25,7 +25,7 @@ internal sealed class DiagServerScreenPane
     {
         Root.Children.Clear();
         Root.Children.Add(PmKit.Title(SsText.T("pmDiagServerTitle")));
-        var stat = new IdStack { Margin = new(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.DiagServer));
+        var stat = new IdStack { Margin = new(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmDiagServer));
         Root.Children.Add(stat);
         var e = s.S("diag.server");
         if (!e.IsEnabled)

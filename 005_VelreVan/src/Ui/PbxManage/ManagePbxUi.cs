@@ -49,7 +49,7 @@ internal sealed class StaffListScreenPane
     {
         _a = actions;
         Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }
-            .TestId(PhoneUiElements.Id(PhoneUiElement.StaffList));
+            .TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffList));
         Root.Children.Add(_head);
         _search = PmKit.Field("", "pm_staff_search", 64);
         AutomationProperties.SetName(_search, SsText.T("pmStaffSearch"));
@@ -76,7 +76,7 @@ internal sealed class StaffListScreenPane
         _rowById.Clear();
         var add = PmStaffModel.State("staff.add", v.Ctx, v.Overview);
         var head = new DockPanel { LastChildFill = true };
-        var addB = PmKit.Action(SsText.T("pmStaffAdd"), add, PhoneUiElements.Id(PhoneUiElement.StaffAdd), true, _a.Add, _a.Why);
+        var addB = PmKit.Action(SsText.T("pmStaffAdd"), add, PhoneUiElements.Id(PhoneUiElement.PmStaffAdd), true, _a.Add, _a.Why);
         DockPanel.SetDock(addB, Dock.Right);
         head.Children.Add(addB);
         head.Children.Add(PmKit.Title(SsText.T("pmStaffTitle")));

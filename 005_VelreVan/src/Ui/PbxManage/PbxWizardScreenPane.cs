@@ -308,7 +308,7 @@ internal sealed class PbxWizardScreenPane
 
     private UIElement NumberCard()
     {
-        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizNumberCard), SsText.T("ssStepNumber"));
+        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizardNumber), SsText.T("ssStepNumber"));
         var st = _store.State(PbxWizStep.Number);
 
         card.Children.Add(Hint("pmWizNumberHint"));
@@ -366,7 +366,7 @@ internal sealed class PbxWizardScreenPane
 
     private UIElement OwnerCard()
     {
-        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizOwnerCard), SsText.T("ssStepOwnerExt"));
+        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizardOwnerExtension), SsText.T("ssStepOwnerExt"));
         var st = _store.State(PbxWizStep.OwnerExtension, "owner");
 
         if (!st.IsEnabled && st.Why == "pmWhyOwnerOnly")
@@ -424,7 +424,7 @@ internal sealed class PbxWizardScreenPane
 
     private UIElement TeamCard()
     {
-        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizTeamCard), SsText.T("ssStepTeam"));
+        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizardTeam), SsText.T("ssStepTeam"));
         var st = _store.State(PbxWizStep.Team);
 
         card.Children.Add(Hint("pmWizTeamHint"));
@@ -452,7 +452,7 @@ internal sealed class PbxWizardScreenPane
         cta.Children.Add(PmKit.Action(SsText.T("pmStaffAddTitle"), st, "pm_wiz_team_add", false,
             () => _host.Open(new PbxOpen(PbxTarget.Staff)), _host.Why));
         cta.Children.Add(PmKit.Action(SsText.T("pmHowInvite"), st.IsEnabled ? _store.StateOf("wizard.teamInvite") : st,
-            PhoneUiElements.Id(PhoneUiElement.PmWizTeamInvite), false,
+            PhoneUiElements.Id(PhoneUiElement.PmWizardTeamInvite), false,
             () => _host.Open(new PbxOpen(PbxTarget.Staff)), _host.Why));
         card.Children.Add(cta);
         card.Children.Add(Footer(SsText.T("pmNext"), st.IsEnabled ? PatchState : st,
@@ -464,7 +464,7 @@ internal sealed class PbxWizardScreenPane
 
     private UIElement InboundCard()
     {
-        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizInboundCard), SsText.T("ssStepInbound"));
+        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizardInbound), SsText.T("ssStepInbound"));
         var st = _store.State(PbxWizStep.Inbound, "inbound");
 
         card.Children.Add(Hint("pmWizInboundHint"));
@@ -709,19 +709,19 @@ internal sealed class PbxWizardScreenPane
 
     private UIElement HoursCard()
     {
-        return TestIdExtensions.TestId(_hours.Build(), PhoneUiElements.Id(PhoneUiElement.PmWizHoursCard));
+        return TestIdExtensions.TestId(_hours.Build(), PhoneUiElements.Id(PhoneUiElement.PmWizardHours));
     }
 
     private UIElement VoicemailCard()
     {
-        return TestIdExtensions.TestId(_voicemail.Build(), PhoneUiElements.Id(PhoneUiElement.PmWizVoicemailCard));
+        return TestIdExtensions.TestId(_voicemail.Build(), PhoneUiElements.Id(PhoneUiElement.PmWizardVoicemail));
     }
 
     // ---- step 8: a test call ----
 
     private UIElement TestCallCard()
     {
-        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizTestCallCard), SsText.T("ssStepTestCall"));
+        var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizardTestCall), SsText.T("ssStepTestCall"));
         var st = _store.State(PbxWizStep.TestCall);
         var verified = _store.Setup?.Check(PbxWizStep.TestCall) == PbxWizCheck.Working;
 
@@ -825,7 +825,7 @@ internal sealed class PbxWizardScreenPane
                     SsText.T(step.LabelKey) + " — " + SsText.T(PbxWizard.CheckKey(meaning))));
             }
         }
-        card.Children.Add(PmKit.Action(SsText.T("pmDone"), PatchState, PhoneUiElements.Id(PhoneUiElement.PmWizDone), true,
+        card.Children.Add(PmKit.Action(SsText.T("pmDone"), PatchState, PhoneUiElements.Id(PhoneUiElement.PmWizardDone), true,
             () => _store.AdvanceAsync(PbxWizStep.Done), _host.Why));
         return card;
     }

@@ -43,7 +43,7 @@ internal sealed class PmHubScreenPane
         _hub = hub;
         _actions = new PmHubActions(open, why, () => _ = ReloadAsync(), c => _ = SetClosedAsync(c, toast),
             hub.OpenConsole, hub.OpenWall, hub.SwitchPlace, hub.ConnectPlace);
-        ListPart = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmHubList));
+        ListPart = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmHubView));
         CardPart = new StackPanel { Margin = new Thickness(16, 8, 16, 16) };
         _poll = new DispatcherTimer { Interval = PbxHubModel.PollInterval };
         _poll.Tick += (_, _) => { if (visible()) _ = RefreshAsync(); };
@@ -197,7 +197,7 @@ internal sealed class PmHubScreenPane
             var retry = Kit.Button(PhoneStrings.Retry, true, "manage-retry", a.Retry);
             retry.Margin = new Thickness(0, 12, 0, 0);
             stack.Children.Add(retry);
-            list.Children.Add(stack.TestId(PhoneUiElements.Id(PhoneUiElement.BoundariesErrorState)));
+            list.Children.Add(stack.TestId(PhoneUiElements.Id(PhoneUiElement.ManageUnavailable)));
             return;
         }
         if (v.Load == PbxHubLoad.Revoked || v.Ctx is not { } ctx || v.Overview is not { } o)
@@ -273,18 +273,18 @@ internal sealed class PmHubScreenPane
         var qa = new IdStack { Margin = new Thickness(0, 16, 0, 0) };
         var qrow = new WrapPanel();
         qrow.Children.Add(Quick(SsText.T(closed == true ? "pmOpenNow" : "pmCloseDay"), daynight,
-                                PhoneUiElements.Id(PhoneUiElement.PmHubQaDaynight), () => a.SetClosed(closed != true)));
-        qrow.Children.Add(Quick(SsText.T("pmQuickAddStaff"), adds, PhoneUiElements.Id(PhoneUiElement.PmHubQaStaff),
+                                PhoneUiElements.Id(PhoneUiElement.PmHubDaynight), () => a.SetClosed(closed != true)));
+        qrow.Children.Add(Quick(SsText.T("pmQuickAddStaff"), adds, PhoneUiElements.Id(PhoneUiElement.PmHubQuickAddStaff),
                                 () => a.Open(new PbxOpen(PbxTarget.UserAdd))));
-        qrow.Children.Add(Quick(SsText.T("pmQuickAddTrunk"), trks, PhoneUiElements.Id(PhoneUiElement.PmHubQaTrunk),
+        qrow.Children.Add(Quick(SsText.T("pmQuickAddTrunk"), trks, PhoneUiElements.Id(PhoneUiElement.PmHubQuickAddTrunk),
                                 () => a.Open(new PbxOpen(PbxTarget.TrunkAdd))));
-        qrow.Children.Add(Quick(SsText.T("pmDiagChainTitle"), diag, PhoneUiElements.Id(PhoneUiElement.PmHubQaDiag), () => a.Open(new PbxOpen(PbxTarget.Diagnostics))));
+        qrow.Children.Add(Quick(SsText.T("pmDiagChainTitle"), diag, PhoneUiElements.Id(PhoneUiElement.PmHubQuickSelftest), () => a.Open(new PbxOpen(PbxTarget.Diagnostics))));
         var adm = new IdStack { Orientation = Orientation.Horizontal };
         if (PhoneSsEntry.PbxConsole.Visible(ctx))
             adm.Children.Add(Quick(SsText.T("brdConsoleTitle"), PbxElementState.Enabled, "pm_hub_console", a.OpenConsole));
         if (PhoneSsEntry.PbxWall.Visible(ctx))
             adm.Children.Add(Quick(SsText.T("brdWallTitle"), PbxElementState.Enabled, "pm_hub_wall", a.OpenWall));
-        if (adm.Children.Count > 0) qrow.Children.Add(adm.TestId(PhoneUiElements.Id(PhoneUiElement.PmHubQaAdmin)));
+        if (adm.Children.Count > 0) qrow.Children.Add(adm.TestId(PhoneUiElements.Id(PhoneUiElement.PmHubQuickBoard)));
         qa.Children.Add(qrow);
         foreach (var why in new[] { daynight, adds, trks, diag }.Select(x => x.Why).OfType<string>().Distinct())
             qa.Children.Add(WhyLine(why, a.Why));
@@ -313,11 +313,11 @@ internal sealed class PmHubScreenPane
         var more = new IdStack { Margin = new Thickness(0, 12, 0, 0) };
         more.Children.Add(Kit.Text(SsText.T("pmMoreTitle"), "Garvora.Text.Section"));
         more.Children.Add(Nav(SsText.T("ssWizardTitle"), WhyText(StateOf("more.wizard")), StateOf("more.wizard"),
-                              PhoneUiElements.Id(PhoneUiElement.PmHubMoreWizard), () => a.Open(new PbxOpen(PbxTarget.Wizard)), a.Why));
+                              PhoneUiElements.Id(PhoneUiElement.PmMoreWizard), () => a.Open(new PbxOpen(PbxTarget.Wizard)), a.Why));
         more.Children.Add(Nav(SsText.T("ssMoneyTitle"), WhyText(StateOf("more.billing")), StateOf("more.billing"),
-                              PhoneUiElements.Id(PhoneUiElement.PmHubMoreBilling), () => a.Open(new PbxOpen(PbxTarget.Billing)), a.Why));
+                              PhoneUiElements.Id(PhoneUiElement.PmMoreBilling), () => a.Open(new PbxOpen(PbxTarget.Billing)), a.Why));
         more.Children.Add(Nav(SsText.T("pmMoreWebAdmin"), WhyText(StateOf("more.webAdmin")), StateOf("more.webAdmin"),
-                              PhoneUiElements.Id(PhoneUiElement.PmHubMoreWebAdmin), () => a.Open(new PbxOpen(PbxTarget.WebAdmin)), a.Why));
+                              PhoneUiElements.Id(PhoneUiElement.PmMoreWebAdmin), () => a.Open(new PbxOpen(PbxTarget.WebAdmin)), a.Why));
         list.Children.Add(more.TestId("pm_hub_more"));
     }
 

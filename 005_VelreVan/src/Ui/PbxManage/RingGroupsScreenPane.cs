@@ -49,7 +49,7 @@ sealed class RingGroupsScreenPane
         head.Children.Add(add);
         head.Children.Add(PmKit.Title(SsText.T("pmRingGroupsTitle")));
         Root.Children.Add(head);
-        var list = new IdStack { Margin = new(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PbxRingGroupsList));
+        var list = new IdStack { Margin = new(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRingGroupsEdit));
         var groups = PbxRingGroups.Groups(c);
         if (groups.Count == 0)
         {

@@ -37,7 +37,7 @@ sealed class RouteCheckScreenPane
         }
         Root.Children.Add(PmKit.Title(SsText.T("pmRouteCheckTitle")));
         var screen = s.S("route.check");
-        var form = new IdStack { Margin = new(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PbxRouteCheckPane));
+        var form = new IdStack { Margin = new(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRouteCheck));
         form.Children.Add(Kit.Label(SsText.T("pmRchPickNumber")));
         var which = new ComboBox
         {

@@ -72,7 +72,7 @@ internal sealed class RouteInboundScreenPane {
         if (edit.IsEnabled && complex) {
             edit = PbxElementState.Off("pmWhyComplexRule");
         }
-        var form = new IdStack { Margin = new(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PbxRouteForm));
+        var form = new IdStack { Margin = new(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRouteSimpleEdit));
         if (complex) {
             foreach (var rule in PbxRoutes.OwnRules(c, id)) {
                 form.Children.Add(Kit.Card(RoutesScreenPane.RuleBody(rule, s, c, _actions, false), 6)); // showing, not blocking

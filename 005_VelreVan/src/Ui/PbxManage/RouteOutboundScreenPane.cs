@@ -39,7 +39,7 @@ internal sealed class RouteOutboundScreenPane
         }
         var v = PbxOutbound.View(c);
         var st = s.S("outbound.basic", "outbound");
-        var box = new IdStack { Margin = new Thickness(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.OutboundBasic));
+        var box = new IdStack { Margin = new Thickness(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmOutboundBasic));
         { var cb = Kit.Switch(SsText.T("pmRtOutEnabled"), null, v.Enabled, "pm_route_out_enabled", cnx.OutboundEnabled); PmKit.Grey(cb, st); box.Children.Add(cb); }
         box.Children.Add(PmKit.FieldLabel(SsText.T("pmRtOutDefaultTrunk")));
         var choices = PbxOutbound.Choices(c);
@@ -59,7 +59,7 @@ internal sealed class RouteOutboundScreenPane
         Countries(box, c, v, st, search, focus);
         Root.Children.Add(box);
         var st2 = s.S("outbound.patterns");
-        var box2 = new IdStack { Margin = new Thickness(0, 12, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.OutboundPatterns));
+        var box2 = new IdStack { Margin = new Thickness(0, 12, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmOutboundPatterns));
         box2.Children.Add(Kit.Label(SsText.T("pmRtOutPatternRules"), 0));
         foreach (var pp in v.PatternRules)
             box2.Children.Add(Kit.Caption(pp.Enabled ? pp.Name : pp.Name + " · " + SsText.T("pmRtOutPatternDisabled"), 2));

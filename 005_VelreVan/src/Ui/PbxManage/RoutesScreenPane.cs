@@ -19,7 +19,7 @@ internal sealed class RoutesScreenPane
     public RoutesScreenPane(PmRouteActions actions)
     {
         _a = actions;
-        Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRoutesPane));
+        Root = new IdStack { Margin = new Thickness(16, 8, 16, 16) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRoutesView));
     }
 
     public StackPanel Root { get; }
@@ -58,7 +58,7 @@ internal sealed class RoutesScreenPane
 
         var status = new StackPanel();
         status.Children.Add(PmKit.DotLine(!closed.HasValue ? PbxLevel.Unknown : closed.Value ? PbxLevel.Off : PbxLevel.Ok, PbxRouteChecks.ClosedText(s.RoutingNow, PmKit.T) ?? SsText.T(!closed.HasValue ? "pmWhyUnknown" : closed.Value ? "pmInboundClosedHoliday" : "pmInboundOpen")));
-        status.Children.Add(PmKit.Action(SsText.T(closed == true ? "pmOpenNow" : "pmCloseDay"), dayNight, PhoneUiElements.Id(PhoneUiElement.RteDayToggle), false, () => _a.SetClosed(closed != true), _a.Why));
+        status.Children.Add(PmKit.Action(SsText.T(closed == true ? "pmOpenNow" : "pmCloseDay"), dayNight, PhoneUiElements.Id(PhoneUiElement.PmHubDaynight), false, () => _a.SetClosed(closed != true), _a.Why));
         Root.Children.Add(status);
 
         if (s.Error is { } e && s.Card == PmRouteCard.Hub)
@@ -171,7 +171,7 @@ internal sealed class RoutesScreenPane
             toggle = PbxElementState.Off(t);
         }
 
-        var sw = Kit.Switch(r.Name ?? SsText.T(r.ComplexKind ?? "pmRtComplex"), PbxRoutes.Retell(r, c, PmKit.T), r.Enabled, PhoneUiElements.Id(PhoneUiElement.RteRuleVoicemailToggle) + "_" + r.Id, on => a.Toggle(r.Id, on));
+        var sw = Kit.Switch(r.Name ?? SsText.T(r.ComplexKind ?? "pmRtComplex"), PbxRoutes.Retell(r, c, PmKit.T), r.Enabled, PhoneUiElements.Id(PhoneUiElement.PmRouteToggle) + "_" + r.Id, on => a.Toggle(r.Id, on));
         PmKit.Grey(sw, toggle);
         panel.Children.Add(sw);
         if (toggle.Why is { } why)
@@ -184,7 +184,7 @@ internal sealed class RoutesScreenPane
             return panel;
         }
 
-        var dock = new IdDock { Margin = new Thickness(0, 2, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.RteRuleWebLink) + "_" + r.Id);
+        var dock = new IdDock { Margin = new Thickness(0, 2, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRouteComplexEdit) + "_" + r.Id);
         var edit = Kit.TextButton(SsText.T("pmEditWeb"), "pm_route_rule_web_" + r.Id, a.EditWeb);
         DockPanel.SetDock(edit, Dock.Right);
         dock.Children.Add(edit);
@@ -196,7 +196,7 @@ internal sealed class RoutesScreenPane
     private UIElement Blocklist(PmRoutesState s, PbxRouteCanon c, string? typed, bool focus)
     {
         var e = s.S("blocklist.edit", "block");
-        var panel = new IdStack { Margin = new Thickness(0, 16, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.RteBlockSection));
+        var panel = new IdStack { Margin = new Thickness(0, 16, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmBlocklistEdit));
         panel.Children.Add(Kit.Label(SsText.T("pmBlTitle")));
         if (PbxBlocklist.Anonymous(c))
         {
@@ -242,7 +242,7 @@ internal sealed class RoutesScreenPane
         _block = PmKit.Field(typed, "pm_routes_block_number", 32);
         AutomationProperties.SetName(_block, SsText.T("pmBlNumberHint"));
         _block.ToolTip = SsText.T("pmBlNumberHint");
-        var add = Kit.Button(SsText.T(PhoneUiElements.Id(PhoneUiElement.RteBlockAdd)), false, "pm_routes_block_add", () => { if (_block?.Text is { Length: > 0 } n) _a.BlockAdd(n); });
+        var add = Kit.Button(SsText.T(PhoneUiElements.Id(PhoneUiElement.PmBlocklistEdit)), false, "pm_routes_block_add", () => { if (_block?.Text is { Length: > 0 } n) _a.BlockAdd(n); });
         add.Margin = new Thickness(8, 0, 0, 0);
         PmKit.Grey(add, e);
         PmKit.Grey(_block, e);

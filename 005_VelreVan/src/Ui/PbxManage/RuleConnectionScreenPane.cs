@@ -49,7 +49,7 @@ internal sealed class RuleConnectionScreenPane(PmRuleActions a)
         var edit = PbxRulesModel.Edit(PbxRuleCard.Connection, v.Ctx, v.Overview, v.Data, v.Busy);
         PmRuleKit.Head(Root, "pmRuleConnectionTitle", edit, a.Why, "pm_rule_connection");
 
-        var list = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.SaRuleConnList));
+        var list = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmPolicyConnection));
         var d = _draft;
         if (d is null)
         {

@@ -75,7 +75,7 @@ internal sealed class RuleHoursScreenPane
                 Root.Children.Add(Kit.Text(SsText.T("pmErrAccessRevoked"), "Garvora.Text.Body"));
                 return;
         }
-        Root.Children.Add(_hours.Build().TestId(PhoneUiElements.Id(PhoneUiElement.SaRuleHoursList)));
-        Root.Children.Add(_voicemail.Build().TestId(PhoneUiElements.Id(PhoneUiElement.SaRuleVoicemailList)));
+        Root.Children.Add(_hours.Build().TestId(PhoneUiElements.Id(PhoneUiElement.PmWizardHours)));
+        Root.Children.Add(_voicemail.Build().TestId(PhoneUiElements.Id(PhoneUiElement.PmWizardVoicemail)));
     }
 }

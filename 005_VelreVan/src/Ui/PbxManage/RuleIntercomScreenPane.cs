@@ -49,7 +49,7 @@ internal sealed class RuleIntercomScreenPane(PmRuleActions a)
         var edit = PbxRulesModel.Edit(PbxRuleCard.Intercom, v.Ctx, v.Overview, v.Data, v.Busy);
         PmRuleKit.Head(Root, "pmRuleIntercomTitle", edit, a.Why, "pm_rule_intercom");
 
-        var list = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.SaRuleIntercomList));
+        var list = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmPolicyIntercom));
         var d = _draft;
         if (d is null)
         {
@@ -94,7 +94,7 @@ internal sealed class RuleIntercomScreenPane(PmRuleActions a)
         var guest = PmRuleKit.Switch(PhoneStrings.CtrIcGuestPolicy, null,
             d.GuestEnabled, edit, "icom-guest-policy",
             on => Set(d with { GuestEnabled = on }));
-        list.Children.Add(new Border { Child = guest }.TestId(PhoneUiElements.Id(PhoneUiElement.SaRuleGuestPolicy)));
+        list.Children.Add(new Border { Child = guest }.TestId(PhoneUiElements.Id(PhoneUiElement.IntercomGuestPolicy)));
 
         list.Children.Add(PmRuleKit.Choice(SsText.T("pmIcWhoOpens"),
             ["none", "all", "roles"], d.Stand,

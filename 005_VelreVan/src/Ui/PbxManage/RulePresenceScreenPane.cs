@@ -62,7 +62,7 @@ internal sealed class RulePresenceScreenPane
         var sec = PbxRulesModel.Edit(PbxRuleCard.Presence, v.Ctx, v.Overview, v.Data, v.Busy);
 
         PmRuleKit.Head(Root, "pmRulePresenceTitle", sec, _actions.Why, "pm_rule_presence");
-        var box = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PbxonlyRulePresenceStack));
+        var box = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmPolicyPresence));
 
         if (_draft is { } d)
         {

@@ -93,7 +93,7 @@ internal sealed class RuleRecordingScreenPane
             law.Children.Add(PmKit.WhyLine(v.Data.RecordButtonFailed ? "pmWhyUnknown" : "pmLoading", _actions.Why, "pm_rule_recording_law_unknown"));
         Root.Children.Add(law);
 
-        var box = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PbxonlyRuleRecordingStack));
+        var box = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmPolicyRecording));
         var d = _draft;
         // Without a draft the pane shows only the loading line, with no record button group and no
         // save bar.

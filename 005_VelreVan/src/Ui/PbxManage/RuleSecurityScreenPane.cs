@@ -51,7 +51,7 @@ internal sealed class RuleSecurityScreenPane
         var st = new IdStack
         {
             Margin = new(0, 8, 0, 0),
-        }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRuleBlockSection));
+        }.TestId(PhoneUiElements.Id(PhoneUiElement.PmSecurityView));
         st.Children.Add(PmKit.FieldLabel(SsText.T("pmSecBlocked")));
 
         var web = Kit.TextButton(
@@ -82,7 +82,7 @@ internal sealed class RuleSecurityScreenPane
         var rem = new IdStack
         {
             Margin = new(0, 12, 0, 0),
-        }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRuleUnblockSection));
+        }.TestId(PhoneUiElements.Id(PhoneUiElement.PmSecurityUnblock));
 
         // The box is recreated on each render, so the typed text carries over only when the view
         // asks for it through KeepDraft.

@@ -62,7 +62,7 @@ internal sealed class RuleTranslateScreenPane
         }
 
         PbxTranslatePolicy d = _draft;
-        var sp = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmRuleTranslateCard)).A11yName(SsText.T("pmRuleTranslateTitle"));
+        var sp = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmPolicyCallTranslate)).A11yName(SsText.T("pmRuleTranslateTitle"));
         string? why = PbxRulesModel.TranslateWhy(ti);
         if (why is not null) sp.Children.Add(PmKit.WhyLine(why, _a.Why, "pm_rule_tr_unavailable"));
 
@@ -134,7 +134,7 @@ internal sealed class RuleTranslateScreenPane
         if (ti.RuCloud)
         {
             PbxElementState ru = PbxRulesModel.AllowRu(v.Ctx, v.Overview, v.Busy);
-            var ruRow = new IdStack { Margin = new Thickness(0, 12, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRuleTranslateRu))
+            var ruRow = new IdStack { Margin = new Thickness(0, 12, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmPolicyAllowRu))
                 .A11yName(SsText.T("pmTrAllowRu"));
             ruRow.Children.Add(PmRuleKit.Switch(SsText.T("pmTrAllowRu"), null, d.AllowRu, ru, "pm_rule_tr_allow_ru",
                 on => Set(d with { AllowRu = on })));

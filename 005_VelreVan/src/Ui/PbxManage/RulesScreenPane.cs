@@ -26,7 +26,7 @@ internal sealed class RulesScreenPane
         Root = new IdStack
         {
             Margin = new(16, 8, 16, 16),
-        }.TestId(PhoneUiElements.Id(PhoneUiElement.PmRulesPane));
+        }.TestId(PhoneUiElements.Id(PhoneUiElement.PmPoliciesView));
 
         Root.Children.Add(PmKit.Title(SsText.T("pmRulesTitle")));
         Root.Children.Add(_rows.TestId("pm_rules_cards").A11yName(SsText.T("pmRulesTitle")));

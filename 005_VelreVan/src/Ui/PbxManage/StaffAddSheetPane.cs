@@ -113,7 +113,7 @@ internal sealed class StaffAddSheetPane
             var state = PbxStaffModel.BindState(v.Ctx, v.Overview, v.People is not null);
             var bindArea = new StackPanel();
             _person = new ComboBox { MinHeight = 32, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Stretch }
-                .TestId(PhoneUiElements.Id(PhoneUiElement.SettingsLinkPerson));
+                .TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffBindPerson));
             AutomationProperties.SetName(_person, VisualPbxManifest.T("pmFieldPerson"));
             _person.Items.Add(new ComboBoxItem { Content = VisualPbxManifest.T("pmFieldPersonNone"), Tag = null });
             foreach (var p in v.People ?? Array.Empty<PbxPerson>())
@@ -185,7 +185,7 @@ internal sealed class StaffAddSheetPane
             // While busy, the invite state is replaced with an Off state so the action cannot be
             // sent twice.
             connect.Children.Add(PmKit.Action(VisualPbxManifest.T("pmInviteSend"),
-                v.Busy ? PbxElementState.Off("pmWhyBusy") : invite, PhoneUiElements.Id(PhoneUiElement.ManageSendInvite), true,
+                v.Busy ? PbxElementState.Off("pmWhyBusy") : invite, PhoneUiElements.Id(PhoneUiElement.PmStaffInvite), true,
                 () => _a.Invite(_email?.Text ?? ""), _a.Why));
         }
         done.Children.Add(Kit.Card(connect, 4));

@@ -66,7 +66,7 @@ internal sealed class StaffCardScreenPane
         var bind = PbxStaffModel.BindState(v.Ctx, v.Overview, v.People is not null);
         // Rename only switches into edit mode; the inputs are built on the next Render that the
         // Editing setter triggers.
-        if (!editing) head.Children.Add(PmKit.Action(SsText.T("pmRename"), renameState, PhoneUiElements.Id(PhoneUiElement.PmStaffCardRename), false, () => Editing = true, _a.Why));
+        if (!editing) head.Children.Add(PmKit.Action(SsText.T("pmRename"), renameState, PhoneUiElements.Id(PhoneUiElement.PmStaffRename), false, () => Editing = true, _a.Why));
         else
         {
             _name = PmKit.Field(name ?? op.Name, "pm_staff_card_name", 120);
@@ -76,7 +76,7 @@ internal sealed class StaffCardScreenPane
             head.Children.Add(PmKit.FieldLabel(SsText.T("pmFieldName"))); head.Children.Add(_name);
             head.Children.Add(PmKit.FieldLabel(SsText.T("pmFieldExtension"))); head.Children.Add(_ext);
             PmKit.Mark(_ext, v.ErrorField == "extension");
-            _person = new ComboBox { MinHeight = 32, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Stretch }.TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffCardPerson));
+            _person = new ComboBox { MinHeight = 32, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Stretch }.TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffBindPerson));
             AutomationProperties.SetName(_person, SsText.T("pmFieldPerson"));
             _person.Items.Add(new ComboBoxItem { Content = SsText.T("pmFieldPersonNone"), Tag = null });
             // If the user has already picked a person, that pick is kept; otherwise the currently
@@ -151,7 +151,7 @@ internal sealed class StaffCardScreenPane
         ring.Children.Add(Kit.Label(SsText.T("pmCardRings"), 0));
         ring.Children.Add(Kit.Caption(SsText.T("pmRingAll"), 2));
         var rs = PbxStaffModel.RingToggleState(op, v.Ctx, v.Overview);
-        var toggles = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffCardRing));
+        var toggles = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffRingToggle));
         // Toggles come only from op.Connections, so the single connection built for a member who
         // is not migrated gets no switch.
         foreach (var c in op.Connections)
@@ -179,18 +179,18 @@ internal sealed class StaffCardScreenPane
         var resetState = S("staff.resetPassword");
         // For a disabled member the same action is labelled "enable back"; both labels use the
         // resetPassword state.
-        buttons.Children.Add(PmKit.Action(SsText.T(op.Enabled ? "pmNewPassword" : "pmEnableBack"), v.Busy ? PbxElementState.Off("pmWhyBusy") : resetState, PhoneUiElements.Id(PhoneUiElement.PmStaffCardResetPassword), false, _a.ResetPassword, _a.Why));
-        if (op.Enabled) buttons.Children.Add(PmKit.Action(SsText.T("pmDisableReversible"), v.Busy ? PbxElementState.Off("pmWhyBusy") : S("staff.disable"), PhoneUiElements.Id(PhoneUiElement.PmStaffCardDisable), false, _a.Disable, _a.Why));
-        var del = PmKit.Action(SsText.T("pmDeleteForever"), v.Busy ? PbxElementState.Off("pmWhyBusy") : S("staff.delete"), PhoneUiElements.Id(PhoneUiElement.PmStaffCardDelete), false, _a.Delete, _a.Why);
+        buttons.Children.Add(PmKit.Action(SsText.T(op.Enabled ? "pmNewPassword" : "pmEnableBack"), v.Busy ? PbxElementState.Off("pmWhyBusy") : resetState, PhoneUiElements.Id(PhoneUiElement.PmStaffResetPassword), false, _a.ResetPassword, _a.Why));
+        if (op.Enabled) buttons.Children.Add(PmKit.Action(SsText.T("pmDisableReversible"), v.Busy ? PbxElementState.Off("pmWhyBusy") : S("staff.disable"), PhoneUiElements.Id(PhoneUiElement.PmStaffDisable), false, _a.Disable, _a.Why));
+        var del = PmKit.Action(SsText.T("pmDeleteForever"), v.Busy ? PbxElementState.Off("pmWhyBusy") : S("staff.delete"), PhoneUiElements.Id(PhoneUiElement.PmStaffDelete), false, _a.Delete, _a.Why);
         if (del is Button b1) b1.SetResourceReference(Control.ForegroundProperty, "Garvora.Brand.Danger.Brush");
         buttons.Children.Add(del);
         access.Children.Add(buttons);
         Root.Children.Add(Kit.Card(access, 12).TestId("pm_staff_card_access"));
-        Root.Children.Add(Kit.NavRow(SsText.T("pmCardCalls"), null, PhoneUiElements.Id(PhoneUiElement.PmStaffCardCalls), _a.Calls));
+        Root.Children.Add(Kit.NavRow(SsText.T("pmCardCalls"), null, PhoneUiElements.Id(PhoneUiElement.PmStaffCalls), _a.Calls));
         var fire = PbxStaffModel.FireState(v.Ctx, v.Overview);
         // A click opens the web only when the reason is web-only; any other reason is explained
         // instead, and with no reason the click does nothing.
-        var fireBtn = Kit.NavRow(SsText.T("pmStaffFireWeb"), fire.Why is null ? null : SsText.T(fire.Why), PhoneUiElements.Id(PhoneUiElement.PmStaffCardFire), () => { if (fire.Why == "pmWhyWebOnly") _a.FireWeb(); else if (fire.Why is { } w) _a.Why(w); });
+        var fireBtn = Kit.NavRow(SsText.T("pmStaffFireWeb"), fire.Why is null ? null : SsText.T(fire.Why), PhoneUiElements.Id(PhoneUiElement.PmStaffFire), () => { if (fire.Why == "pmWhyWebOnly") _a.FireWeb(); else if (fire.Why is { } w) _a.Why(w); });
         fireBtn.Opacity = 0.55;
         if (fire.Why is { } fw) AutomationProperties.SetHelpText(fireBtn, SsText.T(fw));
         Root.Children.Add(fireBtn);

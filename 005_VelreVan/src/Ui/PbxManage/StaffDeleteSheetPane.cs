@@ -125,7 +125,7 @@ internal sealed class StaffDeleteSheetPane
         {
             Root.Children.Add(PmKit.Action(SsText.T("pmDisableReversible"),
                 disableState,
-                PhoneUiElements.Id(PhoneUiElement.StaffDeleteDisableButton),
+                PhoneUiElements.Id(PhoneUiElement.PmStaffDisable),
                 true, actions.Disable, actions.Why));
         }
 
@@ -137,7 +137,7 @@ internal sealed class StaffDeleteSheetPane
         var hold = new PmHoldButton(
             SsText.T(v.State.Step == PbxDeleteStep.NeedsReassign
                 ? "pmDelRemoveAndDelete" : "pmDeleteForever"),
-            PhoneUiElements.Id(PhoneUiElement.StaffDeleteSheetButton),
+            PhoneUiElements.Id(PhoneUiElement.PmStaffDelete),
             v.State.Step == PbxDeleteStep.NeedsReassign
                 ? actions.Force : actions.Delete);
         PmKit.Grey(hold.Button, deleteState);

@@ -52,7 +52,7 @@ internal sealed class TranslateRightSheetPane
 
         // 1. The person's own setting — promoted to the column top.
         IdStack person = new IdStack { Margin = new Thickness(0, 8, 0, 0) }
-            .TestId(PhoneUiElements.Id(PhoneUiElement.PmTranslateRightPerson));
+            .TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffTranslatePerson));
         // The person's own setting shows only for a staff line that is not the owner person;
         // otherwise the section stays empty.
         if (v.Op.StaffSub != null && !v.OwnerPerson)
@@ -78,7 +78,7 @@ internal sealed class TranslateRightSheetPane
 
         // 2. Shared handset / fax lines — owner only.
         IdStack shared = new IdStack { Margin = new Thickness(0, 8, 0, 0) }
-            .TestId(PhoneUiElements.Id(PhoneUiElement.PmTranslateRightShared));
+            .TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffTranslateShared));
         // Shared handset and fax lines have no staff subject, so only they get this control.
         if (v.Op.StaffSub == null)
         {
@@ -107,7 +107,7 @@ internal sealed class TranslateRightSheetPane
         StackPanel lnWrap = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
         lnWrap.Children.Add(PmKit.FieldLabel(SsText.T("pmTrLanguage")));
         ComboBox lang = new ComboBox { MinHeight = 32, HorizontalAlignment = HorizontalAlignment.Stretch }
-            .TestId(PhoneUiElements.Id(PhoneUiElement.PmTranslateRightLanguage));
+            .TestId(PhoneUiElements.Id(PhoneUiElement.PmStaffTranslateLang));
         AutomationProperties.SetName(lang, SsText.T("pmTrLanguage"));
         // A null tag stands for following the location, and a null language selects it.
         lang.Items.Add(new ComboBoxItem

@@ -187,7 +187,7 @@ internal sealed class TrunkAddScreenPane
                 || (v.Saved == PbxStep.Ok && !done);
             PbxElementState act = waiting ? PbxElementState.Off("pmWhyBusy") : PbxHubModel.State("trunk.test", v.Ctx, v.Overview);
             body.Children.Add(PmKit.Action(SsText.T("pmRetry"), act,
-                PhoneUiElements.Id(PhoneUiElement.RecheckIdentity),
+                PhoneUiElements.Id(PhoneUiElement.PmTrunkTest),
                 false, _a.Recheck, _a.Why));
             if (v.Registered == PbxStep.Ok)
                 body.Children.Add(Kit.Text(SsText.T("pmTrkConnected"), "Garvora.Text.Section", 8)

@@ -62,19 +62,19 @@ internal sealed class TrunkCardScreenPane
                 "trunk.register", v.Ctx, v.Overview), t);
         state.Children.Add(PmKit.Action(
             SsText.T("pmTrkRetryReg"), rs,
-            PhoneUiElements.Id(PhoneUiElement.SsPmTrunkRegister),
+            PhoneUiElements.Id(PhoneUiElement.PmTrunkRegister),
             false, _actions.Register, _actions.Why));
         var ts = Busy(v, "test") ?? PbxHubModel.State(
             "trunk.test", v.Ctx, v.Overview);
         state.Children.Add(PmKit.Action(
             SsText.T("pmTrkProbe"), ts,
-            PhoneUiElements.Id(PhoneUiElement.SsPmTrunkTest),
+            PhoneUiElements.Id(PhoneUiElement.PmTrunkTest),
             false, _actions.Probe, _actions.Why));
         var cs = Busy(v, "call") ?? PbxHubModel.State(
             "trunk.testCall", v.Ctx, v.Overview);
         state.Children.Add(PmKit.Action(
             SsText.T("pmTrkTestCall"), cs,
-            PhoneUiElements.Id(PhoneUiElement.SsPmTrunkTestCall),
+            PhoneUiElements.Id(PhoneUiElement.PmTrunkTestCall),
             false, () => _actions.CallAsk(true), _actions.Why));
         _callNumber = null;
         if (v.CallAsk && cs.IsEnabled)
@@ -111,7 +111,7 @@ internal sealed class TrunkCardScreenPane
         var trSw = Kit.Switch(
             SsText.T("pmTrkAutoTranslate"), trSub,
             t.AutoTranslateOn,
-            PhoneUiElements.Id(PhoneUiElement.SsPmTrunkAutoTranslateToggle),
+            PhoneUiElements.Id(PhoneUiElement.PmTrunkAutoTranslate),
             _actions.AutoTranslate);
         AutomationProperties.SetItemStatus(trSw,
             SsText.T(t.AutoTranslateOn ? "pmOn" : "pmOff"));
@@ -139,11 +139,11 @@ internal sealed class TrunkCardScreenPane
             "trunk.disable", v.Ctx, v.Overview);
         dz.Children.Add(PmKit.Action(
             SsText.T(t.Enabled ? "pmTrkSwitchOffRev" : "pmTrkSwitchOn"),
-            offState, PhoneUiElements.Id(PhoneUiElement.SsPmTrunkDisable),
+            offState, PhoneUiElements.Id(PhoneUiElement.PmTrunkDisable),
             false, () => _actions.SetEnabled(!t.Enabled), _actions.Why));
         var del = PbxHubModel.State("trunk.delete", v.Ctx, v.Overview);
         var delBtn = PmKit.Action(SsText.T("pmDeleteForever"), del,
-            PhoneUiElements.Id(PhoneUiElement.SsPmTrunkDelete),
+            PhoneUiElements.Id(PhoneUiElement.PmTrunkDelete),
             false, _actions.Delete, _actions.Why);
         if (delBtn is Button b)
             b.SetResourceReference(Control.ForegroundProperty,

@@ -72,7 +72,7 @@ internal sealed class TrunkDeleteSheetPane
         if (t.Enabled)
         {
             PbxElementState st = grey ?? PbxHubModel.State("trunk.disable", v.Ctx, v.Overview);
-            Root.Children.Add(PmKit.Action(SsText.T("pmTrkSwitchOffRev"), st, PhoneUiElements.Id(PhoneUiElement.PbxManageTrunkDisable),
+            Root.Children.Add(PmKit.Action(SsText.T("pmTrkSwitchOffRev"), st, PhoneUiElements.Id(PhoneUiElement.PmTrunkDisable),
                                            enabled: true, Actions.Disable, Actions.Why));
         }
 
@@ -80,7 +80,7 @@ internal sealed class TrunkDeleteSheetPane
         if (f.Blocked) element = PbxElementState.Off(f.Key ?? "pmErrTrunkInUseConnection");
         else if (!f.Confirm && !f.CanForce) element = PbxElementState.Off(f.Key ?? "pmErrGeneric");
         var hold = new PmHoldButton(SsText.T(f.CanForce && !f.Blocked ? "pmDelRemoveAndDelete" : "pmDeleteForever"),
-                                    PhoneUiElements.Id(PhoneUiElement.PbxManageTrunkDelete),
+                                    PhoneUiElements.Id(PhoneUiElement.PmTrunkDelete),
                                     () => Actions.Delete(f.CanForce && !f.Blocked));
         PmKit.Grey(hold.Button, element);
         if (!element.IsEnabled && !f.Confirm && !v.Busy)

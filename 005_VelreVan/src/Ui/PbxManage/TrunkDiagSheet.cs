@@ -40,7 +40,7 @@ internal sealed class TrunkDiagScreenPane
         PbxElementState run = v.Running ? PbxElementState.Off("pmWhyBusy")
                                         : PbxHubModel.State("trunk.diag", v.Ctx, v.Overview);
         Root.Children.Add(PmKit.Action(SsText.T(""), run,
-                                       PhoneUiElements.Id(PhoneUiElement.PbxManageTrunkDiag), true, Actions.Run, Actions.Why));
+                                       PhoneUiElements.Id(PhoneUiElement.PmTrunkDiag), true, Actions.Run, Actions.Why));
         if (v.Running)
         {
             Root.Children.Add(Kit.Caption(SsText.T("pmTrkDiagCollecting"), 6));
@@ -53,7 +53,7 @@ internal sealed class TrunkDiagScreenPane
 
         PbxElementState shown = PbxHubModel.State("trunk.diagView", v.Ctx, v.Overview);
         var body = new IdStack { Margin = new Thickness(0, 12, 0, 0) }
-                   .TestId(PhoneUiElements.Id(PhoneUiElement.PbxManageTrunkDiagResult));
+                   .TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkDiagView));
         if (!shown.IsEnabled)
         {
             if (shown.Why is { } why)

@@ -43,14 +43,14 @@ internal sealed class TrunkEditScreenPane
 		if (Root.Children.Count > 0)
 			return;
 		Root.Children.Add(_top);
-		var category = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkCategory));
+		var category = new IdStack().TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkEdit));
 		category.Children.Add(_fieldsHost);
 		category.Children.Add(_editWhy);
 		Root.Children.Add(category);
 		Root.Children.Add(
-			Kit.Card(_pwd, 10).TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkPasswordCard)));
+			Kit.Card(_pwd, 10).TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkPasswordReplace)));
 		Root.Children.Add(
-			Kit.Card(_cid, 10).TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkAuthCard)));
+			Kit.Card(_cid, 10).TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkCidRules)));
 		Root.Children.Add(_bottom);
 	}
 

@@ -68,7 +68,7 @@ internal sealed class TrunkNumbersScreenPane
 		// reason.
 		var gate = v.Busy ? PbxElementState.Off("pmWhyBusy") : PbxHubModel.State("trunk.lines", v.Ctx, v.Overview);
 
-		var table = new IdStack { Margin = new Thickness(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.ItemTrunkLines));
+		var table = new IdStack { Margin = new Thickness(0, 8, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkLines));
 		if (v.Lines.Count == 0) { table.Children.Add(Kit.Text(T("pmNumEmpty"), "Garvora.Text.Body")); }
 		// A reconcile wave can retire the row under an open draft (delete-elsewhere): close it.
 		if (_editing != null && v.Lines.All(l => l.Id != _editing)) { _editing = null; }
@@ -115,7 +115,7 @@ internal sealed class TrunkNumbersScreenPane
 		Root.Children.Add(table);
 
 		var found = v.Busy ? PbxElementState.Off("pmWhyBusy") : PbxHubModel.State("trunk.discovered", v.Ctx, v.Overview);
-		var discovered = new IdStack { Margin = new Thickness(0, 12, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.ItemTrunkDiscovered));
+		var discovered = new IdStack { Margin = new Thickness(0, 12, 0, 0) }.TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunkDiscovered));
 		if (v.Discovered is { Count: > 0 } shown)
 		{
 			discovered.Children.Add(Kit.Label(T("pmNumFound"), 0));

@@ -28,7 +28,7 @@ internal sealed class TrunkListScreenPane
     {
         _a = actions;
         Root = new IdStack { Margin = new System.Windows.Thickness(16, 8, 16, 16) }
-            .TestId(PhoneUiElements.Id(PhoneUiElement.PmControl));
+            .TestId(PhoneUiElements.Id(PhoneUiElement.PmTrunksList));
         Root.Children.Add(_head);
         Root.Children.Add(_rows.TestId("pm_trunks_rows").A11yName(SsText.T("pmTrunksTitle")));
     }
@@ -50,7 +50,7 @@ internal sealed class TrunkListScreenPane
         var add = PbxHubModel.State("trunk.add", v.Ctx, v.Overview);
         var head = new System.Windows.Controls.DockPanel { LastChildFill = true };
         var addBtn = PmKit.Action(SsText.T("pmTrunkAddTitle"), add,
-            PhoneUiElements.Id(PhoneUiElement.PmTrunksAdd), true, _a.Add, _a.Why);
+            PhoneUiElements.Id(PhoneUiElement.PmTrunkAdd), true, _a.Add, _a.Why);
         // LastChildFill gives the leftover width to the last child, so the docked Add button must
         // go in before the title.
         System.Windows.Controls.DockPanel.SetDock(addBtn, System.Windows.Controls.Dock.Right);

@@ -39,9 +39,9 @@ internal sealed class IncomingRingPanel : StackPanel
         _hub = hub ?? RingHub.Current;
         Margin = new Thickness(0, 0, 0, 8);
         _line.Content = _lineBody;
-        _line.TestId(PhoneUiElements.Id(PhoneUiElement.RingLine));
+        _line.TestId(PhoneUiElements.Id(PhoneUiElement.CallAlsoRinging));
         _line.Click += (_, _) => Open();
-        _grid.TestId(PhoneUiElements.Id(PhoneUiElement.RingGridButton));
+        _grid.TestId(PhoneUiElements.Id(PhoneUiElement.CallRingGrid));
         _grid.Click += (_, _) => Open();
         AutomationProperties.SetHelpText(_line, PhoneStrings.GridOpen);
         AutomationProperties.SetHelpText(_grid, PhoneStrings.GridOpen);
@@ -115,7 +115,7 @@ internal sealed class IncomingRingPanel : StackPanel
         // candidates.
         if (_outcomeTimer is not null) return;   // исход вытесняет кандидатов
         var board = _hub.Board;
-        var line = _hub.View.Visible(PhoneUiElement.RingLine) ? board.Incoming(_call.Id, _call.RingKey) : null;
+        var line = _hub.View.Visible(PhoneUiElement.CallAlsoRinging) ? board.Incoming(_call.Id, _call.RingKey) : null;
         var who = line is null ? null : RingText.Group(line);
         var body = line is null ? null : RingText.Line(line);
         var grid = board.IncomingGridOf(_call.Id, _call.RingKey, _call.Ring?.Kind, _call.Ring?.Group is not null, _hub.RingingSince(_call.Id));

@@ -33,7 +33,7 @@ internal sealed class RecordingChip : Border
         row.Children.Add(Kit.Text(PhoneStrings.RecChip, "Garvora.Text.Body"));
         Child = row;
         ToolTip = PhoneStrings.RecChipHint;
-        this.TestId(PhoneUiElements.Id(PhoneUiElement.CallRecordingIndicator));
+        this.TestId(PhoneUiElements.Id(PhoneUiElement.CallRecordingChip));
         AutomationProperties.SetName(this, PhoneStrings.RecChip);
         AutomationProperties.SetHelpText(this, PhoneStrings.RecChipHint);
         // Starts hidden until the first Render after load decides.
@@ -58,7 +58,7 @@ internal sealed class RecordingChip : Border
         // All four must hold: the call is talking, the indicator is enabled, no manual recording
         // is active, and the board marks this call as recorded. A null ManualRecording hook counts
         // as not manual.
-        var recorded = live is { IsTalking: true } && _hub.View.Visible(PhoneUiElement.CallRecordingIndicator, true) &&
+        var recorded = live is { IsTalking: true } && _hub.View.Visible(PhoneUiElement.CallRecordingChip, true) &&
                        ManualRecording?.Invoke(_call.Id) != true && _hub.Board.Recording(_call.Id, _call.RingKey);
         Visibility = recorded ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -395,7 +395,7 @@ internal sealed class RingHub
     {
         if (!_started) { return; }
 
-        bool visible = _strips.Count > 0 && View.Visible(PhoneUiElement.Strip, true, true);
+        bool visible = _strips.Count > 0 && View.Visible(PhoneUiElement.HomeRingingNow, true, true);
         bool talking = _engine?.Calls.Any(static c => c.IsTalking) == true;
         // A null interval means the cloud is not needed now, and polling stops.
         if (PaLiveOffload.PollMs(_shell.Host.PaData.State, _ringSince.Count > 0, _answerWaits > 0, visible, talking) is not { } ms)

@@ -51,7 +51,7 @@ internal static class RingToastFeed
             // handler from the hub.
             if (!hub.IsRinging(call.Id)) { RingToastFeed.Stop(call.Id); return; }
 
-            if (hub.View.Visible(PhoneUiElement.Incoming, true, true) &&
+            if (hub.View.Visible(PhoneUiElement.CallAlsoRinging, true, true) &&
                 hub.Board.Incoming(call.Id, call.RingKey) is { } iv) { Apply(iv); }
         }
 

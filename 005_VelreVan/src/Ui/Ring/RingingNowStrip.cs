@@ -25,7 +25,7 @@ internal sealed class RingingNowStrip : StackPanel
     public RingingNowStrip(PhoneShell shell)
     {
         _hub = RingHub.Of(shell);
-        this.TestId(PhoneUiElements.Id(PhoneUiElement.RingNow));
+        this.TestId(PhoneUiElements.Id(PhoneUiElement.HomeRingingNow));
         Loaded += (_, _) =>
         {
             _hub.Changed += Render;
@@ -44,12 +44,12 @@ internal sealed class RingingNowStrip : StackPanel
     private void Render()
     {
         var view = _hub.View;
-        if (!view.Visible(PhoneUiElement.RingNow, true, true))
+        if (!view.Visible(PhoneUiElement.HomeRingingNow, true, true))
         {
             Clear();
             return;
         }
-        var mineOnly = view.Setting(PhoneUiElement.RingNow).Mode == PhoneUiMode.OnlyMine;
+        var mineOnly = view.Setting(PhoneUiElement.HomeRingingNow).Mode == PhoneUiMode.RingMine;
         var strips = _hub.Board.Strips(mineOnly);
         if (strips.Count == 0)
         {

@@ -30,7 +30,7 @@ sealed class ConsoleWindow : SsWindow
 
     public ConsoleWindow(PbxHub hub) : base(hub, SsText.T("brdConsoleTitle"), 1040, 760)
     {
-        Body.TestId(PhoneUiElements.Id(PhoneUiElement.ConsoleBody));
+        Body.TestId(PhoneUiElements.Id(PhoneUiElement.ConsoleScreen));
         _center = new ConsoleCommandCenter((command, place) =>
         {
             var api = hub.Host.Api;
@@ -290,7 +290,7 @@ sealed class ConsoleWindow : SsWindow
         _answeredToday = view.Today?.Agents.Where(a => a.Answered is > 0)
                              .ToDictionary(a => a.Extension, a => a.Answered!.Value, StringComparer.Ordinal)
                          ?? new Dictionary<string, int>(StringComparer.Ordinal);
-        var host = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.ConsoleOperators));
+        var host = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.ConsoleOperatorActions));
         host.Children.Add(OperatorGrid(m.Operators ?? [], m));
         var more = m.MoreOperators ?? [];
         if (more.Count > 0)

@@ -73,7 +73,7 @@ internal sealed class ManageHubWindow : SsWindow
             var retry = RetryButton("manage-retry", () => LoadAsync());
             retry.Margin = new Thickness(0, 12, 0, 0);
             panel.Children.Add(retry);
-            Body.Children.Add(panel.TestId(PhoneUiElements.Id(PhoneUiElement.ManageRetry)));
+            Body.Children.Add(panel.TestId(PhoneUiElements.Id(PhoneUiElement.ManageUnavailable)));
             // The retry button takes focus so a keyboard or screen-reader user lands on the only
             // action on the screen.
             retry.Focus();

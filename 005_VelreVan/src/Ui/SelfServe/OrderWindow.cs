@@ -184,7 +184,7 @@ sealed class OrderWindow : SsWindow
 
     void Companion(OrderUiState s)
     {
-        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderCompanionNotice));
+        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderOffer));
         panel.Children.Add(Kit.Text(SsText.T("ssCommerceNoneTitle"), "Garvora.Text.Section"));
         panel.Children.Add(Kit.Text(SsText.T("ssOfferByoc"), "Garvora.Text.Body", 6));
         // The generic body text is dropped when a specific reason will be shown below anyway.
@@ -193,7 +193,7 @@ sealed class OrderWindow : SsWindow
 
     void Offer(OrderUiState s)
     {
-        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderCompanionNotice));
+        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderOffer));
         panel.Children.Add(Kit.Text(SsText.T("ssPbxNoneHint")));
         panel.Children.Add(Kit.Text(SsText.T("ssOfferByoc"), "Garvora.Text.Body", 6));
         panel.Children.Add(Kit.Caption(SsText.T(s.Ctx?.Commerce.HintKey ?? "ssCommerceExternalHint"), 6));
@@ -267,7 +267,7 @@ sealed class OrderWindow : SsWindow
     void Review(OrderUiState s)
     {
         if (s.Quote is not { } q) return;
-        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderQuoteConsent));
+        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderQuote));
         panel.Children.Add(Kit.Text(SsText.T("ssQuoteTitle"), "Garvora.Text.Section"));
         PriceChanged(s, q, panel);
         panel.Children.Add(QuoteFacts(q));
@@ -341,7 +341,7 @@ sealed class OrderWindow : SsWindow
             : null;
         // When there is no note and the check is not slow, no status section is added at all.
         if (note is null && !s.Slow) return;
-        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderPaymentStatus));
+        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderPayment));
         if (note is not null)
             panel.Children.Add(Kit.Text(note, "Garvora.Text.Section"));
         if (s.Stage == OrderStage.CheckingPayment || s.Polling)
@@ -358,7 +358,7 @@ sealed class OrderWindow : SsWindow
     void Activate(OrderUiState s)
     {
         if (s.ActiveQuote is not { } q) return;
-        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderPaymentStatus));
+        var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderPayment));
         panel.Children.Add(Kit.Text(SsText.T("ssPaymentCredited"), "Garvora.Text.Section"));
         PriceChanged(s, q, panel);
         // An expired quote cannot be activated even after payment; only a new quote is offered,

@@ -114,12 +114,12 @@ internal sealed class PbxHomeSection : System.Windows.Controls.UserControl
         }
 
         if (pbx.Contains(PhoneSsEntry.PbxManage))
-            chips.Children.Add(Chip(SsText.T("ssManageTitle"), "\uE713", PhoneUiElements.Id(PhoneUiElement.PbxManageOpen), _hub.OpenManage));
+            chips.Children.Add(Chip(SsText.T("ssManageTitle"), "\uE713", PhoneUiElements.Id(PhoneUiElement.PbxManage), _hub.OpenManage));
 
         if (boards.Contains(PhoneSsEntry.PbxConsole))
-            chips.Children.Add(Chip(SsText.T("brdConsoleTitle"), ConsoleGlyph, PhoneUiElements.Id(PhoneUiElement.PbxConsoleOpen), _hub.OpenConsole));
+            chips.Children.Add(Chip(SsText.T("brdConsoleTitle"), ConsoleGlyph, PhoneUiElements.Id(PhoneUiElement.PbxConsole), _hub.OpenConsole));
         if (boards.Contains(PhoneSsEntry.PbxWall))
-            chips.Children.Add(Chip(SsText.T("brdWallTitle"), WallGlyph, PhoneUiElements.Id(PhoneUiElement.PbxWallOpen), _hub.OpenWall));
+            chips.Children.Add(Chip(SsText.T("brdWallTitle"), WallGlyph, PhoneUiElements.Id(PhoneUiElement.PbxWall), _hub.OpenWall));
 
         // An empty chip row is not added, so its top margin leaves no gap.
         if (chips.Children.Count > 0)
@@ -131,7 +131,7 @@ internal sealed class PbxHomeSection : System.Windows.Controls.UserControl
             // This goes through OpenManageWeb, so depending on the route it may open the native
             // manage window rather than the web one.
             var gob = Kit.Button(SsText.T("ssSetupCta"), primary: true,
-                testId: PhoneUiElements.Id(PhoneUiElement.PbxNumbersConnect),
+                testId: PhoneUiElements.Id(PhoneUiElement.PbxSetup),
                 onClick: () => _hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Connect, null));
             gob.Margin = new System.Windows.Thickness(0, 8, 0, 0);
             _body.Children.Add(gob);

@@ -30,7 +30,7 @@ internal sealed class WallWindow : SsWindow
 
 	public WallWindow(PbxHub hub) : base(hub, SsText.T("brdWallTitle"), 960, 680)
 	{
-		Body.TestId(PhoneUiElements.Id(PhoneUiElement.BoardWall));
+		Body.TestId(PhoneUiElements.Id(PhoneUiElement.WallScreen));
 
 		var controls = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
 		controls.Children.Add(Kit.Button(SsText.T("") + " (F11)", false, "wall-fullscreen", ToggleFullscreen));

@@ -43,7 +43,7 @@ public sealed class AboutPage : PhonePage
                     Kit.Caption(PhoneHost.UserAgent));
                 return ver;
             case "global.techDetails":
-                Border group = Kit.Group(null, Kit.Disclosure(PhoneStrings.TechDetails, PhoneUiElements.Id(PhoneUiElement.TechDetails), Tech, _techOpen,
+                Border group = Kit.Group(null, Kit.Disclosure(PhoneStrings.TechDetails, PhoneUiElements.Id(PhoneUiElement.GlobalTechDetails), Tech, _techOpen,
                     o => _techOpen = o));
                 return group;
         }

@@ -101,7 +101,7 @@ public sealed class AccountPage : PhonePage
         if (rows.Count == 0 && q == null) return null;
         List<UIElement> lines = new()
         {
-            Kit.Label(PhoneStrings.MbAccountBrands, 8).TestId(BrandRows.Anchor(PhoneUiElement.BrandsBlock))
+            Kit.Label(PhoneStrings.MbAccountBrands, 8).TestId(BrandRows.Anchor(PhoneUiElement.AccountBrands))
         };
         foreach (BrandOutcome o in rows)
         {
@@ -114,7 +114,7 @@ public sealed class AccountPage : PhonePage
             // its status.
             if (line.Children.Count > 0 && line.Children[0] is TextBlock label)
             {
-                label.TestId(BrandRows.Anchor(PhoneUiElement.BrandsBlock, o.Brand));
+                label.TestId(BrandRows.Anchor(PhoneUiElement.AccountBrands, o.Brand));
                 AutomationProperties.SetName(label, status == null ? o.Brand : o.Brand + " · " + status);
             }
             lines.Add(line);
@@ -129,7 +129,7 @@ public sealed class AccountPage : PhonePage
             }
             if (o.Status == BrandStatus.Unreachable && !Host.BrandHub.State.Running)
             {
-                Button again = BrandRows.Reconnect(o.Brand, ReconnectAsync, BrandRows.Anchor(PhoneUiElement.BrandsAgain, o.Brand));
+                Button again = BrandRows.Reconnect(o.Brand, ReconnectAsync, BrandRows.Anchor(PhoneUiElement.AccountBrandReconnect, o.Brand));
                 again.Margin = new Thickness(16, 0, 16, 8);
                 lines.Add(again);
             }
@@ -148,7 +148,7 @@ public sealed class AccountPage : PhonePage
         }
         // The notice from the last disconnect stays until a reconnect clears it.
         if (_notice is { } notice) lines.Add(Kit.Caption(notice, 4).TestId("account-brand-notice"));
-        return Kit.Group(PhoneUiElements.Id(PhoneUiElement.BrandsBlock), lines);
+        return Kit.Group(PhoneUiElements.Id(PhoneUiElement.AccountBrands), lines);
     }
 
     /// <summary>Отключение бренда — когда их два и более.</summary>
@@ -159,8 +159,8 @@ public sealed class AccountPage : PhonePage
         List<BrandOutcome> brands = BrandList(out _).Where(o => o.Status == BrandStatus.Ok || PlacesOf(o.Brand) > 0).ToList();
         if (brands.Count < 2) return null;
         List<UIElement> lines = brands.Select(o => Kit.NavRow(PhoneStrings.MbBrandDisconnect(o.Brand), null,
-            BrandRows.Anchor(PhoneUiElement.BrandsDisconnect, o.Brand), () => DisconnectAsync(o.Brand))).Cast<UIElement>().ToList();
-        return Kit.Group(PhoneUiElements.Id(PhoneUiElement.BrandsDisconnect), lines);
+            BrandRows.Anchor(PhoneUiElement.AccountBrandDisconnect, o.Brand), () => DisconnectAsync(o.Brand))).Cast<UIElement>().ToList();
+        return Kit.Group(PhoneUiElements.Id(PhoneUiElement.AccountBrandDisconnect), lines);
     }
 
     async Task ReconnectAsync(string brand)
@@ -186,7 +186,7 @@ public sealed class AccountPage : PhonePage
         // Checked once at render time: any active call disables the button; no engine counts as
         // not busy.
         bool busy = Host.Engine?.Calls.Any(c => c.IsActive) == true;
-        Button b = Kit.TextButton(PhoneStrings.MbSignOutAll, BrandRows.Anchor(PhoneUiElement.BrandsSignOutAll), async () =>
+        Button b = Kit.TextButton(PhoneStrings.MbSignOutAll, BrandRows.Anchor(PhoneUiElement.AccountSignOutAll), async () =>
         {
             if (!await GarvoraDialogs.ConfirmIrreversibleAsync(Shell, PhoneStrings.SignOutConfirm, PhoneStrings.MbSignOutAllConfirm,
                     PhoneStrings.SignOut, "account-sign-out-all-confirm")) return;
@@ -197,6 +197,6 @@ public sealed class AccountPage : PhonePage
         b.IsEnabled = !busy;
         b.Margin = new Thickness(16, 8, 16, 8);
         b.SetResourceReference(Control.ForegroundProperty, Brushes.Danger);
-        return Kit.Group(PhoneUiElements.Id(PhoneUiElement.BrandsSignOutAll), b);
+        return Kit.Group(PhoneUiElements.Id(PhoneUiElement.AccountSignOutAll), b);
     }
 }

@@ -9,7 +9,7 @@ namespace VelreVan.Ui.Settings;
 public sealed class GesturesPage : PhonePage
 {
     public GesturesPage(PhoneHost host)
-        : base(host, PhoneScreen.ModeGestures, PhoneUiElements.Id(PhoneUiElement.ModeGesturesSheet))
+        : base(host, PhoneScreen.Gestures, PhoneUiElements.Id(PhoneUiElement.SettingsGestures))
     { }
 
     protected override void Render()

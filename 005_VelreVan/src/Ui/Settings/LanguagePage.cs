@@ -35,14 +35,14 @@ public sealed class LanguagePage : PhonePage
     }
 
     public LanguagePage(PhoneShell shell)
-        : base(shell, PhoneScreen.ManageLanguage, "settings-language-sheet")
+        : base(shell, PhoneScreen.Language, "settings-language-sheet")
     {
         Init();
     }
 
     /// <summary>Ruutu, joka kutsuu <paramref name="picked"/>-toimintoa kielen valinnan jälkeen.</summary>
     public LanguagePage(PhoneHost host, Action picked)
-        : base(host, PhoneScreen.ManageLanguage, "settings-language-sheet")
+        : base(host, PhoneScreen.Language, "settings-language-sheet")
     {
         _picked = picked;
         Init();

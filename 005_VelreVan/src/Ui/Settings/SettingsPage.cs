@@ -61,7 +61,7 @@ public sealed class SettingsPage(
     private UIElement? Section(PhoneScreenSection section)
     {
         List<PhoneScreenItem> rows = section.Rows
-            .Where(r => PhoneUiModel.Exception(r.TestId, PhoneUiPlatform.Avalonia) is null)
+            .Where(r => PhoneUiModel.Exception(r.TestId, PhoneUiPlatform.Windows) is null)
             .ToList();
         // Select keeps one entry per row, nulls included, so an index found in rows points at the
         // same place in children.
@@ -105,16 +105,16 @@ public sealed class SettingsPage(
     private UIElement? Row(PhoneScreenItem r) => r.TestId switch
     {
         "settings.language" => Kit.NavRow(PhoneStrings.LangTitle, LanguagePage.CurrentLabel(Host),
-            PhoneUiElements.Id(PhoneUiElement.LanguageButton), () => Open(new LanguagePage(Shell)),
+            PhoneUiElements.Id(PhoneUiElement.SettingsLanguage), () => Open(new LanguagePage(Shell)),
             trailingWrapper: t => LanguageFlag.WithText(LanguagePage.CurrentTag(Host), t)),
         "global.viewButton" => Kit.NavRow(PhoneStrings.ViewButton, ViewSummary(),
-            PhoneUiElements.Id(PhoneUiElement.ViewButton),
+            PhoneUiElements.Id(PhoneUiElement.GlobalViewButton),
             () => Open(new ViewPage(Shell))),
         "settings.gestures" => Kit.NavRow(PhoneStrings.SaGestures, null,
-            PhoneUiElements.Id(PhoneUiElement.SwipeGestures),
+            PhoneUiElements.Id(PhoneUiElement.SettingsGestures),
             () => Open(new GesturesPage(Host))),
         "settings.sipLines" => Kit.NavRow(PhoneStrings.SaLinesTitle, SipLinesSummary(),
-            PhoneUiElements.Id(PhoneUiElement.SipLinesButton), () => Open(new SipLinesPage(Host))),
+            PhoneUiElements.Id(PhoneUiElement.SettingsSipLines), () => Open(new SipLinesPage(Host))),
         "settings_sound" => Kit.NavRow(PhoneStrings.SoundAndNotifications, null,
             "settings_sound", () => Open(new SoundPage(Shell))),
         "settings_my_number" => Kit.NavRow(PhoneStrings.MyWorkNumber, MyNumberSummary(),
@@ -129,7 +129,7 @@ public sealed class SettingsPage(
         "settings.transferFavorites" => TransferFavoritesRow(),
         "settings.openClientOnAnswer" => Host.Connector.Account is null ? null : Kit.SwitchRow(PhoneStrings.IncOpenOnAnswer,
             PhoneStrings.IncOpenOnAnswerHint, Host.Prefs.OpenClientOnAnswer,
-            PhoneUiElements.Id(PhoneUiElement.OpenClientToggle), on => Host.Prefs.OpenClientOnAnswer = on),
+            PhoneUiElements.Id(PhoneUiElement.SettingsOpenClientOnAnswer), on => Host.Prefs.OpenClientOnAnswer = on),
         "settings_call_help" => Kit.NavRow(PhoneStrings.CallHelp, null, "settings_call_help",
             () => Open(new CallHelpPage(Shell))),
         "settings.telLinks" => TelLinksUi.SettingsRow(Shell),
@@ -161,7 +161,7 @@ public sealed class SettingsPage(
         // There is no row when favourites are not loaded, are hidden, or have no list.
         if (Xfer.Favorites is not { Hidden: false, List: { } list }) return null;
         string label = list.Items.Count > 0 ? PhoneStrings.XfCount(list.Items.Count) : PhoneStrings.XfNotSet;
-        return Kit.NavRow(PhoneStrings.XfTitle, label, PhoneUiElements.Id(PhoneUiElement.TransferFavorites),
+        return Kit.NavRow(PhoneStrings.XfTitle, label, PhoneUiElements.Id(PhoneUiElement.SettingsTransferFavorites),
             () => Open(new TransferFavoritesPage(Shell)));
     }
 

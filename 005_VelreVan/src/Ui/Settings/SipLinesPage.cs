@@ -15,7 +15,7 @@ namespace VelreVan.Ui.Settings;
 /// добавление, выбор линии по умолчанию, удаление одной линии и очистка всех.
 /// </summary>
 public sealed class SipLinesPage(PhoneHost host, Action? wiped = null)
-    : PhonePage(host, PhoneScreen.SipLines, PhoneUiElements.Id(PhoneUiElement.SipLinesScreen))
+    : PhonePage(host, PhoneScreen.SipLines, PhoneUiElements.Id(PhoneUiElement.SettingsSipLines))
 {
     private readonly Action? _wiped = wiped;
     private LocalSipHub Local => Host.Local;
@@ -44,7 +44,7 @@ public sealed class SipLinesPage(PhoneHost host, Action? wiped = null)
         {
             // Секреты хранятся только в памяти — предупреждение.
             Body.Children.Add(Kit.Colored(Kit.Caption(PhoneStrings.WinSaSecretMemoryOnly, 12), "Garvora.Brand.Warning.Brush")
-                .TestId(PhoneUiElements.Id(PhoneUiElement.SipLinesMemoryOnly)));
+                .TestId(PhoneUiElements.Id(PhoneUiElement.GlobalSipSecretMemoryOnly)));
         }
 
         // Unreadable entries are files the store could not parse. They count as lines for the
@@ -74,7 +74,7 @@ public sealed class SipLinesPage(PhoneHost host, Action? wiped = null)
         if (states.Count > 0 || unreadable.Count > 0)
         {
             // «Удалить все локальные линии и секреты» — только после подтверждения.
-            var wipe = Kit.TextButton(PhoneStrings.SaWipeLocal, PhoneUiElements.Id(PhoneUiElement.SipLinesWipeLocal), async () =>
+            var wipe = Kit.TextButton(PhoneStrings.SaWipeLocal, PhoneUiElements.Id(PhoneUiElement.SettingsWipeLocal), async () =>
             {
                 if (!await GarvoraDialogs.ConfirmIrreversibleAsync(this,
                         PhoneStrings.SaWipeLocal, PhoneStrings.SaWipeLocalConfirm, PhoneStrings.SaWipeLocal))

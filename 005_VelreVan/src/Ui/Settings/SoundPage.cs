@@ -118,7 +118,7 @@ public sealed class SoundPage(PhoneShell shell) : PhonePage(shell, PhoneScreen.S
         if (l.Lang is not null && l.By == "admin") value += " · " + PhoneStrings.CtrSetLangByAdmin;
 
         UIElement row = l.Editable
-            ? Kit.NavRow(PhoneStrings.CtrSetLangTitle, value, PhoneUiElements.Id(PhoneUiElement.TranslateLangRow),
+            ? Kit.NavRow(PhoneStrings.CtrSetLangTitle, value, PhoneUiElements.Id(PhoneUiElement.SettingsTranslateLang),
                 () => Open(new TranslateLangPage(Shell)),
                 tag => LanguageFlag.WithText(l.Effective, tag))
             : Kit.InfoRow(PhoneStrings.CtrSetLangTitle, value + " · " + PhoneStrings.CtrSetLangReadOnly)

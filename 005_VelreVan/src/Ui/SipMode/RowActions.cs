@@ -107,7 +107,7 @@ internal static class RowActions
 
         AttachTouch(grid, body, start, end, g);
         grid.TestId(testId);
-        grid.Tag = PhoneUiElements.Id(PhoneUiElement.SipTouchSwipeLayer);
+        grid.Tag = PhoneUiElements.Id(PhoneUiElement.GlobalSwipeActions);
         AutomationProperties.SetName(grid, name);
         return grid;
     }

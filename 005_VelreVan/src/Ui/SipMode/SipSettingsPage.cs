@@ -32,7 +32,7 @@ public sealed class SipSettingsPage : PhonePage
         Body.Children.Clear();
 
         Body.Children.Add(Kit.Group(null, [
-            Kit.NavRow(PhoneStrings.SaLinesTitle, id: PhoneUiElements.Id(PhoneUiElement.SettingsCredentials),
+            Kit.NavRow(PhoneStrings.SaLinesTitle, id: PhoneUiElements.Id(PhoneUiElement.SettingsSipLines),
                 click: () => Stack?.Push(new SipLinesPage(Host, () =>
                 {
                     _changed();
@@ -46,7 +46,7 @@ public sealed class SipSettingsPage : PhonePage
             VelreVan.Ui.P2p.P2pUi.SettingsRow(Host, p => Stack?.Push(p)),
             // The gesture settings live here because a shake or a tilt is
             // something the OS would otherwise swallow; see GesturesPage.
-            Kit.NavRow(PhoneStrings.SaGestures, id: PhoneUiElements.Id(PhoneUiElement.GesturesPage),
+            Kit.NavRow(PhoneStrings.SaGestures, id: PhoneUiElements.Id(PhoneUiElement.SettingsGestures),
                 click: () => Stack?.Push(new GesturesPage(Host))),
             Kit.NavRow(PhoneStrings.LangTitle, LanguagePage.CurrentLabel(Host), "settings-language",
                 () => Stack?.Push(new LanguagePage(Host, () =>
@@ -60,14 +60,14 @@ public sealed class SipSettingsPage : PhonePage
 
         Body.Children.Add(Kit.Group(null, [
             Kit.SwitchRow(PhoneStrings.SaErrorReports, PhoneStrings.SaErrorReportsHint,
-                Host.Prefs.AnonymousErrorReports, PhoneUiElements.Id(PhoneUiElement.SettingsCrashReports),
+                Host.Prefs.AnonymousErrorReports, PhoneUiElements.Id(PhoneUiElement.SettingsErrorReports),
                 on => Host.Prefs.AnonymousErrorReports = on),
         ], topMargin: 12));
 
         {
             // The block only keeps diag local to this card.
             var diag = Kit.InfoRow(PhoneStrings.SaDiagTitle, PhoneStrings.SaTraceHint);
-            diag.TestId(PhoneUiElements.Id(PhoneUiElement.SettingsDiagnostics));
+            diag.TestId(PhoneUiElements.Id(PhoneUiElement.SettingsLocalDiagnostics));
             Body.Children.Add(Kit.Card(diag, top: 12));
         }
 

@@ -65,7 +65,7 @@ public sealed class SipShell : UserControl
         }
 
         _nav.Mode = NavMode.Icons;
-        _nav.TestId(PhoneUiElements.Id(PhoneUiElement.Nav));
+        _nav.TestId(PhoneUiElements.Id(PhoneUiElement.GlobalTabs));
         _nav.SelectionChanged += (_, e) =>
         {
             if (PhoneTabs.Of(e.Item2?.TestId) is { } tab)
@@ -76,7 +76,7 @@ public sealed class SipShell : UserControl
         };
 
         var top = new DockPanel { MinHeight = 56 };
-        var settings = new Button { Content = new GarvoraIcon { Concept = "settings" }, ToolTip = PhoneStrings.Settings }.TestId(PhoneUiElements.Id(PhoneUiElement.Settings)).A11yName(PhoneStrings.Settings);
+        var settings = new Button { Content = new GarvoraIcon { Concept = "settings" }, ToolTip = PhoneStrings.Settings }.TestId(PhoneUiElements.Id(PhoneUiElement.GlobalSettingsButton)).A11yName(PhoneStrings.Settings);
         settings.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.IconButton");
         // The settings page's callback re-renders the tab through the dispatcher, after the page's
         // own work is done.
@@ -271,7 +271,7 @@ public sealed class SipShell : UserControl
     /// <summary>The Home tab: the lines group up, the peer row if enabled.</summary>
     private UIElement Home()
     {
-        var panel = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.HomeView));
+        var panel = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.HomeSipLines));
         panel.Children.Add(Kit.Label(PhoneStrings.SaHomeLines));
         var states = _host.Local.States;
         // All() is true on an empty list, so the no-lines caption also shows when no line exists
@@ -285,7 +285,7 @@ public sealed class SipShell : UserControl
         // characters throws here.
         var rows = states.Select(s => Kit.NavRow(s.Line.Title, Settings.SipLineText.State(s),
             "home_sip_line_" + s.Id[6..14], () => _stack.Push(new SipAccountPage(_host, s.Line)))).ToList();
-        rows.Add(Kit.NavRow(PhoneStrings.SaLinesTitle, null, PhoneUiElements.Id(PhoneUiElement.LinesEntry), () => _stack.Push(new SipLinesPage(_host))));
+        rows.Add(Kit.NavRow(PhoneStrings.SaLinesTitle, null, PhoneUiElements.Id(PhoneUiElement.SettingsSipLines), () => _stack.Push(new SipLinesPage(_host))));
         if (_host.Peer.Enabled)
         {
             rows.Add(P2pUi.SettingsRow(_host, p => _stack.Push(p)));
@@ -295,7 +295,7 @@ public sealed class SipShell : UserControl
         if (!_host.Local.Store.Secrets.Persistent)
         {
             panel.Children.Add(Kit.Colored(Kit.Caption(PhoneStrings.WinSaSecretMemoryOnly, 12), "Garvora.Brand.Warning.Brush")
-                .TestId(PhoneUiElements.Id(PhoneUiElement.SecretHint)));
+                .TestId(PhoneUiElements.Id(PhoneUiElement.GlobalSipSecretMemoryOnly)));
         }
 
         panel.Children.Add(Kit.Caption(PhoneStrings.SaLinesLocalNote, 12));
@@ -406,7 +406,7 @@ public sealed class SipShell : UserControl
     /// <summary>The Calls tab: the call log, newest first, a bound row per entry (a peer row in P2P mode, shown by its name).</summary>
     private UIElement Calls()
     {
-        var panel = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.CallsView));
+        var panel = new StackPanel().TestId(PhoneUiElements.Id(PhoneUiElement.CallsLocalLog));
         // Both logs are merged into one list, newest first.
         var log = _host.Local.Log.Entries().Concat(_host.Peer.Log.Entries()).OrderByDescending(e => e.At).ToList();
         if (log.Count == 0)
@@ -452,7 +452,7 @@ public sealed class SipShell : UserControl
             var right = SwipeRules.Action(SwipeRules.ListKind.Calls, SwipeDir.Right, context, gestures) is not null ? delete : null;
             // The menu's call passes no line, so it leaves on the default line. The swipe call
             // keeps the entry's line when that line still exists.
-            rows.Add(RowActions.Wrap(row, PhoneUiElements.Id(PhoneUiElement.CallRow) + "-" + e.Id, who, left, right,
+            rows.Add(RowActions.Wrap(row, PhoneUiElements.Id(PhoneUiElement.CallsRowBasics) + "-" + e.Id, who, left, right,
                 gestures, new[] { new RowAction("call", PhoneStrings.SaActCall, () => Call(e.Number, null)), delete }));
         }
 
