@@ -75,19 +75,18 @@ public sealed class MyNumberPage(PhoneShell shell, Func<Task> switchLocation) : 
         // The loaded extension wins over the account's; when both are null the internal-number
         // part is dropped from the caption.
         var ext = Shell.Data.Extension?.Extension ?? account?.Extension;
-        var kit = Kit;
-        var reconnect = kit.Button(PhoneStrings.AppReconnect, false, "this_phone_reconnect",
+        var reconnect = Kit.Button(PhoneStrings.AppReconnect, false, "this_phone_reconnect",
             () => _ = Host.Engine?.ReregisterAsync(TimeSpan.FromSeconds(10)));
         reconnect.IsEnabled = Host.Engine != null;
-        var another = kit.Button(PhoneStrings.AppConnectAnother, false, "this_phone_switch_location",
+        var another = Kit.Button(PhoneStrings.AppConnectAnother, false, "this_phone_switch_location",
             () => _ = SettingsPage.SwitchLocationAsync(Shell, _switchLocation));
         another.Margin = new Thickness(8, 0, 0, 0);
         var buttons = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         buttons.Children.Add(reconnect);
         buttons.Children.Add(another);
-        _thisPhone.Content = kit.Section(PhoneStrings.ThisPhone, "this_phone",
-            kit.Text(Shell.PresenceText()),
-            kit.Caption(string.Join(" · ", new[] { ext == null ? null : PhoneStrings.InternalNumber(ext), account?.LocationName }
+        _thisPhone.Content = Kit.Section(PhoneStrings.ThisPhone, "this_phone",
+            Kit.Text(Shell.PresenceText()),
+            Kit.Caption(string.Join(" · ", new[] { ext == null ? null : PhoneStrings.InternalNumber(ext), account?.LocationName }
                 .Where(s => !string.IsNullOrEmpty(s)))),
             CloudLineUi.SettingsRow(Host.Engine?.CloudSnapshot, Host.Cloud?.Config == null ? null : ext),
             buttons);

@@ -106,7 +106,7 @@ public sealed class SettingsPage(
     {
         "settings.language" => Kit.NavRow(PhoneStrings.LangTitle, LanguagePage.CurrentLabel(Host),
             PhoneUiElements.Id(PhoneUiElement.SettingsLanguage), () => Open(new LanguagePage(Shell)),
-            trailingWrapper: t => LanguageFlag.WithText(LanguagePage.CurrentTag(Host), t)),
+            trailing: t => LanguageFlag.WithText(LanguagePage.CurrentTag(Host), t)),
         "global.viewButton" => Kit.NavRow(PhoneStrings.ViewButton, ViewSummary(),
             PhoneUiElements.Id(PhoneUiElement.GlobalViewButton),
             () => Open(new ViewPage(Shell))),

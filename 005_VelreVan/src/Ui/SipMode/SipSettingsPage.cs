@@ -32,8 +32,8 @@ public sealed class SipSettingsPage : PhonePage
         Body.Children.Clear();
 
         Body.Children.Add(Kit.Group(null, [
-            Kit.NavRow(PhoneStrings.SaLinesTitle, id: PhoneUiElements.Id(PhoneUiElement.SettingsSipLines),
-                click: () => Stack?.Push(new SipLinesPage(Host, () =>
+            Kit.NavRow(PhoneStrings.SaLinesTitle, testId: PhoneUiElements.Id(PhoneUiElement.SettingsSipLines),
+                onClick: () => Stack?.Push(new SipLinesPage(Host, () =>
                 {
                     _changed();
                     // When the last local line is removed and peer mode is off, nothing is left to
@@ -46,8 +46,8 @@ public sealed class SipSettingsPage : PhonePage
             VelreVan.Ui.P2p.P2pUi.SettingsRow(Host, p => Stack?.Push(p)),
             // The gesture settings live here because a shake or a tilt is
             // something the OS would otherwise swallow; see GesturesPage.
-            Kit.NavRow(PhoneStrings.SaGestures, id: PhoneUiElements.Id(PhoneUiElement.SettingsGestures),
-                click: () => Stack?.Push(new GesturesPage(Host))),
+            Kit.NavRow(PhoneStrings.SaGestures, testId: PhoneUiElements.Id(PhoneUiElement.SettingsGestures),
+                onClick: () => Stack?.Push(new GesturesPage(Host))),
             Kit.NavRow(PhoneStrings.LangTitle, LanguagePage.CurrentLabel(Host), "settings-language",
                 () => Stack?.Push(new LanguagePage(Host, () =>
                 {
