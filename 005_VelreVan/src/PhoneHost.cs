@@ -221,6 +221,9 @@ public sealed class PhoneHost : IDisposable
     /// <summary>The intercom of the active place.</summary>
     public IntercomHub? Intercom { get; }
 
+    /// <summary>Where this PC's intercom stand keeps its place, lock and sound, in the host's secret store.</summary>
+    public KioskStore Kiosks => new(_secrets);
+
     /// <summary>The intercom rooms of the active place.</summary>
     public TalkHub? Talk { get; }
 

@@ -17,6 +17,9 @@ public sealed record LampRow(
     string? Peer = null,
     bool Me = false)
 {
+    /// <summary>The longest display name the lamp editor takes; as long as the target it names.</summary>
+    public const int NameLimit = 60;
+
     public BlfLamp.State State => View.State;
 
     public bool Free => View.State == BlfLamp.State.IDLE;

@@ -163,7 +163,7 @@ public sealed class CheckHub : ICheckLine
         try
         {
             (PhoneLinecheck? res, Exception? err) = await IncomingCheck.CallMeAsync(
-                () => Calls.PaCallActions.LinecheckAsync(_host.Ops, _host.Connector.DeviceId),
+                () => VelreVan.Calls.PaCallActions.LinecheckAsync(_host.Ops, _host.Connector.DeviceId),
                 () => RegisteredAtMs, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), Task.Delay);
             // A result means the request was accepted; the ring plan falls back to the last known
             // status when the reply carries none.

@@ -439,7 +439,7 @@ public sealed class ConnectView : C.UserControl
 
         if (VelreVan.SelfServe.PlaceManageEntry.OpensWizard(entry.Kind, unfinished))
         {
-            hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Setup);
+            hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Setup, null);
             return;
         }
 

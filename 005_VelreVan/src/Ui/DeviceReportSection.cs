@@ -125,7 +125,9 @@ public sealed class DeviceReportSection : ContentControl
         // One card around the summary, one around the remote journal.
         var page = new StackPanel();
         page.Children.Add(Kit.Card(box).TestId(PhoneUiElements.Id(PhoneUiElement.GlobalDeviceReport)));
-        page.Children.Add(Kit.Card(remote, padding: 8).TestId("report.remote"));
+        var remoteCard = Kit.Card(remote);
+        remoteCard.Padding = new Thickness(8);
+        page.Children.Add(remoteCard.TestId("report.remote"));
 
         Content = page;
     }

@@ -332,7 +332,7 @@ public static class DeviceReports
             policy.SignalingSwitches,
             Now(),
             policy.LastMediaPath?.Path,
-            policy.LastMediaPath?.AtMs);
+            policy.LastMediaPath?.At);
         var facts = new DeviceReporter.Facts(
             new ReportScope(account.OwnerId, account.LocationId, host.Connector.DeviceId),
             new PcFacts(OsLabel, audio, network, vpn),

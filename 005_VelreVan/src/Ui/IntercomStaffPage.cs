@@ -466,7 +466,7 @@ public sealed class IntercomStaffPage : StackPage
             row.Children.Add(Kit.TextButton(PhoneStrings.CtrIsOtherStand, "icom-status-other-stand", ToHub));
             if (guest is { Available: true })
                 row.Children.Add(Kit.TextButton(PhoneStrings.CtrIcGuestQr, "icom-status-guest-qr",
-                    () => IntercomGuestCodePage.Open(_shell)));
+                    () => IntercomGuestCodePage.Open(_shell, false)));
             col.Children.Add(row);
         }
         return col.TestId("icom-pair-state");
