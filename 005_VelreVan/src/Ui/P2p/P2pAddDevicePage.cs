@@ -30,7 +30,7 @@ public sealed class P2pAddDevicePage : PhonePage
     private bool _addrFocus;
     private string? _message;
 
-    public P2pAddDevicePage(PhoneHost host) : base(host, PhoneScreen.P2pDevices, PhoneUiElements.Id(PhoneUiElement.GlobalP2pAddDevice)) { }
+    public P2pAddDevicePage(PhoneHost host) : base(host, PhoneScreen.Settings, PhoneUiElements.Id(PhoneUiElement.GlobalP2pAddDevice)) { }
 
     protected override string PageTitle => PhoneStrings.PpAdd;
 

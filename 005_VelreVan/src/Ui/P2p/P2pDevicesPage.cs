@@ -13,7 +13,7 @@ namespace VelreVan.Ui.P2p;
 /// </summary>
 public sealed class P2pDevicesPage : PhonePage
 {
-    public P2pDevicesPage(PhoneHost host) : base(host, PhoneScreen.P2pDevices, PhoneUiElements.Id(PhoneUiElement.SettingsP2pDevices)) { }
+    public P2pDevicesPage(PhoneHost host) : base(host, PhoneScreen.Settings, PhoneUiElements.Id(PhoneUiElement.SettingsP2pDevices)) { }
 
     protected override string PageTitle => PhoneStrings.PpMyDevices;
 

@@ -1,4 +1,3 @@
-using VelreVan.Model;
 using VelreVan.P2p;
 using VelreVan.Strings;
 using VelreVan.UiModel;

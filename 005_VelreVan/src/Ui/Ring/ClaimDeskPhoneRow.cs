@@ -85,13 +85,13 @@ internal sealed class ClaimDeskPhoneRow : StackPanel
 		Visibility = Visibility.Visible;
 		_button.Visibility = s.ShowsButton ? Visibility.Visible : Visibility.Collapsed;
 		_button.IsEnabled = s.CanPress;
-		_button.Content = s.Stage == FreePhoneClaimStage.Working ? PhoneStrings.DphClaimButton + "…" : PhoneStrings.DphClaimButton;
-		var msg = s.Stage is FreePhoneClaimStage.Register or FreePhoneClaimStage.Working
+		_button.Content = s.Stage == FreePhoneClaimStage.Busy ? PhoneStrings.DphClaimButton + "…" : PhoneStrings.DphClaimButton;
+		var msg = s.Stage is FreePhoneClaimStage.Ready or FreePhoneClaimStage.Busy
 			? null : Message(s);
 		_note.Text = msg ?? "";
 		_note.Visibility = msg == null ? Visibility.Collapsed : Visibility.Visible;
-		Kit.Colored(_note, s.Stage is FreePhoneClaimStage.Claimed or FreePhoneClaimStage.Released ? "Garvora.Brand.Brand.Brush"
-			: s.Stage == FreePhoneClaimStage.Gone ? "Garvora.Brand.TextMuted.Brush" : "Garvora.Brand.Danger.Brush");
+		Kit.Colored(_note, s.Stage is FreePhoneClaimStage.Done or FreePhoneClaimStage.Already ? "Garvora.Brand.Brand.Brush"
+			: "Garvora.Brand.Danger.Brush");
 		AutomationProperties.SetName(_button, PhoneStrings.DphClaimButton);
 		if (msg != null)
 			AutomationProperties.SetLiveSetting(_note, AutomationLiveSetting.Polite);

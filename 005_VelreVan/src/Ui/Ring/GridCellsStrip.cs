@@ -46,20 +46,20 @@ internal sealed class GridCellsStrip : FrameworkElement
             Rect r = new(i * w + 0.75, 0, Math.Max(1, w - 1.5), h);
             switch (_cells[i])
             {
-                case GridCell.Future:
+                case GridCell.Soon:
                     dc.DrawRectangle(futureFill, null, r);
                     break;
                 case GridCell.Empty:
                     dc.DrawRectangle(emptyFill, null, r);
                     break;
-                case GridCell.On:
+                case GridCell.Now:
                     dc.DrawRectangle(blue, null, r);
                     break;
-                case GridCell.Excess:
+                case GridCell.Past:
                     // Inset again so the 1.5 stroke stays inside the cell.
                     dc.DrawRectangle(onFill, onStroke, new Rect(r.X + 0.75, 0.75, Math.Max(0.5, r.Width - 1.5), Math.Max(0.5, h - 1.5)));
                     break;
-                case GridCell.Gap:
+                case GridCell.Blocked:
                     dc.DrawRectangle(futureFill, null, r);
                     dc.PushClip(new RectangleGeometry(r));
                     // Starts at -h so the 45° lines also cover the left corner, 5 apart; the clip
@@ -68,7 +68,7 @@ internal sealed class GridCellsStrip : FrameworkElement
                         dc.DrawLine(hatch, new Point(r.X + d, h), new Point(r.X + d + h, 0));
                     dc.Pop();
                     break;
-                case GridCell.Picking:
+                case GridCell.Answered:
                     dc.DrawRectangle(Kit.Green, null, r);
                     break;
             }

@@ -105,7 +105,7 @@ internal sealed class IncomingRingPanel : StackPanel
 
     private void Open()
     {
-        if (_hub is not null) _hub.OpenSheet(_hub.Board.KeyOf(_call.Id, _call.RingKey), through: false);
+        if (_hub is not null) _hub.OpenSheet(_hub.Board.KeyOf(_call.Id, _call.RingKey), mineOnly: false);
     }
 
     private void Render()
@@ -201,7 +201,7 @@ internal sealed class IncomingRingPanel : StackPanel
         // Only a cancel, either plain or because someone else answered, gets an outcome; any other
         // end reason closes the window at once.
         if (gone?.EndReason is not ("CANCEL" or "CANCEL answered elsewhere")) return;   // иначе закрываем сразу
-        var watch = _hub.Board.BeginOutcome(_call.Id, _call.RingKey, through: false, gone.AnsweredElsewhere);
+        var watch = _hub.Board.BeginOutcome(_call.Id, _call.RingKey, declinedByMe: false, gone.AnsweredElsewhere);
         if (watch is null) return;
         // The close is cancelled only after the board has returned a watch, so a null watch never
         // leaves the window stuck open.

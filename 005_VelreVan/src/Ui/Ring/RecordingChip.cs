@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Garvora.UI.Controls;
 using VelreVan.Calls;
-using VelreVan.Services;
 using VelreVan.Strings;
 using VelreVan.UiModel;
 

@@ -27,7 +27,7 @@ internal static class RingGridVisuals
         // that did not answer, or every non-answering row once the call is answered, are dimmed.
         bool nq = dimAll
             ? r.Status != GridRowStatus.Answered
-            : r.Status == GridRowStatus.NoAnswer
+            : r.Status == GridRowStatus.Done
               || (v.Answered && r.Status != GridRowStatus.Answered);
 
         var grid = new Grid { MinHeight = 28, Opacity = nq ? 0.55 : 1 };
@@ -145,7 +145,7 @@ internal static class RingGridVisuals
 
         switch (v.Kind)
         {
-            case GridKind.Ring or GridKind.Group:
+            case GridKind.Grid or GridKind.Flat:
                 box.Children.Add(Chart(v));
                 break;
             default:
@@ -155,7 +155,7 @@ internal static class RingGridVisuals
 
         // The no-plan note follows the row lines for off-hours calls, since only ring and group
         // kinds draw the chart.
-        if (v.Kind == GridKind.OffHours)
+        if (v.Kind == GridKind.None)
             box.Children.Add(Kit.Caption(PhoneStrings.GridNoPlan, 4));
         // The fallback note is shown only while the call is neither answered nor handed to
         // someone.
@@ -179,7 +179,7 @@ internal static class RingGridVisuals
         foreach (var r in v.RowList)
         {
             // Same dimming rule as Line without dimAll; keep the two in step.
-            bool nq = r.Status == GridRowStatus.NoAnswer
+            bool nq = r.Status == GridRowStatus.Done
                       || (v.Answered && r.Status != GridRowStatus.Answered);
             var cell = new StackPanel { Height = 40, VerticalAlignment = VerticalAlignment.Center };
             var name = Kit.Text((r.Status == GridRowStatus.Answered ? "✓ " : "") + RingText.Name(r), "Garvora.Text.Body");
@@ -244,16 +244,13 @@ internal static class RingGridVisuals
     public static FrameworkElement Outcome(RingOutcome o, RingGridView? view)
     {
         var box = new StackPanel { Margin = new Thickness(16, 24, 16, 24) };
-        if (o.Kind == RingOutcomeKind.You)
-            box.Children.Add(new TextBlock
-                { Text = "✓", FontSize = 40, Foreground = Kit.Green, HorizontalAlignment = HorizontalAlignment.Center });
         var headline = Kit.Text(RingText.Outcome(o), "Garvora.Text.Title");
         headline.TextAlignment = TextAlignment.Center;
         headline.HorizontalAlignment = HorizontalAlignment.Center;
         headline.TestId("ring_grid_outcome_text");
         box.Children.Add(headline);
 
-        if (view is { Kind: GridKind.Ring or GridKind.Group })
+        if (view is { Kind: GridKind.Grid or GridKind.Flat })
         {
             // Outcome shows at most four partner rows; the compact "+N more" and fallback parts
             // are not rendered here.
@@ -263,8 +260,8 @@ internal static class RingGridVisuals
             {
                 // Still-ringing or pending rows are shown as not answered, with their countdown
                 // fields cleared so no live timing appears after the call is settled.
-                var row = r.Status is GridRowStatus.Ringing or GridRowStatus.Pending
-                    ? r with { Status = GridRowStatus.NoAnswer, SoonInSec = null, RunLeftSec = null }
+                var row = r.Status is GridRowStatus.Ringing or GridRowStatus.Soon
+                    ? r with { Status = GridRowStatus.Done, SoonInSec = null, RunLeftSec = null }
                     : r;
                 settled.Children.Add(Line(row, view, true, 112, dimAll: true));
             }

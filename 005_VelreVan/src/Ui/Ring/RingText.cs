@@ -69,7 +69,7 @@ internal static class RingText
         GridReason.Dnd => PhoneStrings.GridDnd,
         GridReason.Paused => PhoneStrings.GridPaused,
         GridReason.Offline => PhoneStrings.GridOffline,
-        GridReason.OffTime => PhoneStrings.GridOfftime,
+        GridReason.Offtime => PhoneStrings.GridOfftime,
         _ => PhoneStrings.GridSkipped,
     };
 
@@ -88,7 +88,7 @@ internal static class RingText
     public static string Status(GridRow row) => row.Status switch
     {
         GridRowStatus.Ringing => PhoneStrings.GridRinging,
-        GridRowStatus.Upcoming => row.Reason is { } wait ? Reason(wait) + " · " + Soon(row) : Soon(row),
+        GridRowStatus.Soon => row.Reason is { } wait ? Reason(wait) + " · " + Soon(row) : Soon(row),
         GridRowStatus.Skipped => row.Reason is { } miss ? Reason(miss) : PhoneStrings.GridSkipped,
         GridRowStatus.Done => PhoneStrings.GridDone,
         GridRowStatus.Answered => PhoneStrings.GridAnswered,
@@ -101,7 +101,7 @@ internal static class RingText
     {
         // The accessible text for an upcoming row with a reason says "call after" instead of a
         // countdown, which would go stale for a screen reader.
-        string status = row.Status == GridRowStatus.Upcoming && row.Reason is { } reason
+        string status = row.Status == GridRowStatus.Soon && row.Reason is { } reason
             ? Reason(reason) + ", " + PhoneStrings.GridCallAfter
             : Status(row);
         return PhoneStrings.GridRowA11y(Name(row), status);
@@ -138,9 +138,9 @@ internal static class RingText
     /// <summary>Исход звонка после сетки, явной строкой.</summary>
     public static string Outcome(RingOutcome o) => o.Kind switch
     {
-        RingOutcomeKind.Answered => o.Name is { } n
+        RingOutcomeKind.Colleague => o.Name is { } n
             ? PhoneStrings.RingAnsweredBy(n) : PhoneStrings.GridOutcomeColleague,
-        RingOutcomeKind.Gone => PhoneStrings.GridOutcomeCallerGone,
+        RingOutcomeKind.CallerGone => PhoneStrings.GridOutcomeCallerGone,
         RingOutcomeKind.Ai => PhoneStrings.GridOutcomeAi,
         _ => PhoneStrings.GridOutcomeVoicemail,
     };

@@ -24,9 +24,9 @@ internal static class BoardUi
 	/// <summary>The colour for a tone; neutral gets none.</summary>
 	public static Brush? ToneBrush(WallTone t) => t switch
 	{
-		WallTone.Green => Kit.Green,
-		WallTone.Amber => Kit.Amber,
-		WallTone.Red => Kit.Red,
+		WallTone.Ok => Kit.Green,
+		WallTone.Warn => Kit.Amber,
+		WallTone.Alert => Kit.Red,
 		_ => null
 	};
 

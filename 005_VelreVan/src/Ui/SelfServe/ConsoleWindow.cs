@@ -90,8 +90,8 @@ sealed class ConsoleWindow : SsWindow
             case ConsolePhase.Denied:
                 _content.Children.Add(BoardUi.Message(SsText.T(m.ErrorKey ?? "sseScopeForbidden"), "console.denied", Hub.Board.Retry));
                 return;
-            case ConsolePhase.Unconfigured:
-                _content.Children.Add(BoardUi.Message(SsText.T("brdNoData"), "console.idle"));
+            case ConsolePhase.NoData:
+                _content.Children.Add(BoardUi.Message(SsText.T("brdNoData"), "console.idle", null));
                 return;
             case ConsolePhase.Idle:
                 _content.Children.Add(Kit.Caption(SsText.T("brdNoDataHint")).TestId("console.noData"));
@@ -202,7 +202,7 @@ sealed class ConsoleWindow : SsWindow
             else
             {
                 var cmd = a.Command!;
-                control = Kit.Switch(PhoneStrings.Tips, null, a.Kind == ConsoleCallActionKind.Tips, "console.act." + cmd.Key,
+                control = Kit.Switch(PhoneStrings.Tips, null, a.Kind == ConsoleCallActionKind.CoachDetach, "console.act." + cmd.Key,
                     _ => { if (Place is { } place) _center.PerformAsync(cmd, place); else Render(); });
             }
             control.IsEnabled = a.Enabled;
@@ -244,7 +244,7 @@ sealed class ConsoleWindow : SsWindow
         foreach (var opt in offer.Modes)
         {
             var mode = opt.Mode;
-            var b = Kit.Button(SsText.T(MonitorModes.LabelKey(mode)), mode == PhoneSsMonitorMode.Off,
+            var b = Kit.Button(SsText.T(MonitorModes.LabelKey(mode)), mode == PhoneSsMonitorMode.Listen,
                 "console.monitor." + MonitorModes.Id(mode),
                 () => _ = StartMonitorAsync(callId, mode, offer.OwnCallBusy));
             b.IsEnabled = opt.Enabled && (offer.Enabled || offer.OwnCallBusy);
@@ -271,7 +271,7 @@ sealed class ConsoleWindow : SsWindow
             foreach (var own in engine?.Calls.Where(c => c.IsActive).ToList() ?? [])
                 engine!.Hangup(own.Id);
         }
-        if (mode != PhoneSsMonitorMode.Off && !await ConfirmModeAsync(mode)) return;
+        if (mode != PhoneSsMonitorMode.Listen && !await ConfirmModeAsync(mode)) return;
         Hub.Monitor.Begin(callId, mode);
     }
 
@@ -411,7 +411,7 @@ sealed class ConsoleWindow : SsWindow
     internal static string CommandText(ConsoleCommandStatus s) => s.State switch
     {
         PhoneSsCommandState.Sending => SsText.T("brdCmdSending"),
-        PhoneSsCommandState.Sent => SsText.T("brdCmdAccepted"),
+        PhoneSsCommandState.Accepted => SsText.T("brdCmdAccepted"),
         PhoneSsCommandState.Applied => SsText.T("brdCmdApplied"),
         _ => SsText.T(s.FailureKey ?? "sseUnknown"),
     };
@@ -438,7 +438,7 @@ sealed class ConsoleWindow : SsWindow
         _content.Children.Add(grid);
     }
 
-    static readonly PhoneSsContext NoCtx = PhoneSsContext.Of();
+    static readonly PhoneSsContext NoCtx = PhoneSsContext.Of(null);
 
     StackPanel CommandButton(ConsoleActionItem item, string label, string? hint, string testId)
     {

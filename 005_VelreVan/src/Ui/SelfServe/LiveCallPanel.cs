@@ -149,7 +149,7 @@ internal sealed class LiveCallPanel : StackPanel
                 control = Kit.Switch(
                     PhoneStrings.Tips,
                     null,
-                    action.Kind == ConsoleCallActionKind.Coach,
+                    action.Kind == ConsoleCallActionKind.CoachDetach,
                     testId: "detail_live.coach",
                     onChange: _ =>
                     {

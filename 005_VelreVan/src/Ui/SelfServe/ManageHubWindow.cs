@@ -44,10 +44,10 @@ internal sealed class ManageHubWindow : SsWindow
     public static readonly IReadOnlyDictionary<PhoneSsEntry, (ManagePurpose purpose, string? section)>
         WebEntries = new Dictionary<PhoneSsEntry, (ManagePurpose, string?)>
         {
-            [PhoneSsEntry.ManageWizard] = (ManagePurpose.Admin, null),
+            [PhoneSsEntry.ManageWizard] = (ManagePurpose.Setup, null),
             // The Account & Security entry opens the same manage page as Team, not the wizard.
-            [PhoneSsEntry.ManageSettings] = (ManagePurpose.ManageAdmin, null),
-            [PhoneSsEntry.ManageTeam] = (ManagePurpose.ManageAdmin, "team"),
+            [PhoneSsEntry.ManageSettings] = (ManagePurpose.Manage, null),
+            [PhoneSsEntry.ManageTeam] = (ManagePurpose.Manage, "team"),
         };
 
     private int _attempt;
@@ -82,7 +82,7 @@ internal sealed class ManageHubWindow : SsWindow
         var context = result.ContextOrNull;
         // A missing context and a context without the call capability both get the same revoked
         // notice, with no retry offered.
-        if (context is null || !context.Has(PhoneSsCapability.PbxCall))
+        if (context is null || !context.Has(PhoneSsCapability.Read))
         {
             Body.Children.Add(
                 Kit.Text(SsText.T("ssManageRevoked"), "Garvora.Text.Body").TestId("manage-revoked"));
@@ -97,7 +97,7 @@ internal sealed class ManageHubWindow : SsWindow
             Body.Children.Add(Kit.Card(context_, 0));
         }
         // Read-only notice above the column.
-        if (!context.Has(PhoneSsCapability.PbxManageDestinations))
+        if (!context.Has(PhoneSsCapability.Write))
         {
             // Rows are still built when this notice shows; the notice only tells the owner the
             // context is read-only.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
@@ -23,6 +24,30 @@ internal sealed class ManageWebWindow : SsWindow
     private string? _injectId;
     private bool _firstDocument;
     private bool _closed;
+
+    // The constructor was missing from the tree; written from its caller (PbxHub.OpenManageWeb) and
+    // the members below: the session runs on the hub's manage ports, the stage holds the progress
+    // bar, the WebView2 or a message, and the session ends with the window.
+    public ManageWebWindow(PbxHub hub, ManageRequest request) : base(hub, SsText.T("ssManageTitle"), 980, 720)
+    {
+        _request = request;
+        _openedSub = hub.Host.Sub!;
+        _stage = new Grid();
+        Scaffold.Content = _stage;
+        _session = new ManageWebSession(hub.ManagePorts);
+        _session.StateChanged += Render;
+        _session.Effect += OnEffect;
+        hub.Changed += OnEnvironment;
+        Activated += (_, _) => _session.OnResumed();
+        Loaded += (_, _) => _ = _session.OpenAsync(_request);
+        Closed += (_, _) =>
+        {
+            _closed = true;
+            hub.Changed -= OnEnvironment;
+            TearDown();
+            _session.Close();
+        };
+    }
 
     private void OnEnvironment()
         => _session.OnEnvironment(Hub.LocationId, Hub.Host.Sub == _openedSub);
@@ -63,22 +88,22 @@ internal sealed class ManageWebWindow : SsWindow
                 TearDown();
                 switch (ended.Reason)
                 {
-                    case ManageEndReason.TokenExpired:
-                    case ManageEndReason.Closed:
+                    case ManageEndReason.AccountChanged:
+                    case ManageEndReason.Done:
                         Hub.RefreshAsync();
                         Close();
                         break;
-                    // Revoked stays open with a message and no retry, unlike TokenExpired and
-                    // Closed, which close the window.
+                    // Revoked stays open with a message and no retry, unlike AccountChanged and
+                    // Done, which close the window.
                     case ManageEndReason.Revoked:
                         Hub.RefreshAsync();
                         ShowMessage(SsText.T("ssManageRevoked"), false);
                         break;
-                    case ManageEndReason.ProcessGone:
-                    case ManageEndReason.WindowClosed:
+                    case ManageEndReason.RendererGone:
+                    case ManageEndReason.User:
                         Close();
                         break;
-                    case ManageEndReason.SessionExpired:
+                    case ManageEndReason.Expired:
                         ShowMessage(SsText.T("sseSessionExpired"), true);
                         break;
                     default:
@@ -162,27 +187,27 @@ internal sealed class ManageWebWindow : SsWindow
             string? body;
             try { body = e.TryGetWebMessageAsString(); }
             catch (ArgumentException) { body = null; }   // A non-string message.
-            _session.OnBridgeMessage(body, ManageWebPolicy.OriginOf(e.Source), isTopFrame: true);
+            _session.OnBridgeMessage(body, ManageWebPolicy.OriginOf(e.Source), isMainFrame: true);
         };
         core.NavigationStarting += (_, e) =>
         {
             ManageNav d = ManageWebPolicy.Navigation(e.Uri, r.Launch.Origin, e.IsUserInitiated);
-            if (d == ManageNav.Proceed) return;
+            if (d == ManageNav.Load) return;
             e.Cancel = true;
-            if (d == ManageNav.External) PbxHub.OpenExternal(e.Uri);
+            if (d == ManageNav.SystemBrowser) PbxHub.OpenExternal(e.Uri);
         };
         core.FrameNavigationStarting += (_, e) =>
         {
             // Subframes never open externally; anything the policy does not let proceed is
             // cancelled.
-            if (ManageWebPolicy.Navigation(e.Uri, r.Launch.Origin, false) != ManageNav.Proceed) e.Cancel = true;
+            if (ManageWebPolicy.Navigation(e.Uri, r.Launch.Origin, false) != ManageNav.Load) e.Cancel = true;
         };
         core.NewWindowRequested += (_, e) =>
         {
             e.Handled = true;   // Never hand the service a second WebView2.
             // Only user-initiated popups that policy does not block go to the system browser; all
             // others are dropped silently, since Handled is already set.
-            if (e.IsUserInitiated && ManageWebPolicy.Navigation(e.Uri, r.Launch.Origin, true) != ManageNav.Blocked)
+            if (e.IsUserInitiated && ManageWebPolicy.Navigation(e.Uri, r.Launch.Origin, true) != ManageNav.Block)
                 PbxHub.OpenExternal(e.Uri);
         };
         core.PermissionRequested += (_, e) =>
@@ -191,10 +216,10 @@ internal sealed class ManageWebWindow : SsWindow
             bool inCall = engine is not null && engine.Calls.Any(c => c.IsActive);
             ManageMicGate.Decision d = ManageMicGate.Decide(e.PermissionKind == CoreWebView2PermissionKind.Microphone,
                 ManageWebPolicy.OriginOf(e.Uri), r.Launch.Origin, inCall);
-            e.State = d == ManageMicGate.Decision.Allow ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
+            e.State = d == ManageMicGate.Decision.Grant ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
             // The busy toast shows only for a microphone request denied while a call is active,
             // not for other denied permissions.
-            if (d == ManageMicGate.Decision.DeniedBusy && inCall && e.PermissionKind == CoreWebView2PermissionKind.Microphone)
+            if (d == ManageMicGate.Decision.Deny && inCall && e.PermissionKind == CoreWebView2PermissionKind.Microphone)
                 Toast(SsText.T("brdMonBusy"));
         };
         // Downloads are always cancelled.

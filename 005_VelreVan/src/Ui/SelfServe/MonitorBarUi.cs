@@ -21,7 +21,7 @@ internal static class MonitorBarUi
     var panel = new StackPanel();
     // Shows the mode name only when live with no switch pending. Otherwise it shows the status
     // text.
-    var label = session.Phase == MonitorPhase.Live && session.PendingMode is null
+    var label = session.Phase == MonitorPhase.Active && session.PendingMode is null
       ? MonitorText.Label(session.Mode, SsText.T)
       : SsText.T(session.StatusKey);
     panel.Children.Add(Kit.Text(label, "Garvora.Text.Section").TestId("monitor.status"));
@@ -42,7 +42,7 @@ internal static class MonitorBarUi
       stop.Margin = new Thickness(0, 0, 8, 0);
       row.Children.Add(stop);
       // Mode buttons appear only while live, one for each mode other than the current one.
-      if (session.Phase == MonitorPhase.Live)
+      if (session.Phase == MonitorPhase.Active)
         foreach (var mode in MonitorModes.All)
         {
           if (mode == session.Mode) continue;

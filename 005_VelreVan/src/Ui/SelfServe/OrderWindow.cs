@@ -102,14 +102,14 @@ sealed class OrderWindow : SsWindow
 
         switch (s.Stage)
         {
-            case OrderStage.Unreachable:
+            case OrderStage.Unavailable:
                 Body.Children.Add(Kit.Text(PhoneStrings.NoInternet));
                 Body.Children.Add(Spaced(RetryButton("order-retry", () => _ = _ctl.RetryLoadAsync())));
                 break;
-            case OrderStage.AccessDenied:
+            case OrderStage.Denied:
                 Body.Children.Add(Kit.Text(SsText.T("ssManageRevoked")).TestId("order-denied"));
                 break;
-            case OrderStage.NoCommerce:
+            case OrderStage.Companion:
                 Companion(s);
                 break;
             case OrderStage.Offer:
@@ -119,10 +119,10 @@ sealed class OrderWindow : SsWindow
                 Review(s);
                 break;
             case OrderStage.TopUp:
-            case OrderStage.CheckingPayment:
+            case OrderStage.Checking:
                 TopUp(s);
                 break;
-            case OrderStage.ActivateFunded:
+            case OrderStage.Activate:
                 Activate(s);
                 break;
             case OrderStage.Provisioning:
@@ -297,7 +297,7 @@ sealed class OrderWindow : SsWindow
         PaymentNote(s);
         // While the payment is being checked, only the status note is shown, so a second checkout
         // cannot be opened.
-        if (s.Stage == OrderStage.CheckingPayment) return;
+        if (s.Stage == OrderStage.Checking) return;
 
         var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderTopUp));
         panel.Children.Add(Kit.Text(SsText.T("ssTopUpTitle"), "Garvora.Text.Section"));
@@ -333,10 +333,10 @@ sealed class OrderWindow : SsWindow
         // The first matching branch wins. CheckingPayment comes before refunded or failed, a
         // refund comes before a failure, and the "cancelled at checkout" note shows only when the
         // payment itself carries no status.
-        var note = s.Stage == OrderStage.CheckingPayment ? SsText.T("ssPaymentChecking")
+        var note = s.Stage == OrderStage.Checking ? SsText.T("ssPaymentChecking")
             : payment?.State == "refunded" || o.PaymentStatus == "refunded" ? SsText.T("ssPaymentRefunded")
             : payment?.State == "failed" || o.PaymentStatus == "failed" ? SsText.T("ssPaymentFailed")
-            : s.ReturnResult == ReturnResult.Cancelled ? SsText.T("ssPaymentCancelled")
+            : s.ReturnResult == ReturnResult.Cancel ? SsText.T("ssPaymentCancelled")
             : s.Polling ? SsText.T("ssPaymentChecking")
             : null;
         // When there is no note and the check is not slow, no status section is added at all.
@@ -344,7 +344,7 @@ sealed class OrderWindow : SsWindow
         var panel = Section(PhoneUiElements.Id(PhoneUiElement.OrderPayment));
         if (note is not null)
             panel.Children.Add(Kit.Text(note, "Garvora.Text.Section"));
-        if (s.Stage == OrderStage.CheckingPayment || s.Polling)
+        if (s.Stage == OrderStage.Checking || s.Polling)
             panel.Children.Add(Kit.Caption(SsText.T("ssPaymentCheckingHint"), 4));
         if (s.Slow)
         {
@@ -412,7 +412,7 @@ sealed class OrderWindow : SsWindow
         panel.Children.Add(Kit.Text(SsText.T("ssPbxActiveHint"), "Garvora.Text.Body", 6));
         if (s.Visible(PhoneSsEntry.PbxSetup))
             panel.Children.Add(Primary(SsText.T("ssSetupCta"), "order-open-setup", true,
-                () => Hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Start)));
+                () => Hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Setup, null)));
     }
 
     void ClosedStage(OrderUiState s)

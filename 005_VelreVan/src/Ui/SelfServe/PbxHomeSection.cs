@@ -62,7 +62,7 @@ internal sealed class PbxHomeSection : System.Windows.Controls.UserControl
         // capability and its own visibility.
         if (PhoneSsEntry.OrderOffer.Visible(c)) return PhoneSsEntry.OrderOffer;
         if (c.Kind?.Id == "owner"
-            && c.Has(PhoneSsCapability.SelfServe)
+            && c.Has(PhoneSsCapability.Self)
             && PhoneSsEntry.OrderProvisioning.Visible(c))
             return PhoneSsEntry.OrderProvisioning;
         return null;
@@ -132,7 +132,7 @@ internal sealed class PbxHomeSection : System.Windows.Controls.UserControl
             // manage window rather than the web one.
             var gob = Kit.Button(SsText.T("ssSetupCta"), primary: true,
                 testId: PhoneUiElements.Id(PhoneUiElement.PbxSetup),
-                onClick: () => _hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Connect, null));
+                onClick: () => _hub.OpenManageWeb(VelreVan.Manage.ManagePurpose.Setup, null));
             gob.Margin = new System.Windows.Thickness(0, 8, 0, 0);
             _body.Children.Add(gob);
         }

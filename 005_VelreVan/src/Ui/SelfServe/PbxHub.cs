@@ -1,6 +1,7 @@
 namespace VelreVan.Ui.SelfServe;
 
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Threading;
@@ -13,7 +14,6 @@ using VelreVan.Manage;
 using VelreVan.Manage.Pbx;
 using VelreVan.Order;
 using VelreVan.SelfServe;
-using VelreVan.Ui.Board;
 using VelreVan.Ui.PbxManage;
 using Garvora.UI.Localization;
 using Garvora.Voip;
@@ -275,7 +275,7 @@ internal sealed class PbxHub
         if (loc is null) return new PhoneContextResult.Unavailable("no_location");
         try
         {
-            var result = await _host.Api.PhoneContextAsync(loc, Client(), foreignOwnerId: ForeignOwnerId);
+            var result = await _host.Api.PhoneContextAsync(loc, Client(), ownerId: ForeignOwnerId);
             if (loc == LocationId && result is not PhoneContextResult.Unavailable)
             {
                 Context = result;
@@ -360,7 +360,7 @@ internal sealed class PbxHub
         var attempt = OrderStore().Load();
         // The link must not belong to another attempt, and the stored attempt must be for this
         // hub's location. With no stored attempt and a known location, the link is skipped.
-        if (ReturnMatches.Of(link, attempt) == ReturnMatch.Foreign || attempt?.LocationId != LocationId)
+        if (ReturnMatches.Of(link, attempt) == ReturnMatch.Ignored || attempt?.LocationId != LocationId)
         {
             _host.Log.Info("order", "ссылка возврата не к этой попытке — пропущена");
             return false;

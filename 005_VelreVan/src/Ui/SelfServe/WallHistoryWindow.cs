@@ -84,7 +84,7 @@ internal sealed class WallHistoryWindow : SsWindow
         _metricLabel = SsText.T(WallHistory.LabelKey(target.Metric));
         // The service-level pair applies only to rate metrics. It is null otherwise, and then
         // neither the note nor the target line is drawn.
-        _sl = WallHistory.Kind(target.Metric) == WallHistoryKind.Rate ? WallHistory.SlOf(today, target.Scope) : null;
+        _sl = WallHistory.Kind(target.Metric) == WallHistoryKind.Pct ? WallHistory.SlOf(today, target.Scope) : null;
 
         ShowInTaskbar = false;
         ResizeMode = ResizeMode.CanResize;
@@ -236,7 +236,7 @@ internal sealed class WallHistoryWindow : SsWindow
 
         if (_error == "forbidden")
         {
-            _content.Children.Add(BoardUi.Message(_s.Forbidden, "wall.history.error"));
+            _content.Children.Add(BoardUi.Message(_s.Forbidden, "wall.history.error", null));
             return;
         }
 

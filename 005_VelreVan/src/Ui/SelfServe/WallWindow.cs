@@ -132,9 +132,9 @@ internal sealed class WallWindow : SsWindow
 		bottomLine.Children.Add(Open("brdMissedToday", q.Missed, WallHistoryMetric.Missed));
 		bottomLine.Children.Add(Open("brdAnswered", q.Answered, WallHistoryMetric.Answered));
 		bottomLine.Children.Add(Open("brdAbandoned", q.Abandoned, WallHistoryMetric.Abandoned));
-		bottomLine.Children.Add(Open("brdSl", q.Sl, WallHistoryMetric.Sl));
-		bottomLine.Children.Add(Open("brdAsa", q.Asa, WallHistoryMetric.Asa));
-		bottomLine.Children.Add(Open("brdCsat", q.Csat, WallHistoryMetric.Csat));
+		bottomLine.Children.Add(Open("brdSl", q.Sl, WallHistoryMetric.SlaPct));
+		bottomLine.Children.Add(Open("brdAsa", q.Asa, WallHistoryMetric.AsaSec));
+		bottomLine.Children.Add(Open("brdCsat", q.Csat, WallHistoryMetric.CsatAvg));
 		c.Children.Add(bottomLine);
 		var card = Kit.Card(c);
 		card.Margin = new Thickness(0, 0, 8, 8);

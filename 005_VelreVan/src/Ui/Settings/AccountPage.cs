@@ -106,7 +106,7 @@ public sealed class AccountPage : PhonePage
         foreach (BrandOutcome o in rows)
         {
             // Ok rows show their place count, other rows show status text; the status can be null.
-            string? status = o.Status == BrandStatus.Ok
+            string? status = o.Status == BrandStatus.Connected
                 ? PhoneStrings.MbAccountBrandPlaces(PlacesOf(o.Brand))
                 : BrandRows.StatusText(o, Host.BrandHub.State.Running);
             StackPanel line = Kit.InfoRow(o.Brand, status);
@@ -127,7 +127,7 @@ public sealed class AccountPage : PhonePage
                 entry.Margin = new Thickness(16, 0, 16, 8);
                 lines.Add(entry);
             }
-            if (o.Status == BrandStatus.Unreachable && !Host.BrandHub.State.Running)
+            if (o.Status == BrandStatus.Error && !Host.BrandHub.State.Running)
             {
                 Button again = BrandRows.Reconnect(o.Brand, ReconnectAsync, BrandRows.Anchor(PhoneUiElement.AccountBrandReconnect, o.Brand));
                 again.Margin = new Thickness(16, 0, 16, 8);
@@ -156,7 +156,7 @@ public sealed class AccountPage : PhonePage
     {
         // Only brands that are Ok or still own places count; with fewer than two, no disconnect
         // rows are shown, so the last brand cannot be disconnected here.
-        List<BrandOutcome> brands = BrandList(out _).Where(o => o.Status == BrandStatus.Ok || PlacesOf(o.Brand) > 0).ToList();
+        List<BrandOutcome> brands = BrandList(out _).Where(o => o.Status == BrandStatus.Connected || PlacesOf(o.Brand) > 0).ToList();
         if (brands.Count < 2) return null;
         List<UIElement> lines = brands.Select(o => Kit.NavRow(PhoneStrings.MbBrandDisconnect(o.Brand), null,
             BrandRows.Anchor(PhoneUiElement.AccountBrandDisconnect, o.Brand), () => DisconnectAsync(o.Brand))).Cast<UIElement>().ToList();

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using VelreVan.Ui.Chat;
 using VelreVan.Calls;
 using VelreVan.Device;
 using VelreVan.Offline;

@@ -30,7 +30,11 @@ public sealed class SipAccountPage : PhonePage
     private readonly List<string> _codecs = new();
     private bool _advancedOpen;
 
-    private SipAccountPage(LocalLine line, bool isNew, System.Action<LocalLine>? saved)
+    public SipAccountPage(PhoneHost host, LocalLine? line = null, System.Action<LocalLine>? saved = null)
+        : this(host, line ?? new LocalLine { Id = LocalLineJson.NewId(), Domain = "", Username = "" }, line is null, saved) { }
+
+    private SipAccountPage(PhoneHost host, LocalLine line, bool isNew, System.Action<LocalLine>? saved)
+        : base(host, PhoneScreen.SipAccount, "sip_account_screen")
     {
         _line = line;
         _isNew = isNew;
@@ -303,7 +307,7 @@ public sealed class SipAccountPage : PhonePage
         if (Host.Engine?.LocalLineState(_line.Id) is not { } st) return;
         _status.Text = st.Status switch
         {
-            LocalLineStatus.Ok => PhoneStrings.SaCheckOk,
+            LocalLineStatus.Registered => PhoneStrings.SaCheckOk,
             LocalLineStatus.Failed or LocalLineStatus.Disabled => PhoneStrings.SaCheckFail(SipLineText.State(st)),
             _ => SipLineText.State(st),
         };

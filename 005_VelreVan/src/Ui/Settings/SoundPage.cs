@@ -138,7 +138,7 @@ public sealed class SoundPage(PhoneShell shell) : PhonePage(shell, PhoneScreen.S
     {
         var model = Host.Prefs.AutoAnswer;
         var delayText = Kit.Text(DelayText(model.DelaySec), "Garvora.Text.Body", 4);
-        var delayBox = new StackPanel { Visibility = model.Mode is AutoAnswerMode.Always
+        var delayBox = new StackPanel { Visibility = model.Mode is AutoAnswerMode.All
             ? Visibility.Visible : Visibility.Collapsed };
         // Snapping keeps the delay a whole number of seconds from 0 to 10.
         var slider = new Slider { Minimum = 0, Maximum = 10, Value = model.DelaySec,
@@ -160,7 +160,7 @@ public sealed class SoundPage(PhoneShell shell) : PhonePage(shell, PhoneScreen.S
         delayBox.Children.Add(delayText);
         delayBox.Children.Add(slider);
 
-        bool modeOn = model.Mode is AutoAnswerMode.Always;
+        bool modeOn = model.Mode is AutoAnswerMode.All;
         // The callback closes over this variable, which is set only after SwitchRow returns. If
         // the caption lookup finds nothing, it stays null and the text is not updated.
         TextBlock? modeState = null;
@@ -170,7 +170,7 @@ public sealed class SoundPage(PhoneShell shell) : PhonePage(shell, PhoneScreen.S
             {
                 // The with expression keeps the delay and intercom settings as they are.
                 Host.Prefs.AutoAnswer = Host.Prefs.AutoAnswer with
-                { Mode = on ? AutoAnswerMode.Always : AutoAnswerMode.Off };
+                { Mode = on ? AutoAnswerMode.All : AutoAnswerMode.Off };
                 Host.Log.Info("call", "автоответ " + (on ? "на все звонки" : "выключен"));
                 delayBox.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
                 if (modeState is not null)

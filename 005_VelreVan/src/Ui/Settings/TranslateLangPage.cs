@@ -25,7 +25,7 @@ public sealed class TranslateLangPage : PhonePage
     private bool _saving;
 
     public TranslateLangPage(PhoneShell shell)
-        : base(shell, PhoneScreen.TranslateLang, "translate-picker")
+        : base(shell, PhoneScreen.Language, "translate-picker")
     {
         _search.TestId("translate-search").A11yName(PhoneStrings.CtrSearch);
         // Each keystroke rebuilds the whole list; the query is read again from the box, never

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using VelreVan.Calls;
 using VelreVan.Strings;
-using VelreVan.Ui.Calls;
 using VelreVan.Ui.P2p;
 using VelreVan.Ui.Settings;
 using Garvora.Voip;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Garvora.Core.Support;
@@ -244,8 +245,8 @@ public sealed class TaskHub
                 }
 
                 break;
-            case CallbackTaskSignal.SignalKind.Withdrawn:
-            case CallbackTaskSignal.SignalKind.TakenElsewhere:
+            case CallbackTaskSignal.SignalKind.Withdraw:
+            case CallbackTaskSignal.SignalKind.State:
                 if (_book.Withdraw(s))
                 {
                     Plan();
@@ -255,7 +256,7 @@ public sealed class TaskHub
                 {
                     // A task taken elsewhere forces a refresh so the list shows the new owner
                     // rather than a cached copy.
-                    _ = RefreshAsync(s.Kind == CallbackTaskSignal.SignalKind.TakenElsewhere);
+                    _ = RefreshAsync(s.Kind == CallbackTaskSignal.SignalKind.State);
                 }
 
                 break;
@@ -505,7 +506,7 @@ public sealed class TaskHub
     /// </summary>
     public async Task OnActivationAsync(TaskToastActions.Click click)
     {
-        _shell.OpenTab(PhoneTab.Tasks);
+        _shell.OpenTab(PhoneTab.Calls);
         // The click can arrive after the task is gone; in that case nothing happens except opening
         // the tab.
         var c = await Service.EnsureAsync(click.TaskId);
@@ -516,16 +517,16 @@ public sealed class TaskHub
 
         switch (click.Kind)
         {
-            case TaskToastActions.Kind.Claim:
+            case TaskToastActions.Kind.Take:
                 await ClaimAsync(c);
                 break;
             case TaskToastActions.Kind.Call:
                 await DialAsync(c);
                 break;
-            case TaskToastActions.Kind.Snooze:
+            case TaskToastActions.Kind.NotNow:
                 await SnoozeAsync(c);
                 break;
-            case TaskToastActions.Kind.UseAi:
+            case TaskToastActions.Kind.Edit:
                 TaskEditDialog.Open(this, c.Id);
                 break;
         }

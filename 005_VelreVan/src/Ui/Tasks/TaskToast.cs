@@ -42,7 +42,7 @@ public sealed class TaskToast
             Data = new Dictionary<string, string> { ["type"] = Type, ["task"] = taskId },
             Title = tx.Title(c), Body = body, Silent = silent,
             Buttons = [.. TaskToastActions.OfferButtons.Select(
-                b => new NotificationButton(b.Arg, PhoneStrings.Table.Get(b.LabelKey)))],
+                b => new NotificationButton(b.Action, PhoneStrings.Table.Get(b.Key)))],
         });
         // The id is recorded even when Show was skipped, so Keep and Clear still forget it; Remove
         // tolerates a missing presenter.
