@@ -79,7 +79,7 @@ internal static class P2pUi
         // call with end code 503 reads as media failed. Other end codes fall back to the path
         // text.
         if (call.MediaReconnecting) return PhoneStrings.PpReconnecting;
-        return call.State == Garvora.Voip.VoipCallState.Terminated && call.EndCode == 503
+        return call.State == Garvora.Voip.VoipCallState.Ended && call.EndCode == 503
             ? PhoneStrings.PpMediaFailed
             : null;
     }

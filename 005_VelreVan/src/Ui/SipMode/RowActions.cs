@@ -174,7 +174,7 @@ internal static class RowActions
             // A claimed horizontal drag shifts the card even below the
             // release threshold — a tap's tiny wobble stays home.
             var (z, _) = Classify(p);
-            shift.X = z is LocalSip.SwipeZone.Wide or LocalSip.SwipeZone.Short or LocalSip.SwipeZone.Full ? dx : 0;
+            shift.X = z is LocalSip.SwipeZone.Reveal or LocalSip.SwipeZone.Settled or LocalSip.SwipeZone.Full ? dx : 0;
         };
         grid.TouchUp += (_, e) =>
         {
@@ -189,7 +189,7 @@ internal static class RowActions
             var chosen = dir == LocalSip.SwipeDir.Start ? start : dir == LocalSip.SwipeDir.End ? end : null;
             switch (LocalSip.SwipeRules.OnRelease(zone, chosen?.Id))
             {
-                case LocalSip.SwipeRelease.Fire:
+                case LocalSip.SwipeRelease.Perform:
                     chosen!.Run();
                     break;
                 // The half-swipe IS the reveal: keyboard focus moves to the

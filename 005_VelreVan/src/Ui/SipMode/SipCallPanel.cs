@@ -238,10 +238,10 @@ public sealed class SipCallPanel : UserControl
     {
         { Answering: true } => PhoneStrings.Connecting,
         { IsRinging: true, Outgoing: false } => PhoneStrings.SaLampRinging,
-        { State: VoipCallState.Calling or VoipCallState.Connecting or VoipCallState.Ringing } =>
+        { State: VoipCallState.Calling or VoipCallState.EarlyMedia or VoipCallState.Ringing } =>
             PhoneStrings.CallingName(c.Name ?? c.Number),
-        { HeldLocal: true } or { State: VoipCallState.LocalHold } => PhoneStrings.YouPutOnHold,
-        { State: VoipCallState.OnHold } => PhoneStrings.TheyPutOnHold,
+        { HeldLocal: true } or { State: VoipCallState.HeldLocal } => PhoneStrings.YouPutOnHold,
+        { State: VoipCallState.HeldRemote } => PhoneStrings.TheyPutOnHold,
         { State: VoipCallState.Ended } => PhoneStrings.CallEnded,
         _ => "",
     };

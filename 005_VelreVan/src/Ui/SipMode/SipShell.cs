@@ -445,11 +445,11 @@ public sealed class SipShell : UserControl
 
             var context = new SwipeRules.Item(true, "local", null, false, null, false, false);
             // The left swipe, the calls-list configuration: the call action.
-            var left = SwipeRules.Action(SwipeRules.ListKind.Calls, SwipeDir.Left, context, gestures) is not null
+            var left = SwipeRules.Action(SwipeRules.ListKind.Calls, SwipeDir.Start, context, gestures) is not null
                 ? new RowAction("call", PhoneStrings.SaActCall, () => Call(e.Number, lines.ContainsKey(e.LineId) ? e.LineId : null))
                 : null;
             var delete = new RowAction("delete", PhoneStrings.SaActDelete, () => Delete(e));
-            var right = SwipeRules.Action(SwipeRules.ListKind.Calls, SwipeDir.Right, context, gestures) is not null ? delete : null;
+            var right = SwipeRules.Action(SwipeRules.ListKind.Calls, SwipeDir.End, context, gestures) is not null ? delete : null;
             // The menu's call passes no line, so it leaves on the default line. The swipe call
             // keeps the entry's line when that line still exists.
             rows.Add(RowActions.Wrap(row, PhoneUiElements.Id(PhoneUiElement.CallsRowBasics) + "-" + e.Id, who, left, right,
