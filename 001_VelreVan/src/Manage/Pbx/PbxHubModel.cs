@@ -197,6 +197,11 @@ public static class PbxHubModel
   public static System.Text.Json.JsonElement? Inbound(PbxOverview o) =>
     o?.Raw.ValueKind == System.Text.Json.JsonValueKind.Object ? PhoneJson.Obj(o.Raw, "inbound") : null;
 
+  /// <summary>Whether the inbound set is closed now; null when the inbound block is absent or its
+  /// read failed, so the day switch can say it does not know.</summary>
+  public static bool? ClosedNow(PbxOverview o) =>
+    o is null || o.PartFailed("inbound") || Inbound(o) is not { } i ? null : ClosedOf(i) != null;
+
   /// <summary>The closed-by tag and the until-time — null when the set is open.</summary>
   public static (string by, string until)? ClosedOf(System.Text.Json.JsonElement? inbound)
   {

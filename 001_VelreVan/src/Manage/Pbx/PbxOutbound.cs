@@ -67,6 +67,23 @@ public static class PbxOutbound
         ? (v.Kind == "trunk" ? c.Trunk(v.Ref)?.Name ?? v.Ref : c.Line(v.Ref)?.Number ?? v.Ref)
         : t("pmRtOutNone");
 
+    /// <summary>Снимок исходящего правила канона: basic.enabled/fallback, countries.mode/allow,
+    /// именованные шаблоны patterns[] и наличие limits. Без правила в каноне ⇒ выключено, без fallback.</summary>
+    public static PbxOutboundView View(PbxRouteCanon c)
+    {
+        var basic = c.Outbound?.Obj("basic");
+        var countries = c.Outbound?.Obj("countries");
+        return new PbxOutboundView(
+            basic is { } b && b.Bool("enabled") != false,
+            PbxOutboundVia.Parse(basic?.Obj("fallback")),
+            countries?.Str("mode") == "list" ? "list" : "all",
+            countries?.Strings("allow") ?? [],
+            c.Outbound is { } o
+                ? [.. o.Objects("patterns").Select(p => new PbxOutboundPattern(p.Str("name") ?? "", p.Bool("enabled") != false))]
+                : [],
+            c.Outbound?.Obj("limits") is not null);
+    }
+
     // ---------- enabled: {basic:{enabled:bool}} ----------
 
     public static JsonObject EnabledBody(bool on) => new() { ["basic"] = new JsonObject { ["enabled"] = on } };

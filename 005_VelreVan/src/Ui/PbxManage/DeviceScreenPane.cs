@@ -80,7 +80,7 @@ internal sealed class DeviceScreenPane
         // heading.
         Root.Children.Add(Info("", nowRegistered, "pm_device_reg", label: false));
 
-        Root.Children.Add(Info(SsText.T("pmDevPush"), d.App ? PbxDeviceModel.PushLine(v.Push, text) : new PbxDeviceLine(SsText.T("pmWhyNotApp"), PbxLevel.Question), "pm_device_push"));
+        Root.Children.Add(Info(SsText.T("pmDevPush"), d.App ? PbxDeviceModel.PushLine(v.Push, text) : new PbxDeviceLine(SsText.T("pmWhyNotApp"), PbxLevel.Unknown), "pm_device_push"));
         // The wake card appears only for app devices, and only when WakeView returns something.
         if (d.App && PbxDeviceModel.WakeView(d, r, v.Push, text, now, age => PbxDeviceModel.WakeAge(age, GarvoraLanguage.Current)) is { } wake)
             Root.Children.Add(WakeBlock(wake).TestId(PhoneUiElements.Id(PhoneUiElement.ManageDeviceWake)));
@@ -89,7 +89,7 @@ internal sealed class DeviceScreenPane
         var perms = new StackPanel();
         perms.Children.Add(Kit.Label(SsText.T("pmDevPermissions")));
         if (!d.App)
-            perms.Children.Add(PmKit.DotLine(PbxLevel.Question, SsText.T("pmWhyNotApp")));
+            perms.Children.Add(PmKit.DotLine(PbxLevel.Unknown, SsText.T("pmWhyNotApp")));
         else
         {
             foreach (var (key, on) in PbxDeviceModel.Permissions(r, v.Push))
@@ -97,7 +97,7 @@ internal sealed class DeviceScreenPane
                 // A null permission value means unknown. The text and the dot level both use the
                 // same mapping: true is Ok, false is Bad, null is Question.
                 string state = on == true ? "pmDevHealthOk" : on == false ? "pmStateDisabled" : "pmWhyUnknown";
-                perms.Children.Add(PmKit.DotLine(on == true ? PbxLevel.Ok : on == false ? PbxLevel.Bad : PbxLevel.Question,
+                perms.Children.Add(PmKit.DotLine(on == true ? PbxLevel.Ok : on == false ? PbxLevel.Error : PbxLevel.Unknown,
                     SsText.T(key) + ": " + SsText.T(state)).TestId("pm_device_perm_" + key));
             }
             if (PbxDeviceModel.NetworkText(r, text) is { } network)
@@ -235,7 +235,7 @@ internal sealed class DeviceScreenPane
         // Question and any other level fall through to gray.
         static Brush LevelBrush(PbxLevel level) => level switch
         {
-            PbxLevel.Ok => Kit.Green, PbxLevel.Warn => Kit.Amber, PbxLevel.Bad => Kit.Red, _ => Kit.Gray,
+            PbxLevel.Ok => Kit.Green, PbxLevel.Warn => Kit.Amber, PbxLevel.Error => Kit.Red, _ => Kit.Gray,
         };
 
         // Кнопка повтора, когда отчёт не загрузился.

@@ -27,7 +27,7 @@ internal sealed class DiagAuditScreenPane
     /// </summary>
     private static readonly PbxAuditGroup?[] Groups =
     {
-        null, PbxAuditGroup.Voice, PbxAuditGroup.Callers, PbxAuditGroup.Security, PbxAuditGroup.Payments, PbxAuditGroup.Agents, PbxAuditGroup.Other
+        null, PbxAuditGroup.Staff, PbxAuditGroup.Trunks, PbxAuditGroup.Routes, PbxAuditGroup.Rules, PbxAuditGroup.Server, PbxAuditGroup.Other
     };
 
     private readonly PmDiagActions _a;
@@ -76,8 +76,8 @@ internal sealed class DiagAuditScreenPane
             // While an audit page is loading, load-more is disabled with a reason, so a second
             // request can't start.
             var st = s.Busy.Contains("audit") ? PbxElementState.Off("pmWhyBusy") : PbxElementState.Enabled;
-            list.Children.Add(PmKit.Action(SsText.T("pmAuditLoadMore"), st, "pm_diag_audit_more",
-                action: _a.AuditMore, why: _a.Why));
+            list.Children.Add(PmKit.Action(SsText.T("pmAuditLoadMore"), st, "pm_diag_audit_more", false,
+                act: _a.AuditMore, why: _a.Why));
         }
     }
 

@@ -72,7 +72,7 @@ internal sealed class DiagChainScreenPane
             // broken wording, any other level the warning wording.
             if (rows.Count == 0) steps.Children.Add(Kit.Caption(SsText.T("pmWhyUnknown"), 6).TestId("pm_diag_chain_unknown"));
             else if (rows.FirstOrDefault(r => r.First) is var first && first is not null)
-                steps.Children.Add(Verdict(first.Level == PbxLevel.Off
+                steps.Children.Add(Verdict(first.Level == PbxLevel.Error
                     ? SsText.F("pmChainBroken", ("link", SsText.T(first.LinkKey)))
                     : SsText.F("pmChainWarnLink", ("link", SsText.T(first.LinkKey))), first.Level));
         }
@@ -119,7 +119,7 @@ internal sealed class DiagChainScreenPane
         {
             box.BorderThickness = new Thickness(1);
             // Danger border when the link is Off; any other level uses the brand colour.
-            box.SetResourceReference(Border.BorderBrushProperty, r.Level == PbxLevel.Off ? "Garvora.Brand.Danger.Brush" : "Garvora.Brand.Brand.Brush");
+            box.SetResourceReference(Border.BorderBrushProperty, r.Level == PbxLevel.Error ? "Garvora.Brand.Danger.Brush" : "Garvora.Brand.Brand.Brush");
         }
         AutomationProperties.SetName(box, string.Join(", ",
             new[] { SsText.T(r.LinkKey), t, r.Detail }.Where(x => !string.IsNullOrEmpty(x))));

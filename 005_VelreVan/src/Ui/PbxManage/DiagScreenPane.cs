@@ -74,7 +74,7 @@ internal sealed class DiagScreenPane
                 hub.Children.Add(Nav(
                     row.Text,
                     null,
-                    row.Error ? PbxLevel.Error : PbxLevel.Warning,
+                    row.Error ? PbxLevel.Error : PbxLevel.Warn,
                     "pm_diag_attention_" + i,
                     () => _a.Open(row.Open)));
             }
@@ -97,7 +97,7 @@ internal sealed class DiagScreenPane
                 Root.Children.Add(Kit.Text(PhoneStrings.ManageUnavailable).TestId("pm_diag_unavailable"));
                 Root.Children.Add(Kit.Button(SsText.T("pmRetry"), true, "pm_diag_retry", _a.Retry));
                 return;
-            case PbxHubLoad.Denied:
+            case PbxHubLoad.Revoked:
                 Root.Children.Add(Kit.Text(SsText.T("pmErrAccessRevoked")).TestId("pm_diag_revoked"));
                 return;
         }
@@ -123,7 +123,7 @@ internal sealed class DiagScreenPane
         }
 
         var auditHealth = s.S("diag.audit");
-        var audit = Selected(Kit.NavRow(SsText.T("pmDiagAuditTitle"), null, "pm_diag_audit", () => _a.Show(PmDiagCard.Audit)), s.Card is PmDiagCard.Audit);
+        var audit = Selected(Kit.NavRow(SsText.T("pmDiagAuditTitle"), null, "pm_diag_audit", () => _a.Show(PmDiagCard.AuditLog)), s.Card is PmDiagCard.AuditLog);
         PmKit.Grey(audit, auditHealth);
         links.Children.Add(audit);
         if (auditHealth.Why is { } aw)
@@ -148,9 +148,9 @@ internal sealed class DiagScreenPane
                 Nav(
                     row.Trunk.Name,
                     PbxTrunkModel.StatusText(row.Status, PmKit.T),
-                    row.Status.Off ? PbxLevel.Muted : row.Status.Level,
+                    row.Status.Off ? PbxLevel.Unknown : row.Status.Level,
                     "pm_diag_trunk_" + local,
-                    () => _a.Open(new PbxOpen(PbxTarget.Trunk, local))));
+                    () => _a.Open(new PbxOpen(PbxTarget.Trunks, local))));
         }
 
         links.Children.Add(trunks);
@@ -180,10 +180,10 @@ internal sealed class DiagScreenPane
                 PmKit.Platform(row.Device.Platform),
                 PbxStaffModel.LevelOf(row.Device.Health),
                 "pm_diag_phone_" + conn,
-                () => _a.Open(new PbxOpen(PbxTarget.Phone, conn, opKind))));
+                () => _a.Open(new PbxOpen(PbxTarget.Staff, conn, opKind))));
         }
 
-        phones.Children.Add(Kit.NavRow(SsText.T("pmDiagAllStaff"), null, "pm_diag_phones_all", () => _a.Open(new PbxOpen(PbxTarget.Phone))));
+        phones.Children.Add(Kit.NavRow(SsText.T("pmDiagAllStaff"), null, "pm_diag_phones_all", () => _a.Open(new PbxOpen(PbxTarget.Staff))));
         links.Children.Add(phones);
 
         // Route check.
@@ -243,7 +243,7 @@ internal sealed class DiagScreenPane
 
         // A dot is colour and nothing else, so the row is named and statused as itself.
         AutomationProperties.SetName(b, subtitle is null ? title : title + ", " + subtitle);
-        // The level's enum name in lower case, so PbxLevel.Warning gives "warning".
+        // The level's enum name in lower case, so PbxLevel.Warn gives "warning".
         AutomationProperties.SetItemStatus(b, level.ToString().ToLowerInvariant());
         b.Click += (_, _) => onClick();
         return b;

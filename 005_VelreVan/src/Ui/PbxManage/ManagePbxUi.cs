@@ -74,7 +74,7 @@ internal sealed class StaffListScreenPane
         string? focusedId = _rows.IsKeyboardFocusWithin ? _rowById.FirstOrDefault(kv => kv.Value.IsKeyboardFocusWithin).Key : null;
         _rows.Children.Clear();
         _rowById.Clear();
-        var add = PmStaffModel.State("staff.add", v.Ctx, v.Overview);
+        var add = PbxStaffModel.State("staff.add", v.Ctx, v.Overview);
         var head = new DockPanel { LastChildFill = true };
         var addB = PmKit.Action(SsText.T("pmStaffAdd"), add, PhoneUiElements.Id(PhoneUiElement.PmStaffAdd), true, _a.Add, _a.Why);
         DockPanel.SetDock(addB, Dock.Right);
@@ -118,7 +118,7 @@ internal sealed class StaffListScreenPane
                 _rows.Children.Add(Kit.Text(SsText.T("pmErrAccessRevoked"), "Garvora.Text.Body", 8).TestId("pm_staff_revoked"));
                 break;
             default:
-                IReadOnlyList<PbxStaffRow> shown = PmStaffModel.Filter(v.Rows, v.Query, v.Filter);
+                IReadOnlyList<PbxStaffRow> shown = PbxStaffModel.Filter(v.Rows, v.Query, v.Filter);
                 // With no staff at all, the screen offers adding the first one. With staff hidden
                 // by the query or filter, it only says nothing was found.
                 if (v.Rows.Count == 0)
@@ -159,7 +159,7 @@ internal sealed class StaffListScreenPane
         body.Children.Add(Kit.Text(r.Op.Extension + " · " + r.Op.Display, "Garvora.Text.Body"));
         // Empty parts are dropped so no stray separator appears: a person text "A" with an empty
         // state text gives "A".
-        string detail = string.Join(" · ", new[] { PmStaffModel.PersonText(r, PmKit.T), PmStaffModel.StateText(r, PmKit.T, v.Zone) }
+        string detail = string.Join(" · ", new[] { PbxStaffModel.PersonText(r, PmKit.T), PbxStaffModel.StateText(r, PmKit.T, v.Zone) }
             .Where(s => !string.IsNullOrEmpty(s)));
         if (detail.Length > 0) body.Children.Add(Kit.Caption(detail));
         var devices = new WrapPanel { Margin = new Thickness(0, 2, 0, 0) };

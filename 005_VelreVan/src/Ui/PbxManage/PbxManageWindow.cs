@@ -111,7 +111,7 @@ internal sealed class PbxManageWindow : SsWindow
             _panes.Push(page);
             return;
         }
-        switch (PbxHubModel.Dest(open, ctx?.Has(PhoneSsCapability.AdminWeb) ?? false))
+        switch (PbxHubModel.Dest(open, ctx?.Has(PhoneSsCapability.Invite) ?? false))
         {
             case PbxHubDest.Web web:
                 Hub.OpenManageWeb(web.Purpose, web.Section);
@@ -128,13 +128,13 @@ internal sealed class PbxManageWindow : SsWindow
     PmDeskPage NativePage(PbxOpen open) => open.Target switch
     {
         PbxTarget.Staff => Staff().Page(open.OperatorId ?? open.ObjectId, false, open.OperatorId != null ? open.ObjectId : null),
-        PbxTarget.StaffNew => Staff().Page(null, true, null),
-        PbxTarget.Trunk => Trunks().Page(open.ObjectId, false),
-        PbxTarget.TrunkNew => Trunks().Page(null, true),
-        PbxTarget.Route => Routes().Page(open.ObjectId, false),
-        PbxTarget.RouteNew => Routes().Page(open.ObjectId, true),
+        PbxTarget.StaffAdd => Staff().Page(null, true, null),
+        PbxTarget.Trunks => Trunks().Page(open.ObjectId, false),
+        PbxTarget.TrunkAdd => Trunks().Page(null, true),
+        PbxTarget.Routes => Routes().Page(open.ObjectId, false),
+        PbxTarget.RouteCheck => Routes().Page(open.ObjectId, true),
         PbxTarget.Rules => Rules().Page(PbxRulesModel.CardOf(open.ObjectId)),
-        PbxTarget.DiagServer or PbxTarget.DiagTrunks or PbxTarget.DiagPhones => Diag().Page(open.Target),
+        PbxTarget.DiagServer or PbxTarget.Diag or PbxTarget.DiagChain => Diag().Page(open.Target),
         PbxTarget.Wizard => WizardPage(),
         _ => null,
     };

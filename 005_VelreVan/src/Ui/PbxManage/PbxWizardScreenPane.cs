@@ -116,14 +116,14 @@ internal sealed class PbxWizardScreenPane
                 ListPart.Children.Add(Kit.Caption(SsText.T("pmLoading")));
                 CardPart.Content = null;
                 return;
-            case PbxHubLoad.Errored:
+            case PbxHubLoad.Unavailable:
                 ListPart.Children.Add(Kit.Text(SsText.T("pmErrOffline")));
                 var retry = Kit.Button(SsText.T("pmRetry"), true, "pm_wiz_retry", () => _store.ReloadAsync());
                 retry.Margin = new Thickness(0, 8, 0, 0);
                 ListPart.Children.Add(retry);
                 CardPart.Content = null;
                 return;
-            case PbxHubLoad.AccessRevoked:
+            case PbxHubLoad.Revoked:
                 ListPart.Children.Add(TestIdExtensions.TestId(Kit.Text(SsText.T("pmErrAccessRevoked")), "pm_wiz_revoked"));
                 CardPart.Content = null;
                 return;
@@ -342,7 +342,7 @@ internal sealed class PbxWizardScreenPane
         }
 
         card.Children.Add(PmKit.Action(SsText.T("pmTrunkAddTitle"), st, "pm_wiz_trunk_add", false,
-            () => _host.Open(new PbxOpen(PbxTarget.Trunk)), _host.Why));
+            () => _host.Open(new PbxOpen(PbxTarget.Trunks)), _host.Why));
 
         // Continuing with the ticked trunk needs nothing more from the staff: Next advances with it.
         var patch = st.IsEnabled ? PatchState : st;
@@ -723,7 +723,7 @@ internal sealed class PbxWizardScreenPane
     {
         var card = Body(PhoneUiElements.Id(PhoneUiElement.PmWizardTestCall), SsText.T("ssStepTestCall"));
         var st = _store.State(PbxWizStep.TestCall);
-        var verified = _store.Setup?.Check(PbxWizStep.TestCall) == PbxWizCheck.Working;
+        var verified = _store.Setup?.Check(PbxWizStep.TestCall) == PbxWizCheck.Verified;
 
         card.Children.Add(Hint("pmTcHint"));
         if (st.Why is { } why)
@@ -795,7 +795,7 @@ internal sealed class PbxWizardScreenPane
         {
             await _store.ReloadProgressAsync();
         }
-        if (_store.Setup?.Check(PbxWizStep.TestCall) == PbxWizCheck.Working || DateTime.UtcNow >= until)
+        if (_store.Setup?.Check(PbxWizStep.TestCall) == PbxWizCheck.Verified || DateTime.UtcNow >= until)
         {
             _tcPoll.Stop();
             _waitingUntil = null;

@@ -168,7 +168,7 @@ internal sealed class PmDeviceSection
         {
             return (await f(), false);
         }
-        catch (VelreVan.Manage.Pbx.PbxManageException e) when (e.Action == VelreVan.Manage.Pbx.PbxErrorAction.Revoked)
+        catch (VelreVan.Manage.Pbx.PbxManageException e) when (e.Action == VelreVan.Manage.Pbx.PbxErrorAction.CloseForm)
         {
             // Stop bumps _gen here, so the load that hit the revocation discards its own results.
             Revoked();
@@ -209,7 +209,7 @@ internal sealed class PmDeviceSection
             // _busy is cleared before Revoked, since that path returns without reaching the common
             // reset.
             _busy = false;
-            if (e.Action == VelreVan.Manage.Pbx.PbxErrorAction.Revoked)
+            if (e.Action == VelreVan.Manage.Pbx.PbxErrorAction.CloseForm)
             {
                 Revoked();
                 return;
@@ -303,7 +303,7 @@ internal sealed class PmDeviceSection
         }
         catch (VelreVan.Manage.Pbx.PbxManageException e)
         {
-            if (e.Action == VelreVan.Manage.Pbx.PbxErrorAction.Revoked)
+            if (e.Action == VelreVan.Manage.Pbx.PbxErrorAction.CloseForm)
             {
                 // This early return skips the reset below, so _busy must be cleared here.
                 _busy = false;
@@ -311,7 +311,7 @@ internal sealed class PmDeviceSection
                 return false;
             }
             // A conflict always gets the fixed text. Other failures use the exception's own key.
-            _error = SsText.T(e.Action == VelreVan.Manage.Pbx.PbxErrorAction.Conflict ? "pmErrChangedElsewhere" : e.Key);
+            _error = SsText.T(e.Action == VelreVan.Manage.Pbx.PbxErrorAction.ReloadCanon ? "pmErrChangedElsewhere" : e.Key);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {

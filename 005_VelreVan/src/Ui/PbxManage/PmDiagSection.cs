@@ -51,7 +51,7 @@ internal sealed class PmDiagSection
             () => _ = RunAsync(),
             f => Fix(f),
             host.Open,
-            () => host.Open(new PbxOpen(PbxTarget.TrunksOutbound)),
+            () => host.Open(new PbxOpen(PbxTarget.RouteCheck)),
             host.ThisPhone,
             () => host.OpenAdmin("/telephony"),
             g => { _s = _s with { AuditGroup = g }; Render(); },
@@ -66,7 +66,7 @@ internal sealed class PmDiagSection
             // Without a shell there is nothing to report to, so an empty Border holds the slot.
             return shell == null
                 ? new System.Windows.Controls.Border()
-                : new SupportButton(shell, "pbx-manage-diag", actions.SupportLines, healthy: false);
+                : new SupportButton(shell, "pbx-manage-diag", actions.SupportLines, showContents: false);
         });
         _chain = new DiagChainScreenPane(actions);
         _server = new DiagServerScreenPane(actions);
@@ -83,7 +83,7 @@ internal sealed class PmDiagSection
         // The chain reads the latest full run, re-rendered — no fetch on entry.
         _s = _s with
         {
-            Card = target == PbxTarget.PbxvmStatus ? PmDiagCard.Server : PmDiagCard.Chain,
+            Card = target == PbxTarget.DiagServer ? PmDiagCard.Server : PmDiagCard.Chain,
             Run = Scope() is { } sc ? PbxDiag.LastRun(sc) : null,
             RunError = null,
             ServerStatus = null, ServerStats = null, Logs = null, ServerFailed = false,
@@ -98,8 +98,8 @@ internal sealed class PmDiagSection
         // exist. The chain and the other cards each decide their own fetch.
         _ = LoadAsync(() =>
         {
-            if (target == PbxTarget.PbxvmStatus) _ = ServerAsync();
-            else if (target == PbxTarget.SelfTest && _s.S("diag.selftest").IsEnabled) _ = RunAsync();
+            if (target == PbxTarget.DiagServer) _ = ServerAsync();
+            else if (target == PbxTarget.DiagChain && _s.S("diag.selftest").IsEnabled) _ = RunAsync();
         });
         return _page;
     }
@@ -171,7 +171,7 @@ internal sealed class PmDiagSection
     {
         try { return await PbxStaffApi.DeviceHealthAsync(Api, scope); }
         // A revoked key is a sign-in wall, not a missing row — let it reach Load.
-        catch (PbxManageException ex) when (ex.Action == PbxErrorAction.SignIn) { throw; }
+        catch (PbxManageException ex) when (ex.Action == PbxErrorAction.CloseForm) { throw; }
         catch (Exception x) when (x is not OperationCanceledException) { return null; }
     }
 
@@ -198,7 +198,7 @@ internal sealed class PmDiagSection
         {
             if (g != _gen) return;
             _s = _s with { RunError = ex.Key };
-            if (ex.Action == PbxErrorAction.SignIn) _host.Revoked();
+            if (ex.Action == PbxErrorAction.CloseForm) _host.Revoked();
         }
         catch (Exception x) when (x is not OperationCanceledException)
         {
@@ -238,7 +238,7 @@ internal sealed class PmDiagSection
             _s = _s with { ServerStatus = status, ServerStats = stats, Logs = logs,
                 ServerFailed = status == null && stats == null, Now = DateTimeOffset.UtcNow };
         }
-        catch (PbxManageException ex) when (ex.Action == PbxErrorAction.SignIn)
+        catch (PbxManageException ex) when (ex.Action == PbxErrorAction.CloseForm)
         {
             if (g != _gen) return;
             _s = _s with { ServerFailed = true };
@@ -253,7 +253,7 @@ internal sealed class PmDiagSection
         Func<Task<JsonElement>> call)
     {
         try { return await call(); }
-        catch (PbxManageException ex) when (ex.Action == PbxErrorAction.SignIn) { throw; }
+        catch (PbxManageException ex) when (ex.Action == PbxErrorAction.CloseForm) { throw; }
         catch (Exception x) when (x is not OperationCanceledException) { return null; }
     }
 
@@ -261,7 +261,7 @@ internal sealed class PmDiagSection
     private async Task<IReadOnlyList<PbxDiagLogLine>?> TryLogs(PbxScope scope)
     {
         try { return await PbxDiagApi.ErrorsHourAsync(Api, scope, DateTimeOffset.UtcNow); }
-        catch (PbxManageException ex) when (ex.Action == PbxErrorAction.SignIn) { throw; }
+        catch (PbxManageException ex) when (ex.Action == PbxErrorAction.CloseForm) { throw; }
         catch (Exception x) when (x is not OperationCanceledException) { return null; }
     }
 
@@ -298,7 +298,7 @@ internal sealed class PmDiagSection
         {
             if (g != _gen) return;
             _s = _s with { AuditFailed = true };
-            if (ex.Action == PbxErrorAction.SignIn) _host.Revoked();
+            if (ex.Action == PbxErrorAction.CloseForm) _host.Revoked();
         }
         catch (Exception x) when (x is not OperationCanceledException)
         {
@@ -319,7 +319,7 @@ internal sealed class PmDiagSection
         if (card == PmDiagCard.Server
             && _s.ServerStatus == null && _s.ServerStats == null && _s.S("diag.server").IsEnabled)
             _ = ServerAsync();
-        if (card == PmDiagCard.Audit && _s.Audit == null) _ = AuditAsync(more: false);
+        if (card == PmDiagCard.AuditLog && _s.Audit == null) _ = AuditAsync(more: false);
     }
 
     /// <summary>A problem banner's own button — never a free choice.</summary>
@@ -359,7 +359,7 @@ internal sealed class PmDiagSection
             {
                 case PmDiagCard.Chain: _chain.Render(_s); card = _chain.Root; break;
                 case PmDiagCard.Server: _server.Render(_s); card = _server.Root; break;
-                case PmDiagCard.Audit: _audit.Render(_s); card = _audit.Root; break;
+                case PmDiagCard.AuditLog: _audit.Render(_s); card = _audit.Root; break;
             }
         }
         // The card is left alone when it is already shown or another page is on top. _shown stays

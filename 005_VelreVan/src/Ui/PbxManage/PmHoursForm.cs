@@ -126,9 +126,9 @@ internal sealed class PmHoursForm
             : enabled && error is not null ? PbxElementState.Off(error)
             : enabled ? PbxElementState.Enabled : editable;
         var actions2 = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
-        actions2.Children.Add(PmKit.Action(SsText.T(_advance ? "pmNext" : "pmSave"), save, "pm_wiz_hours_save", enabled: true, act: Save, why: _why));
+        actions2.Children.Add(PmKit.Action(SsText.T(_advance ? "pmNext" : "pmSave"), save, "pm_wiz_hours_save", primary: true, act: Save, why: _why));
         if (_skip is not null)
-            actions2.Children.Add(PmKit.Action(SsText.T("pmWizSkip"), state.IsEnabled ? _store.State(PbxWizStep.Done, "patch") : state, "pm_wiz_hours_skip", enabled: false, act: _skip, why: _why));
+            actions2.Children.Add(PmKit.Action(SsText.T("pmWizSkip"), state.IsEnabled ? _store.State(PbxWizStep.Done, "patch") : state, "pm_wiz_hours_skip", primary: false, act: _skip, why: _why));
         body.Children.Add(actions2);
         return body;
     }

@@ -78,11 +78,11 @@ internal sealed class PmHubScreenPane
         if (gen != _gen) return;
         if (result is PhoneContextResult.Unavailable)
         {
-            Render(_view with { Load = PbxHubLoad.FetchFailed });
+            Render(_view with { Load = PbxHubLoad.Unavailable });
             return;
         }
         var ctx = result.ContextOrNull;
-        if (ctx is null || !ctx.Has(PhoneSsCapability.Manage))
+        if (ctx is null || !ctx.Has(PhoneSsCapability.Read))
         {
             Render(_view with { Load = PbxHubLoad.Revoked, Ctx = ctx });
             ContextChanged?.Invoke();
@@ -104,7 +104,7 @@ internal sealed class PmHubScreenPane
         {
             var overview = await _hub.Host.PbxManage.OverviewAsync(scope);
             if (gen != _gen) return;
-            Render(_view with { Load = PbxHubLoad.Loaded, Overview = overview, Now = DateTimeOffset.UtcNow });
+            Render(_view with { Load = PbxHubLoad.Ready, Overview = overview, Now = DateTimeOffset.UtcNow });
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -119,7 +119,7 @@ internal sealed class PmHubScreenPane
     /// <summary>`PhoneSetup` flags unfinished setup — asked once per load, never as a block.</summary>
     private async Task LoadSetupOnceAsync(PhoneSsContext ctx)
     {
-        if (_setupAsked || !ctx.Has(PhoneSsCapability.PhoneSetup)) return;
+        if (_setupAsked || !ctx.Has(PhoneSsCapability.Write)) return;
         if (Scope() is not { } scope) return;
         _setupAsked = true;
         try
@@ -149,7 +149,7 @@ internal sealed class PmHubScreenPane
         {
             toast(SsText.T(PbxHubModel.DaynightMessage(ex)));
             // The device link changed details: re-resolve so the shell's fault state is the real one.
-            if (ex is PbxManageException { Action: PbxErrorAction.ReadCredential }) { Render(_view with { DaynightBusy = false, Load = PbxHubLoad.Revoked }); _hub.RefreshAsync(); return; }
+            if (ex is PbxManageException { Action: PbxErrorAction.CloseForm }) { Render(_view with { DaynightBusy = false, Load = PbxHubLoad.Revoked }); _hub.RefreshAsync(); return; }
         }
         _view = _view with { DaynightBusy = false };
         await RefreshAsync();
@@ -190,7 +190,7 @@ internal sealed class PmHubScreenPane
             list.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 4 }.TestId("pm_hub_loading"));
             return;
         }
-        if (v.Load == PbxHubLoad.FetchFailed)
+        if (v.Load == PbxHubLoad.Unavailable)
         {
             var stack = new IdStack();
             stack.Children.Add(Kit.Text(PhoneStrings.ManageUnavailable, "Garvora.Text.Body"));
@@ -235,7 +235,7 @@ internal sealed class PmHubScreenPane
                                                () => a.Open(new PbxOpen(PbxTarget.TrunkAdd)), a.Why));
             else if (light.Id is "phones" && em.NoStaff)
                 lightStack.Children.Add(Action(SsText.T("pmHubAddFirstStaff"), StateOf("hub.quick.addStaff"), "pm_hub_empty_staff", true,
-                                               () => a.Open(new PbxOpen(PbxTarget.UserAdd)), a.Why));
+                                               () => a.Open(new PbxOpen(PbxTarget.StaffAdd)), a.Why));
             else
                 lightStack.Children.Add(LightRow(light, a.Retry));
         }
@@ -252,13 +252,13 @@ internal sealed class PmHubScreenPane
         for (var i = 0; i < rows.Count; i++)
         {
             var row = rows[i];
-            attnStack.Children.Add(Row(row.Text, null, row.Error ? PbxLevel.Red : PbxLevel.Amber,
+            attnStack.Children.Add(Row(row.Text, null, row.Error ? PbxLevel.Error : PbxLevel.Warn,
                                        $"pm_hub_attention_{i}", () => a.Open(row.Open)));
         }
         var hidden = PbxHubModel.AttentionMore(o);
         if (hidden > 0)
             attnStack.Children.Add(Kit.TextButton(SsText.F("pmAttnMore", ("n", hidden)), "pm_hub_attention_more",
-                                                  () => a.Open(new PbxOpen(PbxTarget.Events))));
+                                                  () => a.Open(new PbxOpen(PbxTarget.Diag))));
         card.Children.Add(attnStack.TestId("pm_hub_attention"));
 
         // ---- quick actions: a single day switch edit ----
@@ -275,10 +275,10 @@ internal sealed class PmHubScreenPane
         qrow.Children.Add(Quick(SsText.T(closed == true ? "pmOpenNow" : "pmCloseDay"), daynight,
                                 PhoneUiElements.Id(PhoneUiElement.PmHubDaynight), () => a.SetClosed(closed != true)));
         qrow.Children.Add(Quick(SsText.T("pmQuickAddStaff"), adds, PhoneUiElements.Id(PhoneUiElement.PmHubQuickAddStaff),
-                                () => a.Open(new PbxOpen(PbxTarget.UserAdd))));
+                                () => a.Open(new PbxOpen(PbxTarget.StaffAdd))));
         qrow.Children.Add(Quick(SsText.T("pmQuickAddTrunk"), trks, PhoneUiElements.Id(PhoneUiElement.PmHubQuickAddTrunk),
                                 () => a.Open(new PbxOpen(PbxTarget.TrunkAdd))));
-        qrow.Children.Add(Quick(SsText.T("pmDiagChainTitle"), diag, PhoneUiElements.Id(PhoneUiElement.PmHubQuickSelftest), () => a.Open(new PbxOpen(PbxTarget.Diagnostics))));
+        qrow.Children.Add(Quick(SsText.T("pmDiagChainTitle"), diag, PhoneUiElements.Id(PhoneUiElement.PmHubQuickSelftest), () => a.Open(new PbxOpen(PbxTarget.DiagChain))));
         var adm = new IdStack { Orientation = Orientation.Horizontal };
         if (PhoneSsEntry.PbxConsole.Visible(ctx))
             adm.Children.Add(Quick(SsText.T("brdConsoleTitle"), PbxElementState.Enabled, "pm_hub_console", a.OpenConsole));
@@ -297,8 +297,8 @@ internal sealed class PmHubScreenPane
             var state = StateOf(s.Right);
             var title = SsText.T(s.Target switch
             {
-                PbxTarget.User => "pmStaffTitle", PbxTarget.Trunks => "pmTrunksTitle",
-                PbxTarget.RouteTables => "pmRoutesTitle", PbxTarget.Schedules => "pmRulesTitle",
+                PbxTarget.Staff => "pmStaffTitle", PbxTarget.Trunks => "pmTrunksTitle",
+                PbxTarget.Routes => "pmRoutesTitle", PbxTarget.Rules => "pmRulesTitle",
                 _ => "pmDiagTitle"
             });
             var target = s.Target;
@@ -370,7 +370,7 @@ internal sealed class PmHubScreenPane
         dock.Children.Add(dot);
         Grid.SetColumn(text, 1);
         dock.Children.Add(text);
-        if (light.Level == PbxLevel.Gray)
+        if (light.Level == PbxLevel.Unknown)
         {
             var retryButton = Kit.TextButton(SsText.T("pmRetry"), "pm_hub_light_retry_" + light.Id, retry);
             retryButton.VerticalAlignment = VerticalAlignment.Center;
@@ -388,8 +388,8 @@ internal sealed class PmHubScreenPane
     private static Ellipse Dot(PbxLevel level) =>
         new() { Width = 12, Height = 12, Fill = level switch
         {
-            PbxLevel.Green => Kit.Green, PbxLevel.Amber => Kit.Amber,
-            PbxLevel.Red => Kit.Red, _ => Kit.Gray
+            PbxLevel.Ok => Kit.Green, PbxLevel.Warn => Kit.Amber,
+            PbxLevel.Error => Kit.Red, _ => Kit.Gray
         } };
 
     private static Button Row(string title, string subtitle, PbxLevel level, string testId, Action open)

@@ -30,8 +30,8 @@ internal static class PmKit
             Fill = level switch
             {
                 PbxLevel.Ok => Kit.Green,
-                PbxLevel.Degraded => Kit.Amber,
-                PbxLevel.Fail => Kit.Red,
+                PbxLevel.Warn => Kit.Amber,
+                PbxLevel.Error => Kit.Red,
                 _ => Kit.Gray
             }
         };

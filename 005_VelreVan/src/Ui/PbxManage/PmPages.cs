@@ -24,7 +24,7 @@ namespace VelreVan.Ui.PbxManage;
 /// operator is what the named page would have offered him — <see cref="PmDisabled"/> is the PR
 /// #388 pattern lifted to this window (#431).
 /// </summary>
-public enum PmDiagCard { None, AuditLog, VAdmin, Version, Ops, Friends, Me, Problem, Phones, Disabled }
+public enum PmDiagCard { None, AuditLog, VAdmin, Version, Ops, Friends, Me, Problem, Phones, Disabled, Chain, Server }
 
 /// <summary>What a <see cref="PmDiagPage"/> closes over: where to read state, and what a tile does.</summary>
 internal sealed record PmDiagHost(

@@ -245,7 +245,7 @@ internal sealed class PmRouteSection
                 Card = PmRouteCard.None
             };
             Render();
-            if (load == PbxHubLoad.SessionEnded)
+            if (load == PbxHubLoad.Revoked)
             {
                 _host.Revoked();
             }
@@ -295,7 +295,7 @@ internal sealed class PmRouteSection
                     scope))?.Clone();
         }
         catch (PbxManageException ex) when (
-            ex.Action == PbxErrorAction.SignIn)
+            ex.Action == PbxErrorAction.CloseForm)
         {
             throw;
         }
@@ -489,7 +489,7 @@ internal sealed class PmRouteSection
         {
             _busy.Remove(key);
             // A sign-in failure ends the session whatever the generation.
-            if (ex.Action == PbxErrorAction.SignIn)
+            if (ex.Action == PbxErrorAction.CloseForm)
             {
                 Revoke();
                 return false;
@@ -552,7 +552,7 @@ internal sealed class PmRouteSection
         _busy.Clear();
         _s = _s with
         {
-            Load = PbxHubLoad.SessionEnded,
+            Load = PbxHubLoad.Revoked,
             Canon = null,
             Card = PmRouteCard.None,
             Draft = null,
@@ -803,7 +803,7 @@ internal sealed class PmRouteSection
             }
         }
         catch (PbxManageException ex) when (
-            ex.Action == PbxErrorAction.SignIn)
+            ex.Action == PbxErrorAction.CloseForm)
         {
             Revoke();
             return;

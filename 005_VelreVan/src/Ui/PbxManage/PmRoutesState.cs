@@ -43,6 +43,9 @@ internal sealed record PmRoutesState(
     public PbxElementState S(string right, string busy) =>
         Busy.Contains(busy) ? PbxElementState.Off("pmWhyBusy") : S(right);
 
+    /// <summary>Whether inbound is closed now, from RoutingNow; null while it is not read.</summary>
+    public bool? Closed => RoutingNow is null ? null : PbxHubModel.ClosedOf(RoutingNow) != null;
+
     /// The hours windows derived from RoutingNow.
     public IReadOnlyList<PbxHoursWindow>? Hours => PbxRouteChecks.Hours(RoutingNow);
 }

@@ -103,7 +103,7 @@ internal sealed class PmRulesSection
         // Each load takes a new generation number. Wipe and later loads bump the counter, so
         // results from an older load are dropped when they arrive.
         var gen = ++_gen;
-        bool admin = _ctx()?.Has(PhoneSsCapability.OwnerAdmin) == true;
+        bool admin = _ctx()?.Has(PhoneSsCapability.Write) == true;
         var canonT = Try(() => Api.StatusAsync(scope));
         var trT = Try(() => PbxRulesApi.CallTranslateAsync(Api, scope));
         var recT = Try(() => PbxRulesApi.RecordButtonAsync(Api, scope));
@@ -125,7 +125,7 @@ internal sealed class PmRulesSection
             prT.Result.Item2, aaT.Result.Item2, conT.Result.Item2 };
         // One family that lost sign-in revokes the whole section, even if every other family
         // loaded.
-        if (all.Any(e => e is PbxManageException { Action: PbxErrorAction.SignIn }))
+        if (all.Any(e => e is PbxManageException { Action: PbxErrorAction.CloseForm }))
         {
             Revoke();
             return;
@@ -134,7 +134,7 @@ internal sealed class PmRulesSection
         // with a failure flag for each family.
         if (all.All(e => e is not null))
         {
-            _load = PbxHubLoad.Failed;
+            _load = PbxHubLoad.Unavailable;
             RenderList();
             _host.ShowCard(null);
             return;
@@ -158,7 +158,7 @@ internal sealed class PmRulesSection
             canonT.Result.Item1 is null,
             pplT.Result.Item1,
             revs.Max());
-        _load = PbxHubLoad.Loaded;
+        _load = PbxHubLoad.Ready;
         RenderList();
         RenderCard(keepDraft);
     }
@@ -195,7 +195,7 @@ internal sealed class PmRulesSection
     private void RenderCard(bool keepDraft)
     {
         // No card shows until a load has succeeded, even if one is selected.
-        if (_selected is not { } card || _load != PbxHubLoad.Loaded)
+        if (_selected is not { } card || _load != PbxHubLoad.Ready)
         {
             _host.ShowCard(null);
             return;
@@ -203,7 +203,7 @@ internal sealed class PmRulesSection
         var view = new PmRuleView(_ctx(), _overview(), _data, _busy, _error, keepDraft);
         switch (card)
         {
-            case PbxRuleCard.TranslateHours:
+            case PbxRuleCard.Translate:
                 _translate.Render(view);
                 _host.ShowCard(_translate.Root);
                 break;
@@ -246,7 +246,7 @@ internal sealed class PmRulesSection
     {
         // Falls back to a null operator when no status snapshot is loaded.
         var op = _canon is { } c ? PbxRulesModel.OperatorOfPerson(c, sub) : null;
-        _host.Open(new PbxOpen(PbxTarget.People, op));
+        _host.Open(new PbxOpen(PbxTarget.Staff, op));
     }
 
     // ---------- explicit save (un-deferred envelope — spec §5.5) ----------
@@ -283,7 +283,7 @@ internal sealed class PmRulesSection
             }
             _host.Toast(SsText.T("pmSaved"));
         }
-        catch (PbxManageException e) when (e.Action == PbxErrorAction.SignIn)
+        catch (PbxManageException e) when (e.Action == PbxErrorAction.CloseForm)
         {
             // Busy is cleared here because this path returns before the reload.
             _busy = false;
@@ -310,7 +310,7 @@ internal sealed class PmRulesSection
     private void Revoke()
     {
         // Clears every loaded rule and closes the card before telling the host.
-        _load = PbxHubLoad.AdminRequired;
+        _load = PbxHubLoad.Revoked;
         _data = new PbxRulesData(null, false, null, null, false, null, false, null, null, null, null, false, null, null);
         _canon = null;
         RenderList();

@@ -182,7 +182,7 @@ internal sealed class PmSetupStore
             }
             Canon = PbxRouteCanon.Parse(status.Raw);
         }
-        catch (PbxManageException e) when (e.Action == PbxErrorAction.Signin)
+        catch (PbxManageException e) when (e.Action == PbxErrorAction.CloseForm)
         {
             if (gen == _gen) Revoke();
         }
@@ -438,7 +438,7 @@ internal sealed class PmSetupStore
             }
             return;
         }
-        if (manage.Action == PbxErrorAction.Signin)
+        if (manage.Action == PbxErrorAction.CloseForm)
         {
             Revoke();
             return;

@@ -51,7 +51,7 @@ internal sealed class PmStaffSection
     /// <summary>The destructive delete manager carrier.</summary>
     private readonly StaffDeleteSheetPane _delete;
 
-    private PbxHubLoad _load = PbxHubLoad.Wait;
+    private PbxHubLoad _load = PbxHubLoad.Loading;
     /// <summary>
     /// Null until a status read succeeds and again after one fails; most actions need it.
     /// </summary>
@@ -137,7 +137,7 @@ internal sealed class PmStaffSection
             m => _ = SetPersonAsync(m),
             m => _ = SetSharedAsync(m),
             l => _ = SetLangAsync(l),
-            () => this.host.Open(new PbxOpen(PbxTarget.Behaviors, "translate", null)),
+            () => this.host.Open(new PbxOpen(PbxTarget.Rules, "translate", null)),
             CloseSheet,
             host.Why));
 
@@ -146,7 +146,7 @@ internal sealed class PmStaffSection
             () => _ = DeleteAsync(false),
             () => _ = DeleteAsync(true),
             () => this.host.OpenAdmin("/telephony"),
-            () => this.host.Open(new PbxOpen(PbxTarget.StaffEvery, null, null)),
+            () => this.host.Open(new PbxOpen(PbxTarget.Staff, null, null)),
             CloseSheet,
             host.Why));
     }
@@ -234,7 +234,7 @@ internal sealed class PmStaffSection
         var gen = ++_gen;
         // Wait is shown only before the first successful load; a reload keeps the current list on
         // screen until the new data replaces it.
-        if (!_canon.HasValue) { _load = PbxHubLoad.Wait; RenderList(); }
+        if (!_canon.HasValue) { _load = PbxHubLoad.Loading; RenderList(); }
         try
         {
             var status = await Api.StatusAsync(scope);
@@ -257,7 +257,7 @@ internal sealed class PmStaffSection
 
         // The three optional reads: each can fail on its own and hides
         // only its part; people are read only with that capability.
-        var can = ctx()?.Has(PhoneSsCapability.People) == true;
+        var can = ctx()?.Has(PhoneSsCapability.Invite) == true;
         // The optional reads run together. Try turns each failure into null, which hides only that
         // part. Without the people capability the people read resolves to null without calling.
         var healthT = Try(() => PbxStaffApi.DeviceHealthAsync(Api, scope, default));
@@ -515,7 +515,7 @@ internal sealed class PmStaffSection
         if (Op() is not { } op || _canon is not { } canon) return;
         _delView = new PmDeleteView(ctx(), overview(), op,
             PbxStaffModel.Effects(canon, op, hub.Host.Sub),
-            new PbxDeleteState(PbxDeleteStep.Start, [], 0, null),
+            new PbxDeleteState(PbxDeleteStep.Confirm, [], 0, null),
             Busy: false, Error: null);
         _delete.Render(_delView);
         Push(Sheet.Delete, SsText.F("pmDelStaffTitle", ("ext", op.Extension), ("name", op.Display)), _delete.Root);
@@ -542,7 +542,7 @@ internal sealed class PmStaffSection
         {
             await act(scope);
         }
-        catch (PbxManageException e) when (e.Action == PbxErrorAction.Rephrase)
+        catch (PbxManageException e) when (e.Action == PbxErrorAction.CloseForm)
         {
             Wipe();
             if (_sheet != Sheet.None) CloseSheet();
@@ -553,7 +553,7 @@ internal sealed class PmStaffSection
         catch (PbxManageException e)
         {
             // onError runs after _error is set, so a caller's handler can overwrite or clear it.
-            _error = e.Action == PbxErrorAction.Reload ? "pmErrChangedElsewhere" : e.Key;
+            _error = e.Action == PbxErrorAction.ReloadCanon ? "pmErrChangedElsewhere" : e.Key;
             onError?.Invoke(e);
             return false;
         }
@@ -587,7 +587,7 @@ internal sealed class PmStaffSection
                 break;
             case Sheet.Delete when _delView is not null:
                 // The manager's step is kept; only busy and error follow the shared state.
-                _delView = _delView.Value with { Busy = _busy, Error = _error };
+                _delView = _delView with { Busy = _busy, Error = _error };
                 _delete.Render(_delView);
                 break;
         }
@@ -697,7 +697,7 @@ internal sealed class PmStaffSection
         if (ok) next = PbxStaffModel.Deleted(body);
         if (next is { } state && _delView is not null)
         {
-            _delView = _delView.Value with { State = state, Busy = false, Error = _error };
+            _delView = _delView with { State = state, Busy = false, Error = _error };
             if (_sheet == Sheet.Delete) _delete.Render(_delView);
         }
         if (!ok) return;

@@ -96,57 +96,57 @@ internal sealed class PmTrunkSection
             Add: OpenAdd,
             Select: Select,
             Why: host.Why,
-            Reload: () => { _ = LoadAsync(); }));
+            Retry: () => { _ = LoadAsync(); }));
         _card = new TrunkCardScreenPane(new PmTrunkCardActions(
             Register: () => Run("register", s => PbxTrunkApi.RegisterTrunkAsync(Api, s, Id), "pmChecking"),
-            Test: () => { _ = ProbeAsync(); },
+            Probe: () => { _ = ProbeAsync(); },
             CallAsk: on => { _callAsk = on; RenderCard(); },
-            Call: number => { _ = TestCallAsync(number); },
+            TestCall: number => { _ = TestCallAsync(number); },
             Numbers: () => OpenSub(Sub.Numbers),
             Why: host.Why,
-            OpenAdmin: () => host.Open(new PbxOpen(PbxTarget.Trunk, _selected)),
-            InUse: () => host.Open(new PbxOpen(PbxTarget.Trunk, _selected)),
-            Toggle: on => Run("toggle", s => PbxTrunkApi.SetTrunkAutoTranslateAsync(Api, s, Id, on), "pmSaved"),
+            Inbound: () => host.Open(new PbxOpen(PbxTarget.Routes, _selected)),
+            Outbound: () => host.Open(new PbxOpen(PbxTarget.Routes, _selected)),
+            AutoTranslate: on => Run("toggle", s => PbxTrunkApi.SetTrunkAutoTranslateAsync(Api, s, Id, on), "pmSaved"),
             Edit: () => OpenSub(Sub.Edit),
             Diag: () => OpenSub(Sub.Diag),
-            Enable: on => { _ = SetEnabledAsync(on); },
+            SetEnabled: on => { _ = SetEnabledAsync(on); },
             Delete: () => OpenSub(Sub.Delete)));
 
         _edit = new TrunkEditScreenPane(new PmTrunkEditActions(
             Save: (form, password) => SaveEditAsync(form, password),
-            OpenAdmin: () => host.OpenAdmin("/telephony"),
+            EditWeb: () => host.OpenAdmin("/telephony"),
             Why: host.Why));
 
         _numbers = new TrunkNumbersScreenPane(new PmTrunkNumbersActions(
-            Save: (line, label, enabled, language) => UpdateLine(line, label, enabled, language),
+            Update: (line, label, enabled, language) => UpdateLine(line, label, enabled, language),
             Add: AddLine,
             Found: (number, action) => { _ = FoundAsync(number, action); },
             Why: host.Why));
 
         _diag = new TrunkDiagScreenPane(new PmTrunkDiagActions(
             Run: () => { _ = RunDiagAsync(); },
-            Copy: Copy,
+            Share: Copy,
             Why: host.Why));
 
         _delete = new TrunkDeleteSheetPane(new PmTrunkDeleteActions(
-            SwitchOff: () => { _ = SetEnabledAsync(false, fromDelete: true); },
+            Disable: () => { _ = SetEnabledAsync(false, fromDelete: true); },
             Delete: force => { _ = DeleteAsync(force); },
-            Open: op => host.Open(new PbxOpen(PbxTarget.Overview, null, op)),
-            Cancel: CloseSub,
+            Staff: op => host.Open(new PbxOpen(PbxTarget.Staff, null, op)),
+            Close: CloseSub,
             Why: host.Why));
 
         _add = new TrunkAddScreenPane(new PmTrunkAddActions(
             Country: cc => { _ = LoadCountryAsync(cc); },
-            Pick: Choose,
+            Choose: Choose,
             Save: (form, password) => SaveAddAsync(form, password),
-            Back: BackStep,
-            Verify: StartCheck,
-            Fix: FixData,
-            Numbers: () => AfterAdd(numbers: true),
-            OpenAdmin: () => host.Open(new PbxOpen(PbxTarget.Trunk, _addView?.TrunkId)),
-            Call: () => AfterAdd(call: true),
-            Cancel: () => AfterAdd(),
-            OpenUrl: host.OpenUrl,
+            BackStep: BackStep,
+            Recheck: StartCheck,
+            FixData: FixData,
+            AddNumber: () => AfterAdd(numbers: true),
+            Inbound: () => host.Open(new PbxOpen(PbxTarget.Routes, _addView?.TrunkId)),
+            TestCall: () => AfterAdd(call: true),
+            Done: () => AfterAdd(),
+            Guide: host.OpenUrl,
             Copy: Copy,
             Why: host.Why));
         _wipeTimer.Tick += (_, _) => BackgroundWipe();
@@ -242,7 +242,7 @@ internal sealed class PmTrunkSection
             RenderList();
             // A sub-page on top keeps its own view; only the bare card is cleared.
             if (_sub == Sub.None) _host.ShowCard(null);
-            if (_load == PbxHubLoad.Unauthenticated) Revoke();
+            if (_load == PbxHubLoad.Revoked) Revoke();
             return;
         }
         // The selected trunk is gone from the new data, for example deleted elsewhere. Its pages
@@ -453,7 +453,7 @@ internal sealed class PmTrunkSection
         {
             // A dead session ends everything. The key is freed first because Revoke redraws, and
             // no reload follows.
-            if (e.Action == PbxErrorAction.ReSignIn)
+            if (e.Action == PbxErrorAction.CloseForm)
             {
                 _busy.Remove(key);
                 Revoke();
@@ -461,7 +461,7 @@ internal sealed class PmTrunkSection
             }
             _error = PbxTrunkModel.FailureKey(e);
             // a conflict always re-reads
-            if (e.Action == PbxErrorAction.ReloadAndRetry) reloadNow = true;
+            if (e.Action == PbxErrorAction.ReloadCanon) reloadNow = true;
             onError?.Invoke(e);
         }
         catch (Exception e) when (e is not OperationCanceledException)
@@ -485,7 +485,7 @@ internal sealed class PmTrunkSection
     {
         Wipe();
         if (_sub != Sub.None) CloseSub();
-        _load = PbxHubLoad.Unauthenticated;
+        _load = PbxHubLoad.Revoked;
         _canon = null;
         RenderList();
         _host.ShowCard(null);
@@ -622,7 +622,7 @@ internal sealed class PmTrunkSection
             _diagDoc = doc;
             _diagError = null;
         }
-        catch (PbxManageException e) when (e.Action == PbxErrorAction.ReSignIn)
+        catch (PbxManageException e) when (e.Action == PbxErrorAction.CloseForm)
         {
             Revoke();
             return;
@@ -665,7 +665,7 @@ internal sealed class PmTrunkSection
                 // A failed poll is skipped and retried on the next tick until the deadline. Only a
                 // dead session breaks out.
                 try { doc = await PbxTrunkApi.TrunkDiagAsync(Api, scope, id, cts.Token); }
-                catch (PbxManageException e) when (e.Action != PbxErrorAction.ReSignIn) { continue; }
+                catch (PbxManageException e) when (e.Action != PbxErrorAction.CloseForm) { continue; }
                 // The report must be finished and belong to this run's command. An older finished
                 // report would otherwise end the poll at once. With no command id, any finished
                 // report counts.
@@ -679,7 +679,7 @@ internal sealed class PmTrunkSection
             // The deadline passed without a finished report.
             _diagError = "pmErrGeneric";
         }
-        catch (PbxManageException e) when (e.Action == PbxErrorAction.ReSignIn)
+        catch (PbxManageException e) when (e.Action == PbxErrorAction.CloseForm)
         {
             // Cleared before Revoke redraws, so no spinner is left on a closed page.
             _diagRunning = false;
@@ -878,15 +878,15 @@ internal sealed class PmTrunkSection
             await LoadAsync(() => { });
             StartCheck();
         }
-        catch (PbxManageException e) when (e.Action == PbxErrorAction.ReSignIn)
+        catch (PbxManageException e) when (e.Action == PbxErrorAction.CloseForm)
         {
             Revoke();
         }
         catch (PbxManageException e)
         {
-            SetAdd(v => v with { Saving = false, Error = e.Action == PbxErrorAction.ReloadAndRetry ? "pmErrChangedElsewhere" : e.Key,
+            SetAdd(v => v with { Saving = false, Error = e.Action == PbxErrorAction.ReloadCanon ? "pmErrChangedElsewhere" : e.Key,
                 ErrorField = PbxTrunkForm.FieldOf(e) });
-            if (e.Action == PbxErrorAction.ReloadAndRetry) await LoadAsync(() => { });
+            if (e.Action == PbxErrorAction.ReloadCanon) await LoadAsync(() => { });
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -923,7 +923,7 @@ internal sealed class PmTrunkSection
             if (!cts.IsCancellationRequested) await LoadAsync(() => { });
         }
         catch (OperationCanceledException) { }
-        catch (PbxManageException e) when (e.Action == PbxErrorAction.ReSignIn) { Revoke(); }
+        catch (PbxManageException e) when (e.Action == PbxErrorAction.CloseForm) { Revoke(); }
     }
 
     /// <summary>Back to the form over a saved trunk; the running check stops and nothing changes until the next Save.</summary>

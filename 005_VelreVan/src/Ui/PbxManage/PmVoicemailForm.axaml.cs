@@ -59,7 +59,7 @@ sealed class PmVoicemailForm
             panel.Children.Add(PmKit.WhyLine("pmWhyWebOnly", _why, "pm_wiz_vm_group_overflow"));
         else
         {
-            var overflow = Kit.Segmented(PbxWizard.OffChoices(defaultOff: true), _draft.Overflow,
+            var overflow = Kit.Segmented(PbxWizard.OffChoices(canKeep: true), _draft.Overflow,
                     o => SsText.T(PbxWizard.OffKey(o)),
                     o => { if (o != _draft.Overflow) { _draft = _draft with { Overflow = o }; _changed(); } },
                     testIdPrefix: "pm_wiz_vm_overflow", tagOf: o => "pm_wiz_vm_overflow_" + PbxWizard.Wire(o))
@@ -69,7 +69,7 @@ sealed class PmVoicemailForm
         }
 
         // The form below only matters for an enabled voicemail.
-        if (_draft.Overflow == PbxWizOff.On)
+        if (_draft.Overflow == PbxWizOff.Voicemail)
         {
             panel.Children.Add(PmKit.FieldLabel(SsText.T("pmVmMaxLen")));
             var len = new ComboBox { MinHeight = 32, MinWidth = 120, Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left }
@@ -91,7 +91,7 @@ sealed class PmVoicemailForm
 
             panel.Children.Add(Kit.Label(SsText.T("pmVmGreeting"), 12));
             IReadOnlyList<PbxWizGreeting> picks = vm is null
-                ? [PbxWizGreeting.Sample]
+                ? [PbxWizGreeting.DefaultTts]
                 : PbxWizard.GreetingChoices(vm);
             var row = Kit.Segmented(picks, _draft.Greeting, x => SsText.T(PbxWizard.GreetingKey(x)),
                     x => { if (x != _draft.Greeting) { _draft = _draft with { Greeting = x }; _changed(); } },
@@ -99,7 +99,7 @@ sealed class PmVoicemailForm
                 .TestId("pm_wiz_vm_greeting");
             GreyAll(row, editable);
             panel.Children.Add(row);
-            if (_draft.Greeting == PbxWizGreeting.Sample)
+            if (_draft.Greeting == PbxWizGreeting.DefaultTts)
                 panel.Children.Add(Kit.Colored(Kit.Caption(SsText.T("pmVmGreetSample"), 2), "Garvora.Brand.TextMuted.Brush"));
 
             if (vm?.Greeting != "recorded")

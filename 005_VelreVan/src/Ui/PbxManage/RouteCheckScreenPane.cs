@@ -77,7 +77,7 @@ sealed class RouteCheckScreenPane
         {
             if (r.Closed is { } m)
             {
-                form.Children.Add(PmKit.DotLine(PbxLevel.Info, m));
+                form.Children.Add(PmKit.DotLine(PbxLevel.Unknown, m));
             }
             foreach (var sk in r.Skipped)
             {
@@ -90,7 +90,7 @@ sealed class RouteCheckScreenPane
             form.Children.Add(Kit.Text(r.Result, "Garvora.Text.Body", 4).TestId("pm_route_check_result"));
             if (r.Nobody)
             {
-                form.Children.Add(PmKit.DotLine(PbxLevel.Help, SsText.T("pmRchNoAnswer")));
+                form.Children.Add(PmKit.DotLine(PbxLevel.Unknown, SsText.T("pmRchNoAnswer")));
             }
             if (r.DependsOnCaller)
             {

@@ -61,7 +61,7 @@ internal sealed class RouteInboundScreenPane {
         var source = new IdStack { Margin = new(0, 8, 0, 0) }.TestId("pm_route_source");
         if (line.TrunkId is { } tid) {
             var name = c.Trunk(tid)?.Name ?? tid;
-            source.Children.Add(Kit.NavRow(SsText.F("pmRtFromTrunk", ("name", name)), null, "pm_route_source_trunk", () => _actions.Open(new(PbxTarget.Trunk, tid, null)), null));
+            source.Children.Add(Kit.NavRow(SsText.F("pmRtFromTrunk", ("name", name)), null, "pm_route_source_trunk", () => _actions.Open(new(PbxTarget.Trunks, tid, null)), null));
         }
         if (!line.Enabled) {
             source.Children.Add(Kit.Colored(Kit.Caption(SsText.T(""), 2), "Garvora.Brand.Warning.Brush"));
@@ -113,13 +113,12 @@ internal sealed class RouteInboundScreenPane {
                 if (k == kind) {
                     return;
                 }
-                var rd = d with { };
-                rd.Who = k switch {
+                var rd = d with { Who = k switch {
                     "staff" => new PbxRouteWho.Staff(PbxRoutes.StaffChoices(c).FirstOrDefault().Ext ?? ""),
                     "group" => new PbxRouteWho.Group(PbxRoutes.GroupChoices(c).FirstOrDefault().Ext ?? ""),
                     "all" => new PbxRouteWho.All(),
                     _ => new PbxRouteWho.Voicemail()
-                };
+                } };
                 Set(rd); // the picker re-defaults to the first valid choice
             },
             "pm_route_who", k => "pm_route_who_" + k).TestId("pm_route_who");
@@ -224,8 +223,7 @@ internal sealed class RouteInboundScreenPane {
                 if (k == kind) {
                     return;
                 }
-                var rd = d with { };
-                rd.AfterHours = k switch { "voicemail" => new PbxAfterHours.Voicemail(), "forward" => new PbxAfterHours.Forward(""), "hangup" => new PbxAfterHours.Hangup(), _ => new PbxAfterHours.Same() };
+                var rd = d with { AfterHours = k switch { "voicemail" => new PbxAfterHours.Voicemail(), "forward" => new PbxAfterHours.Forward(""), "hangup" => new PbxAfterHours.Hangup(), _ => new PbxAfterHours.Same() } };
                 Set(rd);
             }, "pm_route_after", k => "pm_route_after_" + k).TestId("pm_route_after");
         Grey(seg, edit);

@@ -35,7 +35,7 @@ internal sealed class RoutesScreenPane
             case PbxHubLoad.Loading:
                 Root.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 4, Margin = new Thickness(0, 8, 0, 0) }.TestId("pm_routes_loading"));
                 return;
-            case PbxHubLoad.Failed:
+            case PbxHubLoad.Unavailable:
                 Root.Children.Add(Kit.Text(PhoneStrings.ManageUnavailable, "Garvora.Text.Body", 8).TestId("pm_routes_unavailable"));
                 Root.Children.Add(Kit.Button(SsText.T("pmRetry"), true, "pm_routes_retry", _a.Retry));
                 return;
@@ -57,7 +57,7 @@ internal sealed class RoutesScreenPane
         }
 
         var status = new StackPanel();
-        status.Children.Add(PmKit.DotLine(!closed.HasValue ? PbxLevel.Unknown : closed.Value ? PbxLevel.Off : PbxLevel.Ok, PbxRouteChecks.ClosedText(s.RoutingNow, PmKit.T) ?? SsText.T(!closed.HasValue ? "pmWhyUnknown" : closed.Value ? "pmInboundClosedHoliday" : "pmInboundOpen")));
+        status.Children.Add(PmKit.DotLine(!closed.HasValue ? PbxLevel.Unknown : closed.Value ? PbxLevel.Warn : PbxLevel.Ok, PbxRouteChecks.ClosedText(s.RoutingNow, PmKit.T) ?? SsText.T(!closed.HasValue ? "pmWhyUnknown" : closed.Value ? "pmInboundClosedHoliday" : "pmInboundOpen")));
         status.Children.Add(PmKit.Action(SsText.T(closed == true ? "pmOpenNow" : "pmCloseDay"), dayNight, PhoneUiElements.Id(PhoneUiElement.PmHubDaynight), false, () => _a.SetClosed(closed != true), _a.Why));
         Root.Children.Add(status);
 
@@ -123,12 +123,12 @@ internal sealed class RoutesScreenPane
         var panel = new IdStack { Margin = new Thickness(0, 10, 0, 0) }.TestId("pm_routes_section_" + sec.Id.Replace(':', '_'));
         var heading = sec.Kind switch
         {
-            PbxInboundKind.Main => sec.Line.Enabled ? sec.Line.Title : sec.Line.Title + " · " + SsText.T("pmLtCaptionMissing"),
-            PbxInboundKind.Trunk => SsText.F("pmRtFromTrunk", ("name", sec.TrunkName ?? sec.TrunkId)),
+            PbxInboundKind.Line => sec.Line.Enabled ? sec.Line.Title : sec.Line.Title + " · " + SsText.T("pmLtCaptionMissing"),
+            PbxInboundKind.Provider => SsText.F("pmRtFromTrunk", ("name", sec.TrunkName ?? sec.TrunkId)),
             _ => SsText.T("pmRtAllNumbers"),
         };
         panel.Children.Add(Kit.Label(heading));
-        if (sec.Kind == PbxInboundKind.Main)
+        if (sec.Kind == PbxInboundKind.Line)
         {
             var line = sec.Line;
             var shape = PbxRoutes.Shape(c, line.Id);

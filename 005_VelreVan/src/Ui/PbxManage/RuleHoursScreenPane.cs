@@ -66,7 +66,7 @@ internal sealed class RuleHoursScreenPane
             case PbxHubLoad.Loading:
                 Root.Children.Add(Kit.Caption(SsText.T("pmLoading")));
                 return;
-            case PbxHubLoad.Offline:
+            case PbxHubLoad.Unavailable:
                 Root.Children.Add(Kit.Text(SsText.T("pmErrOffline"), "Garvora.Text.Body"));
                 Root.Children.Add(Kit.TextButton(SsText.T("pmRetry"), "pm_rule_hours_retry",
                     () => _store.ReloadAsync()));

@@ -101,7 +101,7 @@ internal sealed class RuleIntercomScreenPane(PmRuleActions a)
             s => s switch { "all" => "pmTrWhoAll", "roles" => "pmTrWhoRoles", _ => "pmTrWhoMarked" },
             edit, "pm_rule_ic_stand",
             s => Set(d with { Stand = s }),
-            blocked: s => s == "roles" && _original?.Stand != "roles" && edit.IsEnabled
+            itemState: s => s == "roles" && _original?.Stand != "roles" && edit.IsEnabled
                 ? PbxElementState.Off("pmWhyWebOnly") : null));
         // Roles are shown read-only. Editing them happens on the web.
         if (d.Stand == "roles")
@@ -121,7 +121,7 @@ internal sealed class RuleIntercomScreenPane(PmRuleActions a)
         {
             list.Children.Add(PmRuleKit.Choice(SsText.T("pmIcDistance"), ["close", "normal", "wide"], d.Zone,
                 x => x, edit, "pm_rule_ic_zone", x => Set(d with { Zone = x }),
-                metersOf: x => x switch { "close" => "≈ 0,5 m", "wide" => "≈ 1,5 m", _ => "≈ 1 m" }));
+                label: x => x switch { "close" => "≈ 0,5 m", "wide" => "≈ 1,5 m", _ => "≈ 1 m" }));
         }
         list.Children.Add(PmRuleKit.Switch(SsText.T("pmIcAutoVolume"), null, d.AutoVolume, edit, "pm_rule_ic_volume",
             on => Set(d with { AutoVolume = on })));

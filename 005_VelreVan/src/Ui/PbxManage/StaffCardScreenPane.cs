@@ -137,7 +137,7 @@ internal sealed class StaffCardScreenPane
                 // row has no dot.
                 if (nav.Content is DockPanel dp)
                 {
-                    var dot = PmKit.Dot(dev is null ? PbxLevel.Grey : PbxStaffModel.LevelOf(dev.Health), 10);
+                    var dot = PmKit.Dot(dev is null ? PbxLevel.Unknown : PbxStaffModel.LevelOf(dev.Health), 10);
                     dot.Margin = new Thickness(0, 0, 10, 0); DockPanel.SetDock(dot, Dock.Left);
                     dp.Children.Insert(0, dot);
                 }

@@ -45,7 +45,7 @@ internal sealed class StaffDeleteSheetPane
         var effects = new IdStack { Margin = new Thickness(0, 8, 0, 0) };
         switch (v.State.Step)
         {
-            case PbxDeleteStep.Idle:
+            case PbxDeleteStep.Confirm:
                 effects.Children.Add(Kit.Label(SsText.T("pmDelWhatHappens"), 0));
                 foreach (var line in PbxStaffModel.EffectLines(
                     v.Effects, op, PmKit.T))
@@ -55,7 +55,7 @@ internal sealed class StaffDeleteSheetPane
                 }
 
                 break;
-            case PbxDeleteStep.NeedsReassign:
+            case PbxDeleteStep.InUse:
                 effects.Children.Add(Kit.Label(
                     SsText.F("pmDelUsedIn", ("ext", op.Extension)), 0));
                 foreach (var u in v.State.UsedIn)
@@ -67,7 +67,7 @@ internal sealed class StaffDeleteSheetPane
                 effects.Children.Add(Kit.Caption(
                     SsText.T("pmErrOperatorInUse"), 6));
                 break;
-            case PbxDeleteStep.QueueBlocked:
+            case PbxDeleteStep.Blocked:
                 foreach (var u in v.State.UsedIn)
                 {
                     effects.Children.Add(Kit.Text("• " + u,
@@ -110,7 +110,7 @@ internal sealed class StaffDeleteSheetPane
         // QueueBlocked leaves only the web editor.
         switch (v.State.Step)
         {
-            case PbxDeleteStep.QueueBlocked:
+            case PbxDeleteStep.Blocked:
             case PbxDeleteStep.Done:
                 return;
         }
@@ -121,7 +121,7 @@ internal sealed class StaffDeleteSheetPane
             : PbxStaffModel.State("staff.disable", v.Ctx, v.Overview);
         // Disabling is offered only for an enabled extension, and only before the in-use list has
         // been shown.
-        if (op.Enabled && v.State.Step == PbxDeleteStep.Idle)
+        if (op.Enabled && v.State.Step == PbxDeleteStep.Confirm)
         {
             Root.Children.Add(PmKit.Action(SsText.T("pmDisableReversible"),
                 disableState,
@@ -135,10 +135,10 @@ internal sealed class StaffDeleteSheetPane
         // In NeedsReassign the same hold button runs Force instead of Delete and changes its
         // label, so confirming removes the remaining uses as well.
         var hold = new PmHoldButton(
-            SsText.T(v.State.Step == PbxDeleteStep.NeedsReassign
+            SsText.T(v.State.Step == PbxDeleteStep.InUse
                 ? "pmDelRemoveAndDelete" : "pmDeleteForever"),
             PhoneUiElements.Id(PhoneUiElement.PmStaffDelete),
-            v.State.Step == PbxDeleteStep.NeedsReassign
+            v.State.Step == PbxDeleteStep.InUse
                 ? actions.Force : actions.Delete);
         PmKit.Grey(hold.Button, deleteState);
         Root.Children.Add(hold);

@@ -37,7 +37,7 @@ internal sealed class TrunkEditScreenPane
 	{
 		_password?.Wipe();
 		_replacing = false;
-		_fields = new PmTrunkFields(Manage.PbxTrunkForm.Of(trunk), false, Changed);
+		_fields = new PmTrunkFields(Manage::PbxTrunkForm.Of(trunk), false, Changed);
 		_password = new PmPasswordField("pm_trunk_edit_password", Changed);
 		_fieldsHost.Child = _fields.Root;
 		if (Root.Children.Count > 0)
@@ -70,13 +70,13 @@ internal sealed class TrunkEditScreenPane
 		_top.Children.Add(Kit.Caption(t.Name, 2));
 		if (v.Error is { } error)
 			_top.Children.Add(PmKit.Error(SsText.T(error), "pm_trunk_edit_error"));
-		var st = Manage.PbxHubModel.State("trunk.edit", v.Ctx, v.Overview);
+		var st = Manage::PbxHubModel.State("trunk.edit", v.Ctx, v.Overview);
 		_fields.SetEnabled(st.IsEnabled && !v.Busy, st.IsEnabled ? null : st);
 		_fields.SetError(v.ErrorField);
 		_editWhy.Children.Clear();
 		if (!st.IsEnabled && st.Why is { } w1)
 			_editWhy.Children.Add(PmKit.WhyLine(w1, _actions.Why, "pm_trunk_edit_why"));
-		var pwdState = Manage.PbxHubModel.State("trunk.passwordReplace", v.Ctx, v.Overview);
+		var pwdState = Manage::PbxHubModel.State("trunk.passwordReplace", v.Ctx, v.Overview);
 		_pwd.Children.Clear();
 		_erased = null;
 		_renderedRegister = _fields.Register;
@@ -115,7 +115,7 @@ internal sealed class TrunkEditScreenPane
 		weblink.HorizontalAlignment = HorizontalAlignment.Left;
 		_cid.Children.Add(weblink);
 		_bottom.Children.Clear();
-		var sv = v.Busy ? Manage.PbxElementState.Off("pmWhyBusy") : st;
+		var sv = v.Busy ? Manage::PbxElementState.Off("pmWhyBusy") : st;
 		_bottom.Children.Add(PmKit.Action(SsText.T(v.Busy ? "pmSaving" : "pmSave"), sv,
 			"pm_trunk_edit_save", true, Save, _actions.Why));
 	}
