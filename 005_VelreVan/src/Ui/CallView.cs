@@ -638,6 +638,27 @@ public sealed class CallView : UserControl
         var ext = VelreVan.Contacts.SaveContactLogic.ExternalNumber(number);
         var handlers = new DossierHandlers
         {
+            // The card's bar is not shown in the call view; its actions are the call's own.
+            Close = () => { },
+            Answer = () => Engine.Answer(c.Id),
+            Decline = () => Engine.Reject(c.Id, false),
+            DeclineMenu = anchor =>
+            {
+                if (DeclineCallbackMenu.For(_shell, c, () => Engine.Reject(c.Id, false)) is { } choose)
+                    DeclineCallbackMenu.Open(anchor, choose, DeviceTimeZone.IanaId(), () => this);
+            },
+            Deflect = () => OpenDeflect(c),
+            Mute = on => Engine.Mute(c.Id, on),
+            Audio = () => _ = AudioMenuAsync(),
+            End = () => Engine.Hangup(c.Id),
+            CallBack = () => _shell.Dial(number, c.Name),
+            TaskCallBack = () => Tasks.TaskForms.Open(_shell, new VelreVan.Tasks.TaskPrefill { Phone = number, Name = c.Name ?? "" }),
+            // The CRM chip opens the client's card in the admin web.
+            Business = id =>
+            {
+                if (OpenClientOnAnswer.Url(_shell.Host.Auth.Sessions.Brand.AdminWebBase, Garvora.UI.Localization.GarvoraLanguage.Current, id) is { } url)
+                    SelfServe.PbxHub.OpenExternal(url);
+            },
             // The number card only for an account client and an external number.
             NumberCard = _shell.Host.Connector.Account != null && ext != null
                 ? () => NumberCardHub.Open(_shell, ext, hub.Peek(number)?.Counterparty?.Name) : null,
