@@ -351,7 +351,7 @@ sealed class ConsoleWindow : SsWindow
             {
                 PhoneSsOperatorAction.Ready => SsText.T("brdActReady"),
                 PhoneSsOperatorAction.Pause => SsText.T("brdActPause"),
-                _ => SsText.T(MonitorStrings.ActionKey(a.Action ?? default)) + (a.IsOn ? " ✓" : ""),
+                _ => SsText.T(PhoneSsBoardLabels.LabelKey(a.Action ?? default)) + (a.IsOn ? " ✓" : ""),
             };
             var b = Kit.Button(tileAction, false, "console.act." + a.Id, () => _ = PerformAsync(a, t, m));
             b.IsEnabled = a.Enabled;

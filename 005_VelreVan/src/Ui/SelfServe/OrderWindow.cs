@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Garvora.Auth.UI;
+using Garvora.Core.Support;
 using VelreVan.Api;
 using VelreVan.Order;
 using VelreVan.SelfServe;

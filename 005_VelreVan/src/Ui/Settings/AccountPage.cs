@@ -196,7 +196,7 @@ public sealed class AccountPage : PhonePage
         });
         b.IsEnabled = !busy;
         b.Margin = new Thickness(16, 8, 16, 8);
-        b.SetResourceReference(Control.ForegroundProperty, Brushes.Danger);
+        b.SetResourceReference(Control.ForegroundProperty, Theming.Brand.Danger);
         return Kit.Group(PhoneUiElements.Id(PhoneUiElement.AccountSignOutAll), b);
     }
 }

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VelreVan.Strings;
 using VelreVan.UiModel;
+using Garvora.Core.Support;
 using Garvora.UI.Controls;
 using Garvora.UI.Theme;
 

@@ -4,6 +4,7 @@ using VelreVan.Api;
 using VelreVan.DeskPhones;
 using VelreVan.Strings;
 using VelreVan.UiModel;
+using Garvora.Core.Support;
 using Garvora.UI.Controls;
 using Garvora.UI.Localization;
 using Garvora.UI.Strings;

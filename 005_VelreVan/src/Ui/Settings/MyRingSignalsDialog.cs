@@ -136,7 +136,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
         {
             // force: true skips any cached state, so opening the dialog always shows what the
             // server holds now.
-            await _host.Rings.RefreshAsync(force: true).ConfigureAwait(true);
+            await _host.Rings.RefreshAsync(choices: true).ConfigureAwait(true);
         }
         catch (Exception ex) when (ex is PhoneApiException or IOException)
         {

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using VelreVan.Calls;
 using VelreVan.LocalSip;
 using VelreVan.Strings;
+using VelreVan.UiModel;
 using Garvora.UI.Controls;
 using Garvora.Voip.Local;
 

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using VelreVan.Strings;
 using VelreVan.Ui.Settings;
 using VelreVan.UiModel;
+using Garvora.UI.Controls;
 
 namespace VelreVan.Ui.SipMode;
 

@@ -6,6 +6,7 @@ using VelreVan.Calllog;
 using VelreVan.Device;
 using VelreVan.Strings;
 using VelreVan.Tasks;
+using Garvora.Core.Support;
 using Garvora.UI.Controls;
 
 namespace VelreVan.Ui.Tasks;

@@ -226,14 +226,16 @@ public abstract class Controls
         return c;
     }
 
-    /// <summary>A settings row with a switch; <see cref="SwitchOf"/> finds the switch again.</summary>
-    public static Border SwitchRow(string? title, string? hintText, bool value, string? testId, Action<bool>? onChanged) =>
-        new() { Child = Switch(title, hintText, value, testId, onChanged) };
+    /// <summary>A settings row with a switch, as a panel (callers look through its children);
+    /// <see cref="SwitchOf"/> finds the switch again.</summary>
+    public static StackPanel SwitchRow(string? title, string? hintText, bool value, string? testId, Action<bool>? onChanged) =>
+        new() { Children = { Switch(title, hintText, value, testId, onChanged) } };
 
     public static CheckBox SwitchOf(FrameworkElement row) => row switch
     {
         CheckBox c => c,
         Border { Child: CheckBox c } => c,
+        Panel p when p.Children.OfType<CheckBox>().FirstOrDefault() is { } c => c,
         _ => throw new ArgumentException("not a switch row", nameof(row)),
     };
 
