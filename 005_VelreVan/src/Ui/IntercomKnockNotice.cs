@@ -92,7 +92,7 @@ internal static class IntercomKnockNotice
         if (hub is null) return;
         // Resync first, so the check below sees the current card. A toast accepts only if its own
         // request is still ringing. A stale toast never accepts a different request.
-        hub.Resync(activate: false);
+        hub.Resync();
         if (action == AcceptAction)
         {
             var card = hub.Card;
