@@ -142,7 +142,7 @@ internal sealed class DeviceScreenPane
         // whether it is enabled.
         string diagLabel = v.Phase == PbxDiagPhase.Waiting ? SsText.T("pmDevWaiting") : SsText.T("pmDevCheck");
         actions.Children.Add(PmKit.Action(diagLabel, diag, PhoneUiElements.Id(PhoneUiElement.PmDeviceDiag),
-            full: true, run: _a.Diag, why: _a.Why));
+            primary: true, act: _a.Diag, why: _a.Why));
         actions.Children.Add(Kit.Caption(SsText.T("pmDevCheckHint"), 2));
         // The timeout error is shown only in the TimedOut phase and clears once the phase changes.
         if (v.Phase == PbxDiagPhase.Timeout)
@@ -153,14 +153,14 @@ internal sealed class DeviceScreenPane
         // One action, keyed on device.resetPassword, serves both states. On a disabled device it
         // is labelled as re-enabling instead of issuing a new password.
         row.Children.Add(PmKit.Action(SsText.T(d.Enabled ? "pmNewPassword" : "pmEnableBack"), reset, PhoneUiElements.Id(PhoneUiElement.PmDeviceResetPassword),
-            run: _a.ResetPassword, why: _a.Why));
+            primary: false, act: _a.ResetPassword, why: _a.Why));
         // Disconnect is offered only for an enabled device. A disabled one shows just the
         // re-enable action.
         if (d.Enabled)
         {
             // «Отключить» — цветом опасного действия из ресурса Garvora.Brand.Danger.Brush.
             var revoke = PmKit.Action(SsText.T("pmDevDisconnect"), PbxDeviceModel.ActionState("device.revoke", v.Busy, v.Ctx, v.Overview), PhoneUiElements.Id(PhoneUiElement.PmDeviceRevoke),
-                run: _a.Revoke, why: _a.Why);
+                primary: false, act: _a.Revoke, why: _a.Why);
             // The danger colour is applied only when the action comes back as a Button. Any other
             // element keeps its default foreground.
             if (revoke is Button revokeButton)

@@ -41,7 +41,7 @@ internal sealed class DiagChainScreenPane
         // pmChecking.
         var runState = s.S("diag.selftest", "run");
         Root.Children.Add(PmKit.Action(SsText.T(running ? "pmChecking" : "pmChainRun"), runState,
-            PhoneUiElements.Id(PhoneUiElement.PmDiagSelftest), primary: true, action: _a.RunChain, why: _a.Why));
+            PhoneUiElements.Id(PhoneUiElement.PmDiagSelftest), primary: true, act: _a.RunChain, why: _a.Why));
         if (running)
             Root.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 4, Margin = new Thickness(0, 8, 0, 0) }.TestId("pm_diag_chain_running"));
         var runError = s.RunError;

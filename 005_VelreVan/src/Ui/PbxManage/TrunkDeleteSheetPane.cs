@@ -73,7 +73,7 @@ internal sealed class TrunkDeleteSheetPane
         {
             PbxElementState st = grey ?? PbxHubModel.State("trunk.disable", v.Ctx, v.Overview);
             Root.Children.Add(PmKit.Action(SsText.T("pmTrkSwitchOffRev"), st, PhoneUiElements.Id(PhoneUiElement.PmTrunkDisable),
-                                           enabled: true, Actions.Disable, Actions.Why));
+                                           primary: true, Actions.Disable, Actions.Why));
         }
 
         PbxElementState element = grey ?? PbxHubModel.State("trunk.delete", v.Ctx, v.Overview);
