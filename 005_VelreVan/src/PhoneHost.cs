@@ -24,6 +24,7 @@ using VelreVan.Intercom;
 using VelreVan.LocalSip;
 using VelreVan.Offline;
 using VelreVan.P2p;
+using VelreVan.Ring.Signals;
 using VelreVan.Session;
 using VelreVan.Settings;
 using VelreVan.UiModel;
@@ -132,6 +133,9 @@ public sealed class PhoneHost : IDisposable
         Solo = new SoloHub(Api, IntercomPlaceAsync, () => Media,
             () => new SoloDeviceChoice(Prefs.AudioInput, Prefs.AudioOutput, Prefs.SoloGuestInput, Prefs.SoloGuestOutput),
             () => Prefs.Language, m => Log.Info("solo", m));
+        Rings = new RingSignals(Api, Path.Combine(layout.Root, "rings"), () => Connector.Account, () => Prefs.Language,
+            () => Prefs.PbxRingSignals, m => Log.Info("rings", m));
+        Rings.LoadFromDisk();
         var outboxPath = Path.Combine(layout.Root, "call-reports.json");
         _reports = new CallReporter(
             new CallReportOutbox(() => File.Exists(outboxPath) ? File.ReadAllText(outboxPath) : null,
@@ -214,6 +218,9 @@ public sealed class PhoneHost : IDisposable
 
     /// <summary>Claims of a free desk phone for a ringing call.</summary>
     public FreePhoneClaims Claims { get; }
+
+    /// <summary>The PBX ring signals of this PC's places, cached under the data folder.</summary>
+    public RingSignals Rings { get; }
 
     /// <summary>The SIP lines the user enters for servers of their own.</summary>
     public LocalSipHub Local { get; }
