@@ -226,10 +226,24 @@ public abstract class Controls
         return c;
     }
 
-    /// <summary>A settings row with a switch, as a panel (callers look through its children);
+    /// <summary>A settings row: the title with the hint under it, and the switch on the right;
     /// <see cref="SwitchOf"/> finds the switch again.</summary>
-    public static StackPanel SwitchRow(string? title, string? hintText, bool value, string? testId, Action<bool>? onChanged) =>
-        new() { Children = { Switch(title, hintText, value, testId, onChanged) } };
+    public static DockPanel SwitchRow(string? title, string? hintText, bool value, string? testId, Action<bool>? onChanged)
+    {
+        var c = new CheckBox { IsChecked = value, VerticalAlignment = VerticalAlignment.Center };
+        if (title != null) AutomationProperties.SetName(c, title);
+        if (testId != null) c.TestId(testId);
+        c.Checked += (_, _) => onChanged?.Invoke(true);
+        c.Unchecked += (_, _) => onChanged?.Invoke(false);
+        DockPanel.SetDock(c, Dock.Right);
+        var text = new StackPanel();
+        text.Children.Add(new TextBlock { Text = title ?? "", TextWrapping = TextWrapping.Wrap });
+        if (!string.IsNullOrEmpty(hintText)) text.Children.Add(Caption(hintText));
+        var row = new DockPanel { LastChildFill = true };
+        row.Children.Add(c);
+        row.Children.Add(text);
+        return row;
+    }
 
     public static CheckBox SwitchOf(FrameworkElement row) => row switch
     {
