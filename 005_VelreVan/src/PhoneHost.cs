@@ -46,7 +46,7 @@ public sealed record PhoneDataLayout(string Root, string Logs)
 /// The phone's parts, created and joined once at start: the log, the sign-in sessions, the stores under
 /// the app's data folder, and the hooks the windows set.
 /// </summary>
-public sealed class PhoneHost : IDisposable
+public sealed partial class PhoneHost : IDisposable
 {
     private readonly FileSecretStore _secrets;
     private readonly ContourSessions _contours;
@@ -150,6 +150,9 @@ public sealed class PhoneHost : IDisposable
             () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             () => Environment.TickCount64,
             m => Log.Info("report", m));
+        // A pass that could not send asks for another one later.
+        _reports.RetryRequested += ms => _ = Task.Delay(TimeSpan.FromMilliseconds(ms), _life.Token)
+            .ContinueWith(t => t.IsCompletedSuccessfully ? FlushCallReportsAsync() : Task.CompletedTask).Unwrap();
         Peer = new PeerHub(new PeerHubOptions
         {
             Dir = Path.Combine(layout.Root, "p2p"),
@@ -419,6 +422,11 @@ public sealed class PhoneHost : IDisposable
         Ops.Attach(engine.Pa);
         PaChannel.Attach(null, engine.Pa);
         Calllog.Sender = ua.SendPhoneRpc;
+        engine.CalllogMessage += Calllog.OnEngineMessage;
+        engine.PlaceCalllogMessage += (a, body) => Calllog.OnPlaceMessage(
+            new PbxCalllogBinding(Sub ?? "", a.OwnerId, a.LocationId, a.Transport.Calllog?.Push ?? false, a.Brand), body);
+        engine.CalllogRejected += Calllog.OnRejected;
+        engine.RegisteredOnNewConnection += Calllog.OnFreshRegistration;
         Local.Attach(engine);
         return Engine = engine;
     }
