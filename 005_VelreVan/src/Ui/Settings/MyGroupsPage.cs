@@ -57,7 +57,7 @@ public sealed class MyGroupsPage : PhonePage
                     break;
                 case "home.groups":
                     if (HomeRules.ShowQueues(queues))
-                        Body.Children.Add(new QueuesCard(Shell, subscribed: true));
+                        Body.Children.Add(new QueuesCard(Shell, always: true));
                     break;
             }
     }
