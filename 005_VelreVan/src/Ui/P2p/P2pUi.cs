@@ -101,8 +101,13 @@ internal static class P2pUi
         // the call it is the only one.
         if (call.IsActive)
         {
-            // With no engine on the host the click does nothing.
-            var block = Kit.Button(PhoneStrings.PpBlock, false, "p2p-block", () => host.Engine?.BlockPeer(call.Id));
+            // The peer's number goes on the blocked list of the peer settings; the call is hung up
+            // when the host has an engine.
+            var block = Kit.Button(PhoneStrings.PpBlock, false, "p2p-block", () =>
+            {
+                host.Peer.Update(s => s with { Blocked = [.. s.Blocked, call.Number] });
+                host.Engine?.Hangup(call.Id);
+            });
             block.Margin = new System.Windows.Thickness(0, 0, 8, 0);
             row.Children.Add(block);
         }
