@@ -415,12 +415,17 @@ public sealed partial class PhoneHost : IDisposable
         OnUi = ui;
         if (Engine is { } running) return running;
         var ua = _ua = new SipUserAgent(new StartedMedia(this), m => Log.Info("sip", m));
+        var (loadSwitches, saveSwitches) = Kept("signaling.json");
+        var (loadMedia, saveMedia) = Kept("media.json");
+        var (loadLink, saveLink) = Kept("pa-link.json");
         var engine = new PhoneEngine(ua, Connector, UserAgent, ui, m => Log.Info("engine", m),
-            calls: new PhoneCallOptions { Outbox = _reports.Outbox, Traces = WakeTraces },
+            signaling: new PhoneSignalingOptions { LoadSwitches = loadSwitches, SaveSwitches = saveSwitches },
+            calls: new PhoneCallOptions { Outbox = _reports.Outbox, Traces = WakeTraces, LoadMedia = loadMedia, SaveMedia = saveMedia },
+            link: new PhoneLinkOptions(new PaLinkState(loadLink, saveLink, log: m => Log.Info("pa-link", m)), new ClientWebSocketPbxSockets()),
             lines: _ => new SipUserAgent(new StartedMedia(this), m => Log.Info("sip", m)));
         PaData.Attach(engine.Pa);
         Ops.Attach(engine.Pa);
-        PaChannel.Attach(null, engine.Pa);
+        PaChannel.Attach(engine.PhoneSession, engine.Pa);
         Calllog.Sender = ua.SendPhoneRpc;
         engine.CalllogMessage += Calllog.OnEngineMessage;
         engine.PlaceCalllogMessage += (a, body) => Calllog.OnPlaceMessage(
@@ -440,6 +445,13 @@ public sealed partial class PhoneHost : IDisposable
             if (Peer.Enabled) Peer.Start();
         }
         catch (Exception e) { Log.Warn("p2p", "старт: " + e.Message); }
+    }
+
+    /// <summary>A text kept in a file of the data folder: its reader (null while there is none) and its writer.</summary>
+    private (Func<string?> Load, Action<string> Save) Kept(string name)
+    {
+        var path = Path.Combine(Layout.Root, name);
+        return (() => File.Exists(path) ? File.ReadAllText(path) : null, text => File.WriteAllText(path, text));
     }
 
     /// <summary>Sends the reports of finished calls that wait in the outbox.</summary>
