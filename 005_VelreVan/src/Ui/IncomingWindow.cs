@@ -54,7 +54,7 @@ public sealed class IncomingWindow : Window
         if (TranslateAutoRow.Text(call, uiTag) is { Length: > 0 } translate) body.Children.Add(Kit.Caption(translate));
         if (callerHub is not null)
         {
-            var rows = new IncomingCallerRows(call, callerHub, _title, () => _dossier?.NumberCard(), _dossier?.Business);
+            var rows = new IncomingCallerRows(call, callerHub, _title, () => _dossier?.NumberCard?.Invoke(), _dossier?.Business);
             foreach (var e in new FrameworkElement[] { rows.NameSource, rows.Kind, rows.Origin, rows.Note, rows.Reason, rows.Chips, rows.Familiar, rows.Wait, rows.CardLink })
                 body.Children.Add(e);
             rows.Attach(this);
