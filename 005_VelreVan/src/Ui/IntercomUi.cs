@@ -198,6 +198,7 @@ public sealed partial class IntercomGuestCodePage : StackPage
             if (url != _qrFor || size != _qrSize) _qrBox.Child = IntercomUi.Qr(url, size);
             _qrFor = url;
             _qrSize = size;
+            _ttl.Text = PhoneStrings.CtrIcCodeTtl(IntercomGuest.TtlText(code, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
         }
         else
         {
@@ -212,7 +213,6 @@ public sealed partial class IntercomGuestCodePage : StackPage
             _status.Children.Add(new LoadingBox());
         _new.IsEnabled = code is { Busy: false };
         RenderInvite();
-        OnTick();
     }
 
     private void OnTick()
