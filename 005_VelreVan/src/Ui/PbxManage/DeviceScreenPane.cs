@@ -144,7 +144,7 @@ internal sealed class DeviceScreenPane
         actions.Children.Add(PmKit.Action(diagLabel, diag, PhoneUiElements.Id(PhoneUiElement.PmDeviceDiag),
             primary: true, act: _a.Diag, why: _a.Why));
         actions.Children.Add(Kit.Caption(SsText.T("pmDevCheckHint"), 2));
-        // The timeout error is shown only in the TimedOut phase and clears once the phase changes.
+        // The timeout error is shown only in the Timeout phase and clears once the phase changes.
         if (v.Phase == PbxDiagPhase.Timeout)
             actions.Children.Add(PmKit.Error(SsText.T("pmDevTimeout"), "pm_device_diag_timeout"));
 

@@ -68,7 +68,7 @@ internal sealed class DiagChainScreenPane
             // Without an overview there are no lights, so rows stay empty and the unknown caption
             // shows instead of steps.
             rows = s.Overview is { } ov ? PbxDiag.Passive(PbxHubModel.Lights(ov, PmKit.T, s.Now), e.NoTrunks, e.NoStaff) : Array.Empty<PbxChainRow>();
-            // A verdict line appears only when some row is marked First; an Off level picks the
+            // A verdict line appears only when some row is marked First; an Error level picks the
             // broken wording, any other level the warning wording.
             if (rows.Count == 0) steps.Children.Add(Kit.Caption(SsText.T("pmWhyUnknown"), 6).TestId("pm_diag_chain_unknown"));
             else if (rows.FirstOrDefault(r => r.First) is var first && first is not null)
@@ -118,12 +118,12 @@ internal sealed class DiagChainScreenPane
         if (r.First)
         {
             box.BorderThickness = new Thickness(1);
-            // Danger border when the link is Off; any other level uses the brand colour.
+            // Danger border when the link is Error; any other level uses the brand colour.
             box.SetResourceReference(Border.BorderBrushProperty, r.Level == PbxLevel.Error ? "Garvora.Brand.Danger.Brush" : "Garvora.Brand.Brand.Brush");
         }
         AutomationProperties.SetName(box, string.Join(", ",
             new[] { SsText.T(r.LinkKey), t, r.Detail }.Where(x => !string.IsNullOrEmpty(x))));
-        // Item status is the level name in lower case, so Off becomes "off".
+        // Item status is the level name in lower case, so Error becomes "error".
         AutomationProperties.SetItemStatus(box, r.Level.ToString().ToLowerInvariant());
         return box;
     }

@@ -243,7 +243,7 @@ internal sealed class DiagScreenPane
 
         // A dot is colour and nothing else, so the row is named and statused as itself.
         AutomationProperties.SetName(b, subtitle is null ? title : title + ", " + subtitle);
-        // The level's enum name in lower case, so PbxLevel.Warn gives "warning".
+        // The level's enum name in lower case, so PbxLevel.Warn gives "warn".
         AutomationProperties.SetItemStatus(b, level.ToString().ToLowerInvariant());
         b.Click += (_, _) => onClick();
         return b;

@@ -263,7 +263,7 @@ internal sealed class PmDeviceSection
             }
 
             // The phase is derived from the request id, the start time, the latest report and the
-            // current time. The loop keeps polling only while it stays Checking.
+            // current time. The loop keeps polling only while it stays Waiting.
             _phase = VelreVan.Manage.Pbx.PbxDeviceModel.DiagPhase(requestId, started, rep, DateTimeOffset.UtcNow);
             if (_phase != VelreVan.Manage.Pbx.PbxDiagPhase.Waiting)
             {

@@ -146,7 +146,7 @@ internal sealed class PmStaffSection
             () => _ = DeleteAsync(false),
             () => _ = DeleteAsync(true),
             () => this.host.OpenAdmin("/telephony"),
-            () => this.host.Open(new PbxOpen(PbxTarget.Staff, null, null)),
+            () => this.host.Open(new PbxOpen(PbxTarget.DiagChain, null, null)),
             CloseSheet,
             host.Why));
     }

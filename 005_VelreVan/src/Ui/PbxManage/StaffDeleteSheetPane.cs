@@ -98,7 +98,7 @@ internal sealed class StaffDeleteSheetPane
         }
         Root.Children.Add(effects.TestId("pm_staff_delete_effects"));
 
-        // The error is added before the early return, so QueueBlocked and Done still show it.
+        // The error is added before the early return, so Blocked and Done still show it.
         var err = v.Error;
         if (err is not null)
         {
@@ -106,8 +106,8 @@ internal sealed class StaffDeleteSheetPane
                 "pm_staff_delete_error"));
         }
 
-        // QueueBlocked and Done stop here, so they show no disable or delete controls;
-        // QueueBlocked leaves only the web editor.
+        // Blocked and Done stop here, so they show no disable or delete controls;
+        // Blocked leaves only the web editor.
         switch (v.State.Step)
         {
             case PbxDeleteStep.Blocked:
@@ -132,7 +132,7 @@ internal sealed class StaffDeleteSheetPane
         var deleteState = v.Busy
             ? PbxElementState.Off("pmWhyBusy")
             : PbxStaffModel.State("staff.delete", v.Ctx, v.Overview);
-        // In NeedsReassign the same hold button runs Force instead of Delete and changes its
+        // In InUse the same hold button runs Force instead of Delete and changes its
         // label, so confirming removes the remaining uses as well.
         var hold = new PmHoldButton(
             SsText.T(v.State.Step == PbxDeleteStep.InUse
