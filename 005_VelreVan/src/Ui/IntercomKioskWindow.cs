@@ -66,13 +66,13 @@ internal sealed class IntercomKioskWindow : Window
         };
         this.TestId("icom-kiosk");
         _kiosk.Changed += Queue;
-        Loaded += (_, _) => Foreground(true);
-        StateChanged += (_, _) => Foreground(WindowState != WindowState.Minimized);
+        Loaded += (_, _) => OnScreen(true);
+        StateChanged += (_, _) => OnScreen(WindowState != WindowState.Minimized);
         Render();
     }
 
     /// <summary>The stand talks only while it is on screen, and keeps the PC awake while it does.</summary>
-    private void Foreground(bool on)
+    private void OnScreen(bool on)
     {
         _kiosk.SetForeground(on);
         if (KioskAwake.Stand(on)) _awake ??= KeepAwake.Hold("intercom-kiosk");
