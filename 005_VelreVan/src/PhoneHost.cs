@@ -50,7 +50,6 @@ public sealed partial class PhoneHost : IDisposable
 {
     private readonly FileSecretStore _secrets;
     private readonly ContourSessions _contours;
-    private readonly GarvoraHttpClient _http;
     private readonly CallReporter _reports;
     private nint _rtcParent;
     private SipUserAgent? _ua;
@@ -74,7 +73,7 @@ public sealed partial class PhoneHost : IDisposable
         Layout = layout;
         Directory.CreateDirectory(layout.Root);
         Log = new FileCoreLog(Path.Combine(layout.Logs, "phone.log"));
-        var http = _http = new GarvoraHttpClient();
+        var http = new GarvoraHttpClient();
         _secrets = new FileSecretStore(Path.Combine(layout.Root, "secrets"));
         _contours = new ContourSessions(http, _secrets);
         Auth = new AuthServices(_contours, http);
