@@ -97,6 +97,7 @@ public sealed partial class PhoneHost : IDisposable
                 WipeStep.Sync("cache", Cache.Clear),
                 WipeStep.Sync("calllog", Calllog.Clear),
                 WipeStep.Sync("ops", Ops.Clear),
+                new WipeStep("push", () => DropPush?.Invoke() ?? Task.CompletedTask),
             ],
             Lines: () => Connector.Lines.Select(a => (a.OwnerId, a.LocationId, Connector.DeviceId)).ToList()),
             m => Log.Info("person", m));
@@ -411,7 +412,6 @@ public sealed partial class PhoneHost : IDisposable
     /// <summary>The call engine; its calls take their media from the page once a window has started it.</summary>
     public PhoneEngine StartSipEngine(Action<Action> ui)
     {
-        OnUi = ui;
         if (Engine is { } running) return running;
         var ua = _ua = new SipUserAgent(new StartedMedia(this), m => Log.Info("sip", m));
         var (loadSwitches, saveSwitches) = Kept("signaling.json");
@@ -431,6 +431,8 @@ public sealed partial class PhoneHost : IDisposable
             new PbxCalllogBinding(Sub ?? "", a.OwnerId, a.LocationId, a.Transport.Calllog?.Push ?? false, a.Brand), body);
         engine.CalllogRejected += Calllog.OnRejected;
         engine.RegisteredOnNewConnection += Calllog.OnFreshRegistration;
+        // The wake push is registered for the connection: a new one uploads it again.
+        engine.RegisteredOnNewConnection += () => _ = ResyncPush?.Invoke();
         Local.Attach(engine);
         return Engine = engine;
     }
