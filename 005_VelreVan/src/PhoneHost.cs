@@ -73,6 +73,7 @@ public sealed partial class PhoneHost : IDisposable
         Layout = layout;
         Directory.CreateDirectory(layout.Root);
         Log = new FileCoreLog(Path.Combine(layout.Logs, "phone.log"));
+        _sipLog = new FileCoreLog(Path.Combine(layout.Logs, "sip-trace.log"));
         var http = new GarvoraHttpClient();
         _secrets = new FileSecretStore(Path.Combine(layout.Root, "secrets"));
         _contours = new ContourSessions(http, _secrets);
@@ -168,6 +169,11 @@ public sealed partial class PhoneHost : IDisposable
     public PhoneDataLayout Layout { get; }
 
     public ICoreLog Log { get; }
+
+    private readonly ICoreLog _sipLog;
+
+    /// <summary>Whether the SIP agents' messages have been traced to sip-trace.log, the second log of the support report.</summary>
+    public bool SipTrace => File.Exists(Path.Combine(Layout.Logs, "sip-trace.log"));
 
     /// <summary>The sign-in sessions and the brand's storage.</summary>
     public AuthServices Auth { get; }
@@ -413,7 +419,7 @@ public sealed partial class PhoneHost : IDisposable
     public PhoneEngine StartSipEngine(Action<Action> ui)
     {
         if (Engine is { } running) return running;
-        var ua = _ua = new SipUserAgent(new StartedMedia(this), m => Log.Info("sip", m));
+        var ua = _ua = new SipUserAgent(new StartedMedia(this), m => _sipLog.Info("sip", m));
         var (loadSwitches, saveSwitches) = Kept("signaling.json");
         var (loadMedia, saveMedia) = Kept("media.json");
         var (loadLink, saveLink) = Kept("pa-link.json");
@@ -421,7 +427,7 @@ public sealed partial class PhoneHost : IDisposable
             signaling: new PhoneSignalingOptions { LoadSwitches = loadSwitches, SaveSwitches = saveSwitches },
             calls: new PhoneCallOptions { Outbox = _reports.Outbox, Traces = WakeTraces, LoadMedia = loadMedia, SaveMedia = saveMedia },
             link: new PhoneLinkOptions(new PaLinkState(loadLink, saveLink, log: m => Log.Info("pa-link", m)), new ClientWebSocketPbxSockets()),
-            lines: _ => new SipUserAgent(new StartedMedia(this), m => Log.Info("sip", m)));
+            lines: _ => new SipUserAgent(new StartedMedia(this), m => _sipLog.Info("sip", m)));
         PaData.Attach(engine.Pa);
         Ops.Attach(engine.Pa);
         PaChannel.Attach(engine.PhoneSession, engine.Pa);

@@ -230,6 +230,7 @@ public static class DeviceReports
         }
         // Policy switches in scope: a build with TURN-only on is not a build without it.
         checks["forceTurnsOnly"] = host.Prefs.ForceTurnsOnly.ToString();
+        checks["sipTrace"] = host.SipTrace.ToString();
         checks["webview2"] = WebView2RtcHost.RuntimeVersion() ?? "?";
         SupportReporter.AddSoundCheck(checks, CheckHub.For(host).Sound.Run);
 
