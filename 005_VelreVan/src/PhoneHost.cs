@@ -172,7 +172,7 @@ public sealed partial class PhoneHost : IDisposable
 
     private readonly ICoreLog _sipLog;
 
-    /// <summary>Whether the SIP agents' messages have been traced to sip-trace.log, the second log of the support report.</summary>
+    /// <summary>Whether the SIP agents' frames have been traced to sip-trace.log, the second log of the support report.</summary>
     public bool SipTrace => File.Exists(Path.Combine(Layout.Logs, "sip-trace.log"));
 
     /// <summary>The sign-in sessions and the brand's storage.</summary>
@@ -415,11 +415,24 @@ public sealed partial class PhoneHost : IDisposable
         return engine;
     }
 
+    /// <summary>
+    /// A SIP agent over the direct path and the cloud relay (a grant for the line's device account); both paths write
+    /// every frame to the SIP trace.
+    /// </summary>
+    private SipUserAgent SipAgent(Func<PhoneDeviceAccount?> account)
+    {
+        Action<string> trace = m => _sipLog.Info("sip", m);
+        var relay = new RelaySipConnector(new DeviceRelayGrants(Api, account, m => Log.Info("relay", m)),
+            new ClientWebSocketRelaySockets());
+        return new SipUserAgent(new StartedMedia(this), m => Log.Info("sip", m),
+            connector: new TracingSipConnector(new SocketSipConnector(), trace), relay: new TracingRelayConnector(relay, trace));
+    }
+
     /// <summary>The call engine; its calls take their media from the page once a window has started it.</summary>
     public PhoneEngine StartSipEngine(Action<Action> ui)
     {
         if (Engine is { } running) return running;
-        var ua = _ua = new SipUserAgent(new StartedMedia(this), m => _sipLog.Info("sip", m));
+        var ua = _ua = SipAgent(() => Connector.Account);
         var (loadSwitches, saveSwitches) = Kept("signaling.json");
         var (loadMedia, saveMedia) = Kept("media.json");
         var (loadLink, saveLink) = Kept("pa-link.json");
@@ -427,7 +440,7 @@ public sealed partial class PhoneHost : IDisposable
             signaling: new PhoneSignalingOptions { LoadSwitches = loadSwitches, SaveSwitches = saveSwitches },
             calls: new PhoneCallOptions { Outbox = _reports.Outbox, Traces = WakeTraces, LoadMedia = loadMedia, SaveMedia = saveMedia },
             link: new PhoneLinkOptions(new PaLinkState(loadLink, saveLink, log: m => Log.Info("pa-link", m)), new ClientWebSocketPbxSockets()),
-            lines: _ => new SipUserAgent(new StartedMedia(this), m => _sipLog.Info("sip", m)));
+            lines: line => SipAgent(() => line));
         PaData.Attach(engine.Pa);
         Ops.Attach(engine.Pa);
         PaChannel.Attach(engine.PhoneSession, engine.Pa);
