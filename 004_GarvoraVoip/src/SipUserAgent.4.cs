@@ -330,6 +330,7 @@ public sealed partial class SipUserAgent : IDisposable
                 var r200 = DialogResponse(inv, 200, "OK", c.LocalTag);
                 r200.Add("Contact", $"<{ContactUri(_conn)}>");
                 r200.Add("Allow", Allow);
+                foreach (var (name, value) in c.AnswerHeaders ?? []) r200.Add(name, value);
                 r200.Add("Content-Type", "application/sdp");
                 r200.Body = Encoding.UTF8.GetBytes(sdp);
                 Send(r200);
@@ -351,6 +352,7 @@ public sealed partial class SipUserAgent : IDisposable
                 var r200 = DialogResponse(inv, 200, "OK", c.LocalTag);
                 r200.Add("Contact", $"<{ContactUri(_conn)}>");
                 r200.Add("Allow", Allow);
+                foreach (var (name, value) in c.AnswerHeaders ?? []) r200.Add(name, value);
                 r200.Add("Content-Type", "application/sdp");
                 r200.Body = Encoding.UTF8.GetBytes(sdp);
                 Send(r200);
