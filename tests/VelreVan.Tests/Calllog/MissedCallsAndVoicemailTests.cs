@@ -1,0 +1,179 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Garvora.Core.Net;
+using Garvora.Core.Platform;
+using Garvora.Voip;
+using Garvora.Voip.Rtp;
+using VelreVan.Api;
+using VelreVan.Calllog;
+using VelreVan.Calls;
+using VelreVan.Device;
+
+namespace VelreVan.Tests.Calllog;
+
+/// <summary>J14 missed calls and voicemail: PhoneEngine registered at a SIP server on 127.0.0.1 that the test plays;
+/// the ended calls of its recent list go through MissedCallRules, and an MWI NOTIFY through PaVoicemail.</summary>
+public sealed class MissedCallsAndVoicemailTests : IAsyncDisposable
+{
+    private const string Sdp = "v=0\r\no=- 2 2 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 40002 RTP/AVP 0\r\na=rtpmap:0 PCMU/8000\r\n";
+    private readonly UdpPbx _pbx = new();
+    private readonly string _dir = Directory.CreateTempSubdirectory("velrevan-missed-").FullName;
+    private readonly SipUserAgent _ua;
+    private readonly PhoneEngine _engine;
+
+    public MissedCallsAndVoicemailTests()
+    {
+        var store = new PhoneDeviceStore(new FileSecretStore(_dir));
+        store.Save(new PhoneDeviceAccount("owner-1", "loc-1", "Office", store.DeviceId(), "conn-1", "101", "Alice",
+            new PhoneSipCredentials("alice", "secret", 1, "pbx.test", "127.0.0.1", "pbx", _pbx.Port, "udp"),
+            new PhoneDeviceTransport([], 0, null!, null, false)));
+        var api = new PhoneApi(new GarvoraHttpClient(), () => "http://127.0.0.1:9", _ => Task.FromResult<string?>(null));
+        var media = new RtpMediaFactory(() => new RtpMediaConfig { BindAddress = IPAddress.Loopback, AdvertisedHost = "127.0.0.1" },
+            new RtpAudioHub(() => new SyntheticAudioPort(8000)));
+        _ua = new SipUserAgent(media);
+        _engine = new PhoneEngine(_ua, new PhoneDeviceConnector(api, store), "VelreVan-test");
+    }
+
+    private async Task RegisterAsync()
+    {
+        _engine.Start();
+        var reg = await _pbx.NextAsync();
+        await _pbx.ReplyAsync(reg, 200, "OK", r => r.Add("Contact", reg.Header("Contact")! + ";expires=300"));
+        await WaitAsync(() => _engine.Line.Registered);
+    }
+
+    /// <summary>The server offers a call from +15550102030 and waits until the engine shows it ringing.</summary>
+    private async Task<SipMessage> RingAsync(string callId)
+    {
+        var invite = Request("INVITE", callId, "1 INVITE").Add("Contact", "<sip:bob@127.0.0.1:" + _pbx.Port + ">")
+            .SetBody("application/sdp", Sdp);
+        await _pbx.SendAsync(invite);
+        await WaitAsync(() => _engine.Calls.Any(c => c.IsRinging));
+        return invite;
+    }
+
+    private SipMessage Request(string method, string callId, string cseq, string branch = "inv") =>
+        SipMessage.Request(method, "sip:alice@127.0.0.1")
+            .Add("Via", "SIP/2.0/UDP 127.0.0.1:" + _pbx.Port + ";branch=z9hG4bK" + branch + callId)
+            .Add("From", "<sip:+15550102030@pbx.test>;tag=bob1").Add("To", "<sip:alice@pbx.test>")
+            .Add("Call-ID", callId).Add("CSeq", cseq);
+
+    [Fact]
+    public async Task ACallerWhoHangsUpBeforeAnAnswerIsMissedButADeclineOrAnAnswerElsewhereIsNot()
+    {
+        await RegisterAsync();
+
+        await RingAsync("call-1");
+        await _pbx.SendAsync(Request("CANCEL", "call-1", "1 CANCEL"));
+        await WaitAsync(() => _engine.Recent.Count == 1);
+        var missed = _engine.Recent[0];
+        Assert.True(MissedCallRules.Candidate(missed));
+        Assert.Equal("+15550102030", MissedCallRules.Number(missed));
+
+        await RingAsync("call-2");
+        _engine.Reject(_engine.Calls.Single().Id);
+        await WaitAsync(() => _engine.Recent.Count == 2);
+        Assert.False(MissedCallRules.Candidate(_engine.Recent[0]));
+
+        await RingAsync("call-3");
+        await _pbx.SendAsync(Request("CANCEL", "call-3", "1 CANCEL")
+            .Add("Reason", "SIP;cause=200;text=\"Call completed elsewhere\""));
+        await WaitAsync(() => _engine.Recent.Count == 3);
+        Assert.True(_engine.Recent[0].AnsweredElsewhere);
+        Assert.False(MissedCallRules.Candidate(_engine.Recent[0]));
+    }
+
+    [Fact]
+    public async Task AMessageSummaryForOurDomainShowsTheNewCountAndAnotherDomainIsRefused()
+    {
+        await RegisterAsync();
+        Assert.Null(PaVoicemail.NewCount(_engine.LastMwi));
+
+        await _pbx.SendAsync(Mwi("mwi-1", "sip:alice@pbx.test", "yes", "2/5"));
+        Assert.Equal(200, await _pbx.StatusForAsync("NOTIFY"));
+        await WaitAsync(() => _engine.LastMwi is not null);
+        Assert.Equal(2, PaVoicemail.NewCount(_engine.LastMwi));
+        Assert.True(PaVoicemail.CanListen(_engine.Calls.Count > 0));
+
+        await _pbx.SendAsync(Mwi("mwi-2", "sip:alice@other.test", "no", "0/5"));
+        Assert.Equal(481, await _pbx.StatusForAsync("NOTIFY"));
+        Assert.Equal(2, PaVoicemail.NewCount(_engine.LastMwi));
+
+        // Nothing waiting any more clears the card.
+        await _pbx.SendAsync(Mwi("mwi-3", "sip:alice@pbx.test", "no", "0/7"));
+        Assert.Equal(200, await _pbx.StatusForAsync("NOTIFY"));
+        await WaitAsync(() => _engine.LastMwi is { Waiting: false });
+        Assert.Null(PaVoicemail.NewCount(_engine.LastMwi));
+    }
+
+    private SipMessage Mwi(string callId, string account, string waiting, string counts) =>
+        Request("NOTIFY", callId, "1 NOTIFY", "n").Add("Event", "message-summary").Add("Subscription-State", "active")
+            .SetBody("application/simple-message-summary",
+                "Messages-Waiting: " + waiting + "\r\nMessage-Account: " + account + "\r\nVoice-Message: " + counts + "\r\n");
+
+    private static async Task WaitAsync(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _engine.Dispose();
+        _ua.Dispose();
+        _pbx.Dispose();
+        await Task.CompletedTask;
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>A SIP server on a UDP port of 127.0.0.1; a retransmitted datagram is read once.</summary>
+    private sealed class UdpPbx : IDisposable
+    {
+        private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
+        private readonly HashSet<string> _seen = [];
+        private IPEndPoint? _phone;
+
+        public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
+
+        public async Task<SipMessage> NextAsync()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            while (true)
+            {
+                var d = await _udp.ReceiveAsync(cts.Token);
+                _phone = d.RemoteEndPoint;
+                var text = Encoding.UTF8.GetString(d.Buffer);
+                if (text.Trim().Length == 0) continue;
+                var m = SipMessage.Parse(text);
+                if (_seen.Add(m.Header("Via") + "|" + m.Header("CSeq") + "|" + m.StatusCode)) return m;
+            }
+        }
+
+        /// <summary>The status of the next response to a request of this method; other traffic is passed over.</summary>
+        public async Task<int> StatusForAsync(string method)
+        {
+            while (true)
+                if (await NextAsync() is { StatusCode: > 0 } r && r.Header("CSeq")!.EndsWith(method)) return r.StatusCode;
+        }
+
+        public async Task SendAsync(SipMessage m) => await _udp.SendAsync(m.Encode(), _phone);
+
+        public Task ReplyAsync(SipMessage req, int code, string reason, Action<SipMessage>? extra = null)
+        {
+            var r = SipMessage.Response(code, reason);
+            foreach (var v in req.HeaderAll("Via")) r.Add("Via", v);
+            var to = req.Header("To")!;
+            r.Add("From", req.Header("From")!).Add("To", to.Contains("tag=") ? to : to + ";tag=pbx1")
+                .Add("Call-ID", req.CallId!).Add("CSeq", req.Header("CSeq")!);
+            extra?.Invoke(r);
+            return SendAsync(r);
+        }
+
+        public void Dispose() => _udp.Dispose();
+    }
+}
