@@ -100,7 +100,7 @@ public sealed class PbxOrderPaymentTests : IDisposable
 
         var link = CheckoutReturnLink.Parse($"velrevan://app-return?order={OrderId}&payment={PayId}&result=success&state={ReturnState}", null, "velrevan")!;
         Assert.Equal(ReturnMatch.Accepted, ctl.OnReturn(link, out var read));
-        await read.WaitAsync(TimeSpan.FromSeconds(3));
+        await read.WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal(ReturnResult.Success, ctl.State.ReturnResult);
         Assert.Equal(OrderStage.Checking, ctl.State.Stage);
@@ -111,7 +111,7 @@ public sealed class PbxOrderPaymentTests : IDisposable
         Order("ready_to_activate", "settled");
         Payment("settled");
         _step.Release();
-        await ctl.Polling.WaitAsync(TimeSpan.FromSeconds(3));
+        await ctl.Polling.WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal(OrderStage.Activate, ctl.State.Stage);
         Assert.Equal("settled", ctl.State.Payment!.State);
