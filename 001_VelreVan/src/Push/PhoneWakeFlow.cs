@@ -134,11 +134,12 @@ public sealed class PhoneWakeFlow
     public WakeInviteAction OnInvite(PhoneCallView call)
     {
         var decision = Book.OnInvite(call.PbxCallId);
-        // A duplicate INVITE is rejected as busy, and a rejected one as declined.
+        // A duplicate INVITE is rejected as busy, and a rejected one as declined (on every device
+        // when the decline was for all).
         if (decision is PushCallBook.InviteDecision.Duplicate)
             return WakeInviteAction.RejectBusy;
-        if (decision is PushCallBook.InviteDecision.Reject)
-            return WakeInviteAction.RejectDecline;
+        if (decision is PushCallBook.InviteDecision.Reject reject)
+            return reject.All ? WakeInviteAction.RejectDeclineAll : WakeInviteAction.RejectDecline;
 
         // Only invites that pass the duplicate and reject checks are tracked. False means not yet
         // seen talking, so Observe reports the answer once per call.
