@@ -1,0 +1,92 @@
+using VelreVan.Api;
+using VelreVan.Contacts;
+using VelreVan.Offline;
+
+namespace VelreVan.Tests.Calllog;
+
+/// <summary>J13 save a caller to contacts: SaveContactLogic builds the save as SaveContactFlow does, PhoneActions
+/// queues it through the offline queue and flushes it to the cloud API on a loopback server.</summary>
+public sealed class SaveContactTests : IDisposable
+{
+    private readonly LoopbackApi _cloud = new();
+    private readonly PhoneActions _actions;
+
+    public SaveContactTests() =>
+        _actions = new PhoneActions(send => new OfflineQueue(new MemoryPendingStore(), send), _cloud.Api, () => "sub-1");
+
+    /// <summary>The flow's business save: validate, attempt, build the body and queue it.</summary>
+    private async Task<SaveContactState> QueueAsync(SaveContactState state, string requestId)
+    {
+        Assert.Null(SaveContactLogic.Validate(state));
+        var attempt = SaveContactLogic.Attempt(state, () => requestId);
+        var call = SaveContactLogic.Call(attempt);
+        var body = PhoneApi.CallerSaveBody("own-1", "loc-1", attempt.Phone.Trim(), call.Mode, call.Name, call.Note,
+            call.CounterpartyId, attempt.RequestId ?? "");
+        Assert.NotNull(await _actions.EnqueueCallerSaveAsync(body, attempt.NoteMode ? attempt.Target?.Name ?? "" : attempt.Name.Trim()));
+        return attempt;
+    }
+
+    private static SaveContactState Open() =>
+        SaveContactLogic.Initial(new SaveContactRequest("+1 555 010 2030", "Front Desk", null, "own-1", "loc-1")) with
+        { Description = "reception" };
+
+    [Fact]
+    public async Task ACallersNameIsQueuedAndSentAsACreateAndTheAnswerClosesTheForm()
+    {
+        var saved = new TaskCompletionSource<CallerSaveResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _actions.CallerSaved += (_, r) => saved.TrySetResult(r);
+        var state = Open();
+        Assert.Equal(SavePlace.Business, state.EffectivePlace);
+
+        var server = _cloud.Answer(200, """{"created":true,"counterparty":{"id":"cp-1","name":"Front Desk"}}""");
+        var attempt = await QueueAsync(state, "req-1");
+        var (line, body) = await server;
+
+        Assert.Equal("POST /admin/calls", line);
+        Assert.Contains("\"mode\":\"create\"", body);
+        Assert.Contains("\"name\":\"Front Desk\"", body);
+        Assert.Contains("\"note\":\"reception\"", body);
+        Assert.Contains("\"requestId\":\"req-1\"", body);
+        var result = await saved.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var done = Assert.IsType<SaveStep.Done>(SaveContactLogic.Apply(attempt, result));
+        Assert.Equal(new SaveDone.ForBusiness("Front Desk"), done.Result);
+        await WaitAsync(() => _actions.Mine.Count == 0);
+    }
+
+    [Fact]
+    public async Task ANumberAlreadyInTheBaseIsRejectedWithItsCardAndTheFormReopensAsANoteToThatCard()
+    {
+        var server = _cloud.Answer(409, """{"error":"already_exists","counterparty":{"id":"cp-9","name":"Acme"},"matches":2}""");
+        await QueueAsync(Open(), "req-1");
+        await server;
+        await WaitAsync(() => _actions.Mine is [{ Rejected: true }]);
+        var row = _actions.Mine[0];
+        Assert.Equal("already_exists", row.LastError);
+
+        // What SaveContactFlow.ResolveAsync does with the rejected row: the card it names becomes the note's target.
+        var write = QueuedWrite.Of(row)!;
+        Assert.Equal(("create", "Front Desk", "reception"), (write.Mode, write.Name, write.Note));
+        var card = RejectedCard.Of(row)!;
+        var note = SaveContactLogic.ToNote(Open(), new SaveTarget(card.Id, card.Name, card.Matches));
+
+        server = _cloud.Answer(200, """{"noted":true,"counterparty":{"id":"cp-9","name":"Acme"}}""");
+        await QueueAsync(note, "req-2");
+        var (_, body) = await server;
+        Assert.Contains("\"mode\":\"note\"", body);
+        Assert.Contains("\"note\":\"reception\"", body);
+        // Two matches: the picked card's id goes along so the server adds to that one.
+        Assert.Contains("\"counterpartyId\":\"cp-9\"", body);
+    }
+
+    private static async Task WaitAsync(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    public void Dispose() => _cloud.Dispose();
+}
