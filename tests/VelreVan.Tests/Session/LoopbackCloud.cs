@@ -7,15 +7,15 @@ using VelreVan.Api;
 namespace VelreVan.Tests.Session;
 
 /// <summary>A loopback HTTP server standing for the cloud API: each request is answered by the route
-/// function (method, path without query) and recorded; PhoneApi is built over it as PhoneHost builds it.</summary>
+/// function (method, path without query, body) and recorded; PhoneApi is built over it as PhoneHost builds it.</summary>
 internal sealed class LoopbackCloud : IDisposable
 {
     private readonly HttpListener _server = new();
-    private readonly Func<string, string, (int Status, string Json)> _route;
+    private readonly Func<string, string, string, (int Status, string Json)> _route;
     public readonly List<(string Method, string Path, string Body)> Seen = [];
     public string Root { get; }
 
-    public LoopbackCloud(Func<string, string, (int Status, string Json)> route)
+    public LoopbackCloud(Func<string, string, string, (int Status, string Json)> route)
     {
         _route = route;
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -37,7 +37,7 @@ internal sealed class LoopbackCloud : IDisposable
             var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
             var path = ctx.Request.Url!.AbsolutePath;
             lock (Seen) Seen.Add((ctx.Request.HttpMethod, path, body));
-            var (status, json) = _route(ctx.Request.HttpMethod, path);
+            var (status, json) = _route(ctx.Request.HttpMethod, path, body);
             var bytes = Encoding.UTF8.GetBytes(json);
             ctx.Response.StatusCode = status;
             ctx.Response.ContentType = "application/json";

@@ -18,7 +18,7 @@ public sealed class PlaceConnectTests : IDisposable
     private int _connects;
     private readonly LoopbackCloud _cloud;
 
-    public PlaceConnectTests() => _cloud = new LoopbackCloud((_, path) => path switch
+    public PlaceConnectTests() => _cloud = new LoopbackCloud((_, path, _) => path switch
     {
         "/sip/my-device/connect" => (200, Connected.Replace("{0}", (++_connects).ToString())),
         "/sip/my-device/disconnect" => (200, "{\"ok\":true}"),
