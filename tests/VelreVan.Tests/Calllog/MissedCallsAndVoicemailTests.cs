@@ -13,7 +13,8 @@ using VelreVan.Device;
 namespace VelreVan.Tests.Calllog;
 
 /// <summary>J14 missed calls and voicemail: PhoneEngine registered at a SIP server on 127.0.0.1 that the test plays;
-/// the ended calls of its recent list go through MissedCallRules, and an MWI NOTIFY through PaVoicemail.</summary>
+/// the ended calls of its recent list go through MissedCallRules, and an MWI NOTIFY through PaVoicemail; LogFilters pairs
+/// the open callbacks with the log rows.</summary>
 public sealed class MissedCallsAndVoicemailTests : IAsyncDisposable
 {
     private const string Sdp = "v=0\r\no=- 2 2 IN IP4 127.0.0.1\r\ns=-\r\nc=IN IP4 127.0.0.1\r\nt=0 0\r\nm=audio 40002 RTP/AVP 0\r\na=rtpmap:0 PCMU/8000\r\n";
@@ -105,6 +106,26 @@ public sealed class MissedCallsAndVoicemailTests : IAsyncDisposable
         Assert.Equal(200, await _pbx.StatusForAsync("NOTIFY"));
         await WaitAsync(() => _engine.LastMwi is { Waiting: false });
         Assert.Null(PaVoicemail.NewCount(_engine.LastMwi));
+    }
+
+    [Fact]
+    public void EachOpenCallbackTakesTheFirstFreeLogRowOfItsNumberNewestFirst()
+    {
+        LogItem Missed(string id, string number, long at) => new LogItem.Local(new LocalCall(id, false, number, "", at, 0, false));
+        var rows = CallAttempts.Group([Missed("a", "+1 555 010 2030", 1_000), Missed("b", "+15550109999", 2_000)]);
+        PhoneCallback[] open =
+        [
+            new("cb-old", "15550102030", MissedAtMs: 500),
+            new("cb-b", "5550109999", MissedAtMs: 2_000),
+            new("cb-a", "+15550102030", MissedAtMs: 1_000),
+            new("cb-done", "+15550109999", MissedAtMs: 3_000, Status: PhoneCallback.StatusDone),
+        ];
+
+        var shaped = LogFilters.Callbacks(open, rows);
+
+        Assert.Equal(["cb-b", "cb-a", "cb-old"], shaped.Select(c => c.Callback.Id));
+        Assert.Equal(["local-b", "local-a", null], shaped.Select(c => c.Row?.Key));
+        Assert.Equal(["local-a"], LogFilters.ByNumber(rows, "(555) 010-2030").Select(r => r.Key));
     }
 
     private SipMessage Mwi(string callId, string account, string waiting, string counts) =>
