@@ -1,0 +1,57 @@
+using System.Text.Json;
+using VelreVan.Api;
+using VelreVan.Board;
+using VelreVan.SelfServe;
+
+namespace VelreVan.Tests.Pbx;
+
+/// <summary>J38: what the console offers for listening, whispering or barging into an operator's call, from the board as the cloud sends it.</summary>
+public sealed class MonitorOfferTests
+{
+    static readonly MonitorTarget Me = new("own-1", "loc-1", "conn-1", "299");
+
+    static BoardView View(string callState, string talkingWith)
+    {
+        using var doc = JsonDocument.Parse($$$"""
+            {"isOwner":true,"rights":{"read":true,"write":true,"monitor":true},
+             "modes":{"listen":{"allowed":true},"whisper":{"allowed":true},"barge":{"allowed":false,"reason":"policy"}},
+             "snapshot":{"locationId":"loc-1","features":["monitor-target-connection"],
+               "calls":[{"id":"c1","state":"{{{callState}}}","talkingWith":{{{talkingWith}}}}]}}
+            """);
+        var state = PhoneJson.BoardState(doc.RootElement);
+        return new BoardView("loc-1", 1, BoardStatus.Ready, state.Snapshot, null, state, state.Rights, Stale: false);
+    }
+
+    const string Talking = """{"channelId":"ch-7","kind":"external","state":"answered"}""";
+
+    [Fact]
+    public void ATalkingCallOffersTheModesThePolicyAllowsAndNoOther()
+    {
+        var offer = MonitorGate.Offer(View("talking", Talking), "c1", true, Me, true, false, null);
+
+        Assert.True(offer.Visible && offer.Enabled);
+        Assert.Null(offer.ReasonKey);
+        var modes = offer.Modes.ToDictionary(m => m.Mode);
+        Assert.True(modes[PhoneSsMonitorMode.Listen].Enabled);
+        Assert.True(modes[PhoneSsMonitorMode.Whisper].Enabled);
+        Assert.False(modes[PhoneSsMonitorMode.Barge].Enabled);
+        Assert.Equal("brdMonPolicy", modes[PhoneSsMonitorMode.Barge].ReasonKey);
+    }
+
+    [Fact]
+    public void NoOfferWhileTheOperatorIsNotTalkingTheSupervisorIsOnACallOrTheTargetIsElsewhere()
+    {
+        var ringing = MonitorGate.Offer(View("ringing", "null"), "c1", true, Me, true, false, null);
+        Assert.True(ringing.Visible);
+        Assert.False(ringing.Enabled);
+        Assert.Equal("brdMonNeedsTalk", ringing.ReasonKey);
+
+        var busy = MonitorGate.Offer(View("talking", Talking), "c1", true, Me, true, true, null);
+        Assert.False(busy.Enabled);
+        Assert.True(busy.OwnCallBusy);
+
+        var elsewhere = MonitorGate.Offer(View("talking", Talking), "c1", true, Me with { LocationId = "loc-2" }, null, false, null);
+        Assert.Equal("brdMonOffline", elsewhere.ReasonKey);
+        Assert.False(MonitorGate.Offer(View("talking", Talking), "c-unknown", true, Me, true, false, null).Visible);
+    }
+}
