@@ -102,5 +102,24 @@ public sealed class AvailabilityQueueTests : IDisposable
         Assert.Equal("/sip/my-pause", Assert.Single(_seen).Path);
     }
 
+    /// <summary>PhoneHost's ApiPaOpsCloud: the PA request goes to PhoneApi for the signed-in place.</summary>
+    private sealed class ApiCloud(PhoneApi api) : IPaOpsCloud
+    {
+        public Task<PhonePaAnswer> SendAsync(PaCloudCall call, PhonePaArgs pa, CancellationToken ct) =>
+            api.MyPaAsync(call.Path, "own", "loc", call.Body, pa, ct);
+    }
+
+    [Fact]
+    public async Task Without_a_line_or_network_the_ops_engine_reports_the_dnd_switch_offline()
+    {
+        var api = new PhoneApi(new GarvoraHttpClient(), () => "http://127.0.0.1:1", _ => Task.FromResult<string?>("tok"));
+        var ops = new PaOpsEngine(() => "u1|line", new ApiCloud(api), new MemoryPaOpsStore(), () => 1_000);
+
+        var r = await ops.RunAsync(PaOpRequest.Dnd(true));
+
+        Assert.True(r.Offline);
+        Assert.Equal(PaOpPath.Cloud, r.Path);
+    }
+
     public void Dispose() => _server.Close();
 }
