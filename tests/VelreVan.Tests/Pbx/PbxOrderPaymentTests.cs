@@ -110,8 +110,14 @@ public sealed class PbxOrderPaymentTests : IDisposable
 
         Order("ready_to_activate", "settled");
         Payment("settled");
-        _step.Release();
-        await ctl.Polling.WaitAsync(TimeSpan.FromSeconds(10));
+        // The poll loop takes its next step when released; a loop that a newer read replaced may have taken
+        // an earlier release, so the step is offered until the server's answer has been read.
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while ((ctl.State.Stage != OrderStage.Activate || ctl.State.Payment?.State != "settled") && DateTime.UtcNow < until)
+        {
+            if (_step.CurrentCount == 0) _step.Release();
+            await Task.Delay(20);
+        }
 
         Assert.Equal(OrderStage.Activate, ctl.State.Stage);
         Assert.Equal("settled", ctl.State.Payment!.State);
