@@ -114,43 +114,4 @@ public sealed class PhoneEngineTests : IAsyncDisposable
         await Task.CompletedTask;
         Directory.Delete(_dir, true);
     }
-
-    /// <summary>A SIP server on a UDP port of 127.0.0.1; a retransmitted datagram is read once.</summary>
-    private sealed class UdpPbx : IDisposable
-    {
-        private readonly UdpClient _udp = new(new IPEndPoint(IPAddress.Loopback, 0));
-        private readonly HashSet<string> _seen = [];
-        private IPEndPoint? _phone;
-
-        public int Port => ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
-
-        public async Task<SipMessage> NextAsync()
-        {
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            while (true)
-            {
-                var d = await _udp.ReceiveAsync(cts.Token);
-                _phone = d.RemoteEndPoint;
-                var text = Encoding.UTF8.GetString(d.Buffer);
-                if (text.Trim().Length == 0) continue;
-                var m = SipMessage.Parse(text);
-                if (_seen.Add(m.Header("Via") + "|" + m.Header("CSeq") + "|" + m.StatusCode)) return m;
-            }
-        }
-
-        public async Task SendAsync(SipMessage m) => await _udp.SendAsync(m.Encode(), _phone);
-
-        public Task ReplyAsync(SipMessage req, int code, string reason, Action<SipMessage>? extra = null)
-        {
-            var r = SipMessage.Response(code, reason);
-            foreach (var v in req.HeaderAll("Via")) r.Add("Via", v);
-            var to = req.Header("To")!;
-            r.Add("From", req.Header("From")!).Add("To", to.Contains("tag=") ? to : to + ";tag=pbx1")
-                .Add("Call-ID", req.CallId!).Add("CSeq", req.Header("CSeq")!);
-            extra?.Invoke(r);
-            return SendAsync(r);
-        }
-
-        public void Dispose() => _udp.Dispose();
-    }
 }
