@@ -42,6 +42,7 @@ public class CallRequestTests
         Assert.Equal(new CallRoute(CallRouteKind.Emergency, "112"), CallRoutes.Of(CallRequestParser.Parse("tel:112")!, gb));
         Assert.Equal(new CallRoute(CallRouteKind.Emergency, "999"), CallRoutes.Of(CallRequestParser.Parse("sip:999@pbx.example")!, gb));
         Assert.Equal(new CallRoute(CallRouteKind.Emergency, "911"), CallRoutes.Of(new CallRequest("9 1 1", CallOrigin.Protocol), []));
+        Assert.Equal(new CallRoute(CallRouteKind.Emergency, "110"), CallRoutes.Of(CallRequestParser.Parse("tel:110")!, ["DE"]));
         Assert.Equal(new CallRoute(CallRouteKind.Direct, "1120"), CallRoutes.Of(CallRequestParser.Parse("tel:1120")!, gb));
         Assert.Equal(CallRouteKind.Direct, CallRoutes.Of(CallRequestParser.Parse("tel:*112")!, gb).Kind);
     }
