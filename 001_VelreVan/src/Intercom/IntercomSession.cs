@@ -242,7 +242,7 @@ public sealed class IntercomSession : IDisposable
         Publish(v => v with
         {
             Loading = false, Error = null, Available = true,
-            DeviceLabel = d.Label, Guest = d.Guest,
+            Pair = IntercomPairState.None, DeviceLabel = d.Label, Guest = d.Guest,
         });
         StopLink();
         EnsureLink(d.DeviceId, null);
