@@ -127,6 +127,11 @@ public sealed class PbxManageApiTests : IDisposable
         var signedOut = await Assert.ThrowsAsync<PbxManageException>(() => Api(_ => Task.FromResult<string?>(null)).CallTranslateAsync(Scope, _life.Token));
         Assert.Equal(401, signedOut.Status);
         Assert.Single(_seen);
+
+        _replies["/pbx/recording/configure"] = _replies["/pbx/security/unblock"] = (200, "{\"ok\":true,\"rev\":5}");
+        await Api().SaveRuleAsync(PbxRulesApi.Endpoint(PbxRuleCard.Recording), Scope, new JsonObject { ["mode"] = "all" }, 4, _life.Token);
+        await Api().SaveRuleAsync(PbxRulesApi.Endpoint(PbxRuleCard.Security), Scope, PbxRulesModel.UnblockBody("192.0.2.7")!, 4, _life.Token);
+        Assert.Equal(["/pbx/recording/configure", "/pbx/security/unblock"], _seen.Skip(1).Select(s => s.Path));
         _listener.Stop();
         var offline = await Assert.ThrowsAsync<PbxManageException>(() => Api().CallTranslateAsync(Scope, _life.Token));
         Assert.True(offline.Offline);
