@@ -6,6 +6,7 @@ using VelreVan.Calllog;
 using VelreVan.Calls;
 using VelreVan.Device;
 using VelreVan.NumberCard;
+using VelreVan.Offline;
 using VelreVan.Strings;
 using VelreVan.UiModel;
 using Garvora.UI.Controls;
@@ -14,17 +15,17 @@ namespace VelreVan.Ui;
 
 /// <summary>
 /// The number card page: who the number is in the phone book, the calls with it (each opens its
-/// detail), and calling it back. The card is read from the server when the page loads and is
-/// handed to the number card hub, so the name learned here shows everywhere.
+/// detail), and calling it back. The card is read through a <see cref="NumberCardModel"/> when the page
+/// loads and is handed to the number card hub, so the name learned here shows everywhere; the
+/// model also holds the card's phonebook name edit and its CRM link and create, queued through
+/// PhoneActions.
 /// </summary>
 public sealed class NumberCardView : PhonePage
 {
     private readonly string _number;
     private readonly string? _name;
     private readonly string? _line;
-    private PhoneNumberCard? _card;
-    private string? _error;
-    private bool _loading;
+    private NumberCardModel? _model;
 
     public NumberCardView(PhoneShell shell, string number, string? name, string? line)
         : base(shell, PhoneScreen.NumberCard, "number_card")
@@ -36,32 +37,32 @@ public sealed class NumberCardView : PhonePage
 
     protected override void Attach()
     {
-        if (_card is null && !_loading) _ = LoadAsync();
+        if (_model is null || _model.State is { Card: null, Loading: false }) _ = LoadAsync();
     }
 
     private async Task LoadAsync()
     {
         if (Host.Connector.Account is not PhoneDeviceAccount account) return;
-        _loading = true;
-        _error = null;
-        try
+        if (_model is null)
         {
-            _card = await Host.Api.NumberCardAsync(account.OwnerId, account.LocationId, _number);
-            NumberCardHub.Of(Shell).Learned(_number, _card, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            var hub = NumberCardHub.Of(Shell);
+            _model = new NumberCardModel(Host.Api, account.OwnerId, account.LocationId, _number, _name, () => hub.Copy(_number),
+                queue: new NumberCardQueue(
+                    async (name, description) => await Host.Actions.EnqueuePhonebookAsync(account.OwnerId, account.LocationId, _number, name, description) is not null,
+                    async (body, label) => await Host.Actions.EnqueueCallerSaveAsync(body, label, PhoneActions.SourceNumberCard) is not null));
+            _model.Loaded += (card, at) => hub.Learned(_number, card, at);
+            _model.LoadedRaw += raw => hub.LearnedRaw(_number, raw);
+            _model.Changed += _ => Dispatcher.BeginInvoke(() => { if (IsLoaded) Render(); });
         }
-        catch (PhoneApiException e)
-        {
-            _error = e.Offline ? PhoneStrings.AppErrOffline : PhoneStrings.AppErrGeneric(e.Code.Length > 0 ? e.Code : e.Status);
-        }
-        finally { _loading = false; }
-        if (IsLoaded) Render();
+        await _model.LoadAsync();
     }
 
     protected override void Render()
     {
         Body.Children.Clear();
-        var book = _card?.Book;
-        var title = book?.Name ?? _card?.ShownName?.Name ?? _name ?? _number;
+        var s = _model?.State;
+        var book = s?.Card?.Book;
+        var title = book?.Name ?? s?.Card?.ShownName?.Name ?? _name ?? _number;
         Body.Children.Add(Kit.Text(title, "Garvora.Text.Title").TestId("number_card_name"));
         if (title != _number) Body.Children.Add(Kit.Caption(_number, 2).TestId("number_card_number"));
         if (_line is { Length: > 0 }) Body.Children.Add(Kit.Caption(_line, 2));
@@ -76,11 +77,36 @@ public sealed class NumberCardView : PhonePage
         actions.Children.Add(Kit.Button(PhoneStrings.AllCallsWithNumber, false, "number_card_all_calls", () => CallsPages.AllCalls(Shell, _number)));
         Body.Children.Add(actions);
 
-        if (_loading) Body.Children.Add(Kit.Caption(PhoneStrings.WorkLoading, 12));
-        if (_error is { } error) Body.Children.Add(Kit.Colored(Kit.Caption(error, 12), "Garvora.Brand.Danger.Brush"));
-        if (_card is null || NumberCardHistory.NoLog(_card)) return;
+        if (s?.Loading == true) Body.Children.Add(Kit.Caption(PhoneStrings.WorkLoading, 12));
+        if (s?.Error is { } err)
+            Body.Children.Add(Kit.Colored(Kit.Caption(err.Offline ? PhoneStrings.AppErrOffline : PhoneStrings.AppErrGeneric(err.Code.Length > 0 ? err.Code : err.Status), 12), "Garvora.Brand.Danger.Brush"));
+        if (_model is null || s?.Card is not { } card) return;
+        // The phonebook name is typed here and handed to the model only on save, so a re-render
+        // while the model works does not take the field from under the typing.
+        if (s.Editable)
+        {
+            var name = new TextBox { Text = s.Draft.Name, MaxLength = 200, MinHeight = 32, Margin = new Thickness(0, 4, 0, 4) }
+                .TestId("number_card_book_name").A11yName(PhoneStrings.BrdNumNameLabel);
+            Body.Children.Add(Kit.Caption(PhoneStrings.BrdNumNameLabel, 12));
+            Body.Children.Add(name);
+            Body.Children.Add(Kit.Button(PhoneStrings.BrdNumSave, false, "number_card_book_save", () => { _model.EditName(name.Text); _ = _model.SaveAsync(); }));
+            if (s.SaveNoteKey is { } key)
+                Body.Children.Add(Kit.Colored(Kit.Caption(PhoneStrings.Table.Get(key), 4), s.SaveFailed ? "Garvora.Brand.Danger.Brush" : null));
+        }
+        var crm = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
+        if (NumberCardCrm.CanLink(card))
+            crm.Children.Add(Kit.Button(NumberCardCrm.Linked(card) ? PhoneStrings.WorkCrmLinkAnother : PhoneStrings.WorkCrmLinkAction, false,
+                "number_card_crm_link", () => _ = NumberCardCrmDialogs.LinkAsync(this, _model)));
+        if (NumberCardCrm.CanCreate(card))
+            crm.Children.Add(Kit.Button(PhoneStrings.WorkCrmCreateAction, false, "number_card_crm_create",
+                () => _ = NumberCardCrmDialogs.CreateAsync(this, _model, title == _number ? "" : title)));
+        if (crm.Children.Count > 0) Body.Children.Add(crm);
+        if (NumberCardCrmDialogs.NoteText(s) is { } note)
+            Body.Children.Add(Kit.Colored(Kit.Caption(note, 6), s.CrmNote is { } o && CrmOutcomes.IsFailure(o) ? "Garvora.Brand.Danger.Brush" : null)
+                .TestId("number_card_crm_note"));
+        if (NumberCardHistory.NoLog(card)) return;
         Body.Children.Add(Kit.Label(PhoneStrings.CallsWithNumber(_number), 16));
-        foreach (var e in _card.History.List)
+        foreach (var e in card.History.List)
         {
             var when = e.StartedAtMs is { } at
                 ? DateTimeOffset.FromUnixTimeMilliseconds(at).ToLocalTime().ToString("g", CultureInfo.CurrentCulture)

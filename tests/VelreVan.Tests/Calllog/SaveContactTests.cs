@@ -1,11 +1,13 @@
 using VelreVan.Api;
 using VelreVan.Contacts;
+using VelreVan.NumberCard;
 using VelreVan.Offline;
 
 namespace VelreVan.Tests.Calllog;
 
 /// <summary>J13 save a caller to contacts: SaveContactLogic builds the save as SaveContactFlow does, PhoneActions
-/// queues it through the offline queue and flushes it to the cloud API on a loopback server.</summary>
+/// queues it through the offline queue and flushes it to the cloud API on a loopback server; the number card's CRM link
+/// goes the same way through NumberCardModel.</summary>
 public sealed class SaveContactTests : IDisposable
 {
     private readonly LoopbackApi _cloud = new();
@@ -76,6 +78,57 @@ public sealed class SaveContactTests : IDisposable
         Assert.Contains("\"note\":\"reception\"", body);
         // Two matches: the picked card's id goes along so the server adds to that one.
         Assert.Contains("\"counterpartyId\":\"cp-9\"", body);
+    }
+
+    /// <summary>The number card as NumberCardView builds it: the model over the API, its writes queued through PhoneActions.</summary>
+    private NumberCardModel Card(PhoneActions actions) =>
+        new(_cloud.Api, "own-1", "loc-1", "+15550102030", null, queue: new NumberCardQueue(
+            async (name, description) => await actions.EnqueuePhonebookAsync("own-1", "loc-1", "+15550102030", name, description) is not null,
+            async (body, label) => await actions.EnqueueCallerSaveAsync(body, label, PhoneActions.SourceNumberCard) is not null));
+
+    /// <summary>Opens the card's CRM link, answers its search with two hits and picks the second.</summary>
+    private async Task PickAsync(NumberCardModel card)
+    {
+        var search = _cloud.Answer(200, """{"items":[{"id":"cp-1","name":"Acme"},{"id":"cp-2","name":"Acme Supply"}],"total":2}""");
+        card.OpenLink();
+        var (_, body) = await search;
+        Assert.Contains("\"action\":\"caller.search\"", body);
+        await card.Searching;
+        card.PickLink(card.State.CrmLink!.List[1]);
+    }
+
+    [Fact]
+    public async Task TheNumberCardLinksTheNumberToAPickedCrmRecordThroughTheQueue()
+    {
+        var saved = new TaskCompletionSource<CallerSaveResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _actions.CallerSaved += (_, r) => saved.TrySetResult(r);
+        var card = Card(_actions);
+        var load = _cloud.Answer(200, """{"editable":true,"crm":{"create":true,"link":true}}""");
+        await card.LoadAsync();
+        await load;
+        Assert.True(NumberCardCrm.CanLink(card.State.Card));
+
+        await PickAsync(card);
+        var server = _cloud.Answer(200, """{"linked":true,"counterparty":{"id":"cp-2","name":"Acme Supply"}}""");
+        await card.ConfirmLinkAsync();
+        Assert.Equal((CrmOutcome.Linked, "Acme Supply", (CrmLinkSearch?)null), (card.State.CrmNote, card.State.CrmNoteName, card.State.CrmLink));
+        var (line, body) = await server;
+        Assert.Equal("POST /admin/calls", line);
+        Assert.Contains("\"mode\":\"link\"", body);
+        Assert.Contains("\"counterpartyId\":\"cp-2\"", body);
+        Assert.Equal(new CallerSaveResult.Linked("cp-2", "Acme Supply"), await saved.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        await WaitAsync(() => _actions.Mine.Count == 0);
+    }
+
+    [Fact]
+    public async Task ALinkTheQueueRefusesKeepsItsFailedNoteAndThePick()
+    {
+        // Nobody signed in: the queue keeps no write, so the link panel stays open with the pick for another try.
+        var card = Card(new PhoneActions(send => new OfflineQueue(new MemoryPendingStore(), send), _cloud.Api, () => null));
+        await PickAsync(card);
+        await card.ConfirmLinkAsync();
+        Assert.Equal((CrmOutcome.Failed, "Acme Supply", "cp-2"), (card.State.CrmNote, card.State.CrmNoteName, card.State.CrmLink?.Picked?.Id));
+        Assert.False(card.State.CrmQueued);
     }
 
     private static async Task WaitAsync(Func<bool> done)
