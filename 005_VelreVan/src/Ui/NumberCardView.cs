@@ -38,6 +38,15 @@ public sealed class NumberCardView : PhonePage
     protected override void Attach()
     {
         if (_model is null || _model.State is { Card: null, Loading: false }) _ = LoadAsync();
+        NumberCardHub.Of(Shell).CallerChanged += OnCallerChanged;
+    }
+
+    protected override void Detach() => NumberCardHub.Of(Shell).CallerChanged -= OnCallerChanged;
+
+    /// <summary>A delivered caller save for this number re-reads the card through the model.</summary>
+    private void OnCallerChanged(string number)
+    {
+        if (_model is not null && LogPeer.Key(number) == LogPeer.Key(_number)) _ = _model.DeliveredAsync();
     }
 
     private async Task LoadAsync()
