@@ -55,6 +55,8 @@ public sealed partial class PhoneHost : IDisposable
     private SipUserAgent? _ua;
     private PhoneUiRole _role = PhoneUiRole.Unknown;
     private DiscoveryCredential? _heldCredential;
+    private readonly Func<BrandCtx, PhoneApi> _brandApi;
+    private Action<Action> _engineUi = run => run();
     private readonly CancellationTokenSource _life = new();
 
     /// <summary>The SIP User-Agent, also shown in About.</summary>
@@ -80,18 +82,19 @@ public sealed partial class PhoneHost : IDisposable
         Auth = new AuthServices(_contours, http);
         // The API root is the signed-in brand's, from the brand settings.
         Api = new PhoneApi(http, () => Auth.Sessions.Brand.ApiBase, IdTokenAsync);
+        _brandApi = ctx => new PhoneApi(http, () => ctx.ApiBase, async ct => await ctx.TokenAsync(false, ct));
         PbxManage = new PbxManageApi(http, () => Auth.Sessions.Brand.ApiBase, IdTokenAsync, PbxManageApi.AppFor(Program.Version));
         Prefs = new PhonePrefs(Path.Combine(layout.Root, PhonePrefs.FileName));
         Pa = new PaLocalProfile(new FilePaProfileStore(Path.Combine(layout.Root, "pa-profile.json")));
         // A cached copy of PBX data is read only under the grant the PA lease gives.
         Cache = new PhoneCache(new FilePhoneCacheStore(Path.Combine(layout.Root, "cache")), copyAllowed: Pa.Allows);
         Connector = new PhoneDeviceConnector(Api, new PhoneDeviceStore(_secrets), log: m => Log.Info("device", m),
-            profile: Pa, circuit: Circuit);
+            profile: Pa, circuit: Circuit, apiFor: BrandApi);
         Person = new PersonSession(new PersonStore(Path.Combine(layout.Root, PersonStore.FileName)), new PersonPorts(
             Line: () => Connector.Account is { } a ? (a.OwnerId, a.LocationId, Connector.DeviceId) : null,
             Disconnect: async (p, ct) => (await Api.DeviceDisconnectAsync(p.OwnerId, p.LocationId, p.DeviceId,
                 PhoneApi.NewRequestId(), ct)).Ok,
-            DropLine: () => { Engine?.HangupAll(); Connector.Forget(); },
+            DropLine: () => { Engine?.HangupAll(); Connector.Forget(); if (Engine is { } e) _engineUi(e.Register); },
             Personal: sub =>
             [
                 WipeStep.Sync("prefs", () => Prefs.ForgetPersonal(sub)),
@@ -102,8 +105,7 @@ public sealed partial class PhoneHost : IDisposable
             ],
             Lines: () => Connector.Lines.Select(a => (a.OwnerId, a.LocationId, Connector.DeviceId)).ToList()),
             m => Log.Info("person", m));
-        BrandHub = new BrandHub(_contours, ctx => new PhoneApi(http, () => ctx.ApiBase,
-                async ct => await ctx.TokenAsync(false, ct)),
+        BrandHub = new BrandHub(_contours, _brandApi,
             Path.Combine(layout.Root, "brands.json"), m => Log.Info("brands", m));
         Calllog = new PbxCalllogPush(new JsonFilePbxCalllogStore(Path.Combine(layout.Root, "calllog")),
             () => Sub is { } sub && Connector.Account is { } a
@@ -373,6 +375,7 @@ public sealed partial class PhoneHost : IDisposable
     {
         var client = new PhoneSsClient(PhoneSsClient.WindowsChannel, Program.Version, Prefs.Language);
         var main = await Api.PhonePlacesAsync(Connector.DeviceId, client);
+        if (main == null) return null;
         var others = await BrandHub.OtherPlacesAsync(Connector.DeviceId, client);
         return main with
         {
@@ -394,7 +397,13 @@ public sealed partial class PhoneHost : IDisposable
 
     /// <summary>Connects this PC to a place; <paramref name="asView"/> makes it the active one.</summary>
     public Task<ConnectOutcome> ConnectPlaceAsync(string ownerId, PhoneLocation location, string brand, string label, bool asView) =>
-        Connector.ConnectAsync(ownerId, location, label, asView: asView);
+        Connector.ConnectAsync(ownerId, location, label, asView: asView, brand: brand.Length > 0 ? brand : null);
+
+    /// <summary>The cloud API of another brand's places, built as BrandHub builds it; null for the main brand or an unknown one.</summary>
+    public PhoneApi? BrandApi(string brand) =>
+        brand != (BrandHub.MainBrand ?? MainBrand) && Brands.ByDomain(brand) is { } info
+            ? _brandApi(BrandCtx.Of(info, (contour, force, ct) => _contours.IdTokenAsync(contour, force, ct)))
+            : null;
 
     // ── calls ──
 
@@ -444,6 +453,8 @@ public sealed partial class PhoneHost : IDisposable
         PaData.Attach(engine.Pa);
         Ops.Attach(engine.Pa);
         PaChannel.Attach(engine.PhoneSession, engine.Pa);
+        _engineUi = ui;
+        engine.MonitorTexts = SelfServe.SsText.T;
         Calllog.Sender = ua.SendPhoneRpc;
         engine.CalllogMessage += Calllog.OnEngineMessage;
         engine.PlaceCalllogMessage += (a, body) => Calllog.OnPlaceMessage(

@@ -3,6 +3,8 @@ using Garvora.Core.Support;
 using System.IO.Pipes;
 using System.Text;
 using VelreVan.Handoff;
+using VelreVan.Platform;
+using VelreVan.Ui.Settings;
 
 namespace VelreVan.Ui;
 
@@ -33,6 +35,9 @@ public static partial class Program
         var app = new App();
         var host = new PhoneHost();
         host.Log.Info("start", "VelreVan " + Version);
+        // The language saved on the Language page is in force before the window is built.
+        SettingsPage.ApplyLanguage(host, host.Prefs.Language);
+        TelLinkAssociation.EnsureUnpackaged(host.Log);
         ShowWindow(app, host, args);
         app.Run();
         host.Dispose();

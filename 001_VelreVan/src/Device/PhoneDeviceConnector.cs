@@ -16,8 +16,10 @@ public sealed class PhoneDeviceConnector
     private PhoneDeviceStore _store;
     private PaLocalProfile? _profile;
     private PaCloudCircuit? _circuit;
-    /// <summary>Источник снимка состояния. <c>null</c> — снимок спрашивается через <see cref="_api"/>.</summary>
+    /// <summary>Источник снимка состояния. <c>null</c> — снимок спрашивается через API бренда строки (<see cref="ApiOf"/>).</summary>
     private PhoneApi? _statusApi;
+    /// <summary>The cloud API of another brand, by its domain; a brand without one goes through <see cref="_api"/>.</summary>
+    private readonly Func<string, PhoneApi?>? _apiFor;
 
     private readonly Func<DateTimeOffset> _now;
     private readonly Action<string> _log;
@@ -31,9 +33,10 @@ public sealed class PhoneDeviceConnector
         PhoneApi api, PhoneDeviceStore store,
         Func<DateTimeOffset>? now = null, Action<string>? log = null,
         PaLocalProfile? profile = null, PaCloudCircuit? circuit = null,
-        PhoneApi? statusApi = null)
+        PhoneApi? statusApi = null, Func<string, PhoneApi?>? apiFor = null)
     {
         _api = api;
+        _apiFor = apiFor;
         _store = store;
         _profile = profile;
         _circuit = circuit;
@@ -126,7 +129,7 @@ public sealed class PhoneDeviceConnector
     /// <summary>Подключение Windows к мобильной точке: регистрация соединения на АТС.</summary>
     public async Task<ConnectOutcome> ConnectAsync(
         string ownerId, PhoneLocation location, string deviceLabel,
-        CancellationToken ct = default, bool asView = true)
+        CancellationToken ct = default, bool asView = true, string? brand = null)
     {
         // Loops at most twice: a second pass happens only when the server reports credentials were
         // already issued, and the attempt counter ends the loop on the second empty answer.
@@ -135,7 +138,7 @@ public sealed class PhoneDeviceConnector
             PhoneDeviceConnectResult result;
             try
             {
-                result = await _api.DeviceConnectAsync(ownerId, location.Id, DeviceId,
+                result = await ApiOf(brand).DeviceConnectAsync(ownerId, location.Id, DeviceId,
                     deviceLabel, PhoneApi.NewRequestId(), ct).ConfigureAwait(false);
             }
             catch (PhoneApiException ex) { return MapFailure(ex); }
@@ -152,7 +155,7 @@ public sealed class PhoneDeviceConnector
             }
             var account = new PhoneDeviceAccount(ownerId, location.Id, location.Name,
                 DeviceId, result.ConnectionId, result.Extension, result.DisplayName, cred,
-                PhoneDeviceTransport.From(result, _now()));
+                PhoneDeviceTransport.From(result, _now()), brand);
             // Place must run before RequestProbe so the probe sees the new active line and its
             // binding in the profile.
             Place(account, asView);
@@ -304,7 +307,7 @@ public sealed class PhoneDeviceConnector
         {
             _log($"пароль соединения сброшен в кабинете (v{a.Credentials.CredentialsVersion} → v{cv}) — переподключаемся");
             return await ConnectAsync(a.OwnerId, new PhoneLocation(a.LocationId, a.LocationName),
-                DeviceLabel(Environment.MachineName), ct, true).ConfigureAwait(false) is ConnectOutcome.Connected;
+                DeviceLabel(Environment.MachineName), ct, true, a.Brand).ConfigureAwait(false) is ConnectOutcome.Connected;
         }
         return Apply(st) || wasRevoked;
     }
@@ -388,7 +391,7 @@ public sealed class PhoneDeviceConnector
     {
         // A separate status source, when one was given, replaces the main API for status reads
         // only.
-        var src = _statusApi ?? _api;
+        var src = _statusApi ?? ApiOf(a.Brand);
         Task<(PhoneDeviceStatus Status, DateTimeOffset? DateTime)> fetch(CancellationToken c) =>
             src.DeviceStatusDatedAsync(a.OwnerId, a.LocationId, DeviceId, c);
         (PhoneDeviceStatus Status, DateTimeOffset? DateTime) r = _circuit is null
@@ -399,6 +402,10 @@ public sealed class PhoneDeviceConnector
         if (st.Connected) _profile?.StatusOk(BindingOf(a), serverTime);
         return st;
     }
+
+    /// <summary>The API of a line's brand; the main one for a line without a brand or of a brand it has none for.</summary>
+    private PhoneApi ApiOf(string? brand) =>
+        brand is { Length: > 0 } b && _apiFor?.Invoke(b) is { } forBrand ? forBrand : _api;
 
     public static PaBinding BindingOf(PhoneDeviceAccount a) =>
         new PaBinding(a.OwnerId, a.LocationId, a.DeviceId, a.ConnectionId);
@@ -422,7 +429,7 @@ public sealed class PhoneDeviceConnector
     public async Task DisconnectAsync(CancellationToken ct = default)
     {
         if (Account is { } a)
-            await _api.DeviceDisconnectAsync(a.OwnerId, a.LocationId, DeviceId, PhoneApi.NewRequestId(), ct).ConfigureAwait(false);
+            await ApiOf(a.Brand).DeviceDisconnectAsync(a.OwnerId, a.LocationId, DeviceId, PhoneApi.NewRequestId(), ct).ConfigureAwait(false);
         DropView();
         // HeldOff is set only when no held line could take over; the user disconnected on purpose,
         // so nothing reconnects.
@@ -439,7 +446,7 @@ public sealed class PhoneDeviceConnector
         // been handed off to the other overload.
         var a = Others.FirstOrDefault(o => LineKey(o) == LineKey(target));
         if (a is null) return;
-        await _api.DeviceDisconnectAsync(a.OwnerId, a.LocationId, DeviceId, PhoneApi.NewRequestId(), ct).ConfigureAwait(false);
+        await ApiOf(a.Brand).DeviceDisconnectAsync(a.OwnerId, a.LocationId, DeviceId, PhoneApi.NewRequestId(), ct).ConfigureAwait(false);
         lock (_linesLock)
         {
             _others.RemoveAll(o => LineKey(o) == LineKey(a));
@@ -549,7 +556,7 @@ public sealed class PhoneDeviceConnector
             _log($"пароль соединения места " + a.LocationId + " сброшен в кабинете — переподключаемся");
             // Reconnecting with asView false keeps the line among the held lines instead of making
             // it active.
-            return await ConnectAsync(a.OwnerId, new PhoneLocation(a.LocationId, a.LocationName), DeviceLabel(Environment.MachineName), ct, false).ConfigureAwait(false) is ConnectOutcome.Connected || wasRevoked;
+            return await ConnectAsync(a.OwnerId, new PhoneLocation(a.LocationId, a.LocationName), DeviceLabel(Environment.MachineName), ct, false, a.Brand).ConfigureAwait(false) is ConnectOutcome.Connected || wasRevoked;
         }
         var transport = a.Transport.Merge(st, _now());
         if (transport == a.Transport) return wasRevoked;

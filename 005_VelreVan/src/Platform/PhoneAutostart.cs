@@ -167,7 +167,8 @@ namespace VelreVan.Platform
             }
         }
 
-        /// <summary>Регистрирует ссылки tel:, sip: и callto: в реестре для установки без пакета.</summary>
+        /// <summary>Регистрирует ссылки tel:, sip: и callto: и собственную схему программы (кнопки уведомлений,
+        /// социальный вход) в реестре для установки без пакета.</summary>
         public static void EnsureUnpackaged(Garvora.Core.Support.ICoreLog log)
         {
             // A packaged install declares its protocols in the manifest, so the registry is
@@ -175,6 +176,14 @@ namespace VelreVan.Platform
             if (Garvora.Platform.WindowsAppPaths.Package().IsPackaged) return;
             try
             {
+                // The app's own scheme is its own ProgID, so its links open this program; the tel:
+                // registration after it writes the app's description.
+                Garvora.Platform.Notifications.ProtocolRegistration.EnsureUrlAssociations(
+                    progId: PhoneCore.Protocol,
+                    appDisplayName: "VelreVan",
+                    appDescription: "Links of the app's own scheme",
+                    capabilitiesKey: CapabilitiesKey,
+                    urlSchemes: [PhoneCore.Protocol]);
                 Garvora.Platform.Notifications.ProtocolRegistration.EnsureUrlAssociations(
                     progId: "VelreVan.Url",
                     appDisplayName: "VelreVan",

@@ -100,7 +100,8 @@ internal sealed class PhoneWake : IDisposable
             null,
             null,
             m => log.Info("wake", m),
-            ct => PcHealth.ReadAsync(host, ct));
+            ct => PcHealth.ReadAsync(host, ct),
+            host.BrandApi);
     }
 
     /// <summary>Per-call state and the pure transitions over it.</summary>

@@ -143,6 +143,9 @@ public sealed class PhoneWindow : Window
         // transform.
         var scale = PhoneUiScales.Percent(_host.View.Scale) / 100d;
         _scaffold.LayoutTransform = scale == 1 ? Transform.Identity : new ScaleTransform(scale, scale);
+        // The view's theme goes to the kit; System follows the Windows app theme.
+        var theme = Garvora.UI.Theme.GarvoraTheme.Preferences with { Dark = _host.View.Theme == PhoneUiTheme.System ? null : _host.View.Theme == PhoneUiTheme.Dark };
+        Garvora.UI.Theme.GarvoraTheme.Apply(theme);
     }
 
     // MARK: context handoff
