@@ -920,7 +920,8 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
         IReadOnlyList<(string, string)>? headers = null, string? place = null)
     {
         var target = CallRequestParser.DialTarget(raw);
-        if (target == null || _connector.Account == null) return null;
+        // With no company place, only a call placed on one of the own lines goes out.
+        if (target == null || (_connector.Account == null && (place == null || !_localLines.ContainsKey(place)))) return null;
         SideLine? side = null;
         // A call to an unknown or dropped place fails instead of falling back to the main line.
         if (place != null && place != _mainKey && (!_side.TryGetValue(place, out side) || side.Dropped))

@@ -10,6 +10,7 @@ using VelreVan.Api;
 using VelreVan.Calls;
 using VelreVan.Device;
 using VelreVan.LocalSip;
+using VelreVan.Tests.Calls;
 
 namespace VelreVan.Tests.Lines;
 
@@ -87,6 +88,24 @@ public sealed class LocalSipHubTests : IDisposable
         var bad = Assert.Throws<LocalLineFormatException>(() => _hub.Store.Save(LocalLineStore.NewLine() with { Domain = "x", Username = "y", Port = -1 }));
         Assert.EndsWith("$.port", bad.Code);
         Assert.Equal([line.Id], _hub.Store.List().Select(l => l.Id));
+    }
+
+    /// <summary>J27: with no company place, a call placed on an own line goes out on it as an INVITE; one placed on no line is refused.</summary>
+    [Fact]
+    public async Task OwnLineDialsWithoutACompanyPlace()
+    {
+        using var pbx = new UdpPbx();
+        var line = _hub.Store.Save(LocalLineStore.NewLine() with { Domain = "127.0.0.1", Username = "alice", Port = pbx.Port, Transport = "udp" }, "pw");
+        _hub.Attach(_engine);
+        var reg = await pbx.NextAsync(m => m.Method == "REGISTER");
+        await pbx.ReplyAsync(reg, 200, "OK", r => r.Add("Contact", reg.Header("Contact")! + ";expires=300"));
+
+        Assert.Null(_engine.Dial("303"));
+        var id = _engine.Dial("303", null, null, null, line.Id);
+        Assert.NotNull(id);
+        var invite = await pbx.NextAsync(m => m.Method == "INVITE");
+        Assert.StartsWith("sip:303@127.0.0.1", invite.RequestUri);
+        Assert.Equal(id, invite.CallId);
     }
 
     public void Dispose()
