@@ -453,6 +453,7 @@ public sealed partial class PhoneHost : IDisposable
         // The wake push is registered for the connection: a new one uploads it again.
         engine.RegisteredOnNewConnection += () => _ = ResyncPush?.Invoke();
         Local.Attach(engine);
+        engine.AttachPeer(Peer);
         return Engine = engine;
     }
 

@@ -1,13 +1,15 @@
+using Garvora.Peer;
 using Garvora.Voip;
 using Garvora.Voip.Local;
 using VelreVan.LocalSip;
+using VelreVan.P2p;
 
 namespace VelreVan.Calls;
 
 /// <summary>
 /// The user's own SIP lines on the engine: one agent per enabled line, kept among the side lines
 /// under the line's id so that calls, dialling by place and hang-ups work as on a place line; their
-/// registration, lamps and call log.
+/// registration, lamps and call log. The calls between own devices are listed here too.
 /// </summary>
 public sealed partial class PhoneEngine
 {
@@ -15,6 +17,73 @@ public sealed partial class PhoneEngine
 
     /// <summary>A peer-to-peer call or number ("p2p:" and the device).</summary>
     public static bool IsPeer(string id) => id.StartsWith(PeerIdPrefix, StringComparison.Ordinal);
+
+    private IPeerCallOps? _peer;
+
+    /// <summary>The calls between own devices: the hub's calls are listed here and acted on through it.</summary>
+    public void AttachPeer(PeerHub hub)
+    {
+        if (ReferenceEquals(_peer, hub)) return;
+        _peer = hub;
+        hub.CallChanged += (ui, hex, known, name) => _dispatch(() => SyncPeer(ui, hex, known, name));
+    }
+
+    /// <summary>
+    /// One peer call as the node reports it, listed the way cloud calls are: a new incoming call
+    /// rings, a call that ended moves to Recent.
+    /// </summary>
+    private void SyncPeer(CallOut.Ui ui, string hex, bool known, string name)
+    {
+        var id = PeerIdPrefix + ui.CallId;
+        if (ui.St == "ended")
+        {
+            if (!_calls.Remove(id, out var gone)) return;
+            _recent.Insert(0, gone with { State = VoipCallState.Ended, EndReason = ui.Reason, Answering = false });
+            if (_recent.Count > RecentLimit) _recent.RemoveRange(RecentLimit, _recent.Count - RecentLimit);
+            Changed?.Invoke();
+            return;
+        }
+
+        _calls.TryGetValue(id, out var v);
+        var outgoing = v?.Outgoing ?? ui.St != "incoming";
+        var held = ui.LocalHold ?? v?.HeldLocal ?? false;
+        var remote = ui.RemoteHold ?? v?.State == VoipCallState.HeldRemote;
+        // Ringing on either side reads as Ringing, as on a SIP line; an answered incoming call
+        // waits for its media as Answering.
+        var state = ui.St switch
+        {
+            "calling" => VoipCallState.Calling,
+            "incoming" or "alerting" => VoipCallState.Ringing,
+            "connecting" => outgoing ? VoipCallState.Calling : VoipCallState.Ringing,
+            _ => held ? VoipCallState.HeldLocal : remote ? VoipCallState.HeldRemote : VoipCallState.Connected,
+        };
+        var next = (v ?? new PhoneCallView(id, outgoing, PeerIdPrefix + hex, name.Length > 0 ? name : null, state, _now(),
+            PeerHex: hex, PeerStranger: !known)) with
+        {
+            State = state, HeldLocal = held, Answering = ui.St == "connecting" && !outgoing,
+            MediaReconnecting = ui.St == "reconnecting",
+            ConnectedAt = v?.ConnectedAt ?? (state is VoipCallState.Connected or VoipCallState.HeldLocal or VoipCallState.HeldRemote ? _now() : null),
+        };
+        if (next == v) return;
+        _calls[id] = next;
+        if (v is null && ui.St == "incoming")
+        {
+            ClaimCallAudio(id);
+            Changed?.Invoke();
+            IncomingCall?.Invoke(next);
+            return;
+        }
+
+        Changed?.Invoke();
+    }
+
+    /// <summary>An action on a peer call goes to the peer operations with the node's call id; false for other ids.</summary>
+    private bool PeerAct(string id, Action<IPeerCallOps, string> act)
+    {
+        if (!IsPeer(id)) return false;
+        if (_peer is { } ops) act(ops, id[PeerIdPrefix.Length..]);
+        return true;
+    }
 
     private Func<LocalLine, SipUserAgent>? _localFactory;
     private IReadOnlyList<LocalLineView> _localStates = [];

@@ -940,7 +940,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
 
     public void Answer(string id, AutoAnswerDecision? auto = null)
     {
-        if (CloudAct(id, CloudAnswer)) return;
+        if (CloudAct(id, CloudAnswer) || PeerAct(id, (p, c) => p.Answer(c))) return;
         NoteAnswerTap(id);
         if (_calls.TryGetValue(id, out var v) && v.IsRinging) Patch(id, x => x with { Answering = true });
         UaOf(id).Answer(id, false, AnswerHeaders(auto));
@@ -951,7 +951,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
 
     public void Reject(string id, bool busy = false)
     {
-        if (CloudAct(id, (l, c) => l.Decline(c))) return;
+        if (CloudAct(id, (l, c) => l.Decline(c)) || PeerAct(id, (p, c) => p.Decline(c))) return;
         NoteByUser(id);
         UaOf(id).Reject(id, busy);
     }
@@ -968,7 +968,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
             {
                 if (_calls.TryGetValue(id, out var v) && v.IsRinging) l.Decline(c);
                 else l.Hangup();
-            }))
+            }) || PeerAct(id, (p, c) => p.Hangup(c)))
             return;
         NoteByUser(id);
         UaOf(id).Hangup(id);
@@ -976,7 +976,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
 
     public void Hold(string id, bool on)
     {
-        if (IsCloud(id)) return;
+        if (IsCloud(id) || PeerAct(id, (p, c) => p.Hold(c, on))) return;
         // The hold and mute counters count only off-to-on changes of a known call.
         if (on && _calls.TryGetValue(id, out var v) && !v.HeldLocal && Rec(id) is { } r) r.Passport.Holds++;
         UaOf(id).Hold(id, on);
@@ -998,7 +998,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
 
     public void Mute(string id, bool on)
     {
-        if (CloudAct(id, (l, _) => l.SetMuted(on)))
+        if (CloudAct(id, (l, _) => l.SetMuted(on)) || PeerAct(id, (p, c) => p.SetMuted(c, on)))
         {
             Patch(id, c => c with { Muted = on });
             return;

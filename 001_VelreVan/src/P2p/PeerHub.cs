@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using Garvora.Peer;
 using Garvora.Voip.Blf;
+using VelreVan.Calls;
 using VelreVan.LocalSip;
 
 namespace VelreVan.P2p;
@@ -12,7 +13,7 @@ namespace VelreVan.P2p;
 /// pairing in progress and the log of peer calls. Node callbacks arrive on the node's thread, so
 /// Changed is raised there and the screens marshal it themselves.
 /// </summary>
-public sealed class PeerHub : PeerNode.IListener, IDisposable
+public sealed class PeerHub : PeerNode.IListener, IPeerCallOps, IDisposable
 {
     private readonly PeerHubOptions _o;
     private readonly PeerSettingsStore _store;
@@ -57,6 +58,9 @@ public sealed class PeerHub : PeerNode.IListener, IDisposable
 
     /// <summary>A device paired just now.</summary>
     public event Action<PeerDevice>? Paired;
+
+    /// <summary>A peer call changed, on the node's thread: its state, the device, whether it is paired and its shown name.</summary>
+    public event Action<CallOut.Ui, string, bool, string>? CallChanged;
 
     /// <summary>Starts the node when the saved settings have the feature on.</summary>
     public void Start()
@@ -111,6 +115,21 @@ public sealed class PeerHub : PeerNode.IListener, IDisposable
         lock (_lock) _calls[id] = new PeerCallTrack(hex, true, DateTimeOffset.UtcNow);
         return id;
     }
+
+    string IPeerCallOps.Dial(string peerHex) => Call(peerHex);
+
+    public void Answer(string callId) => _node?.Answer(callId);
+
+    public void Decline(string callId) => _node?.Decline(callId);
+
+    public void Hangup(string callId) => _node?.Hangup(callId);
+
+    public void Hold(string callId, bool on) => _node?.Hold(callId, on);
+
+    public void SetMuted(string callId, bool muted) => _node?.SetMuted(callId, muted);
+
+    /// <summary>Puts a device on the blocked list: its calls are declined from then on without ringing.</summary>
+    public void Block(string peerHex) => Update(s => s with { Blocked = [.. s.Blocked, peerHex] });
 
     public void WatchPresence(bool on) => _node?.WatchPresence(on);
 
@@ -213,7 +232,7 @@ public sealed class PeerHub : PeerNode.IListener, IDisposable
 
     private string Contour => Settings.ResolvedContour(_o.Region());
 
-    private string LinkHost => _o.PostmanOverride is { } p ? PeerNode.HostOf(p.Base) : "localhost";
+    private string LinkHost => _o.PostmanOverride is { } p ? PeerNode.HostOf(p.Base) : PairLinks.Hosts[Contour];
 
     private void StartNode()
     {
@@ -317,19 +336,27 @@ public sealed class PeerHub : PeerNode.IListener, IDisposable
     void PeerNode.IListener.OnCall(CallOut.Ui ui, string peerHex, bool known)
     {
         LocalCallEntry? ended = null;
+        string name;
         lock (_lock)
         {
+            // A blocked device's call is declined before it rings, and is neither logged nor shown.
+            if (!_calls.ContainsKey(ui.CallId) && Settings.Blocked.Contains(peerHex))
+            {
+                if (ui.St == "incoming") _node?.Decline(ui.CallId);
+                return;
+            }
             if (!_calls.TryGetValue(ui.CallId, out var c))
                 _calls[ui.CallId] = c = new PeerCallTrack(peerHex, ui.St != "incoming", DateTimeOffset.UtcNow);
             if (ui.St == "active") c.Talk ??= DateTimeOffset.UtcNow;
+            name = _paired.FirstOrDefault(p => p.Hex == c.Hex) is { } p ? Settings.Aliases.GetValueOrDefault(p.Hex) ?? p.Name : "";
             if (ui.St == "ended" && _calls.Remove(ui.CallId))
             {
-                var name = _paired.FirstOrDefault(p => p.Hex == c.Hex) is { } p ? Settings.Aliases.GetValueOrDefault(p.Hex) ?? p.Name : "";
                 var talked = c.Talk is { } t ? (int)(DateTimeOffset.UtcNow - t).TotalSeconds : 0;
                 ended = new LocalCallEntry(ui.CallId, Settings.LineKey, "p2p:" + c.Hex, name, c.Outgoing, c.Talk is not null, c.At, talked);
             }
         }
         if (ended is not null) Log.Add(ended);
+        CallChanged?.Invoke(ui, peerHex, known, name);
         Changed?.Invoke();
     }
 

@@ -1,9 +1,15 @@
 using System.Collections.Concurrent;
 using System.Net;
+using Garvora.Core.Net;
 using Garvora.Core.Platform;
 using Garvora.Peer;
 using System.Text.Json.Nodes;
+using Garvora.Voip;
 using Garvora.Voip.Rtc;
+using VelreVan.Api;
+using VelreVan.Calls;
+using VelreVan.Device;
+using VelreVan.P2p;
 
 namespace VelreVan.Tests.Peer;
 
@@ -87,6 +93,57 @@ public class PeerNodeLoopbackTests
         }
     }
 
+    /// <summary>J26: two PeerHubs as PhoneHost makes them, each handed to its call engine: a pairing link made by one is
+    /// accepted by the other; a call from one rings in the other's engine list, is answered and hung up through the engine;
+    /// once the device is blocked its call is declined without ringing.</summary>
+    [Fact]
+    public async Task TwoHubsPairByLinkAndTheirCallsRingAnswerAndHangUpThroughTheEngine()
+    {
+        using var a = new HubSide("Desk");
+        using var b = new HubSide("Laptop");
+        var laptopOfA = new TaskCompletionSource<PeerDevice>(TaskCreationOptions.RunContinuationsAsynchronously);
+        a.Hub.Paired += laptopOfA.SetResult;
+
+        var link = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        a.Hub.PairLinkShow(link.SetResult);
+        var deskOfB = new TaskCompletionSource<PeerDevice?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        b.Hub.PairWithLink(await Wait(link.Task), deskOfB.SetResult);
+        var desk = await Wait(deskOfB.Task);
+        Assert.Equal("Desk", desk?.Name);
+        var laptop = await Wait(laptopOfA.Task);
+        await Until(() => a.Hub.Device(laptop.Hex) is not null && b.Hub.Device(desk!.Hex) is not null);
+
+        var rang = new ConcurrentQueue<PhoneCallView>();
+        b.Engine.IncomingCall += rang.Enqueue;
+        var id = PhoneEngine.PeerIdPrefix + a.Hub.Call(laptop.Hex);
+        await Until(() => b.Calls().Any(c => c.Id == id && c.IsRinging));
+        var ring = Assert.Single(rang);
+        Assert.Equal((id, desk!.Hex, false, "Desk"), (ring.Id, ring.PeerHex, ring.PeerStranger, ring.Name));
+        Assert.Contains(a.Calls(), c => c.Id == id && c.Outgoing);
+
+        b.Engine.Answer(id);
+        await Until(() => b.Calls().Any(c => c.Id == id && c.IsTalking) && a.Calls().Any(c => c.Id == id && c.IsTalking));
+        b.Engine.Hangup(id);
+        await Until(() => b.Calls().Count == 0 && b.Recent().Any(c => c.Id == id)
+                          && a.Calls().Count == 0 && a.Recent().Any(c => c.Id == id && c.EndReason == "remote_hangup"));
+
+        ((IPeerCallOps)b.Hub).Block(desk.Hex);
+        var blocked = PhoneEngine.PeerIdPrefix + a.Hub.Call(laptop.Hex);
+        await Until(() => a.Recent().Any(c => c.Id == blocked && c.EndReason == "declined"));
+        Assert.Single(rang);
+        Assert.DoesNotContain(b.Recent(), c => c.Id == blocked);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out");
+            await Task.Delay(20);
+        }
+    }
+
     private static Task<T> Exec<T>(PeerNode n, Func<T> f)
     {
         var t = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -129,6 +186,61 @@ public class PeerNodeLoopbackTests
                 if (match(x)) return x;
             throw new TimeoutException("no matching state");
         });
+    }
+
+    /// <summary>One PC as PhoneHost joins it: its peer hub over a data folder, with the media page the SIP agent of its
+    /// call engine shares, handed to that engine (no company place). The LAN listens on loopback; no mDNS runs. The
+    /// engine's work runs under a lock that stands for the window's thread.</summary>
+    private sealed class HubSide : IDisposable
+    {
+        public readonly PeerHub Hub;
+        public readonly PhoneEngine Engine;
+        private readonly string _dir = Directory.CreateTempSubdirectory("velrevan-p2p-").FullName;
+        private readonly SipUserAgent _ua;
+        private readonly object _ui = new();
+
+        public HubSide(string name)
+        {
+            var secrets = new MemorySecrets();
+            var media = new RtcMediaFactory(new FakePage(name));
+            Hub = new PeerHub(new PeerHubOptions
+            {
+                Dir = _dir,
+                Secrets = () => secrets,
+                Media = () => new RtcPeerMediaFactory(media),
+                DefaultName = () => name,
+                Discovery = () => new NoDiscovery(),
+                LanPort = 0,
+                LanBind = IPAddress.Loopback,
+            });
+            _ua = new SipUserAgent(media);
+            var api = new PhoneApi(new GarvoraHttpClient(), () => "http://127.0.0.1:9", _ => Task.FromResult<string?>(null));
+            Engine = new PhoneEngine(_ua, new PhoneDeviceConnector(api, new PhoneDeviceStore(secrets)), "VelreVan-test",
+                a => { lock (_ui) a(); });
+            Engine.AttachPeer(Hub);
+            Hub.Update(s => s with { Enabled = true });
+        }
+
+        public IReadOnlyList<PhoneCallView> Calls() { lock (_ui) return Engine.Calls; }
+
+        public IReadOnlyList<PhoneCallView> Recent() { lock (_ui) return [.. Engine.Recent]; }
+
+        public void Dispose()
+        {
+            Hub.Dispose();
+            Engine.Dispose();
+            _ua.Dispose();
+            Directory.Delete(_dir, true);
+        }
+    }
+
+    private sealed class NoDiscovery : IPeerDiscovery
+    {
+        public event Action? Changed { add { } remove { } }
+        public string? Error => null;
+        public IReadOnlyList<PeerMdns.Seen> Adverts => [];
+        public void Advertise(IReadOnlyDictionary<string, string> txt, int port) { }
+        public void Dispose() { }
     }
 
     /// <summary>The media page scripted in the test: fixed SDP per side, one host candidate while

@@ -101,11 +101,11 @@ internal static class P2pUi
         // the call it is the only one.
         if (call.IsActive)
         {
-            // The peer's number goes on the blocked list of the peer settings; the call is hung up
+            // The peer's device is blocked through the peer call operations; the call is hung up
             // when the host has an engine.
             var block = Kit.Button(PhoneStrings.PpBlock, false, "p2p-block", () =>
             {
-                host.Peer.Update(s => s with { Blocked = [.. s.Blocked, call.Number] });
+                host.Peer.Block(call.PeerHex!);
                 host.Engine?.Hangup(call.Id);
             });
             block.Margin = new System.Windows.Thickness(0, 0, 8, 0);
