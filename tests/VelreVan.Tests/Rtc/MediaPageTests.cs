@@ -48,8 +48,13 @@ public class MediaPageTests
         await Wait(connectedA.Task);
         await Wait(connectedB.Task);
 
-        var pair = (await Wait(sa.RawStatsAsync())).Single(e => e.Type == "candidate-pair" && e.Attrs["state"].GetString() == "succeeded");
-        Assert.True(pair.Attrs["bytesSent"].GetDouble() > 0);
+        // The pair can still be settling right after both report connected: read the stats until it has sent.
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!(await Wait(sa.RawStatsAsync())).Any(e => e.Type == "candidate-pair" && e.Attrs["state"].GetString() == "succeeded" && e.Attrs["bytesSent"].GetDouble() > 0))
+        {
+            Assert.True(DateTime.UtcNow < until, "no succeeded candidate pair with bytes sent within 20 s");
+            await Task.Delay(100);
+        }
         sa.Close();
         sb.Close();
     }
