@@ -92,7 +92,9 @@ public sealed partial class PhoneHost : IDisposable
             profile: Pa, circuit: Circuit, apiFor: BrandApi);
         Person = new PersonSession(new PersonStore(Path.Combine(layout.Root, PersonStore.FileName)), new PersonPorts(
             Line: () => Connector.Account is { } a ? (a.OwnerId, a.LocationId, Connector.DeviceId) : null,
-            Disconnect: async (p, ct) => (await Api.DeviceDisconnectAsync(p.OwnerId, p.LocationId, p.DeviceId,
+            // A line of another brand is disconnected through that brand's API, as the connector does.
+            Disconnect: async (p, ct) => (await ((Connector.Lines.FirstOrDefault(a => a.OwnerId == p.OwnerId && a.LocationId == p.LocationId)?.Brand is { } b
+                ? BrandApi(b) : null) ?? Api).DeviceDisconnectAsync(p.OwnerId, p.LocationId, p.DeviceId,
                 PhoneApi.NewRequestId(), ct)).Ok,
             DropLine: () => { Engine?.HangupAll(); Connector.Forget(); if (Engine is { } e) _engineUi(e.Register); },
             Personal: sub =>
