@@ -23,7 +23,7 @@ public sealed record PhoneMyLines(
     /// <summary>
     /// Extension is null here; Enabled stays true by default.
     /// </summary>
-    public static readonly PhoneMyLines None = new(null);
+    public static readonly PhoneMyLines None = new(Extension: null);
 
     /// <summary>
     /// Null lines read as empty, so callers never need a null check.
