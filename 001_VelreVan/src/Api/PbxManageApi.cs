@@ -149,7 +149,7 @@ public sealed class PbxManageApi
         if (!PbxSetupState.Steps.Contains(step))
             throw new ArgumentOutOfRangeException(nameof(step), step, "шаг мастера контракта");
         return PbxSetupState.Parse(await SendAsync("setup.patch", scope, body: new JsonObject {
-                ["step"] = step, ["draftRefs"] = draftRefs ?? new JsonObject(),
+                ["step"] = step, ["draftRefs"] = draftRefs?.DeepClone() ?? new JsonObject(),
             }, expectedRevision: expectedRevision, idempotencyKey: idempotencyKey,
             ct: ct).ConfigureAwait(false));
     }
