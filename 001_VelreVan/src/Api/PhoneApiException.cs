@@ -66,7 +66,9 @@ public sealed class PhoneApiException : IOException
             code = (err is { } e ? PhoneJson.Str(e, "code") : null)
                 ?? PhoneJson.Str(doc, "error") ?? PhoneJson.Str(doc, "code") ?? "";
         }
-        var message = doc.ValueKind == JsonValueKind.Object ? PhoneJson.Str(doc, "message") : null;
+        var message = doc.ValueKind == JsonValueKind.Object
+            ? ((PhoneJson.Obj(doc, "error") is { } em ? PhoneJson.Str(em, "message") : null) ?? PhoneJson.Str(doc, "message"))
+            : null;
         // Example: a 502 with an empty body gives the message "HTTP 502", and {"error":"busy"}
         // gives "busy". Body keeps any parsed root, including a non-object one.
         return new PhoneApiException(status, code, message ?? (code.Length > 0 ? code : $"HTTP {status}"), root);
