@@ -95,7 +95,7 @@ public sealed class PlaceBrandRegistry
         // With neither part present there is nothing to scan on.
         if (owner is null && loc is null) return null;
         var matches = snapshot.Values
-            .Where(e => owner is not null ? e.OwnerId == owner : e.LocationId == loc)
+            .Where(e => loc is not null ? e.LocationId == loc : e.OwnerId == owner)
             // Treats OwnerId two ways depending on which fallback matched — by design, not a bug: an
             // OwnerId-based match (`OwnerId == owner`) requires non-null OwnerIds on both sides, so a
             // null OwnerId can never accidentally count as an unknown-vs-unknown match; while a
