@@ -158,6 +158,7 @@ public sealed class MonitorSessionBook(Func<string, string>? text = null)
 			if (s.PendingMode is { } pending && pending == s.Mode) { s = s with { PendingMode = null }; }
 
 			Session = s;
+			outbox.AddRange(Timeouts(s, nowMs));
 			return outbox;
 		}
 
