@@ -193,7 +193,7 @@ public static class WallModel
             // Live and daily rows are joined on group extension, and the first daily match is
             // used. An unmatched live row gets null metrics, and its daily cells then show no
             // sample.
-            var qm = (v.Today?.Queues.FirstOrDefault(x => x.GroupExtension == q.GroupExtension))?.Metrics;
+            var qm = (v.Today?.Queues.FirstOrDefault(x => (x.GroupExtension ?? GroupExtOfQueue(x.Queue)) == q.GroupExtension))?.Metrics;
             queues.Add(QueueView(q.GroupExtension, q.GroupName ?? q.GroupExtension, q, qm,
                 dayKnown, Breached, ToneOf));
         }
