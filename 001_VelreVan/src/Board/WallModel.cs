@@ -187,7 +187,9 @@ public static class WallModel
         foreach (var q in liveQueues)
         {
             // Only the first metrics entry with the same group extension is used.
-            var metrics = today?.Queues.FirstOrDefault(x => x.GroupExtension == q.GroupExtension)?.Metrics;
+            var metrics = today?.Queues.FirstOrDefault(x => x.GroupExtension == q.GroupExtension ||
+                x.GroupExtension == null && q.GroupExtension.Length > 0 &&
+                GroupExtOfQueue(x.Queue) == q.GroupExtension)?.Metrics;
             queues.Add(QueueView(q.GroupExtension, q.GroupName ?? q.GroupExtension, q, metrics, dayKnown,
                 Breached, Tone));
         }
