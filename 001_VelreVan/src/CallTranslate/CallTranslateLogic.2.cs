@@ -200,7 +200,7 @@ public static class CallTranslateLogic
         var filtered = CallTranslateLanguages.All
             .Where(l => q.Length == 0
                         || new[] { nameOf(l), l.SelfName, l.NameEn, l.Code }
-                            .Any(s => Fold(s!).Contains(q, StringComparison.Ordinal)))
+                            .Any(s => s is not null && Fold(s).Contains(q, StringComparison.Ordinal)))
             .ToList();
 
         // A non-empty query hides the recent section. Recent codes that are unknown or repeated
