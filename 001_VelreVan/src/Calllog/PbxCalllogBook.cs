@@ -102,12 +102,12 @@ public sealed class PbxCalllogBook
                 // negative windowDays becomes 14, while the rest are kept.
                 book.State = new PbxCalllogState(
                     St(s, "cursor") ?? "",
-                    s.TryGetProperty("syncedAt", out var at) && at.TryGetInt64(out var ai) ? ai : 0,
+                    s.TryGetProperty("syncedAt", out var at) && at.ValueKind == JsonValueKind.Number && at.TryGetInt64(out var ai) ? ai : 0,
                     s.TryGetProperty("truncated", out var tr) && tr.ValueKind == JsonValueKind.True,
                     s.TryGetProperty("extensions", out var ex) && ex.ValueKind == JsonValueKind.Array
                         ? ex.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString()!).ToList()
                         : [],
-                    s.TryGetProperty("windowDays", out var wd) && wd.TryGetInt32(out var wdi) && wdi > 0
+                    s.TryGetProperty("windowDays", out var wd) && wd.ValueKind == JsonValueKind.Number && wd.TryGetInt32(out var wdi) && wdi > 0
                         ? wdi : 14);
             }
             // A row without a string callId or json is dropped; a missing startedAtMs or
@@ -119,9 +119,9 @@ public sealed class PbxCalllogBook
                     var id = St(o, "callId"); if (id is null) continue;
                     var j = St(o, "json"); if (j is null) continue;
                     book.Rows[id] = new PbxCalllogRow(id,
-                        o.TryGetProperty("startedAtMs", out var m) && m.TryGetInt64(out var mi) ? mi : 0,
+                        o.TryGetProperty("startedAtMs", out var m) && m.ValueKind == JsonValueKind.Number && m.TryGetInt64(out var mi) ? mi : 0,
                         St(o, "transferOf"), j,
-                        o.TryGetProperty("receivedAt", out var ra) && ra.TryGetInt64(out var rai) ? rai : 0);
+                        o.TryGetProperty("receivedAt", out var ra) && ra.ValueKind == JsonValueKind.Number && ra.TryGetInt64(out var rai) ? rai : 0);
                 }
         }
         catch (JsonException) { return new PbxCalllogBook(); }
