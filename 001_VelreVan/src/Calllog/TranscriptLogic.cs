@@ -106,9 +106,10 @@ public static class TranscriptLogic
         if (canon is null)
             return local;
         var canonAt = canon.UpdatedAtMs > 0 ? canon.UpdatedAtMs : canon.StartedAtMs;
+        var localAt = local.UpdatedAtMs > 0 ? local.UpdatedAtMs : local.StartedAtMs;
         // A tie goes to the local job, so this install's own start wins when it is exactly as new
         // as the canonical one.
-        return local.UpdatedAtMs < canonAt ? canon : local;
+        return localAt < canonAt ? canon : local;
     }
 
     /// <summary>What the transcript panel shows.</summary>
