@@ -156,7 +156,7 @@ public static class CallTest
             ? (CheckStatus.Fail, "ChkCallTestOneWayTx", "ChkCallTestOneWayTxHint")
             : !r.FullWindow
             ? (CheckStatus.Warn, "ChkCallTestInterrupted", (string?)null)
-            : (quality is { Level: VoiceQuality.Level.Poor or VoiceQuality.Level.Fair } || (lossPeak ?? 0) >= 5)
+            : (quality is { Level: not (VoiceQuality.Level.Excellent or VoiceQuality.Level.Good) } || (lossPeak ?? 0) >= 5)
             ? (CheckStatus.Warn, "ChkCallTestPoor", "ChkCallTestPoorHint")
             : (CheckStatus.Ok, "ChkCallTestOk", (string?)null);
         // Внутренность строк (mos, level) лежит вложенным и переводится отдельно.
