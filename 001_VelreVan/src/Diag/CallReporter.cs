@@ -123,7 +123,8 @@ public sealed class CallReporter
                     // Falls back to 60 seconds when the body has no integer retryAfterSec; the
                     // value is then clamped to 1..3600 seconds.
                     var wait = ex.Body is { } b && b.ValueKind == JsonValueKind.Object
-                        && b.TryGetProperty("retryAfterSec", out var ra) && ra.TryGetInt32(out var s)
+                        && b.TryGetProperty("retryAfterSec", out var ra)
+                        && ra.ValueKind == JsonValueKind.Number && ra.TryGetInt32(out var s)
                         ? s : 60;
                     RetryRequested?.Invoke(Math.Clamp(wait, 1, 3600) * 1000L);
                     return;
