@@ -50,8 +50,10 @@ public static class PhoneTelemetryNoise
                 case WebSocketException:
                     return true;
 
-                // Исключения API тоже считаются шумом.
-                case PhoneApiException:
+                // Исключение API с ответом сервера само по себе не шум: смотрим дальше по цепочке.
+                case PhoneApiException api:
+                    if (!api.Offline) break;
+                    // Без ответа (Offline): сервер недоступен — шум.
                     return true;
 
                 // A StatusCode means the server did answer, so this node alone is not noise and
