@@ -136,7 +136,7 @@ public sealed class RemoteJournal
                         o.TryGetProperty("kind", out JsonElement k) && k.ValueKind == JsonValueKind.String
                             ? k.GetString()!
                             : "checks",
-                        o.TryGetProperty("at", out JsonElement a) && a.TryGetInt64(out long t) ? t : 0L,
+                        o.TryGetProperty("at", out JsonElement a) && a.ValueKind == JsonValueKind.Number && a.TryGetInt64(out long t) ? t : 0L,
                         o.TryGetProperty("state", out JsonElement s) && s.ValueKind == JsonValueKind.String
                             ? s.GetString() switch
                             {
