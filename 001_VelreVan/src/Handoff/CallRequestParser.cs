@@ -54,7 +54,9 @@ public static partial class CallRequestParser
             "tel" or "callto" when CleanPhone(rest) is { } n =>
                 new CallRequest(n, CallOrigin.Tel),
             "sip" or "sips" when Sip(rest) is { } id =>
-                new CallRequest(id, CallOrigin.Sip),
+                new CallRequest(
+                    scheme == "sips" && id.StartsWith("sip:", StringComparison.Ordinal) ? "sips" + id[3..] : id,
+                    CallOrigin.Sip),
             "garvora-phone" => FromProtocol(rest),
             _ => null,
         };
