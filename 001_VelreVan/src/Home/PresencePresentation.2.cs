@@ -459,6 +459,7 @@ public static class PresencePresentation
                 return new PresencePlan(PresencePlanKind.Explain, false, b.ExplainKey, false, null, null,
                     false, false);
             case PresenceInteraction.Disabled:
+            case PresenceInteraction.AlreadySending:
                 // Busy is passed on so the caller can tell a press made during an operation from a
                 // plain disabled one.
                 return new PresencePlan(PresencePlanKind.Ignored, view.Busy, null, false, null, null,
