@@ -305,7 +305,7 @@ public sealed class PresenceRow(IPresenceRowPort port, Func<long>? monoMs = null
                 case PresenceStepState.Unknown: // Observed facts confirm the transition.
                     // Confirming a step may unblock the next Sending step. That pump is deferred
                     // so this Update call returns first.
-                    if (atTarget && !done) { next = PresencePresentation.StepUpdate(next, i, PresenceStepState.Applied); transition = true; }
+                    if (atTarget && exec.Kind != PresenceExecKind.Pending) { next = PresencePresentation.StepUpdate(next, i, PresenceStepState.Applied); transition = true; }
                     else if (exec.Kind == PresenceExecKind.Unknown && s.State == PresenceStepState.Accepted)
                         next = PresencePresentation.StepUpdate(next, i, PresenceStepState.Unknown);
                     else if (exec.Kind == PresenceExecKind.Conflict)
