@@ -477,8 +477,13 @@ public sealed class CallIntercomHub : IDisposable {
             try {
                 await Task.Delay( CallIntercomLogic.Wait, _time, ct ).ConfigureAwait( false );
                 // Fails only if still waiting when the limit runs out.
-                if( For( callId ) is { Phase: CallIntercomPhase.Waiting } )
+                if( For( callId ) is { Phase: CallIntercomPhase.Waiting } ) {
+                    if( _watched is { } s ) {
+                        Unwatch();
+                        _ = s.EndAsync();
+                    }
                     Fail( callId );
+                }
             } catch( OperationCanceledException ) {
             }
         }, CancellationToken.None );
