@@ -462,6 +462,8 @@ public sealed class IntercomSession : IDisposable
         // The flag is cleared first so StartMediaAsync, which returns at once when media is on,
         // runs in full and picks a new session and target.
         _mediaOn = false;
+        _peerPresent = false; _peerEpoch = -1;
+        lock (_lock) { _sentPeerEpoch = -1; _pendingSignals.Clear(); }
         _ = StartMediaAsync();
     }
 
