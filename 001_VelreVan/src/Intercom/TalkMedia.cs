@@ -77,7 +77,7 @@ public sealed class TalkMedia : IDisposable
         // Advancing the generation makes any StartAsync still awaiting the page return false
         // without setting Running, so a stop that races a start always wins.
         Interlocked.Increment(ref _gen);
-        Running = false;
+        Running = false; _lost = false;
         _media.Send(new JsonObject { ["op"] = "icomTkStop" });
     }
     /// <summary>complete peer set for the current generation <paramref name="mediaEpoch"/>, with the ICE servers to use.</summary>
