@@ -511,7 +511,15 @@ public sealed class TalkSession : IDisposable
             using (_lock.EnterScope()) _turn.TryGetValue(epoch, out cached);
             if (cached == null)
             {
-                cached = await _link.TurnAsync(TalkId).ConfigureAwait(false);
+                try { cached = await _link.TurnAsync(TalkId).ConfigureAwait(false); }
+                catch (Exception ex) when (ex is not OutOfMemoryException)
+                {
+                    _log($"рация: turn — {ex.GetType().Name}");
+                    // A failed fetch clears the key, so a later sync pushes this peer set again.
+                    using (_lock.EnterScope())
+                        if (_peersEpoch == epoch && _peersKey == key) { _peersEpoch = -1; _peersKey = ""; }
+                    return;
+                }
                 using (_lock.EnterScope()) _turn[epoch] = cached;
             }
             ice.AddRange(cached);
