@@ -80,6 +80,9 @@ public sealed class LocalLineStore
 	/// </summary>
 	public LocalLine Save(LocalLine line, string? password = null)
 	{
+		// The line is checked before the secret is touched, so a rejected line leaves the secret as it was.
+		var pre = LocalLineSchema.Check(LocalLineJson.ToJson(password is { Length: 0 } ? line with { SecretRef = null } : line));
+		if (!pre.Valid) throw new LocalLineFormatException(pre.Errors[0]);
 		// A null password leaves SecretRef exactly as the line carries it.
 		if (password != null)
 		{
