@@ -17,7 +17,7 @@ public sealed record ManagePage(
     /// <summary>Setup, embedded.</summary>
     public static readonly ManagePage Setup = new(
         "phone.setup", "setup",
-        new Regex(@"^/[A-Za-z-]{2,10}/phone/manage/?$", RegexOptions.CultureInvariant),
+        new Regex(@"^/[A-Za-z-]{2,10}/phone/setup/?$", RegexOptions.CultureInvariant),
         Embedded: true);
 
     /// <summary>«My account», embedded.</summary>
