@@ -235,7 +235,7 @@ public static class PbxRoutes
         else
         {
             foreach (var w in windows)
-                items.Add((AnswerFields(route, w.Match(), new JsonObject { ["lineId"] = lineId }),
+                items.Add((AnswerFields(route, (JsonObject)match.DeepClone(), w.Match()),
                     $"{lineName} · {w.From}–{w.To}"));
             // The night rule sets when, fallback, extension and forwardNumber to explicit nulls.
             // ApplyUpsert copies every key, so these nulls clear stale values when a reused slot
