@@ -56,7 +56,9 @@ public static class PbxRulesModel
     };
 
     /// <summary>Card id parsed back from a row id.</summary>
-    public static PbxRuleCard? CardOf(string id) => Enum.TryParse<PbxRuleCard>(id, ignoreCase: true, out var c)
+    public static PbxRuleCard? CardOf(string id) => Enum.TryParse<PbxRuleCard>(
+        id?.StartsWith("pm_rules_", StringComparison.Ordinal) == true ? id["pm_rules_".Length..] : id,
+        ignoreCase: true, out var c)
         && Enum.IsDefined(c) ? c : null;
 
     /// <summary>The translation card from a <c>translate.get</c> reply.</summary>
