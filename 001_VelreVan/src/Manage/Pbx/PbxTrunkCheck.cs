@@ -100,8 +100,8 @@ public sealed class PbxTrunkCheck
         }
         // On timeout AppliedAfter and FailCode stay null.
         Registered = PbxStep.Fail; Applying = false;
-        // The timeout key is set only when the probe also failed; otherwise FailKey stays null.
-        FailKey = answers ? null : "pmTrkErrTimeout";
+        // The timeout key is set whether or not the probe answered.
+        FailKey = "pmTrkErrTimeout";
         // The fix is chosen from the last observation read, which may be null.
         FixKey = PbxTrunkModel.CheckFix(last, register);
         Changed?.Invoke();
