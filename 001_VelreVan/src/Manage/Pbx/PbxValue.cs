@@ -66,7 +66,7 @@ public readonly record struct PbxCaps(bool Read, bool Write, bool Order, bool In
 /// (own-extension ownership is only knowable from the last mutation response). Unknown =
 /// NULL = fail closed.</summary>
 public sealed record PbxRightsCtx(
-    bool? Suspended = false, bool? Dedicated = true, IReadOnlySet<string>? LawBlocks = null, bool? OwnExtension = true)
+    bool? Suspended = false, bool? Dedicated = null, IReadOnlySet<string>? LawBlocks = null, bool? OwnExtension = null)
 {
     /// <summary>
     /// Overview values replace the current ones only when present. A null Suspended or Tier keeps
