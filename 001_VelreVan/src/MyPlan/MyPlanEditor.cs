@@ -77,16 +77,17 @@ public static class MyPlanEditor
         var sec = slotSec ?? SlotSec;
         var max = maxSlots ?? MaxSlots;
 
-        // A saved plan with more columns than the account allows is cut down to max by the Fit
-        // inside MasksOf only if ClampSlots and Fit use the same count; both use the clamped value
-        // here via plan.Slots, so masks keep the saved width.
+        // A saved plan with more columns than the account allows is cut down to max: the masks
+        // are fitted again to the clamped count, so they match the grid's column count.
         MyPlanGrid personal = server.Personal is { } p
-            ? new MyPlanGrid(ClampSlots(p.Slots, max), MasksOf(p, connections))
+            ? new MyPlanGrid(ClampSlots(p.Slots, max), MasksOf(p, connections)
+                .ToDictionary(kv => kv.Key, kv => Fit(kv.Value, ClampSlots(p.Slots, max))))
             : new MyPlanGrid(DefaultSlots,
                 connections.ToDictionary(c => c.Id, _ => Ones(DefaultSlots)));
 
         MyPlanGrid direct = server.Direct is { } d
-            ? new MyPlanGrid(ClampSlots(d.Slots, max), MasksOf(d, connections))
+            ? new MyPlanGrid(ClampSlots(d.Slots, max), MasksOf(d, connections)
+                .ToDictionary(kv => kv.Key, kv => Fit(kv.Value, ClampSlots(d.Slots, max))))
             : new MyPlanGrid(
                 personal.Slots,
                 new Dictionary<string, string>(personal.Masks));
