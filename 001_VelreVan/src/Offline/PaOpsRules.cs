@@ -102,8 +102,10 @@ public static class PaOpsRules
         // falls through to the self.set check and then to New.
         if (view?.IntentMap.TryGetValue(r.Key, out PaOpIntent? prior) == true)
         {
-            // An open intent wins over everything below: equal args reuse it, any other args
-            // report Busy, and neither path reaches the Noop check.
+            // An open intent wins over everything below: equal args reuse it unless the self.set
+            // already equals the accepted fact (Noop), and any other args report Busy.
+            if (prior.Open && prior.Args == args && r.Op == "self.set" && view?.Fact is { } pf && pf.Matches(r))
+                return new Decision.Noop();
             if (prior.Open)
                 return prior.Args == args ? new Decision.Reuse(prior) : new Decision.Busy(prior);
             // A recovered terminal unknown of the SAME op/args reuses the SAME id: the PBC's
