@@ -137,7 +137,8 @@ public sealed record PaSelfState(string Rev, string? AdminRev,
     /// view is the one that has heard of the most revisions.</summary>
     public static PaSelfState? Newer(PaSelfState? a, PaSelfState? b) =>
         b == null ? a : a == null ? b :
-        RevOf(b.Rev) >= RevOf(a.Rev) || RevOf(b.AdminRev) > RevOf(a.AdminRev) ? b : a;
+        RevOf(b.Rev) > RevOf(a.Rev) || RevOf(b.AdminRev) > RevOf(a.AdminRev)
+        || (RevOf(b.Rev) == RevOf(a.Rev) && RevOf(b.AdminRev) == RevOf(a.AdminRev)) ? b : a;
 }
 
 /// <summary>
