@@ -97,22 +97,22 @@ public sealed class JsonFilePendingStore(string path) : IPendingStore
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             var root = doc.RootElement;
             // The stored next is only a floor; it is raised past the highest id read below.
-            if (root.TryGetProperty("next", out var n) && n.TryGetInt64(out var next)) _next = next;
+            if (root.TryGetProperty("next", out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt64(out var next)) _next = next;
             // строка в числовое и пустое поле не рушит устройство, как одна порча уже не роняет утреннюю смену; новое поле — null, старый файл читается как прежде
             if (root.TryGetProperty("rows", out var arr) && arr.ValueKind == JsonValueKind.Array)
                 foreach (var o in arr.EnumerateArray())
                     if (o.ValueKind == JsonValueKind.Object
-                        && (o.TryGetProperty("id", out var id) && id.TryGetInt64(out var idv) ? idv : 0) is > 0 and var idKey
+                        && (o.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.Number && id.TryGetInt64(out var idv) ? idv : 0) is > 0 and var idKey
                         && S(o, "sub") is { } sub && S(o, "kind") is { } kind && S(o, "target") is { } target && S(o, "payload") is { } payload)
                     {
                         // A row needs a positive integer id and string sub, kind, target and
                         // payload, or it is skipped. Missing numbers read as 0 and a missing state
                         // as pending.
                         _rows.Add(new(idKey, sub, kind, target, payload,
-                            o.TryGetProperty("createdAt", out var c) && c.TryGetInt64(out var cv) ? cv : 0,
-                            o.TryGetProperty("attempts", out var a) && a.TryGetInt32(out var av) ? av : 0,
+                            o.TryGetProperty("createdAt", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetInt64(out var cv) ? cv : 0,
+                            o.TryGetProperty("attempts", out var a) && a.ValueKind == JsonValueKind.Number && a.TryGetInt32(out var av) ? av : 0,
                             S(o, "state") ?? "pending", S(o, "lastError"),
-                            o.TryGetProperty("nextAttemptAt", out var nx) && nx.TryGetInt64(out var nxv) ? nxv : 0,
+                            o.TryGetProperty("nextAttemptAt", out var nx) && nx.ValueKind == JsonValueKind.Number && nx.TryGetInt64(out var nxv) ? nxv : 0,
                             S(o, "detail"), S(o, "overlay")));
                         _next = Math.Max(_next, idKey + 1);
                     }
