@@ -149,6 +149,7 @@ public sealed class OrderController(
                         _store.Save(attempt with {OrderId = ordered});
                     }
                     await RefreshOrderAsync(ordered);
+                    if (gen != _loadGen) {return;}
                     ResumeChecking();
                 }
                 else if (attempt.QuoteKey is not null &&
@@ -157,6 +158,7 @@ public sealed class OrderController(
                     // reuse: true resends the key stored with the last quote, so the same request
                     // gets back the quote the user last saw rather than starting a new intent.
                     await RequestQuoteAsync(attempt.PresetId, reuse: true);
+                    if (gen != _loadGen) {return;}
                 }
                 Restage();
                 break;
@@ -648,7 +650,9 @@ public sealed class OrderController(
 
     private async Task RefreshOrderAsync(string orderId)
     {
+        int gen = _loadGen;
         var r = await _ports.OrderAsync(orderId);
+        if (gen != _loadGen) {return;}
         if (r.Value is { } o)
         {
             Update(s => s with {Order = o});
