@@ -180,7 +180,7 @@ public sealed class RingBoard
 
     /// <summary>(id, key): the given key, else the one remembered for the call. Never another call's block.</summary>
     public string? KeyOf(string? callId, string? ringKey)
-        => string.IsNullOrWhiteSpace(ringKey) ? _keys.GetValueOrDefault(callId!) : ringKey;
+        => string.IsNullOrWhiteSpace(ringKey) ? (callId is null ? null : _keys.GetValueOrDefault(callId)) : ringKey;
 
     public IReadOnlyList<RingStrip> Strips(bool mineOnly) => RingWho.Strips(Ringing, MyExtensions, mineOnly, NameOf, NowServer, AnsweredLabel);
     public IReadOnlyList<RingGridView> Calls(bool mineOnly)
@@ -254,7 +254,8 @@ public sealed class RingBoard
     private const int MaxMatched = 16;
     private void Remember(string? callId, string key)
     {
-        if (_keys.Count >= MaxMatched && !_keys.ContainsKey(callId!)) _keys.Clear();
+        if (callId is null) return;
+        if (_keys.Count >= MaxMatched && !_keys.ContainsKey(callId)) _keys.Clear();
         _keys[callId!] = key;
     }
 
