@@ -271,6 +271,18 @@ public static partial class RingAssetsJson
             // title back instead of degrading to its raw id.
             ["title"] = a.Title,
         }).ToArray());
+        // Null choices stay JSON null, which State reads back as null rather than an empty list.
+        var choices = s.Choices is null ? null : new JsonArray(s.Choices.Select(c => (JsonNode?)new JsonObject
+        {
+            ["id"] = c.Id,
+            ["source"] = c.Source,
+            ["title"] = c.Title,
+            ["character"] = c.Character,
+            ["fallback"] = c.Fallback,
+            ["url"] = c.Url,
+            ["sha256"] = c.Sha256,
+            ["bytes"] = c.Bytes,
+        }).ToArray());
         // The object is written at the top level, the same level Parse reads, so the cache can be
         // passed straight back to Parse.
         return new JsonObject
@@ -288,6 +300,7 @@ public static partial class RingAssetsJson
             ["featureReady"] = s.FeatureReady,
             ["assets"] = assets,
             ["ringSetHash"] = s.RingSetHash,
+            ["choices"] = choices,
         };
     }
 
