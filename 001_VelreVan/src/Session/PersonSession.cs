@@ -285,7 +285,7 @@ public sealed class PersonSession
             {
                 await step.Run().ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex)
             {
                 failed.Add(step.Name);
                 log?.Invoke($"стирание личного ({step.Name}): {ex.GetType().Name}");
