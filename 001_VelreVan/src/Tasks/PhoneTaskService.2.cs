@@ -53,20 +53,22 @@ public sealed class PhoneTaskService
         get
         {
             var s = _scope();
-            return s is null ? null : _lists.GetValueOrDefault(Key(s.OwnerId, s.LocationId));
+            lock (_lists) return s is null ? null : _lists.GetValueOrDefault(Key(s.OwnerId, s.LocationId));
         }
     }
 
     /// <summary>Все контуры: дела, сданные уже сменённому контуру, живут своим списком.</summary>
-    public IReadOnlyList<TaskList> All => [.. _lists.Values];
+    public IReadOnlyList<TaskList> All { get { lock (_lists) return [.. _lists.Values]; } }
 
     /// <summary>Чьё имя ставить в список «оставил» до появления <see cref="TaskList.Me"/>.</summary>
     public string? Me => Current?.Me ?? _scope()?.Sub;
 
     /// <summary>Дело по id — и в выбранном списке, и среди остальных, что ещё держим.</summary>
-    public PhoneCallback? Item(string taskId) =>
-        Current?.Items.GetValueOrDefault(taskId)
-        ?? _lists.Values.Select(l => l.Items.GetValueOrDefault(taskId)).FirstOrDefault(c => c is not null);
+    public PhoneCallback? Item(string taskId)
+    {
+        lock (_lists) return Current?.Items.GetValueOrDefault(taskId)
+            ?? _lists.Values.Select(l => l.Items.GetValueOrDefault(taskId)).FirstOrDefault(c => c is not null);
+    }
 
     /// <summary>Список сначала: с момента, до которого он уже всё знает, — «не менялся».</summary>
     public async Task<bool> RefreshAsync(bool force = false, CancellationToken ct = default)
@@ -82,7 +84,9 @@ public sealed class PhoneTaskService
             var key = Key(s.OwnerId, s.LocationId);
             // A forced refresh passes no since-mark, so the server returns the full list;
             // otherwise the cached UpdatedAtMs asks only for what changed after it.
-            var since = force ? null : _lists.GetValueOrDefault(key)?.UpdatedAtMs;
+            TaskList? held = null;
+            if (!force) lock (_lists) held = _lists.GetValueOrDefault(key);
+            var since = held?.UpdatedAtMs;
             PhoneCallbacks list;
             try { list = await _api.CallbacksListSinceAsync(s.OwnerId, s.LocationId, since, ct).ConfigureAwait(false); }
             catch (PhoneApiException e)
@@ -163,7 +167,7 @@ public sealed class PhoneTaskService
     /// <summary>Конец звонка/выход: следующий разговор начинается без чужого состояния.</summary>
     public void Reset()
     {
-        _lists.Clear();
+        lock (_lists) _lists.Clear();
         Policy = PhoneTaskPolicy.Default;
         _policyFor = null;
     }
@@ -243,7 +247,7 @@ public sealed class PhoneTaskService
         foreach (var c in list.Items) items[c.Id] = c;
         // Me falls back to the scope's Sub when the server omits it.
         var l = new TaskList(s.OwnerId, s.LocationId, items, list.Me ?? s.Sub, list.UpdatedAtMs, list);
-        _lists[Key(s.OwnerId, s.LocationId)] = l;
+        lock (_lists) _lists[Key(s.OwnerId, s.LocationId)] = l;
         Changed?.Invoke(l);
     }
 
