@@ -42,19 +42,20 @@ public sealed class PhoneTaskService {
             // Null when there is no scope or no list has been stored for it yet.
             var scope = this.scope();
             return scope == null ? null :
-                _lists.GetValueOrDefault(Key(scope.OwnerId, scope.LocationId));
+                Stored(Key(scope.OwnerId, scope.LocationId));
         }
     }
 
     // Every known scope.
-    public IReadOnlyList<TaskList> All => [.. _lists.Values];
+    public IReadOnlyList<TaskList> All { get { lock (_lists) return [.. _lists.Values]; } }
 
     // The signed-in identity – as the current list names it, else the scope's.
     public string? Me => Current?.Me ?? this.scope()?.Sub;
 
     // The current list first, then whatever the service holds (a fresh callback may have landed before the scope switched).
-    public PhoneCallback? Item(string taskId) =>
-        Current?.Items.GetValueOrDefault(taskId) ?? _lists.Values.Select(l => l.Items.GetValueOrDefault(taskId)).FirstOrDefault(c => c != null);
+    public PhoneCallback? Item(string taskId) {
+        lock (_lists) return Current?.Items.GetValueOrDefault(taskId) ?? _lists.Values.Select(l => l.Items.GetValueOrDefault(taskId)).FirstOrDefault(c => c != null);
+    }
 
     // Fetches the current scope's list (only the changes unless forced), then the policy, then sends the queued writes.
     public async Task<bool> RefreshAsync(bool force = false, CancellationToken ct = default) {
@@ -71,7 +72,7 @@ public sealed class PhoneTaskService {
             var key = Key(scope.OwnerId, scope.LocationId);
             // Null means a full list, either because the refresh is forced or because no list is
             // stored yet. Otherwise only changes since the stored UpdatedAtMs are asked for.
-            var since = force ? null : _lists.GetValueOrDefault(key)?.UpdatedAtMs;
+            var since = force ? null : Stored(key)?.UpdatedAtMs;
             PhoneCallbacks list;
             try {
                 list = await api.CallbacksListSinceAsync(scope.OwnerId, scope.LocationId, since, ct)
@@ -176,7 +177,7 @@ public sealed class PhoneTaskService {
 
     // Another person or tenant – nothing old answers now.
     public void Reset() {
-        _lists.Clear();
+        lock (_lists) _lists.Clear();
         Policy = PhoneTaskPolicy.Default;
         _policyFor = null;
     }
@@ -273,8 +274,11 @@ public sealed class PhoneTaskService {
         }
         // Without Me in the answer, the scope's sub is used.
         var tl = new TaskList(s.OwnerId, s.LocationId, items, list.Me ?? s.Sub, list.UpdatedAtMs, list);
-        _lists[Key(s.OwnerId, s.LocationId)] = tl;
+        lock (_lists) _lists[Key(s.OwnerId, s.LocationId)] = tl;
         Changed?.Invoke(tl);
     }
     private static string Key(string owner, string location) => $"{owner}:{location}";
+    private TaskList? Stored(string key) {
+        lock (_lists) return _lists.GetValueOrDefault(key);
+    }
 }
