@@ -52,7 +52,7 @@ public static class TaskAiNotes
                 if (hold <= 0) continue;
                 // Shown only within 30 minutes after that moment, e.g. deadline 100,000,000 ms
                 // gives a window from 13,600,000 to 15,400,000.
-                if (nowMs - hold > FreshMs) continue;
+                if (nowMs < hold || nowMs - hold > FreshMs) continue;
                 // The "#manual" suffix keeps this notice separate from the ready or failed notice
                 // for the same generation.
                 var mkey = Key(c) + "#manual";
