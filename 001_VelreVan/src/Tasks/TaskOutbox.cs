@@ -220,6 +220,7 @@ public sealed class TaskOutbox
             }
         }
         catch (System.Text.Json.JsonException) { _items = new(); }
+        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException) { _items = null; throw; }
         return _items;
     }
 
