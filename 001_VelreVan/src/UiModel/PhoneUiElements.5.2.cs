@@ -165,6 +165,7 @@ namespace VelreVan.UiModel
             PhoneUiElement.BlfEdit               => null,
             PhoneUiElement.BlfPickup             => null,
             PhoneUiElement.BlfTransfer           => null,
+            _ when Enum.IsDefined(typeof(PhoneUiElement), v) => null,
             _ => throw new ArgumentOutOfRangeException(nameof(v)),
         };
     }
