@@ -29,7 +29,7 @@ public static class PJson
                 ? (Dictionary<string, object?>)Convert(doc.RootElement)!
                 : null;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or FormatException)
         {
             return null;
         }
