@@ -371,9 +371,9 @@ public sealed class PeerNode
             // A fresh secret per showing; the postman receives only Hkdf.Sha256 of it.
             _qrSecret = P2pBytes.Random(TransientsMax);
             _qrUntil = _exec.NowSec() + SasTtlSec;
-            // This sets the window to the QR expiry rather than extending it; the 120 passed to
+            // The QR extends the window but never shortens one already open; the 120 passed to
             // the postman matches SasTtlSec.
-            _pairWindowUntil = _qrUntil;
+            _pairWindowUntil = Math.Max(_pairWindowUntil, _qrUntil);
             _postman?.PairWindow(Hkdf.Sha256(_qrSecret), 120);
             cb(PairLinks.Build(host, _me, _cfg.Name, contour, _qrSecret, _qrUntil, LinkAddrs()));
         });
