@@ -138,6 +138,7 @@ public sealed class PostmanClient(
             _gen++;                                     // поздние колбэки старого сокета — отбросятся
             _sock?.Close(1000, "reconnect");
             _sock = null; _pingTimer?.Invoke(); _pingTimer = null;
+            while (_turnQ.First is { } n) { _turnQ.RemoveFirst(); n.Value.Cb(null, "offline"); }
             SetState("offline", null);                  // UI видит разрыв СРАЗУ, не через pong-таймаут
             ScheduleRetry(0);                           // немедленная попытка
         });
