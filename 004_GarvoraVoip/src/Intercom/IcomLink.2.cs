@@ -550,7 +550,7 @@ public sealed partial class IcomLink : IDisposable
             _log("интерком: релей не подтвердил icom1");
             // A relay without icom1 is final. Clearing _started prevents the close from scheduling
             // a reconnect.
-            lock (_lock) { _started = false; StopTimers(); }
+            lock (_lock) { _started = false; _ws = null; _authed = false; _gen++; StopTimers(); }
             Set(State with { Status = IcomLinkStatus.Refused, Code = "caps_required" });
             ws?.Close(1000, "caps_required");
             return;
@@ -590,10 +590,19 @@ public sealed partial class IcomLink : IDisposable
             {
                 _log("интерком: join — " + code);
                 // auth_unavailable: ждём и переподключаемся со штатной паузой; иначе — стоп
-                lock (_lock) _started = code == "auth_unavailable";
+                ICloudSocket? ws;
+                int gen;
+                lock (_lock)
+                {
+                    _started = code == "auth_unavailable";
+                    ws = _ws; _ws = null; _authed = false; gen = ++_gen;
+                    StopTimers();
+                    FailFlow();
+                }
+                ws?.Close(1000, code);
                 Set(State with { Status = code == "auth_unavailable" ? IcomLinkStatus.Error : IcomLinkStatus.Refused, Code = code, PeerPresent = false });
                 if (code == "auth_unavailable")
-                { int gen; lock (_lock) gen = _gen; ScheduleRetry(gen); }
+                    ScheduleRetry(gen);
                 return;
             }
             if (m.TryGetProperty("icom", out var view)) ApplyView(view, joined: true);
