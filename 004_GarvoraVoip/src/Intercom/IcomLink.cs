@@ -594,7 +594,7 @@ namespace Garvora.Voip.Intercom
             if (!ext)
             {
                 _log("интерком: релей не подтвердил icom1");
-                lock (_lock) { _started = false; StopTimers(); }
+                lock (_lock) { _started = false; _ws = null; _authed = false; _gen++; StopTimers(); }
                 Set(State with { Status = IcomLinkStatus.Refused, Code = "caps_required" });
                 ws?.Close(1000, "caps_required");
                 return;
@@ -673,7 +673,10 @@ namespace Garvora.Voip.Intercom
                     // other join error stops it and clears the wanted mode.
                     lock (_lock) { _started = code == "auth_unavailable"; if (!_started) { _wantMode = null; _check?.Dispose(); _check = null; } }
                     Set(State with { Status = code == "auth_unavailable" ? IcomLinkStatus.AuthUnavailable : IcomLinkStatus.Refused, Code = code, PeerPresent = false });
-                    if (code == "auth_unavailable") { int g; lock (_lock) g = _gen; ScheduleRetry(g); }
+                    ICloudSocket? old; int g;
+                    lock (_lock) { old = _ws; _ws = null; _authed = false; g = ++_gen; StopTimers(); FailFlow(); }
+                    old?.Close(1000, code);
+                    if (code == "auth_unavailable") ScheduleRetry(g);
                     return;
                 }
                 lock (_lock) _checkFails = 0;
