@@ -423,6 +423,8 @@ public sealed class PaPhoneSession : IDisposable
         // Unsent user, op.get and state.get requests are queued again behind auth. Watch requests
         // are skipped because SyncWatch below sends a fresh watch.set.
         foreach (var p in _pending.Values.Where(p => !p.Sent && p.Kind != PK.Watch).ToList()) Enqueue(p);
+        // Mutations that already left have their outcome looked up by id instead of being resent.
+        foreach (var p in _pending.Values.Where(p => p.Kind == PK.User && p.Mutating && p.Sent).ToList()) Enqueue(MakeOpGet(p));
         // A new connection starts a new event stream on the exchange, so the subscription is
         // forced out even when the topic set has not changed.
         _watchActive = false;                                                   // поток АТС новый — seed с нуля
@@ -533,11 +535,11 @@ public sealed class PaPhoneSession : IDisposable
     /// <summary>Мутация ушла, а связь оборвалась: исход выясняется через op.get по линии.</summary>
     private void RecoverViaSip(Pending p)
     {
-        // Sent is cleared first so that, with no connected line, the mutation waits unsent. It is
-        // set again only while an op.get over the line is outstanding.
+        // Sent is cleared first. With no connected line it is set again so the mutation stays
+        // marked as sent and its outcome is looked up once the session opens.
         p.Sent = false;
         var rpc = _line();
-        if (rpc is null || !rpc.Capabilities.Connected) return;
+        if (rpc is null || !rpc.Capabilities.Connected) { p.Sent = true; return; }
         p.Sent = true;
         rpc.OpGet(p.Id, o => _loop.Post(() =>
         {
@@ -657,7 +659,7 @@ public sealed class PaPhoneSession : IDisposable
                 _pending.Remove(p.Id);
                 // Only a successful watch reply activates the stream; OnEv drops events while it
                 // is inactive.
-                _watchActive = ok;
+                _watchActive = ok && p.Op != "watch.drop";
                 Notify(ok ? "active" : "refused:" + PaWire.NormalizeErr(PaWire.Str(err, "code")));
                 // After a successful subscribe, topics whose state is unknown are fetched again
                 // with state.get.
