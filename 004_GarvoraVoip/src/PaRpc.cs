@@ -774,6 +774,16 @@ private IDisposable? _tickTimer;
                 Transmit(pending);
             }
         }
+        else
+        {
+            // Without a usable PA connection the target's deadline is armed again, so it is
+            // checked later and eventually gives up.
+            target.Timer?.Dispose();
+            target.Timer = _loop.Later(5000L, delegate
+            {
+                OnDeadline(target);
+            });
+        }
     }
 
     private void OnRes(JsonObject f)
