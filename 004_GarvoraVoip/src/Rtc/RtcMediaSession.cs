@@ -286,6 +286,7 @@ public sealed class RtcMediaSession : IMediaSession, IEchoProbeMedia
 		GatherTracker gather;
 		bool settled;
 		GatherTracker.Decision decision;
+		List<Action> superseded = [];
 		// Already settled under the same ufrag is the identical type repeated, not a new
 		// generation; ICE renewal keeps credentials, ICE restart mints them anew.
 		lock (_lock)
@@ -305,6 +306,9 @@ public sealed class RtcMediaSession : IMediaSession, IEchoProbeMedia
 			else
 			{
 				current?.Supersede();
+				foreach (var w in _waiters.Where(w => ReferenceEquals(w.Gather, current)))
+					superseded.Add(w.Release);
+				_waiters.RemoveAll(w => ReferenceEquals(w.Gather, current));
 				var now = Clock();
 				// Only the very first generation is backdated to the pool start; later ones start
 				// from now and are marked as following an earlier tracker.
@@ -312,6 +316,8 @@ public sealed class RtcMediaSession : IMediaSession, IEchoProbeMedia
 				_tracker = gather;
 			}
 		}
+		foreach (var r in superseded)
+			r();
 		var cmd = Cmd("setLocal");
 		cmd["type"] = type;
 		cmd["sdp"] = sdp;
