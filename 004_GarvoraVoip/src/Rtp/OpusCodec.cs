@@ -165,7 +165,9 @@ public sealed class OpusCodec : IAudioCodec
             {
                 // The FEC of one next packet is decoded at most once; later iterations for the
                 // same buffer fall back to PLC.
-                int frame = next is not null && !ReferenceEquals(next, _fecUsedFor) && OpusFmtp.HasFec(next) ? FrameSamples(next) : 0;
+                int fec = next is not null && !ReferenceEquals(next, _fecUsedFor) && OpusFmtp.HasFec(next) ? FrameSamples(next) : 0;
+                // FEC carries the frame just before next, so it covers only the end of the gap.
+                int frame = fec >= n - at ? fec : 0;
                 int got;
                 try
                 {
@@ -173,7 +175,7 @@ public sealed class OpusCodec : IAudioCodec
                     else
                     {
                         // PLC округляется вверх до шага 2.5 мс и ограничен MaxFrame
-                        int plc = Math.Min(((n - at + _q - 1) / _q) * _q, MaxFrame);
+                        int plc = Math.Min(((n - at - fec + _q - 1) / _q) * _q, MaxFrame);
                         // At 48000 Hz with 50 samples missing, 120 samples are concealed, and the
                         // surplus 70 go to _tail.
                         got = dec.Decode([], _pcm, plc);
