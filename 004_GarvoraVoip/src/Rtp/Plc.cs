@@ -57,7 +57,9 @@ public sealed class Plc
                 // The weight ramps from 1/(k+1) up to k/(k+1). With k=40 the first sample is 1/41
                 // new.
                 float wNew = (i + 1f) / (k + 1);
-                src[i] = (short)Math.Clamp(MathF.Round(src[i] * wNew + synth[i] * (1f - wNew)), short.MinValue, short.MaxValue);
+                int t = _lossRun + i;
+                float g = t < _fadeStart ? 1f : t >= _fadeEnd ? 0f : 1f - (t - _fadeStart) / (float)(_fadeEnd - _fadeStart);
+                src[i] = (short)Math.Clamp(MathF.Round(src[i] * wNew + synth[i] * g * (1f - wNew)), short.MinValue, short.MaxValue);
             }
         }
         _lossRun = 0;
