@@ -153,7 +153,6 @@ public sealed class RtpMediaSession : IMediaSession, RtpAudioHub.IOwner
 		try
 		{
 			foreach (var job in _queue.GetConsumingEnumerable())
-				if (!_closed)
 				{
 					// A failing job is logged and the worker moves on to the next job.
 					try { job(); }
@@ -167,7 +166,7 @@ public sealed class RtpMediaSession : IMediaSession, RtpAudioHub.IOwner
 	{
 		if (_closed) return;
 		// Add throws once Close has completed the queue. Losing that race simply drops the job.
-		try { _queue.Add(a); } catch (InvalidOperationException) { }
+		try { _queue.Add(() => { if (!_closed) a(); }); } catch (InvalidOperationException) { }
 	}
 
 	private Task<T> Run<T>(Func<T> f)
@@ -180,7 +179,7 @@ public sealed class RtpMediaSession : IMediaSession, RtpAudioHub.IOwner
 		{
 			_queue.Add(() =>
 			{
-				try { tcs.SetResult(f()); }
+				try { if (_closed) throw new InvalidOperationException("closed"); tcs.SetResult(f()); }
 				catch (Exception e) { tcs.SetException(e); }
 			});
 		}
