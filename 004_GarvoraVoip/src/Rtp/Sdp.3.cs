@@ -246,7 +246,7 @@ public static class Sdp
             // The name must be ours and its clock must match the known rate, so G722 listed at
             // 16000 is not taken.
             if (codec is null && myCodecs.Contains(nameUp) && clocks.TryGetValue(nameUp, out var ck) && ck == cm.Clock)
-                codec = new(cm.Name == "opus" ? "opus" : nameUp, pt, cm.Clock, 1, null);
+                codec = new(cm.Name == "opus" ? "opus" : nameUp, pt, cm.Clock, nameUp == "OPUS" ? 2 : 1, null);
         }
         if (codec is null) return new Negotiation.Fail(488, "no-common-codec");
         // telephone-event must share the codec clock. PCMU at 8000 ignores telephone-event/48000.
