@@ -618,11 +618,19 @@ public sealed partial class SipUserAgent : IDisposable
                 sentOn = _regGen;
                 SendRequest(_ => WithAuth(RegisterRequest(acc, _conn!, exp), resp), r =>
                 {
+                    if (gen != _regGen || gen == _abortedRegGen) { StaleRegisterResponse(acc, exp, r, _conn); return; }
                     int c2 = r.StatusCode;
                     if (c2 >= 200 && c2 <= 299)
                     {
                         SetReg(expires == 0 ? SipUaRegistrationState.Unregistered : SipUaRegistrationState.Registered, c2);
-                        if (expires != 0) SignalingRegistered();
+                        if (expires != 0)
+                        {
+                            SignalingRegistered();
+                            _regTask = Later((int)(RefreshAfterSec(GrantedExpires(r, exp)) * 1000L * _t.ExpiresThresholdPercent / 100), () =>
+                            {
+                                if (_regWanted) { _reconnectAttempt = 0; ReconnectNow(); }
+                            });
+                        }
                     }
                     else if (c2 >= 300) SetReg(SipUaRegistrationState.Failed, c2, r.Reason);
                 }, acc);
