@@ -171,10 +171,10 @@ public sealed partial class SipUserAgent : IDisposable
     {
         var ice = UsableIce(acc, quiet: true);
         var applied = ApplyIce(c, ice);
-        c.TurnExpiresAt = TurnExpiry(ice);
+        if (applied) c.TurnExpiresAt = TurnExpiry(ice);
         var restart = c.TurnRotateWanted;
-        c.TurnRotateWanted = false;
-        ScheduleTurnRotation(c);
+        c.TurnRotateWanted = restart && !applied;
+        if (applied) ScheduleTurnRotation(c);
         // An ICE restart is considered only when the rotation was actually wanted, the new set was
         // applied, and the call is still live. A passive refresh never restarts ICE.
         if (!restart || !applied || !LiveStates.Contains(c.State)) return;
@@ -207,9 +207,11 @@ public sealed partial class SipUserAgent : IDisposable
                 // A partial update leaves it waiting for the timer.
                 if (!TurnStale(acc))
                 {
-                    ApplyIce(c, ice);
-                    c.TurnExpiresAt = exp;
-                    ScheduleTurnRotation(c);
+                    if (ApplyIce(c, ice))
+                    {
+                        c.TurnExpiresAt = exp;
+                        ScheduleTurnRotation(c);
+                    }
                     _log($"звонок {c.Id}: свежие креды TURN пришли — медиа с ретранслятором");
                     EndTurnWait(c, true);
                 }
@@ -226,9 +228,8 @@ public sealed partial class SipUserAgent : IDisposable
                 }
                 // Without a pending rotation, a later-expiring set is still applied silently, and
                 // the rotation timer is moved to match.
-                if (exp is { } dexp && dexp > (c.TurnExpiresAt ?? DateTimeOffset.MinValue))
+                if (exp is { } dexp && dexp > (c.TurnExpiresAt ?? DateTimeOffset.MinValue) && ApplyIce(c, ice))
                 {
-                    ApplyIce(c, ice);
                     c.TurnExpiresAt = exp;
                     ScheduleTurnRotation(c);
                 }
