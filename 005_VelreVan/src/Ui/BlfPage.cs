@@ -133,6 +133,7 @@ public sealed class LampEditPage : PhonePage
         if (!Host.Local.PutLamp(new LocalLamp(lineId, _target.Text.Trim(), _name.Text.Trim())))
         {
             _error.Text = PhoneStrings.SaLampLimit(60) + " · " + PhoneStrings.SaLampTarget;
+            _error.Visibility = System.Windows.Visibility.Visible;
             return;
         }
         Stack?.Pop(this);
