@@ -214,7 +214,7 @@ public sealed partial class CallDetailView
                 EnsurePlayer();
                 if (_player is not null)
                 {
-                    _player.Position = at;
+                    _pendingSeek = (long)at.TotalMilliseconds;
                     if (wasPlaying)
                     {
                         // TogglePlay starts playback here, because DropPlayer cleared _playing.
