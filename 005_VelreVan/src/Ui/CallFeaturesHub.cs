@@ -676,6 +676,7 @@ internal sealed class CallFeaturesHub
         // Unsubscribing on Unloaded stops a detached row from being kept alive by the hub's
         // Changed event.
         host.Unloaded += (_, _) => Changed -= Publish;
+        host.Loaded += (_, _) => { Changed -= Publish; Changed += Publish; Publish(); };
         Publish();
         _ = RefreshAsync(true); // линии PA приходят асинхронно — строка появится сама
         return host;
