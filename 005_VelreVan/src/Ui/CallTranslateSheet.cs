@@ -59,12 +59,12 @@ internal sealed class CallTranslateSheet : UserControl {
 
   /// <summary>A display write (including an interpreter line's echo-back) re-renders the card so
   /// the explained reason, the chips and the readiness line track the session. The picker owns its
-  /// own list; a tick landing mid-pick is dropped, not merged — the next write replays the
+  /// own list; a tick landing mid-pick is dropped unless it closes the sheet — the next write replays the
   /// whole set. Coalesced to one render per dispatcher turn, so a burst of writes costs one render.</summary>
   private void QueueRender() {
-    // While the picker is open a change is ignored outright rather than deferred; returning to the
+    // While the picker is open a change only acts if it closes the sheet; returning to the
     // card calls RenderMain directly, so the card never shows stale state from a dropped tick.
-    if (_pickGuest is not null || _renderQueued) {
+    if (_renderQueued) {
       return;
     }
 
@@ -75,9 +75,10 @@ internal sealed class CallTranslateSheet : UserControl {
     Dispatcher.BeginInvoke(() => {
       _renderQueued = false;
       // Checked again because the user may have opened the picker between the post and the
-      // dispatcher turn; rendering the card then would wipe the picker's body.
-      if (_pickGuest is null) {
-        RenderMain();
+      // dispatcher turn; rendering the card then would wipe the picker's body, unless the sheet
+      // is closing.
+      if (_pickGuest is null || Ui?.CloseSheet == true) {
+        ShowMain();
       }
     });
   }
