@@ -575,7 +575,8 @@ public sealed class CallView : UserControl
         PhoneCallerCard card;
         // An API failure shows a "no card" caption instead of leaving the loading indicator in
         // place.
-        try { card = await _shell.Data.CallerCardAsync(number); } catch (PhoneApiException) { _card.Content = Kit.Caption(PhoneStrings.NoCallCard); return; }
+        try { card = await _shell.Data.CallerCardAsync(number); } catch (PhoneApiException) { if (_cardFor == number) _card.Content = Kit.Caption(PhoneStrings.NoCallCard); return; }
+        if (_cardFor != number) return;
         if (card.IsEmpty) { _card.Content = Kit.Caption(PhoneStrings.KeptUnknownNumber); return; }
         var p = new StackPanel();
         p.Children.Add(Kit.Label(PhoneStrings.CallerCard));
