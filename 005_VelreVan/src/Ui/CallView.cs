@@ -341,7 +341,7 @@ public sealed class CallView : UserControl
             _top.Children.Add(assist.Toggles(main, () => OpenTranslate(main)).TestId("call.quickToggles"));
             _top.Children.Add(xlate.UnderRow(main));
         }
-        if (!main.IsRinging && !checkCall && !p2p
+        if (!checkCall && !p2p
             && SecretarySummary(main) is { } summaryCard)
             _top.Children.Add(summaryCard.TestId(PhoneUiElements.Id(PhoneUiElement.CallSecretarySummary)));
         if (!main.IsRinging && !p2p
