@@ -141,6 +141,7 @@ public sealed class CallsView : UserControl, IScreenHeader
     public void ShowCallbacks()
     {
         // Clears any single-number view so the callbacks list is not narrowed to one number.
+        if (_number is not null) _shell.Data.FilterNumberAsync(null);
         _number = null;
         _filter = LogFilter.CallBack;
         HomeData.For(_shell).RefreshAsync();
