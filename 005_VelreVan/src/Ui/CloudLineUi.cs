@@ -64,7 +64,7 @@ internal static class CloudLineUi
         };
         chip.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "Garvora.Brand.SurfaceAlt.Brush");
         chip.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, cloud ? "Garvora.Brand.Success.Brush" : "Garvora.Brand.Border.Brush");
-        AutomationProperties.SetName(chip, cloud ? PhoneStrings.ClPathDirectA11y : PhoneStrings.ClPathCloudA11y);
+        AutomationProperties.SetName(chip, cloud ? PhoneStrings.ClPathCloudA11y : PhoneStrings.ClPathDirectA11y);
         // What the click opens is left to the caller's delegate.
         chip.Click += (_, _) => openQuality();
         return chip.TestId(PhoneUiElements.Id(PhoneUiElement.CallPathBadge));
