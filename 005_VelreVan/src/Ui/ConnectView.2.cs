@@ -324,7 +324,10 @@ public sealed class ConnectView : UserControl
             // connected, failures keep their reason in _errors and must be picked again to retry.
             _picked.Remove(p.Key);
             if (result is ConnectOutcome.Connected)
+            {
+                _errors.Remove(p.Key);
                 done.Add(p.Location);
+            }
             else
             {
                 _errors[p.Key] = Message(result);
