@@ -540,12 +540,20 @@ public sealed class ContactsView : UserControl, IScreenHeader
         // through the Dispatcher, so both run on the UI thread that reads them.
         _ = Task.Run(async () =>
         {
-            await _hub.Book.LoadAsync(false);
-            await _shell.Dispatcher.InvokeAsync(() =>
+            var loaded = false;
+            try
             {
-                _loadingBook = false;
-                OnData();
-            });
+                await _hub.Book.LoadAsync(false);
+                loaded = true;
+            }
+            finally
+            {
+                await _shell.Dispatcher.InvokeAsync(() =>
+                {
+                    _loadingBook = false;
+                    if (loaded) OnData();
+                });
+            }
         });
     }
 
