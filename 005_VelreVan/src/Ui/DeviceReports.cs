@@ -163,7 +163,7 @@ public static class DeviceReports
             });
             var inCall = false;
             // A torn-down call no longer sits in Calls: snapshot only what is alive.
-            engine.Changed += () =>
+            engine.Changed += () => dispatcher.BeginInvoke(() =>
             {
                 var on = engine.Calls.Any(c => c.IsActive);
                 InCall.GetOrCreateValue(host).On = on;
@@ -176,7 +176,7 @@ public static class DeviceReports
                 // stays silent until the line recovers.
                 if (f && !failed) _ = reporter.ReportAsync("reg_error");
                 failed = f;
-            };
+            });
         }
     }
 
