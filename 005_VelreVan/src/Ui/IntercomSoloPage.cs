@@ -90,7 +90,9 @@ public sealed class IntercomSoloPage : StackPage
         // cleared before Render, so a change raised during Render queues another pass.
         if (_queued) return;
         _queued = true;
-        Dispatcher.BeginInvoke(new Action(() => { _queued = false; Render(); }));
+        // While the talk button is held, rebuilding it would drop its mouse capture; Release
+        // queues the render instead.
+        Dispatcher.BeginInvoke(new Action(() => { _queued = false; if (!_down) Render(); }));
     }
 
     private void Render()
