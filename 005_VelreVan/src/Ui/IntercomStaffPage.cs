@@ -30,7 +30,7 @@ public sealed class IntercomStaffPage : StackPage
         page._s = await hub.OpenPairAsync(preferDevice);
         // HookHub drops any earlier handler first, so hooking here and again in OnShown leaves a
         // single hub subscription.
-        page.Attach();
+        if (page._open) page.Attach();
     }
 
     private readonly PhoneShell _shell;
