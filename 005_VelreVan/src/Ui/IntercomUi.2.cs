@@ -74,6 +74,7 @@ public sealed class IntercomStaffPage : StackPage
     IntercomSession? _s;
     // 相手の言語を選ぶ画面を出しているか。
     bool _picking;
+    bool _closed;
 
     /// <summary>ハブがあればページを積み、スタッフ用のセッションを開いてつなぐ。</summary>
     public static async void Open(PhoneShell shell)
@@ -84,9 +85,9 @@ public sealed class IntercomStaffPage : StackPage
         var page = new IntercomStaffPage(shell);
         shell.Pages.Push(page);
         // The session opens after the push, so the page may already be closed by the time this
-        // returns and Attach still runs.
+        // returns; a closed page is not attached.
         page._s = await terminal.OpenStaff(CancellationToken.None);
-        page.Attach();
+        if (!page._closed) page.Attach();
     }
 
     IntercomStaffPage(PhoneShell shell)
@@ -148,6 +149,7 @@ public sealed class IntercomStaffPage : StackPage
 
     protected override void OnClosed()
     {
+        _closed = true;
         // Stop talking before closing so a held button or key does not leave the microphone open.
         _s?.Talk(false);
         _shell.Host.Intercom?.Close();
@@ -195,6 +197,7 @@ public sealed class IntercomStaffPage : StackPage
             form.Children.Add(Kit.Label(PhoneStrings.CtrIcPair, 12));
             form.Children.Add(Kit.Caption(PhoneStrings.CtrIcPairHint));
             form.Children.Add(Kit.Caption(PhoneStrings.CtrIcCode, 8));
+            (_code.Parent as Panel)?.Children.Remove(_code);
             form.Children.Add(_code);
             form.Children.Add(Kit.Button(PhoneStrings.CtrIcPair, true, "icom-pair-submit", () => _ = Claim()));
             if (v.Error is { } err) form.Children.Add(Kit.Colored(Kit.Caption(IntercomUi.ReasonText(err) ?? err, 6), "Garvora.Brand.Danger.Brush"));
