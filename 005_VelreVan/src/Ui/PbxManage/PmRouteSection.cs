@@ -28,6 +28,9 @@ internal sealed class PmRouteSection
     /// <summary>Bumped on every wipe.</summary>
     private int _gen;
 
+    /// <summary>Bumped on every wipe, but not by loads.</summary>
+    private int _wipes;
+
     /// <summary>
     /// The state record holds this same set, so it is only ever cleared and never replaced; panes
     /// read busy keys through the state.
@@ -99,6 +102,7 @@ internal sealed class PmRouteSection
         // Bumping the generation makes results of loads, writes and checks started for an earlier
         // page get dropped. Clearing frees their busy keys.
         _gen++;
+        _wipes++;
         _busy.Clear();
         _s = _s with
         {
@@ -172,6 +176,7 @@ internal sealed class PmRouteSection
     public void Wipe()
     {
         _gen++;
+        _wipes++;
         _busy.Clear();
         _s = _s with
         {
@@ -470,7 +475,7 @@ internal sealed class PmRouteSection
             return false;
         }
 
-        var gen = _gen;
+        var wipes = _wipes;
         _busy.Add(key);
         _s = _s with
         {
@@ -485,6 +490,11 @@ internal sealed class PmRouteSection
             await act(scope);
             ok = true;
         }
+        catch (OperationCanceledException)
+        {
+            _busy.Remove(key);
+            throw;
+        }
         catch (PbxManageException ex)
         {
             _busy.Remove(key);
@@ -495,7 +505,7 @@ internal sealed class PmRouteSection
                 return false;
             }
 
-            if (gen != _gen)
+            if (wipes != _wipes)
             {
                 return false;
             }
@@ -512,7 +522,7 @@ internal sealed class PmRouteSection
             ex is not OperationCanceledException)
         {
             _busy.Remove(key);
-            if (gen != _gen)
+            if (wipes != _wipes)
             {
                 return false;
             }
@@ -525,7 +535,7 @@ internal sealed class PmRouteSection
         }
 
         _busy.Remove(key);
-        if (gen != _gen)
+        if (wipes != _wipes)
         {
             return false;
         }
@@ -549,6 +559,7 @@ internal sealed class PmRouteSection
     private void Revoke()
     {
         _gen++;
+        _wipes++;
         _busy.Clear();
         _s = _s with
         {
