@@ -468,6 +468,12 @@ internal sealed class PmTrunkSection
         {
             _error = "pmErrGeneric";
         }
+        catch (OperationCanceledException)
+        {
+            _busy.Remove(key);
+            Refresh();
+            throw;
+        }
         _busy.Remove(key);
         // Reloading ends in Refresh unless a continuation is given, so the page redraws either
         // way.
