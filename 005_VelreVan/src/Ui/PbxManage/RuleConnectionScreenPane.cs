@@ -59,7 +59,7 @@ internal sealed class RuleConnectionScreenPane(PmRuleActions a)
         }
 
         list.Children.Add(PmRuleKit.Switch(SsText.T("pmConSelf"), null, d.SelfDevices, edit, "pm_rule_con_self",
-            on => Set(d with { SelfDevices = on })));
+            on => Set(_draft! with { SelfDevices = on })));
 
         var max = new StackPanel { Margin = new Thickness(24, 4, 0, 4) };
         max.Children.Add(PmKit.FieldLabel(SsText.T("pmConMaxDevices")));
@@ -77,11 +77,11 @@ internal sealed class RuleConnectionScreenPane(PmRuleActions a)
         list.Children.Add(max);
 
         list.Children.Add(PmRuleKit.Switch(SsText.T("pmConPickLine"), null, d.PickLine, edit, "pm_rule_con_line",
-            on => Set(d with { PickLine = on })));
+            on => Set(_draft! with { PickLine = on })));
         list.Children.Add(PmRuleKit.Switch(SsText.T("pmConOwnSchedule"), null, d.OwnSchedule, edit, "pm_rule_con_schedule",
-            on => Set(d with { OwnSchedule = on })));
+            on => Set(_draft! with { OwnSchedule = on })));
         list.Children.Add(PmRuleKit.Switch(SsText.T("pmConPress1"), null, d.Press1, edit, "pm_rule_con_press1",
-            on => Set(d with { Press1 = on })));
+            on => Set(_draft! with { Press1 = on })));
         Root.Children.Add(list);
         Root.Children.Add(PmRuleKit.SaveBar(edit, v.Busy, v.Error, "pm_rule_connection", Save, a.Why));
     }
