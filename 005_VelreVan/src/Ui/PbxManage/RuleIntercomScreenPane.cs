@@ -131,7 +131,7 @@ internal sealed class RuleIntercomScreenPane(PmRuleActions a)
 
     private void Set(PbxIntercomPolicy d)
     {
-        _draft = d;
+        _draft = _draft is null ? d : d with { DefaultGuestLang = _draft.DefaultGuestLang };
         Build();
     }
 
