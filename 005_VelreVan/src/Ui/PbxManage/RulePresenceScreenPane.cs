@@ -75,7 +75,7 @@ internal sealed class RulePresenceScreenPane
                 "onsite",
                 d.OnSite,
                 sec,
-                b => Set(d with { OnSite = b }),
+                b => Set(_draft! with { OnSite = _draft!.OnSite with { Access = b.Access } }),
                 ids => _draft = _draft! with { OnSite = _draft!.OnSite with { OperatorIds = ids } }
             );
             Button(
@@ -84,7 +84,7 @@ internal sealed class RulePresenceScreenPane
                 "dnd",
                 d.Dnd,
                 sec,
-                b => Set(d with { Dnd = b }),
+                b => Set(_draft! with { Dnd = _draft!.Dnd with { Access = b.Access } }),
                 ids => _draft = _draft! with { Dnd = _draft!.Dnd with { OperatorIds = ids } }
             );
             Button(
@@ -93,7 +93,7 @@ internal sealed class RulePresenceScreenPane
                 "autoanswer",
                 d.AutoAnswer,
                 sec,
-                b => Set(d with { AutoAnswer = b }),
+                b => Set(_draft! with { AutoAnswer = _draft!.AutoAnswer with { Access = b.Access } }),
                 ids => _draft = _draft! with { AutoAnswer = _draft!.AutoAnswer with { OperatorIds = ids } }
             );
         }
