@@ -47,6 +47,7 @@ internal sealed class RuleRecordingScreenPane
         _original = v.Data.Recording;
         if (v.Data.RecordButton?.Settings is { } btn && (_btnDraft is null || (!v.KeepDraft && !ReferenceEquals(btn, _btnOriginal)))) _btnDraft = btn;
         _btnOriginal = v.Data.RecordButton?.Settings;
+        if (!v.KeepDraft) _days = null;
         Build();
     }
 
@@ -120,8 +121,8 @@ internal sealed class RuleRecordingScreenPane
             "operator" => "pmRecOperator",
             _ => "pmRecAll",
         }, sec, "pm_rule_rec_scope", x => Set(d with { Scope = x })));
-        // The typed days survive a re-render while the draft is kept.
-        var (daysStack, daysBox) = PmRuleKit.Field(SsText.T("pmRecKeep"), SsText.T("pmRecForever"), _days is not null && v.KeepDraft ? _days.Text : d.RetentionDays.ToString(System.Globalization.CultureInfo.InvariantCulture), sec, "pm_rule_rec_days", 4);
+        // The typed days survive a local rebuild and a render that keeps the draft.
+        var (daysStack, daysBox) = PmRuleKit.Field(SsText.T("pmRecKeep"), SsText.T("pmRecForever"), _days is not null ? _days.Text : d.RetentionDays.ToString(System.Globalization.CultureInfo.InvariantCulture), sec, "pm_rule_rec_days", 4);
         // Kept so Save parses the typed text rather than the draft's number.
         _days = daysBox;
         box.Children.Add(daysStack);
@@ -130,8 +131,8 @@ internal sealed class RuleRecordingScreenPane
         if (_btnDraft is { } b)
         {
             var be = b.Enabled || _btnOriginal?.Enabled == true || !sec.IsEnabled ? sec : ackGate;
-            box.Children.Add(PmRuleKit.Switch(SsText.T("pmRecButton"), null, b.Enabled, be, "pm_rule_rec_button", on => SetButton(b with { Enabled = on })));
-            box.Children.Add(PmRuleKit.Choice(SsText.T("pmRecButtonWho"), new[] { "all", "list" }, b.Access, x => x == "list" ? "pmPrSelectedPeople" : "pmTrWhoAll", sec, "pm_rule_rec_who", x => SetButton(b with { Access = x })));
+            box.Children.Add(PmRuleKit.Switch(SsText.T("pmRecButton"), null, b.Enabled, be, "pm_rule_rec_button", on => SetButton(_btnDraft! with { Enabled = on })));
+            box.Children.Add(PmRuleKit.Choice(SsText.T("pmRecButtonWho"), new[] { "all", "list" }, b.Access, x => x == "list" ? "pmPrSelectedPeople" : "pmTrWhoAll", sec, "pm_rule_rec_who", x => SetButton(_btnDraft! with { Access = x })));
             if (b.Access == "list")
                 box.Children.Add(PmRuleKit.Operators(v.Data.Operators ?? [], b.OperatorIds, sec, "pm_rule_rec_who", ids => _btnDraft = _btnDraft! with { OperatorIds = ids }));
         }
