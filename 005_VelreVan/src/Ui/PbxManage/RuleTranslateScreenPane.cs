@@ -43,6 +43,7 @@ internal sealed class RuleTranslateScreenPane
         // Always track the latest loaded policy, even when the draft is kept, so Save compares
         // against what the server last returned.
         _original = p;
+        if (!v.KeepDraft) _cap = null;
         Build();
     }
 
@@ -95,9 +96,9 @@ internal sealed class RuleTranslateScreenPane
         sp.Children.Add(PmRuleKit.Switch(SsText.T("pmTrDetectLang"), null, d.Preroll, edit, "pm_rule_tr_preroll",
             on => Set(d with { Preroll = on })));
 
-        // While the draft is kept, reuse the text already typed so a rebuild does not discard it;
-        // otherwise show the draft cap with invariant formatting, or nothing when unset.
-        string capText = _cap is not null && v.KeepDraft ? _cap.Text : d.MonthlyCapUsd?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
+        // Reuse the text already typed so a rebuild does not discard it, until a render without
+        // KeepDraft; otherwise show the draft cap with invariant formatting, or nothing when unset.
+        string capText = _cap is not null ? _cap.Text : d.MonthlyCapUsd?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
         var (cap, tb) = PmRuleKit.Field(SsText.T("pmTrMonthlyCap") + ", $", null, capText, edit, "pm_rule_tr_cap", 12);
         // Save reads the box from the latest build, since each build replaces the controls.
         _cap = tb;
