@@ -52,6 +52,7 @@ internal sealed class StaffCardScreenPane
         // The combo's Tag holds a bool that says whether the user changed the person selection; it
         // is carried across re-renders along with the selected value.
         bool sub = editing && _person?.Tag is bool v2 && v2;
+        if (!editing) { _name = null; _ext = null; _person = null; }
         _view = v;
         Root.Children.Clear();
         var row = v.Row; var op = row.Op;
