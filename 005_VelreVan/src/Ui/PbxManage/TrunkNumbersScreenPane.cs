@@ -216,7 +216,10 @@ internal sealed class TrunkNumbersScreenPane
 			Root.Children.Add(_why);
 
 			_lang.TextChanged += (_, _) => Validate();
-			_label.Loaded += (_, _) => _label.Focus();
+			// Focus the label only on the first load; a re-render re-adds the node and must not
+			// pull focus away from the field being typed in.
+			var focused = false;
+			_label.Loaded += (_, _) => { if (!focused) { focused = true; _label.Focus(); } };
 		}
 
 		public PbxLine Line { get; set; }
@@ -277,7 +280,8 @@ internal sealed class TrunkNumbersScreenPane
 			Root.Children.Add(row);
 
 			_number.TextChanged += (_, _) => Validate();
-			_number.Loaded += (_, _) => _number.Focus();
+			var focused = false;
+			_number.Loaded += (_, _) => { if (!focused) { focused = true; _number.Focus(); } };
 			// Set Save's state before the first keystroke. The line editor gets this from the
 			// SetEnabled call that follows its creation.
 			Validate();
