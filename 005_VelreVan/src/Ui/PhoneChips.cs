@@ -402,7 +402,8 @@ internal static class PhoneChips
             Template = PillTemplate,
             MinHeight = 52,
             HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
-            Foreground = System.Windows.Media.Brushes.White,
+            // A style setter, unlike a local value, yields to the template's disabled trigger.
+            Style = new Style(typeof(Button)) { Setters = { new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.White) } },
             Cursor = System.Windows.Input.Cursors.Hand,
         };
         pill.TestId(testId);
