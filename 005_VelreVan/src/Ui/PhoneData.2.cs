@@ -658,8 +658,11 @@ public sealed class PhoneData
     if (Scope is not var (u, loc) || Log?.NextBefore is not { } before) return;
     try
     {
-      _host.Calllog.Stats.CountCloud(LogScope);
-      var page = await _host.Api.PbxLogListAsync(u, loc, LogScope, before, 50);
+      var want = LogScope;
+      _host.Calllog.Stats.CountCloud(want);
+      var page = await _host.Api.PbxLogListAsync(u, loc, want, before, 50);
+      // The filter may change or the log be cleared during the await; the older page then no longer fits.
+      if (want != LogScope || Log is null) return;
       // Duplicates across pages are skipped by call id; seen.Add both tests and records each id.
       var seen = Log.Items.Select(i => i.CallId).ToHashSet(StringComparer.Ordinal);
       Log = page with { Items = Log.Items.Concat(page.Items.Where(i => seen.Add(i.CallId))).ToList(), Extensions = Log.Extensions ?? page.Extensions };
