@@ -401,8 +401,11 @@ public sealed class PhoneData
         if (Scope is not { } s || Log?.NextBefore is not { } before) return;
         try
         {
-            _host.Calllog.Stats.CountCloud(LogScope);
-            var more = await _host.Api.PbxLogListAsync(s.Owner, s.Location, LogScope, before, 50);
+            var want = LogScope;
+            _host.Calllog.Stats.CountCloud(want);
+            var more = await _host.Api.PbxLogListAsync(s.Owner, s.Location, want, before, 50);
+            // The list may have changed while the page was loading: another scope or a search.
+            if (want != LogScope || Feed is not null || Log is null) return;
             var seen = Log.Items.Select(i => i.CallId).ToHashSet(StringComparer.Ordinal);
             // Rows already shown win over duplicates by CallId, and so do repeats inside the new
             // page. The extension map from the first page is kept.
