@@ -134,9 +134,11 @@ public sealed class PhoneFrame : Grid
         // window keeps that on the caption's secondary press.
         _caption.MouseRightButtonUp += (_, e) =>
         {
-            // The click point is in window DIPs; PointToScreen converts it to screen coordinates,
-            // where the system menu is placed.
-            SystemCommands.ShowSystemMenu(window, window.PointToScreen(e.GetPosition(window)));
+            // The click point is in window DIPs; PointToScreen converts it to screen pixels, which
+            // are scaled back to logical units, where the system menu is placed.
+            Point screen = window.PointToScreen(e.GetPosition(window));
+            Matrix? fromDevice = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformFromDevice;
+            SystemCommands.ShowSystemMenu(window, fromDevice?.Transform(screen) ?? screen);
             e.Handled = true;
         };
 
