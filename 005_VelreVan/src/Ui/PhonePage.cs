@@ -20,12 +20,18 @@ public abstract partial class PhonePage : StackPage, IScreenHeader
     protected abstract void Render();
 
     /// <summary>A page on the shell's stack.</summary>
-    protected PhonePage(PhoneShell shell, PhoneScreen screen, string? testId = null) : this(shell.Host, screen, testId)
-        => _shell = shell;
+    protected PhonePage(PhoneShell shell, PhoneScreen screen, string? testId = null) : this(shell, shell.Host, screen, testId)
+    {
+    }
 
     /// <summary>A page shown before the shell exists, such as the sign-in screen.</summary>
-    protected PhonePage(PhoneHost host, PhoneScreen screen, string? testId = null)
+    protected PhonePage(PhoneHost host, PhoneScreen screen, string? testId = null) : this(null, host, screen, testId)
     {
+    }
+
+    private PhonePage(PhoneShell? shell, PhoneHost host, PhoneScreen screen, string? testId)
+    {
+        _shell = shell;
         Host = host;
         Screen = screen;
         Body = new StackPanel();
