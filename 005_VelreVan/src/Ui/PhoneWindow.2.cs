@@ -412,6 +412,7 @@ public sealed class PhoneWindow : Window
     {
         _log.Info("auth", "сессия есть");
         _revoking = false;
+        _started = true;
         var sub = await _host.CurrentSubAsync();
         if (sub != null)
         {
