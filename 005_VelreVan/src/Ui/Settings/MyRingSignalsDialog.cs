@@ -161,6 +161,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
         _message = null;
         Render();
         PhoneApiException? failed = null;
+        var ioFailed = false;
         try
         {
             await _host.Rings.SetMineAsync(next).ConfigureAwait(true);
@@ -171,11 +172,16 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
             failed = ex;
             _host.Log.Warn("ring", $"свой набор сигналов: {ex.Status} {ex.Code}");
         }
+        catch (IOException ex)
+        {
+            ioFailed = true;
+            _host.Log.Warn("ring", "свой набор сигналов: " + ex.Message);
+        }
         _saving = false;
         // The order matters: 403 wins over any code, then the known codes, and everything else
         // falls back to the generic save failure.
         _message = failed is null
-            ? null
+            ? (ioFailed ? PhoneStrings.RsSaveFailed : null)
             : failed.Status == 403 ? PhoneStrings.RsCantChange
             : failed.Code == "rev_conflict" ? PhoneStrings.RsConflict
             : failed.Code == "ring_signal_unknown" ? PhoneStrings.RsErrUnknown
