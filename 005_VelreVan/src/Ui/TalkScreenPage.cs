@@ -88,15 +88,16 @@ public sealed class TalkScreenPage : StackPage
         {
             // Auto-repeat is ignored so a held key sends one press, and the key does nothing in
             // hands-free mode or after the talk has ended.
-            if (e.Key != Key.Space || e.IsRepeat || _s.View.Handsfree || _s.View.Ended is not null) return;
+            if (e.Key != Key.Space || e.IsRepeat || _picking || _s.View.Handsfree || _s.View.Ended is not null) return;
             _keyHeld = true;
             Hold(true);
             e.Handled = true;
         };
         PreviewKeyUp += (_, e) =>
         {
-            // Key-up always releases, even if the mode changed while the key was held.
-            if (e.Key != Key.Space) return;
+            // Key-up always releases a hold the key took, even if the mode changed while the key was
+            // held; otherwise the key goes on, so space still clicks a focused language button.
+            if (e.Key != Key.Space || !_keyHeld) return;
             _keyHeld = false;
             Hold(false);
             e.Handled = true;
