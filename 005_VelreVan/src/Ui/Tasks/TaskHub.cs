@@ -53,6 +53,7 @@ public sealed class TaskHub
     private TaskHub(PhoneShell shell)
     {
         _shell = shell;
+        _book = new CallbackTaskBook();
         var host = shell.Host;
         var outbox = new TaskOutbox(
             new JsonFileTaskOutboxStore(Path.Combine(host.Layout.Root, "tasks-outbox.json")));
