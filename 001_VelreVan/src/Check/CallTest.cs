@@ -156,7 +156,7 @@ public static class CallTest
         }
 
         // A missing quality estimate never counts as bad.
-        bool bad = q?.Level is VoiceQuality.Level.Fair or VoiceQuality.Level.Poor;
+        bool bad = q?.Level is VoiceQuality.Level.Fair or VoiceQuality.Level.Poor or VoiceQuality.Level.Bad;
         var line = $"call test {st.Seconds} s: rx {st.RxSeconds} s, tx {st.TxSeconds} s"
             + (loss is null ? "" : $", loss {Pct(lossIn)}/{Pct(lossOut)}% peak {Pct(st.LossPeakPct ?? loss)}%")
             + (jitter is null ? "" : $", jitter {RoundMs(jitter.Value)} ms")
