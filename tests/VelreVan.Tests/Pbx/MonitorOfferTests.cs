@@ -54,4 +54,20 @@ public sealed class MonitorOfferTests
         Assert.Equal("brdMonOffline", elsewhere.ReasonKey);
         Assert.False(MonitorGate.Offer(View("talking", Talking), "c-unknown", true, Me, true, false, null).Visible);
     }
+
+    [Fact]
+    public void AMonitorCallTheSupervisorNeverAnswersStopsRingingAfterTheRingTime()
+    {
+        var start = View("talking", Talking);
+        var view = start with { Snapshot = start.Snapshot! with { Monitors = [new BoardMonitor("m1", "c1", "listen", "299", "waiting", "", "conn-1")] } };
+        var book = new MonitorSessionBook();
+        book.Begin("c1", PhoneSsMonitorMode.Listen, Me, start, "k1", 0);
+        book.StartResult(new MonitorStartResult.Accepted("cmd-1"), "k1", 0);
+        Assert.True(book.Incoming("sip-1", "Monitor listen", 1_000));
+        Assert.Empty(book.Observe(view, 2_000));
+
+        var effects = book.Observe(view, 1_000 + MonitorSessionBook.RingMs);
+        Assert.Contains(new MonitorEffect.HangUp("sip-1"), effects);
+        Assert.Equal((MonitorPhase.Ended, "supervisor_no_answer"), (book.Session!.Phase, book.Session.ErrorCode));
+    }
 }
