@@ -1063,9 +1063,12 @@ public sealed class IntercomSession : IDisposable
     private void OnMediaRestart()
     {
         if (!_mediaOn) return;
-        // _mediaOn is cleared directly rather than through StopMedia, so _media.Stop and the peer
-        // reset are skipped. StartMediaAsync then runs a new generation with a new session id.
+        // _mediaOn is cleared directly rather than through StopMedia, so _media.Stop is skipped;
+        // the peer is reset so the new start hands it over again. StartMediaAsync then runs a new
+        // generation with a new session id.
         _mediaOn = false;
+        _peerPresent = false; _peerEpoch = -1;
+        lock (_lock) { _sentPeerEpoch = -1; _pendingSignals.Clear(); }
         _ = StartMediaAsync();
     }
 
