@@ -175,7 +175,7 @@ public sealed class IcomMedia : IDisposable
         // Running is cleared right away, before the page confirms the stop, so SetAudioAsync and
         // SetListen stop sending at once.
         Interlocked.Increment(ref _gen); // незавершённый старт больше не засчитается
-        Running = false;
+        Running = false; _lost = false;
         // Each Stop replaces LastStop. Only the latest stop can be awaited, not earlier ones.
         LastStop = StopCoreAsync();
     }
