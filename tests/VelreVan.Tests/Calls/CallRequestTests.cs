@@ -17,7 +17,7 @@ public class CallRequestTests
     [Fact]
     public void SipLinksKeepTheAddressOrFallBackToTheNumber()
     {
-        Assert.Equal(new CallRequest("sip:alice@pbx.example:5061", CallOrigin.Sip),
+        Assert.Equal(new CallRequest("sips:alice@pbx.example:5061", CallOrigin.Sip),
             CallRequestParser.Parse("sips:alice@pbx.example:5061;transport=tls?subject=hi"));
         Assert.Equal(new CallRequest("204", CallOrigin.Sip), CallRequestParser.Parse("sip:204"));
         Assert.Null(CallRequestParser.Parse("sip:<script>@pbx"));
