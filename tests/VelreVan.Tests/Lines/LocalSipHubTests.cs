@@ -90,6 +90,15 @@ public sealed class LocalSipHubTests : IDisposable
         Assert.Equal([line.Id], _hub.Store.List().Select(l => l.Id));
     }
 
+    /// <summary>A save the schema refuses leaves the line's stored password as it was.</summary>
+    [Fact]
+    public void ARefusedSaveKeepsTheStoredPassword()
+    {
+        var line = _hub.Store.Save(LocalLineStore.NewLine() with { Domain = "127.0.0.1", Username = "alice" }, "pw");
+        Assert.Throws<LocalLineFormatException>(() => _hub.Store.Save(line with { Port = -1 }, "new"));
+        Assert.Equal("pw", _hub.Store.Secrets.Read(_hub.Store.Find(line.Id)!));
+    }
+
     /// <summary>J27: with no company place, a call placed on an own line goes out on it as an INVITE; one placed on no line is refused.</summary>
     [Fact]
     public async Task OwnLineDialsWithoutACompanyPlace()
