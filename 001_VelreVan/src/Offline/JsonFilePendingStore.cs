@@ -87,12 +87,12 @@ public sealed class JsonFilePendingStore : IPendingStore
             var root = doc.RootElement;
             // The stored "next" is read first and then raised to the largest row id + 1. Ids stay
             // monotonic even if "next" is missing or too low.
-            if (root.TryGetProperty("next", out var n) && n.TryGetInt64(out var next)) this._next = next;
+            if (root.TryGetProperty("next", out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt64(out var next)) this._next = next;
             if (!root.TryGetProperty("rows", out var r) || r.ValueKind != JsonValueKind.Array) return this._rows;
             foreach (var el in r.EnumerateArray())
             {
                 if (el.ValueKind != JsonValueKind.Object) continue;
-                var id = el.TryGetProperty("id", out var i) && i.TryGetInt64(out var v) ? v : 0L;
+                var id = el.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.Number && i.TryGetInt64(out var v) ? v : 0L;
                 // Rows without a positive id are dropped, because 0 is the placeholder id the
                 // queue passes to Add.
                 if (id <= 0) continue;
@@ -102,11 +102,11 @@ public sealed class JsonFilePendingStore : IPendingStore
                 this._rows.Add(new PendingAction(
                     id,
                     sub, kind, target, payload,
-                    el.TryGetProperty("createdAt", out var c) && c.TryGetInt64(out var ca) ? ca : 0L,
-                    el.TryGetProperty("attempts", out var a) && a.TryGetInt32(out var at) ? at : 0,
+                    el.TryGetProperty("createdAt", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetInt64(out var ca) ? ca : 0L,
+                    el.TryGetProperty("attempts", out var a) && a.ValueKind == JsonValueKind.Number && a.TryGetInt32(out var at) ? at : 0,
                     S(el, "state") ?? "pending",
                     S(el, "lastError"),
-                    el.TryGetProperty("nextAttemptAt", out var na) && na.TryGetInt64(out var nav) ? nav : 0L,
+                    el.TryGetProperty("nextAttemptAt", out var na) && na.ValueKind == JsonValueKind.Number && na.TryGetInt64(out var nav) ? nav : 0L,
                     S(el, "detail")
                 ));
                 this._next = Math.Max(this._next, id + 1);
