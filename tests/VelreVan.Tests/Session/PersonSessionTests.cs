@@ -145,6 +145,23 @@ public sealed class PersonSessionTests : IDisposable
         Assert.Equal(2, await person.FlushPendingAsync("ann"));
     }
 
+    [Fact]
+    public async Task A_wipe_step_that_times_out_does_not_stop_the_steps_after_it()
+    {
+        var failed = await PersonSession.RunAsync(
+        [
+            new WipeStep("push", async () =>
+            {
+                using var timeout = new CancellationTokenSource(1);
+                await Task.Delay(Timeout.Infinite, timeout.Token);
+            }),
+            WipeStep.Sync("prefs", () => _wiped.Add("ann")),
+        ]);
+
+        Assert.Equal(["push"], failed);
+        Assert.Equal(["ann"], _wiped);
+    }
+
     public void Dispose()
     {
         _engine.Dispose();
