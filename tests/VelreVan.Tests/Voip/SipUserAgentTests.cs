@@ -32,6 +32,24 @@ public class SipUserAgentTests
     }
 
     [Fact]
+    public async Task RegistrationGrantedAfterARepeatedChallengeIsRefreshed()
+    {
+        await using var pbx = new LoopbackPbx();
+        using var ua = NewUa(out var events, new SipUserAgent.Timing { ExpiresThresholdPercent = 1 });
+        ua.Register(pbx.Account("secret"));
+
+        await pbx.ReplyAsync(await pbx.NextAsync(), 401, "Unauthorized", r => r.Add("WWW-Authenticate", "Digest realm=\"pbx\", nonce=\"n1\", qop=\"auth\""));
+        await pbx.ReplyAsync(await pbx.NextAsync(), 401, "Unauthorized", r => r.Add("WWW-Authenticate", "Digest realm=\"pbx\", nonce=\"n2\", qop=\"auth\""));
+        var third = await pbx.NextAsync();
+        Assert.Equal("REGISTER", third.Method);
+        await pbx.ReplyAsync(third, 200, "OK", r => r.Add("Contact", "<sip:alice@127.0.0.1>;expires=10"));
+        await events.WaitFor<SipUaEvent.Registration>(e => e.State == SipUaRegistrationState.Registered);
+
+        // 10 s granted, re-registered at 1 % of it: the refresh goes out after about 100 ms.
+        Assert.Equal("REGISTER", (await pbx.NextAsync()).Method);
+    }
+
+    [Fact]
     public async Task OutgoingCallConnectsOnThe200AndEndsWithBye()
     {
         await using var pbx = new LoopbackPbx();
@@ -85,12 +103,12 @@ public class SipUserAgentTests
         Assert.Equal(488, ended.Code);
     }
 
-    private static SipUserAgent NewUa(out EventLog events)
+    private static SipUserAgent NewUa(out EventLog events, SipUserAgent.Timing? timing = null)
     {
         var log = new EventLog();
         var media = new RtpMediaFactory(() => new RtpMediaConfig { BindAddress = IPAddress.Loopback, AdvertisedHost = "127.0.0.1" },
             new RtpAudioHub(() => new SyntheticAudioPort(8000)));
-        var ua = new SipUserAgent(media);
+        var ua = new SipUserAgent(media, timing: timing);
         ua.SetListener(log.Add);
         events = log;
         return ua;
