@@ -563,6 +563,7 @@ public sealed class ConnectView : C.UserControl
             _picked.Remove(p.Key);
             if (outcome is ConnectOutcome.Connected)
             {
+                _errors.Remove(p.Key);
                 connected.Add(p.Location);
                 continue;
             }
