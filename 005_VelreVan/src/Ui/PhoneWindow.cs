@@ -423,6 +423,7 @@ public sealed class PhoneWindow : Window
         _log.Info("auth", "сессия есть");
         // Cleared so that a revocation of this new session is handled again.
         _revoking = false;
+        _started = true;
         _host.SignedIn = true;
         _sipShell = null;
         var sub = await _host.CurrentSubAsync();
