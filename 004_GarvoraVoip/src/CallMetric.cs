@@ -1,15 +1,15 @@
 namespace Garvora.Voip;
 
 /// <summary>
-/// The call layer's typed view of its observability stream (REQ-15) — what
+/// The call layer's typed view of its observability stream — what
 /// the runtime counters ("ICE restart 34 s after settle", "media re-routed", "turn leg
 /// died with the call") are built out of, as data the host actually reads.
 /// It is NOT a second metrics registry: the two fact channels feeding it —
 /// <see cref="VoipCall.Media"/>'s path/stats state channels and the
 /// <see cref="VoipCall.Events"/> stream — are already the authoritative
 /// record, and the aggregation into "N% calls used path X" is downstream
-/// observability work (Issue #32). REQ-15.8 is the dependency rule this type
-/// serves: it lives in Garvora.Voip, below Garvora.Observability.
+/// observability work. The dependency rule this type serves: it lives in
+/// Garvora.Voip, below Garvora.Observability.
 /// </summary>
 public abstract record CallMetric
 {
@@ -20,32 +20,32 @@ public abstract record CallMetric
 	public sealed record Gather(GatherReport Report) : CallMetric;
 
 	/// <summary>
-	/// An ICE restart was attempted (REQ-15.4) — the `telephony.call.ice_restart` event, carried here
+	/// An ICE restart was attempted — the `telephony.call.ice_restart` event, carried here
 	/// typed with its reason so downstream reduction bucketing never parses renderer message text.
 	/// </summary>
 	public sealed record IceRestart(int Attempt, string Reason) : CallMetric;
 
 	/// <summary>
-	/// The restart cap was spent without recovery (REQ-15.4) — the
+	/// The restart cap was spent without recovery — the
 	/// `telephony.call.ice_restart_exhausted` event, typed with its reason.
 	/// </summary>
 	public sealed record IceRestartGaveUp(int Attempts, string Reason) : CallMetric;
 
 	/// <summary>
-	/// A TURN allocation expired under a live call (REQ-17.9, #17) — the lifetime's account:
+	/// A TURN allocation expired under a live call — the lifetime's account:
 	/// <c>Recovered</c> says whether the bounded re-gather worked.
 	/// </summary>
 	public sealed record TurnExpiredAtCall(bool Recovered) : CallMetric;
 
 	/// <summary>
-	/// The negotiated media path changed mid-call (REQ-17.3/17.8, #17) — the live transition, distinct
+	/// The negotiated media path changed mid-call — the live transition, distinct
 	/// from the initial selection (`Gather` carries that). <c>Path</c> is the path now in use — direct
 	/// when the restart found one — or <c>null</c> when the leg came up local-only.
 	/// </summary>
 	public sealed record MediaPathChanged(MediaPath? Path, bool TurnsOnly) : CallMetric;
 
 	/// <summary>
-	/// A live path switch or policy fallback (REQ-17.4). <c>From</c>=<c>(stuck path, feeding context)</c>,
+	/// A live path switch or policy fallback. <c>From</c>=<c>(stuck path, feeding context)</c>,
 	/// <c>To</c>=<c>(next path, policy)</c>. <c>RecoveryMs</c> is the switch→ICE-Connected time and set
 	/// only on <c>Result</c> <c>Switched</c>; a <c>GaveUp</c> carries no recovery time (definite no-path
 	/// comes from ICE's immediate failure, not a completion delay). Reports reduce these per aggregation

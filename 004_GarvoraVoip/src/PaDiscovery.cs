@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Garvora.Voip;
 
 /// <summary>
-/// Capability-discovery classifier (SRV-REQ-S1.26 / CONFORM-F-036).
+/// Capability-discovery classifier.
 ///
 /// A pure step function over the operation-outcome stream — <c>(state, input) → (state', verdict)</c> —
 /// holding no state of its own. It tells a <c>pa_capabilities:1</c> registrar from a
@@ -36,7 +36,7 @@ public static class PaDiscovery
     /// Status codes the registrar returns for every request-form (HELLO and direct REQUEST)
     /// method it does not serve. Used for every exchange that is not a direct REQUEST.
     /// 403 covers proxy/policy rejection; 404/405/415 cover stricter legacy
-    /// response shapes — Kamailio 5.4.5 live evidence (NEW-F-155 reopened).</summary>
+    /// response shapes — Kamailio 5.4.5 live evidence.</summary>
     public static readonly IReadOnlySet<int> StableHelloSip = new HashSet<int> { 403, 404, 405, 415 };
 
     /// <summary>
@@ -86,7 +86,7 @@ public static class PaDiscovery
         public sealed record Err(Of Of, string Code, long AtMs) : Input;
         /// <summary>No response at all — timeout, reset, connect refused.</summary>
         public sealed record NoResponse(Of Of, long AtMs) : Input;
-        /// <summary>The DNS-resolved registrar endpoint changed (SRV-REQ-S1.27) — a FAILOVER. Re-discover then.</summary>
+        /// <summary>The DNS-resolved registrar endpoint changed — a FAILOVER. Re-discover then.</summary>
         public sealed record RegistrarChanged : Input;
     }
 

@@ -1,7 +1,7 @@
 namespace Garvora.Voip;
 
 /// <summary>
-/// Audit record of one path switch (ADR 0009), side by side with Garvora.Call.EvidenceRecord:
+/// Audit record of one path switch, side by side with Garvora.Call.EvidenceRecord:
 /// Evidence = what HAPPENED ON THE CALL PATH, Transport = how reconnects/switches appear.
 /// </summary>
 public sealed record TransportSwitchEvent(

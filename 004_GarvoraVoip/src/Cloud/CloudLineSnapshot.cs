@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace Garvora.Voip.Cloud;
 
 /// <summary>
-/// The line state one snapshot describes (CLD-1..7 of the spec).
+/// The line state one snapshot describes.
 /// </summary>
 public sealed record CloudLineSnapshot(
         CloudLineStatus Status,
@@ -88,7 +88,7 @@ public sealed record CloudLineSnapshot(
             return null;
         }
         var caller = c.TryGetProperty("caller", out var cl) && cl.ValueKind == JsonValueKind.Object ? cl : default;
-        // CLD-65: a call's origin channel/page/branch, when present. An origin
+        // A call's origin channel/page/branch, when present. An origin
         // with neither page nor branch reduces to no origin at all.
         CloudOrigin? origin = null;
         if (c.TryGetProperty("origin", out var og) && og.ValueKind == JsonValueKind.Object) {
@@ -102,7 +102,7 @@ public sealed record CloudLineSnapshot(
                 origin = null;
             }
         }
-        // CLD-39: whether the call is held.
+        // Whether the call is held.
         var held = c.TryGetProperty("held", out var hd2) && hd2.ValueKind == JsonValueKind.True;
         // Missing locationId and domain become empty strings, and a caller without a kind counts
         // as "guest".
@@ -138,11 +138,11 @@ public sealed record CloudLineSnapshot(
                 ? (long)v.GetDouble() : 0;
 }
 
-/// <summary>The coloured path badge a snapshot reads as (CLD-5 of the spec).
+/// <summary>The coloured path badge a snapshot reads as.
 /// Pure mapping so the clients that draw it cannot disagree.</summary>
 public static class CloudPathBadges {
     /// <summary>The one anchor both clients' "How was this call made?" link
-    /// opens the guide at (CLD-5).</summary>
+    /// opens the guide at.</summary>
     public const string Anchor = "call-path-badge";
 
     /// <summary>The badge of a wire `path` (+ `path1`): direct (lan, direct) or
@@ -163,10 +163,10 @@ public static class CloudPathBadges {
         _ => null,
     };
 }
-/// <summary>Maps the cloud status onto the simpler cloud/remote avatar badge
-/// (CLD-25), pure so Windows tray and Android avatar cannot disagree.</summary>
+/// <summary>Maps the cloud status onto the simpler cloud/remote avatar badge,
+/// pure so Windows tray and Android avatar cannot disagree.</summary>
 public static class CloudLineStates {
-    /// <summary>The badge an app shows for a cloud status (CLD-25).</summary>
+    /// <summary>The badge an app shows for a cloud status.</summary>
     public static CloudLineState Of(CloudLineStatus s) => s == CloudLineStatus.Online
             ? CloudLineState.Online : CloudLineState.Offline;
 
@@ -177,7 +177,7 @@ public static class CloudLineStates {
         _ => "ClLineOffline",
     };
 }
-/// <summary>A cloud call's enquiry origin as two little lines (CLD-66), pure so
+/// <summary>A cloud call's enquiry origin as two little lines, pure so
 /// every client shows them identically: site/chat plus the page URL on one
 /// line, the chosen branch on the other. Unknown values never fail -- a line
 /// with nothing known is omitted.</summary>
@@ -199,7 +199,7 @@ public static class CloudOriginLines {
         if (o.Page is { Length: > 0 } page) {
             // Only a page longer than MaxPage is clipped: a 61-character page becomes its first 59
             // characters plus the ellipsis, 60 in all. A page of exactly 60 is kept whole.
-            var clipped = page.Length > MaxPage ? page[..59] + "…" : page;  // CLD-79 pin: 59 + ellipsis = 60
+            var clipped = page.Length > MaxPage ? page[..59] + "…" : page;  // 59 + ellipsis = 60
             lines.Add((o.Channel == "chat" ? fromChat : fromSite).Replace("{page}", clipped, StringComparison.Ordinal));
         }
         if (o.Branch is { Length: > 0 } branch) {
@@ -208,16 +208,16 @@ public static class CloudOriginLines {
         return lines;
     }
 }
-/// <summary>The cloud's discovery offer (CLD-84 of the spec): the payload of a
+/// <summary>The cloud's discovery offer: the payload of a
 /// `vc` dial answer, also what the desktop app learns from a deep link. Parsed
 /// only here so the desktop app and the Android client cannot drift.</summary>
 /// <param name="WsUrl">The control WebSocket URL (wss).</param>
 /// <param name="Cloud">The exchange's origin.</param>
 /// <param name="Brand">The brand (lower-cased).</param>
-/// <param name="Extension">The signed-in extension (hint; CLD-49).</param>
-/// <param name="Ext">The offered `ext` entries (CLD-9).</param>
-/// <param name="ProbeStun">The `stun` URLs to probe -- the Test target (CLD-83).</param>
-/// <param name="DeviceAllowed">`deviceAllowed:false` = the account disallows device control (CLD-73).</param>
+/// <param name="Extension">The signed-in extension (hint).</param>
+/// <param name="Ext">The offered `ext` entries.</param>
+/// <param name="ProbeStun">The `stun` URLs to probe -- the Test target.</param>
+/// <param name="DeviceAllowed">`deviceAllowed:false` = the account disallows device control.</param>
 public sealed record CloudLineOffer(
     string WsUrl,
     string Cloud,

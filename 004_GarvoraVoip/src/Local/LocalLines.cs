@@ -17,7 +17,7 @@ public static class LocalLines
         return Parse(obj);
     }
 
-    /// <summary>Clean-port parse — W5 callers rebuild JsonObject from hap_lines_json (SPEC §1.6 policy (b)).</summary>
+    /// <summary>Clean-port parse — callers rebuild JsonObject from hap_lines_json (SPEC §1.6 policy (b)).</summary>
     public static LocalLine Parse(JsonObject o)
     {
         // Secrets are checked before the version, so a newer-schema record that carries a password

@@ -1,17 +1,17 @@
 namespace Garvora.Voip.Rtp;
 
 /// <summary>
-/// The codec layer's pluggable seam (work spec §9 G7, REQ-10): one mediaish frame ⇄ PCM path shared by every
+/// The codec layer's pluggable seam: one mediaish frame ⇄ PCM path shared by every
 /// codec, so the reference's G.722·PCMU·PCMA·Opus coder list is literal, not aspirational — a codec is
 /// ⟨name, rtp clock, pt, encode, decode⟩ wearing the only signature the frame↔PCM loop needs. Decode covers
 /// exactly one frame (one packet's payload); encode takes one frame's worth of PCM and yields one encoded
 /// frame, with null meaning the encoder needs more PCM (a partial frame, buffered for the next tick).
 ///
 /// <para>The two hooks beyond the spec's ⟨name, clock, pt, encode, decode⟩ carry the Opus machinery the
-/// reference's pick-and-negotiate stack adds (work spec §11 G7; reference: RFC 7587 parameters):
+/// reference's pick-and-negotiate stack adds (reference: RFC 7587 parameters):
 /// <see cref="ConfigureRemote"/> applies the callee's a=fmtp (maxaveragebitrate, ptime) so this encoder
 /// adopts it; <see cref="DecodeLost"/> declares the codec's packet-loss concealment — what the browser canon Opus assumes
-/// (REQ-22.4: no redundancy, FEC off, PLC on); <see cref="OnRemoteLoss"/> feeds its adaptive controllers the
+/// (no redundancy, FEC off, PLC on); <see cref="OnRemoteLoss"/> feeds its adaptive controllers the
 /// receiver-report loss the browser canon uses to switch PLC ⇄ in-band FEC (the work spec's native leg monitors this).</para>
 /// </summary>
 public interface IAudioCodec
@@ -35,20 +35,20 @@ public interface IAudioCodec
 	int FrameSamples(ReadOnlySpan<byte> payload);
 
 	/// <summary>Packet-loss concealment for n consecutive skipped frames, or null when the codec has none
-	/// (G.711 timestamp-fills silence; Opus's PLC here is the built-in one — GAPS: work spec §11 G7).</summary>
+	/// (G.711 timestamp-fills silence; Opus's PLC here is the built-in one).</summary>
 	short[]? DecodeLost(int n, byte[]? next) => null;
 
 	/// <summary>Apply the remote's negotiated a=fmtp parameters at once, if any are honoured.</summary>
 	void ConfigureRemote(string? fmtp) { }
 
 	/// <summary>Feed the remote's receiver-reported loss (0–1) to adaptive controllers — Opus's PLC ⇄ in-band
-	/// FEC switch (browser canon, REQ-22.4). No-op for codecs without the machinery.</summary>
+	/// FEC switch (browser canon). No-op for codecs without the machinery.</summary>
 	void OnRemoteLoss(double fraction) { }
 
 	/// <summary>The packetisation interval to use, given the local request and any remote constraint — G.711's
 	/// ptime IS a=ptime, so by default the remote's doesn't move our 20 ms grid: the rtp layout takes the
-	/// remote ptime only on request (codec default off, REQ-22 — the reference's browser canon never sets ptime); Opus follows it
-	/// (RFC 7587 — a receiver's a=ptime IS the packet size it wants). The base ignores the constraint (GAPS: work spec §11 G7).</summary>
+	/// remote ptime only on request (codec default off — the reference's browser canon never sets ptime); Opus follows it
+	/// (RFC 7587 — a receiver's a=ptime IS the packet size it wants). The base ignores the constraint.</summary>
 	int PtimeFor(int requested) => requested;
 }
 

@@ -1,6 +1,6 @@
 namespace Garvora.Voip.Rtp;
 
-/// <summary>A codec's construction seam (plan section 3.6, ADR-M-1): what a single-purpose
+/// <summary>A codec's construction seam: what a single-purpose
 /// fork — media-sfu, a future forwarder — swaps behind Garvora.Voip so the rtp·codec code stays
 /// byte-identical rather than a call-specific #if. The defaulted members carry the deltas a fork
 /// differs by: multi-channel PCM delivery and the a=fmtp value offered for this codec.</summary>
