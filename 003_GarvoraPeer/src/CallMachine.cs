@@ -58,7 +58,7 @@ public sealed class CallMachine
     /// The tomb lasts 600 units of the event clock from the current step.
     /// </summary>
     private void SetTomb(string callId, string peer, Dictionary<string, object>? resend) =>
-        Tombs[callId] = new Tomb(_at + 600, peer, resend);
+        Tombs[callId] = new Tomb(_at + Pp1.TombSec, peer, resend);
 
     private void End(Call c, string reason, Dictionary<string, object>? resend = null)
     {
@@ -110,12 +110,12 @@ public sealed class CallMachine
                     Tombs.Remove(id);
                 foreach (var c2 in Calls.Values.ToList())
                 {
-                    if (c2.Role == "out" && c2.St is "calling" or "alerting" && _at >= c2.T0 + 30)
+                    if (c2.Role == "out" && c2.St is "calling" or "alerting" && _at >= c2.T0 + Pp1.RingSec)
                     {
                         Send(c2.Peer, ("t", "cancel"), ("callId", c2.CallId));
                         End(c2, "no_answer");
                     }
-                    else if (c2.Role == "in" && c2.St == "incoming" && _at >= c2.T0 + 30 + 5)
+                    else if (c2.Role == "in" && c2.St == "incoming" && _at >= c2.T0 + Pp1.RingSec + Pp1.RingGraceSec)
                         End(c2, "missed");
                     else if (c2.St is "connecting" or "reconnecting" && _at >= c2.MediaDeadline)
                     {
@@ -136,7 +136,7 @@ public sealed class CallMachine
         {
             case "answer" when c is { Role: "in", St: "incoming" }:
                 c.St = "connecting";
-                c.MediaDeadline = _at + 8;
+                c.MediaDeadline = _at + Pp1.MediaSec;
                 Send(c.Peer, ("t", "accept"), ("callId", c.CallId));
                 Ui(c);
                 break;
@@ -194,11 +194,11 @@ public sealed class CallMachine
         else if (ev.Media == "lost" && c.St == "active")
         {
             c.St = "reconnecting";
-            c.MediaDeadline = _at + 8;
+            c.MediaDeadline = _at + Pp1.MediaSec;
             // The caller renegotiates directly, while the callee asks the caller to do it.
             if (c.Role == "out")
             {
-                if (c.Gen < 16)
+                if (c.Gen < Pp1.MaxGen)
                 {
                     c.Gen++;
                     _out.Add(new CallOut.Media(c.CallId, "offer", c.Gen));
@@ -263,7 +263,7 @@ public sealed class CallMachine
                     // The replacing call skips "incoming" and starts at "connecting" with Gen 0.
                     // Sending ringing then accept moves the caller through alerting to connecting,
                     // and it then sends the gen 1 offer.
-                    var nc = new Call(callId, from, "in", "connecting", _at, 0) { MediaDeadline = _at + 8 };
+                    var nc = new Call(callId, from, "in", "connecting", _at, 0) { MediaDeadline = _at + Pp1.MediaSec };
                     Calls[callId] = nc;
                     Send(from, ("t", "ringing"), ("callId", callId));
                     Send(from, ("t", "accept"), ("callId", callId));
@@ -292,7 +292,7 @@ public sealed class CallMachine
             case "accept" when c2 is { Role: "out", St: "calling" or "alerting" }:
                 c2.St = "connecting";
                 c2.Gen = 1;
-                c2.MediaDeadline = _at + 8;
+                c2.MediaDeadline = _at + Pp1.MediaSec;
                 _out.Add(new CallOut.Media(callId, "offer", 1));
                 Send(from, ("t", "offer"), ("callId", callId), ("gen", 1L));
                 Ui(c2);
@@ -322,7 +322,7 @@ public sealed class CallMachine
                 if (reneg)
                 {
                     c2.St = "reconnecting";
-                    c2.MediaDeadline = _at + 8;
+                    c2.MediaDeadline = _at + Pp1.MediaSec;
                 }
                 _out.Add(new CallOut.Media(callId, "answer", c2.Gen));
                 Send(from, ("t", "answer"), ("callId", callId), ("gen", (long)c2.Gen));
@@ -340,11 +340,11 @@ public sealed class CallMachine
 
             // Only the caller creates offers, so the callee asks with reneg. Gen is capped at 16;
             // at the cap the request is ignored and the media deadline eventually ends the call.
-            case "reneg" when c2 is { Role: "out", St: "active" or "reconnecting" or "connecting" } && c2.Gen < 16:
+            case "reneg" when c2 is { Role: "out", St: "active" or "reconnecting" or "connecting" } && c2.Gen < Pp1.MaxGen:
                 var first2 = c2.St != "reconnecting";
                 c2.Gen++;
                 c2.St = "reconnecting";
-                c2.MediaDeadline = _at + 8;
+                c2.MediaDeadline = _at + Pp1.MediaSec;
                 _out.Add(new CallOut.Media(callId, "offer", c2.Gen));
                 Send(from, ("t", "offer"), ("callId", callId), ("gen", (long)c2.Gen));
                 if (first2) Ui(c2);
