@@ -198,11 +198,11 @@ public sealed class PeerMdns : IDisposable
         // With nothing advertised the list is empty. Answer then sends nothing and Dispose sends
         // no goodbye.
         if (_instance == null || _host == null || _txt == null) return rr;
-        rr.Add(new MdnsWire.Rr(ServiceType, 12, ttl, false, _instance));
-        rr.Add(new MdnsWire.Rr(_instance, 33, ttl, true, _host, (ushort)_port));
-        rr.Add(new MdnsWire.Rr(_instance, 16, ttl, true, Txt: _txt.Select(kv => kv.Key + "=" + kv.Value).ToList()));
+        rr.Add(new MdnsWire.Rr(ServiceType, MdnsWire.Ptr, ttl, false, _instance));
+        rr.Add(new MdnsWire.Rr(_instance, MdnsWire.Srv, ttl, true, _host, (ushort)_port));
+        rr.Add(new MdnsWire.Rr(_instance, MdnsWire.Txt, ttl, true, Txt: _txt.Select(kv => kv.Key + "=" + kv.Value).ToList()));
         foreach (var ip in MyAddresses())
-            rr.Add(new MdnsWire.Rr(_host, ip.AddressFamily == AddressFamily.InterNetwork ? (ushort)1 : (ushort)28, ttl, true, Addr: ip));
+            rr.Add(new MdnsWire.Rr(_host, ip.AddressFamily == AddressFamily.InterNetwork ? MdnsWire.A : MdnsWire.Aaaa, ttl, true, Addr: ip));
         return rr;
     }
 
@@ -238,7 +238,7 @@ public sealed class PeerMdns : IDisposable
         var i = 0;
         while (!ct.IsCancellationRequested)
         {
-            await SendAsync(MdnsWire.Query((ServiceType, 12))).ConfigureAwait(false);
+            await SendAsync(MdnsWire.Query((ServiceType, MdnsWire.Ptr))).ConfigureAwait(false);
             var d = i < delays.Length ? delays[i] : _opt.RefreshMs;
             i++;
             // The 200 ms floor turns the first pause of 0 into 200 ms. Queries go out at 0, 0.2,
@@ -281,7 +281,7 @@ public sealed class PeerMdns : IDisposable
             {
                 // A PTR question for the service type is answered with the full record set.
                 // Looping further would only add duplicates.
-                if (type == 12 && string.Equals(name, ServiceType, StringComparison.OrdinalIgnoreCase)) { ans = rr; break; }
+                if (type == MdnsWire.Ptr && string.Equals(name, ServiceType, StringComparison.OrdinalIgnoreCase)) { ans = rr; break; }
                 // Type 255 matches every record type with that name.
                 ans.AddRange(rr.Where(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase) && (x.Type == type || type == 255)));
             }
@@ -328,26 +328,26 @@ public sealed class PeerMdns : IDisposable
                 {
                     // The PTR cache is keyed by the target instance name, not the record name, so
                     // the fullness check uses Target.
-                    case 12: if (_ptr.Count >= CacheMax && x.Target is { } pk0 && !_ptr.ContainsKey(pk0)) continue; break;
-                    case 33: if (_srv.Count >= CacheMax && !_srv.ContainsKey(x.Name)) continue; break;
-                    case 16: if (_txtCache.Count >= CacheMax && !_txtCache.ContainsKey(x.Name)) continue; break;
-                    case 1 or 28: if (_addr.Count >= CacheMax && !_addr.ContainsKey(x.Name)) continue; break;
+                    case MdnsWire.Ptr: if (_ptr.Count >= CacheMax && x.Target is { } pk0 && !_ptr.ContainsKey(pk0)) continue; break;
+                    case MdnsWire.Srv: if (_srv.Count >= CacheMax && !_srv.ContainsKey(x.Name)) continue; break;
+                    case MdnsWire.Txt: if (_txtCache.Count >= CacheMax && !_txtCache.ContainsKey(x.Name)) continue; break;
+                    case MdnsWire.A or MdnsWire.Aaaa: if (_addr.Count >= CacheMax && !_addr.ContainsKey(x.Name)) continue; break;
                 }
                 switch (x.Type)
                 {
-                    case 12:  // PTR
+                    case MdnsWire.Ptr:
                         if (!string.Equals(x.Name, ServiceType, StringComparison.OrdinalIgnoreCase) || x.Target is not { } pk) break;
                         // A TTL of 0 also counts as a change, so a goodbye from a known instance
                         // still raises Changed.
                         changed |= !_ptr.ContainsKey(pk) || x.Ttl == 0;
                         _ptr[pk] = exp;
                         break;
-                    case 33:  // SRV
+                    case MdnsWire.Srv:
                         if (x.Target is not { } sk) break;
                         changed |= !_srv.ContainsKey(x.Name);
                         _srv[x.Name] = (sk, x.Port, exp);
                         break;
-                    case 16:  // TXT
+                    case MdnsWire.Txt:
                         var map = new Dictionary<string, string>(StringComparer.Ordinal);
                         foreach (var t in x.Txt ?? [])
                         {
@@ -359,7 +359,7 @@ public sealed class PeerMdns : IDisposable
                         changed |= !_txtCache.TryGetValue(x.Name, out var prev) || !prev.Txt.SequenceEqual(map);
                         _txtCache[x.Name] = (map, exp);
                         break;
-                    case 1 or 28:  // A/AAAA
+                    case MdnsWire.A or MdnsWire.Aaaa:
                         if (x.Addr is not { } ip) break;
                         if (!_addr.TryGetValue(x.Name, out var set)) _addr[x.Name] = set = new();
                         changed |= !set.ContainsKey(ip);
