@@ -74,7 +74,7 @@ public sealed class PaStreamMux
         }
         // Initial window is 128 KiB or the remainder, whichever is smaller. E.g. size 1000 at
         // offset 0 grants 1000.
-        var credit = (int)Math.Min(131072L, size - offset);
+        var credit = (int)Math.Min(PaBinary.CreditWindow, size - offset);
         d.Granted = offset + credit;
         return credit;
     }
@@ -110,7 +110,7 @@ public sealed class PaStreamMux
         var ungranted = d.Granted - d.Consumed;
         if (ungranted > 65536L) // enough credit still outstanding
             return (id, 0, false, false);
-        var grant = (int)Math.Min(131072L - ungranted, d.Size - d.Granted);
+        var grant = (int)Math.Min(PaBinary.CreditWindow - ungranted, d.Size - d.Granted);
         if (grant <= 0) return (id, 0, false, false);
         d.Granted += grant;
         return (id, grant, false, false);
@@ -143,9 +143,9 @@ public sealed class PaStreamMux
     /// <summary>Register a bounded in-memory upload. False when the per-session budget is spent or the id is taken.</summary>
     public bool StartUpload(uint streamId, byte[] data, int initialCredit)
     {
-        if (streamId == 0 || data.Length > 1048576
+        if (streamId == 0 || data.Length > PaBinary.UploadMax
             || !CanOpen || _up.ContainsKey(streamId) || _down.ContainsKey(streamId)) return false;
-        _up[streamId] = new Up(streamId, data, Math.Clamp(initialCredit, 0, 131072));
+        _up[streamId] = new Up(streamId, data, Math.Clamp(initialCredit, 0, PaBinary.CreditWindow));
         _upOrder.Enqueue(streamId);
         return true;
     }
@@ -153,7 +153,7 @@ public sealed class PaStreamMux
     /// <summary>
     /// Unknown ids and non-positive grants are ignored. Credit never exceeds 128 KiB.
     /// </summary>
-    public void Grant(uint streamId, int bytes) { if (_up.TryGetValue(streamId, out var u) && bytes > 0) u.Credit = Math.Min(u.Credit + bytes, 131072L); }
+    public void Grant(uint streamId, int bytes) { if (_up.TryGetValue(streamId, out var u) && bytes > 0) u.Credit = Math.Min(u.Credit + bytes, PaBinary.CreditWindow); }
 
     /// <summary>Next upload chunk under the credit and the 32 KiB chunk cap; round-robin interleaves streams (each frame self-declares its stream). Returns the frame, whether the stream finished, and the id.</summary>
     public (uint Id, byte[] Frame, bool Finished)? NextChunk()
@@ -164,7 +164,7 @@ public sealed class PaStreamMux
             // Dropped uploads stay queued and are discarded here.
             if (!_up.TryGetValue(id, out var u)) continue;
             var left = u.Data.Length - u.Sent;
-            var n = (int)Math.Min(Math.Min(left, 32768L), u.Credit);
+            var n = (int)Math.Min(Math.Min(left, PaBinary.ChunkMax), u.Credit);
             // A stream without credit goes to the back. The loop runs once per queued id, so each
             // is tried at most once per call. An empty upload still sends one zero-length frame
             // and finishes.
