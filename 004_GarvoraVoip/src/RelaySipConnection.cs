@@ -461,7 +461,7 @@ internal sealed class RelaySipConnection : IResumableSipConnection
             // The size is measured on the full JSON frame with the seq it would get, so the limit
             // applies to what goes on the wire.
             var size = System.Text.Encoding.UTF8.GetByteCount(RelayWireFrame.Out("frame", sessionId: _sessionId, payload: text, seq: _resumable ? _outbox.NextSeq + 1 : null).Json());
-            if (size > 28672) throw new SipTransportException($"кадр {size} Б больше {28672} Б");
+            if (size > TransportContract.RelayFrameMaxBytes) throw new SipTransportException($"кадр {size} Б больше {TransportContract.RelayFrameMaxBytes} Б");
             // While resuming or before the socket opens frames are only queued and go out later
             // through the resend.
             var write = _phase == Phase.Open && _socketOpen;
