@@ -69,7 +69,7 @@ public static class Pm1
 	/// </summary>
 	private static readonly FieldCheck Env = new FieldCheck(v =>
 		v is string s2 && P2pBytes.Unb64uOrNull(s2) is var b
-		    && b != null && b.Length <= 16384
+		    && b != null && b.Length <= Envelope.MaxEnvelope
 		    && Envelope.HeaderOrNull(b) != null);
 	private static readonly FieldCheck Creds = Obj(SchemaKit.F(
 		("urls", Arr(6, SchemaKit.Str(200))),
