@@ -355,8 +355,7 @@ internal sealed class SocketSipConnection : ISipConnection
 
     public void Send(SipMessage msg)
     {
-        var bytes = msg.Encode();
-        Write(bytes);
+        Write(msg.Encode());
     }
 
     /// <summary>Keepalive потока пустыми строками <c>CRLFCRLF</c> (RFC 5626 §3.5.1).

@@ -378,8 +378,7 @@ public sealed class SipTransactionLayer
     /// to-tag is answered by resending that ACK; everything else goes up to the TU.</summary>
     void Core2xx(SipMessage resp)
     {
-        var code = resp.StatusCode;
-        if (code is >= 200 and <= 299 && resp.CSeq.Method.Equals("INVITE", StringComparison.OrdinalIgnoreCase)
+        if (resp.StatusCode is >= 200 and <= 299 && resp.CSeq.Method.Equals("INVITE", StringComparison.OrdinalIgnoreCase)
             && _acks2xx.TryGetValue($"{resp.CallId}|{resp.CSeq.Number}|{resp.ToTag ?? ""}", out var ack))
         { Wire(ack); return; } // ACK already memorised for this to-tag.
         Up(resp);
