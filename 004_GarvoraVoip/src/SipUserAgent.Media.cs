@@ -221,7 +221,7 @@ public sealed partial class SipUserAgent : IDisposable
         // Continuations run off the posting thread, so an awaiting caller never resumes inside the
         // serial queue.
         var tcs = new TaskCompletionSource<MediaStats?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Post(() => Statsor(callId, st => tcs.TrySetResult(st)));
+        Post(() => FetchStats(callId, st => tcs.TrySetResult(st)));
         // Once shut down, the task completes with null. TrySetResult lets whichever result comes
         // first win.
         if (_isShutdown) tcs.TrySetResult(null);

@@ -223,7 +223,7 @@ public sealed partial class SipUserAgent
         if (iceRestart) RestartExchangeFailed(c);
     }
 
-    private void Statsor(string callId, Action<MediaStats?> k)
+    private void FetchStats(string callId, Action<MediaStats?> k)
     {
         if (!_calls.TryGetValue(callId, out var c) || c.State == VoipCallState.Ended) { k(null); return; }
         Then(c.Media.StatsAsync(), (MediaStats? st, Exception? e) => k(e == null ? st : null));
