@@ -16,7 +16,7 @@ public static class Pm1
 	/// Bounds apply to the decoded byte length and are inclusive. Input that does not decode fails.
 	/// </summary>
 	private static FieldCheck B64(int min, int max) => new FieldCheck(v =>
-		v is string s4 && P2pBytes.Unb64uOrNull(s4) is { } b && b.Length >= min
+		v is string s && P2pBytes.Unb64uOrNull(s) is { } b && b.Length >= min
 		    && b.Length <= max);
 
 	/// <summary>
@@ -68,7 +68,7 @@ public static class Pm1
 	/// The decoded envelope is capped at 16384 bytes, and its header must parse.
 	/// </summary>
 	private static readonly FieldCheck Env = new FieldCheck(v =>
-		v is string s2 && P2pBytes.Unb64uOrNull(s2) is var b
+		v is string s && P2pBytes.Unb64uOrNull(s) is var b
 		    && b != null && b.Length <= Envelope.MaxEnvelope
 		    && Envelope.HeaderOrNull(b) != null);
 	private static readonly FieldCheck Creds = Obj(SchemaKit.F(
@@ -106,7 +106,7 @@ public static class Pm1
 					("pow", B64(8, 8)),
 					("push", Obj(SchemaKit.F(
 						("provider", new FieldCheck(v =>
-							v is string s3 && Providers.Contains(s3))),
+							v is string s && Providers.Contains(s))),
 						("token", SchemaKit.Str(4096))),
 						SchemaKit.F(("env", SchemaKit.OneOf("prod", "sandbox"))))),
 					("strangers", SchemaKit.Bool))),
@@ -142,7 +142,7 @@ public static class Pm1
 				SchemaKit.F(("revoke", SchemaKit.Bool))),
 			["err"] = new FrameSchema('s', SchemaKit.F(
 				("code", new FieldCheck(v =>
-					v is string s6 && Errors.Contains(s6)))),
+					v is string s && Errors.Contains(s)))),
 				SchemaKit.F(("ref", SchemaKit.Str(32)), ("retryAfter", SchemaKit.IntIn(0, 86400)))),
 		};
 

@@ -103,7 +103,7 @@ public sealed record CloudLineSnapshot(
             }
         }
         // Whether the call is held.
-        var held = c.TryGetProperty("held", out var hd2) && hd2.ValueKind == JsonValueKind.True;
+        var held = c.TryGetProperty("held", out var hd) && hd.ValueKind == JsonValueKind.True;
         // Missing locationId and domain become empty strings, and a caller without a kind counts
         // as "guest".
         return new CloudCallInfo(
