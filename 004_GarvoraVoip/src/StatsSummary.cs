@@ -104,7 +104,7 @@ public static class StatsSummary
         // which is what says whether media went peer-to-peer, via a server, or via TURN.
         string? selectedPair = null;
         if (pair != null)
-            selectedPair = $"{Str1(local)} ⇄ {Str1(remote)}";
+            selectedPair = $"{CandidateText(local)} ⇄ {CandidateText(remote)}";
 
         // Every field is nullable and stays null when its stat is absent. RttMs and RemoteRttMs
         // hold the same merged value.
@@ -181,6 +181,6 @@ public static class StatsSummary
     /// Truncates toward zero; a fraction such as 3.9 becomes 3.
     /// </summary>
     internal static long? Int(double? d) => d.HasValue ? (long)d.Value : null;
-    internal static string Str1(IReadOnlyDictionary<string, JsonElement>? a) =>
+    internal static string CandidateText(IReadOnlyDictionary<string, JsonElement>? a) =>
         $"{Str(a, "address") ?? Str(a, "ip") ?? "nil"}:{Str(a, "port") ?? "nil"} ({Str(a, "candidateType") ?? "nil"})";
 }
