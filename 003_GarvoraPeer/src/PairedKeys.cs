@@ -1,6 +1,6 @@
 namespace Garvora.Peer;
 
-public sealed record PairedKeys(Garvora.Peer.PeerKeys Keys, byte[] PairKey)
+public sealed record PairedKeys(PeerKeys Keys, byte[] PairKey)
 {
   public byte[] PeerId
   {
