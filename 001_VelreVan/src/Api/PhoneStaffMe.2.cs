@@ -1,7 +1,9 @@
 namespace VelreVan.Api;
 
 /// <summary>
-/// Контекст сотрудника (STAFF/ME).
+/// The signed-in member as the webapp sees itself: whether the session is an employee
+/// sign-in, the owner it belongs to, its role and the locations and permission sections
+/// it carries.
 /// </summary>
 public sealed record PhoneStaffMe(
     bool IsEmployee,
@@ -15,6 +17,9 @@ public sealed record PhoneStaffMe(
     string? RoleId = null,
     IReadOnlyList<string>? RoleSections = null)
 {
-    /// <summary>Владелец счёта.</summary>
+    /// <summary>
+    /// An employee session is owner-capable when its <see cref="Role" /> is <c>owner</c>,
+    /// and every non-employee session is owner-capable.
+    /// </summary>
     public bool IsOwner => !IsEmployee || Role == "owner";
 }

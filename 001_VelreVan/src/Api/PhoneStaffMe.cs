@@ -1,9 +1,7 @@
 namespace VelreVan.Api;
 
 /// <summary>
-/// The signed-in member as the webapp sees itself: whether the session is an employee
-/// sign-in, the owner it belongs to, its role and the locations and permission sections
-/// it carries.
+/// Контекст сотрудника (STAFF/ME).
 /// </summary>
 public sealed record PhoneStaffMe(
     bool IsEmployee,
@@ -17,9 +15,6 @@ public sealed record PhoneStaffMe(
     string? RoleId = null,
     IReadOnlyList<string>? RoleSections = null)
 {
-    /// <summary>
-    /// An employee session is owner-capable when its <see cref="Role" /> is <c>owner</c>,
-    /// and every non-employee session is owner-capable.
-    /// </summary>
+    /// <summary>Владелец счёта.</summary>
     public bool IsOwner => !IsEmployee || Role == "owner";
 }
