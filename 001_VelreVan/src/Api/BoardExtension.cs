@@ -1,7 +1,7 @@
 namespace VelreVan.Api;
 
 /// <summary>
-/// One row of the <c>GET /board</c> extension list (client spec §27.8.1) —
+/// One row of the <c>GET /board</c> extension list —
 /// an extension's live state:
 /// <c>{ extension, name?, operatorId?, kind?, registered, state, callId?,
 ///   selfPaused?, dnd?, dndUntilSec?, pauseReason?, pauseSinceSec?,
@@ -10,7 +10,7 @@ namespace VelreVan.Api;
 /// registered; the rest are the spec's permitted supersets ("may add fields).
 /// For a queue member: <c>selfPaused</c> is the member's own Paused flag (per
 /// queue); <c>dnd</c> the global extension-level DND flag; <c>dndUntilSec</c>/
-/// <c>pauseReason</c>/<c>pauseSinceSec</c> the shared-pause note (§27.17.5.3);
+/// <c>pauseReason</c>/<c>pauseSinceSec</c> the shared-pause note;
 /// <c>queuesOut</c> lists the queues the member is eligible for, <c>queuesOutAll</c>
 /// marks a member that can receive calls of ANY provider queue (queue names
 /// absent — the server doesn't know, e.g. an External member's custom
@@ -82,7 +82,7 @@ public sealed record BoardExtension
         init => extension = value;
     }
 
-    /// <summary>Candidate name, with PBX-cache fallback (§27.1.3).</summary>
+    /// <summary>Candidate name, with PBX-cache fallback.</summary>
     public string? Name
     {
         get => name;
@@ -90,7 +90,7 @@ public sealed record BoardExtension
     }
 
     /// <summary>
-    /// The extension's operator account id (§27.8.1) when the PBX cache
+    /// The extension's operator account id when the PBX cache
     /// resolved it; absent when unknown — rendered as "unknown" on the board.
     /// </summary>
     public string? OperatorId
@@ -101,7 +101,7 @@ public sealed record BoardExtension
 
     /// <summary>
     /// The candidate's kind — "office" (our own extension) or "external" (any
-    /// phone number, `number` dialplan) — §27.8.1. The client renders this as
+    /// phone number, `number` dialplan). The client renders this as
     /// "{Extension} - {Name}" when kind is "office" and "{Extension} -
     /// {operatorId} - {Name}" otherwise (name omitted if absent).
     /// </summary>
@@ -122,10 +122,10 @@ public sealed record BoardExtension
     /// The candidate's live state: "ready" | "inCall" | "ringing" | "paused" |
     /// "ringingWrapup" | "wrapup" | "calling" | "incoming" | "callingWithQueue" | "offline".
     /// "paused" covers both a member's own toggle and the shared-pause gates
-    /// (dial-capability lost / hangup recovery grace, §27.17.5.3). "calling"
+    /// (dial-capability lost / hangup recovery grace). "calling"
     /// is an office candidate that dialed out of the office (outside
-    /// Q<n>/PT-) and whose provider call is still in progress —
-    /// §27.8.1/§27.17.10.5; it reverts to "ready" the instant that call ends,
+    /// Q<n>/PT-) and whose provider call is still in progress;
+    /// it reverts to "ready" the instant that call ends,
     /// with no wrap-up hold of its own (unlike a queue call). "incoming" is
     /// an outside call to an OFFICE extension that is ringing, in a
     /// conversation, or in wrap-up AND NOT in any queue (its call identity
@@ -134,9 +134,8 @@ public sealed record BoardExtension
     /// queue pause-toggle on hangup, and no operator Route-and-hangup (the
     /// call is already routed). "callingWithQueue" is the mid-queue-transfer
     /// state: the member's own in-conversation call dialled another instance
-    /// of a task it's already on while per-task pause semantics hold (#1805
-    /// #2570) — the WP client keeps the engaged busy treatment in that cell
-    /// (#1805 #2613).
+    /// of a task it's already on while per-task pause semantics hold —
+    /// the WP client keeps the engaged busy treatment in that cell.
     /// </summary>
     public string State
     {
@@ -161,8 +160,8 @@ public sealed record BoardExtension
     /// <summary>
     /// Whether the PBX reports this extension's EXTEN_DND set (dontDisturb:
     /// *17 or a hard remembered pause re-applied at login) — the single truth
-    /// of the feature code's set/clear, not overridable by either pause path
-    /// (#995 #2387). Orthogonal to SelfPaused: paused rows still show dnd
+    /// of the feature code's set/clear, not overridable by either pause path.
+    /// Orthogonal to SelfPaused: paused rows still show dnd
     /// false while nothing has set the switch.
     /// </summary>
     public bool? Dnd
@@ -171,14 +170,14 @@ public sealed record BoardExtension
         init => dnd = value;
     }
 
-    /// <summary>The expected end (unix seconds) of a synced timed pause, null when none (indefinite *13 toggle, or a pre-#995 /dnd row).</summary>
+    /// <summary>The expected end (unix seconds) of a synced timed pause, null when none (indefinite *13 toggle, or an older /dnd row).</summary>
     public long? DndUntilSec
     {
         get => dndUntilSec;
         init => dndUntilSec = value;
     }
 
-    /// <summary>Why the line is paused right now (§27.17.5.3): "BusyLight", "State", or a recovery gate ("ucpwindows_missing" | "hangup_recovery"); null when the pause was shared for another client.</summary>
+    /// <summary>Why the line is paused right now: "BusyLight", "State", or a recovery gate ("ucpwindows_missing" | "hangup_recovery"); null when the pause was shared for another client.</summary>
     public string? PauseReason
     {
         get => pauseReason;
@@ -201,7 +200,7 @@ public sealed record BoardExtension
 
     /// <summary>
     /// True when the member is eligible for ANY provider queue — queue names
-    /// are intentionally absent (client spec §27.8.1): the server reports the
+    /// are intentionally absent: the server reports the
     /// flag but NOT the list (an External member's custom <c>number</c>
     /// dialplan means the server doesn't know which queues it can receive).
     /// </summary>
@@ -214,7 +213,7 @@ public sealed record BoardExtension
     /// <summary>
     /// The expected end (unix seconds) of the member's current wrap-up hold —
     /// present while its last call ended and the configured wrap-up is still
-    /// running (§27.17.10.3) — so the board can show the remainder instead of
+    /// running — so the board can show the remainder instead of
     /// a bare "ringingWrapup" during the Ready ↔ RingingWrapup flap. Null when
     /// not in wrap-up.
     /// </summary>

@@ -1,13 +1,13 @@
 namespace VelreVan.Api;
 
 /// <summary>
-/// One queue of the <c>GET /board</c> response (client spec §27.8.1):
+/// One queue of the <c>GET /board</c> response:
 /// <c>{ queue, groupExtension, groupName?, waiting, longestWaitSec?, staffed,
 ///   ready, paused, members: [...] }</c>. <c>waiting</c> collapses the spec's
 /// <c>waitingSpontaneous</c> + <c>waitingDispatched</c> into one count;
 /// <c>staffed</c> = the non-offline members; the pre-existing
 /// <c>queues/{queue}</c> content fields (waitingData, members[].nonValid, …)
-/// are NOT part of this response (§27.8.1) — read them on demand from
+/// are NOT part of this response — read them on demand from
 /// <c>GET /queues/{queue}</c>.
 /// </summary>
 [System.Diagnostics.CodeAnalysis.SuppressMessage(
@@ -63,7 +63,7 @@ public sealed record BoardQueue
         init => groupExtension = value;
     }
 
-    /// <summary>Candidate name with PBX-cache fallback (§27.1.3); null when absent.</summary>
+    /// <summary>Candidate name with PBX-cache fallback; null when absent.</summary>
     public string? GroupName
     {
         get => groupName;
@@ -80,7 +80,7 @@ public sealed record BoardQueue
         init => waiting = value;
     }
 
-    /// <summary>waitData.longestWaitTimeWall; null when nobody waits (#1805 #2365/#2550).</summary>
+    /// <summary>waitData.longestWaitTimeWall; null when nobody waits.</summary>
     public int? LongestWaitSec
     {
         // LongestWaitSec is null rather than 0 when Waiting is 0, so a null check, not a zero

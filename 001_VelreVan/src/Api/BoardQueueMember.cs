@@ -1,7 +1,7 @@
 namespace VelreVan.Api;
 
 /// <summary>
-/// One member row of a <c>GET /board</c> queue (client spec §27.8.1): the
+/// One member row of a <c>GET /board</c> queue: the
 /// member's pause flag, pause reason and live state.
 /// </summary>
 [System.Diagnostics.CodeAnalysis.SuppressMessage(
@@ -41,7 +41,7 @@ public sealed record BoardQueueMember
         init => paused = value;
     }
 
-    /// <summary>Pause reason (§27.17.5.3): "BusyLight" (own observed pause) | "State" (member |State) | "ucpwindows_missing" | "hangup_recovery"; null when the pause was shared for another client.</summary>
+    /// <summary>Pause reason: "BusyLight" (own observed pause) | "State" (member |State) | "ucpwindows_missing" | "hangup_recovery"; null when the pause was shared for another client.</summary>
     public string? Reason
     {
         get => reason;

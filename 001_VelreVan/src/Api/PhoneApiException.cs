@@ -5,7 +5,7 @@ namespace VelreVan.Api;
 /// <summary>
 /// An HTTP or transport error that the typed client turns into something
 /// diagnosable instead of a bare status line. Carries the server error code and
-/// message when the api spoke its envelope (action #51: "no silent failure").
+/// message when the api spoke its envelope ("no silent failure").
 /// </summary>
 public sealed class PhoneApiException : IOException
 {

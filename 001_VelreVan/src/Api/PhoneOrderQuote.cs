@@ -7,8 +7,8 @@ namespace VelreVan.Api;
 
 /// <summary>
 /// Server-decided, unauthenticated quote preview (<c>POST /api/phone/orders/quote</c>) for the Not
-/// Rented intent buyer confirmation. The device owns NO prices and NO tax mathematics
-/// (ADR-072 D1); this record only carries the server's decision. Every money field is INTEGER
+/// Rented intent buyer confirmation. The device owns NO prices and NO tax mathematics;
+/// this record only carries the server's decision. Every money field is INTEGER
 /// minor units (zero-decimal RUB, two-decimal USD) and the closed client vocabularies are enforced
 /// here so a stale embedded copy can never surface an unknown token as "supported".
 /// </summary>

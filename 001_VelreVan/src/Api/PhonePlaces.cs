@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace VelreVan.Api;
 
-// Pure, no-I/O model of GET /api/v1/me/places (M106). The "where can
+// Pure, no-I/O model of GET /api/v1/me/places. The "where can
 // this phone go" answer that replaces the fixed per-tenant active
 // context: a plain user sees their own account (places == [], nothing
 // changes — <see cref="AutoConnect"/> is null), the owner
@@ -12,8 +12,8 @@ namespace VelreVan.Api;
 //
 // One <see cref="PhonePlace"/> row per enrolled licensed place
 // IN THIS tier — a place whose telephony lives on Enterprise is NOT a
-// row at all: the server gates the whole subtree before enumerating
-// (ARCHITECTURE.md D73), so there is nothing to badge and nothing to
+// row at all: the server gates the whole subtree before enumerating,
+// so there is nothing to badge and nothing to
 // connect to there. One enrollment spanning two locations of THIS
 // account returns one row per location.
 //
@@ -23,7 +23,7 @@ namespace VelreVan.Api;
 // is the active place"); connect.allowed false on a provisioned place
 // means switching is off until the operator says otherwise, connect
 // absent means not licensed; maxDevices/devices are the per-place
-// device cap (M106c — each PLACE carries its own cap, the account
+// device cap (each PLACE carries its own cap, the account
 // ceiling seeds it at creation; both absent and treated as 0 on an
 // older server that does not report them).
 public static class PhonePlaces
@@ -32,7 +32,7 @@ public static class PhonePlaces
     // carry a non-blank <c>locationId</c> (Swift places.parse / PhonePlaces.parse). Returns null on
     // malformed JSON or when the body has no "places" array — the "not reported" cases, so a caller
     // keeps its previous list rather than blanking it. A row without its own ownerId inherits the
-    // document's top-level one (M107, one-to-a-place).
+    // document's top-level one (one-to-a-place).
     public static PhonePlacesResult? Parse(string json)
     {
         if (string.IsNullOrWhiteSpace(json))
@@ -113,7 +113,7 @@ public static class PhonePlaces
             MaxDevices: connect is { } cm ? PhoneJson.Int(cm, "maxDevices") ?? 0 : 0,
             Devices: connect is { } cd ? PhoneJson.Int(cd, "devices") ?? 0 : 0,
             ThisDeviceConnected: PhoneJson.Obj(p, "thisDevice") is { } td && PhoneJson.Bool(td, "connected") == true,
-            // M107: each row carries its own ownerId; older documents defaulted from the top level.
+            // Each row carries its own ownerId; older documents defaulted from the top level.
             OwnerId: (PhoneJson.Str(p, "ownerId") is { Length: > 0 } o ? o : topOwner) ?? "",
             OwnerName: PhoneJson.Str(p, "ownerName")?.Trim() is { Length: > 0 } on ? on : null);
     }
@@ -181,13 +181,13 @@ public static class PhoneAnsweredByDisplay
     };
 }
 
-// A configured ring target — one row of the M97 parallel ring.
+// A configured ring target — one row of the parallel ring.
 public sealed record PhoneRingGroup(string Extension, string? Name, bool Queue = false);
 
-// One connected run of the M98 ringing reveal plan: a seconds-from-start window on the shared slot clock.
+// One connected run of the ringing reveal plan: a seconds-from-start window on the shared slot clock.
 public sealed record PhoneRingingRun(int FromSec, int ToSec);
 
-// One row of the M98 ringing reveal plan: everything the daemon needs to place that member's resource record,
+// One row of the ringing reveal plan: everything the daemon needs to place that member's resource record,
 // with no name fetch (contract: docs/reference/ringing-reveal.md, no-request reveal). state is
 // pending | skipped; a skipped row carries just extension + skipReason with no runs.
 public sealed record PhoneRingingPlanRow(
@@ -196,7 +196,7 @@ public sealed record PhoneRingingPlanRow(
     string State = "pending",
     string? SkipReason = null);
 
-// The M98 kind:"fallback" directive: place this member at atSec, then end the reveal with fallback.
+// The kind:"fallback" directive: place this member at atSec, then end the reveal with fallback.
 public sealed record PhoneRingingPlanFallback(string Kind, int AtSec, string? Extension = null);
 
 // totalSec / rows / fallback are only meaningful for kind == "reveal", and slotSec/startedAt/shiftSec/atSec only

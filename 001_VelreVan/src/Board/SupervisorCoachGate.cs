@@ -1,7 +1,7 @@
 namespace VelreVan.Board;
 
 /// <summary>
-/// Does this manager get assist on this call right now (B-P2-4)? The transcript
+/// Does this manager get assist on this call right now? The transcript
 /// panel stays greyed out unless the board is Ready, the row still exists, the
 /// manager holds <c>board.coach</c> at THIS (already folded) location, and the
 /// console offer is enabled. This only decides whether the client asks at all.

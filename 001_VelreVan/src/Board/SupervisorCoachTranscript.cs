@@ -3,7 +3,7 @@ using VelreVan.Coach;
 namespace VelreVan.Board;
 
 /// <summary>
-/// The supervisor's bounded copy of one call's coach transcript (B-P2-4): the agent's
+/// The supervisor's bounded copy of one call's coach transcript: the agent's
 /// own <see cref="TranscriptState"/> event algebra without capture, history, or an
 /// audio sink — folding is the same pure function as the agent windows, so <c>Trans</c>
 /// snapshots and live deltas cannot drift. It only ever holds one call.

@@ -2,7 +2,7 @@ using VelreVan.SelfServe;
 
 namespace VelreVan.Board;
 
-/// <summary>The three LP-3 monitor modes, addressable from a Coach frame (B-P2-5).</summary>
+/// <summary>The three monitor modes, addressable from a Coach frame.</summary>
 public static class MonitorModes
 {
     public const string TargetFeature = "monitor-target-connection";
@@ -76,7 +76,7 @@ public sealed record MonitorModeOption(PhoneSsMonitorMode Mode, bool Enabled, st
 }
 
 /// <summary>
-/// What one Coach row's Monitor column offers (B-P2-5): <see cref="Visible"/> mirrors
+/// What one Coach row's Monitor column offers: <see cref="Visible"/> mirrors
 /// the console grant, <see cref="Enabled"/> whether the offer can be used;
 /// <see cref="OwnCallBusy"/> and <see cref="Modes"/> carry the per-mode status so
 /// the modal can render without re-deciding.

@@ -5,11 +5,11 @@ using VelreVan.UiModel;
 namespace VelreVan.CallTranslate;
 
 /// <summary>
-/// line-translate の状態 — <c>PBX_PHONE_TRANSLATE.md</c> §7.1。無効でも機能は常時見せる
+/// line-translate の状態。無効でも機能は常時見せる
 /// (実装前提: 「営業のため、無効でも機能は常時見せる」)。
 /// </summary>
 public sealed record TranslateStatus(
-    /// <summary>この stream が通訳対象か(SOURCE / hold_audio stream)。 §7.1</summary>
+    /// <summary>この stream が通訳対象か(SOURCE / hold_audio stream)。</summary>
     bool Available = false,
     /// <summary>available=false のときの理由 id (<c>busy</c> / <c>quota-exhausted</c> / <c>source_offline</c> …)。</summary>
     string? ReasonId = null,
@@ -22,17 +22,17 @@ public sealed record TranslateStatus(
     string GuestLang = "auto",
     /// <summary><c>GuestLang=auto</c> の初動検出結果。</summary>
     string? DetectedGuestLang = null,
-    /// <summary>秒課金率 (USD/分, 2-way) 。料金欄の数字はここからのみ出す (§1.4)。</summary>
+    /// <summary>秒課金率 (USD/分, 2-way) 。料金欄の数字はここからのみ出す。</summary>
     double? ChargePerMinuteUsd = null,
     bool Disclose = false,
     /// <summary>現在権利者 id (<c>sip10:101</c> / <c>esl:xxx</c>)。</summary>
     string? SourceId = null,
-    /// <summary>Twilio trunk id (<c>TW1:5523</c>)。PSTN 着信側の権利者特定 (PBX_PHONE_TRANSLATE.md §6.1.1)。</summary>
+    /// <summary>Twilio trunk id (<c>TW1:5523</c>)。PSTN 着信側の権利者特定。</summary>
     string? TrunkId = null,
-    /// <summary>まだ自分が source でない者向け (§6.1.1 / §7.1)。</summary>
+    /// <summary>まだ自分が source でない者向け。</summary>
     TranslateHint? Hint = null,
     TranslatePreroll? Preroll = null,
-    /// <summary>外線発信 held 論理行で、translate 対象番号を入力済みなら true (PBX_PHONE_TRANSLATE.md §6.5.3 / §0.3 (24))。</summary>
+    /// <summary>外線発信 held 論理行で、translate 対象番号を入力済みなら true。</summary>
     bool OutboundPick = false)
 {
     /// <summary>
@@ -64,7 +64,7 @@ public sealed record TranslateStatus(
             ReasonId: PhoneJson.Str(o, "reason"),
             CallRef: PhoneJson.Str(o, "callRef"), State: PhoneTranslateStates.Of(PhoneJson.Str(o, "state")) ?? PhoneTranslateState.Off,
             StaffLang: PhoneJson.Str(o, "staffLang"),
-            // detected が出ているときだけ auto のまま、無ければ保存した言語 (§9.5 検出継承)。
+            // detected が出ているときだけ auto のまま、無ければ保存した言語 (検出継承)。
             GuestLang: detected != null ? "auto" : PhoneJson.Str(o, "guestLang") ?? "auto",
             DetectedGuestLang: detected,
             ChargePerMinuteUsd: price is > 0 and var p && double.IsFinite(p) ? p : null,
@@ -76,7 +76,7 @@ public sealed record TranslateStatus(
             OutboundPick: PhoneJson.Bool(o, "outboundPick") == true).Settled();
     }
 
-    /// <summary>メディアが止まっている state で source が残っていたら捨てる。 §7.1 / §9.2 (S45)</summary>
+    /// <summary>メディアが止まっている state で source が残っていたら捨てる。</summary>
     public TranslateStatus Settled() =>
         PhoneTranslateStates.IsActive(State) || (SourceId is null && TrunkId is null) ? this : this with { SourceId = null, TrunkId = null };
 }
