@@ -281,7 +281,7 @@ public sealed class PbxManageApi
             payload["locationId"] = scope.LocationId;
             string? owner = scope.OwnerId;
             if (!ep.IsSetup && owner is { Length: > 0 })
-                payload["ownerId"] = (string?)owner;
+                payload["ownerId"] = owner;
             // ownerId is dropped from setup bodies even when the caller supplied it, because those
             // endpoints reject it.
             if (ep.IsSetup) payload.Remove("ownerId");  // setup-ручки ownerId в теле не принимают
