@@ -684,8 +684,7 @@ public sealed class PaDataHub : IPaCallsPort, IPaJournalPort, IPaReadPort
         // Only the line, the feature and the connection gate this path. The privileged grant is
         // checked below, after a cache hit has had its chance.
         if (l is null || caps is null || !caps.Has(feature) || !caps.Connected) return null;
-        long now = _now();
-        var (hit, card) = _callers.Get(s.Key, key, caps.AuthzRev, now);
+        var (hit, card) = _callers.Get(s.Key, key, caps.AuthzRev, _now());
         if (hit) return card;
         // Outer belt: no fresh privileged grant — no read, cache neither.
         var profile = _profile;

@@ -47,8 +47,7 @@ public sealed class PlaceBrandRegistry
         {
             // Copy instead of mutating in place, so a reader holding the previous reference never
             // sees a dictionary while it is being written.
-            var next = new Dictionary<(string, string), Entry>(_places) { [(entry.OwnerId!, entry.LocationId)] = entry };
-            _places = next;
+            _places = new Dictionary<(string, string), Entry>(_places) { [(entry.OwnerId!, entry.LocationId)] = entry };
         }
     }
 

@@ -20,7 +20,6 @@ public static class SupervisorCoachGate
         // Reuses the console's own screen so the gate and the rendered row agree; a missing row or
         // missing Transcript action both yield false.
         var screen = ConsoleModel.Screen(v, nowMs, null);
-        var action = screen.Calls?.FirstOrDefault(c => c.Id == callId)?.Action(ConsoleCallActionKind.Transcript);
-        return action is not null;
+        return screen.Calls?.FirstOrDefault(c => c.Id == callId)?.Action(ConsoleCallActionKind.Transcript) is not null;
     }
 }
