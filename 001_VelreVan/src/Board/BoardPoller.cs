@@ -174,7 +174,7 @@ public sealed class BoardPoller {
                 // While the local feed is live, cloud state is still fetched once a minute;
                 // otherwise every 4-second pass fetches it.
                 if (!localLive || now >= nextFull) {
-                    nextFull = _now() + 60000;
+                    nextFull = _now() + LocalCloudEveryMs;
                     if (!await ReadAsync(epoch,
                             () => _source.StateAsync(ownerId, locationId, ct),
                             (st, n) => ApplyCloudState(epoch, st, n), ct)) break;

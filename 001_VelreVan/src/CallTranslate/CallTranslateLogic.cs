@@ -510,7 +510,7 @@ namespace VelreVan.CallTranslate
             var seen = offer.SeenAtMs ?? nowMs;
             // Collapsing is one-way. For example, an offer seen at 1_000 collapses at any now of
             // 31_000 or later.
-            var collapsed = offer.Collapsed || nowMs - seen >= 30_000;
+            var collapsed = offer.Collapsed || nowMs - seen >= TranslateOffer.CollapseMs;
             // The same instance is returned when nothing moved, so a reference check shows whether
             // anything changed.
             return seen != offer.SeenAtMs || collapsed != offer.Collapsed
