@@ -207,8 +207,8 @@ public static class ConsoleModel
             if (to.Length > 0 && !candidates.Contains(to)) candidates.Add(to);
         }
         var tw = c.TalkingWith;
-        var to1 = tw is null ? null : Party(new(tw.Kind, null, tw.Name, tw.Extension));
-        return new(c.Id, c.State, c.Direction, Party(c.From), to1 ?? Party(c.To), c.LineLabel, c.QueueName,
+        var talkingTo = tw is null ? null : Party(new(tw.Kind, null, tw.Name, tw.Extension));
+        return new(c.Id, c.State, c.Direction, Party(c.From), talkingTo ?? Party(c.To), c.LineLabel, c.QueueName,
             candidates, times.WaitSec, times.Waiting, times.WaitTone, times.TalkSec, Quality(c.QualityFrom, c.QualityWith),
             c.CoachAttached == true, c.StartedAtMs, null);
     }
