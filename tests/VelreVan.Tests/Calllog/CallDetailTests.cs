@@ -4,7 +4,7 @@ using VelreVan.Calllog;
 
 namespace VelreVan.Tests.Calllog;
 
-/// <summary>J15 call details: CallDetailModel over PhoneApi on a loopback cloud API loads the row's recording and its
+/// <summary>Call details: CallDetailModel over PhoneApi on a loopback cloud API loads the row's recording and its
 /// transcript; TranscriptLogic finds the typed words in it, as the detail view's search does.</summary>
 public sealed class CallDetailTests : IDisposable
 {

@@ -4,7 +4,7 @@ using VelreVan.Offline;
 
 namespace VelreVan.Tests.Calllog;
 
-/// <summary>J9 record a call: CallRecorder over PaRecordBackend and ApiRecordBackend as CallFeaturesHub joins them;
+/// <summary>Record a call: CallRecorder over PaRecordBackend and ApiRecordBackend as CallFeaturesHub joins them;
 /// the call has no PA reference, so the commands go to the cloud API on a loopback server.</summary>
 public sealed class CallRecorderTests : IDisposable
 {

@@ -13,7 +13,7 @@ using VelreVan.Tests.Calls;
 
 namespace VelreVan.Tests.Calllog;
 
-/// <summary>J14 missed calls and voicemail: PhoneEngine registered at a SIP server on 127.0.0.1 that the test plays;
+/// <summary>Missed calls and voicemail: PhoneEngine registered at a SIP server on 127.0.0.1 that the test plays;
 /// the ended calls of its recent list go through MissedCallRules, and an MWI NOTIFY through PaVoicemail; LogFilters pairs
 /// the open callbacks with the log rows.</summary>
 public sealed class MissedCallsAndVoicemailTests : IAsyncDisposable

@@ -5,7 +5,7 @@ using VelreVan.Offline;
 
 namespace VelreVan.Tests.Calllog;
 
-/// <summary>J13 save a caller to contacts: SaveContactLogic builds the save as SaveContactFlow does, PhoneActions
+/// <summary>Save a caller to contacts: SaveContactLogic builds the save as SaveContactFlow does, PhoneActions
 /// queues it through the offline queue and flushes it to the cloud API on a loopback server; the number card's CRM link
 /// goes the same way through NumberCardModel.</summary>
 public sealed class SaveContactTests : IDisposable

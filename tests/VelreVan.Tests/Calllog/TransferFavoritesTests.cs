@@ -2,7 +2,7 @@ using VelreVan.Transfer;
 
 namespace VelreVan.Tests.Calllog;
 
-/// <summary>J10 transfer favourites: TransferFavoritesRepo over ApiTransferFavoritesBackend as XferHub joins them,
+/// <summary>Transfer favourites: TransferFavoritesRepo over ApiTransferFavoritesBackend as XferHub joins them,
 /// the cache a string the test holds, the cloud API a loopback server.</summary>
 public sealed class TransferFavoritesTests : IDisposable
 {

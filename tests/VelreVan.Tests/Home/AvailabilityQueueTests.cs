@@ -7,7 +7,7 @@ using VelreVan.Offline;
 
 namespace VelreVan.Tests.Home;
 
-/// <summary>J18: availability toggles made offline wait in the AvailabilityQueue and go out through
+/// <summary>Availability toggles made offline wait in the AvailabilityQueue and go out through
 /// PhoneApi (wired as PhoneHost wires it) to a loopback API once the network is back.</summary>
 public sealed class AvailabilityQueueTests : IDisposable
 {

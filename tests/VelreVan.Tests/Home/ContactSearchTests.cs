@@ -4,7 +4,7 @@ using VelreVan.Contacts;
 
 namespace VelreVan.Tests.Home;
 
-/// <summary>J16: the contacts search across colleagues, my contacts and the address book, and the
+/// <summary>The contacts search across colleagues, my contacts and the address book, and the
 /// favourite colleagues' order, as ContactsView and ColleagueOrderUi call them.</summary>
 public class ContactSearchTests
 {

@@ -10,7 +10,7 @@ using VelreVan.DeskPhones;
 
 namespace VelreVan.Tests.Home;
 
-/// <summary>J21: claiming a free desk phone from a live incoming call, FreePhoneClaims posting through
+/// <summary>Claiming a free desk phone from a live incoming call, FreePhoneClaims posting through
 /// PhoneApi.MyDeskPhoneClaimAsync (as PhoneHost wires it) to a loopback API.</summary>
 public sealed class FreePhoneClaimTests : IDisposable
 {

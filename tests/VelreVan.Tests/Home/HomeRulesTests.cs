@@ -4,7 +4,7 @@ using VelreVan.Home;
 
 namespace VelreVan.Tests.Home;
 
-/// <summary>J19: the Home dashboard's decisions (HomeRules) over the documents the cloud API sends,
+/// <summary>The Home dashboard's decisions (HomeRules) over the documents the cloud API sends,
 /// read with PhoneJson as PhoneApi reads them.</summary>
 public class HomeRulesTests
 {

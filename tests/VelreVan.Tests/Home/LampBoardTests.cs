@@ -5,7 +5,7 @@ using VelreVan.LocalSip;
 
 namespace VelreVan.Tests.Home;
 
-/// <summary>J17: BLF lamps from the directory and from a local SIP line's subscriptions, their filters
+/// <summary>BLF lamps from the directory and from a local SIP line's subscriptions, their filters
 /// and the actions BlfView offers on them (LampBoard.Actions over BlfActions).</summary>
 public class LampBoardTests
 {

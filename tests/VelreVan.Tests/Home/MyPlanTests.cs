@@ -10,7 +10,7 @@ using VelreVan.Offline;
 
 namespace VelreVan.Tests.Home;
 
-/// <summary>J20: my ringing plan edited in MyPlanEditor and saved through PhoneActions' queue to a
+/// <summary>My ringing plan edited in MyPlanEditor and saved through PhoneActions' queue to a
 /// loopback API (as HomeData.SavePlanAsync does), and the hours rules behind the schedule editor.</summary>
 public sealed class MyPlanTests : IDisposable
 {

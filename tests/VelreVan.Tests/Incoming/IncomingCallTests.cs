@@ -12,7 +12,7 @@ using VelreVan.Tests.Calls;
 
 namespace VelreVan.Tests.Incoming;
 
-/// <summary>J6: an INVITE from a SIP server on 127.0.0.1 reaches PhoneEngine (joined as the program joins it)
+/// <summary>An INVITE from a SIP server on 127.0.0.1 reaches PhoneEngine (joined as the program joins it)
 /// and is answered, declined or auto-answered as the window does it.</summary>
 public sealed class IncomingCallTests : IAsyncDisposable
 {

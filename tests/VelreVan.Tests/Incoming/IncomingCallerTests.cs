@@ -9,7 +9,7 @@ using VelreVan.NumberCard;
 
 namespace VelreVan.Tests.Incoming;
 
-/// <summary>J7: the caller card comes from the cloud API (a loopback server here) as the phone's data asks it,
+/// <summary>The caller card comes from the cloud API (a loopback server here) as the phone's data asks it,
 /// names the caller, and opens the client card once on answer.</summary>
 public sealed class IncomingCallerTests : IDisposable
 {

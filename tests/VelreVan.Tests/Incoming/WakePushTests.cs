@@ -4,7 +4,7 @@ using VelreVan.Push;
 
 namespace VelreVan.Tests.Incoming;
 
-/// <summary>J44: a wake push for an incoming call, parsed and decided by PhoneWakeFlow over the PushCallBook the
+/// <summary>A wake push for an incoming call, parsed and decided by PhoneWakeFlow over the PushCallBook the
 /// program gives it (12 s invite wait, 10 min memory, 20 s decline hold), on a clock the test sets.</summary>
 public sealed class WakePushTests
 {

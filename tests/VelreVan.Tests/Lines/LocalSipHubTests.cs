@@ -99,7 +99,7 @@ public sealed class LocalSipHubTests : IDisposable
         Assert.Equal("pw", _hub.Store.Secrets.Read(_hub.Store.Find(line.Id)!));
     }
 
-    /// <summary>J27: with no company place, a call placed on an own line goes out on it as an INVITE; one placed on no line is refused.</summary>
+    /// <summary>With no company place, a call placed on an own line goes out on it as an INVITE; one placed on no line is refused.</summary>
     [Fact]
     public async Task OwnLineDialsWithoutACompanyPlace()
     {

@@ -3,7 +3,7 @@ using VelreVan.Board;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J36: the dispatch console sends an operator action only on a live board of its own location and only where the rights allow it.</summary>
+/// <summary>The dispatch console sends an operator action only on a live board of its own location and only where the rights allow it.</summary>
 public sealed class ConsoleCommandTests
 {
     static readonly ConsolePlace Place = new("own-1", "loc-1");

@@ -5,7 +5,7 @@ using VelreVan.SelfServe;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J38: what the console offers for listening, whispering or barging into an operator's call, from the board as the cloud sends it.</summary>
+/// <summary>What the console offers for listening, whispering or barging into an operator's call, from the board as the cloud sends it.</summary>
 public sealed class MonitorOfferTests
 {
     static readonly MonitorTarget Me = new("own-1", "loc-1", "conn-1", "299");

@@ -7,7 +7,7 @@ using VelreVan.Manage.Pbx;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J34: the PBX call-chain self-test and the change audit, read through the manage plane as the diagnostics screens read them.</summary>
+/// <summary>The PBX call-chain self-test and the change audit, read through the manage plane as the diagnostics screens read them.</summary>
 public sealed class PbxDiagnosticsTests : IDisposable
 {
     readonly HttpListener _listener = new();

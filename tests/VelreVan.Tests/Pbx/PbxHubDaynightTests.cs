@@ -8,7 +8,7 @@ using VelreVan.Manage.Pbx;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J29: the PBX status hub's day/night switch — what the overview says about being closed, and a refused switch in the hub's words.</summary>
+/// <summary>The PBX status hub's day/night switch — what the overview says about being closed, and a refused switch in the hub's words.</summary>
 public sealed class PbxHubDaynightTests : IDisposable
 {
     readonly HttpListener _listener = new();

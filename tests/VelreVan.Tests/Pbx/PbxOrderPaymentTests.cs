@@ -8,7 +8,7 @@ using VelreVan.SelfServe;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J28: a self-serve PBX order is done only when the server confirms the payment, never on the browser's return link.</summary>
+/// <summary>A self-serve PBX order is done only when the server confirms the payment, never on the browser's return link.</summary>
 public sealed class PbxOrderPaymentTests : IDisposable
 {
     const string Loc = "loc-1", OrderId = "ord_1", PayId = "pay_1";

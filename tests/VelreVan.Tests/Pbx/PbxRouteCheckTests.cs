@@ -7,7 +7,7 @@ using VelreVan.Manage.Pbx;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J32: "where do this line's calls go" — the PBX's routing-now answer told through the route ledger, as the routes screen loads both.</summary>
+/// <summary>"where do this line's calls go" — the PBX's routing-now answer told through the route ledger, as the routes screen loads both.</summary>
 public sealed class PbxRouteCheckTests : IDisposable
 {
     readonly HttpListener _listener = new();

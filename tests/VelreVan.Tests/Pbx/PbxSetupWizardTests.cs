@@ -8,7 +8,7 @@ using VelreVan.Manage.Pbx;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J29: the first-time setup wizard — where a session resumes and how the hours step is saved, as the setup store drives it.</summary>
+/// <summary>The first-time setup wizard — where a session resumes and how the hours step is saved, as the setup store drives it.</summary>
 public sealed class PbxSetupWizardTests : IDisposable
 {
     readonly HttpListener _listener = new();

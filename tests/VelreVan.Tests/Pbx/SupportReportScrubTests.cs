@@ -2,7 +2,7 @@ using VelreVan.Diag;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J42: a support report leaves the phone (upload and text copy) without SIP credentials, tokens or personal data.</summary>
+/// <summary>A support report leaves the phone (upload and text copy) without SIP credentials, tokens or personal data.</summary>
 public sealed class SupportReportScrubTests
 {
     static readonly string[] Secrets =

@@ -4,7 +4,7 @@ using VelreVan.Board;
 
 namespace VelreVan.Tests.Pbx;
 
-/// <summary>J37: the wall board's live header and operator states from the board snapshot as the cloud sends it.</summary>
+/// <summary>The wall board's live header and operator states from the board snapshot as the cloud sends it.</summary>
 public sealed class WallBoardTests
 {
     static BoardSnapshot Snapshot()

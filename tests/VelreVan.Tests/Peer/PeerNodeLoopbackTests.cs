@@ -93,7 +93,7 @@ public class PeerNodeLoopbackTests
         }
     }
 
-    /// <summary>J26: two PeerHubs as PhoneHost makes them, each handed to its call engine: a pairing link made by one is
+    /// <summary>Two PeerHubs as PhoneHost makes them, each handed to its call engine: a pairing link made by one is
     /// accepted by the other; a call from one rings in the other's engine list, is answered and hung up through the engine;
     /// once the device is blocked its call is declined without ringing.</summary>
     [Fact]

@@ -11,7 +11,7 @@ using VelreVan.Tests.Calls;
 
 namespace VelreVan.Tests.Session;
 
-/// <summary>J1: sign-out and a revoked session wipe the person's traces through PersonSession, wired to
+/// <summary>Sign-out and a revoked session wipe the person's traces through PersonSession, wired to
 /// PhoneDeviceConnector, PhoneApi and PhoneEngine as PhoneHost wires them, against a loopback cloud API and a
 /// loopback SIP server.</summary>
 public sealed class PersonSessionTests : IDisposable

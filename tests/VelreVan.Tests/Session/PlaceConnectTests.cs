@@ -5,7 +5,7 @@ using VelreVan.Offline;
 
 namespace VelreVan.Tests.Session;
 
-/// <summary>J2: this PC connects to company places through PhoneDeviceConnector against a loopback cloud
+/// <summary>This PC connects to company places through PhoneDeviceConnector against a loopback cloud
 /// API, wired as PhoneHost wires it (secret-file store, PA profile, cloud circuit), and loses them again.</summary>
 public sealed class PlaceConnectTests : IDisposable
 {

@@ -7,7 +7,7 @@ using VelreVan.Offline;
 
 namespace VelreVan.Tests.Session;
 
-/// <summary>J3: a place of a second brand of the same login connects through that brand's loopback cloud API, built
+/// <summary>A place of a second brand of the same login connects through that brand's loopback cloud API, built
 /// per brand as PhoneHost builds it for BrandHub and the connector, while the main brand's API refuses it.</summary>
 public sealed class SecondBrandTests : IDisposable
 {
