@@ -103,11 +103,11 @@ public sealed partial class SipUserAgent : IDisposable
     /// <summary>Ближайший срок годности TURN-кредов набора; <c>null</c>, если сроков нет.</summary>
     static DateTimeOffset? TurnExpiry(IReadOnlyList<IceServer> ice)
     {
-        var strs = ice.Where(s => s.Kind == IceServerKind.Turn)
+        var earliest = ice.Where(s => s.Kind == IceServerKind.Turn)
                       .Select(s => s.Username?.Expiry()).Where(e => e is not null).Min();
         // Min over nullable values returns null when there are no TURN entries with an expiry.
         // That null is passed through as "no deadline", and no rotation is scheduled.
-        return strs == default ? null : strs;
+        return earliest == default ? null : earliest;
     }
 
     /// <summary>Медиа создано: планируем ротацию; при протухших кредах просим свежие и ждём не дольше <see cref="Timing.TurnWaitMs"/>.</summary>

@@ -385,8 +385,8 @@ public sealed partial class SipUserAgent : IDisposable
                         Transmit(lc, retry, r => tx.OnResponse(r), tx.AuthAcc);
                     else SendRequest(_ => retry, r => tx.OnResponse(r), tx.AuthAcc);
                     var nb = retry.TopViaBranch;
-                    if (nb != null && _clientTx.TryGetValue(nb, out var ntx))
-                        ntx.AuthTried = true;
+                    if (nb != null && _clientTx.TryGetValue(nb, out var retryTx))
+                        retryTx.AuthTried = true;
                 }
                 return;
             }
@@ -413,10 +413,10 @@ public sealed partial class SipUserAgent : IDisposable
         var (seq, seqMethod) = req.CSeq;
         int btSeq;
         if (method == "REGISTER") btSeq = ++_regCseq;
-        else if (_calls.TryGetValue(req.CallId, out var fc0))
+        else if (_calls.TryGetValue(req.CallId, out var call))
         {
             // входящий звонок: INVITE продолжает номер исходного запроса, прочее — локальный счётчик
-            btSeq = !fc0.Outgoing && method == "INVITE" ? seq + 1 : ++fc0.LocalCseq;
+            btSeq = !call.Outgoing && method == "INVITE" ? seq + 1 : ++call.LocalCseq;
         }
         else btSeq = seq + 1;
         retry.Set("CSeq", $"{btSeq} {seqMethod}");
@@ -498,7 +498,7 @@ public sealed partial class SipUserAgent : IDisposable
         {
             if (r.StatusCode < 200) return;
             _log($"de-REGISTER {acc.Username}: {r.StatusCode}");
-            if (_leavingPbx is var (fc2, _) && ReferenceEquals(fc2, c))
+            if (_leavingPbx is var (leaving, _) && ReferenceEquals(leaving, c))
             {
                 _leavingPbx = null;
                 c.Close();
