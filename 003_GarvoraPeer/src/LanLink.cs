@@ -37,7 +37,7 @@ public sealed class LanLink
     /// <summary>Actual bound port (&gt;=0 only after Start()).</summary>
     public int Port => (_server?.LocalEndpoint as IPEndPoint)?.Port ?? -1;
 
-    public int Start(int preferredPort = 42917, IPAddress? bind = null)
+    public int Start(int preferredPort = LanProto.DefaultPort, IPAddress? bind = null)
     {
         _stopped = false;
         // A fresh source is needed because Stop cancels the previous one. Reusing it would end the
@@ -269,7 +269,7 @@ public sealed class LanLink
                 // LastRx is set before the kind checks, so a PING also counts as proof the link is
                 // alive.
                 c.LastRx = Environment.TickCount64;
-                if (kind == 0) continue; // PING: silence killer only — NEVER re-pongs: that would be a ping storm between healthy links
+                if (kind == LanProto.KindHeartbeat) continue; // PING: silence killer only — NEVER re-pongs: that would be a ping storm between healthy links
                 if (kind != 1) break; // any kind but SEALED after the handshake = the pair is void: close, not just skip
                 string? from = await SafeOnEnvelope(payload, c).ConfigureAwait(false);
                 // Only the first verified identity binds. Later envelopes on an already bound

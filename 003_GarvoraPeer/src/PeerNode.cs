@@ -17,7 +17,7 @@ public sealed class PeerNode
         public bool Internet { get; init; } = true;
         public bool StrangersShow { get; init; }
         public bool ShowStatus { get; init; } = true;
-        public int LanPort { get; init; } = 42917;
+        public int LanPort { get; init; } = LanProto.DefaultPort;
         public IPAddress? LanBind { get; init; }
 
         public string? PostmanUrl { get; init; }

@@ -152,7 +152,7 @@ public sealed class PaPhoneSession : IDisposable
         Submit("diag.put", args, cb, null, null, data =>
         {
             // A missing credit defaults to 128 KiB, and any value is clamped to 0..128 KiB.
-            var credit = (int)Math.Clamp(PaJson.Long(data["credit"]) ?? 128 * 1024, 0, 128 * 1024);
+            var credit = (int)Math.Clamp(PaJson.Long(data["credit"]) ?? PaBinary.CreditWindow, 0, PaBinary.CreditWindow);
             // Only stream ids in 1..uint.MaxValue start an upload.
             if (PaJson.Long(data["streamId"]) is { } s && s is > 0 and <= uint.MaxValue)
                 if (Streams.StartUpload((uint)s, bytes, credit)) Pump();

@@ -300,7 +300,7 @@ public sealed class RtcMediaSession : IMediaSession, IEchoProbeMedia
 			{
 				// A glare loser re-offers with the winner's credentials: this generation's
 				// own result is still known, there is nothing left to wait for
-				gather = new GatherTracker(ufrag, Clock(), _serversConfigured, false, 300, 8000);
+				gather = new GatherTracker(ufrag, Clock(), _serversConfigured, false, GatherTracker.SrflxGraceMs, GatherTracker.CeilingMs);
 				gather.Adopt(revisited);
 			}
 			else
@@ -312,7 +312,7 @@ public sealed class RtcMediaSession : IMediaSession, IEchoProbeMedia
 				var now = Clock();
 				// Only the very first generation is backdated to the pool start; later ones start
 				// from now and are marked as following an earlier tracker.
-				gather = new GatherTracker(ufrag, current == null ? FirstGatherStart(_poolStartedAt, now) : now, _serversConfigured, current != null, 300, 8000);
+				gather = new GatherTracker(ufrag, current == null ? FirstGatherStart(_poolStartedAt, now) : now, _serversConfigured, current != null, GatherTracker.SrflxGraceMs, GatherTracker.CeilingMs);
 				_tracker = gather;
 			}
 		}
