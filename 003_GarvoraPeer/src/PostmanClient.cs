@@ -254,7 +254,7 @@ public sealed class PostmanClient(
                 Stun = f.GetValueOrDefault("stun") is List<object?> sl ? sl.OfType<string>().ToList() : [];
                 try { host.OnStun(Stun); } catch (Exception ex) when (ex is not OutOfMemoryException) { }
                 SetState("online", null);
-                var hb = (long?)SchemaKit.Int(f.GetValueOrDefault("hb")) ?? 300;
+                var hb = SchemaKit.Int(f.GetValueOrDefault("hb")) ?? 300;
                 // The heartbeat is kept within 10–600 s before converting to ms. A missing value
                 // means 300.
                 hb = Math.Clamp(hb, 10, 600) * 1000;

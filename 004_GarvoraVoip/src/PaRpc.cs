@@ -929,7 +929,6 @@ private IDisposable? _tickTimer;
         {
             if (p.Kind == PaRpc.PKind.User)
             {
-                PaRpc.Pending p2 = p;
                 PaOutcome installError;
                 if (!p.Mutating)
                 {
@@ -937,10 +936,9 @@ private IDisposable? _tickTimer;
                 }
                 else
                 {
-                    PaOutcome unknown = new PaOutcome.Unknown(changedRegistrar ? "registrar_changed" : "cancelled");
-                    installError = unknown;
+                    installError = new PaOutcome.Unknown(changedRegistrar ? "registrar_changed" : "cancelled");
                 }
-                Finish(p2, installError);
+                Finish(p, installError);
             }
             else
             {
