@@ -280,9 +280,6 @@ public sealed class PresenceRow(IPresenceRowPort port, Func<long>? monoMs = null
             var s = next.Steps[i];
             var exec = s.Field == PresenceField.OnSite ? pause : dnd;
             bool atTarget = FactOf(s.Field, facts) == s.To;
-            // This relies on the enum order: every kind from Woken through Already counts as
-            // already executed by the port.
-            bool done = exec.Kind is >= PresenceExecKind.Woken and <= PresenceExecKind.Already;
             switch (s.State) {
                 case PresenceStepState.Queued: // Waiting for port admission.
                     if (exec.Kind == PresenceExecKind.NeedsConfirm) next = next with { StaleAsk = true };
