@@ -4,7 +4,7 @@ using Garvora.UI.Localization;
 
 public static partial class PhoneStrings
 {
-    // ── Settings → Call quality (B-16 / v0.59) ──
+    // ── Settings → Call quality ──
     public static string LaQualityA11y(object score, object level) => Table.Format("LaQualityA11y", ("score", score), ("level", level));
     /// <summary>
     /// Every member here is an expression-bodied property or method, so each read calls Table again
@@ -35,7 +35,7 @@ public static partial class PhoneStrings
     public static string LaNotEncrypted => Table.Get("LaNotEncrypted");
     public static string LaNoData => Table.Get("LaNoData");
 
-    // ── Live Assist page (B-16 / v0.59) ──
+    // ── Live Assist page ──
     public static string LaChipNoise => Table.Get("LaChipNoise");
     public static string LaChipTranscript => Table.Get("LaChipTranscript");
     public static string LaChipCoach => Table.Get("LaChipCoach");
@@ -108,7 +108,7 @@ public static partial class PhoneStrings
     public static string LaGuestReservation(object when) => Table.Format("LaGuestReservation", ("when", when));
     public static string LaGuestCallback => Table.Get("LaGuestCallback");
 
-    // ── Quick sets (v0.58.13) ──
+    // ── Quick sets ──
     public static string XfTitle => Table.Get("XfTitle");
     public static string XfConfigure => Table.Get("XfConfigure");
     public static string XfEmpty => Table.Get("XfEmpty");
@@ -145,7 +145,7 @@ public static partial class PhoneStrings
     public static string XfErrExternal => Table.Get("XfErrExternal");
     public static string XfErrSave => Table.Get("XfErrSave");
 
-    // ── Calls view (v0.58.14) ──
+    // ── Calls view ──
     public static string ClLineTitle => Table.Get("ClLineTitle");
     public static string ClLineOnline => Table.Get("ClLineOnline");
     public static string ClLinePushOnly => Table.Get("ClLinePushOnly");
@@ -169,7 +169,7 @@ public static partial class PhoneStrings
     public static string ClRecordingHere => Table.Get("ClRecordingHere");
     public static string ClRecordingHereA11y => Table.Get("ClRecordingHereA11y");
 
-    // ── Device & Presence (v0.58.15, phone side) ──
+    // ── Device & Presence (phone side) ──
     public static string DphTitle => Table.Get("DphTitle");
     public static string DphSettingsHint => Table.Get("DphSettingsHint");
     public static string DphIntro => Table.Get("DphIntro");
@@ -235,7 +235,7 @@ public static partial class PhoneStrings
     public static string DphClaimNoCall => Table.Get("DphClaimNoCall");
     public static string DphClaimFailed => Table.Get("DphClaimFailed");
 
-    // ── Simple/Advanced (v0.58.16) ──
+    // ── Simple/Advanced ──
     public static string SaOnbGarvora => Table.Get("SaOnbGarvora");
     public static string SaOnbGarvoraHint => Table.Get("SaOnbGarvoraHint");
     public static string SaOnbOwnSip => Table.Get("SaOnbOwnSip");

@@ -153,11 +153,10 @@ public static partial class PhoneStrings
     public static string RsFactory => Table.Get("RsFactory");
     public static string RsCatalogGroup => Table.Get("RsCatalogGroup");
 
-    // Подпись настроения связки: спокойный / срочный (I18N-fleet-05).
+    // Подпись настроения связки: спокойный / срочный.
     public static string RsCharacterCalm => Table.Get("RsCharacterCalm");
     public static string RsCharacterUrgent => Table.Get("RsCharacterUrgent");
-    // Реплика говорящего «от кого» — от вызывающего / оператора / площадки
-    // (I18N-fleet-05).
+    // Реплика говорящего «от кого» — от вызывающего / оператора / площадки.
     public static string RsFromConnection => Table.Get("RsFromConnection");
     public static string RsFromOperator => Table.Get("RsFromOperator");
     public static string RsFromLocation => Table.Get("RsFromLocation");
@@ -173,7 +172,7 @@ public static partial class PhoneStrings
     public static string RsModeByKind => Table.Get("RsModeByKind");
     public static string RsAllLabel => Table.Get("RsAllLabel");
 
-    /// <summary>Состояния сохранения и загрузки сигналов (I18N-fleet-05).</summary>
+    /// <summary>Состояния сохранения и загрузки сигналов.</summary>
     public static string RsNeedsUpdate => Table.Get("RsNeedsUpdate");
     public static string RsSaving => Table.Get("RsSaving");
     public static string RsSaveFailed => Table.Get("RsSaveFailed");
@@ -187,7 +186,7 @@ public static partial class PhoneStrings
     public static string RsNoPlace => Table.Get("RsNoPlace");
     public static string RsConflict => Table.Get("RsConflict");
 
-    /// <summary>Экран задач (I18N-core-hepc, core-j5oc).</summary>
+    /// <summary>Экран задач.</summary>
     public static string TaskChannel => Table.Get("TaskChannel");
     public static string TaskChannelQuiet => Table.Get("TaskChannelQuiet");
     public static string TaskChannelHint => Table.Get("TaskChannelHint");
@@ -238,12 +237,12 @@ public static partial class PhoneStrings
     /// </summary>
     public static string TaskMore(object n) => Table.Format("TaskMore", ("n", n));
 
-    /// <summary>Меню зоны сообщения (I18N-ux-lv24).</summary>
+    /// <summary>Меню зоны сообщения.</summary>
     public static string TaskSourceTask => Table.Get("TaskSourceTask");
     public static string TaskCancelTask => Table.Get("TaskCancelTask");
     public static string TaskCanceledDone => Table.Get("TaskCanceledDone");
 
-    /// <summary>Значки состояния строк списка (I18N-fleet-05).</summary>
+    /// <summary>Значки состояния строк списка.</summary>
     public static string BadgeTakenBy(object name) => Table.Format("BadgeTakenBy", ("name", name));
     /// <summary>
     /// Each "Me" badge is a fixed key without a name placeholder. Its sibling above or below takes
@@ -299,7 +298,7 @@ public static partial class PhoneStrings
 
     /// <summary>Строки человеческого описания даты выбора — «сегодня в 17:30» и т.д.
     /// Часовой пояс и формат локализуются в рантайме, а ключ хранит только смысл
-    /// и время шаблоном «{time}» (I18N-fleet-05).</summary>
+    /// и время шаблоном «{time}».</summary>
     public static string FormTodayAt(object time) => Table.Format("FormTodayAt", ("time", time));
     public static string FormTomorrowAt(object time) => Table.Format("FormTomorrowAt", ("time", time));
     public static string FormPickDateTime => Table.Get("FormPickDateTime");
@@ -358,7 +357,7 @@ public static partial class PhoneStrings
     public static string FormPeopleNone => Table.Get("FormPeopleNone");
     public static string FormLoading => Table.Get("FormLoading");
 
-    /// <summary>Дело (I18N-ux-lv24).</summary>
+    /// <summary>Дело.</summary>
     public static string FormOpenCase => Table.Get("FormOpenCase");
     public static string FormAppend => Table.Get("FormAppend");
     /// <summary>
@@ -372,7 +371,7 @@ public static partial class PhoneStrings
     public static string FormManual => Table.Get("FormManual");
     public static string FormAiCard => Table.Get("FormAiCard");
 
-    /// <summary>Карточка состояния ИИ под полем «Текст» (I18N-ux-lv24).</summary>
+    /// <summary>Карточка состояния ИИ под полем «Текст».</summary>
     public static string FormAiChecking => Table.Get("FormAiChecking");
     public static string FormAiWhyOwner => Table.Get("FormAiWhyOwner");
     public static string FormAiEnable => Table.Get("FormAiEnable");
@@ -384,7 +383,7 @@ public static partial class PhoneStrings
     public static string FormAiWhyMerged => Table.Get("FormAiWhyMerged");
     public static string FormAiWhyUnavailable => Table.Get("FormAiWhyUnavailable");
 
-    /// <summary>«Создано {who} · {when}» и вариант без ИИ (core-f9o0, I18N-ux-lv24).</summary>
+    /// <summary>«Создано {who} · {when}» и вариант без ИИ.</summary>
     public static string FormCreatedAi(object who, object when) => Table.Format("FormCreatedAi", ("who", who), ("when", when));
     /// <summary>
     /// Unlike FormCreatedAi, this key has no placeholders. Any "who" or "when" text in its
@@ -392,7 +391,7 @@ public static partial class PhoneStrings
     /// </summary>
     public static string FormCreatedNoAi => Table.Get("FormCreatedNoAi");
 
-    /// <summary>Карточка пополнения дела и прогресс ответа ИИ (I18N-ux-lv24).</summary>
+    /// <summary>Карточка пополнения дела и прогресс ответа ИИ.</summary>
     public static string BadgeAiFilling => Table.Get("BadgeAiFilling");
     public static string BadgeAiFilled => Table.Get("BadgeAiFilled");
     /// <summary>
@@ -407,7 +406,7 @@ public static partial class PhoneStrings
     public static string TaskAiRelease => Table.Get("TaskAiRelease");
     public static string TaskAiPreparing => Table.Get("TaskAiPreparing");
 
-    /// <summary>Правка текста и конфликт с разговором (I18N-ux-lv24).</summary>
+    /// <summary>Правка текста и конфликт с разговором.</summary>
     public static string TaskEditTitle => Table.Get("TaskEditTitle");
     public static string TaskEditSave => Table.Get("TaskEditSave");
     public static string TaskEditSaved => Table.Get("TaskEditSaved");
@@ -419,20 +418,19 @@ public static partial class PhoneStrings
     public static string TaskEditNow(object text) => Table.Format("TaskEditNow", ("text", text));
     public static string TaskEditAiStill => Table.Get("TaskEditAiStill");
 
-    /// <summary>Карточка «создано из разговора автоматически» (I18N-fleet-05).</summary>
+    /// <summary>Карточка «создано из разговора автоматически».</summary>
     public static string FormAiCardCall => Table.Get("FormAiCardCall");
     public static string FormCreatedAiCall(object who, object when) => Table.Format("FormCreatedAiCall", ("who", who), ("when", when));
 
-    /// <summary>Значки «Оформлен по разговору» (I18N-fleet-05).</summary>
+    /// <summary>Значки «Оформлен по разговору».</summary>
     public static string BadgeAiAfterCall => Table.Get("BadgeAiAfterCall");
     public static string BadgeNeedsManual => Table.Get("BadgeNeedsManual");
 
-    /// <summary>«Послать» при пустом тексте и предупреждение «ИИ недоступен, нужен текст»
-    /// (I18N-fleet-05).</summary>
+    /// <summary>«Послать» при пустом тексте и предупреждение «ИИ недоступен, нужен текст».</summary>
     public static string TaskSendNoText => Table.Get("TaskSendNoText");
     public static string TaskNeedsManual => Table.Get("TaskNeedsManual");
 
-    /// <summary>Диагностика (I18N-core-hepc, core-j5oc).</summary>
+    /// <summary>Диагностика.</summary>
     public static string DiagBack => Table.Get("DiagBack");
     public static string DiagShare => Table.Get("DiagShare");
     public static string DiagCopy => Table.Get("DiagCopy");
