@@ -137,8 +137,7 @@ public sealed class HomeData
 
     /// <summary>
     /// Отметка, отложенная до сети, сразу перерисовывает запись в списке без
-    /// нового снимка: исполнение подтвердят позже
-    /// (offline_and_attention_contract.md п.7).
+    /// нового снимка: исполнение подтвердят позже.
     /// </summary>
     public async Task<SendOutcome> MarkCallbackAsync(PhoneCallback item, string status)
     {
@@ -167,8 +166,8 @@ public sealed class HomeData
 
     /// <summary>
     /// Запись справочника — единственный запись экрана, который не исчезает:
-    /// это настройка места, и человек ждёт ответа («подтверждают исполнение»:
-    /// offline_and_attention_contract.md п.7). «Rev устарел» — единственный
+    /// это настройка места, и человек ждёт ответа («подтверждают исполнение»).
+    /// «Rev устарел» — единственный
     /// конфликт, его перечитывают.
     /// </summary>
     public async Task<SendOutcome> SaveConnectionAsync(PhoneConnectionChange change)

@@ -26,7 +26,7 @@ public sealed class HomeData
     {
         _shell = shell;
         _timer.Tick += async (_, _) => await RefreshAsync();
-        // The same round trip, repeated by request (G2.5) and after every result of our own acts — so an employee who read a case sees it already on this screen, not at the next timer tick.
+        // The same round trip, repeated by request and after every result of our own acts — so an employee who read a case sees it already on this screen, not at the next timer tick.
         shell.Host.Actions.CallbacksArrived += (list, _) => shell.Dispatcher.BeginInvoke(() => { Callbacks = list; TaskHub.Of(_shell).Service.Put(list); Changed?.Invoke(); });
         shell.Host.Actions.CallbackMarkedOnPbx += (id, status) => shell.Dispatcher.BeginInvoke(() =>
         {
@@ -41,7 +41,7 @@ public sealed class HomeData
                 Changed?.Invoke();
             }
         });
-        // The case changed on the node — because the employee dispatched it — and G3.7 turns that into a refresh of our own list. The marker is ours; the list shows what the node says now.
+        // The case changed on the node — because the employee dispatched it — and that turns into a refresh of our own list. The marker is ours; the list shows what the node says now.
         shell.Host.PaData.CallbacksChanged += () => shell.Dispatcher.BeginInvoke(() => RefreshAsync());
         // The employee posted a change to a numbering area, and the node folded it into the table — so the screen does not wait for the next timer tick: the arrival of the saving's own result is the reload.
         shell.Host.Actions.ConnectionsArrived += (c, loc) => shell.Dispatcher.BeginInvoke(() =>
@@ -92,7 +92,7 @@ public sealed class HomeData
         try
         {
             // Each list first, and separately.
-            // The three fetches run at once and the screen appears when all three have arrived — sequentially they would be three round trips in a row, on exactly the screens an employee opens between calls (G2.5.2).
+            // The three fetches run at once and the screen appears when all three have arrived — sequentially they would be three round trips in a row, on exactly the screens an employee opens between calls.
             var api = _shell.Host.Api;
             var cache = _shell.Host.Cache;
             bool copied = false; // the Dispatcher callback and this continuation both run on the UI thread; no lock is needed for a copy
@@ -146,7 +146,7 @@ public sealed class HomeData
     private async Task<(PhoneCallbacks Value, string Raw)> CallbacksFetchAsync(string owner, string location)
     {
         var host = _shell.Host;
-        // G16.4 — the node's own snapshot of the cases is read first; only when the node has no table yet do we ask the server.
+        // The node's own snapshot of the cases is read first; only when the node has no table yet do we ask the server.
         var body = await PaPbxReads.CallbacksJsonAsync(host.PaData, owner + ":" + location, location, host.Sub, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         if (body is not null)
         {
@@ -159,7 +159,7 @@ public sealed class HomeData
     /// <summary>Takes a list and shows it now.</summary>
     public void Put(PhoneCallbacks list) { if (!ReferenceEquals(Callbacks, list)) { Callbacks = list; Changed?.Invoke(); } }
 
-    /// <summary>Signs a numbering-area change in on the employee's hand (G136.1) — and reads again when the node refuses it with <c>rev_conflict</c>. <c>ConnectionsArrived</c> replaces <see cref="Connections"/> with the picture that won.</summary>
+    /// <summary>Signs a numbering-area change in on the employee's hand — and reads again when the node refuses it with <c>rev_conflict</c>. <c>ConnectionsArrived</c> replaces <see cref="Connections"/> with the picture that won.</summary>
     public async Task<SendOutcome> SaveConnectionAsync(PhoneConnectionChange change)
     {
         if (Scope is not { } scope) return new SendOutcome.Rejected("no_place");
@@ -170,7 +170,7 @@ public sealed class HomeData
         return outcome;
     }
 
-    /// <summary>Signs an availability plan in on the employee's hand (G145.3) — and reads again when the node refuses it with <c>rev_conflict</c>. <c>ConnectionsArrived</c> replaces <see cref="Connections"/> with the picture that won.</summary>
+    /// <summary>Signs an availability plan in on the employee's hand — and reads again when the node refuses it with <c>rev_conflict</c>. <c>ConnectionsArrived</c> replaces <see cref="Connections"/> with the picture that won.</summary>
     public async Task<SendOutcome> SavePlanAsync(VelreVan.MyPlan.MyPlanRequest plan)
     {
         if (Scope is not { } scope) return new SendOutcome.Rejected("no_place");
@@ -197,7 +197,7 @@ public sealed class HomeData
         if (r.Error.Status is 403 or 404) return new(null);
         _shell.Host.Log.Warn("home", $"запрос: {r.Error.Status} {r.Error.Code}");
 
-        // The cached copy of this read, marked with how fresh it is (G32), or else what the screen has already shown.
+        // The cached copy of this read, marked with how fresh it is, or else what the screen has already shown.
         return r.FromCache ? new(r.Value, FreshnessNote.Of(r), true) : new(last);
     }
 

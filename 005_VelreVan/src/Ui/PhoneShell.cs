@@ -202,8 +202,7 @@ public sealed class PhoneShell : UserControl
     }
 
     /// <summary>Whether the call state is on screen right now — the caller's window is visible, active
-    /// and not minimized, and the call state replaces the tab content.
-    /// LAB-SPEC-394-garvora-core § Incoming-Call UX lifecycle.</summary>
+    /// and not minimized, and the call state replaces the tab content.</summary>
     public bool IsCallsVisible => _main.Content == _stack && _stack.AtRoot && _tabContent.Content is CallsView
                                   && _window.IsVisible && _window.IsActive
                                   && _window.WindowState != WindowState.Minimized;
@@ -247,26 +246,23 @@ public sealed class PhoneShell : UserControl
 
     /// <summary>
     /// Setup Switch — shared phone support, inside the phone shell.
-    /// LAB-SPEC-048-velrevan-v008, section "Shell Additions".
     /// </summary>
     public Task SwitchLocationAsync() => Settings.SettingsPage.SwitchLocationAsync(this, _switchLocation);
 
     /// <summary>
     /// This view moves to the setup that opened it — the window swaps the session in its own host.
-    /// LAB-SPEC-046-velrevan-v002 SI13, SI14.
     /// </summary>
     public Task SwitchViewAsync(string place, Action<PhoneShell>? then = null) =>
         _window.SwitchViewAsync(place, then);
 
     /// <summary>
     /// Disconnect This Phone — revokes this phone's device record and closes this view.
-    /// LAB-SPEC-046-velrevan-v002 SI15.
     /// </summary>
     public Task DisconnectThisAsync() => Settings.SettingsPage.DisconnectThisAsync(this, _window.DisconnectViewAsync);
 
     /// <summary>
     /// Opens the number card pre-filled — pushed over the current page so the caller's screen
-    /// stays put. A stacked open keeps the back arrow. LAB-SPEC-046 SI9.
+    /// stays put. A stacked open keeps the back arrow.
     /// </summary>
     public void OpenNumberCard(string number, string? name, string? line,
         bool stacked = false)
@@ -309,7 +305,7 @@ public sealed class PhoneShell : UserControl
     /// <summary>
     /// Handles a call handoff request from deep links or the shell launcher: an emergency number
     /// shows the in-app emergency dialog (never a SIP call), and any other request opens the call
-    /// confirmation. LAB-SPEC-046-velrevan-v002 SI10.
+    /// confirmation.
     /// </summary>
     public void HandleCallRequest(CallRequest r)
     {
@@ -325,7 +321,6 @@ public sealed class PhoneShell : UserControl
 
     /// <summary>
     /// Opens the Dial tab pre-filled from a tel link (no auto-dial). Without a number it says so.
-    /// LAB-SPEC-046-velrevan-v002 SI11.
     /// </summary>
     public void OpenDialFromLink(string? number)
     {
@@ -339,7 +334,6 @@ public sealed class PhoneShell : UserControl
 
     /// <summary>
     /// The call-confirmation dialog — never auto-dials and always names the destination.
-    /// LAB-SPEC-046-velrevan-v002 SI10.
     /// </summary>
     public async void ConfirmCall(CallRequest r)
     {
@@ -369,7 +363,7 @@ public sealed class PhoneShell : UserControl
         Render();
     }
 
-    /// <summary>From a ringing card: open that call's transfer target page. LAB-SPEC-394-garvora-core.</summary>
+    /// <summary>From a ringing card: open that call's transfer target page.</summary>
     public void OpenDeflect(string callId)
     {
         ShowCalls();
@@ -408,7 +402,7 @@ public sealed class PhoneShell : UserControl
     }
 
     /// <summary>The Interface language changed: re-stamp the tab titles, rebuild the tab views,
-    /// relocalize open pages and re-render. LAB-SPEC-270 §2.3.5, §4.2.</summary>
+    /// relocalize open pages and re-render.</summary>
     private void OnLanguageChanged(object? sender, EventArgs e) => Dispatcher.BeginInvoke(() =>
     {
         var selected = _nav.SelectedItem?.TestId;
@@ -468,8 +462,7 @@ public sealed class PhoneShell : UserControl
     }
 
     /// <summary>
-    /// The Status page's one-line phone state; values in LAB-SPEC-394-garvora-core's
-    /// "Presence State".
+    /// The Status page's one-line phone state.
     /// </summary>
     public string PresenceText()
     {

@@ -13,16 +13,16 @@ using MessageBox = System.Windows.MessageBox;
 using Brushes = System.Windows.Media.Brushes;
 using Brush = System.Windows.Media.Brush;
 
-// The story-four operator surfaces, mounted by the old manage window now, by the unified
+// The operator surfaces, mounted by the old manage window now, by the unified
 // window later.  Three tabs, read off the contract document — never a server call.
 
 namespace VelreVan.Ui.PbxManage;
 
 /// <summary>
 /// The cards every diag tile can open.  A state the view refuses to name as a page gets a card
-/// of its own (pbx-three §11.4) — there is no raw sub-URL, and what that card offers the
-/// operator is what the named page would have offered him — <see cref="PmDisabled"/> is the PR
-/// #388 pattern lifted to this window (#431).
+/// of its own — there is no raw sub-URL, and what that card offers the
+/// operator is what the named page would have offered him — <see cref="PmDisabled"/> is the
+/// same pattern lifted to this window.
 /// </summary>
 public enum PmDiagCard { None, AuditLog, VAdmin, Version, Ops, Friends, Me, Problem, Phones, Disabled, Chain, Server }
 

@@ -9,7 +9,7 @@ using static VelreVan.Ui.PbxManage.PmKit;
 
 namespace VelreVan.Ui.PbxManage;
 
-/// <summary>Hours and break windows (pbx-wizard.md 13.11). Day indices in wire order (0 Sunday).</summary>
+/// <summary>Hours and break windows. Day indices in wire order (0 Sunday).</summary>
 internal sealed class PmHoursForm
 {
     private static readonly int[] WeekOrder = [1, 2, 3, 4, 5, 6, 0];
@@ -38,7 +38,7 @@ internal sealed class PmHoursForm
     }
 
     /// <summary>What the user sees on open - the server's schedule when readable, otherwise the
-    /// default, never made up (pbx-wizard.md 13.11).</summary>
+    /// default, never made up.</summary>
     private void Fill()
     {
         var steps = _store.Steps;
@@ -103,7 +103,7 @@ internal sealed class PmHoursForm
             }));
             body.Children.Add(actions);
 
-            // named holiday lists stay web-only (pbx-wizard.md 13.11)
+            // named holiday lists stay web-only
             var holidays = new IdStack { Margin = new Thickness(0, 6, 0, 0) }.TestId("pm_wiz_hours_holidays");
             holidays.Children.Add(Kit.Text(SsText.T("pmRtSchedule") + " (" + SsText.T("ssStepHours") + ")", "Garvora.Text.Body").Colored("Garvora.Brand.TextMuted.Brush"));
             holidays.Children.Add(WhyLine("pmWhyWebOnly", _why, "pm_wiz_hours_holidays_why"));

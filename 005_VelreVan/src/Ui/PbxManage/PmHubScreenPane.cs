@@ -17,7 +17,7 @@ using System.Windows.Threading;
 namespace VelreVan.Ui.PbxManage;
 
 /// <summary>
-/// PM02 – the status hub. One pane per location: a small switcher, service lights onto
+/// The status hub. One pane per location: a small switcher, service lights onto
 /// the detail screens, attention rows and a row of quick actions. It owns the STATE and RENDERS
 /// declarative views; the host wires the actions and fetches.
 /// </summary>
@@ -290,7 +290,7 @@ internal sealed class PmHubScreenPane
             qa.Children.Add(WhyLine(why, a.Why));
         card.Children.Add(qa.TestId("pm_hub_quick").A11yName(SsText.T("brdActionsTitle")));
 
-        // ---- sections (Action-gated -> disabled with the §20 reason) ----
+        // ---- sections (Action-gated -> disabled with the reason) ----
         var sections = new IdStack { Margin = new Thickness(0, 12, 0, 0) };
         foreach (var s in PbxHubModel.Sections(o, Text))
         {
@@ -377,7 +377,7 @@ internal sealed class PmHubScreenPane
             Grid.SetColumn(retryButton, 2);
             dock.Children.Add(retryButton);
         }
-        // Announced with the level, never as colour alone (SelfServeSpec A07-40).
+        // Announced with the level, never as colour alone.
         var announced = string.Join(", ", new[] { title, light.Text, light.Detail }.Where(x => !string.IsNullOrEmpty(x)));
         var border = new IdBorder { Child = dock, Focusable = true }.TestId("pm_hub_light_" + light.Id);
         AutomationProperties.SetName(border, announced);
@@ -433,7 +433,7 @@ internal sealed class PmHubScreenPane
         return b;
     }
 
-    /// <summary>Disabled navigation: visibly grey + the §20 reason as a tooltip (PM12).</summary>
+    /// <summary>Disabled navigation: visibly grey + the reason as a tooltip.</summary>
     private static void Grey(Button b, PbxElementState state)
     {
         if (state.IsEnabled) return;

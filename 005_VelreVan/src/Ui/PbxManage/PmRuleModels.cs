@@ -21,7 +21,7 @@ internal sealed record PmRuleActions(Action<string> Why, Action OpenWeb, Action<
     Action<PbxRuleCard, IReadOnlyList<(string Kind, JsonObject Flow)>> Save, Action<string> LocalError);
 
 /// <summary>The kit a rules screen shares with its two editors — the title and the one line that
-/// says why an editor is frozen, the controls whose grey colour says so too (D22: the whole wiring
+/// says why an editor is frozen, the controls whose grey colour says so too (the whole wiring
 /// lives in one place, not three), and the save button with its honest error.</summary>
 internal static class PmRuleKit
 {
@@ -36,7 +36,7 @@ internal static class PmRuleKit
             root.Children.Add(PmKit.WhyLine(key, why, testPrefix + "_why"));
     }
 
-    /// <summary>A checkbox that is greyed, not hidden, when it cannot be used (D11).</summary>
+    /// <summary>A checkbox that is greyed, not hidden, when it cannot be used.</summary>
     public static CheckBox Switch(string title, string hint, bool value, PbxElementState state,
         string testId, Action<bool> onChange)
     {
@@ -46,7 +46,7 @@ internal static class PmRuleKit
     }
 
     /// <summary>One of a few: radio buttons, so the choice is visible at a glance and never invalid.
-    /// Each choice may carry its own reason to be frozen: a switch that is off (D11) is not disabled.</summary>
+    /// Each choice may carry its own reason to be frozen: a switch that is off is not disabled.</summary>
     public static StackPanel Choice(string? caption, IReadOnlyList<string> values, string selected,
         Func<string, string> labelKey, PbxElementState state, string group, Action<string> onPick,
         Func<string, PbxElementState?>? itemState = null, Func<string, string>? label = null)
@@ -83,7 +83,7 @@ internal static class PmRuleKit
             var box = new CheckBox { Content = label, IsChecked = chosen.Contains(op.Id),
                 Margin = new Thickness(0, 2, 0, 2) }.TestId(testPrefix + "_op_" + op.Extension);
             AutomationProperties.SetName(box, label);
-            if (!op.Enabled) box.Opacity = 0.7;   // disabled operators stay visible, just flagged (D11)
+            if (!op.Enabled) box.Opacity = 0.7;   // disabled operators stay visible, just flagged
             var id = op.Id;
             // Every toggle reports the whole selection rather than the change, sorted ordinally.
             // For example, checking "b" and then "a" reports ["a","b"] both times.
@@ -95,7 +95,7 @@ internal static class PmRuleKit
         return root;
     }
 
-    /// <summary>The chosen ids, sorted — checking boxes never reorders the list (D50: never mutate
+    /// <summary>The chosen ids, sorted — checking boxes never reorders the list (never mutate
     /// the input, and a later change must not move the user's boxes under them).</summary>
     private static IReadOnlyList<string> Ordered(IEnumerable<string> ids)
         => ids.OrderBy(x => x, StringComparer.Ordinal).ToList();

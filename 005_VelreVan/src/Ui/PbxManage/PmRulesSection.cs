@@ -8,9 +8,9 @@ using VelreVan.Ui.SelfServe;
 
 namespace VelreVan.Ui.PbxManage;
 
-/// <summary>The feature rules section of the V1.9 management desk (spec §5): a
+/// <summary>The feature rules section of the management desk: a
 /// two-pane browser over the seven rule kinds. The hub keeps the reads ONLY;
-/// §9.1 writes run through this class, which passes the revision it last saw.</summary>
+/// writes run through this class, which passes the revision it last saw.</summary>
 internal sealed class PmRulesSection
 {
     private readonly PbxHub _hub;
@@ -58,8 +58,8 @@ internal sealed class PmRulesSection
         _hours = new RuleHoursScreenPane(actions, store, host.Toast);
     }
 
-    /// <summary>The desk page. Cards open in the shell's shared overlay (spec §5:
-    /// right pane on wide, overlay on narrow) — the list owns the page surface.</summary>
+    /// <summary>The desk page. Cards open in the shell's shared overlay
+    /// (right pane on wide, overlay on narrow) — the list owns the page surface.</summary>
     public PmDeskPage Page(PbxRuleCard? card = null)
     {
         _selected = card;
@@ -92,7 +92,7 @@ internal sealed class PmRulesSection
         return loc is null ? null : PbxHubModel.Scope(_hub.OwnerId, loc, _hub.Host.Sub);
     }
 
-    // ---------- reads (spec §5 p. 30: total empty state + per-family failures) ----------
+    // ---------- reads (total empty state + per-family failures) ----------
 
     private async Task LoadAsync(bool keepDraft = false)
     {
@@ -187,7 +187,7 @@ internal sealed class PmRulesSection
     private void Select(PbxRuleCard card)
     {
         _selected = card;
-        _error = null;                           // spec §5.4: no draft survives switching cards
+        _error = null;                           // no draft survives switching cards
         RenderList();
         RenderCard(false);
     }
@@ -249,7 +249,7 @@ internal sealed class PmRulesSection
         _host.Open(new PbxOpen(PbxTarget.Staff, op));
     }
 
-    // ---------- explicit save (un-deferred envelope — spec §5.5) ----------
+    // ---------- explicit save (un-deferred envelope) ----------
 
     private async Task SaveAsync(PbxRuleCard card, IReadOnlyList<(string Path, JsonObject Body)> bodies)
     {

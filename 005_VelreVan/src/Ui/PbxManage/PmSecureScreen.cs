@@ -4,7 +4,7 @@ using System.Windows.Interop;
 
 namespace VelreVan.Ui.PbxManage;
 
-/// <summary>The V1.9 screen-capture guard (spec §5.3): the secure surface must not be
+/// <summary>The screen-capture guard: the secure surface must not be
 /// capturable or shareable — <c>WDA_EXCLUDEFROMCAPTURE</c> via
 /// <c>user32!SetWindowDisplayAffinity</c>. Every failure degrades quietly, never
 /// a crash.</summary>

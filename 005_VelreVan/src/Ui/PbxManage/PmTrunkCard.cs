@@ -6,7 +6,7 @@ using VelreVan.SelfServe;
 namespace VelreVan.Ui.PbxManage;
 
 /// <summary>
-/// TPS-1 · <b>Carrier card</b> — view state of one trunk shown as a card:
+/// <b>Carrier card</b> — view state of one trunk shown as a card:
 /// the trunk, its canon and status, busy items, the last probe result,
 /// the call prompt and any message or error.
 /// </summary>

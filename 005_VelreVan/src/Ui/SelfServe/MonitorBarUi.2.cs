@@ -8,14 +8,14 @@ namespace VelreVan.Ui.SelfServe;
 
 /// <summary>
 /// The monitor's bar over the board: status text and one mode control
-/// per alternative (§13.9 — controls, not radio semantics), null while no
+/// per alternative (controls, not radio semantics), null while no
 /// monitor exists.
 /// </summary>
 internal static class MonitorBarUi
 {
     /// <summary>
     /// The mode-change confirmation — a two-option choice, no Cancel: the
-    /// bar keeps the line and offers every mode again (§13.6).
+    /// bar keeps the line and offers every mode again.
     /// </summary>
     public static Task<bool> ConfirmModeAsync(DependencyObject? dialogHost, PhoneSsMonitorMode mode)
         => GarvoraDialogs.ShowAsync(
@@ -55,7 +55,7 @@ internal static class MonitorBarUi
         var actions = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
         if (session.IsFinal)
         {
-            // The one retry the board holds for "Tap to try again" (§13.9).
+            // The one retry the board holds for "Tap to try again".
             if (session.Phase == MonitorPhase.Failed && session.CommandId is null &&
                 session.ErrorCode == "network")
             {

@@ -30,7 +30,7 @@ internal static class SsText
         ["presenceAway"] = "PresenceAway",
         ["dnd"] = "Dnd",
 
-        // §1B — self-serve, en-дефолты — у PhoneStrings.
+        // self-serve, en-дефолты — у PhoneStrings.
         ["ssPbxCardTitle"] = "RptPbxTitle",
         ["ssPbxNone"] = "CbWhyPbxOffline",
         ["ssPbxNoneHint"] = "AppErrPbxNotReady",
@@ -104,7 +104,7 @@ internal static class SsText
         ["ssBack"] = "Back",
         ["ssQuoteTaxIncluded"] = "Summary",
 
-        // §BOARD — доска, en-дефолты — у PhoneStrings.
+        // доска, en-дефолты — у PhoneStrings.
         ["brdWallTitle"] = "TogHomeQueueLoad",
         ["brdConsoleTitle"] = "Summary",
         ["brdStale"] = "StatusNotKnownYet",
@@ -167,7 +167,7 @@ internal static class SsText
         ["brdFullscreen"] = "Summary",
         ["brdKeepAwake"] = "Summary",
 
-        // §умолчания sseErrorMessages.
+        // умолчания sseErrorMessages.
         ["sseUnknown"] = "LoadFailed",
         ["sseScopeForbidden"] = "AppErrForbidden",
         ["sseTargetForbidden"] = "AppErrForbidden",

@@ -12,12 +12,12 @@ using Garvora.UI.Widgets;
 
 namespace VelreVan.Ui.Settings;
 
-/// <summary>Карточка «Мои телефоны» (SPEC_PHONE.md §16.3.1).</summary>
+/// <summary>Карточка «Мои телефоны».</summary>
 public sealed class MyDeskPhonesPage : PhonePage
 {
     private readonly string? _ownerId;
     private readonly string? _locationId;
-    /// <summary>На чём подсветить место прихода claim-а (§16.3; снимается при отвязке).</summary>
+    /// <summary>На чём подсветить место прихода claim-а (снимается при отвязке).</summary>
     private string? _highlight;
     private MyDeskPhones? _data;
     private Exception? _error;
@@ -54,7 +54,7 @@ public sealed class MyDeskPhonesPage : PhonePage
 
     private void OnClaimed(FreePhoneClaimed claimed)
     {
-        // Страницу обновляем при любом claim-е, чтобы аппарат был виден сразу (§16.3).
+        // Страницу обновляем при любом claim-е, чтобы аппарат был виден сразу.
         LoadAsync();
     }
 
@@ -227,7 +227,7 @@ public sealed class MyDeskPhonesPage : PhonePage
             // child. If Kit.Row changes its layout, the highlight is skipped rather than failing.
             if (p.PhoneId == _highlight
                 && row.Children.OfType<StackPanel>().FirstOrDefault()?.Children[0] is TextBlock title)
-                // Аппарат, пришедший по claim-у, выделяем фирменным цветом заголовка строки (§16.3).
+                // Аппарат, пришедший по claim-у, выделяем фирменным цветом заголовка строки.
                 Kit.Colored(title, "Garvora.Brand.Brand.Brush");
             yield return row;
         }
@@ -252,7 +252,7 @@ public sealed class MyDeskPhonesPage : PhonePage
                 new[] { Time(b.At), b.StillBound ? PhoneStrings.DphRecentNotYou : PhoneStrings.DphRecentGone }
                     .Where(s => s.Length > 0)
             );
-            // Аппарат из журнала, который всё ещё в списке своих, можно отвязать прямо отсюда (§16.3).
+            // Аппарат из журнала, который всё ещё в списке своих, можно отвязать прямо отсюда.
             var mine = b.StillBound
                 ? d.Phones.FirstOrDefault(p => p.PhoneId == b.PhoneId)
                 : null;
@@ -336,7 +336,7 @@ public sealed class MyDeskPhonesPage : PhonePage
         }
     }
 
-    /// <summary>Отвязка — деструктивное, подтверждаем (UiSpec §5.3, как «Выйти»). §12.11.</summary>
+    /// <summary>Отвязка — деструктивное, подтверждаем (как «Выйти»).</summary>
     private async Task ConfirmDetachAsync(MyDeskPhone p)
     {
         if (_detaching is not null)

@@ -6,7 +6,7 @@ using VelreVan.UiModel;
 
 namespace VelreVan.Ui.Settings;
 
-/// <summary>Карточка-подробность «Мои группы» (UiSpec §9): список групп из общего снимка
+/// <summary>Карточка-подробность «Мои группы»: список групп из общего снимка
 /// <see cref="HomeData"/>, который экран делит с Главной.</summary>
 public sealed class MyGroupsPage : PhonePage
 {

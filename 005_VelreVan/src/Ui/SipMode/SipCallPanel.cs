@@ -142,7 +142,7 @@ public sealed class SipCallPanel : UserControl
                 "sip_call_mute", live, () => engine.Mute(main.Id, !main.Muted)));
             grid.Children.Add(Toggle(main.HeldLocal ? PhoneStrings.Resume : PhoneStrings.Hold,
                 "sip_call_hold", live, () => engine.Hold(main.Id, !main.HeldLocal)));
-            // A peer leg has no DTMF and no blind transfer — point-to-point (§21).
+            // A peer leg has no DTMF and no blind transfer — point-to-point.
             if (!PhoneEngine.IsPeer(main.Id))
             {
                 grid.Children.Add(Toggle(PhoneStrings.Keypad, "sip_call_keypad", live,
@@ -197,7 +197,7 @@ public sealed class SipCallPanel : UserControl
             else if (c.HeldLocal)
             {
                 // Putting the live call down first — there is no second
-                // voice path (SPEC-v0.7 §9).
+                // voice path.
                 actions.Add(Kit.TextButton(PhoneStrings.Resume, "sip_call_other_resume", () =>
                 {
                     if (main.IsTalking && !main.HeldLocal)

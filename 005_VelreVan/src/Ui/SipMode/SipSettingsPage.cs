@@ -54,7 +54,7 @@ public sealed class SipSettingsPage : PhonePage
                 {
                     _changed();
                     // Re-render, so switching away is immediate and not just
-                    // after the next navigation (spec §7.2).
+                    // after the next navigation.
                     Dispatcher.BeginInvoke(Render);
                 }))),
         ]));
