@@ -118,7 +118,7 @@ internal static class AudioDevicesUi
         {
             var box = new ComboBox { MinWidth = 300, HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Margin = new Thickness(0, 2, 0, 8) }.TestId(testId);
             // A null Tag stands for the system default; picking it stores null.
-            box.Items.Add(new ComboBoxItem { Content = PhoneStrings.WinSystemDefault, Tag = (string)null! });
+            box.Items.Add(new ComboBoxItem { Content = PhoneStrings.WinSystemDefault, Tag = null });
             // Devices with an empty label are shown by id.
             foreach (var d in devices.Where(d => d.Kind == kind)) box.Items.Add(new ComboBoxItem { Content = d.Label.Length > 0 ? d.Label : d.Id, Tag = d.Id });
             // A saved id no longer in the list gives -1, which Math.Max turns into the system

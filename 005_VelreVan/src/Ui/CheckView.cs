@@ -107,7 +107,7 @@ public sealed class CheckView : GarvoraDialog
         AudioOutputs = async () =>
         {
             // With no media host the result is an empty list and no preferred output, not null.
-            if (host.Media is not { } m) return (Array.Empty<(string Id, string Label)>(), (string?)null);
+            if (host.Media is not { } m) return (Array.Empty<(string Id, string Label)>(), null);
             return (
                 (await m.DevicesAsync()).Where(d => !d.IsInput).Select(d => (d.Id, d.Label)).ToList(),
                 host.Prefs.AudioOutput);

@@ -45,7 +45,7 @@ public sealed class DeviceReportSection : ContentControl
     /// Changed may be raised off the UI thread, so the render is queued onto the dispatcher rather
     /// than run in place.
     /// </summary>
-    void OnChanged() => Dispatcher.BeginInvoke((System.Action)Render);
+    void OnChanged() => Dispatcher.BeginInvoke(Render);
 
     void Render()
     {

@@ -70,7 +70,7 @@ internal sealed class DialWaysPanel
     {
         // Hub, data and engine events may arrive off the UI thread; the render re-posts itself to
         // the dispatcher so every control is touched only on the owning thread.
-        if (!_owner.Dispatcher.CheckAccess()) { _owner.Dispatcher.BeginInvoke((Action)Render); return; }
+        if (!_owner.Dispatcher.CheckAccess()) { _owner.Dispatcher.BeginInvoke(Render); return; }
         var connection = _shell.Host.Connector.Account;
         var extension = _shell.Data.Extension;
         // Регистрация этого устройства — по его записи в списке устройств; записи нет — неизвестно.

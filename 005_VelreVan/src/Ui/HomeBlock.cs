@@ -56,7 +56,7 @@ internal sealed class ProblemBanner : HomeBlock
     /// <summary>
     /// Engine changes can come from another thread, so the render is posted to the dispatcher.
     /// </summary>
-    private void OnLine() => Dispatcher.BeginInvoke((Action)Render);
+    private void OnLine() => Dispatcher.BeginInvoke(Render);
 
     protected override void Render()
     {

@@ -55,9 +55,9 @@ internal static class PresenceButtonsRow
         // replaced by a later Build.
         if (owner.ServiceDial == null)
         {
-            owner.ServiceDial = (Action<string>)(n => {
+            owner.ServiceDial = n => {
                 shell.Dial(n, null, null, null);
-            });
+            };
         }
 
         // The absence banner goes above everything else and shows even when the presence state is

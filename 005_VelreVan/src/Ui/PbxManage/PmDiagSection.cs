@@ -289,7 +289,7 @@ internal sealed class PmDiagSection
                 // Rows are concatenated, not deduplicated. For example, 50 visible plus 50 fetched
                 // gives 100, even if one row appears in both pages.
                 var rows = more && _s.Audit is { } at
-                    ? (IReadOnlyList<PbxAuditRow>)[.. at, .. page.Rows]
+                    ? [.. at, .. page.Rows]
                     : page.Rows;
                 _s = _s with { Audit = rows, AuditNext = page.Next, Now = DateTimeOffset.UtcNow };
             }

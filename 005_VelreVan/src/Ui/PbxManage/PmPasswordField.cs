@@ -46,7 +46,7 @@ internal sealed class PmPasswordField
 
     public StackPanel Root { get; }
 
-    public bool Present => (_visible ? _shown.Text?.Length : (int?)_box.Password.Length) > 0;
+    public bool Present => (_visible ? _shown.Text?.Length : _box.Password.Length) > 0;
 
     /// <summary>The password typed into the active box, and BOTH boxes wiped.</summary>
     public PbxSecret? Take()

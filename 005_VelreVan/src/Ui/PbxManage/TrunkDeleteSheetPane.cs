@@ -29,7 +29,7 @@ internal sealed class TrunkDeleteSheetPane
         Button close = Kit.TextButton(SsText.T("pmCancel"), "pm_trunk_delete_close", Actions.Close);
         DockPanel.SetDock(close, Dock.Right);
         head.Children.Add(close);
-        head.Children.Add(PmKit.Title(SsText.F("pmDelTrunkTitle", ("name", (object)t.Name))));
+        head.Children.Add(PmKit.Title(SsText.F("pmDelTrunkTitle", ("name", t.Name))));
         Root.Children.Add(head);
 
         var doc = new IdStack { Margin = new Thickness(0, 8, 0, 0) };

@@ -52,7 +52,7 @@ internal sealed class ClaimDeskPhoneRow : StackPanel
 
 	/// <summary>The note under the button, in full — the toast names exactly what the button shows.</summary>
 	public static string? Message(FreePhoneClaimState s) => s.MessageKey == null ? null
-		: PhoneStrings.Table.Format(s.MessageKey, ("label", (object)(s.Label ?? "")));
+		: PhoneStrings.Table.Format(s.MessageKey, ("label", s.Label ?? ""));
 
 	/// <summary>
 	/// The same action for a call's context menu; the result is shown as a toast.

@@ -221,7 +221,7 @@ internal sealed class IncomingRingPanel : StackPanel
         caller.Margin = new Thickness(16, 24, 16, 24);
         caller.HorizontalAlignment = HorizontalAlignment.Center;
         host.Content = caller;   // имя звонка, а не пустое окно
-        ((ContentControl)window).Content = host;
+        window.Content = host;
         window.Title = PhoneStrings.GridSheetTitle;
 
         string? shown = null;

@@ -29,7 +29,7 @@ public sealed class MyGroupsPage : PhonePage
     /// <summary>
     /// Changed may be raised off the UI thread, so rendering is posted to the dispatcher.
     /// </summary>
-    private void OnChanged() => Dispatcher.BeginInvoke((Action)Render);
+    private void OnChanged() => Dispatcher.BeginInvoke(Render);
 
     protected override void Render()
     {
@@ -41,7 +41,7 @@ public sealed class MyGroupsPage : PhonePage
             Body.Children.Add(Kit.Caption(Garvora.UI.Strings.UiStrings.Loading));
             // Первичный запрос — тоже в снимковое хранилище: экран и Главная делят один результат.
             _ = HomeData.For(Shell).RefreshAsync().ContinueWith(
-                _ => Dispatcher.BeginInvoke((Action)Render),
+                _ => Dispatcher.BeginInvoke(Render),
                 TaskScheduler.Default
             );
             return;

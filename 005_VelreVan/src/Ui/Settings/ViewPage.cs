@@ -22,7 +22,7 @@ public sealed class ViewPage : PhonePage
     private PhoneUiPrefs P => Host.View;
 
     public override Action? HeaderAction(PhoneScreenAction a) =>
-        a.Action == "done" ? () => Stack?.Pop(this) : (Action?)null;
+        a.Action == "done" ? () => Stack?.Pop(this) : null;
 
     /// <summary>One change, always the whole preference value. The toast takes it
     /// back.</summary>
@@ -74,7 +74,7 @@ public sealed class ViewPage : PhonePage
         }
 
         Body.Children.Add(Kit.Group(null, System.Enum.GetValues<PhoneUiPreset>()
-            .Select(x => (UIElement)Preset(x, p, "preset_" + PhoneUiPresets.Id(x))), 8));
+            .Select(x => Preset(x, p, "preset_" + PhoneUiPresets.Id(x))), 8));
         // Restoring the saved view is only offered while the current state is an unmodified
         // preset; once customised, the saved copy stays hidden.
         if (p.Saved is not null && !p.IsCustomized)
