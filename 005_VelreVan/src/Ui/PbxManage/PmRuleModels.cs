@@ -126,8 +126,7 @@ internal static class PmRuleKit
         var bar = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         if (error is not null)
         {
-            var err = error;
-            bar.Children.Add(PmKit.Error(SsText.T(err), testPrefix + "_error"));
+            bar.Children.Add(PmKit.Error(SsText.T(error), testPrefix + "_error"));
         }
         // While busy, the button is frozen with the busy reason even if the editor itself allows
         // edits; otherwise it follows the editor's own state.

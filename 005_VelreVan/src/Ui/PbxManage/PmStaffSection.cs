@@ -684,8 +684,7 @@ internal sealed class PmStaffSection
         PbxDeleteState? next = null;
         var ok = await RunAsync(async scope =>
             {
-                var kept = await Api.DeleteOperatorAsync(scope, dv.Op.Id, force);
-                body = kept;
+                body = await Api.DeleteOperatorAsync(scope, dv.Op.Id, force);
             }, e =>
             {
                 // A refusal that maps to a next step of the manager clears the error, so the step
