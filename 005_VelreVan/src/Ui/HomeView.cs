@@ -34,7 +34,7 @@ public sealed class HomeView : UserControl, IScreenHeader
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = new Border
             {
-                MaxWidth = 720,
+                MaxWidth = PhonePage.MaxBodyWidth,
                 Padding = new Thickness(16, 4, 20, 24),
                 Child = _body
             }

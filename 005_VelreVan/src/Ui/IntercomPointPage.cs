@@ -41,7 +41,7 @@ public sealed class IntercomPointPage : StackPage
         Content = new ScrollViewer
         {
             Focusable = false, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            Content = new Border { MaxWidth = 720, Padding = new Thickness(16, 12, 20, 24), Child = _body }
+            Content = new Border { MaxWidth = PhonePage.MaxBodyWidth, Padding = new Thickness(16, 12, 20, 24), Child = _body }
         };
         // Runs before _s is set, so the first frame is always the connecting caption.
         Render();

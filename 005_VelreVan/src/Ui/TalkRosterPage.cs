@@ -44,7 +44,7 @@ public sealed class TalkRosterPage : StackPage
         {
             Focusable = false,
             VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
-            Content = new System.Windows.Controls.Border { MaxWidth = 720, Padding = new System.Windows.Thickness(16, 12, 20, 24), Child = _body },
+            Content = new System.Windows.Controls.Border { MaxWidth = PhonePage.MaxBodyWidth, Padding = new System.Windows.Thickness(16, 12, 20, 24), Child = _body },
         };
         Render();
     }
