@@ -69,7 +69,7 @@ public sealed class TalkScreenPage : StackPage
         _body.Children.Add(_pttBox);
         _body.Children.Add(_bottom);
 
-        // K-9: überhöhter Knopf. Ganzer Knopf verdrahtet: Maus, Touch, Leertaste.
+        // Überhöhter Knopf. Ganzer Knopf verdrahtet: Maus, Touch, Leertaste.
         _ptt = new Button { Content = _pttText, MinHeight = 96, Margin = new Thickness(0, 16, 0, 0) };
         _ptt.SetResourceReference(FrameworkElement.StyleProperty, "Garvora.Style.PrimaryButton");
         // Handled stops the Button's own click handling; capturing the mouse makes the release

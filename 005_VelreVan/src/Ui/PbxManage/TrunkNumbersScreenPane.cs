@@ -1,4 +1,4 @@
-#pragma warning disable IDE0130 // Namespace does not match folder structure (ADR/VELREVAN-0039).
+#pragma warning disable IDE0130 // Namespace does not match folder structure.
 
 using System.Linq;
 using System.Windows;
@@ -74,7 +74,7 @@ internal sealed class TrunkNumbersScreenPane
 		if (_editing != null && v.Lines.All(l => l.Id != _editing)) { _editing = null; }
 		foreach (var l in v.Lines)
 		{
-			// Enabled with no carrier route cannot ring (§1.5) — the row shouts, never silently
+			// Enabled with no carrier route cannot ring — the row shouts, never silently
 			// renders live.
 			var warn = l.Enabled && !v.Goes.ContainsKey(l.Id);
 			var row = Kit.NavRow(l.Label is { } label ? label + " · " + l.Number : l.Number, PbxTrunkModel.LineState(l, v.Goes, PmKit.T), "pm_trunk_line_" + l.Id,

@@ -19,13 +19,13 @@ using Windows.Storage;
 namespace VelreVan.Ui.Settings;
 
 /// <summary>
-/// «Сигналы моих звонков» — собственный набор сигналов входящего состояния пользователя (PBX v3.0.3, RC-142) — и
-/// (.us.rc143) окна выбора: один сигнал на всё или по видам фаз, возврат к наследованию и прослушивание каталога/файлов.
-/// Только вызывающей стороне. Пульт в «Рингтоне»: «Мои сигналы» — к сигналам (V-13a).
+/// «Сигналы моих звонков» — собственный набор сигналов входящего состояния пользователя (PBX v3.0.3) — и
+/// окна выбора: один сигнал на всё или по видам фаз, возврат к наследованию и прослушивание каталога/файлов.
+/// Только вызывающей стороне. Пульт в «Рингтоне»: «Мои сигналы» — к сигналам.
 /// </summary>
 public sealed class MyRingSignalsDialog : GarvoraDialog
 {
-    /// <summary>Прослушивание в один сеанс — как у «Входящего рингтона» (RC-140): воспроизведение; ошибка — тихо.</summary>
+    /// <summary>Прослушивание в один сеанс — как у «Входящего рингтона»: воспроизведение; ошибка — тихо.</summary>
     private sealed class PreviewPlayer
     {
         private global::Windows.Media.Playback.MediaPlayer? _mp;
@@ -118,7 +118,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
             // Without an open picker, Esc is left to the dialog and closes it.
             if (e.Key != Key.Escape || _picking is null)
                 return;
-            ClosePicker(); // Esc внутри выбора — закрыть выбор, окно не закрывать (V-13a).
+            ClosePicker(); // Esc внутри выбора — закрыть выбор, окно не закрывать.
             e.Handled = true;
         };
     }
@@ -221,12 +221,12 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
             return;
         }
         if (!state.FeatureReady)
-            _body.Children.Add(Note(PhoneStrings.RsNeedsUpdate)); // v3.0.3 не развёрнут — факт внятно, без имени сервера (V-17e).
+            _body.Children.Add(Note(PhoneStrings.RsNeedsUpdate)); // v3.0.3 не развёрнут — факт внятно, без имени сервера.
         if (!state.CanChange)
             _body.Children.Add(Note(PhoneStrings.RsCantChange).TestId("ring_owner_required"));
         if (state.AppOverride == "pbx")
             _body.Children.Add(Note(PhoneStrings.RsAppOverridePbx)); // правило приложения «PBX» перекрывает эти сигналы.
-        // --- .us.rc143: окно выбора. Один сигнал на всё ⇄ по видам фаз; выбор — сверху итогом; прослушивание каталога. ---
+        // --- окно выбора. Один сигнал на всё ⇄ по видам фаз; выбор — сверху итогом; прослушивание каталога. ---
         var own = state.RingSignals ?? new Dictionary<string, string>();
         // The mode is fixed once, from the saved set: a stored set with per-kind keys opens in
         // by-kind mode, otherwise in one-for-all; after that only the segmented switch changes it.
@@ -341,7 +341,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
         var current = own.GetValueOrDefault(setKey) // собственный сигнал этой фазы — он и отмечен
             ?? (setKey != "all" && !oneForAll ? own.GetValueOrDefault("all") : null);
         var title = setKey == "all" ? PhoneStrings.RsAllLabel : IncomingRingTone.KindName(setKey) ?? setKey;
-        _body.Children.Add(Kit.TextButton("← " + PhoneStrings.Back, "ring_picker_back", ClosePicker)); // чипом, как «Написать»/«Шаблон» (V-13a).
+        _body.Children.Add(Kit.TextButton("← " + PhoneStrings.Back, "ring_picker_back", ClosePicker)); // чипом, как «Написать»/«Шаблон».
         _body.Children.Add(Kit.Label(title, 4));
         var list = new StackPanel();
         // Each set gets its own group name so radio buttons left over from another set's picker
@@ -362,7 +362,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
             list.Children.Add(PickRow(ChoiceTitle(choice), current == choice.Id, choice, "ring_pick_" + choice.Id, group,
                 () => Pick(setKey, choice.Id, oneForAll)));
         if (custom.Count > 0)
-            list.Children.Add(Kit.Label(PhoneStrings.RsVenueTones, 10)); // «свои»: тоны мест (RC-143, V-17e — без чипа).
+            list.Children.Add(Kit.Label(PhoneStrings.RsVenueTones, 10)); // «свои»: тоны мест (без чипа).
         foreach (var choice in custom)
             list.Children.Add(PickRow(choice.Title, current == choice.Id, choice, "ring_pick_" + choice.Id, group,
                 () => Pick(setKey, choice.Id, oneForAll)));
@@ -462,7 +462,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
             var path = await _host.Rings.PreviewFileAsync(choice).ConfigureAwait(true);
             // RingVolume is read as a percentage; a saved value of 0 or 5 still previews at 10 /
             // 100.0 = 0.1, while 60 gives 0.6.
-            var volume = Math.Max(_host.Prefs.RingVolume, 10) / 100.0; // не тише 10 %: прослушивание сигнала (V-4)
+            var volume = Math.Max(_host.Prefs.RingVolume, 10) / 100.0; // не тише 10 %: прослушивание сигнала
             // Play returns false when the player could not start, so the stop/play label and the
             // failure note follow that result; the done callback runs on a media thread and is
             // marshalled back to the dispatcher.
@@ -521,7 +521,7 @@ public sealed class MyRingSignalsDialog : GarvoraDialog
         "connection" => PhoneStrings.RsFromConnection,
         "operator" => PhoneStrings.RsFromOperator,
         "location" => PhoneStrings.RsFromLocation,
-        _ => null, // своё и фабрика — без приписки (v1.0).
+        _ => null, // своё и фабрика — без приписки.
     };
 
     /// <summary>Чем наследуется значение; «фабрика» — без приписки источника.</summary>
