@@ -117,7 +117,7 @@ public sealed class CallsView : UserControl, IScreenHeader
     /// </summary>
     public System.Action? HeaderAction(PhoneScreenAction a) => a.Action switch
     {
-        "search" => (System.Action)(() => _search.Focus()),
+        "search" => () => _search.Focus(),
         "add" => (() => TaskForms.Open(_shell, new VelreVan.Tasks.TaskPrefill())),
         "refresh" => (() =>
         {
@@ -339,12 +339,12 @@ public sealed class CallsView : UserControl, IScreenHeader
     private UIElement Row(Calllog.CallAttempts.Row row, PhoneUiPrefs view, PhoneCallback? callback = null)
     {
         var box = new StackPanel();
-        box.Children.Add((UIElement)(row.Latest switch
+        box.Children.Add(row.Latest switch
         {
             LogItem.Server { Entry: var e } => ServerRow(e, view),
             LogItem.Local { Call: var c } => LocalRow(c, view),
             _ => new TextBlock(),
-        }));
+        });
         // Earlier attempts exist only when CallAttempts grouped repeats into this row.
         if (row.Earlier.Count > 0) AttemptsBlock(box, row);
         if (callback is not null) CallbackStrip(box, callback);

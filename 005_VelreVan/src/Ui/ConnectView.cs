@@ -608,7 +608,7 @@ public sealed class ConnectView : C.UserControl
         ConnectOutcome.Offline => PhoneStrings.AppErrOffline,
         ConnectOutcome.Failed f => f.Status == 403
             ? PhoneStrings.AppErrForbidden
-            : PhoneStrings.AppErrGeneric(f.Code.Length > 0 ? (object)f.Code : f.Status),
+            : PhoneStrings.AppErrGeneric(f.Code.Length > 0 ? f.Code : f.Status),
         _ => PhoneStrings.CbWhyGeneric,
     };
 
@@ -647,7 +647,7 @@ public sealed class ConnectView : C.UserControl
                 catch (PhoneApiException e)
                 {
                     ShowError(e.Offline ? PhoneStrings.AppErrOffline
-                        : PhoneStrings.AppErrGeneric(e.Code.Length > 0 ? (object)e.Code : e.Status),
+                        : PhoneStrings.AppErrGeneric(e.Code.Length > 0 ? e.Code : e.Status),
                         () => ConnectAsync([place]));
                 }
             });

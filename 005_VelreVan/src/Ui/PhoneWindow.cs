@@ -99,7 +99,7 @@ public sealed class PhoneWindow : Window
         _scaffold = new ScreenScaffold { ShowHeader = false, Content = _screen };
         _frame = new PhoneFrame(this, _scaffold);
         _frame.Relocalize();
-        GarvoraLanguage.Changed += delegate { Dispatcher.BeginInvoke((Action)(() => _frame.Relocalize())); };
+        GarvoraLanguage.Changed += delegate { Dispatcher.BeginInvoke(() => _frame.Relocalize()); };
         ApplyScale();
         _host.ViewChanged += () => Dispatcher.BeginInvoke(ApplyScale);
         Content = _frame;
@@ -212,7 +212,7 @@ public sealed class PhoneWindow : Window
     private void DeliverReturn(CheckoutReturnLink link)
     {
         if (_shell is not { } shell) return;
-        Dispatcher.BeginInvoke((Func<bool>)(() => PbxHub.For(shell).DeliverReturn(link)));
+        Dispatcher.BeginInvoke(() => PbxHub.For(shell).DeliverReturn(link));
     }
 
     // MARK: окно
@@ -391,7 +391,7 @@ public sealed class PhoneWindow : Window
         var grid = new Grid();
         grid.Children.Add(new SignInView(flow, AppTitle));
         var lang = Kit.TextButton("", "sign-in-language", () => { });
-        void paintLang() => ((ContentControl)lang).Content = PhoneStrings.LangTitle + " · " + LanguagePage.CurrentLabel(_host);
+        void paintLang() => lang.Content = PhoneStrings.LangTitle + " · " + LanguagePage.CurrentLabel(_host);
         paintLang();
         void repaintLang() { flow.Language = GarvoraLanguage.Current; paintLang(); }
         lang.Click += (_, _) => stack.Push(new LanguagePage(_host, repaintLang));
@@ -399,17 +399,17 @@ public sealed class PhoneWindow : Window
         lang.VerticalAlignment = VerticalAlignment.Top;
         lang.Margin = new Thickness(0, 8, 12, 0);
         grid.Children.Add(lang);
-        var sip = Kit.TextButton(PhoneStrings.SaOnbOwnSip, PhoneUiElements.Id(PhoneUiElement.GlobalSipOnboarding), () => stack.Push(new SipAccountPage(_host, null, _ => Dispatcher.BeginInvoke((Action)ShowSipMode))));
+        var sip = Kit.TextButton(PhoneStrings.SaOnbOwnSip, PhoneUiElements.Id(PhoneUiElement.GlobalSipOnboarding), () => stack.Push(new SipAccountPage(_host, null, _ => Dispatcher.BeginInvoke(ShowSipMode))));
         sip.ToolTip = PhoneStrings.SaOnbOwnSipHint;
         sip.HorizontalAlignment = HorizontalAlignment.Center;
         sip.VerticalAlignment = VerticalAlignment.Bottom;
         sip.Margin = new Thickness(0, 0, 0, 12);
         var side = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, MaxWidth = 420 };
-        side.Children.Add(P2pUi.Onboarding(() => _host.EnablePeerAsync(RtcParent()), () => Dispatcher.BeginInvoke((Action)(() =>
+        side.Children.Add(P2pUi.Onboarding(() => _host.EnablePeerAsync(RtcParent()), () => Dispatcher.BeginInvoke(() =>
         {
             ShowSipMode();
             _sipShell?.OpenAddDevice();
-        }))));
+        })));
         sip.VerticalAlignment = VerticalAlignment.Top;
         sip.Margin = new Thickness(0, 8, 0, 12);
         side.Children.Add(sip);
@@ -1081,7 +1081,7 @@ public sealed class PhoneWindow : Window
         {
             _log.Warn("device", $"отключение: {e.Status} {e.Code}");
             // The error code is shown when present, otherwise the HTTP-style status.
-            GarvoraToasts.Show(this, e.Offline ? PhoneStrings.AppErrOffline : PhoneStrings.AppErrGeneric(e.Code.Length > 0 ? (object)e.Code : e.Status));
+            GarvoraToasts.Show(this, e.Offline ? PhoneStrings.AppErrOffline : PhoneStrings.AppErrGeneric(e.Code.Length > 0 ? e.Code : e.Status));
             return;
         }
         _host.Rings.AccountChanged();
@@ -1246,12 +1246,12 @@ public sealed class PhoneWindow : Window
         // The system maximize is undone after the state change finishes and replaced by this
         // window's own zoom. The state is re-checked because it may have changed by then.
         if (WindowState != WindowState.Maximized) return;
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             if (WindowState != WindowState.Maximized) return;
             WindowState = WindowState.Normal;
             if (!PhoneWindowLayout.IsZoomed(Bounds, WorkAreaHere())) ToggleZoom();
-        }));
+        });
     }
 
     private nint RtcParent()

@@ -356,7 +356,7 @@ internal sealed class PmTrunkSection
             Sub.Edit => (SsText.T("pmTrunkEditTitle"), (UIElement)_edit.Root),
             Sub.Numbers => (SsText.T("pmTrunkNumbersTitle"), _numbers.Root),
             Sub.Diag => (SsText.T("pmTrunkDiagTitle"), _diag.Root),
-            Sub.Delete => (SsText.F("pmDelTrunkTitle", ("name", (object)Trunk()!.Name)), _delete.Root),
+            Sub.Delete => (SsText.F("pmDelTrunkTitle", ("name", Trunk()!.Name)), _delete.Root),
             _ => (SsText.T("pmTrunkAddTitle"), _add.Root),
         };
         switch (sub)
@@ -741,7 +741,7 @@ internal sealed class PmTrunkSection
         _probe.Remove(trunk.Id);
         RenderList();
         _host.ShowCard(null);
-        _host.Toast(SsText.F("pmDelTrunkDone", ("name", (object)trunk.Name)));
+        _host.Toast(SsText.F("pmDelTrunkDone", ("name", trunk.Name)));
     }
 
     // ---------- add ----------

@@ -91,7 +91,7 @@ internal sealed class StaffCardScreenPane
                 _person.Items.Add(new ComboBoxItem { Content = row.Person ?? SsText.F("pmStaffPerson", ("name", "…")), Tag = current });
             }
             // If nothing matches, the first item, "none", is selected.
-            _person.SelectedItem = _person.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (i.Tag as string) == current) ?? (object)_person.Items[0];
+            _person.SelectedItem = _person.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (i.Tag as string) == current) ?? _person.Items[0];
             // SelectedItem is set before the handler is attached, so the initial selection does
             // not count as a user change.
             _person.Tag = sub;
@@ -119,7 +119,7 @@ internal sealed class StaffCardScreenPane
         devices.Children.Add(Kit.Label(SsText.T("pmLightPhones"), 0));
         // A staff member who is not migrated has no connection list, so one connection is built
         // from the member's own fields and uses the member id as its id.
-        var conns = !op.Migrated ? (IReadOnlyList<PbxStaffConn>)new[] { new PbxStaffConn(op.Id, op.Kind == "external" ? "external" : "account", op.Enabled, null, null, op.ExternalNumber) } : op.Connections;
+        var conns = !op.Migrated ? new[] { new PbxStaffConn(op.Id, op.Kind == "external" ? "external" : "account", op.Enabled, null, null, op.ExternalNumber) } : op.Connections;
         foreach (var c in conns)
         {
             var dev = v.Health?.FirstOrDefault(x => x.ConnectionId == c.Id);

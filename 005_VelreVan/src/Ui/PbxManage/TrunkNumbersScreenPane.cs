@@ -110,7 +110,7 @@ internal sealed class TrunkNumbersScreenPane
 		// because it clears once the action finishes.
 		if (!gate.IsEnabled && gate.Why is { } w && w != "pmWhyBusy" && (_adding || _editing is not null))
 		{
-			((Panel)table).Children.Add(PmKit.WhyLine(w, _a.Why, "pm_trunk_lines_why"));
+			table.Children.Add(PmKit.WhyLine(w, _a.Why, "pm_trunk_lines_why"));
 		}
 		Root.Children.Add(table);
 
