@@ -980,7 +980,7 @@ internal sealed class CallFeaturesHub
             body.Children.Add(Kit.Card(boxChildren).TestId("call_consult"));
             return true;
         }
-        var buttons = new UniformGrid2(2);
+        var buttons = new UniformButtonRow(2);
         // Returning to the caller hangs up the consult leg before taking the held call off hold,
         // then clears the panel's consult state.
         void Unretained()

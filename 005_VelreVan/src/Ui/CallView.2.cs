@@ -446,7 +446,7 @@ public sealed class CallView : UserControl
         // Конфигурация может дать кнопку объединения отдельной строкой.
         if (PhoneShellFeatures.Features(_shell).MergeButton(held, consult) is { } consultMerge)
             panel.Children.Add(consultMerge);
-        var row = new UniformGrid2(2);
+        var row = new UniformButtonRow(2);
         var join = Kit.Button(PhoneStrings.ConnectWith(consult.Name ?? consult.Number), false,
             "consult_join", () =>
             {

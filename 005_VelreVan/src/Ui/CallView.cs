@@ -485,7 +485,7 @@ public sealed class CallView : UserControl
             panel.Children.Add(mergeRow);
 
         // Two equal buttons in a shared two-column grid.
-        var grid = new UniformGrid2(2);
+        var grid = new UniformButtonRow(2);
         var connect = Kit.Button(PhoneStrings.ConnectWith(consult.Name ?? consult.Number), primary: false,
             testId: "consult_join", onClick: () =>
             {

@@ -13,7 +13,7 @@ internal static class IncomingActions
     public static FrameworkElement Row(Action decline, Action answer, Action deflect = null,
         Action<FrameworkElement> declineMenu = null)
     {
-        var row = new UniformGrid2(deflect == null ? 2 : 3);
+        var row = new UniformButtonRow(deflect == null ? 2 : 3);
         row.Add(Decline(decline, declineMenu));
         if (deflect != null)
         {
@@ -59,9 +59,9 @@ internal static class IncomingActions
 }
 
 /// <summary>The uniform grid with a margin around each button that the answer row uses.</summary>
-internal sealed class UniformGrid2
+internal sealed class UniformButtonRow
 {
-    public UniformGrid2(int columns)
+    public UniformButtonRow(int columns)
     {
         Panel = new System.Windows.Controls.Primitives.UniformGrid { Columns = columns, Rows = 1 };
     }
