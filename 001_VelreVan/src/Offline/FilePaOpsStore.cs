@@ -3,9 +3,9 @@ using System.Threading;
 
 namespace VelreVan.Offline;
 
-/// <summary>The device slot of the durable task store (SUBST.17 review — the ladder's own
+/// <summary>The device slot of the durable task store (the ladder's own
 /// copy-back needs the slot to survive restart): a tiny per-profile JSON map of per-pnum
-/// intent WIRES (the caller encodes; never a command wire, design §11.4.5). Intents only —
+/// intent WIRES (the caller encodes; never a command wire). Intents only —
 /// each value is one bounded intent; the whole map is a handful of them, written whole on every
 /// change (tiny) and never read across runs except at attach.</summary>
 public sealed class FilePaOpsStore(string path) : IPaOpsStore
@@ -67,7 +67,7 @@ public sealed class FilePaOpsStore(string path) : IPaOpsStore
         }
     }
 
-    /// <summary>Logout (design §11.9.1): the slot is wiped with the account.</summary>
+    /// <summary>Logout: the slot is wiped with the account.</summary>
     public void Clear()
     {
         lock (_lock)

@@ -3,8 +3,8 @@ using System.Threading;
 namespace VelreVan.Offline;
 
 /// <summary>The in-memory per-pnum slot map of the durable task store — the null-path fallback
-/// the tests prove the logic on; the device slot is the per-device-per-pnum prefs record of
-/// SUBST.16 §4.2.1 (intents ONLY, never a command wire).</summary>
+/// the tests prove the logic on; the device slot is the per-device-per-pnum prefs record
+/// (intents ONLY, never a command wire).</summary>
 public sealed class MemoryPaOpsStore : IPaOpsStore
 {
     /// <summary>

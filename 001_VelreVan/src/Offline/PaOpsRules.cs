@@ -4,13 +4,13 @@ using Garvora.Voip;
 
 namespace VelreVan.Offline;
 
-/// <summary>The offline decision logic SUBST.15 factored out of the phone and SUBST.16 needs on
-/// both lines — keeping one set of task fates (the consolidation the spec asks for) without the
+/// <summary>The offline decision logic factored out of the phone and needed on
+/// both lines — keeping one set of task fates without the
 /// phone taking a `PhoneAccountService` dependency (downward direction: the account already reads
-/// the store, §9.1).</summary>
+/// the store).</summary>
 public static class PaOpsRules
 {
-    /// <summary>What one requested operation became — decided once, before dispatch (design §11):
+    /// <summary>What one requested operation became — decided once, before dispatch:
     /// a repeated Back click through suspend+resume+restart rereads the same entry instead of writing
     /// another action, so the PBC spends at most one time.</summary>
     public abstract record Decision
@@ -31,12 +31,12 @@ public static class PaOpsRules
         public sealed record Noop : Decision;
     }
 
-    /// <summary>The freshness window SUBST.14 §11.7 named, in milliseconds: safe-to-stop and
+    /// <summary>The freshness window, in milliseconds: safe-to-stop and
     /// self-settings hosts re-send only past it.</summary>
     public const long FreshMs = 120_000;
 
     /// <summary>Diagnostic code → local copy key — the PBC table; unknown codes read as
-    /// "needs PBX" (design §11.5/§11.8).</summary>
+    /// "needs PBX".</summary>
     public static readonly IReadOnlyDictionary<string, string> Reasons =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
@@ -65,8 +65,8 @@ public static class PaOpsRules
         };
 
     /// <summary>Diagnostic → structured-details key → method name — an ACKNOWLEDGED `spend_limit`
-    /// names its cap (`details.limit`, design §11.4.1); an unlisted value keeps the code's copy.
-    /// Table-driven: SUBST.17 grows new limit kinds by rows, never branches.</summary>
+    /// names its cap (`details.limit`); an unlisted value keeps the code's copy.
+    /// Table-driven: new limit kinds grow by rows, never branches.</summary>
     public static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> Details =
         new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
         {
@@ -80,14 +80,14 @@ public static class PaOpsRules
         };
 
     /// <summary>The copy key a code and its optional machine `details` resolve to — argument-free
-    /// keys by name, never a message fragment (SUBST.15/16 review: substring mapping was fragile).</summary>
+    /// keys by name, never a message fragment (substring mapping was fragile).</summary>
     public static string CopyKeyOf(string code, string? detail = null) =>
         detail is not null && Details.TryGetValue(code, out IReadOnlyDictionary<string, string>? byDetail)
             && byDetail.TryGetValue(detail, out string? key) ? key
             : Reasons.GetValueOrDefault(code, "paReasonNeedsPbx");
 
-    /// <summary>The Back decision (design §11 table): a `self.set` already equal to the last
-    /// accepted revision → no send, no write (identical sequence, equal fact — SUBST.16 review:
+    /// <summary>The Back decision: a `self.set` already equal to the last
+    /// accepted revision → no send, no write (identical sequence, equal fact —
     /// a parked open same-args intent must not bring the spinner back for an equal value; the
     /// park is withdrawn by the acceptance callback); same op+intent non-terminal → reuse it
     /// asynchronously; same op+intent TERMINAL-unknown and not a settled self.set → mint the
@@ -95,7 +95,7 @@ public static class PaOpsRules
     /// busy. Unknown state is never success.</summary>
     public static Decision Decide(PaOpsView? view, PaOpRequest r)
     {
-        // THE §11 key rule: an equal args TOKEN, never decoded fields — PBC command with
+        // THE key rule: an equal args TOKEN, never decoded fields — PBC command with
         // whitespace-different JSON is StaleRevision/IdConflict only on the wire, not a reuse.
         string args = r.ArgsJson;
         // Only an intent filed under the same key is weighed here; a null view or an unknown key
@@ -111,11 +111,11 @@ public static class PaOpsRules
             // A recovered terminal unknown of the SAME op/args reuses the SAME id: the PBC's
             // command lookup keeps its terminal fate (Idempotent/IdConflict) and the foreground
             // sees the REAL result instead of the stale copy — `maySend` debounces any send
-            // (design §11; SUBST.17 review: the phone-only reuse rule is freshness-free)
+            // (the phone-only reuse rule is freshness-free)
             if (prior.Phase == PaOpPhase.Unknown && prior.Id.Length > 0 && prior.Args == args)
                 return new Decision.Reuse(prior);
         }
-        // the dedup key the architecture promised (SUBST.15 review): an equal self-setting the
+        // the dedup key the architecture promised: an equal self-setting the
         // PBC already applied changes nothing — no send, no write, no event
         if (r.Op == "self.set" && view?.Fact is { } f && f.Matches(r))
             return new Decision.Noop();
@@ -124,38 +124,37 @@ public static class PaOpsRules
         return new Decision.New();
     }
 
-    /// <summary>StaleRevision/PolicyChanged conflicts: a reissue needs a fresh SELECT first
-    /// (design §11.6 reissue set).</summary>
+    /// <summary>StaleRevision/PolicyChanged conflicts: a reissue needs a fresh SELECT first.</summary>
     public static bool IsConflict(string code) =>
         code is "stale_revision" or "policy_changed";
 
-    /// <summary>A v1 PBC wire state → the two-layer projection's ladder slot (design §11.1):
+    /// <summary>A v1 PBC wire state → the two-layer projection's ladder slot:
     /// applied/rejected/failed/superseded close, the rest are pending, indeterminate is Unknown.</summary>
     public static PaOpPhase PhaseOfState(string state) => state switch
     {
         "applied" => PaOpPhase.Applied,
         "pending" or "prepared" or "accepted" or "executing" => PaOpPhase.Pending,
         "indeterminate" => PaOpPhase.Unknown,
-        // the policy seam's own terminal (SUBST.19 Promise 6): drop a now-unauthorized changer
-        // — the copy key chooses drop-or-keep (design §11.4.8)
+        // the policy seam's own terminal: drop a now-unauthorized changer
+        // — the copy key chooses drop-or-keep
         "superseded_by_policy" => PaOpPhase.Conflict,
         _ => PaOpPhase.Failed,
     };
 
     /// <summary>The reissue gate for "stop recording after this call" and self-settings: fresh
-    /// local `At` only (design §11.7.1/.2).</summary>
+    /// local `At` only.</summary>
     public static bool MayReissue(PaOpIntent i, long nowMs) =>
         i.Op == "self.set" || i.SafeStop
             ? nowMs - i.AtMs is >= 0 and var age && age <= FreshMs
             : false;
 
-    /// <summary>The one PBX-RPC route predicate (design §11.2): connected PBX line with the verb.</summary>
+    /// <summary>The one PBX-RPC route predicate: connected PBX line with the verb.</summary>
     public static bool PbxRoute(PaCapabilities? c, PaOpRequest r) =>
         c is { State: PaCapabilities.Kind.Pa, Connected: true }
         && r.Feature is { } f && c.Features.Contains(f);
 
     /// <summary>The durable task store's shape — intents only, never a command wire; secrets live
-    /// in their own slot (design §11.4.5/§11.9).</summary>
+    /// in their own slot.</summary>
     static readonly JsonSerializerOptions Store = new()
     {
         Converters = { new JsonStringEnumConverter() },
@@ -169,7 +168,7 @@ public static class PaOpsRules
         JsonSerializer.Serialize(intents.ToList(), Store);
 
     /// <summary>An unreadable store reads as empty; stale nonterminal intents wait under Reissue
-    /// (run once at load, design §11.4.4 purely from the local record).</summary>
+    /// (run once at load, purely from the local record).</summary>
     public static IReadOnlyList<PaOpIntent> Decode(string? s)
     {
         // Null and empty text both mean no stored intents, without touching the serializer.

@@ -3,7 +3,7 @@ using Garvora.Voip;
 
 namespace VelreVan.Offline;
 
-/// <summary>An OPERATION line for the PBC service (SUBST.16 §4.2.1): capabilities come from the
+/// <summary>An OPERATION line for the PBC service: capabilities come from the
 /// Hello projection; operations and observation are PBX RPCs only. The completion callback takes
 /// a <see cref="PaOutcome"/> — `{id}` for acceptance, `{value}` for queries.</summary>
 public interface IPaOpsLine
@@ -14,7 +14,7 @@ public interface IPaOpsLine
     /// </summary>
     PaCapabilities Capabilities { get; }
 
-    /// <param name="onId">First-Transmit witness under the adapter lock (SUBST.23 §C.2):
+    /// <param name="onId">First-Transmit witness under the adapter lock:
     /// before attempt enablement and the accept claim, again at the bytes-to-this-OS-handle
     /// boundary — never after the peer answered.</param>
     void Request(string op, JsonObject args, Action<PaOutcome> cb,
@@ -27,14 +27,14 @@ public interface IPaOpsLine
 
     void Watch(string key, IReadOnlySet<string> topics, IPaTopicListener listener);
 
-    /// <summary>One-shot Hello + PolicyGet refresh after a restart or recheck (SUBST.18
-    /// Promise 9): verbs requiring signed policy stay fail-closed until PolicyGet answers.</summary>
+    /// <summary>One-shot Hello + PolicyGet refresh after a restart or recheck:
+    /// verbs requiring signed policy stay fail-closed until PolicyGet answers.</summary>
     void RefreshHello() { }
 }
 
-/// <summary>The SUBST.15 cloud-license adapter — still forbidden of primitives (V23): a license
-/// PBC rejects every operation line with <c>unsupported_op</c> (H56), so SUBST.16 needs no
-/// hostname branch.</summary>
+/// <summary>The cloud-license adapter — still forbidden of primitives: a license
+/// PBC rejects every operation line with <c>unsupported_op</c>, so no
+/// hostname branch is needed.</summary>
 public sealed class PaRpcOpsLine(PaRpc rpc) : IPaOpsLine
 {
     public PaRpc Rpc { get; } = rpc;
@@ -56,8 +56,8 @@ public sealed class PaRpcOpsLine(PaRpc rpc) : IPaOpsLine
     /// </summary>
     public void RefreshHello()
     {
-        // a restart re-reads its deletions and verdict BEFORE the first new key (Promise 8);
-        // a RESOLVED verdict since the failed fetch re-applies at once (Promise 7 liveness)
+        // a restart re-reads its deletions and verdict BEFORE the first new key;
+        // a RESOLVED verdict since the failed fetch re-applies at once
         Rpc.RecheckPolicy();
         Rpc.RefreshHello();
     }

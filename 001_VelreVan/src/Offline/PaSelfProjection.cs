@@ -4,14 +4,14 @@ using Garvora.Voip;
 
 namespace VelreVan.Offline;
 
-/// <summary>The self-carrier overlays (SUBST.24): the cloud identity payloads keep their full
+/// <summary>The self-carrier overlays: the cloud identity payloads keep their full
 /// wire (answerDelay, source vocabulary — the sync still bounds answerDelay at 3..120 s); these
 /// pure functions project the PBX's ACK-reported extension truth — applied values, pending
 /// receipts, indeterminate receipts — over them, SELF ONLY, and leave the cloud value the pure
-/// prefill base (CTI.19, V35). The one division: SelfAllow applies ONLY to the signed-in
+/// prefill base. The one division: SelfAllow applies ONLY to the signed-in
 /// extension's OWN view; every other extension in a fetched batch is cloud-owned (never
-/// inherited, DOC_ADMIN_COMMUNICATION Promise 5). Pure and total: any absent side keeps the
-/// pre-SUBST.24 pass-through, so a dead PBC line changes nothing (V32).</summary>
+/// inherited). Pure and total: any absent side keeps the
+/// plain cloud pass-through, so a dead PBC line changes nothing.</summary>
 public static class PaSelfProjection
 {
     /// <summary>Per-extension DND control over the cloud value (answered-view path): applied =
@@ -61,7 +61,7 @@ public static class PaSelfProjection
     /// <summary>The self-extension record's overlay (flat DND bool, presence-allowed flags,
     /// dedicated settings blocks): missing/null value = cloud, present-with-pending = the PBX
     /// fact (changed surfaces render the false-as-affirmation-cloud safe line, never a silent
-    /// clear — CTI.19.2).</summary>
+    /// clear).</summary>
     public static PhoneMyExtension? Ext(PhoneMyExtension? e, PaOpsView? v)
     {
         if (e is null || v is null)
@@ -79,7 +79,7 @@ public static class PaSelfProjection
 
     /// <summary>The presence-allowed overlay: each flag exists only when BOTH sides concur — the
     /// merged client values feed the phone's preference-combination behavior, any direction of
-    /// cloud/PBX disagreement means neither side gets its feature (SUBST.24 design §3.1).</summary>
+    /// cloud/PBX disagreement means neither side gets its feature.</summary>
     public static PresenceAllowed? Allow(PresenceAllowed? cloud, PaOpsView? v)
     {
         // False on either side wins; otherwise a known value wins over null. For example, (true,
@@ -98,7 +98,7 @@ public static class PaSelfProjection
             Both(cloud.AutoAnswer, p.AutoAnswer));
     }
 
-    /// <summary>SUBST.24's second overlay — the outbound resolvability truth this work was
+    /// <summary>The second overlay — the outbound resolvability truth this work was
     /// actually specced for: the PBC's self.defaultLine fact (or the open intent's requested
     /// value) wins over the cloud default exactly when that account is CHOOSABLE on the device;
     /// an unchoosable winner changes NOTHING (lines stay, the cloud default stays — the cloud
