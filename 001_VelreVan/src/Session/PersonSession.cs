@@ -1,7 +1,7 @@
 namespace VelreVan.Session;
 
 /// <summary>
-/// One named step of wiping the previous user's personal traces (P-57 step 3).
+/// One named step of wiping the previous user's personal traces.
 /// A step failing on its own must not stop the others: the device has to let
 /// the next colleague in even if a single channel is already dead.
 /// </summary>
@@ -13,7 +13,7 @@ public sealed record WipeStep(string Name, Func<Task> Run)
 }
 
 /// <summary>
-/// What the person stage (3N) needs from the rest of the device — wired by phone-core.
+/// What the person stage needs from the rest of the device — wired by phone-core.
 /// </summary>
 /// <param name="Lines">
 /// Every line of the session in sign-out order. When absent the session's single
@@ -34,7 +34,7 @@ public sealed record PersonPorts(
 }
 
 /// <summary>
-/// Person stage of the contract (P-57, step 3N): reacts to events carrying the
+/// Person stage of the contract: reacts to events carrying the
 /// subject of the signed-in person.
 /// </summary>
 public sealed class PersonSession
@@ -60,14 +60,14 @@ public sealed class PersonSession
 
     /// <summary>
     /// Arrival/unlock: what the marker says or does not say. Returns the transition —
-    /// phone-core decides on re-authorization by it (P-57.A3).
+    /// phone-core decides on re-authorization by it.
     /// </summary>
     public async Task<PersonChange> EnterAsync(string sub, bool restoring)
     {
         await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
-            // A stale marker (3P.C2): wiping is local-only — the PBX line is freed by its TTL (DR-035).
+            // A stale marker: wiping is local-only — the PBX line is freed by its TTL.
             string? marker = Store.Marker;
             // Only a different subject triggers a wipe; the same person unlocking again keeps
             // their traces.
@@ -90,14 +90,14 @@ public sealed class PersonSession
 
     /// <summary>
     /// The case when the sign-out happened while the process did not see it at all:
-    /// a marker or a line survived but the session is gone. Called on arrival (3O.C2).
+    /// a marker or a line survived but the session is gone. Called on arrival.
     /// </summary>
     public async Task<bool> EndedWhileAwayAsync()
     {
         await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
-            // A line still held counts as a trace too: the wipe died with the process (3P.C4).
+            // A line still held counts as a trace too: the wipe died with the process.
             string? marker = Store.Marker;
             // A held line with no marker still counts; the wipe then runs with a null subject and
             // queues nothing.
@@ -118,7 +118,7 @@ public sealed class PersonSession
     }
 
     /// <summary>
-    /// The session was revoked or erased on the contract side (P-56.C4).
+    /// The session was revoked or erased on the contract side.
     /// The subject is what the holder went away with; without it, the remembered marker.
     /// </summary>
     public async Task RevokedAsync(string? sub)
@@ -140,7 +140,7 @@ public sealed class PersonSession
     }
 
     /// <summary>
-    /// Sign-out (P-57.C5): disconnects every line, then wipes the personal traces.
+    /// Sign-out: disconnects every line, then wipes the personal traces.
     /// Returns the number of lines noted for deferred disconnection.
     /// </summary>
     public async Task<int> SignOutAsync(string? sub)
@@ -178,7 +178,7 @@ public sealed class PersonSession
     }
 
     /// <summary>
-    /// The queue of deferred PBX logouts (P-57.B3) — checked at the start of
+    /// The queue of deferred PBX logouts — checked at the start of
     /// every fresh session, i.e. ahead of its own line registrations.
     /// </summary>
     public async Task<int> FlushPendingAsync(string sub)
@@ -239,9 +239,9 @@ public sealed class PersonSession
     }
 
     /// <summary>
-    /// Wipes the previous user's personal traces (P-57 step 3): the lines are queued,
+    /// Wipes the previous user's personal traces: the lines are queued,
     /// then the line is dropped, then the personal steps run, each under its own guard —
-    /// failures are collected, not treated as a stop sign (3P.C3).
+    /// failures are collected, not treated as a stop sign.
     /// <c>queueFor</c> — the subject whose remaining lines are queued as pending PBX
     /// logouts before the line is dropped; when null the line is only dropped.
     /// </summary>

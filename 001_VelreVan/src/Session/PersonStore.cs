@@ -4,10 +4,10 @@ using System.Text.Json.Nodes;
 namespace VelreVan.Session;
 
 /// <summary>
-/// Persistent memory that outlives a restart (person.json, P-57.B3).
+/// Persistent memory that outlives a restart (person.json).
 /// <para>
 /// <see cref="Marker"/> is the subject of the person who last held the phone.
-/// It is cleared once the wipe of that subject has run (DR-035).
+/// It is cleared once the wipe of that subject has run.
 /// </para>
 /// <para>
 /// <see cref="Pending"/> is the queue of PBX logout requests that did not get
