@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace VelreVan.SelfServe;
 
-// The catalogue pattern of OnboardingFeature.cs, grown past flat (D-14): two axes. A screen is
+// The catalogue pattern of OnboardingFeature.cs, grown past flat: two axes. A screen is
 // the WHERE; an entry is the LENGTH and gating inside a screen. One resolver, no branching: every
 // screen asks its context for the rows that are true now, and every entry's `Visible` predicate
 // is exactly four reads of that context — kind, then flag, then needs, then route/commerce —
@@ -51,7 +51,7 @@ public sealed class PhoneSsEntry {
     /// </summary>
     public static readonly PhoneSsEntry SignupWaitEmployer = new("signup.waitEmployer", PhoneSsScreen.Start, ["staff", "device"], [], null, null, [], "ssWaitEmployer");
 
-    // ---- the PBX state machine on Home (D-06 type 4) -----------------------------------------
+    // ---- the PBX state machine on Home -------------------------------------------------------
     public static readonly PhoneSsEntry PbxCard = new("pbx.card", PhoneSsScreen.Home, ["owner", "staff"], [PhoneSsCapability.Read], null, null, [], "ssPbxCardTitle");
     /// <summary>
     /// Only the Active state admits setup. The empty-set rule below would make this row visible in
@@ -71,7 +71,7 @@ public sealed class PhoneSsEntry {
     /// </summary>
     public static readonly PhoneSsEntry PbxConsole = new("pbx.console", PhoneSsScreen.Home, ["owner", "staff"], [PhoneSsCapability.Board], null, null, [PhoneSsPbxState.Active, PhoneSsPbxState.Suspended], "brdConsoleTitle");
 
-    // ---- the Order route subtree (D-06 type 4: ONE OR MANY — explicit flow selection) --------
+    // ---- the Order route subtree (ONE OR MANY — explicit flow selection) ---------------------
     // Box Prospect is the gap the entry predicate closes: a quote-accepted order is otherwise
     // invisible on Home. Box Active is a FORCE-ORDER resolution — the gateway refuses a second
     // active order per tenant, yet Home shows PBX active whenever a VM already exists (an exited
@@ -109,7 +109,7 @@ public sealed class PhoneSsEntry {
     /// </summary>
     public static readonly PhoneSsEntry OrderHistory = new("order.history", PhoneSsScreen.Order, ["owner"], [PhoneSsCapability.Order], PhoneSsCommerceRoute.BillingHistory, null, [], "ssHistoryTitle");
 
-    // ---- the telephony wizard and the live screen (D-06 type 4: LAUNCH-CARD row) -------------
+    // ---- the telephony wizard and the live screen (LAUNCH-CARD row) --------------------------
     public static readonly PhoneSsEntry ManageWizard = new("manage.wizard", PhoneSsScreen.Manage, ["owner", "staff"], [PhoneSsCapability.Write], null, null, [PhoneSsPbxState.Active], "ssWizardTitle");
 
     /// <summary>
@@ -128,7 +128,7 @@ public sealed class PhoneSsEntry {
     /// Owner-only and gated on Order, unlike the other Manage rows, which admit staff.
     /// </summary>
     public static readonly PhoneSsEntry ManageMoney = new("manage.money", PhoneSsScreen.Manage, ["owner"], [PhoneSsCapability.Order], null, null, [PhoneSsPbxState.Ordered, PhoneSsPbxState.Active, PhoneSsPbxState.Suspended], "ssMoneyTitle");
-    // ---- the live operator screens (D-12, D-30) ----------------------------------------------
+    // ---- the live operator screens -----------------------------------------------------------
     // Owner is not excluded: the wallboard is a read-only dispatch screen and an owner-managed PBX
     // with no staff must not strand there.
     public static readonly PhoneSsEntry WallScreen = new("wall.screen", PhoneSsScreen.Wall, ["owner", "staff"], [PhoneSsCapability.Board], null, null, [], "brdWallTitle");
@@ -147,7 +147,7 @@ public sealed class PhoneSsEntry {
     // Gated by the mobileMonitor flag: with the flag off the entry does not render.
     public static readonly PhoneSsEntry ConsoleMonitor = new("console.monitor", PhoneSsScreen.Console, ["owner", "staff"], [PhoneSsCapability.Board, PhoneSsCapability.Monitor], null, PhoneSsFlag.MobileMonitor, [], "brdMonitorTitle");
 
-    // ---- the account screen (D-16) -----------------------------------------------------------
+    // ---- the account screen ------------------------------------------------------------------
     // A signed-out account deletion is not a screen.
     public static readonly PhoneSsEntry AccountScreen = new("account.screen", PhoneSsScreen.Account, ["owner", "staff", "device"], [], null, null, [], "ssAccountTitle");
 
@@ -200,7 +200,7 @@ public sealed class PhoneSsEntry {
     public IReadOnlyList<PhoneSsCapability> Needs { get; }
     public PhoneSsCommerceRoute? Route { get; }
     public PhoneSsFlag? Flag { get; }
-    // The fourth `Visible` clause (D-06 type 4): the tenant's OWN PBX state must be one of these.
+    // The fourth `Visible` clause: the tenant's OWN PBX state must be one of these.
     // The empty set means "this clause is vacuous, evaluation ends at route/commerce"; an entry
     // carrying a set collapses for an operator with no parsed tenant state (`null`).
     public IReadOnlyList<PhoneSsPbxState> Pbx { get; }
