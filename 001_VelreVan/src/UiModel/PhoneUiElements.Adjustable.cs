@@ -5,7 +5,7 @@ namespace VelreVan.UiModel;
 
 /// <summary>
 /// Фасет вида <see cref="PhoneUiElements.Adjustable"/> — элементы,
-/// которые человек может наладить сам (UI_HIDDEN §1.8, PHX.Ui).
+/// которые человек может наладить сам.
 /// </summary>
 public static partial class PhoneUiElements
 {

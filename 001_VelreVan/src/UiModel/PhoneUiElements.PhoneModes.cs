@@ -3,17 +3,17 @@ using System.Collections.Generic;
 
 namespace VelreVan.UiModel;
 
-/// <summary>Ready replies per <see cref="PhoneUiElement"/> (defined in v1.2).</summary>
+/// <summary>Ready replies per <see cref="PhoneUiElement"/>.</summary>
 public static partial class PhoneUiElements
 {
     /// <summary>Which phone modes do not hide <paramref name="v"/>.</summary>
     public static IReadOnlyList<PhoneMode> PhoneModes(this PhoneUiElement v) => v switch
     {
-        // ===== §III.1 Screens =====
+        // ===== Screens =====
         PhoneUiElement.GlobalTabs => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.GlobalViewButton => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.GlobalSettingsButton => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
-        // yellow string "connection problem" (§III.1g) - always visible, even on the SIP/P2P line of login
+        // yellow string "connection problem" - always visible, even on the SIP/P2P line of login
         PhoneUiElement.GlobalConnectionProblem => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.GlobalPresenceText => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.GlobalCallBar => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
@@ -22,7 +22,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.GlobalDeviceReport => new[] { PhoneMode.Garvora },
         PhoneUiElement.GlobalRingPlanBanner => new[] { PhoneMode.Garvora },
         PhoneUiElement.GlobalVendorPowerSteps => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
-        // ===== §III.2 Settings =====
+        // ===== Settings =====
         PhoneUiElement.SettingsLanguage => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.LanguageFlag => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.HelpSummary => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
@@ -37,7 +37,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.SettingsRoomPhone => new[] { PhoneMode.Garvora },
         PhoneUiElement.SettingsAutoAnswer => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.GlobalAutoAnswerBadge => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
-        // ===== §III.3 Home =====
+        // ===== Home =====
         PhoneUiElement.HomeIdentity => new[] { PhoneMode.Garvora },
         PhoneUiElement.HomeDnd => new[] { PhoneMode.Garvora },
         PhoneUiElement.HomeAppShortcuts => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
@@ -50,7 +50,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.HomeHours => new[] { PhoneMode.Garvora },
         PhoneUiElement.HomeDevices => new[] { PhoneMode.Garvora },
         PhoneUiElement.HomeRingingNow => new[] { PhoneMode.Garvora },
-        // ===== §III.4 Dial =====
+        // ===== Dial =====
         PhoneUiElement.DialSearchPaste => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.DialRecent => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.DialFavorites => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
@@ -58,7 +58,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.DialCallVia => new[] { PhoneMode.Garvora },
         PhoneUiElement.DialDefaultLine => new[] { PhoneMode.Garvora },
         PhoneUiElement.DialConnectViaMyNumber => new[] { PhoneMode.Garvora },
-        // ===== §III.5 Calls =====
+        // ===== Calls =====
         PhoneUiElement.CallsRowBasics => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallsDuration => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallsRecordingMark => new[] { PhoneMode.Garvora },
@@ -66,7 +66,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.CallsMissedNotice => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallsRowMenu => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallsDevicePersonal => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
-        // ===== §III.6 Contacts =====
+        // ===== Contacts =====
         PhoneUiElement.ContactsColleagueSince => new[] { PhoneMode.Garvora },
         PhoneUiElement.ContactsKindFilters => new[] { PhoneMode.Garvora },
         PhoneUiElement.ContactsInCallFilter => new[] { PhoneMode.Garvora },
@@ -78,7 +78,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.ContactsOtherSources => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.ContactsPhoneBookAccess => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.ContactsConferences => new[] { PhoneMode.Garvora },
-        // ===== §III.7 Call =====
+        // ===== Call =====
         PhoneUiElement.CallCore => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallCriticalStates => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallContextActions => new[] { PhoneMode.Garvora },
@@ -95,7 +95,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.CallCallerCard => new[] { PhoneMode.Garvora },
         PhoneUiElement.CallCoach => new[] { PhoneMode.Garvora },
         PhoneUiElement.CallQuality => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
-        // ===== §III.8 PBX =====
+        // ===== PBX =====
         PhoneUiElement.PbxWall => new[] { PhoneMode.Garvora },
         PhoneUiElement.WallScreen => new[] { PhoneMode.Garvora },
         PhoneUiElement.PbxConsole => new[] { PhoneMode.Garvora },
@@ -116,7 +116,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.ManageSettings => new[] { PhoneMode.Garvora },
         PhoneUiElement.ManageTeam => new[] { PhoneMode.Garvora },
         PhoneUiElement.ConsoleMonitor => new[] { PhoneMode.Garvora },
-        // ===== §III.9 Intent =====
+        // ===== Intent =====
         PhoneUiElement.SettingsVoiceFx => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallVoiceFx => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.SettingsMyPlan => new[] { PhoneMode.Garvora },
@@ -177,9 +177,9 @@ public static partial class PhoneUiElements
         PhoneUiElement.SettingsCloudLine => new[] { PhoneMode.Garvora },
         PhoneUiElement.HomeCloudLine => new[] { PhoneMode.Garvora },
         PhoneUiElement.CallPathBadge => new[] { PhoneMode.Garvora },
-        // #360 «Из облака»: the call detail strip for a cloud leg IS the PBX presentation (the phone logic does not change).
+        // «Из облака»: the call detail strip for a cloud leg IS the PBX presentation (the phone logic does not change).
         PhoneUiElement.CallCloudOrigin => new[] { PhoneMode.Garvora },
-        // #360 «Из облака»: the call screen is FULLY from the PBX presentation (consent line included) — with what only the PBX knows;
+        // «Из облака»: the call screen is FULLY from the PBX presentation (consent line included) — with what only the PBX knows;
         // the transport/log strip does not exist in it at all (a separate switch entry below).
         PhoneUiElement.CallCloudRecording => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomEntry => new[] { PhoneMode.Garvora },
@@ -188,42 +188,42 @@ public static partial class PhoneUiElements
         PhoneUiElement.IntercomTalk => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPeerLang => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomFeed => new[] { PhoneMode.Garvora },
-        // ===== §III.11: intercom strip on the second phone (/guest) =====
+        // ===== intercom strip on the second phone (/guest) =====
         PhoneUiElement.IntercomPointPairCode => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPointLang => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPointMic => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPointFeed => new[] { PhoneMode.Garvora },
-        // #105: disclosure section with an active session
+        // disclosure section with an active session
         PhoneUiElement.IntercomPointDisclosure => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPointVolume => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPointListen => new[] { PhoneMode.Garvora },
-        // #216 die staff passport: the screen with no session (only the top one)
+        // die staff passport: the screen with no session (only the top one)
         PhoneUiElement.IntercomPointIdle => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPointQuickLangs => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPointService => new[] { PhoneMode.Garvora },
-        // #215 point in the organization's purpose (4b): the policy lock panel + its PIN
+        // point in the organization's purpose: the policy lock panel + its PIN
         PhoneUiElement.IntercomPointLock => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPointPin => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomActiveBar => new[] { PhoneMode.Garvora },
-        // #155 a language-switch offer from the point ("Switch to Spanish")
+        // a language-switch offer from the point ("Switch to Spanish")
         PhoneUiElement.IntercomLangOffer => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomLangOfferChip => new[] { PhoneMode.Garvora },
         // A muted point has nothing to offer: it sees the ordinary mode card disabled
         PhoneUiElement.IntercomLangOfferPoint => new[] { PhoneMode.Garvora },
-        // #77 how a point follows the talk: "switched to ..." / "back to ... (staff speaks)"
+        // how a point follows the talk: "switched to ..." / "back to ... (staff speaks)"
         PhoneUiElement.IntercomLangNotice => new[] { PhoneMode.Garvora },
-        // #213 long auto: the pair call after 3 h turns off automatically (with a warning a minute earlier)
+        // long auto: the pair call after 3 h turns off automatically (with a warning a minute earlier)
         PhoneUiElement.IntercomAutoOffWarn => new[] { PhoneMode.Garvora },
         // private "why did it stop": who ended the session on the point
         PhoneUiElement.IntercomStopReason => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomIssue => new[] { PhoneMode.Garvora },
-        // #330 «no sound on a point»: the pinned toast and the carrier for the staff ASK-of-staff button
+        // «no sound on a point»: the pinned toast and the carrier for the staff ASK-of-staff button
         PhoneUiElement.IntercomPointIssue => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomGuestQr => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomGuestCode => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomGuestLive => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomGuestPolicy => new[] { PhoneMode.Garvora },
-        // ===== v1.9.0 intents 47-52 =====
+        // ===== intents =====
         PhoneUiElement.IntercomHub => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomStands => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomPlaceStand => new[] { PhoneMode.Garvora },
@@ -231,7 +231,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.IntercomPointMicState => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomKnock => new[] { PhoneMode.Garvora },
         PhoneUiElement.IntercomSolo => new[] { PhoneMode.Garvora },
-        // ===== §IС/#305 shared points of the organization =====
+        // ===== shared points of the organization =====
         PhoneUiElement.TalkEntry => new[] { PhoneMode.Garvora },
         PhoneUiElement.TalkRoster => new[] { PhoneMode.Garvora },
         PhoneUiElement.TalkAction => new[] { PhoneMode.Garvora },
@@ -254,7 +254,7 @@ public static partial class PhoneUiElements
         PhoneUiElement.SettingsWipeLocal => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.SettingsLocalDiagnostics => new[] { PhoneMode.Sip },
         PhoneUiElement.SettingsErrorReports => new[] { PhoneMode.Sip },
-        // ===== swipes and custom gestures (#127, #169) =====
+        // ===== swipes and custom gestures =====
         PhoneUiElement.GlobalSwipeActions => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallsSwipeActions => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallsHistorySource => new[] { PhoneMode.Garvora },
@@ -264,14 +264,14 @@ public static partial class PhoneUiElements
         PhoneUiElement.SettingsGestures => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallIncomingGesture => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.CallAnswerRoute => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
-        // ===== §8.2 distribution board (v1.4) =====
+        // ===== distribution board =====
         PhoneUiElement.BlfBoard => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.BlfFilters => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.BlfEdit => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
         PhoneUiElement.BlfPickup => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
-        // v1.5 (§10.1w/x): Transfer on the Board without COL - through an armed SIP (garvora-lines) peer.
+        // Transfer on the Board without COL - through an armed SIP (garvora-lines) peer.
         PhoneUiElement.BlfTransfer => new[] { PhoneMode.None, PhoneMode.Garvora, PhoneMode.Sip, PhoneMode.Peer },
-        // ===== §12.3: P2P =====
+        // ===== P2P =====
         // first-launch card
         PhoneUiElement.GlobalP2pOnboarding => new[] { PhoneMode.None },
         // the connected-peers section in Settings - only the P2P switch shows it
@@ -279,16 +279,16 @@ public static partial class PhoneUiElements
         PhoneUiElement.SettingsP2pDevices => new[] { PhoneMode.Peer },
         // dialing a peer contact's own line - the + menu of the Contacts view in P2P only
         PhoneUiElement.GlobalP2pAddDevice => new[] { PhoneMode.Peer },
-        // "if the code is taken" (#170) - the force-reset checkbox only in P2P
+        // "if the code is taken" - the force-reset checkbox only in P2P
         PhoneUiElement.GlobalP2pPairCode => new[] { PhoneMode.Peer },
-        // the stranger mark and the "Accept" button - P2P (v1.7, #135)
+        // the stranger mark and the "Accept" button - P2P
         PhoneUiElement.CallP2pStranger => new[] { PhoneMode.Peer },
         // the path badge and the diagnostics section - only P2P
         PhoneUiElement.CallP2pPath => new[] { PhoneMode.Peer },
         PhoneUiElement.SettingsP2pPrivacy => new[] { PhoneMode.Peer },
         PhoneUiElement.SettingsP2pDiagnostics => new[] { PhoneMode.Peer },
         PhoneUiElement.BlfPeerLamps => new[] { PhoneMode.Peer },
-        // ===== PBX manager (§15) =====
+        // ===== PBX manager =====
         PhoneUiElement.PmHubView => new[] { PhoneMode.Garvora },
         PhoneUiElement.PmHubDaynight => new[] { PhoneMode.Garvora },
         PhoneUiElement.PmHubQuickAddStaff => new[] { PhoneMode.Garvora },
@@ -366,19 +366,19 @@ public static partial class PhoneUiElements
         PhoneUiElement.PmWizardTestCall => new[] { PhoneMode.Garvora },
         PhoneUiElement.PmWizardDone => new[] { PhoneMode.Garvora },
         PhoneUiElement.PmTwoPane => new[] { PhoneMode.Garvora },
-        //§16: chips in the Call view and in the incoming call for the organization's own area numbers and private zones
+        // chips in the Call view and in the incoming call for the organization's own area numbers and private zones
         PhoneUiElement.PlacesBrandGroup => new[] { PhoneMode.Garvora },
         PhoneUiElement.PlacesBrandStatus => new[] { PhoneMode.Garvora },
         PhoneUiElement.PlacesLimit => new[] { PhoneMode.Garvora },
         PhoneUiElement.PlacesRuConsent => new[] { PhoneMode.Garvora },
-        //#373: the «Locations» chip on the incoming call and the «Numbers in use» block on the account card
+        // the «Locations» chip on the incoming call and the «Numbers in use» block on the account card
         PhoneUiElement.IncomingBrand => new[] { PhoneMode.Garvora },
         PhoneUiElement.CallBrand => new[] { PhoneMode.Garvora },
         PhoneUiElement.AccountBrands => new[] { PhoneMode.Garvora },
         PhoneUiElement.AccountBrandDisconnect => new[] { PhoneMode.Garvora },
-        // #386 «reconnect number»: a button on the same chip, Garvora only (on a guest link there are no actions)
+        // «reconnect number»: a button on the same chip, Garvora only (on a guest link there are no actions)
         PhoneUiElement.AccountBrandReconnect => new[] { PhoneMode.Garvora },
-        // #386 «quit everywhere»: a button on the account card, Garvora only (the guest card has its own)
+        // «quit everywhere»: a button on the account card, Garvora only (the guest card has its own)
         PhoneUiElement.AccountSignOutAll => new[] { PhoneMode.Garvora },
         _ => throw new ArgumentOutOfRangeException(nameof(v)),
     };

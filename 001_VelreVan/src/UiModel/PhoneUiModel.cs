@@ -9,13 +9,13 @@ public static class PhoneUiModel
     public const int Version = 1;
 
     /// <summary>
-    /// Схема ключей хранения UI.* (todo/phone-ui-prefs-2026-12, UI-M1): remote
-    /// рода :host, ключи <c>UI.&lt;группа&gt;.&lt;элемент&gt;</c> (C-12, идеология
+    /// Схема ключей хранения UI.*: remote
+    /// рода :host, ключи <c>UI.&lt;группа&gt;.&lt;элемент&gt;</c> (идеология
     /// Образца). Счётчик этой схемы — не версия модели: родительный каталог
     /// держит его в <c>UI.__schema</c> и по его изменению запускает
     /// <c>UI-MIGRATE</c> с отметкой <c>UI.__migratedSchema</c>; отсутствующий
     /// ключ означает «давно» — запуск догоняющий. Пополнение схемы (новый
-    /// элемент, новое значение, TS-6) — <c>+ 1</c> сюда и запись
+    /// элемент, новое значение) — <c>+ 1</c> сюда и запись
     /// <c>UI-MIGRATE</c>.
     ///
     /// Переименование стерло бы выбор из-под прав; правило outbox
@@ -28,7 +28,7 @@ public static class PhoneUiModel
         Exceptions.FirstOrDefault(x => x.Element == id && x.Platform == platform);
 
     /// <summary>
-    /// Исключения исполнения платформы (PCG-4 §2.5). Синхронно с
+    /// Исключения исполнения платформы. Синхронно с
     /// UI_MODELS.ts: пополняется только осмысленным ревью владельца.
     /// </summary>
     public static readonly IReadOnlyList<PhoneUiException> Exceptions = new PhoneUiException[]

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace VelreVan.UiModel;
 
-/// <summary>Персональные настройки UI — эквивалент PhoneUiPrefsDto (phone.dto.contract; REVIEW R-4).</summary>
+/// <summary>Персональные настройки UI — эквивалент PhoneUiPrefsDto (phone.dto.contract).</summary>
 public sealed record PhoneUiPrefs(
     PhoneUiPreset Preset,
     IReadOnlyDictionary<PhoneUiElement, PhoneUiOverride> Overrides,
@@ -28,7 +28,7 @@ public sealed record PhoneUiPrefs(
     /// </summary>
     public bool IsCustomized => Overrides.Count > 0;
 
-    /// <summary>Эффективное состояние элемента (STA-05): значение override либо дефолт пресета.</summary>
+    /// <summary>Эффективное состояние элемента: значение override либо дефолт пресета.</summary>
     public PhoneUiSetting Setting(PhoneUiElement element)
     {
         // Limit always comes from the preset default, because an override carries no Limit.
@@ -52,7 +52,7 @@ public sealed record PhoneUiPrefs(
     public bool Visible(PhoneUiElement element, bool allowed = true, bool supported = true) =>
         Setting(element).On && allowed && supported;
 
-    /// <summary>Смена пресета (PRF-08).</summary>
+    /// <summary>Смена пресета.</summary>
     /// <remarks>
     /// При наличии персональных настроек они попадают в Saved (заменяя прежние),
     /// оверрайды сбрасываются; таб, размер, тема и масштаб сохраняются.
@@ -65,7 +65,7 @@ public sealed record PhoneUiPrefs(
             Overrides = Empty,
         };
 
-    /// <summary>Тумблер (STA-06): только для элементов с тумблером, иначе без изменений.</summary>
+    /// <summary>Тумблер: только для элементов с тумблером, иначе без изменений.</summary>
     public PhoneUiPrefs SetToggle(PhoneUiElement element, bool on)
     {
         // For a non-toggle element the same instance is returned. Callers can compare by reference
@@ -75,7 +75,7 @@ public sealed record PhoneUiPrefs(
         return WithOverride(element, new PhoneUiOverride(On: on));
     }
 
-    /// <summary>Режим (REVIEW P-2): mode ∉ Elements.Modes(element) — без изменений.</summary>
+    /// <summary>Режим: mode ∉ Elements.Modes(element) — без изменений.</summary>
     public PhoneUiPrefs SetMode(PhoneUiElement element, PhoneUiMode mode)
     {
         // A mode outside Modes(element) is rejected here and again in Normalize. This keeps a
@@ -90,7 +90,7 @@ public sealed record PhoneUiPrefs(
     public PhoneUiPrefs ResetToPreset() => SelectPreset(Preset);
 
     /// <summary>
-    /// Вернуть сохранённое (PRF-10): пресет и оверрайды из Saved;
+    /// Вернуть сохранённое: пресет и оверрайды из Saved;
     /// без сохранённого — без изменений.
     /// </summary>
     public PhoneUiPrefs RestoreSaved()
@@ -261,8 +261,8 @@ public sealed record PhoneUiPrefs(
     }
 
     /// <summary>
-    /// Приведение override-а к канону (STA-05): элемент без управления, значение,
-    /// равное дефолту пресета, или режим вне допустимых (REVIEW P-2) — null.
+    /// Приведение override-а к канону: элемент без управления, значение,
+    /// равное дефолту пресета, или режим вне допустимых — null.
     /// </summary>
     private static PhoneUiOverride? Normalize(PhoneUiPreset preset, PhoneUiElement e, PhoneUiOverride v)
     {
