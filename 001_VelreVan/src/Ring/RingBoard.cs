@@ -349,22 +349,22 @@ public sealed class RingOutcomeHold
         if (_first is null)
         {
             // Nothing seen yet: still waiting, for at most 2.5 seconds after the end.
-            if (st.Outcome is null && !st.Done) return now - _endedAt >= 2500;
+            if (st.Outcome is null && !st.Done) return now - _endedAt >= RingGrid.OutcomeWaitMs;
             _first = st; _firstAt = now;
             if (st.Outcome is null) return true;  // nothing ever ours — gone is gone
-            if (!st.Outcome.WaitsName) { _closeAt = now + 2500; return false; }
+            if (!st.Outcome.WaitsName) { _closeAt = now + RingGrid.OutcomeShowMs; return false; }
             // Ours with the name behind it: the close waits for the name.
         }
 
         // Settled: the card lingers a moment, then closes.
         if (st.Outcome is { WaitsName: false } settled)
         {
-            _closeAt = settled.Name is not null ? now + 2500 : Math.Max(_firstAt + 2500, now);
+            _closeAt = settled.Name is not null ? now + RingGrid.OutcomeShowMs : Math.Max(_firstAt + RingGrid.OutcomeShowMs, now);
             return now >= _closeAt;
         }
-        if (now - _endedAt >= 5000)
+        if (now - _endedAt >= RingGrid.NameWaitMs)
         {
-            _closeAt = Math.Max(_firstAt + 2500, now);
+            _closeAt = Math.Max(_firstAt + RingGrid.OutcomeShowMs, now);
             return now >= _closeAt;
         }
         return false;
