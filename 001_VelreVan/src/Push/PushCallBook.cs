@@ -148,7 +148,7 @@ public sealed class PushCallBook
 			Prune(t);
 			// Expiry is checked before the lookup, so an expired repeat push reports "expired"
 			// rather than "duplicate".
-			if (push.Expired(t, 60000L))
+			if (push.Expired(t, CallPush.ExpiryGraceMs))
 			{
 				return new PushDecision.Ignore("expired");
 			}
@@ -171,7 +171,7 @@ public sealed class PushCallBook
 			 * Дедлайн звонка уже прошел: показывать нечего, а запись Ended
 			 * заставит повторный push игнорироваться.
 			 */
-			if (push.PastDeadline(t, 2000L, 60000L))
+			if (push.PastDeadline(t, CallPush.DeadlineGraceMs, CallPush.DeadlineImplausibleMs))
 			{
 				// A null placeholder is enough here, because this entry can never become Pending
 				// again.
@@ -267,7 +267,7 @@ public sealed class PushCallBook
 						{
 							// Отклонение еще в силе. Флаг All действует только до дедлайна звонка.
 						   return new InviteDecision.Reject(entry.All
-								&& (entry.DeadlineMs is not { } decline || t <= decline + 2000L));
+								&& (entry.DeadlineMs is not { } decline || t <= decline + CallPush.DeadlineInviteSlackMs));
 						}
 						break;
 				}
@@ -342,13 +342,13 @@ public sealed class PushCallBook
 		CallPush push,
 		long nowMs,
 		long inviteWaitMs,
-		long graceMs = 60000L)
+		long graceMs = CallPush.ExpiryGraceMs)
 	{
 		// Example with a deadline: now 100000, deadline 110 s gives 110000 - 100000 + 2000 =
 		// 12000, capped by inviteWaitMs and never below 3000, even past the deadline. Without a
 		// deadline: expiry 100 s, now 150000 gives 100000 + 60000 - 150000 = 10000, floored at 0.
 		return push.DeadlineAtSec is { } dl
-			 ? Math.Max(Math.Min(inviteWaitMs, dl * 1000L - nowMs + 2000L), 3000L)
+			 ? Math.Max(Math.Min(inviteWaitMs, dl * 1000L - nowMs + CallPush.DeadlineInviteSlackMs), CallPush.MinInviteWaitMs)
 			 : Math.Min(inviteWaitMs, Math.Max((push.ExpiresAtSec * 1000L) + graceMs - nowMs, 0L));
 	}
 
