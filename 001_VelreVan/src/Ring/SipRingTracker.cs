@@ -265,7 +265,7 @@ public sealed class SipRingTracker
                     blocks.Add(SipRing.RingingBlock(t.Key, t.Group, t.StartedAt, me, peers));
                 }
             }
-            else if (t.Elsewhere && now - t.EndedAt.Value <= 10000)
+            else if (t.Elsewhere && now - t.EndedAt.Value <= SipRing.AnswerKeepMs)
             {
                 // Falls back to the ring end time when the answering line had no talking
                 // timestamp.
