@@ -225,13 +225,13 @@ public sealed class NumberCardModel
             // What this screen can see is the name and the
             // description; the rest of the entry is kept as the
             // card had it, or left at its defaults.
-            var book1 = State.Card?.Book;
+            var cardBook = State.Card?.Book;
             // An empty name means removal, so the book becomes null. Otherwise a card with no
             // entry yet gets a fresh one with default fields, and the description falls back to
             // the existing one when the request carries none.
-            var book = name.Length == 0 ? null : (book1 ?? new PhoneNumberBook("", name, null, null, null, 1, null, null)) with
+            var book = name.Length == 0 ? null : (cardBook ?? new PhoneNumberBook("", name, null, null, null, 1, null, null)) with
             {
-                Name = name, Description = description ?? book1?.Description
+                Name = name, Description = description ?? cardBook?.Description
             };
             Set(s => s with
             {

@@ -64,7 +64,7 @@ public static class OverlayOps
                 // Match fields seed the new element so that a later upsert with the same Match
                 // finds it. Value may overwrite them.
                 foreach (var (mk, mval) in op.Match ?? new JsonObject()) fresh[mk] = mval?.DeepClone();
-                if (op.Value is JsonObject uv2) DeepMerge(fresh, uv2);
+                if (op.Value is JsonObject value) DeepMerge(fresh, value);
                 // Only the exact string "start" prepends; any other At appends.
                 if (op.At == "start") arr.Insert(0, fresh); else arr.Add(fresh);
                 break;

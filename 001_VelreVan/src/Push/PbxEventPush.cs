@@ -67,7 +67,7 @@ public sealed partial record PbxEventPush(
                 // A missing, non-numeric, zero or negative "at" becomes null instead of failing
                 // the parse.
                 var atA = long.TryParse(Get(data, "at"), System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out var a1) && a1 > 0 ? a1 : (long?)null;
+                    System.Globalization.CultureInfo.InvariantCulture, out var secA) && secA > 0 ? secA : (long?)null;
                 return new PbxEventPush(kind.Value, eventId, cid, loc, CallId: cidA, AtSec: atA);
             case PbxEventKind.CallMissed:
                 var cidM = Safe(Get(data, "callId"));
@@ -77,7 +77,7 @@ public sealed partial record PbxEventPush(
                 // the push itself is still accepted.
                 var result = mr is not null && mr is "missed" or "busy_not_offered" or "offline" ? mr : null;
                 var atM = long.TryParse(Get(data, "at"), System.Globalization.NumberStyles.Integer,
-                    System.Globalization.CultureInfo.InvariantCulture, out var a2) && a2 > 0 ? a2 : (long?)null;
+                    System.Globalization.CultureInfo.InvariantCulture, out var secM) && secM > 0 ? secM : (long?)null;
                 return new PbxEventPush(kind.Value, eventId, cid, loc, CallId: cidM, MyResult: result, AtSec: atM);
             case PbxEventKind.Voicemail:
                 var box = Get(data, "box");

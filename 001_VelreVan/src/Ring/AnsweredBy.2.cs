@@ -18,17 +18,17 @@ public static class AnsweredBy
         // render as "101 (101)".
         var named = string.IsNullOrWhiteSpace(name) || name!.Trim() == ext
             ? null : name.Trim();
-        var x = ext is null ? null : extLabel(ext);
+        var extOnly = ext is null ? null : extLabel(ext);
 
         // Unknown or null modes fall back to the name, else the raw extension without the
         // extension label.
         return mode switch
         {
             "hidden" => null,
-            "ext" => x,
+            "ext" => extOnly,
             "name_ext" => named is not null && ext is not null
                 ? nameExtLabel(named, ext)
-                : named ?? x,
+                : named ?? extOnly,
             _ => named ?? ext,
         };
     }

@@ -61,7 +61,7 @@ public sealed class RingBoard
         // A null field leaves the last good name.
         if (dir.AnsweredByDisplay is { } a) _cloudAnsweredBy = a;
         // Without a source time there is no source age to measure.
-        _sourceAge = dir.At is { } at2 && RingTime.ParseIso(dir.SourceAt) is { } src ? Math.Max(0, at2 - src) : null;
+        _sourceAge = dir.At is { } dirAt && RingTime.ParseIso(dir.SourceAt) is { } src ? Math.Max(0, dirAt - src) : null;
     }
 
     public bool Fresh => _dir is { Live: true } && _cloudAt is { } ca

@@ -71,7 +71,7 @@ public sealed class StaleRingWatch
                         verdict = ("board: answered elsewhere", "взят");
                     }
                 }
-                else if (track.SeenSource == source && track.SeenAt is { } at && board.ReceivedAt is { } now2 && now2 > at)
+                else if (track.SeenSource == source && track.SeenAt is { } at && board.ReceivedAt is { } receivedAt && receivedAt > at)
                 {
                     verdict = ("board: ended", "вызова на доске больше нет");
                 }

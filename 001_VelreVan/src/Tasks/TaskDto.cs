@@ -55,7 +55,7 @@ public abstract record TaskWhen
         {
             "in" when int.TryParse(rest, out var m) => new InMinutes(m),
             "today" when int.TryParse(rest, out var h) => new TodayAt(h),
-            "tomorrow" when int.TryParse(rest, out var h2) => new TomorrowAt(h2),
+            "tomorrow" when int.TryParse(rest, out var h) => new TomorrowAt(h),
             "at" when long.TryParse(rest, out var ms) => new At(ms),
             _ => Now
         };
