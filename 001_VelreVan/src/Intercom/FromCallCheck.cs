@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace VelreVan.Intercom;
 
 /// <summary>
-/// Decoded shape of the from-call intercom check (§6.4): availability, reason,
+/// Decoded shape of the from-call intercom check: availability, reason,
 /// ownership, mode and an optional peer.
 ///
 /// Tolerant read: every member is optional, unknown members and missing keys are
@@ -49,7 +49,7 @@ public sealed record FromCallCheck(
 }
 
 /// <summary>
-/// Which intercom endpoint a lamp/call id refers to (§6.3).
+/// Which intercom endpoint a lamp/call id refers to.
 /// </summary>
 /// <param name="Kind">"ext": a lamp/number. "cloud": a numeric call id.</param>
 public sealed record CallIntercomRef(string Kind, string? Ext = null, string? CloudCallId = null);

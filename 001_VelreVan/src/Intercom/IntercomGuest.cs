@@ -2,14 +2,14 @@ using System.Text.RegularExpressions;
 namespace VelreVan.Intercom
 {
 
-	/// <summary>Guest intercom — anonymous KIOSK code (backend GUEST_TECH_CHAT_PLAN §4/§14).
+	/// <summary>Guest intercom — anonymous KIOSK code.
 	/// Own <c>gq-</c> identity, visitors never have one. Minter = OWNERS ONLY by
-	/// server contract (<c>IcGuestFeatureSync.md</c> Q1). <b>No quota, no TTL</b>,
+	/// server contract. <b>No quota, no TTL</b>,
 	/// budget = <c>sites.balance</c>; same <see cref="IntercomDevice"/> contract,
 	/// SIBLING ledgers, no co-mingling — exactly the kiosk family's geometry.</summary>
 	public static class IntercomGuest
 	{
-		// ---- Fixed constants (PHONE_REFACTOR_PLAN §3: numbers here) ----
+		// ---- Fixed constants ----
 		// The ticket's REAL expiry lives on its body (IcDevicesOff's
 		// guest_ticket.ticket_expires_at) & is authoritative; this is only
 		// the cadence, mirroring Kiosk's REGISTER_RENEW_AHEAD_MS family.
@@ -20,7 +20,7 @@ namespace VelreVan.Intercom
 		/// <summary>The guest's "visitor joined" one-shot notice dwell, ms.</summary>
 		public const long JoinedNoticeMs = 4000;
 
-		/// <summary>Device-id SHAPE (INVARIANT, backend §4.2): <c>gq-</c> + 16
+		/// <summary>Device-id SHAPE (INVARIANT): <c>gq-</c> + 16
 		/// lowercase hex. Shape-detect ONLY — never trust for authorization.</summary>
 		public static readonly Regex DeviceIdRe =
 			new(@"^gq-[0-9a-f]{16}$", RegexOptions.CultureInvariant);
@@ -56,7 +56,7 @@ namespace VelreVan.Intercom
 		/// <summary>Derive the new <see cref="IntercomGuestCode"/> from a server
 		/// reply (gist): deviceId from the body (absent→keep previous),
 		/// url/expiry/until from the optional <c>guest_ticket</c> (the NESTED
-		/// contract, §9 — top-level url/expiry/until would have poisoned the
+		/// contract — top-level url/expiry/until would have poisoned the
 		/// shared <see cref="IntercomDevice"/>, and would SILENTLY have yielded
 		/// null every cycle); <see cref="IntercomGuestCode.Error"/> always
 		/// cleared ("off"). Null-safe; expiry/until <c>null</c> or non-positive → keep.</summary>
@@ -84,7 +84,7 @@ namespace VelreVan.Intercom
 			|| (reason?.StartsWith("http_5", StringComparison.Ordinal) ?? false);
 
 		/// <summary>"M:SS" countdown text from a code's hard expiry (the GUEST
-		/// notice's <c>{ttl}</c> param; ViewModel/renderer formats — §2).</summary>
+		/// notice's <c>{ttl}</c> param; ViewModel/renderer formats).</summary>
 		public static string TtlText(IntercomGuestCode c, long nowMs)
 		{
 			// c must be non-null. Integer division drops the sub-second part, and Max turns a past
@@ -100,7 +100,7 @@ namespace VelreVan.Intercom
 		/// <summary>Full refusal reason → (inline text key,
 		/// <c>Ic.Call.why.*</c> CONTINUATION key or null). Full-word twin
 		/// of <see cref="IntercomCode.ReasonKeys"/>' guest_off/no_balance/
-		/// cap_reached cases. Keys: <c>IcCommonJs.md</c> §10.</summary>
+		/// cap_reached cases.</summary>
 		public static (string Inline, string Why) ReasonKeys(string reason, bool owner) => reason switch
 		{
 			"guest_off" => ("CtrIcGuestWhyOff", owner ? "CtrIcCallEnableOwner" : "CtrIcCallEnableStaff"),

@@ -1,7 +1,7 @@
 namespace VelreVan.Intercom
 {
 
-	/// <summary>Guest Speaks-language policy (GUEST_ICOMLANGS_PLAN §2/§3.1) — a
+	/// <summary>Guest Speaks-language policy — a
 	/// PURE projection over the one catalog (<see cref="IntercomLang"/>, the
 	/// <c>{DEVICE:intercom/locales.json}</c> <c>locales[]</c> codes). No I/O, no
 	/// view strings, no state.
@@ -109,7 +109,7 @@ namespace VelreVan.Intercom
 			country is { Length: > 0 } && CountryGuestLangs.TryGetValue(country.Trim().ToUpperInvariant(), out var table)
 				? table : null;
 
-		/// <summary>Recents trim (§2/§3.1): chosen → front, dedupe → keep the
+		/// <summary>Recents trim: chosen → front, dedupe → keep the
 		/// newest <paramref name="keep"/> (default <see cref="RecentKeep"/>,
 		/// oldest-first removal). Per-platform Prefs constant — NOT twinned.</summary>
 		public static IReadOnlyList<string> PushRecent(IReadOnlyList<string> recent, string lang, int keep = RecentKeep)
@@ -138,7 +138,7 @@ namespace VelreVan.Intercom
 			return null;
 		}
 
-		/// <summary>KIOSK_LANGS_PLAN §11.4 — the kiosk chip's TEXT contract,
+		/// <summary>The kiosk chip's TEXT contract,
 		/// one pure place: which BCP-47 code a kiosk's rendered chat text must
 		/// use (same detect/chip/modal source → same target as the guest row).
 		/// <c>null</c> for <c>manual</c> — "keep the displayed original as is"
@@ -157,7 +157,7 @@ namespace VelreVan.Intercom
 			return UiLangFor(lang, uiLocales) ?? IntercomLang.Match("en", uiLocales);
 		}
 
-		/// <summary>KIOSK_LANGS_PLAN §9 getRotatingLanguages analogue — the
+		/// <summary>getRotatingLanguages analogue — the
 		/// screensaver's rotating INVITE lang codes (UI-resolvable, at most
 		/// <paramref name="max"/>, clamped to at least 1): point default, then
 		/// the country table, each resolved to a UI locale; English is always
@@ -187,8 +187,8 @@ namespace VelreVan.Intercom
 			return outList;
 		}
 
-		/// <summary>COUNTRY_KIOSK_LANGS (kiosk/kiosk_lang_data.mjs, frozen
-		/// KIOSK_LANGS_PLAN §10) carried BCP-47-mapped (locale-map.json:
+		/// <summary>COUNTRY_KIOSK_LANGS (kiosk/kiosk_lang_data.mjs)
+		/// carried BCP-47-mapped (locale-map.json:
 		/// zh-CN→zh-Hans, zh-TW→zh-Hant, pt-BR/pt-PT distinct; no PUBLIC
 		/// country differs). Head = country label's language, tail = the
 		/// country's labels minus the already-added head. Entries are NOT

@@ -8,7 +8,7 @@ namespace VelreVan.Intercom;
 // и обход: сид приходит Terminal.v1-кадром place.enter (TS /terminal/intercom).
 // Раздельные члены контракта — линия Владельца (ownerId + wsUrl: клиент ходит
 // в linePairToken по HTTP этого же origin) и служебные поля брендинга/облака/
-// языка. Точки собственные: WS линии к менеджер-DO, relay-токены S2 и 5a.
+// языка. Точки собственные: WS линии к менеджер-DO, relay-токены.
 public sealed record IntercomPlace(
     string OwnerId,
     string LocationId,

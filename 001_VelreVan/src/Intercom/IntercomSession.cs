@@ -138,7 +138,7 @@ public sealed class IntercomSession : IDisposable
 
     public IcomRole Role => _role;
 
-    // Открытый стенд: код и QR не показываются (#108).
+    // Открытый стенд: код и QR не показываются.
     public bool OpenStand => _open;
     public IntercomPlace Place => _place;
     public IntercomView View { get; private set; }
@@ -148,24 +148,24 @@ public sealed class IntercomSession : IDisposable
 
     public string? DeviceId { get { lock (_lock) return _device?.DeviceId; } }
 
-    /// <summary>Точка уже запущена в этой сессии (#54).</summary>
+    /// <summary>Точка уже запущена в этой сессии.</summary>
     public bool PointStarted => _pointStarted && !_disposed;
 
     public bool Disposed => _disposed;
 
-    /// <summary>Язык гостя, который оператор выбрал «начальным» для этой стойки (#69).</summary>
+    /// <summary>Язык гостя, который оператор выбрал «начальным» для этой стойки.</summary>
     public string? PointDefaultLang => _policy?.DefaultGuestLang;
 
     /// <summary>Политика режима прослушивания стойки: "all" / "near" / "touch".</summary>
     public string PolicyListenMode => _policy?.ListenMode ?? "near";
 
-    /// <summary>Ручной выбор режима на стойке (#113) поверх политики.</summary>
+    /// <summary>Ручной выбор режима на стойке поверх политики.</summary>
     public string ListenModeNow => _listenOverride ?? PolicyListenMode;
 
-    /// <summary>Состав групп, закреплённых за этой стойкой (#120).</summary>
+    /// <summary>Состав групп, закреплённых за этой стойкой.</summary>
     public IReadOnlyList<string>? StandDeviceTags { get; set; }
 
-    /// <summary>Гость сам включил кнопку разговора — поверх политики «только касанию» (#77).</summary>
+    /// <summary>Гость сам включил кнопку разговора — поверх политики «только касанию».</summary>
     public bool GuestTalkButton { get; set; }
 
     public event Action<IntercomView>? Changed;
@@ -231,7 +231,7 @@ public sealed class IntercomSession : IDisposable
         }
     }
 
-    /// <summary>Телефон: берёт известную стойку без запроса к REST (#95).</summary>
+    /// <summary>Телефон: берёт известную стойку без запроса к REST.</summary>
     public void UseDevice(IntercomDevice d)
     {
         if (_role != IcomRole.Staff) return;
@@ -411,7 +411,7 @@ public sealed class IntercomSession : IDisposable
         _media.Touch();
     }
 
-    /// <summary>Ручной выбор режима на стойке (#113): перекрывает политику, пока не снят.</summary>
+    /// <summary>Ручной выбор режима на стойке: перекрывает политику, пока не снят.</summary>
     public void SetListenOverride(string? mode)
     {
         // Any value other than "all", "near" or "touch", including null, removes the override.
@@ -459,7 +459,7 @@ public sealed class IntercomSession : IDisposable
                 // pairing starts with the same id.
                 if (d.State == "off" || d.Role != "point" ||
                     (d.State == "pairing" && d.Code is null) ||
-                    // open авто-ветви этой точки — ключ намерения (#114)
+                    // open авто-ветви этой точки — ключ намерения
                     (open && !d.Open)) d = null;
             }
             catch (PhoneApiException e) when (e.Offline) { OfflineRetry(e); return; }
@@ -1016,7 +1016,7 @@ public sealed class IntercomSession : IDisposable
         _log($"интерком: микрофон — {error} ({issue})");
         _micIssue = issue; _mic = IntercomMicState.Off;
         Publish(v => v with {MicIssue = issue});
-        // Микрофон, исчезнувший на ходу (#116): цепь останавливается и ждёт его возврата.
+        // Микрофон, исчезнувший на ходу: цепь останавливается и ждёт его возврата.
         if (issue == "mic_ended" && _mediaOn)
         { StopMedia(); Publish(v => v with {Error = "media"}); ArmMicRetry(); }
         Recompute();

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace VelreVan.Intercom;
 
 /// <summary>
-/// 通話言語をロックする共有型
-/// （コードリーディング議題14）。
+/// 通話言語をロックする共有型。
 /// <para>
 /// 言語ホットキーはクリックごとに通話の <c>Options.Language</c> を単発で差し替えるが、
 /// 再接続のたびに <c>SedaAccount.Language</c> が recommendedLanguage で上書きして

@@ -4,8 +4,8 @@ using Garvora.Core.Platform;
 namespace VelreVan.Intercom
 {
 
-	/// <summary>Per-(ownerId,locationId) intercom secret vault —
-	/// IcDevicesOn plan §5. Platform callers construct via
+	/// <summary>Per-(ownerId,locationId) intercom secret vault.
+	/// Platform callers construct via
 	/// <see cref="SettingsServices.CreateIntercomSecrets(ISecretStore)"/> (VMs never
 	/// <c>new</c> impls). BOTH "not enrolled" and "storage unavailable" read as
 	/// <c>null</c> (IcDevices gist: only "authorized" is secret) — callers must NOT

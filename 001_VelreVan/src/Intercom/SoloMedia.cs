@@ -19,19 +19,19 @@ public sealed class SoloMedia : IDisposable
     /// </summary>
     private int _gen;
 
-    /// A2: ONE host token demand ("me" = colleague mode / "call-<id>" = point-mode
+    /// ONE host token demand ("me" = colleague mode / "call-<id>" = point-mode
     /// Me-leg: the owner's own key when signed in, anonymous guest otherwise;
     /// "point" = facing guest-leg: guests authorise themselves in the browser,
     /// null body = failed/refused; answer via AnswerToken).
     public event Action<int, string, string>? TokenRequested;
-    /// B1: a leg's usage/rate-limit packet (Running false → final: leg closed).
+    /// A leg's usage/rate-limit packet (Running false → final: leg closed).
     public event Action<SoloUsage>? Usage;
-    /// C2: rotation changed sides / panel regions applied.
+    /// Rotation changed sides / panel regions applied.
     public event Action<SoloView>? View;
-    /// A2 fault seam: per-leg play start failure — who told us: "me"/"guest".
+    /// Fault seam: per-leg play start failure — who told us: "me"/"guest".
     public event Action<string, string>? MicError;
     /// The media page vanished (frame recycled) while the session was running:
-    /// the owner must WARN and keep retrying (owner directive, stage 6 — never
+    /// the owner must WARN and keep retrying (never
     /// silently dead). Raised on loss; Dispose/Stop are explicit, not reported.
     public event Action<string>? Lost;
     /// <summary>
@@ -133,7 +133,7 @@ public sealed class SoloMedia : IDisposable
         Send(m);
     }
     public void Ptt(bool down) => Send(new JsonObject { ["op"] = "icomSoloPtt", ["down"] = down });
-    /// A5: the controller flips the languages live ("me" = swap; or an
+    /// The controller flips the languages live ("me" = swap; or an
     /// explicit pair — the colleague's picker fail-closed to point mode).
     public void Talk(string want) => Send(new JsonObject { ["op"] = "icomSoloTalk", ["want"] = want });
     public void MyLang(string lang) => Send(new JsonObject { ["op"] = "icomSoloMyLang", ["lang"] = lang });
