@@ -1,21 +1,21 @@
 namespace VelreVan.LocalSip;
 
 /// <summary>
-/// The swipe/gesture mode configuration (§6.5), encoded to and decoded from a
+/// The swipe/gesture mode configuration, encoded to and decoded from a
 /// string dictionary.
 /// </summary>
 public sealed record GestureSettings(
     bool SwipeEnabled = true,                                                   // master kill-switch
     bool SwipeFull = true,                                                      // full-depth >60% commit on/off
     string LeftCalls = "auto",                                                  // auto | none
-    string LeftContacts = "auto",                                               // auto | none — one knob for both contact lists (§6.5)
+    string LeftContacts = "auto",                                               // auto | none — one knob for both contact lists
     string LeftLamps = "auto",                                                  // auto | none — covers transfer-on-swipe + pickup
     string IncomingGesture = "auto")                                            // auto | pill | buttons
 {
     // Parse leniently: anything but "none" reads as the default "auto".
     internal static string Knob(string? v) => v == "none" ? "none" : "auto";
 
-    /// <summary>Everything enabled — the §6.5 first-run defaults.</summary>
+    /// <summary>Everything enabled — the first-run defaults.</summary>
     public static readonly GestureSettings Default = new();
 
     /// <summary>

@@ -61,7 +61,7 @@ public static class LampBoard
     }
 
     /// Die eigene Registrierung rutscht raus: angerufen, umbenannt, entfernt wird von
-    /// außen nie (ADR-099-6c). Checkboxen kann es nicht geben, dass die Stellflächen
+    /// außen nie. Checkboxen kann es nicht geben, dass die Stellflächen
     /// nicht ruhen werden ist Fakt.
     public static IReadOnlyList<LampRow> FromDirectory(IEnumerable<Api.PhoneDirectoryEntry> items,
                                                        string domain = "", bool includeMe = false) =>
@@ -87,18 +87,18 @@ public static class LampBoard
                 Key: "garvora:" + e.Extension, Source: LampSource.Peer,
                 Target: e.Extension, Name: e.Name.Length > 0 ? e.Name : e.Extension, LineId: null,
                 Domain: domain,
-                // ADR-100-1: Bedienwerte rechnet die BLF-Maschine, nicht das Verzeichnis.
+                // Bedienwerte rechnet die BLF-Maschine, nicht das Verzeichnis.
                 View: new BlfLamp.View(st, st == BlfLamp.State.RINGING ? e.Direction ?? "recipient" : null),
                 IsService: e.Kind != "person",
                 Me: e.Me);
         })];
 
-    /// .phone-reference §13. Kein Überwachen-Eintrag je Ziel: die Lampen sind
+    /// Kein Überwachen-Eintrag je Ziel: die Lampen sind
     /// dasselbe Verzeichnis-Abo, und zwei Häkchen am selben Eintrag breiten sich
     /// nur aus, wenn sie nie voneinander hören; hören sie, wird abonniert was eh kommt.
     /// Umbenennen nur für die eigenen Einträge des Kontos, HTTP 403 für alle
     /// anderen. Bei einem Pseudonym bleibt die Pflicht zum Markieren.
-    /// Leer heißt die Pflicht liegt allein bei der Haltung (ADR-110-4). Mehr wäre eine
+    /// Leer heißt die Pflicht liegt allein bei der Haltung. Mehr wäre eine
     /// zweite Buchhaltung: Aufzeichnung des Pseudonyms ist Aufgabe der Haltung, auch wo
     /// das Namensamt aushilft.
     public static BlfActions.Result PeerActions(LampRow row) => new(
@@ -106,8 +106,8 @@ public static class LampBoard
         Disabled: new Dictionary<string, string>(),
         SwipeRight: "call",
         SwipeLeft: null,
-        // Rang 2, §101 Muster 05. Die Haltung beschriftet das „Anrufen", die Lampen
-        // sind ihr Testfeld (ADR-101-4), und hier ruft man immer den Hörer zurück.
+        // Die Haltung beschriftet das „Anrufen", die Lampen
+        // sind ihr Testfeld, und hier ruft man immer den Hörer zurück.
         Dial: new BlfActions.Dial(row.Target, null, null, null));
 
     /// <summary>

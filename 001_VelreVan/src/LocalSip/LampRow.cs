@@ -30,7 +30,7 @@ public sealed record LampRow(
     public bool InCall => View.State is BlfLamp.State.RINGING or BlfLamp.State.BUSY or BlfLamp.State.HOLD;
 }
 
-/// ADR-078 Seat N/M. Hält, was von einer fremden Zeile als Lampe da ist.
+/// Hält, was von einer fremden Zeile als Lampe da ist.
 /// Konto-frei wie LocalRegistrar: keine Datei, kein EventBus, kein DialogHost.
 public sealed class LocalLampTracker
 {

@@ -8,7 +8,7 @@ namespace VelreVan.LocalSip;
 /// Lampe ist ein Abo, und eines im Puffer verfiele irgendwann, ohne dass es abgelaufen ist.
 public sealed record LocalLamp(string LineId, string Target, string Name = "");
 
-/// ADR-078 Seat O. Liegt neben den Zeilen, nicht unter jedem Gerät, denn eine
+/// Liegt neben den Zeilen, nicht unter jedem Gerät, denn eine
 /// Registrierung ist von SIP-Seite ein User-Agent, und das Board würde je nach
 /// angemeldetem Gerät ein anderes zeigen.
 public sealed class LocalLampStore

@@ -9,7 +9,7 @@ public static class SwipeRules
     public const double TouchSlopDip = 8;
 
     /// <param name="startXDip">x at gesture start. Edge exclusion: the Android
-    /// back gesture owns <c>startX &lt; 24 dip || startX &gt; width-24 dip</c> (§6.2).</param>
+    /// back gesture owns <c>startX &lt; 24 dip || startX &gt; width-24 dip</c>.</param>
     /// <param name="dxDip">FINAL displacement sign is the identity of the action.</param>
     public static (SwipeZone zone, SwipeDir? dir) Zone(
         double widthDip, double startXDip, double dxDip, double dyDip = 0,
@@ -20,50 +20,50 @@ public static class SwipeRules
         // The edge test runs first, so a touch that starts in the edge band is Edge even if it
         // never moves. With width 360 only starts from 24 to 336 dip reach the later checks.
         if (startXDip < 24 || startXDip > widthDip - 24)
-            return (SwipeZone.Edge, null);                                     // §6.2
+            return (SwipeZone.Edge, null);
 
         var ax = Math.Abs(dxDip);
         var ay = Math.Abs(dyDip);
         // Under slop on both axes counts as no gesture yet. Checking this before the angle keeps
         // small jitter from being classed as Scroll.
-        if (ax < touchSlopDip && ay < touchSlopDip) return (SwipeZone.None, null); // §6.2
+        if (ax < touchSlopDip && ay < touchSlopDip) return (SwipeZone.None, null);
 
         // The angle is measured from horizontal, and exactly 30° still counts as a swipe. dx 60
         // and dy 40 give about 33.7°, which is Scroll. Any dx of 0 that passes slop gives 90° and
         // stops here, so dx is never 0 below.
         if (Math.Atan2(ay, ax) * 180 / Math.PI > 30)
-            return (SwipeZone.Scroll, null);                                    // §6.2: list scrolls, never a partial Reveal
+            return (SwipeZone.Scroll, null);                                    // list scrolls, never a partial Reveal
 
         // RTL flips the mapping, so in RTL a rightward drag is End.
         var dir = dxDip > 0 != rtl ? SwipeDir.Start : SwipeDir.End;             // LTR: right=Start, left=End
-        var allowed = dir == SwipeDir.Start ? allowStart : allowEnd;            // §6.2: not every row has both sides
+        var allowed = dir == SwipeDir.Start ? allowStart : allowEnd;            // not every row has both sides
         if (!allowed) return (SwipeZone.Settled, dir);                          // nothing behind → the row stays shut in every zone
         // The 56 dip lock is fixed and does not scale with touchSlopDip.
         if (ax < 56) return (SwipeZone.Settled, dir);                           // past slop but under the 56 dip lock: committing now would be a micro-gesture
 
         // Full needs 60% of the width, so width 360 needs 216 dip. When fullEnabled is false, any
         // distance stays Reveal.
-        if (fullEnabled && ax >= 0.6 * widthDip) return (SwipeZone.Full, dir);  // §6.2
+        if (fullEnabled && ax >= 0.6 * widthDip) return (SwipeZone.Full, dir);
         return (SwipeZone.Reveal, dir);
     }
 
-    /// <param name="ownCall">§6.4: List Lamps + own extension → Transfer.</param>
+    /// <param name="ownCall">List Lamps + own extension → Transfer.</param>
     public static string? Action(ListKind list, SwipeDir dir, Item item, GestureSettings s, bool ownCall = false)
     {
         // The kill-switch wins over everything, including the Start-side call.
         if (!s.SwipeEnabled) return null;                                        // kill-switch
         // The Start side ignores the list and the Left* knobs, which govern only End.
-        if (dir == SwipeDir.Start) return item.Callable ? "call" : null;         // Call, every list (§6.2)
+        if (dir == SwipeDir.Start) return item.Callable ? "call" : null;         // Call, every list
 
         switch (list)
         {
-            case ListKind.Calls:                                                 // §6.4.1
+            case ListKind.Calls:
                 {
                     if (s.LeftCalls == "none") return null;
                     // A null or unknown Source also yields callbackLater.
                     return item.Source == "local" ? "delete" : "callbackLater";  // locals → delete, everything else → call back later
                 }
-            case ListKind.Contacts:                                              // §6.4.2
+            case ListKind.Contacts:
                 {
                     if (s.LeftContacts == "none") return null;
                     return item.Kind switch
@@ -73,12 +73,12 @@ public static class SwipeRules
                         _ => null,
                     };
                 }
-            case ListKind.Lamps:                                                 // §6.4.3
+            case ListKind.Lamps:
                 {
                     if (s.LeftLamps == "none") return null;
                     // ownCall is checked before the ringing test, so your own ringing line with
                     // pickup available still gives transfer.
-                    if (ownCall) return "transfer";                              // §6.4: your own line → transfer
+                    if (ownCall) return "transfer";                              // your own line → transfer
                     if (item.LampState == "RINGING" && item.PickupAvailable) return "pickup";
                     return item.Editable ? "edit" : null;
                 }
@@ -100,7 +100,7 @@ public static class SwipeRules
         };
 
     // ------------------------------------------------------------------
-    // Incoming swipe-mode pill (§6.1).
+    // Incoming swipe-mode pill.
     // ------------------------------------------------------------------
 
     /// <summary>The pill commits once the fling covers 70% of the width:
@@ -141,7 +141,7 @@ public static class SwipeRules
     }
 
     // ------------------------------------------------------------------
-    // §6.3 action → label resource key.
+    // Action → label resource key.
     // ------------------------------------------------------------------
     public static string LabelKey(string action) => action switch // the platform layer resolves the text for the key
     {
