@@ -7,7 +7,7 @@ using VelreVan.Api;
 namespace VelreVan.Manage;
 
 /// <summary>
-/// Manage 网页会话的状态数据（设计文档 §5.4.6）。
+/// Manage 网页会话的状态数据。
 /// </summary>
 public abstract record ManageWebState
 {
@@ -62,7 +62,7 @@ public interface IManageWebPorts
 }
 
 /// <summary>
-/// Manage 网页会话（phone #879，设计文档 §5.4）。
+/// Manage 网页会话。
 ///
 /// 一个会话只绑定一个 locationId；所有异步结果都带会话代次。
 /// 此状态机不持有 token、WebView 实例或原始页面路径。
@@ -323,7 +323,7 @@ public sealed class ManageWebSession
         StateChanged?.Invoke(next);
     }
 
-    /// <summary>按拒绝原因码计数（设计文档 §5.4.6）。</summary>
+    /// <summary>按拒绝原因码计数。</summary>
     private void Count(ManageVerdict.Reject r)
     {
         // A missing key counts from zero, so the first rejection of a reason stores 1.

@@ -2,7 +2,7 @@ namespace VelreVan.Manage;
 
 using VelreVan.Api;
 
-/// <summary>§5.4 portal ports — the place that talks to the server about web sessions.</summary>
+/// <summary>Portal ports — the place that talks to the server about web sessions.</summary>
 public sealed class PhoneManagePorts : IManageWebPorts
 {
     private readonly Func<PhoneApi?> _api;

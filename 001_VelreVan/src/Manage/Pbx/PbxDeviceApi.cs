@@ -5,18 +5,18 @@ using VelreVan.Api;
 namespace VelreVan.Manage.Pbx;
 
 /// <summary>
-/// The device-management calls (§5.17). Bodies are key-pinned: connectionId for a device, operatorId for a legacy one — a device call
+/// The device-management calls. Bodies are key-pinned: connectionId for a device, operatorId for a legacy one — a device call
 /// for an operator with several connections must not answer for the wrong one's phone.
 /// </summary>
 public static class PbxDeviceApi
 {
     static Dictionary<string, string> Q(string k, string v) => new() { [k] = v };
 
-    /// <summary>The per-operator device report (MANAGE §5.17 #4). <c>ok:false</c> (no_pbx) propagates.</summary>
+    /// <summary>The per-operator device report. <c>ok:false</c> (no_pbx) propagates.</summary>
     public static async Task<PbxDeviceReport> DeviceReportAsync(this PbxManageApi api, PbxScope scope, string connectionId, CancellationToken ct = default) =>
         PbxDeviceModel.Report(await api.SendAsync("operators.deviceReport", scope, query: Q("connectionId", connectionId), ct: ct).ConfigureAwait(false));
 
-    /// <summary>The device's registration stability (MANAGE §5.17 #5).</summary>
+    /// <summary>The device's registration stability.</summary>
     public static async Task<PbxStability> StabilityAsync(this PbxManageApi api, PbxScope scope, PbxDeviceRef d, CancellationToken ct = default)
     {
         // The null-forgiving id means the caller must fill OperatorId for a legacy ref and
@@ -25,18 +25,18 @@ public static class PbxDeviceApi
         return PbxDeviceModel.Stability(await api.SendAsync("operators.regStability", scope, query: q, ct: ct).ConfigureAwait(false), d);
     }
 
-    /// <summary>The last 6 registration entries (MANAGE §5.17 #8). connectionId-keyed.</summary>
+    /// <summary>The last 6 registration entries. connectionId-keyed.</summary>
     public static async Task<IReadOnlyList<PbxDeviceRegEvent>> RegHistoryAsync(this PbxManageApi api, PbxScope scope, string connectionId, CancellationToken ct = default)
     {
         var q = new Dictionary<string, string> { ["connectionId"] = connectionId, ["limit"] = "6" };
         return PbxDeviceModel.History(await api.SendAsync("operators.regHistory", scope, query: q, ct: ct).ConfigureAwait(false));
     }
 
-    /// <summary>How the device gets pushed (MANAGE §5.17 #11). Keyed by operatorId; the connectionId picks the device's own channel.</summary>
+    /// <summary>How the device gets pushed. Keyed by operatorId; the connectionId picks the device's own channel.</summary>
     public static async Task<PbxPushChannel> PushChannelAsync(this PbxManageApi api, PbxScope scope, string operatorId, string connectionId, CancellationToken ct = default) =>
         PbxDeviceModel.Push(await api.SendAsync("operators.pushChannel", scope, query: Q("operatorId", operatorId), ct: ct).ConfigureAwait(false), connectionId);
 
-    /// <summary>Queue an on-device diagnostic probe (MANAGE §5.17 #10). Returns the queued request's id so the caller can poll it.</summary>
+    /// <summary>Queue an on-device diagnostic probe. Returns the queued request's id so the caller can poll it.</summary>
     public static async Task<string?> DeviceDiagAsync(this PbxManageApi api, PbxScope scope, string connectionId, CancellationToken ct = default)
     {
         JsonElement r = await api.SendAsync("operators.deviceDiag", scope, body: new JsonObject { ["connectionId"] = connectionId }, ct: ct).ConfigureAwait(false);
@@ -45,7 +45,7 @@ public static class PbxDeviceApi
         return r.ValueKind is JsonValueKind.Object && r.TryGetProperty("request", out JsonElement rq) && rq.ValueKind is JsonValueKind.Object && rq.TryGetProperty("id", out JsonElement id) && id.ValueKind is JsonValueKind.String ? id.GetString() : null;
     }
 
-    /// <summary>§5.17 #6: mint fresh SIP passwords for ONE device and hand back ITS credentials.</summary>
+    /// <summary>Mint fresh SIP passwords for ONE device and hand back ITS credentials.</summary>
     public static async Task<PbxAddedOperator> ResetDeviceAsync(this PbxManageApi api, PbxScope scope, PbxDeviceRef d, CancellationToken ct = default)
     {
         // A legacy device has no connection, so its reset goes through the operator-wide staff
@@ -83,7 +83,7 @@ public static class PbxDeviceApi
         return new PbxAddedOperator(null, secret, Text("sipUsername", ref cred), Text("registrarHost", ref cred) ?? Text("sipDomain", ref cred), Text("sipDomain", ref cred), port, Text("transport", ref cred));
     }
 
-    /// <summary>End a device (MANAGE §5.17 #7).</summary>
+    /// <summary>End a device.</summary>
     public static Task<JsonElement> RevokeDeviceAsync(this PbxManageApi api, PbxScope scope, PbxDeviceRef d, CancellationToken ct = default) =>
         d.Legacy ? PbxStaffApi.RevokeOperatorAsync(api, scope, d.OperatorId!, ct)
                  : api.SendAsync("operators.connectionsRevoke", scope, body: PbxDeviceModel.ConnectionBody(d), ct: ct);

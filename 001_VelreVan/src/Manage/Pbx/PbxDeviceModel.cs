@@ -8,7 +8,7 @@ using VelreVan.UiModel;
 namespace VelreVan.Manage.Pbx;
 
 /// <summary>
-/// Device diagnostics screen rules ({39-Pbx/26-Device-Diagnostics.md}) ,
+/// Device diagnostics screen rules,
 /// pure, like every model in this tree: what value a card row has, what a device
 /// may be diagnosed with, where going back takes you — so a view and a test read
 /// one set of decisions.
@@ -42,7 +42,7 @@ public static class PbxDeviceModel
             : null;
 
     /// <summary>The report GET body, lenient: a device with nothing received yet
-    /// gets envelope + absent report ({26-*.md} Invariant 2), which is a valid
+    /// gets envelope + absent report, which is a valid
     /// answer and renders the empty state.</summary>
     public static PbxDeviceReport Report(JsonElement b)
     {
@@ -107,7 +107,7 @@ public static class PbxDeviceModel
             WakeProofOf(PhoneJson.Obj(b, "wakeProof")));
     }
 
-    /// <summary>The wakeProof payload block ({54-*.md}), lenient: an absent,
+    /// <summary>The wakeProof payload block, lenient: an absent,
     /// malformed, or stateless block is "no proof" (null), and the view
     /// then renders nothing.</summary>
     public static PbxWakeProof? WakeProofOf(JsonElement? w)
@@ -148,8 +148,8 @@ public static class PbxDeviceModel
         (not null, not null) => b.StartsWith(a, StringComparison.OrdinalIgnoreCase) ? b : $"{a} {b}",
     };
 
-    /// <summary>Optional stability summary for the own-member card ({26-*.md}
-    /// Invariant 6): non-null only when the device is among the health
+    /// <summary>Optional stability summary for the own-member card:
+    /// non-null only when the device is among the health
     /// entries.</summary>
     public static PbxStability? Stability(JsonElement b, PbxDeviceRef d)
     {
@@ -191,7 +191,7 @@ public static class PbxDeviceModel
         var health = PhoneJson.Obj(ch, "health");
         // A server without this structure says registrationsKnown:false and
         // omits wakeProof — absent then, not a failure state (old-client
-        // compatibility, {54-*.md}).
+        // compatibility).
         var wakeProof = PhoneJson.Bool(b, "registrationsKnown") == false ? null : WakeProofOf(PhoneJson.Obj(ch, "wakeProof"));
         // A channel that is present but has no state reads as "not_set", which PushLine shows as
         // an error. Only a missing channel or a null state shows as unknown.
@@ -203,7 +203,7 @@ public static class PbxDeviceModel
     }
 
     /// <summary>The verdict block: one line each for the app, the PBX link and
-    /// health; a health problem names the side it accuses ({26-*.md} Invariant 4).</summary>
+    /// health; a health problem names the side it accuses.</summary>
     public static PbxDeviceVerdict Verdict(PbxDeviceRef d, PbxDeviceReport? r, PbxStability? s,
         PbxText t, TimeZoneInfo zone, DateTimeOffset now)
     {
@@ -280,7 +280,7 @@ public static class PbxDeviceModel
         r?.Pbx?.LastEventAt ?? (s is { Registered: false } ? s.Since : null);
 
     /// <summary>Problem code → human line; a code this client doesn't know renders
-    /// as generic "no data" ({39-Pbx/16} Invariant 5 applied to codes).</summary>
+    /// as generic "no data".</summary>
     public static string ProblemText(string code, PbxText t) =>
         PhoneCheckProblem.Of(code) is { } p && t(p.TitleKey) is { } s && s.Length > 0 && s != p.TitleKey
             ? s : t("pmWhyUnknown");
@@ -337,7 +337,7 @@ public static class PbxDeviceModel
         _ => new PbxDeviceLine(t("pmDevPushNo"), PbxLevel.Error),
     };
 
-    /// <summary>The "Proof of wake-up" card's read model ({54-*.md}), null when
+    /// <summary>The "Proof of wake-up" card's read model, null when
     /// there is no usable proof or the device is not a phone (the card hides).
     /// Proof states are the phone's daemon vocabulary, exactly; last_ok ages in words.</summary>
     public static PbxWakeView? WakeView(PbxDeviceRef d, PbxDeviceReport? r, PbxPushChannel? c,
@@ -427,8 +427,8 @@ public static class PbxDeviceModel
             }))
             : null;
 
-    /// <summary>The stability block of the own-member card ({26-*.md} Invariant
-    /// 6): unknown without a verdict; flapping warns, other drops are errors —
+    /// <summary>The stability block of the own-member card:
+    /// unknown without a verdict; flapping warns, other drops are errors —
     /// counters speak.</summary>
     public static PbxDeviceLine StabilityLine(PbxStability? s, PbxText t)
     {
@@ -490,7 +490,7 @@ public static class PbxDeviceModel
         return new PbxDeviceLine(line, lvl);
     }
 
-    /// <summary>"Run check" state ({26-*.md} Invariant 1) in the staff row
+    /// <summary>"Run check" state in the staff row
     /// vocabulary: roster right, platform, device enabled, no check of ours
     /// awaited, not limit-hit.</summary>
     public static PbxElementState DiagState(PbxDeviceRef d, PbxDeviceReport? r, PbxDiagPhase phase,
@@ -517,7 +517,7 @@ public static class PbxDeviceModel
     }
 
     /// <summary>Enabled state of a detail-card action: the roster right decides
-    /// (checkState), and an in-flight operation ({26-*.md} Invariant 7) makes
+    /// (checkState), and an in-flight operation makes
     /// every later action non-enabled with why, dim, never deleted or hidden (Law 9).</summary>
     public static PbxElementState ActionState(string right, bool busy, PhoneSsContext? ctx, PbxOverview o)
     {
@@ -526,7 +526,7 @@ public static class PbxDeviceModel
         return busy ? PbxElementState.Off("pmWhyBusy") : st;
     }
 
-    /// <summary>Where one check of ours stands this poll ({26-*.md} Invariant 3):
+    /// <summary>Where one check of ours stands this poll:
     /// its request id in the report's runs → done; else "waiting" until the
     /// timeout measured from <paramref name="startedAt"/>.</summary>
     public static PbxDiagPhase DiagPhase(string requestId, DateTimeOffset startedAt,
@@ -581,7 +581,7 @@ public static class PbxDeviceModel
             : local.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
     }
 
-    /// <summary>The device-diagnostics request timeout ({26-*.md} Invariant 3).</summary>
+    /// <summary>The device-diagnostics request timeout.</summary>
     public static readonly TimeSpan DiagTimeout = TimeSpan.FromSeconds(60);
 
     /// <summary>Waiting cadence.</summary>

@@ -1,7 +1,7 @@
 namespace VelreVan.Manage.Pbx;
 
 /// <summary>
-/// The device's own PBX-side registration fact (MANAGE §5.17 #9).
+/// The device's own PBX-side registration fact.
 ///
 /// <paramref name="StatusKnown"/> marks that the PBX has reported at all. <paramref name="LastEventKind"/> stays raw.
 /// </summary>

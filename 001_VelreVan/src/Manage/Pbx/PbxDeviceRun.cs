@@ -1,7 +1,7 @@
 namespace VelreVan.Manage.Pbx;
 
 /// <summary>
-/// The device's OWN diagnostic run (MANAGE §5.17 #10): what the polled operators.deviceDiag request records.
+/// The device's OWN diagnostic run: what the polled operators.deviceDiag request records.
 /// </summary>
 public sealed record PbxDeviceRun(string? At, string? Mode, string? Verdict, string? RequestId, IReadOnlyList<string> Problems, int Steps, int Failed);
 

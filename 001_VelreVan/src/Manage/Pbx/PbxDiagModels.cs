@@ -15,7 +15,7 @@ public sealed record PbxDiagPhoneRow(
 
 /// <summary>
 /// Small, VM-relevant slice of <c>/var/lib/garvora/phone-manage.state.json</c>
-/// (C1).  Any field may be null on an older VM that does not write the
+/// Any field may be null on an older VM that does not write the
 /// corresponding key — the section renders unknown values as "Unavailable".
 /// <paramref name="HealthStale"/> is distinct from "no snapshot yet"
 /// (<see cref="PbxManageState.Health"/> == null): stale means the last
@@ -49,7 +49,7 @@ public sealed record PbxDiagLogLine(
 
 /// <summary>
 /// One changed key captured around an adopted write, for the operator
-/// chronology (H5/3.1.3).  Never carries a raw secret value —
+/// chronology.  Never carries a raw secret value —
 /// <see cref="IPbxStaffApi.ReadAdoptedChangeReceiptAsync"/> looks up the
 /// VM's pre-classified (<c>before_class</c>/<c>after_class</c>) change
 /// entry.  <paramref name="From"/>/<paramref name="To"/> are that same

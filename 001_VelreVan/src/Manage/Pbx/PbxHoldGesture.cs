@@ -3,7 +3,7 @@ using VelreVan.Api;
 namespace VelreVan.Manage.Pbx;
 
 /// <summary>
-/// The "hold to delete" gesture (spec §3, §4.5): a pointer pressed and held for the threshold
+/// The "hold to delete" gesture: a pointer pressed and held for the threshold
 /// fires once; releasing before it does not. Time is fed in explicitly so the gesture is
 /// deterministic under test and never starts a timer of its own.
 /// </summary>

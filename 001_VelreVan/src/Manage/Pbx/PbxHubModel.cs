@@ -7,7 +7,7 @@ using VelreVan.SelfServe;
 namespace VelreVan.Manage.Pbx;
 
 /// <summary>
-/// Pure parts of the PM0 hub: the staleness predicate the polling wants,
+/// Pure parts of the hub: the staleness predicate the polling wants,
 /// the Attention navigation targets, the hub's own composed lines, the
 /// daynight-code rule.
 /// </summary>
@@ -23,7 +23,7 @@ public static class PbxHubModel
 
   public const string AdminTelephony = "/telephony";
 
-  // The chrome: the size the manual asks for (spec PM0/PM2), the layout the
+  // The chrome: the size the manual asks for, the layout the
   // window switches on.
   public const double WindowWidth = 980, WindowHeight = 720, TwoPaneMinWidth = 760, ListPaneWidth = 400;
 
@@ -235,7 +235,7 @@ public static class PbxHubModel
   }
 
   /// <summary>Up to take rows, each with the object the press opens. The link
-  /// /go already knows (PM1.e5) is built once and carried, never rebuilt from
+  /// /go already knows is built once and carried, never rebuilt from
   /// the wire here.</summary>
   public static IReadOnlyList<PbxAttnRow> Attention(PbxOverview o, PbxText t, int take = AttentionRows)
   {
@@ -322,7 +322,7 @@ public static class PbxHubModel
       ? n.ToString(System.Globalization.CultureInfo.InvariantCulture) : null),
   ];
 
-  /// <summary>The wizard has its own nonempty door (PM4, PM0b): no balance
+  /// <summary>The wizard has its own nonempty door: no balance
   /// sheet, but the house to empty is being built — reopening is the way back.</summary>
   public static bool SetupUnfinished(PbxSetupState s) =>
     s is { Revision: > 0 } && !string.IsNullOrEmpty(s.Step) && s.Step != "done";

@@ -7,7 +7,7 @@ using VelreVan.SelfServe;
 
 namespace VelreVan.Manage.Pbx;
 
-/// <summary>§N421 — one command centre for the firm's call rules. Pure model: no provider-domain
+/// <summary>One command centre for the firm's call rules. Pure model: no provider-domain
 /// knowledge, no Avalonia. Reads the already-primed per-org canon, builds exact edit patches,
 /// grey states and plain-words summaries. The UI layer owns loading, refresh, optimistic save.</summary>
 public static class PbxRulesModel
@@ -25,7 +25,7 @@ public static class PbxRulesModel
         PbxRuleCard.Hours,
     ];
 
-    /// <summary>The host-side ask set (§N500).</summary>
+    /// <summary>The host-side ask set.</summary>
     public static readonly string[] Notices = ["auto", "screen", "voice", "beep", "consent"];
 
     /// <summary>Stable ids for the filter box. These are deep-link ids, never translation keys.</summary>
@@ -104,7 +104,7 @@ public static class PbxRulesModel
             PhoneJson.Long(r, "rev"));
     }
 
-    /// <summary>§N430 standing interpreter. Missing fields keep the defaults: speech improvement
+    /// <summary>Standing interpreter. Missing fields keep the defaults: speech improvement
     /// Auto and cabin hearing Normal.</summary>
     private static PbxIntercomPolicy Intercom(JsonElement i)
     {
@@ -133,7 +133,7 @@ public static class PbxRulesModel
         };
     }
 
-    /// <summary>Recordings card from canon.get (§N421). Missing field → the written defaults (§N423).</summary>
+    /// <summary>Recordings card from canon.get. Missing field → the written defaults.</summary>
     public static PbxRecordingPolicy Recording(JsonElement canon)
         => PhoneJson.Obj(canon, "recording") is { } r
             ? new PbxRecordingPolicy(
@@ -142,7 +142,7 @@ public static class PbxRulesModel
                 Math.Max(0, PhoneJson.Int(r, "retentionDays") ?? 30))
             : PbxRecordingPolicy.Default;
 
-    /// <summary>§N475 operator-facing recording settings, the world-law floor and the effective ask
+    /// <summary>Operator-facing recording settings, the world-law floor and the effective ask
     /// from the per-org endpoint.</summary>
     public static PbxRecordButtonInfo RecordButton(JsonElement r)
     {
@@ -176,7 +176,7 @@ public static class PbxRulesModel
         };
     }
 
-    /// <summary>Presence card (§N450). A missing button reads as open to all — see
+    /// <summary>Presence card. A missing button reads as open to all — see
     /// <c>PbxPresenceButton.Same</c> for the write-back comparison.</summary>
     public static PbxPresencePolicy Presence(JsonElement r)
     {
@@ -209,7 +209,7 @@ public static class PbxRulesModel
         return new PbxPresencePolicy(B("onSite"), B("dnd"), B("autoAnswer"), ops, PhoneJson.Long(r, "rev"));
     }
 
-    /// <summary>Auto-answer watchdog card (§N462) from aa.watch.get. Default ON.</summary>
+    /// <summary>Auto-answer watchdog card from aa.watch.get. Default ON.</summary>
     public static PbxAaWatch AaWatch(JsonElement r)
     {
         // Enabled defaults to on, but featureSupported needs an explicit true here, while the
@@ -292,8 +292,8 @@ public static class PbxRulesModel
     /// <summary>The revision a mutating reply carries — the optimistic-save roots.</summary>
     public static long? RevOf(JsonElement response) => PhoneJson.Long(response, "rev");
 
-    /// <summary>Exact, card-scoped translation patch (§N475). Only drifted fields are sent, so two
-    /// windows can never stomp each other's unrelated answer. Turning AllowRu (§N419) ON also sends
+    /// <summary>Exact, card-scoped translation patch. Only drifted fields are sent, so two
+    /// windows can never stomp each other's unrelated answer. Turning AllowRu ON also sends
     /// <c>ruConsent</c>.</summary>
     public static JsonObject? TranslateBody(PbxTranslatePolicy was, PbxTranslatePolicy now,
         bool ruConsent = false)
@@ -322,7 +322,7 @@ public static class PbxRulesModel
         return p.Count == 0 ? null : new JsonObject { ["callTranslate"] = p };
     }
 
-    /// <summary>§N430 exact “Interpreter for staff” patch.</summary>
+    /// <summary>Exact “Interpreter for staff” patch.</summary>
     public static JsonObject? IntercomBody(PbxIntercomPolicy was, PbxIntercomPolicy now)
     {
         var p = new JsonObject();
@@ -362,7 +362,7 @@ public static class PbxRulesModel
             ["retentionDays"] = Math.Max(0, now.RetentionDays),
         };
 
-    /// <summary>Exact recordOnDemand body (§N475): only drifted sub-fields, wrapped in the canon
+    /// <summary>Exact recordOnDemand body: only drifted sub-fields, wrapped in the canon
     /// patch.</summary>
     public static JsonObject? RecordButtonBody(PbxRecordButton was, PbxRecordButton now)
     {
@@ -375,7 +375,7 @@ public static class PbxRulesModel
         return p.Count == 0 ? null : new JsonObject { ["recordOnDemand"] = p };
     }
 
-    /// <summary>Exact presence body: only the button objects that drifted (§N450).</summary>
+    /// <summary>Exact presence body: only the button objects that drifted.</summary>
     public static JsonObject? PresenceBody(PbxPresencePolicy was, PbxPresencePolicy now)
     {
         var o = new JsonObject();
@@ -396,11 +396,11 @@ public static class PbxRulesModel
         return o.Count == 0 ? null : new JsonObject { ["policy"] = o };
     }
 
-    /// <summary>aa.watch.set body (§N462): only an actual toggle change.</summary>
+    /// <summary>aa.watch.set body: only an actual toggle change.</summary>
     public static JsonObject? AaWatchBody(bool was, bool now)
         => was == now ? null : new JsonObject { ["aaWatch"] = new JsonObject { ["enabled"] = now } };
 
-    /// <summary>Exact canon patch for the card's own policy subtree (§N479). A card with nothing
+    /// <summary>Exact canon patch for the card's own policy subtree. A card with nothing
     /// changed never sends at all.</summary>
     public static JsonObject? ConnectionPatch(PbxConnectionRules was, PbxConnectionRules now)
     {
@@ -439,7 +439,7 @@ public static class PbxRulesModel
     }
 
     /// <summary>security.unblock body (PBX196): the lockout escape. Invalid values (a syntactically
-    /// broken literal, an unspecified address) are rejected here and still by the host (§N493).
+    /// broken literal, an unspecified address) are rejected here and still by the host.
     /// Trust sends the same single literal — never a computed network range.</summary>
     public static JsonObject? UnblockBody(string? address, bool trust = false)
     {
@@ -452,7 +452,7 @@ public static class PbxRulesModel
         return body;
     }
 
-    /// <summary>One plain line per card (§N421). Never a raw error: failed reads map to one neutral
+    /// <summary>One plain line per card. Never a raw error: failed reads map to one neutral
     /// key and every grey state keeps its stable <c>why</c>.</summary>
     public static PbxRuleSummary Summary(PbxRuleCard card, PbxRulesData d, PhoneSsContext? ctx, PbxOverview o, PbxText t)
     {
@@ -498,7 +498,7 @@ public static class PbxRulesModel
             case PbxRuleCard.Recording:
             {
                 if (d.Recording is not { } rec) return Unknown(d.CanonFailed);
-                // §N475 law floor outranks record.set.
+                // The law floor outranks record.set.
                 if (d.RecordButton?.Forbidden == true) return Ok(t("pmWhyLaw"), "pmWhyLaw");
                 return Ok(rec.Enabled
                     ? t(rec.Scope switch
@@ -550,20 +550,20 @@ public static class PbxRulesModel
     }
 
     /// <summary>Editability of any card: rights, then the busy lock. Security is gated by the
-    /// unblock right on top of that (§N451/§N452).</summary>
+    /// unblock right on top of that.</summary>
     public static PbxElementState Edit(PbxRuleCard card, PhoneSsContext? ctx, PbxOverview o, PbxRulesData d, bool busy)
     {
         if (ctx is null) return PbxElementState.Hidden;
-        // A host-synchronized §N475 law floor hides even the Keep value, not just the relaxation.
+        // A host-synchronized law floor hides even the Keep value, not just the relaxation.
         var lawBlocks = card == PbxRuleCard.Recording && d.RecordButton?.Forbidden == true
             ? new HashSet<string>(StringComparer.Ordinal) { "recording" }
             : null;
         var rights = PbxHubModel.RightsCtx(o, ctx) with { LawBlocks = lawBlocks };
-        // Security is a local action (trust/unblock) on top of the card's host right (§N452).
+        // Security is a local action (trust/unblock) on top of the card's host right.
         var r = card == PbxRuleCard.Security ? "security.unblock" : Right(card);
         var st = PbxManageRights.State(r, PbxCaps.From(ctx), rights);
         if (!st.IsEnabled) return st;
-        // One in-card transaction at a time (§N451): every grey state already returned above.
+        // One in-card transaction at a time: every grey state already returned above.
         return busy ? PbxElementState.Off("pmWhyBusy") : st;
     }
 
@@ -575,7 +575,7 @@ public static class PbxRulesModel
         return st.IsEnabled && busy ? PbxElementState.Off("pmWhyBusy") : st;
     }
 
-    /// <summary>Watchdog toggle editability (§N462): the card's edit state plus the dedicated-box and
+    /// <summary>Watchdog toggle editability: the card's edit state plus the dedicated-box and
     /// firmware-support floors.</summary>
     public static PbxElementState Watchdog(PbxElementState edit, PbxAaWatch? w)
     {
@@ -588,7 +588,7 @@ public static class PbxRulesModel
     }
 
     /// <summary>A profile can't translate → show the normalized daemon reason, never a raw
-    /// route error (§N419).</summary>
+    /// route error.</summary>
     public static string? TranslateWhy(PbxTranslateInfo? t)
         => t is null || t.Supported ? null : PbxStaffModel.WhyKey(t.Reason ?? "unknown");
 

@@ -6,7 +6,7 @@ using static VelreVan.Api.PhoneJson;
 namespace VelreVan.Manage.Pbx;
 
 /// <summary>
-/// The typed trunk methods (spec §8). One method per verb keeps the args keys out of every
+/// The typed trunk methods. One method per verb keeps the args keys out of every
 /// call site; each is a single <see cref="PbxManageApi"/> send under the hood.
 /// </summary>
 public static class PbxTrunkApi
@@ -31,7 +31,7 @@ public static class PbxTrunkApi
             ["autoTranslate"] = on ? new JsonObject { ["enabled"] = true } : null,
         }, ct: ct);
 
-    /// <summary>The trunk test call (spec §8.7) — an ordinary <c>myCall.start</c> aimed at a
+    /// <summary>The trunk test call — an ordinary <c>myCall.start</c> aimed at a
     /// digits destination on this exact trunk.</summary>
     public static Task<JsonElement> TrunkTestCallAsync(this PbxManageApi api, PbxScope scope, string trunkId, string number, CancellationToken ct = default)
         => api.SendAsync("myCall.start", scope, PbxTrunkModel.TestCallBody(trunkId, number), ct: ct);
@@ -41,7 +41,7 @@ public static class PbxTrunkApi
     public static Task<JsonElement> UpsertLineAsync(this PbxManageApi api, PbxScope scope, JsonObject line, CancellationToken ct = default)
         => api.SendAsync("lines.set", scope, new JsonObject { ["upsert"] = new JsonArray(line) }, ct: ct);
 
-    /// <summary>The Discovered section (spec §8.6) — `lines.observations`. <c>trunkId</c>, when
+    /// <summary>The Discovered section — `lines.observations`. <c>trunkId</c>, when
     /// given, narrows it to observations that trunk happened to see.</summary>
     public static async Task<IReadOnlyList<PbxDiscovered>> DiscoveredAsync(this PbxManageApi api, PbxScope scope, string? trunkId, CancellationToken ct = default)
         => PbxTrunkModel.Discovered(await api.SendAsync("lines.observations", scope, ct: ct).ConfigureAwait(false), trunkId);
@@ -66,12 +66,12 @@ public static class PbxTrunkApi
         => PbxTrunkModel.RegHistory(await api.SendAsync("operators.regHistory", scope, query: Q(trunkId), ct: ct).ConfigureAwait(false));
 
     /// <summary>The machine observation projection (`observations.get` with
-    /// <c>parts=machine</c>) for one trunk (spec §7.1).</summary>
+    /// <c>parts=machine</c>) for one trunk.</summary>
     public static async Task<PbxMachineTrunk?> MachineTrunkAsync(this PbxManageApi api, PbxScope scope, string trunkId, CancellationToken ct = default)
         => PbxTrunkModel.MachineTrunk(await api.SendAsync("observations.get", scope,
             query: new Dictionary<string, string> { ["parts"] = "machine" }, ct: ct).ConfigureAwait(false), trunkId);
 
-    /// <summary>The dedicated PBX VM's assigned address (`vm.status`, spec §3.4).
+    /// <summary>The dedicated PBX VM's assigned address (`vm.status`).
     /// <c>null</c> when the <c>vm</c> object is absent.</summary>
     public static async Task<string?> PbxStaticIpAsync(this PbxManageApi api, PbxScope scope, CancellationToken ct = default)
     {

@@ -3,7 +3,7 @@ using VelreVan.Api;
 namespace VelreVan.Manage.Pbx;
 
 /// <summary>
-/// The bounded overall "is it registered?" check (spec §8.3): runs the answer probe once,
+/// The bounded overall "is it registered?" check: runs the answer probe once,
 /// then reads the machine observation until THIS save is applied and registration is proven
 /// or refused, or the budget ends. It owns no timer, and every poll is cancellable.
 /// </summary>
