@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Garvora.Voip.Cloud;
-using Lck = System.Threading.Lock;
 
 namespace VelreVan.Intercom;
 
@@ -27,7 +26,7 @@ public sealed class IntercomKnockLink : IDisposable
     private bool _started;
     private ITimer? _ping;
     private ITimer? _retry;
-    private readonly Lck _lock = new();
+    private readonly Lock _lock = new();
 
     /// <summary>
     /// Retry delays in ms. The index is clamped to the last entry, so from the fifth failure on
