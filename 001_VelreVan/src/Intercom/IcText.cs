@@ -39,7 +39,7 @@ public sealed record IcText(
             var p = new JsonObject();
             // Int values stay numeric in the JSON. Any other value is sent as its string form, and
             // a null Value gives a JSON null.
-            p[Param] = Value is int i ? i : (JsonNode?)JsonValue.Create(Value?.ToString());
+            p[Param] = Value is int i ? i : JsonValue.Create(Value?.ToString());
             node["params"] = p;
         }
         if (WrapKey is not null) node["wrapKey"] = WrapKey;

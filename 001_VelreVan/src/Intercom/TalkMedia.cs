@@ -197,7 +197,7 @@ public sealed class TalkMedia : IDisposable
             }
             case "icomTkText":
                 if (Str(m, "text") is { Length: > 0 } t)
-                    Text?.Invoke(new TalkText(Str(m, "who") ?? "me", Str(m, "kind") == "dst", (int)(Int(m, "seg") ?? 0), t, Str(m, "lang")));
+                    Text?.Invoke(new TalkText(Str(m, "who") ?? "me", Str(m, "kind") == "dst", Int(m, "seg") ?? 0, t, Str(m, "lang")));
                 break;
             case "icomTkPhase":
                 Phase?.Invoke(Str(m, "lang") ?? "", Str(m, "phase") ?? "idle", Str(m, "fail"));

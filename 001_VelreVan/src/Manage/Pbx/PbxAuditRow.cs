@@ -36,7 +36,7 @@ public sealed record PbxAuditRow(
     /// (Ring-group records ride the "Extensions" section, so they sit under Extensions -
     /// where the search namespace also has them.)</summary>
     public PbxAuditGroup Group =>
-        Sections.Select(s => (PbxAuditGroup?)PbxDiag.GroupOf(s)).FirstOrDefault(g => g != null) ?? PbxAuditGroup.Other;
+        Sections.Select(s => PbxDiag.GroupOf(s)).FirstOrDefault(g => g != null) ?? PbxAuditGroup.Other;
 }
 
 /// <summary>Native form of <c>GET /dashboard/pbxAuditLog</c>: a transaction-atomic page (a

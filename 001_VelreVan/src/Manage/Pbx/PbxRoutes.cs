@@ -80,7 +80,7 @@ public static class PbxRoutes
         {
             var who = Answer(last, groups);
             return who == null
-                ? (PbxRouteShape)new PbxRouteShape.Complex()
+                ? new PbxRouteShape.Complex()
                 : new PbxRouteShape.Simple(who with { AfterHours = new PbxAfterHours.Same() });
         }
         var day = Answer(days[0], groups);
