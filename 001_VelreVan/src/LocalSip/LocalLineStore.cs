@@ -59,10 +59,9 @@ public sealed class LocalLineStore
 			Unreadable = unreadable;
 			// Id is the final ordinal tie-breaker, so lines with equal order and title still come
 			// out in a stable order.
-			var ordered = new List<LocalLine>(lines.OrderBy(l => l.SortOrder)
+			return new List<LocalLine>(lines.OrderBy(l => l.SortOrder)
 				.ThenBy(l => l.Title, StringComparer.CurrentCultureIgnoreCase)
 				.ThenBy(l => l.Id, StringComparer.Ordinal));
-			return ordered;
 		}
 	}
 
@@ -176,7 +175,6 @@ public sealed class LocalLineStore
 			["username"] = "user",
 			["sortOrder"] = sortOrder,
 		};
-		var line = LocalLines.Parse(json);
-		return line with { Domain = "", Username = "" }; // заглушки нужны только для разбора — в памяти домен и имя пустые
+		return LocalLines.Parse(json) with { Domain = "", Username = "" }; // заглушки нужны только для разбора — в памяти домен и имя пустые
 	}
 }

@@ -109,7 +109,7 @@ public sealed record PbxWizSetup(long Revision, PbxWizStep Step, IReadOnlyDictio
         if (refs is not null) foreach (var (k, val) in refs) dict[k] = val;   // 你造的也回显
         // Absent or empty response fields keep the current values, so a partial response never
         // clears them. Checks is replaced whole, not merged by key.
-        var next = this with
+        return this with
         {
             Revision = v.Long("revision") ?? Revision,
             Step = PbxWizStep.Of(v.Str("step")) ?? Step,
@@ -118,7 +118,6 @@ public sealed record PbxWizSetup(long Revision, PbxWizStep Step, IReadOnlyDictio
             OperatorId = PbxWizard.NonEmpty(v.Str("operatorId")) ?? OperatorId,
             NextAction = PbxWizard.NonEmpty(v.Str("nextAction")) ?? NextAction,
         };
-        return next;
     }
 }
 
