@@ -177,8 +177,8 @@ public sealed class PbxManageContract
         foreach (JsonElement c in er2.GetProperty("codes").EnumerateArray())
         {
             var by = new Dictionary<string, string>(StringComparer.Ordinal);
-            if (c.TryGetProperty("byReason", out JsonElement br2) && br2.ValueKind == JsonValueKind.Object)
-                foreach (JsonProperty p in br2.EnumerateObject()) by[p.Name] = p.Value.GetString()!;
+            if (c.TryGetProperty("byReason", out JsonElement reasons) && reasons.ValueKind == JsonValueKind.Object)
+                foreach (JsonProperty p in reasons.EnumerateObject()) by[p.Name] = p.Value.GetString()!;
             string code = c.GetProperty("code").GetString()!;
             // A duplicate code keeps the last entry.
             errors[code] = new PbxErrorEntry(

@@ -26,19 +26,19 @@ public sealed record PbxTrunkCanon(
         foreach (var r in PhoneJson.Objects(Raw, "routing"))
             if (PhoneJson.Bool(r, "enabled") != false && RefersTo(r, trunkId, lineIds))
                 routes.Add(PhoneJson.Str(r, "name") ?? PhoneJson.Str(r, "id") ?? "");
-        var out2 = 0;
+        var outboundRules = 0;
         var fallback = false;
         if (PhoneJson.Obj(Raw, "outbound") is { } ob)
         {
             // The count adds matching rules and matching byOperator entries; non-object operator
             // entries are skipped.
-            foreach (var r in PhoneJson.Objects(ob, "rules")) if (ViaIs(PhoneJson.Obj(r, "via"), trunkId, lineIds)) out2++;
+            foreach (var r in PhoneJson.Objects(ob, "rules")) if (ViaIs(PhoneJson.Obj(r, "via"), trunkId, lineIds)) outboundRules++;
             if (PhoneJson.Obj(ob, "byOperator") is { } bo)
                 foreach (var p in bo.EnumerateObject())
-                    if (p.Value.ValueKind == JsonValueKind.Object && ViaIs(p.Value, trunkId, lineIds)) out2++;
+                    if (p.Value.ValueKind == JsonValueKind.Object && ViaIs(p.Value, trunkId, lineIds)) outboundRules++;
             fallback = ViaIs(PhoneJson.Obj(ob, "fallback"), trunkId, lineIds);
         }
-        return new PbxTrunkUse(routes, fallback, out2);
+        return new PbxTrunkUse(routes, fallback, outboundRules);
     }
 
     /// <summary>Substring match of the quoted trunk id or any of its line ids in the raw JSON of a rule.</summary>
