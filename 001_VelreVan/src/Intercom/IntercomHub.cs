@@ -671,7 +671,7 @@ public sealed class IntercomHub : IDisposable
             // The hub clock is the supplied TimeProvider or the system one.
             var now = _time!.GetUtcNow().ToUnixTimeMilliseconds();
             if (IntercomGuest.NeedsRenew(c, now)) await RenewGuestAsync().ConfigureAwait(false);
-            else if (c is { Busy: false } && c.Error is { } err && IntercomGuest.Retryable(err) && now - _guestErrAt >= 5000)
+            else if (c is { Busy: false } && c.Error is { } err && IntercomGuest.Retryable(err) && now - _guestErrAt >= IntercomGuest.RetryMs)
                 await RenewGuestAsync().ConfigureAwait(false);
         }
         catch (Exception e) when (e is not OutOfMemoryException) { _log("интерком: QR для посетителя — " + e.GetType().Name); }

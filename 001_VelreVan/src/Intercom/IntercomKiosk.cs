@@ -479,7 +479,7 @@ public sealed class IntercomKiosk : IDisposable
         // Null clears the choice but is not kept among recent. The recent list holds at most 5.
         if (code is not null)
         {
-            Save(Prefs with { Recent = IntercomGuestLangs.PushRecent(Prefs.Recent, code, 5) });
+            Save(Prefs with { Recent = IntercomGuestLangs.PushRecent(Prefs.Recent, code, IntercomGuestLangs.RecentKeep) });
         }
 
         Changed?.Invoke();
@@ -519,7 +519,7 @@ public sealed class IntercomKiosk : IDisposable
     /// <summary>Языки приглашения: язык точки по умолчанию
     /// (<see cref="Session"/>.<see cref="IntercomSession.PointDefaultLang"/>) и языки страны.</summary>
     public IReadOnlyList<string> InviteLangs(string country, IReadOnlyList<string> uiLocales) =>
-        IntercomGuestLangs.Invite(_s?.PointDefaultLang, country, uiLocales, 4);
+        IntercomGuestLangs.Invite(_s?.PointDefaultLang, country, uiLocales, IntercomGuestLangs.InviteMax);
 
     /// <summary>+/−3 дБ за нажатие; слышно сразу.</summary>
     public void NudgeVolume(int dir)
