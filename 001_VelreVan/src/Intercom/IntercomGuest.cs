@@ -99,7 +99,7 @@ namespace VelreVan.Intercom
 
 		/// <summary>Full refusal reason → (inline text key,
 		/// <c>Ic.Call.why.*</c> CONTINUATION key or null). Full-word twin
-		/// of <see cref="IntercomCode.ReasonKeys"/>' guest_off/no_balance/
+		/// of <see cref="CallIntercomLogic.ReasonKeys"/>' guest_off/no_balance/
 		/// cap_reached cases.</summary>
 		public static (string Inline, string Why) ReasonKeys(string reason, bool owner) => reason switch
 		{

@@ -77,13 +77,13 @@ public sealed record LangLockState(
         null, null, null, true, null, null, [], null, false, 0);
 }
 
-/// <summary>表示反映用の導出済みビュー（<see cref="LangLockMachine.View"/>・照合計算はネゴ
+/// <summary>表示反映用の導出済みビュー（<see cref="LangLock.View"/>・照合計算はネゴ
 /// 時にマシン側で済ませておく。UI はここを見るだけで機構の内部を読まない）。</summary>
 /// <param name="Target">装置側の接続で表示を切り替える言語（切替不能はショートネーム anms・
 /// 列挙にない区分は null）。</param>
 /// <param name="Cls">表示言語ボタンの色分け（自動制限 / ユーザーが手動でロック /
 /// チャンネル受信者の切換依頼）。局の明示 trans（confTrans/optn）で決まった言語も
-/// <see cref="LangLockMachine.View"/> が投影する。null はボタンを色づけしない。</param>
+/// <see cref="LangLock.View"/> が投影する。null はボタンを色づけしない。</param>
 /// <param name="Offer">求めを出して返事を待っている間（決定後は消える）。</param>
 /// <param name="Notice">接続プロセス消費型の通知（旧 State.Notice の置き換え）。</param>
 /// <param name="Off">インターカム通話中か（言語機構は動かず、Target は <c>profile.language</c>
