@@ -73,7 +73,7 @@ public sealed class PaMediaSource
     {
         if (!Equipped)
         {
-            return new PaMediaOpen((PaFileStream)(null), "not_equipped");
+            return new PaMediaOpen(null, "not_equipped");
         }
         PaFileStream s = new PaFileStream(_channel, fileRef, _loop, _lim, _log);
         // A non-null string is the failure reason; null means the stream opened.
@@ -85,7 +85,7 @@ public sealed class PaMediaSource
         // The stream is disposed here because the caller receives only the reason and would never
         // own it.
         s.Dispose();
-        return new PaMediaOpen((PaFileStream)null, err);
+        return new PaMediaOpen(null, err);
     }
 
     /// <summary>

@@ -88,7 +88,7 @@ public sealed class PaRecordBackend : IRecordBackend
         var mode = k switch { "recording" or "point" => "recording", "consent" => "consent",
             "off" or "stopped" or "ended" => "stopped", _ => start ? "recording" : "stopped" };
         // Receipt time while recording — on-demand is observable at the MOMENT OF RECEIPT.
-        var since = PaTime.Ms(PaWire.Str(d, "since")) ?? (mode == "recording" ? _now() : (long?)null);
+        var since = PaTime.Ms(PaWire.Str(d, "since")) ?? (mode == "recording" ? _now() : null);
         return new PhoneOnDemandRecording(mode, since, PaWire.Str(d, "notice"), null);
     }
 

@@ -61,14 +61,14 @@ public sealed class PhoneCloudLineService
 			try
 			{
 				var offer = await api.MyCloudLineAsync(p.OwnerId, p.LocationId, dev, ct).ConfigureAwait(false);
-				return (locationId: p.LocationId, offer: (CloudLineOffer?)offer, answered: true);
+				return (locationId: p.LocationId, offer: offer, answered: true);
 			}
 			catch (PhoneApiException x)
 			{
 				_log($"облачная линия: my-webphone {p.LocationId} — {x.Status} {x.Code}");
 				// A 4xx status counts as an answer with no offer, so that place drops out of the
 				// line; any other status counts as no answer.
-				return (locationId: p.LocationId, offer: (CloudLineOffer?)null, answered: x.Status is >= 400 and < 500);
+				return (locationId: p.LocationId, offer: null, answered: x.Status is >= 400 and < 500);
 			}
 		});
 		var resolved = await Task.WhenAll(credTasks).ConfigureAwait(false);

@@ -166,9 +166,9 @@ public static class CallTest
             + (r.FullWindow ? "" : ", interrupted");
         // Silent both ways, silent one way, cut short, poor, or fine.
         var (cfgStatus, cmd, hintKey) =
-            !rxFlow && !txFlow ? (CheckStatus.Fail, ChkNoAudioKey, (string?)ChkNoAudioHintKey)
-            : !rxFlow ? (CheckStatus.Fail, ChkOneWayRxKey, (string?)ChkOneWayRxHintKey)
-            : !txFlow ? (CheckStatus.Fail, ChkOneWayTxKey, (string?)ChkOneWayTxHintKey)
+            !rxFlow && !txFlow ? (CheckStatus.Fail, ChkNoAudioKey, ChkNoAudioHintKey)
+            : !rxFlow ? (CheckStatus.Fail, ChkOneWayRxKey, ChkOneWayRxHintKey)
+            : !txFlow ? (CheckStatus.Fail, ChkOneWayTxKey, ChkOneWayTxHintKey)
             // Audio flowed but the call did not run its full window.
             : !r.FullWindow ? (CheckStatus.Warn, InterruptedKey, null)
             : bad || loss >= 5.0 ? (CheckStatus.Warn, ChkPoorKey, ChkPoorHintKey)

@@ -258,7 +258,7 @@ public static class LinecheckRetry
 
         // The server's hint is capped before scaling, so retryAfterSec 40 waits 15000 ms and 5
         // waits 5000 ms.
-        return (long)(System.Math.Min(a, MaxWaitSec) * 1000);
+        return System.Math.Min(a, MaxWaitSec) * 1000;
     }
 }
 

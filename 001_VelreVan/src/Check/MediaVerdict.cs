@@ -68,13 +68,13 @@ public static class MediaVerdict
         // a one-way-silent call has loss ~= 0% (every packet that did
         // arrive was received fine) but is the worst possible UX.
         var (status, detailKey, hintKey) = rxKbps < 1.0 && txKbps >= 1.0
-            ? (CheckStatus.Fail, "SipChkMediaOneWayRx", (string?)"SipChkMediaOneWayRxHint")
+            ? (CheckStatus.Fail, "SipChkMediaOneWayRx", "SipChkMediaOneWayRxHint")
             : txKbps < 1.0 && rxKbps >= 1.0
-                ? (CheckStatus.Fail, "SipChkMediaOneWayTx", (string?)"SipChkMediaOneWayTxHint")
+                ? (CheckStatus.Fail, "SipChkMediaOneWayTx", "SipChkMediaOneWayTxHint")
                 : rxKbps < 1.0 && txKbps < 1.0
                 ? (CheckStatus.Warn, "SipChkMediaNotEstablished", null)
                 : inLossPct > LossWarnPct || outLossPct > LossWarnPct
-                    ? (CheckStatus.Warn, "SipChkMediaLoss", (string?)"SipChkMediaLossHint")
+                    ? (CheckStatus.Warn, "SipChkMediaLoss", "SipChkMediaLossHint")
                     : (CheckStatus.Ok, "SipChkMediaOk", null);
         // The detail text comes first and the path text, when known, follows it.
         var texts = new List<CheckText> { CheckText.Of(detailKey, ("info", info)) };

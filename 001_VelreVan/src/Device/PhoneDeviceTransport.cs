@@ -30,7 +30,7 @@ public sealed record PhoneDeviceTransport(
                 .DefaultIfEmpty(0)
                 .Min();
             return ttlSeconds <= 0
-                ? (DateTimeOffset?)null
+                ? null
                 : DateTimeOffset.FromUnixTimeMilliseconds(ReceivedAtMs)
                     .AddSeconds(ttlSeconds);
         }

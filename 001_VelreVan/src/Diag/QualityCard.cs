@@ -61,7 +61,7 @@ public static class QualityCard
             (not null, true, _)    => ((QualitySource?)QualitySource.Call, loop.Quality),
             (_, _, not null)       => (QualitySource.Check, check),
             (not null, _, _)       => (QualitySource.Call, loop.Quality),
-            _                      => ((QualitySource?)null, null),
+            _                      => (null, null),
         };
         var speechOk = source == QualitySource.Call && (loop?.NoEcho ?? false);
         return new QualityGaugeModel(source, est,
@@ -124,7 +124,7 @@ public static class QualityCard
         if (est?.OneWayMs is { } owd) figures.Add(new QualityFigure("CqOneWay", Ms(owd), false));
         figures.Add(new QualityFigure("CqReturned", fmt("CqOfN", [("got", r.Received), ("sent", r.Sent)]), r.Received < r.Sent));
         if (r.Fidelity is { } fid)   figures.Add(new QualityFigure("CqClarity", fmt("CqPct", [("n", R(fid * 100))]), fid < .7));
-        if (r.SnrDb is { } snr)      figures.Add(new QualityFigure("CqSnr", fmt("CqDb", [("n", snr >= 60 ? "≥ " + R(60) : (object)R(snr))]), false));
+        if (r.SnrDb is { } snr)      figures.Add(new QualityFigure("CqSnr", fmt("CqDb", [("n", snr >= 60 ? "≥ " + R(60) : R(snr))]), false));
         if (r.RxLossPct is { } rx)   figures.Add(new QualityFigure("CqLossIn", Pct(rx), rx >= 3));
         if (r.TxLossPct is { } tx)   figures.Add(new QualityFigure("CqLossOut", Pct(tx), tx >= 3));
         if (r.JitterMs is { } jit)   figures.Add(new QualityFigure("CqJitter", Ms(jit), jit > 50));

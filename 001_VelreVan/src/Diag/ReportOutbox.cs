@@ -95,7 +95,7 @@ public sealed class ReportOutbox
             {
                 ["at"] = e.AtMs,
                 ["plain"] = e.Plain,
-                ["body"] = (JsonNode)e.Body.DeepClone(),
+                ["body"] = e.Body.DeepClone(),
             })
             .ToArray())
         .ToJsonString();
