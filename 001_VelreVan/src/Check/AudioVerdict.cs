@@ -25,8 +25,7 @@ public static class AudioVerdict
         // Reorder so that the currently selected output stands at the head.
         if (!string.IsNullOrEmpty(selectedId))
         {
-            var sel = selectedId;
-            var i = real.FindIndex(o => o.Id == sel);
+            var i = real.FindIndex(o => o.Id == selectedId);
             // Index 0 needs no move, and -1 means the selected id is not among the real outputs,
             // so the order stays as enumerated.
             if (i > 0)

@@ -68,8 +68,7 @@ public sealed class CallAssistSession
         // Frames rejected by the filter change nothing and raise no Changed.
         if (!_filter.Accept(frame)) { return; }
         var consent = _consent();
-        var next = AiConsent.Reduce(Coach, frame, consent);
-        Coach = next;
+        Coach = AiConsent.Reduce(Coach, frame, consent);
         Feed = CoachFeed.Reduce(Feed, frame, consent);
         // Only hint, collection and call-end frames with granted consent rebuild the cards from
         // the feed. For other frames, the cards stay as AiConsent.Reduce left them.
