@@ -9,7 +9,7 @@ using Garvora.Voip;
 namespace VelreVan.Calllog;
 
 /// <summary>
-/// PBX-Anrufliste (features/pbx_calllog.md). Alles hier ist reine Berechnung ohne I/O; das
+/// PBX-Anrufliste. Alles hier ist reine Berechnung ohne I/O; das
 /// Verdrahten (RpcEnvelope-Senden, state.json, SQLite-Cache) liegt beim Aufrufer.
 /// </summary>
 public static partial class PbxCalllogSync
@@ -24,7 +24,7 @@ public static partial class PbxCalllogSync
     private const long DayMs = 86_400_000;
     private const long WindowMarginMs = 3_600_000;
 
-    /// <summary>Opaker Cursor der Portal-Paginierung (pbx_calllog.md §6.4).</summary>
+    /// <summary>Opaker Cursor der Portal-Paginierung.</summary>
     public const string PaCursor = "pa:1";
     /// <summary>Feste Seitengroesse.</summary>
     public const int PaPageRows = 20;
@@ -37,7 +37,7 @@ public static partial class PbxCalllogSync
     [GeneratedRegex(@"^[A-Za-z0-9_-]{1,40}$")]
     private static partial Regex ReqIdRx();
 
-    /// <summary>§4.1 Anforderungsrumpf byteweise festgelegt.</summary>
+    /// <summary>Anforderungsrumpf byteweise festgelegt.</summary>
     public static string SinceBody(string cursor, string reqId, int limit)
     {
         // The reqId is checked against ReqIdRx before any JSON is built, so a non-matching id
@@ -55,7 +55,7 @@ public static partial class PbxCalllogSync
         }.ToJsonString();
     }
 
-    /// <summary>§6.3 RpcEnvelope.LocationId — zählt, nicht der Teilnehmer (dieser Service kennt <c>aor</c> nicht).</summary>
+    /// <summary>RpcEnvelope.LocationId — zählt, nicht der Teilnehmer (dieser Service kennt <c>aor</c> nicht).</summary>
     public static bool ForLocation(PbxCalllogEnvelope env, string locationId) => env.LocationId == locationId;
 
     /// <summary>Die Roheintraege als Zeilen, jeweils paarweise mit ihrem JSON-Text.</summary>
@@ -77,7 +77,7 @@ public static partial class PbxCalllogSync
         return rows;
     }
 
-    /// <summary>Antwort auf einen SINCE-Abruf in den neuen Stand (§6.7). Der Synchronisationszeitpunkt wird
+    /// <summary>Antwort auf einen SINCE-Abruf in den neuen Stand. Der Synchronisationszeitpunkt wird
     /// <paramref name="nowMs"/>, sobald keine weiteren Blaetter folgen.</summary>
     public static PbxCalllogState AfterSinceBatch(PbxCalllogState prev, PbxCalllogEnvelope env, long nowMs)
     {
@@ -89,7 +89,7 @@ public static partial class PbxCalllogSync
             Truncated = prev.Truncated || env.Truncated,
             Extensions = env.Extensions is { Count: > 0 } e ? e : prev.Extensions,
             WindowDays = env.WindowDays is > 0 and var d ? d : prev.WindowDays,
-            // §6.6: erst mit dem letzten Blatt gilt der Stand als synchronisiert.
+            // Erst mit dem letzten Blatt gilt der Stand als synchronisiert.
             SyncedAt = env.More ? prev.SyncedAt : nowMs,
         };
         return next;
@@ -111,10 +111,10 @@ public static partial class PbxCalllogSync
         return at.Value.ToString("D13", CultureInfo.InvariantCulture) + "~" + oldest!.CallId;
     }
 
-    /// <summary>Ziel angenommen und Record entstanden (§7.3).</summary>
+    /// <summary>Ziel angenommen und Record entstanden.</summary>
     public static bool Accepted(int code) => code is 200 or 202;
 
-    // ---- Portalpaginierung (§6.4/§6.5/§6.6) ----
+    // ---- Portalpaginierung ----
 
     /// <summary>Vollabruf vs. Aenderungsabruf: kein Stand, falscher Marker oder ueberholter Stand ⇒ Vollabruf.</summary>
     public static bool PaFull(PbxCalllogState? prev, long nowMs) =>
@@ -142,7 +142,7 @@ public static partial class PbxCalllogSync
                 e = PhoneJson.PbxLogEntry(doc.RootElement);
             }
             catch (JsonException) { continue; }
-            if (e.CallId == "") continue;            // §6.4: Eintrag ohne Call-ID ueberspringen
+            if (e.CallId == "") continue;            // Eintrag ohne Call-ID ueberspringen
             // Records counts every entry with a call ID, whether it changed or not.
             records++;
             var have = existing(e.CallId);
@@ -155,7 +155,7 @@ public static partial class PbxCalllogSync
         return (changed, same, records);
     }
 
-    /// <summary>Portalantwort auf einen erfolgreichen Abruf in den neuen Stand (§6.5). Der Synchronisationszeitpunkt
+    /// <summary>Portalantwort auf einen erfolgreichen Abruf in den neuen Stand. Der Synchronisationszeitpunkt
     /// wird <paramref name="nowMs"/>, der Cursor immer der Vertragswert <see cref="PaCursor"/>.</summary>
     public static PbxCalllogState AfterPaSync(PbxCalllogState prev, PbxCalllogCoverage? cov, long nowMs) => prev with
     {
@@ -165,7 +165,7 @@ public static partial class PbxCalllogSync
         WindowDays = cov?.Days is > 0 and var d ? d : prev.WindowDays,
     };
 
-    /// <summary>Der Fremdschluessel aus dem gespeicherten Eintrag (§6.4); fehlt oder ist kein Text ⇒ nichts setzen.</summary>
+    /// <summary>Der Fremdschluessel aus dem gespeicherten Eintrag; fehlt oder ist kein Text ⇒ nichts setzen.</summary>
     public static string? PaRef(PbxCalllogRow row)
     {
         if (row == null) return null;
@@ -185,7 +185,7 @@ public static partial class PbxCalllogSync
     }
 }
 
-/// <summary>Deckungsangabe einer Portalseite (§6.4/§6.6).</summary>
+/// <summary>Deckungsangabe einer Portalseite.</summary>
 public sealed record PbxCalllogCoverage(
     string? Origin,
     int? Days,

@@ -7,7 +7,7 @@ using PhoneTexts = VelreVan.Calllog.PhoneTexts;
 namespace VelreVan.Calls;
 
 /// <summary>Обзор карточки звонящего из снимка <see cref="PhoneCallerCard"/> — секции «сейчас» /
-/// «история» (PHONE_VECTOR_PORTRAIT). Собирает только то, что есть: поля, которых не прислал
+/// «история». Собирает только то, что есть: поля, которых не прислал
 /// сервер, секции не трогают. Режим <see cref="PhoneCallerCard.Limited"/> показывает только
 /// открытые перезвоны. Без сервера и БД; локализованные подписи — через <see cref="PhoneTexts"/>.</summary>
 public static class CallerDossier
@@ -110,7 +110,7 @@ public static class CallerDossier
                     timestamped.Add((order.AtMs ?? 0, new DossierRow("dossier_history_order", row)));
             }
 
-            // Активные сделки (воронка, PHONE_VECTOR_PORTRAIT) — фактура «сейчас».
+            // Активные сделки (воронка) — фактура «сейчас».
             var reals = (card.Deals ?? []).Where(d => d.Title.Trim().Length > 0).Take(3).ToList();
             for (var i = 0; i < reals.Count; i++)
             {
@@ -190,12 +190,12 @@ public static class CallerDossier
             CallerExtras.Money(card.Balance, card.Limited));
     }
 
-    /// <summary>В какую секцию ведет чип (PHONE_VECTOR_PORTRAIT T038): заказы и визиты/
+    /// <summary>В какую секцию ведет чип: заказы и визиты/
     /// записи — «История», остальное — «Сейчас».</summary>
     public static string ChipSection(string chipKind)
         => chipKind is "visits" or "orders" ? "history" : "now";
 
-    /// <summary>Крупный шрифт (PHONE_VECTOR_MOBILE T034): крупной сетке
+    /// <summary>Крупный шрифт: крупной сетке
     /// [<see cref="PhoneUiSize.Larger"/>] или масштабу 130%+.</summary>
     public static bool LargeFont(PhoneUiPrefs view)
         => view.Size == PhoneUiSize.Larger
@@ -248,7 +248,7 @@ public static class CallerDossier
     }
 
     /// <summary>Момент события → локальное время устройства: значение с offset переводится
-    /// в зону, наивное (PHONE_API_SPEC.md «Единый формат времени») считается временем зоны.
+    /// в зону, наивное считается временем зоны.
     /// Нечитаемо — <see langword="null"/>.</summary>
     internal static DateTimeOffset? LocalTime(string? at, TimeZoneInfo zone)
     {
@@ -284,7 +284,7 @@ public static class CallerDossier
     private static string W(PhoneTexts t, string key, params (string Name, object Value)[] values)
         => PhoneTexts.FillTemplate(t.Get(key), values);
 
-    /// <summary>Статусы заказа из CRM (PHONE_VECTOR_PORTRAIT), после которых он в «истории»;
+    /// <summary>Статусы заказа из CRM, после которых он в «истории»;
     /// прочие статусы — «в работе».</summary>
     public static readonly IReadOnlySet<string> DoneOrderStatuses = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { "done", "cancelled", "closed" };

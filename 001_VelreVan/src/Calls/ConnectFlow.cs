@@ -38,7 +38,7 @@ public sealed record ConnectProgress(ConnectPhase Phase, string? Reason = null)
 }
 
 /// <summary>
-/// The two-step callback, separated from the phone (callbacks.md §5).
+/// The two-step callback, separated from the phone.
 ///
 /// Everything here is a pure function: the progress a poll implies, what that is called
 /// in words, why a tap can or cannot be made, and whether something is open at all.
@@ -80,7 +80,7 @@ public static class ConnectFlow
 
     /// <summary>
     /// The order is in and has not been carried out yet — PA and the line are seconds apart,
-    /// so the answer can lag what the operator just set (numbers.md).
+    /// so the answer can lag what the operator just set.
     /// </summary>
     public static bool OfferPending(PhoneClickLine line) =>
         !line.CanOrder && (line.ConnectPending || line.ManualPending);
@@ -121,7 +121,7 @@ public static class ConnectFlow
 
     /// <summary>
     /// A failure reason as the flag words it. PA's own sentence passes through when there
-    /// is one (callbacks.md §5).
+    /// is one.
     /// </summary>
     public static string ReasonKey(string? code) => code switch
     {
@@ -173,8 +173,7 @@ public static class ConnectFlow
     /// <summary>
     /// A request that did not come back with the server's word. Two kinds, kept apart so the
     /// panel says what actually happened: PA refused and its sentence is shown as such,
-    /// whereas the request never arrived and the words for <c>offline</c> say that
-    /// (callbacks.md §5).
+    /// whereas the request never arrived and the words for <c>offline</c> say that.
     /// </summary>
     public static string FailureCode(Exception e) => e switch
     {
@@ -210,8 +209,7 @@ public interface IConnectBackend
         string connectionId, string via, CancellationToken ct);
 
     /// <summary>
-    /// Start a connect through the operator's own phone, <paramref name="myPhone"/>
-    /// (callbacks.md §2.2).
+    /// Start a connect through the operator's own phone, <paramref name="myPhone"/>.
     /// </summary>
     Task<PhoneClickStarted> ConnectManualAsync(string ownerId, string locationId, string number,
         string myPhone, string via, CancellationToken ct);
@@ -221,7 +219,7 @@ public interface IConnectBackend
     /// </summary>
     Task<PhoneClickStatus> StatusAsync(string ownerId, string locationId, string commandId, CancellationToken ct);
 
-    /// <summary>Ask PA to put the desk phone down (callbacks.md §2.3).</summary>
+    /// <summary>Ask PA to put the desk phone down.</summary>
     Task<PhoneClickCancel> CancelAsync(string ownerId, string locationId, string commandId, CancellationToken ct);
 }
 
@@ -267,7 +265,7 @@ public sealed class ApiConnectBackend(PhoneApi api) : IConnectBackend
 }
 
 /// <summary>
-/// What the panel shows while this device waits on a one-click callback (callbacks.md §5).
+/// What the panel shows while this device waits on a one-click callback.
 /// </summary>
 /// <param name="Number">Raw digits of the client's number.</param>
 /// <param name="Last4">The last four digits the panel shows.</param>

@@ -2,20 +2,20 @@ namespace VelreVan.Calls;
 
 using Garvora.Voip;
 
-/// <summary>What the call screen needs to know about the call (and initiative-09's
+/// <summary>What the call screen needs to know about the call (and the
 /// "continue without an app") to pick the bar: the call machine, and the lock — SSP
-/// off, PIN not verified (proof-of-presence-security-contract §0). This is the same
+/// off, PIN not verified. This is the same
 /// idle machine as dossier-pwa's dossierBarState: the browser keeps its copy for the
 /// call pages it serves (`IncallShell`), and yet there is ONE bar — this one —
 /// dossier-fri's PhonePanel.dossierBarInto releases these states into the rail, and
-/// the standalone call screen reads it too (initiative-25 §3). No view layer.
+/// the standalone call screen reads it too. No view layer.
 ///
 /// <param name="Call">none · ringing · active · held · callerHungUp · answeredElsewhere · ended.</param>
 /// <param name="Locked">SSP and PIN closed.</param>
 /// <param name="HasNumber">Whether the caller's number is known — call-back without one would dial "null".</param>
 /// <param name="Tasks">Tasks are available at all (Dossier on and not locked).</param>
 /// <param name="AnsweredBy">Who took the call — a colleague's name, the range's name, or empty.</param>
-/// <param name="Deflect">The caller's user has a deflect target (d-167): deflect button on ringing.</param>
+/// <param name="Deflect">The caller's user has a deflect target: deflect button on ringing.</param>
 /// </summary>
 public sealed record DossierBarInput(
     string Call,
@@ -37,7 +37,7 @@ public sealed record DossierBarState(
     bool KeepOpen);
 
 /// <summary>The phone's dossier line — the one states and the one bar for the device
-/// — and the project's one call machine (initiative-25 §3 rules 6–8). dossier-fri's
+/// — and the project's one call machine. dossier-fri's
 /// PhonePanel releases the states into the rail bar; the standalone call shell
 /// (CallScreen.ShowAsync, tel:/sip:) frames them the same way. The browser's
 /// stores/dossierBarState.ts holds an identical copy for the call pages it serves —
@@ -45,7 +45,7 @@ public sealed record DossierBarState(
 ///
 /// The COMMAND strings are the contract on DOSSIER-ACTION.md; actions are ResX keys
 /// because — unlike the browser — the device's keys carry their UI text. Deflect is
-/// only an action while a deflect target is set (d-167) — dossier_bar_call_back and
+/// only an action while a deflect target is set — dossier_bar_call_back and
 /// dossier_bar_task only while a number / tasks are there.</summary>
 public static class DossierBar
 {
@@ -79,7 +79,7 @@ public static class DossierBar
         new[] { CallNone, CallRinging, CallActive, CallHeld, CallCallerHungUp, CallAnsweredElsewhere, CallEnded };
 
     /// All six, in main.js's order — labels, actions and shell leaves alike. The
-    /// per-state icons and animations (initiative-25 §4) are not here: they belong to
+    /// per-state icons and animations are not here: they belong to
     /// the shell kit (CallBarCss.cs) — a shell-kit leaf must not reference this type.
     public static readonly IReadOnlyList<StateDef> States = new[]
     {
@@ -92,13 +92,13 @@ public static class DossierBar
             Talking, null, null,
             new[] { "dossier_bar_timer", "dossier_bar_mic", "dossier_bar_speaker", "dossier_bar_end", "dossier_bar_back" },
             Dossier: true, KeepOpen: false),
-        // The outcome idles keep the bar open (d-157): a missed call has numbers to ring
+        // The outcome idles keep the bar open: a missed call has numbers to ring
         // and tasks to take, an answered-elsewhere call nothing but Taken.
         new StateDef(
             Missed, "incBarMissed", null,
             new[] { "dossier_bar_missed", "dossier_bar_call_back", "dossier_bar_task" },
             Dossier: true, KeepOpen: true),
-        // The answering user's name (name-beats-letters, initiative-25 §1) for the figure.
+        // The answering user's name (name-beats-letters) for the figure.
         new StateDef(
             AnsweredElsewhere, "ringAnsweredBy", "gridOutcomeColleague",
             new[] { "dossier_bar_taken" },
@@ -160,13 +160,13 @@ public static class DossierBar
         key.Length == 0 ? key : char.ToUpperInvariant(key[0]) + key[1..];
 
     /// The call machine reduced from the board's views — the SIP dialog's lifecycle, so
-    /// the bar is one vocabulary with the browser's (initiative-25 §3 rule 6).
+    /// the bar is one vocabulary with the browser's.
     /// `live` is the dossier's call (ringing, talking, held); `ended` its last ended
     /// one, read for the outcome. `answeredHere` wins over any ended stamp: the call
     /// ended without the other side, the outcome was Taken, and whoever later
-    /// stamped us (a board delete, a loser's CANCEL) must not downgrade it (d-165).
+    /// stamped us (a board delete, a loser's CANCEL) must not downgrade it.
     /// An unconnected end reads by its end reason: a CANCEL that carries who answered
-    /// elsewhere leads with that fact; one without is the caller's (d-169); SSP's
+    /// elsewhere leads with that fact; one without is the caller's; SSP's
     /// "board: ended" and ring_timeout read the same way, and any other unconnected
     /// end — declined, confirmation for missing consent — ended, whoever ended up
     /// telling us.

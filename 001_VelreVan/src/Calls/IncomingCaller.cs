@@ -7,8 +7,8 @@ using VelreVan.NumberCard;
 namespace VelreVan.Calls;
 
 /// <summary>
-/// Чистая логика карточки входящего (C-02): имя (приоритет №1 §2.2), строка под ним (§2.3),
-/// контекст хедр (§2.4), чипы (§2.5), подпись ожидания, familiar-строка.
+/// Чистая логика карточки входящего: имя (приоритет №1), строка под ним,
+/// контекст хедр, чипы, подпись ожидания, familiar-строка.
 /// Ни Android, ни Compose. Всё локализованное — по ключам Inc*.
 /// </summary>
 public static class IncomingCaller
@@ -44,7 +44,7 @@ public static class IncomingCaller
     public static Slots SlotsOf(string? businessType) =>
         businessType != null && VerticalMap.TryGetValue(businessType, out var s) ? s : DefaultSlots;
 
-    // ============================================================ имя (§2.2) ==
+    // =================================================================== имя ==
 
     public static readonly IReadOnlyList<string> NameOrder = ["contacts", "book", "crm", "signaling", "number"];
 
@@ -101,7 +101,7 @@ public static class IncomingCaller
         PickName(contacts, card?.Book?.Name, card?.Counterparty?.Name, signaling, number);
 
     /// <summary>
-    /// Боевой перегруз (C-02, §2.2): контакты (мои ?? книга) → имя из memo → <c>phone:card</c>:
+    /// Боевой перегруз: контакты (мои ?? книга) → имя из memo → <c>phone:card</c>:
     /// book ?? counterparty → сигналинг. Если memo очищен (имени нет), book из карточки и
     /// сигналинг не используются.
     /// </summary>
@@ -148,7 +148,7 @@ public static class IncomingCaller
         _ => null,
     };
 
-    // ==================================================== строка под ним (§2.3) ==
+    // =========================================================== строка под ним ==
 
     /// <summary>«Юрлицо · опт · VIP» (до 3 тегов) — строка под именем. Для юрлица первым тегом kind=company.</summary>
     public static string? CallerKind(PhoneCounterparty? counterparty, PhoneTexts t)
@@ -162,7 +162,7 @@ public static class IncomingCaller
         return parts.Count > 0 ? string.Join(Sep, parts) : null;
     }
 
-    /// <summary>Заметка карточки = непустые строки описания (§2.6).</summary>
+    /// <summary>Заметка карточки = непустые строки описания.</summary>
     public static string? NumberNote(PhoneCallerCard? card)
     {
         var d = card?.Book?.Description;
@@ -173,7 +173,7 @@ public static class IncomingCaller
         return lines.Count > 0 ? string.Join("\n", lines) : null;
     }
 
-    // ========================================================= хедр (§2.4) ==
+    // ================================================================ хедр ==
 
     /// <summary>Один контекст-хедр. Неизвестный вид или нехватка данных → null.</summary>
     public static string? Headline(PhoneCallerHeadline? headline, PhoneTexts t, string? businessType, string tz, long nowMs)
@@ -296,7 +296,7 @@ public static class IncomingCaller
         return n.Length > 0 && n != e ? W(t, "IncXferBy", ("name", n), ("ext", e)) : W(t, "IncXferByExt", ("ext", e));
     }
 
-    /// <summary>Заметка сотруднику: причина + текст, через «·» (порядок причин §2.4③).</summary>
+    /// <summary>Заметка сотруднику: причина + текст, через «·».</summary>
     public static string? TransferNote(PhoneTransferNote? note, PhoneTexts t, string? businessType)
     {
         if (note == null) return null;
@@ -349,7 +349,7 @@ public static class IncomingCaller
         _ => "IncVisitBooking",
     };
 
-    // ========================================================= чипы (§2.5) ==
+    // ================================================================ чипы ==
 
     /// <summary>До 3 чипов «подпись · число»: слот-словарь, показатель > 0, фиксированный порядок.</summary>
     public static IReadOnlyList<string> Chips(PhoneCallerChips? chips, PhoneTexts t, string? businessType)

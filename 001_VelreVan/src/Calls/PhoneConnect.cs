@@ -4,7 +4,7 @@ using VelreVan.Offline;
 namespace VelreVan.Calls;
 
 /// <summary>
-/// The one-click callback on this device (callbacks.md §5): PA's connect lines and the one
+/// The one-click callback on this device: PA's connect lines and the one
 /// connect in flight, polled through <see cref="ConnectFlow"/> until it settles.
 /// </summary>
 /// <param name="owner">The owner the lines and commands belong to; null while there is none.</param>

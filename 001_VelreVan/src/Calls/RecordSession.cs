@@ -3,7 +3,7 @@ using VelreVan.Api;
 namespace VelreVan.Calls;
 
 /// <summary>Чистое состояние записи звонка: старт, фаза сервера, стоп, отказ, таймаут.
-/// Без времени (now — параметр) и без IO: переходы ТЗ v1.15 детерминированно
+/// Без времени (now — параметр) и без IO: переходы детерминированно
 /// проверяемы, хост подставляет время, снимки звонка и исходы команд.</summary>
 public sealed record RecordSession(
     RecordPhase Phase = RecordPhase.Idle,
@@ -45,7 +45,7 @@ public sealed record RecordSession(
         };
 
     /// <summary>Синхронный отказ сервера на start — терминал: сброс в покой
-    /// с событием по коду ошибки (ТЗ v1.15).</summary>
+    /// с событием по коду ошибки.</summary>
     public RecordStep StartRejected(String? code, String? reason)
     {
         RecordEvent? ev = code switch
@@ -106,7 +106,7 @@ public sealed record RecordSession(
             case RecordPhase.Starting:
             {
                 // Бейзлайн-сравнение: терминальное состояние прошлой попытки
-                // не принимается за исход новой (ТЗ §6.1).
+                // не принимается за исход новой.
                 if (call?.OnDemand != Baseline)
                     switch (cos)
                     {

@@ -1,5 +1,5 @@
-// Interpretation of a platform audio-device enumeration (rolling plan 3h /
-// SIP). The audio path is verified without a call, so only what the platform
+// Interpretation of a platform audio-device enumeration (SIP). The audio
+// path is verified without a call, so only what the platform
 // reports can be judged: the routes on which incoming calls are heard
 // (excluding the "default"/"communications" aliases) are listed, and a
 // connected Bluetooth or wired headset is noted. The result is OK either

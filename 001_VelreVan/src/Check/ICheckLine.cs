@@ -10,7 +10,7 @@ public interface ICheckLine
     IEchoLoopMeter? EchoLoopMeter(string callId);
     long RegisteredAtMs { get; }
 
-    /// Delta line stats for the call media quality check (rolling plan 3h).
+    /// Delta line stats for the call media quality check.
     /// Default is null so existing implementations keep compiling.
     Task<Voip.MediaStats?> CallStatsAsync(string callId) => Task.FromResult<Voip.MediaStats?>(null);
 }

@@ -1,5 +1,5 @@
-// Interpretation of the call quality for the third check step (rolling plan
-// 3h). Inputs are two MediaStats snapshots and the seconds between them.
+// Interpretation of the call quality for the third check step.
+// Inputs are two MediaStats snapshots and the seconds between them.
 //
 // Verdict rules:
 //   received < 1 kbps, sent >= 1 kbps   -> FAIL: one-way, nothing heard

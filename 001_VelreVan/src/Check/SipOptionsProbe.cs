@@ -1,4 +1,4 @@
-// Rolling plan 3h, Diagnose "SIP-Erreichbarkeit": N sequential OPTIONS
+// Diagnose "SIP-Erreichbarkeit": N sequential OPTIONS
 // requests against the registrar, the same control channel registration
 // uses (UDP is connectionless, so TCP/TLS here; TLS applies the configured
 // pin exactly like the account registration). Each answered request yields

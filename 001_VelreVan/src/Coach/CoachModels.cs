@@ -82,7 +82,7 @@ public sealed record CoachHintOrder
 }
 
 /// <summary>
-/// Three-tier video-nudge state (see nudge-state-machine.md, Q2).
+/// Three-tier video-nudge state.
 ///
 /// <para>
 /// <b>Sticky semantics on 'suggest'.</b> The model emits 'suggest' sparsely (few times

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace VelreVan.Coach;
 
-/// A search over every tip the company has written (spec 05-11), apart from the daily three.
+/// A search over every tip the company has written, apart from the daily three.
 public sealed record TipSearchUi(
     bool Busy = false,
     IReadOnlyList<CoachCard>? Cards = null,

@@ -3,8 +3,8 @@ using VelreVan.Api;
 namespace VelreVan.Coach;
 
 /// <summary>
-/// The list of important phrases — search and the search's own feedback
-/// (docs/concepts/search.puml). Read-only for the partner.
+/// The list of important phrases — search and the search's own feedback.
+/// Read-only for the partner.
 /// </summary>
 public sealed record TipSearchUi(
     bool Busy = false,
@@ -12,10 +12,10 @@ public sealed record TipSearchUi(
     bool Failed = false);
 
 /// <summary>
-/// Taking a shared phrase into work (plan 078): ownership is the partner's,
+/// Taking a shared phrase into work: ownership is the partner's,
 /// not the client's. A card arriving already owned by someone else is taken
 /// — its text never loads. <see cref="TakenBy"/> names the partner on the
-/// 409 answer, so the card never invents a name (plain-language.md).
+/// 409 answer, so the card never invents a name.
 /// </summary>
 public sealed record WorkUi(
     bool Mine = false,

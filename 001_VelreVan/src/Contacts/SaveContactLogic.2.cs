@@ -23,7 +23,7 @@ public static class SaveContactLogic
     /// digits; a short number stays short rather than matching blindly.
     private const int PhoneTail = 8;
 
-    /// The one rule both "New contact" and "+ Note" open from (spec 05-08-save-caller 2A): a
+    /// The one rule both "New contact" and "+ Note" open from: a
     /// good-enough name is the caller's spoken name — so a bare number a search returns is no
     /// signal, and the field stays empty rather than repeating the number as its own name.
     /// A target handed in opens the note on that client when business saves are allowed.
@@ -67,8 +67,8 @@ public static class SaveContactLogic
             && trimmed.All(c => char.IsAsciiDigit(c) || "+-() .*#".Contains(c));
     }
 
-    /// What press "Save" holds the state to: the lines a real save needs (0f). A note without
-    /// text is no save — the field gets the line instead (spec 2C).
+    /// What press "Save" holds the state to: the lines a real save needs. A note without
+    /// text is no save — the field gets the line instead.
     public static SaveContactState? Validate(SaveContactState s)
     {
         // Only the field the current mode sends is checked, and the other field's error is
@@ -82,7 +82,7 @@ public static class SaveContactLogic
     }
 
     /// What a save looks like — the ⓘ and daisy live on the save, so a same-payload retry keeps
-    /// its first id (0k) and a changed one gets a new one. Several hits changes the payload: the
+    /// its first id and a changed one gets a new one. Several hits changes the payload: the
     /// head and the sentence follow the chosen card, which is as different as another client.
     public static string PayloadKey(SaveContactState s) =>
         string.Join('\u0001', s.NoteMode ? "note" : "create", s.Phone.Trim(),
@@ -113,10 +113,10 @@ public static class SaveContactLogic
     private static string? SeveralId(SaveContactState s) =>
         s.Target is { Several: true, Id.Length: > 0 } t ? t.Id : null;
 
-    /// What goes to the shell's caller save (0i) — the basket follows NoteMode: a note leaves
-    /// the create fields out and carries the Id when known (0k) — a client the server named for
+    /// What goes to the shell's caller save — the basket follows NoteMode: a note leaves
+    /// the create fields out and carries the Id when known — a client the server named for
     /// sure must be the one the number goes to, or a save to another database after a shell
-    /// crash would be a silent misfire (0h).
+    /// crash would be a silent misfire.
     public static CallerSaveCall Call(SaveContactState s)
     {
         if (!s.NoteMode)
@@ -256,7 +256,7 @@ public static class SaveContactLogic
 
     /// The name a call line carries as telephony: a bare number — with any separators a display
     /// adds between digits, and a host on the address — and nothing else; a sentence marking the
-    /// line as a missed or accepted call is not a number and gets no "+ Contact" button (0l).
+    /// line as a missed or accepted call is not a number and gets no "+ Contact" button.
     /// Returns the number itself, or null for every other kind of remote name.
     public static string? ExternalNumber(string? number)
     {
@@ -276,6 +276,6 @@ public static class SaveContactLogic
             return null; // letters carry the kind of line, not a number
         // Only digits are counted, so "12-34-5" gives five and returns null, while a valid number
         // comes back with its separators kept.
-        return t.Count(char.IsAsciiDigit) >= 6 ? t : null; // a short extension number is no caller (0l)
+        return t.Count(char.IsAsciiDigit) >= 6 ? t : null; // a short extension number is no caller
     }
 }

@@ -10,7 +10,7 @@ namespace VelreVan.Contacts;
 public sealed record CallerSaveCall(string Mode, string Name, string Note, string? CounterpartyId);
 
 /// <summary>
-/// The "save to CRM" dialog (docs/concepts/contact.puml) judgments. "number
+/// The "save to CRM" dialog judgments. "number
 /// in base" decides create-vs-note on its own — the client never decides, it
 /// asks. Every judgment is here and in tests; the Razor components only draw.
 /// </summary>
@@ -27,7 +27,7 @@ public static class SaveContactLogic
 
     /// <summary>The dialog's opening state for an entry.</summary>
     /// <param name="mine">The signed-in partner's own contact (offline copy) —
-    /// name and description fall back to it (spec-phone-app-1.x: Save contact
+    /// name and description fall back to it (Save contact
     /// prefills from "my contact").</param>
     public static SaveContactState Initial(SaveContactRequest req, MyContact mine = null)
     {
@@ -142,7 +142,7 @@ public static class SaveContactLogic
     }
 
     /// <summary>
-    /// What an answer means, per docs/concepts/contact.puml (callerSave.js
+    /// What an answer means (callerSave.js
     /// saveAnswer): created → with the contact, "already in base" → link it
     /// or open it, no match → honest failure, a different card's match → say
     /// so (never silently link), off when the backend is off.
@@ -228,7 +228,7 @@ public static class SaveContactLogic
         };
 
     /// <summary>The partner's own contact after a saved base record —
-    /// name and description refresh (the +card-save rule, spec-phone-app-1.x);
+    /// name and description refresh (the +card-save rule);
     /// the number and id stay, so a found number reads as mine too.</summary>
     public static MyContact? MineContact(SaveContactState s, MyContact existing)
     {
@@ -276,10 +276,9 @@ public static class SaveContactLogic
 
     /// <summary>
     /// Only a real phone number can be entered — a SIP address (sip:100) or
-    /// any other non-number is not one (spec-phone-app-1.x; plan 080 E1's
-    /// reproduction). The SIP scheme is cut first; digits, formatting and one
-    /// leading + are the number alphabet, nothing else, at least six digits
-    /// (docs/concepts/contact.puml); null means the number is not enterable.
+    /// any other non-number is not one. The SIP scheme is cut first; digits, formatting and one
+    /// leading + are the number alphabet, nothing else, at least six digits;
+    /// null means the number is not enterable.
     /// </summary>
     public static string? ExternalNumber(string number)
     {

@@ -4,15 +4,15 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 
-/// <summary>Device record of remote-started runs the phone actually accepted
-/// (<c>remote-runs.md</c> *Device journal*): Status reads it to tell the
+/// <summary>Device record of remote-started runs the phone actually accepted:
+/// Status reads it to tell the
 /// current status and the history apart from initiations the device
 /// physically cannot perform. Refused or rate-halted offers get no entry —
 /// the not-feasible status stays true.
 /// </summary>
 public sealed class RemoteJournal
 {
-    /// <summary>Bounded by <c>remote-runs.md</c> *Journal*: FIFO eviction at 20.</summary>
+    /// <summary>Bounded: FIFO eviction at 20.</summary>
     public const int Max = 20;
 
     /// <summary>A run's last confirmed outcome, so a stopping, cancelling or
@@ -42,20 +42,20 @@ public sealed class RemoteJournal
             .Take(Max)
             .ToList();
 
-    /// <summary>Entries, newest first (<c>remote-runs.md</c> *Device journal*).</summary>
+    /// <summary>Entries, newest first.</summary>
     public IReadOnlyList<Entry> Entries => _items.ToList();
 
     /// <summary>Whether <paramref name="id"/> has an entry (re-offer basis,
-    /// <c>remote-runs.md</c> *Handshake*: an accepted id may retry).</summary>
+    /// an accepted id may retry).</summary>
     public bool Has(string id) => _items.Any(e => e.Id == id);
 
     /// <summary>The recorded status of run <paramref name="id"/>, or null when
     /// none is recorded (never accepted, evicted, or wiped) — Status shows no
-    /// status/history then (<c>remote-runs.md</c> *Status*).</summary>
+    /// status/history then.</summary>
     public States? State(string id) => _items.FirstOrDefault(e => e.Id == id)?.State;
 
-    /// <summary>Records (or refreshes) a run's entry (<c>remote-runs.md</c>
-    /// *Device journal*: dupes collapse), keeping newest-first order and the
+    /// <summary>Records (or refreshes) a run's entry (dupes collapse),
+    /// keeping newest-first order and the
     /// <see cref="Max"/> bound.</summary>
     public void Put(Entry entry)
     {
@@ -74,7 +74,7 @@ public sealed class RemoteJournal
             _items.RemoveAt(_items.Count - 1);
     }
 
-    /// <summary>Save-payload form (<c>remote-runs.md</c> *Device journal*): a
+    /// <summary>Save-payload form: a
     /// JSON array of <c>{id, kind, at, state, verdict}</c> (<c>verdict</c> may
     /// be null), newest first.</summary>
     public string Encode() => JsonSerializer.Serialize(_items.Select(e => new
@@ -97,8 +97,8 @@ public sealed class RemoteJournal
         _ => "failed",
     };
 
-    /// <summary>Decodes persisted entries (<c>remote-runs.md</c> *Device
-    /// journal*): null/empty/malformed reads as an empty journal and a bad item
+    /// <summary>Decodes persisted entries:
+    /// null/empty/malformed reads as an empty journal and a bad item
     /// is dropped alone, so a corrupted preference must never fail a handshake
     /// or keep a remote-only offer stalled.</summary>
     public static RemoteJournal Decode(string? raw)

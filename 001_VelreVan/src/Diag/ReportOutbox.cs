@@ -4,17 +4,17 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-/// <summary>The sighted half of Connection Check's report delivery (<c>diag.md</c>
-/// *contract*, *reports*): a bounded REVIEW QUEUE of prepared push bodies.
+/// <summary>The sighted half of Connection Check's report delivery:
+/// a bounded REVIEW QUEUE of prepared push bodies.
 /// FIFO by report time, hard lifetime cap <see cref="MaxRuns"/>. The server
 /// stays blind: an entry's body is exactly what the device built for the
 /// one-way push and is kept verbatim.
 /// </summary>
 public sealed class ReportOutbox
 {
-    /// <summary>Lifetime cap on real runs awaiting sending (*reports*): above it
+    /// <summary>Lifetime cap on real runs awaiting sending: above it
     /// the oldest real ENTRY drops. Granted-but-untriggered ("Plain") offers are
-    /// exempt (§Wire path) and never push a run out.</summary>
+    /// exempt and never push a run out.</summary>
     public const int MaxRuns = 5;
 
     /// <summary>
@@ -35,15 +35,15 @@ public sealed class ReportOutbox
     public int Count => _items.Count;
 
     /// <summary>Whether Connection Check has anything offering a push right now
-    /// (the dev-menu Reports row hides when false, *contract*, *reports*).</summary>
+    /// (the dev-menu Reports row hides when false).</summary>
     public bool IsEmpty => _items.Count == 0;
 
     /// <summary>Live entries, oldest first (a snapshot copy).</summary>
     public IReadOnlyList<Entry> Entries => _items.ToList();
 
-    /// <summary>Inserts/replaces an offer (*wire path*, *reports*: lifetime cap
+    /// <summary>Inserts/replaces an offer (lifetime cap
     /// 5). Only REAL runs count and evict on the 5-run lifetime cap: the
-    /// ahead-planted baseline offer ("Plain", §Wire path) is EXEMPT. Such an
+    /// ahead-planted baseline offer ("Plain") is EXEMPT. Such an
     /// offer evicts only when a run is tracked at-or-after its grant instant
     /// (provably obsolete — a later run's body already carries the data). A
     /// "Plain" body replaces every other plain body but never a real run.</summary>
@@ -80,7 +80,7 @@ public sealed class ReportOutbox
         _items.Sort((a, b) => a.AtMs.CompareTo(b.AtMs));
     }
 
-    /// <summary>The next push candidate (§Wire path): the oldest queued entry;
+    /// <summary>The next push candidate: the oldest queued entry;
     /// the caller <see cref="Remove"/>s it once its outcome is definitive.
     /// Null = queue empty.</summary>
     public Entry? Peek() => _items.FirstOrDefault();
@@ -145,7 +145,7 @@ public sealed class ReportOutbox
 
     /// <summary>One queued report: <see cref="AtMs"/> the report time,
     /// <see cref="Body"/> the exact prepared push body. <see cref="Plain"/>
-    /// marks the speculative ahead-planted baseline (§Wire path) that must
+    /// marks the speculative ahead-planted baseline that must
     /// never evict a real run.</summary>
     public sealed record Entry(long AtMs, JsonObject Body, bool Plain);
 }

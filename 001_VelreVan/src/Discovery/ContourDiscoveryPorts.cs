@@ -2,7 +2,7 @@ using VelreVan.Api;
 
 namespace VelreVan.Discovery;
 
-/// <summary>Porte concrète au-dessus de Brands/ContourSessions/consentement — voir MULTICONNEXION §1/§7/§8.</summary>
+/// <summary>Porte concrète au-dessus de Brands/ContourSessions/consentement.</summary>
 public sealed class ContourDiscoveryPorts : IDiscoveryPorts
 {
     private readonly Garvora.Auth.Sessions.ContourSessions _sessions;
@@ -16,7 +16,7 @@ public sealed class ContourDiscoveryPorts : IDiscoveryPorts
     { _sessions = sessions; _apiFor = apiFor; _consent = consent; _dismissed = dismissed; }
 
     public ContourTokenSource Tokens => new(async (contour, force, ct) =>
-        // Session morte revalidée (refresh forcé) plutôt que vue « déconnectée » (MULTICONNEXION §1 checklist).
+        // Session morte revalidée (refresh forcé) plutôt que vue « déconnectée ».
         await _sessions.IdTokenAsync(contour, force, ct).ConfigureAwait(false));
 
     public BrandCtx? CtxOf(string brand)
@@ -54,7 +54,7 @@ public sealed class ContourDiscoveryPorts : IDiscoveryPorts
     public IReadOnlySet<string> Dismissed() => _dismissed?.Invoke() ?? new HashSet<string>();
 
     /// <summary>Un contour d'un autre circuit que la session principale nécessite un
-    /// consentement — kick-off sur consentement seul (MULTICONNEXION §9) ; consentement
+    /// consentement — kick-off sur consentement seul ; consentement
     /// retiré ⇒ ne pas même interroger.</summary>
     private bool Allowed(string contour)
     {

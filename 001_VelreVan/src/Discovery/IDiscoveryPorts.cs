@@ -3,7 +3,7 @@ using VelreVan.Api;
 namespace VelreVan.Discovery;
 
 /// <summary>Tout ce dont la page a besoin, sans HttpClient/Auth.Api/PhoneApi concrets — testable
-/// avec des doubles, composé côté application (Garvora.App). MULTICONNEXION.md §5.</summary>
+/// avec des doubles, composé côté application (Garvora.App).</summary>
 public interface IDiscoveryPorts
 {
     IReadOnlyList<Garvora.Auth.Sessions.ContourSession> Sessions();
@@ -12,11 +12,11 @@ public interface IDiscoveryPorts
         CancellationToken ct);
     CloudConsent Consent(Garvora.Core.Config.BrandCircuit cloud);
 
-    /// <summary>Contours que l'utilisateur a écartés (MULTICONNEXION §4) — partagé avec l'ex-bannière.</summary>
+    /// <summary>Contours que l'utilisateur a écartés — partagé avec l'ex-bannière.</summary>
     IReadOnlySet<string> Dismissed() => new HashSet<string>();
 }
 
-/// <summary>Suivi par session des tentatives de mot de passe additionnel (MULTICONNEXION §7) : une seule
+/// <summary>Suivi par session des tentatives de mot de passe additionnel : une seule
 /// par contour ; les contours déjà tentés peuvent être repris à la construction.</summary>
 public sealed class PasswordAttempts
 {
