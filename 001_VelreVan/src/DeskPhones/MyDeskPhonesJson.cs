@@ -65,7 +65,7 @@ public static class MyDeskPhonesJson
 				operatorId,
 				PhoneJson.Str(el, "extension"),
 				Method(binding is { } b ? PhoneJson.Str(b, "method") : null),
-				binding is { } btb ? PhoneJson.Str(btb, "at") : null));
+				binding is { } bound ? PhoneJson.Str(bound, "at") : null));
 		}
 
 		var dialBinds = new List<MyDialBind>();
