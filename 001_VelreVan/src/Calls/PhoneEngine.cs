@@ -486,7 +486,7 @@ public sealed partial class PhoneEngine : IDisposable, ICallAudioFocus
         }
     }
 
-    private readonly CallGhost.ServerWatch _ghost = new(20000, 20000);
+    private readonly CallGhost.ServerWatch _ghost = new(CallGhost.ServerQuietMs, CallGhost.ServerMinTalkMs);
 
     public bool CheckGhost(bool serverFresh, bool serverTalking)
     {
