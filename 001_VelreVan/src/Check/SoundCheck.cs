@@ -183,9 +183,9 @@ public sealed class SoundCheck
                 if (gen != _gen) return;
 
                 // Another incoming call arrived meanwhile: hang up the check.
-                var now = _line.LastIncomingId;
+                var incomingId = _line.LastIncomingId;
                 // The check's own id is excluded in case the line reports its call as incoming.
-                if (now is not null && now != incomingBefore && now != callId)
+                if (incomingId is not null && incomingId != incomingBefore && incomingId != callId)
                 {
                     // Clearing this stops a running echo measurement through its alive callback.
                     alive = false;
@@ -207,16 +207,16 @@ public sealed class SoundCheck
 
                 if (call.IsTalking)
                 {
-                    var now2 = _mono();
+                    var now = _mono();
                     connected = true;
-                    talkAt ??= now2;
+                    talkAt ??= now;
                     // An auto run samples the packet counters once per second of talking,
                     // up to ten.
                     if (auto && talkAt is { } spoke)
                     {
                         // Capped at 10, so at most eleven samples, slots 0 to 10, are taken
                         // however long the call lasts.
-                        var slot = (int)Math.Min((now2 - spoke) / SampleMs, 10);
+                        var slot = (int)Math.Min((now - spoke) / SampleMs, 10);
                         if (slot > sampledSlot)
                         {
                             sampledSlot = slot;
@@ -224,7 +224,7 @@ public sealed class SoundCheck
                             if (gen != _gen) return; // the run was stopped meanwhile
                             // The sampler may return null, for example when a read has nothing to
                             // add; such a read is skipped.
-                            var sample = stats is null ? null : sampler.Add(stats, now2);
+                            var sample = stats is null ? null : sampler.Add(stats, now);
                             if (sample is not null) Update(r => r with { Stats = r.Stats.Add(sample) });
                         }
                     }
@@ -239,7 +239,7 @@ public sealed class SoundCheck
                             // The measurement stops as soon as the run ends.
                             measuring = SafeMeasure(loopMeter, callId, () => alive && gen == _gen);
                         }
-                        else voiceFrom = now2;
+                        else voiceFrom = now;
                     }
                     if (measuring is not null)
                     {
@@ -258,7 +258,7 @@ public sealed class SoundCheck
                     if (voiceFrom is not { } from) continue;
                     // An auto run counts the call test's seconds from the start of talking,
                     // a manual one the voice window.
-                    var left = auto ? LeftSeconds(talkAt, now2, CallTestSeconds) ?? CallTestSeconds
+                    var left = auto ? LeftSeconds(talkAt, now, CallTestSeconds) ?? CallTestSeconds
                         : LeftSeconds(from, _mono(), seconds) ?? seconds;
                     Update(r => r with { Phase = SoundCheckPhase.Running, LeftSec = left });
                     if (left > 0) continue;
