@@ -403,10 +403,10 @@ public sealed class PbxCalllogPush
     private async Task<bool> PaSyncOnceAsync()
     {
         var pa = Pa;
-        var b0 = _binding();
-        if (pa is null || b0 is null) return false;
+        var binding = _binding();
+        if (pa is null || binding is null) return false;
         PbxCalllogState written;
-        using (_lock.EnterScope()) written = Book(b0.Place).State;
+        using (_lock.EnterScope()) written = Book(binding.Place).State;
         var full = PbxCalllogSync.PaFull(written, _now());
         string? cursor = null;
         var pages = 0;
@@ -417,7 +417,7 @@ public sealed class PbxCalllogPush
             var o = await pa.PageAsync(cursor, 20).ConfigureAwait(false);
             // If the active place changed while a page was being fetched, the page belongs to the
             // old scope and the sync ends as a failure without storing it.
-            if (_binding()?.Place.Key != b0.Place.Key) return PaFinish(new Outcome(false, _now(), "pa_scope"));
+            if (_binding()?.Place.Key != binding.Place.Key) return PaFinish(new Outcome(false, _now(), "pa_scope"));
             switch (o)
             {
                 case PaOutcome.Ok { Data: var data }:
@@ -428,13 +428,13 @@ public sealed class PbxCalllogPush
                     int parsed, inWin;
                     using (_lock.EnterScope())
                     {
-                        var book = Book(b0.Place);
+                        var book = Book(binding.Place);
                         // A stale book is emptied only before the first page, so rows merged from
                         // later pages of the same sync are kept.
                         if (pages == 0 && PbxCalllogSync.Stale(book.State, _now())) book.Rows.Clear();
                         (var fresh, parsed, inWin) = PbxCalllogSync.PaRowsOf(arr, id => book.Rows.GetValueOrDefault(id), _now());
                         Store(book, fresh);
-                        Touch(b0.Place.Key);
+                        Touch(binding.Place.Key);
                     }
                     pages++;
                     var next = PaWire.Str(data, "cursor");
@@ -448,10 +448,10 @@ public sealed class PbxCalllogPush
                     { cursor = next; continue; }
                     using (_lock.EnterScope())
                     {
-                        var book = Book(b0.Place);
+                        var book = Book(binding.Place);
                         book.State = PbxCalllogSync.AfterPaSync(book.State, cov, _now());
                         _coverage = cov;
-                        Touch(b0.Place.Key);
+                        Touch(binding.Place.Key);
                     }
                     return PaFinish(new Outcome(true, _now()));
                 case PaOutcome.Failed f:

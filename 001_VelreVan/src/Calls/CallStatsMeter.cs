@@ -141,19 +141,19 @@ public sealed class CallStatsMeter
     {
         var connected = _connectedAt;
         var key = new Key(s.InboundSsrc, s.OutboundSsrc, s.IceRestarts);
-        var prev0 = _prev;
+        var prev = _prev;
         // A sample continues the current segment only if there is a previous snapshot, the source
         // key is unchanged, and neither packet counter went backwards. A missing earlier counter
         // reads as 0 and a missing current one as long.MaxValue, so a missing reading is never
         // treated as a decrease.
-        var sameSource = prev0 is not null
+        var sameSource = prev is not null
             && key == _key
-            && !Decreased(prev0, s);
+            && !Decreased(prev, s);
 
         // On a new segment the whole cumulative value is added, because the counters of a new
         // stream are taken to start from zero. Otherwise only the non-negative difference from the
         // previous snapshot is added.
-        var validRx = sameSource ? Delta(prev0!.PacketsReceived, s.PacketsReceived) : s.PacketsReceived ?? 0;
+        var validRx = sameSource ? Delta(prev!.PacketsReceived, s.PacketsReceived) : s.PacketsReceived ?? 0;
         _rxPackets += validRx;
 
         if (s.PacketsReceived.HasValue)
@@ -161,11 +161,11 @@ public sealed class CallStatsMeter
         if (s.PacketsSent.HasValue)
             _txSeen = true;
 
-        _txPackets += sameSource ? Delta(prev0!.PacketsSent, s.PacketsSent) : s.PacketsSent ?? 0;
-        _concealed += sameSource ? Delta(prev0!.ConcealedSamples, s.ConcealedSamples) : s.ConcealedSamples ?? 0;
-        _totalSamples += sameSource ? Delta(prev0!.TotalSamplesReceived, s.TotalSamplesReceived) : s.TotalSamplesReceived ?? 0;
+        _txPackets += sameSource ? Delta(prev!.PacketsSent, s.PacketsSent) : s.PacketsSent ?? 0;
+        _concealed += sameSource ? Delta(prev!.ConcealedSamples, s.ConcealedSamples) : s.ConcealedSamples ?? 0;
+        _totalSamples += sameSource ? Delta(prev!.TotalSamplesReceived, s.TotalSamplesReceived) : s.TotalSamplesReceived ?? 0;
         if (s.FecPacketsReceived is { } fec)
-            _fec = (_fec ?? 0) + (sameSource ? Delta(prev0!.FecPacketsReceived, fec) : fec);
+            _fec = (_fec ?? 0) + (sameSource ? Delta(prev!.FecPacketsReceived, fec) : fec);
 
         // 抖动缓冲读数：同一源时按与上一条快照的差分累计，新段起点直接计入当前值。
         if (s.JitterBufferDelaySec is { } jbDelay && s.JitterBufferEmittedCount is { } jbEmitted1)
@@ -173,8 +173,8 @@ public sealed class CallStatsMeter
             // If the source is the same but the previous snapshot had no jitter-buffer readings,
             // neither branch runs and nothing is added. This avoids counting the full cumulative
             // value twice.
-            if (sameSource && prev0!.JitterBufferDelaySec is { } prevJbDelay
-                && prev0.JitterBufferEmittedCount is { } prevJbEmitted)
+            if (sameSource && prev!.JitterBufferDelaySec is { } prevJbDelay
+                && prev.JitterBufferEmittedCount is { } prevJbEmitted)
             {
                 _jbDelaySec += Math.Max(0, jbDelay - prevJbDelay);
                 _jbEmitted += Math.Max(0, jbEmitted1 - prevJbEmitted);
@@ -187,7 +187,7 @@ public sealed class CallStatsMeter
         }
 
         // 接收速率只在同一源的相邻快照之间有意义；新段起点保留上一次的值。
-        if (sameSource && s.BytesReceived is { } bytesIn && prev0!.BytesReceived is { } prevBytesIn
+        if (sameSource && s.BytesReceived is { } bytesIn && prev!.BytesReceived is { } prevBytesIn
             && atMs - _prevAt > 0)
             InboundKbps = (float)(Math.Max(0, bytesIn - prevBytesIn) * 8.0 / (atMs - _prevAt));
         else if (sameSource)

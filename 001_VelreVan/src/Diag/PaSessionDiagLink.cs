@@ -52,7 +52,7 @@ public sealed class PaSessionDiagLink : IPaDiagLink
             if (closed is not PaOutcome.Ok c)
                 return Fail(closed);
 
-            if (c.Data["stored"] is JsonValue sv2 && sv2.TryGetValue<bool>(out var stored) && stored)
+            if (c.Data["stored"] is JsonValue storedValue && storedValue.TryGetValue<bool>(out var stored) && stored)
                 return new(true, c.Data["ref"]?.GetValue<string>(), null, false, null);
             var reason = c.Data["reason"] is JsonValue rv && rv.TryGetValue<string>(out var r) ? r : "incomplete";
             // Any reason other than "pending" ends the upload; it is retryable unless it is in

@@ -131,9 +131,9 @@ public static class PhoneDiagnostics
     {
         var crumbs = new List<string>();
         var cur = new StringBuilder();
-        foreach (string line0 in lines)
+        foreach (string line in lines)
         {
-            string rest = line0;
+            string rest = line;
             // Pieces are exactly 900 chars. The remainder falls through and can share a crumb with
             // the following lines.
             while (rest.Length > MaxCrumbChars) // hard-split a giant unbroken line
