@@ -168,7 +168,7 @@ public sealed class CallStatsMeter
             _fec = (_fec ?? 0) + (sameSource ? Delta(prev!.FecPacketsReceived, fec) : fec);
 
         // 抖动缓冲读数：同一源时按与上一条快照的差分累计，新段起点直接计入当前值。
-        if (s.JitterBufferDelaySec is { } jbDelay && s.JitterBufferEmittedCount is { } jbEmitted1)
+        if (s.JitterBufferDelaySec is { } jbDelay && s.JitterBufferEmittedCount is { } jbEmitted)
         {
             // If the source is the same but the previous snapshot had no jitter-buffer readings,
             // neither branch runs and nothing is added. This avoids counting the full cumulative
@@ -177,12 +177,12 @@ public sealed class CallStatsMeter
                 && prev.JitterBufferEmittedCount is { } prevJbEmitted)
             {
                 _jbDelaySec += Math.Max(0, jbDelay - prevJbDelay);
-                _jbEmitted += Math.Max(0, jbEmitted1 - prevJbEmitted);
+                _jbEmitted += Math.Max(0, jbEmitted - prevJbEmitted);
             }
             else if (!sameSource)
             {
                 _jbDelaySec += jbDelay;
-                _jbEmitted += jbEmitted1;
+                _jbEmitted += jbEmitted;
             }
         }
 

@@ -35,7 +35,7 @@ public static class CallerDossier
         var visitWord = W(t, VisitKey(IncomingCaller.SlotsOf(businessType).Visit));
 
         // «Сейчас» — то, что просит действия: открытые задачи и визиты/записи ближе сегодня.
-        List<DossierRow> now0 = [];
+        List<DossierRow> nowRows = [];
         /// <summary>Визиты/заказы ИЗ истории картой несут момент для упорядоченности и признак
         /// «состоялся-не-состоялся», но в «сейчас» уходят без этого хвоста.</summary>
         List<(long at, DossierRow row)> timestamped = [];
@@ -57,7 +57,7 @@ public static class CallerDossier
                 head += " · " + W(t, "IncTaskMine");
             else if (cb?.AssigneeName is { } who && who.Trim() is { Length: > 0 } whoTrim)
                 head += " · " + W(t, "IncTaskOf", ("name", whoTrim));
-            now0.Add(new DossierRow("dossier_now_callbacks", head, null, null));
+            nowRows.Add(new DossierRow("dossier_now_callbacks", head, null, null));
         }
 
         if (!card.Limited)
@@ -73,7 +73,7 @@ public static class CallerDossier
                 var row = W(t, "IncDosRowTask", ("title", text));
                 if (task.AssigneeName is { } to && to.Trim() is { Length: > 0 } toTrim)
                     row += " · " + W(t, "IncTaskOf", ("name", toTrim));
-                now0.Add(new DossierRow("dossier_now_tasks", row, Due(task.DueDate, task.DueTime, t, now)));
+                nowRows.Add(new DossierRow("dossier_now_tasks", row, Due(task.DueDate, task.DueTime, t, now)));
             }
 
             foreach (var visit in card.VisitList)
@@ -87,7 +87,7 @@ public static class CallerDossier
                 // started earlier today still stays in "now". Visits with no readable time always
                 // go to history, sorted by creation time or by 0.
                 if (local is { } lv && lv.Date >= now.Date && !gone)
-                    now0.Add(new DossierRow("dossier_now_visit", row));
+                    nowRows.Add(new DossierRow("dossier_now_visit", row));
                 else
                     timestamped.Add((local?.ToUnixTimeMilliseconds() ?? visit.CreatedAtMs ?? 0,
                         new DossierRow("dossier_history_visit", row)));
@@ -105,7 +105,7 @@ public static class CallerDossier
                 // An order with a null or empty status goes to history. Only a non-empty status
                 // outside DoneOrderStatuses keeps it current. A missing AtMs sorts it last.
                 if (order.Status is { Length: > 0 } st && !DoneOrderStatuses.Contains(st))
-                    now0.Add(new DossierRow("dossier_now_order", row));
+                    nowRows.Add(new DossierRow("dossier_now_order", row));
                 else
                     timestamped.Add((order.AtMs ?? 0, new DossierRow("dossier_history_order", row)));
             }
@@ -122,7 +122,7 @@ public static class CallerDossier
                 var row = i == reals.Count - 1 && rest > 0
                     ? W(t, "IncDealMore", ("title", title), ("n", rest))
                     : W(t, "IncDeal", ("title", title));
-                now0.Add(new DossierRow("dossier_now_deals", row));
+                nowRows.Add(new DossierRow("dossier_now_deals", row));
             }
         }
 
@@ -181,7 +181,7 @@ public static class CallerDossier
         // The counterparty link is withheld in limited mode and when the id is empty.
         string? hubId = card.Limited ? null : card.Counterparty?.Id is { Length: > 0 } cv ? cv : null;
         return new DossierContent(true, card.Limited,
-            now0,
+            nowRows,
             recent,
             episodes,
             !card.Limited,
