@@ -1,43 +1,40 @@
 namespace VelreVan.Intercom;
 
-using System.Globalization;
-using System.Linq;
-
-/// <summary>Код сопряжения. Диктуемый алфавит — буквы и цифры, которые не спутаешь на чужом языке.</summary>
 public static class IntercomCode
 {
-    public const string Alphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ"; //без 0/O, 1/I, L
-
+    /// <summary>
+    /// Leaves out 0, 1, I, L and O, so Normalize rejects codes containing them.
+    /// </summary>
+    public const string Alphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";
     public const string QrPrefix = "garvora-icom:1:";
 
-    /// <summary>Как пришло от человека — в годное для api.</summary>
-    public static string? Normalize(string raw)
+    /// <summary>
+    /// Canonicalises a pasted/scanned value to the 8-char code, or null if it isn't one. Accepts the
+    /// garvora-icom:1:XXXXXXXX payload, or a bare 8-char code with dashes/spaces. Doesn't strip 0/O/1/I —
+    /// they're outside the alphabet, so such an input is rejected.
+    /// </summary>
+    public static string? Normalize(string? raw)
     {
-        if (raw == null) return null;
-        string s = raw.Trim();
-        // The QR prefix is stripped before normalizing, so a scanned link and a dictated code
-        // reach the api the same way.
+        if (raw is null) return null;
+        var s = raw.Trim();
+        // The prefix match ignores case, and only one leading prefix is removed.
         if (s.StartsWith(QrPrefix, StringComparison.OrdinalIgnoreCase)) s = s[QrPrefix.Length..];
-        string n = new(s.ToUpperInvariant().Where(c => c != ' ' && c != '-').ToArray());
-        // Only an 8-character code built wholly from the alphabet passes; anything else gives
-        // null. For example, "abcd-efgh" becomes "ABCDEFGH" and is accepted.
-        return n.Length == 8 && !n.Any(c => !Alphabet.Contains(c)) ? n : null;
+        var clean = s.ToUpperInvariant().Where(c => c is not ('-' or ' ')).ToArray();
+        if (clean.Length != 8 || clean.Any(c => !Alphabet.Contains(c))) return null;
+        return new string(clean);
     }
 
     /// <summary>
-    /// This only adds a dash to an 8-character code, e.g. "ABCDEFGH" becomes "ABCD-EFGH". Any other
-    /// length is returned unchanged.
+    /// Only 8-char codes get the dash, e.g. ABCD2345 shows as ABCD-2345; anything else passes
+    /// through unchanged.
     /// </summary>
     public static string Display(string code) =>
-        code.Length == 8 ? code[..4] + "-" + code[4..] : code;
+        code.Length == 8 ? $"{code[..4]}-{code[4..]}" : code;
 
-    /// <summary>До истечения; округление вверх, чтобы не показать 0:00 живой ссылкой.</summary>
+    /// <summary>Whole seconds until <paramref name="expiresAtMs"/>, rounded up, floored at 0.</summary>
     public static int SecondsLeft(long expiresAtMs, long nowMs) =>
         (int)Math.Max(0, Math.Ceiling((expiresAtMs - nowMs) / 1000.0));
 
-    /// <summary>
-    /// 125 seconds shows as "2:05". The invariant culture keeps the digits the same whatever the
-    /// phone's locale.
-    /// </summary>
-    public static string Countdown(int sec) => string.Create(CultureInfo.InvariantCulture, $"{sec / 60}:{(sec % 60):00}");
+    /// <summary>m:ss countdown.</summary>
+    public static string Countdown(int sec) => FormattableString.Invariant($"{sec / 60}:{(sec % 60):00}");
 }

@@ -1,42 +1,45 @@
-namespace VelreVan.Intercom;
-
-using System.Linq;
 using VelreVan.CallTranslate;
 
-/// <summary>Решение языка по сессии целиком.</summary>
+namespace VelreVan.Intercom;
+
+/// <summary>
+/// Языки дверного звонка — каталог перевода звонка. Приоритет источников
+/// языка гостя: выбор гостя или оператора › детект по речи › дефолт точки.
+/// </summary>
 public static class IntercomLang
 {
+    public static IReadOnlyList<string> Catalog { get; } =
+        [.. CallTranslateLanguages.All.Select(l => l.Code)];
+
     public const string Picked = "picked";
     public const string ByStaff = "by_staff";
     public const string Detected = "detected";
     public const string Default = "default";
 
-    /// <summary>Код языка → запись из известных; null — подходящей нет.</summary>
+    /// Код локали → код каталога: точное совпадение, иначе язык до дефиса.
     public static string? Match(string code, IReadOnlyList<string> known)
     {
         if (string.IsNullOrWhiteSpace(code)) return null;
+        // " pt_BR" becomes "pt-br" before comparing.
         string c = code.Trim().Replace('_', '-').ToLowerInvariant();
-        // точно > по тегу-базе > база-к-базе.
-        if (known.FirstOrDefault(k => k.Equals(c, StringComparison.OrdinalIgnoreCase)) is { } exact) return exact;
-        // The match tries the exact tag, then the known base tag, then any known tag with the same
-        // base. For example, "pt_BR" becomes "pt-br", then "pt", then "pt-PT" if that is all there
-        // is.
-        string b = c.Split('-')[0];
-        return known.FirstOrDefault(k => k.Equals(b, StringComparison.OrdinalIgnoreCase))
-            ?? known.FirstOrDefault(k => k.Split('-')[0].Equals(b, StringComparison.OrdinalIgnoreCase));
+        // Exact code first, then the input's base ("pt"), then the first catalog entry with the
+        // same base, so the result depends on catalog order.
+        return known.FirstOrDefault(k => k.Equals(c, StringComparison.OrdinalIgnoreCase))
+               ?? known.FirstOrDefault(k => k.Equals(c.Split('-')[0], StringComparison.OrdinalIgnoreCase))
+               ?? known.FirstOrDefault(k => k.Split('-')[0].Equals(c.Split('-')[0], StringComparison.OrdinalIgnoreCase));
     }
 
-    // Тот же каталог, что у callTranslate.
-    public static IReadOnlyList<string> Catalog { get; } = [.. CallTranslateLanguages.All.Select(l => l.Code)];
-
-    /// <summary>Выбор человека, иначе определённый язык, иначе язык точки по умолчанию; null — ничего нет.</summary>
-    public static (string lang, string source)? GuestTarget(string? chosenLang, string? chosenSource, string? detected, string? pointDefault)
+    /// Язык гостя для translate.token по приоритету источников.
+    public static (string Lang, string Source)? GuestTarget(string? chosenLang,
+        string? chosenSource, string? detected, string? pointDefault)
     {
-        // A chosen language counts only with the source picked or by_staff. Any other source falls
-        // through to the detected language.
-        if (chosenLang is { Length: > 0 } && chosenSource is Picked or ByStaff) return (chosenLang, chosenSource);
+        // A chosen language wins only when picked or set by staff; any other source falls through
+        // to detection.
+        if (chosenLang is { Length: > 0 } && chosenSource is Picked or ByStaff)
+            return (chosenLang, chosenSource);
         if (detected is { Length: > 0 }) return (detected, Detected);
         if (pointDefault is { Length: > 0 }) return (pointDefault, Default);
+        // Null when no source has a language.
         return null;
     }
 }

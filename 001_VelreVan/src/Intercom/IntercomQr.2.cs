@@ -1,47 +1,38 @@
-using System;
-using System.Collections.Generic;
+using ZXing;
 using ZXing.QrCode.Internal;
 
-namespace VelreVan.Intercom
+namespace VelreVan.Intercom;
+
+/// <summary>
+/// Матрица QR для экрана вызова на ZXing.Net. Encoder вызывается напрямую,
+/// чтобы получить матрицу модулей.
+/// </summary>
+public static class IntercomQr
 {
-    // a QR code as a square grid of modules — true is ink.
-    public static class IntercomQr
+    /// Сторона матрицы модулей и модули построчно: true — тёмный модуль.
+    public static (int Size, bool[] Dark)? Matrix(string value)
     {
-        public static (int Size, bool[] Modules)? Matrix(string value)
+        // Empty input gives no matrix.
+        if (value.Length == 0) return null;
+        try
         {
-            if (value.Length == 0)
-            {
-                return null;
-            }
-            try
-            {
-                // UTF-8 is set so that non-ASCII characters in the link are encoded as UTF-8
-                // bytes.
-                IDictionary<ZXing.EncodeHintType, object> hints = new Dictionary<ZXing.EncodeHintType, object>
-                {
-                    [ZXing.EncodeHintType.CHARACTER_SET] = "UTF-8",
-                };
-                // level M is the error correction used; a longer value needs a bigger grid.
-                ByteMatrix m = Encoder.encode(value, ErrorCorrectionLevel.M, hints).Matrix;
-                int size = m.Width;
-                bool[] modules = new bool[size * size];
-                for (int y = 0; y < size; y++)
-                {
-                    for (int x = 0; x < size; x++)
-                    {
-                        // the grid is row-major, so module (x, y) sits at y * size + x; for size
-                        // 21, (2, 1) is at index 23.
-                        modules[y * size + x] = m[x, y] == 1;
-                    }
-                }
-                return (size, modules);
-            }
-            catch (Exception)
-            {
-                // any encoding failure, such as a value too long for a QR code, gives null, the
-                // same as empty input.
-                return null;
-            }
+            // UTF-8 so non-ASCII text encodes into bytes the scanner can read back.
+            var hints = new Dictionary<EncodeHintType, object?>
+                { [EncodeHintType.CHARACTER_SET] = "UTF-8" };
+            // Уровень коррекции ошибок M.
+            ByteMatrix m = Encoder.encode(value, ErrorCorrectionLevel.M, hints).Matrix;
+            int size = m.Width;
+            var dark = new bool[size * size];
+            // Row-major: cell (x, y) sits at y*size+x, e.g. size 21, x 3, y 2 → 45.
+            for (int y = 0; y < size; y++)
+                for (int x = 0; x < size; x++)
+                    dark[y * size + x] = m[x, y] == 1;
+            return (size, dark);
+        }
+        catch (Exception)
+        {
+            // Длиннее лимита версии 40 для M — экран покажет только код.
+            return null;
         }
     }
 }

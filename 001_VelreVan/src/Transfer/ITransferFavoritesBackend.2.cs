@@ -1,11 +1,10 @@
 namespace VelreVan.Transfer;
 
-/// Reads and saves the transfer favourites.
 public interface ITransferFavoritesBackend
 {
-    /// <summary>
-    /// SaveAsync returns the saved list, which may differ from the items sent in.
-    /// </summary>
     Task<TransferFavoritesList> GetAsync(CancellationToken ct);
+    /// <summary>
+    /// SaveAsync sends the whole list and gets a full list back.
+    /// </summary>
     Task<TransferFavoritesList> SaveAsync(IReadOnlyList<TransferFavorite> items, CancellationToken ct);
 }

@@ -1,10 +1,11 @@
 namespace VelreVan.Transfer;
 
+/// Reads and saves the transfer favourites.
 public interface ITransferFavoritesBackend
 {
-    Task<TransferFavoritesList> GetAsync(CancellationToken ct);
     /// <summary>
-    /// SaveAsync sends the whole list and gets a full list back.
+    /// SaveAsync returns the saved list, which may differ from the items sent in.
     /// </summary>
+    Task<TransferFavoritesList> GetAsync(CancellationToken ct);
     Task<TransferFavoritesList> SaveAsync(IReadOnlyList<TransferFavorite> items, CancellationToken ct);
 }
