@@ -1,101 +1,64 @@
 using System.Text.RegularExpressions;
 using VelreVan.Api;
+using VelreVan.Board;
 using VelreVan.Calls;
+using Garvora.Voip;
 
 namespace VelreVan.Calllog;
 
-// Собеседник записи журнала — общий разбор, чтобы все экраны видели одно.
-// kind="conference" или адрес комнаты — конференция; status="conference" —
-// конференция для не входящих записей.
 public static partial class LogPeer
 {
-    public const string KindConference = "conference";
-    public const string StatusConference = "conference";
+	public const string KindConference = "conference";
+	public const string StatusConference = "conference";
+	/// <summary>Номер с меньшим числом цифр внешним не считается.</summary>
+	public const int MinCardDigits = 6;
 
-    // Минимум цифр в видимом номере, чтобы его считать настоящим телефоном.
-    public const int MinCardDigits = 6;
+	public static bool IsConference(PhonePbxLogEntry e)
+	{
+		// && binds tighter than ||, so the conference status counts only for entries that are not
+		// inbound.
+		return IsConferenceParty(e.To) || e.Status == StatusConference && e.Direction != "inbound" || e.Direction == "outbound" && PbxIdentity.IsAdhocRoom(e.PeerNumber);
+	}
 
-    /// <summary>
-    /// &amp;&amp; binds tighter than ||, so each line is its own alternative.
-    /// </summary>
-    public static bool IsConference(PhonePbxLogEntry e) =>
-        IsConferenceParty(e.To)
-        || e.Status == StatusConference && e.Direction != "inbound"
-        || e.Direction == "outbound" && PbxIdentity.IsAdhocRoom(e.PeerNumber);
+	public static bool IsConferenceParty(PhonePbxParty? p) => p is not null && (p.Kind == KindConference || PbxIdentity.IsAdhocRoom(p.Number));
 
-    // Сторона — конференция: kind="conference" либо адрес комнаты.
-    public static bool IsConferenceParty(PhonePbxParty? p) =>
-        p is { Kind: KindConference }
-        || (p != null && PbxIdentity.IsAdhocRoom(p.Number));
+	public static string? ExternalNumber(PhonePbxLogEntry e)
+	{
+		if (IsConference(e)) return null;
+		var number = e.PeerNumber?.Trim();
+		if (string.IsNullOrEmpty(number) || !IsPhoneLike(number)) return null;
+		// A peer number equal to one of the entry's own extensions is internal.
+		if (number == e.From.Extension || number == e.To.Extension || number == e.AnsweredBy?.Extension) return null;
+		// With fewer than 6 digits the number is not external. For example, "12-34" has only 4
+		// digits.
+		return number.Count(char.IsAsciiDigit) < MinCardDigits ? null : number;
+	}
 
-    // Настоящий внешний номер собеседника: не конференция, похож на телефон,
-    // не совпадает с внутренними номерами сторон и содержит не меньше
-    // MinCardDigits цифр.
-    public static string? ExternalNumber(PhonePbxLogEntry e)
-    {
-        if (IsConference(e))
-            return null;
+	/// <summary>Проверка связи: номера нет или он не похож на телефонный, а имя - «line check» или «проверка связи».</summary>
+	public static bool IsLineCheck(string? user, string? displayName)
+	{
+		// The name is trimmed and compared without regard to case.
+		return (string.IsNullOrWhiteSpace(user) || !IsPhoneLike(user)) && displayName?.Trim().ToLowerInvariant() is "line check" or "проверка связи";
+	}
 
-        var number = e.PeerNumber?.Trim();
-        if (string.IsNullOrEmpty(number) || !IsPhoneLike(number))
-            return null;
-        // A peer number equal to any party's extension is an internal line, not an external
-        // number.
-        if (number == e.From.Extension || number == e.To.Extension || number == e.AnsweredBy?.Extension)
-            return null;
-        // Digits are counted only, so "12-34-5" with five digits is rejected.
-        if (number.Count(char.IsAsciiDigit) < MinCardDigits)
-            return null;
-        return number;
-    }
+	public static bool IsPhoneLike(string s) => PhoneLike().IsMatch(s.Trim());
 
-    // Проверка связи: адрес не похож на номер, а имя — «line check» или «проверка связи».
-    public static bool IsLineCheck(string? user, string? displayName)
-    {
-        // A user part that looks like a phone number is never a line check, whatever the display
-        // name.
-        if (!string.IsNullOrWhiteSpace(user) && IsPhoneLike(user))
-            return false;
-        var name = displayName?.Trim().ToLowerInvariant();
-        // The name is compared trimmed and lower-cased, so only these two exact phrases match.
-        return name == "line check" || name == "проверка связи";
-    }
+	/// <summary>
+	/// The string must start with an optional + and a digit. After that only digits, spaces,
+	/// hyphens, parentheses and dots may follow.
+	/// </summary>
+	[GeneratedRegex(@"^\+?[0-9][0-9\s\-().]*$")]
+	private static partial Regex PhoneLike();
 
-    public static bool IsPhoneLike(string s) =>
-        PhoneLike().IsMatch(s.Trim());
+	/// <summary>Ключ собеседника: все цифры номера.</summary>
+	public static string? Key(string? number) => number is null ? null : new string(number.Where(char.IsAsciiDigit).ToArray()) is { Length: > 0 } digits ? digits : null;
 
-    // Ключ номера — только его цифры.
-    public static string? Key(string? number)
-    {
-        if (number == null)
-            return null;
-        var digits = new string(number.Where(char.IsAsciiDigit).ToArray());
-        return digits.Length == 0 ? null : digits;
-    }
-
-    // Заголовок позиции: «Имя · номер»; для конференции — «конференция · комната».
-    public static string? Title(
-        PhonePbxLogEntry e, string? mineName, string? baseName,
-        string conference)
-    {
-        if (IsConference(e))
-        {
-            // The room name shows only when the To side is itself the conference.
-            var room = IsConferenceParty(e.To) && !string.IsNullOrWhiteSpace(e.To.Name)
-                ? e.To.Name.Trim() : null;
-            return room == null ? conference : $"{conference} · {room}";
-        }
-        // The first non-blank of mine, base and peer name wins, in that order.
-        var name = new[] { mineName, baseName, e.PeerName }
-            .FirstOrDefault(n => !string.IsNullOrWhiteSpace(n))?.Trim();
-        if (name == null)
-            return e.PeerNumber;
-        return e.PeerNumber == null ? name : $"{name} · {e.PeerNumber}";
-    }
-
-    /// <summary>
-    /// An optional leading +, a digit first, then digits, spaces, hyphens, parentheses and dots.
-    /// </summary>
-    [GeneratedRegex("^\\+?[0-9][0-9\\s\\-().]*$")]
-    private static partial Regex PhoneLike();
+	/// <summary>Заголовок записи: конференция с ее именем или имя собеседника с номером.</summary>
+	public static string Title(PhonePbxLogEntry e, string? mineName, string? baseName, string conference)
+	{
+		if (IsConference(e)) return IsConferenceParty(e.To) && !string.IsNullOrWhiteSpace(e.To.Name) ? conference + " · " + e.To.Name.Trim() : conference;
+		// Names are tried in order: mineName, then baseName, then PeerName. With none of them, the
+		// result is the bare peer number, which may be null.
+		return new[] { mineName, baseName, e.PeerName }.FirstOrDefault(n => !string.IsNullOrWhiteSpace(n))?.Trim() is { } name ? (e.PeerNumber is null ? name : name + " · " + e.PeerNumber) : e.PeerNumber;
+	}
 }

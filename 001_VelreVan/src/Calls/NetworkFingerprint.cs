@@ -1,77 +1,84 @@
-using System.Globalization;
-using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
+using System.Text;
 
 namespace VelreVan.Calls;
 
 /// <summary>
-/// Stable identity of the network the device currently rides — the one
-/// that flips when the device roams between Wi‑Fi and cellular.
+/// A non-identifying fingerprint of the phone's current network, for recognising
+/// "we have been on this network before": the connection kind plus a FNV-1a hash
+/// over the interface kind, id and sorted gateway IPs — the MAC and hostname are
+/// never read. Backend bucketing, not a global id.
 /// </summary>
+public readonly record struct PhoneNetwork(string? Key, bool Available);
+
 public static class NetworkFingerprint
 {
     /// <summary>
-    /// FNV‑1a over kind, interface, and the gateways, prefixed with the kind.
+    /// Joining with '|' keeps fields apart, so "a"+"bc" and "ab"+"c" hash differently; sorting
+    /// gateways makes the key independent of their reported order.
     /// </summary>
-    public static string Key(string kind, string iface, IEnumerable<string> gateways)
+    public static string Key(string kind, string? iface, IEnumerable<string> gateways)
     {
-        // 64-bit FNV-1a offset basis and prime. Changing either changes every key this method
-        // produces, so one network would no longer match its earlier key.
-        const ulong OffsetBasis = 14695981039346656037UL;
-        const ulong Prime = 1099511628211UL;
-        // Gateways are sorted ordinally, so the same set reported in any order gives the same key.
-        // A null interface id hashes as empty.
-        var text = string.Join('|', new[] { kind, iface ?? "" }.Concat(gateways.Order(StringComparer.Ordinal)));
-        var hash = OffsetBasis;
-        foreach (var b in System.Text.Encoding.UTF8.GetBytes(text))
+        const ulong OffsetBasis = 14695981039346656037;
+        const ulong Prime = 1099511628211;
+        ulong hash = OffsetBasis;
+        // A null interface id hashes as an empty field, keeping the field count stable.
+        foreach (var b in Encoding.UTF8.GetBytes(string.Join('|', (new[] { kind, iface ?? "" })
+            .Concat(gateways.Order(StringComparer.Ordinal)))))
         {
-            hash ^= b;
-            hash *= Prime;
+            // FNV-1a 64-bit: xor the byte in, then multiply; ulong arithmetic wraps silently,
+            // which the algorithm expects.
+            hash = (hash ^ b) * Prime;
         }
-        // The hex has no padding, so its length varies. The kind prefix stays readable without the
-        // hash.
-        return kind + ":" + hash.ToString("x", CultureInfo.InvariantCulture);
+        // The kind prefix stays readable so the backend can bucket by connection type; the hex is
+        // lowercase without padding.
+        return kind + ":" + hash.ToString("x");
     }
 
+    /// <summary>
+    /// Any type not listed, including newer enum values, falls to "other" rather than failing.
+    /// </summary>
     public static string Kind(NetworkInterfaceType t) => t switch
     {
         NetworkInterfaceType.Wireless80211 => "wifi",
         NetworkInterfaceType.Ethernet or NetworkInterfaceType.Ethernet3Megabit
             or NetworkInterfaceType.FastEthernetT or NetworkInterfaceType.FastEthernetFx
             or NetworkInterfaceType.GigabitEthernet => "ethernet",
-        NetworkInterfaceType.Wman or NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2 => "cellular",
+        NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2
+            or NetworkInterfaceType.Wman => "cellular",
         _ => "other",
     };
 
-    /// <summary>The first up interface with a gateway, right now. Nothing leaves the device.</summary>
+    /// <summary>The fingerprint of the first up, non-loopback interface with gateways.</summary>
     public static PhoneNetwork Current()
     {
         try
         {
-            // When several interfaces qualify, enumeration order picks the winner.
+            // Interface enumeration order decides which network wins when several qualify.
             foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
             {
-                if (nic.OperationalStatus != OperationalStatus.Up) continue;
-                if (nic.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) continue;
-
+                if (nic.OperationalStatus != OperationalStatus.Up
+                    || nic.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel)
+                    continue;
                 var gateways = nic.GetIPProperties().GatewayAddresses
                     .Select(g => g.Address)
-                    .Where(a => a.AddressFamily is AddressFamily.InterNetwork or AddressFamily.InterNetworkV6)
-                    .Where(a => !a.Equals(IPAddress.Any) && !a.Equals(IPAddress.IPv6Any))
+                    .Where(a => a.AddressFamily is
+                            System.Net.Sockets.AddressFamily.InterNetwork
+                            or System.Net.Sockets.AddressFamily.InterNetworkV6)
+                    .Where(a => !a.Equals(System.Net.IPAddress.Any)
+                            && !a.Equals(System.Net.IPAddress.IPv6Any))
                     .Select(a => a.ToString())
                     .ToList();
-                // Interfaces whose only gateways are unspecified or non-IP addresses are skipped.
-                if (gateways.Count == 0) continue;
-
-                return new PhoneNetwork(Key(Kind(nic.NetworkInterfaceType), nic.Id, gateways), true);
+                if (gateways.Count > 0)
+                    return new PhoneNetwork(Key(Kind(nic.NetworkInterfaceType), nic.Id, gateways), true);
             }
+            // No usable interface means no network at all, unlike the catch below where a network
+            // is assumed but unreadable.
             return new PhoneNetwork(null, false);
         }
         catch (NetworkInformationException)
         {
-            // A failed query returns true, unlike the no-gateway result above, so an unknown state
-            // stays apart from "no network found".
+            // Cannot read: no fingerprint is sent.
             return new PhoneNetwork(null, true);
         }
     }

@@ -5,59 +5,50 @@ using VelreVan.Offline;
 namespace VelreVan.Calls;
 
 /// <summary>
-/// PBX call actions on the envelope transport: the linecheck, the default line and
-/// the dial destination check. Each is the request wrapped in the transport with its
-/// same-packet cloud degradation.
+/// Linecheck and default-line operations run through the PA operation engine, and the
+/// dial string that is handed to it.
 /// </summary>
 public static class PaCallActions
 {
     /// <summary>
-    /// calls/linecheck. A degraded packet yields an empty linecheck.
+    /// Callers must pass an engine. A null ops throws at the first call.
     /// </summary>
-    public static async Task<PhoneLinecheck> LinecheckAsync(PaOpsEngine ops, string deviceId)
+    public static async Task<PhoneLinecheck?> LinecheckAsync(PaOpsEngine? ops, string deviceId)
     {
-        // Errors are thrown before the body is read, so an empty linecheck only ever means a
-        // degraded but successful packet.
-        var result = await ops.RunAsync(PaOpRequest.Linecheck(deviceId)).ConfigureAwait(false);
-        if (PaOpException.Of(result) is { } error) throw error;
-        // A non-object or missing cloud body gives an empty linecheck carrying only the op id.
-        return result.Cloud?.Body is { ValueKind: JsonValueKind.Object } body
-            ? PhoneJson.Linecheck(body)
-            : new PhoneLinecheck(result.OpId, null, null);
+        var r = await ops!.RunAsync(PaOpRequest.Linecheck(deviceId)).ConfigureAwait(false);
+        if (PaOpException.Of(r) is { } e) throw e;
+        var b = r.Cloud?.Body;
+        // A missing or non-object cloud body still yields a linecheck carrying the operation id.
+        return b is { ValueKind: JsonValueKind.Object } ? PhoneJson.Linecheck(b.Value)
+            : new PhoneLinecheck(r.OpId, null, null);
     }
 
     /// <summary>
-    /// calls/default_line through the PBX's local worker. Returns the remembered
-    /// choice with availability when the cloud side also answered; otherwise there
-    /// is no response body and null comes back.
+    /// Makes one of the caller's own registered lines the outbound default.
     /// </summary>
-    public static async Task<PhoneMyLines?> SetDefaultLineAsync(PaOpsEngine ops, string via)
+    public static async Task<PhoneMyLines?> SetDefaultLineAsync(PaOpsEngine? ops, string via)
     {
-        var result = await ops.RunAsync(PaOpRequest.DefaultLine(via)).ConfigureAwait(false);
-        if (PaOpException.Of(result) is { } error) throw error;
-        var body = result.Cloud?.Body;
-        // An object without "lines" also yields null, as a cloud answer with no availability
-        // cannot fill PhoneMyLines.
-        return body is { ValueKind: JsonValueKind.Object } b && b.TryGetProperty("lines", out _)
-            ? PhoneJson.MyLines(b)
-            : null;
+        var r = await ops!.RunAsync(PaOpRequest.DefaultLine(via)).ConfigureAwait(false);
+        if (PaOpException.Of(r) is { } e) throw e;
+        var b = r.Cloud?.Body;
+        // Returns null unless the body is an object with a "lines" property.
+        return b is { ValueKind: JsonValueKind.Object } && b.Value.TryGetProperty("lines", out _)
+            ? PhoneJson.MyLines(b.Value) : null;
     }
 
     /// <summary>
-    /// PBX <c>call.start</c>'s destination: the digits, <c>#</c> and <c>*</c> of the
-    /// number, with a leading <c>+</c> kept, 2…32 characters apart from the plus,
-    /// else null = invalid. The PBX re-validates.
+    /// The number as dialled through the PA: an optional leading <c>+</c> followed by
+    /// digits, <c>#</c> and <c>*</c> only; null unless there are 2 to 32 of those.
     /// </summary>
     public static string? DialTo(string number)
     {
-        var trimmed = number.Trim();
-        var plus = trimmed.StartsWith('+');
-        // Every other character is silently dropped, unlike ManualPhone.Clean which rejects
-        // letters.
-        var body = new string((plus ? trimmed[1..] : trimmed).Where(c => char.IsAsciiDigit(c) || c is '#' or '*').ToArray());
-        var normalized = plus ? "+" + body : body;
-        var length = body.Length;
-        // The length excludes the plus, so "+12" is valid and "+1" is not.
-        return length is >= 2 and <= 32 ? normalized : null;
+        var t = number.Trim();
+        var lead = t.StartsWith('+');
+        // Everything else is dropped, including a '+' that is not leading. For example, " +12 (34)
+        // 5-6" becomes "+123456".
+        var digits = new string(t.Where(c => char.IsAsciiDigit(c) || c is '#' or '*').ToArray());
+        var n = (lead ? "+" : "") + digits;
+        // The leading '+' is not counted, so "+1" has one symbol and yields null.
+        return digits.Length is >= 2 and <= 32 ? n : null;
     }
 }

@@ -1,4 +1,14 @@
+
 namespace VelreVan.Device;
 
-/// Why this device lost its place.
-public enum PlaceLossReason { LocationDeleted, StaffRemoved, DeviceRevoked }
+/// <summary>
+/// PlaceLossReason has no none member, so an unset reason reads as LocationDeleted.
+/// </summary>
+public enum PlaceLossReason
+{
+    LocationDeleted,
+
+    StaffRemoved,
+
+    DeviceRevoked,
+}

@@ -1,14 +1,4 @@
-
 namespace VelreVan.Device;
 
-/// <summary>
-/// PlaceLossReason has no none member, so an unset reason reads as LocationDeleted.
-/// </summary>
-public enum PlaceLossReason
-{
-    LocationDeleted,
-
-    StaffRemoved,
-
-    DeviceRevoked,
-}
+/// Why this device lost its place.
+public enum PlaceLossReason { LocationDeleted, StaffRemoved, DeviceRevoked }
