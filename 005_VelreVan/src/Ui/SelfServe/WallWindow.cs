@@ -33,7 +33,7 @@ internal sealed class WallWindow : SsWindow
 		Body.TestId(PhoneUiElements.Id(PhoneUiElement.WallScreen));
 
 		var controls = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
-		controls.Children.Add(Kit.Button(SsText.T("") + " (F11)", false, "wall-fullscreen", ToggleFullscreen));
+		controls.Children.Add(Kit.Button(SsText.T("brdFullscreen") + " (F11)", false, "wall-fullscreen", ToggleFullscreen));
 		var awake = Kit.Switch(SsText.T("brdKeepAwake"), null, false, "wall-keep-awake", KeepAwake);
 		awake.Margin = new Thickness(12, 0, 0, 0);
 		controls.Children.Add(awake);
