@@ -126,8 +126,9 @@ public sealed class DeviceDetailsDialog : GarvoraDialog
         var status = Kit.Text(DeviceUi.StatusText(r.Status), "Garvora.Text.Body", 0);
         if (r.Status == DeviceStatus.Online) Kit.Colored(status, "Garvora.Brand.Success.Brush");
         connection.Children.Add(status);
-        // Any device that is not archived gets the no-last-seen caption, whatever its status.
-        if (r.Status != DeviceStatus.Disabled) connection.Children.Add(Kit.Caption(PhoneStrings.DevicesNoLastSeen, 0));
+        // The no-last-seen caption is only for a device that is neither archived nor online and has
+        // no last call, since either of those would show it was seen.
+        if (r.Status is not (DeviceStatus.Disabled or DeviceStatus.Online) && item.LastCallAt is null) connection.Children.Add(Kit.Caption(PhoneStrings.DevicesNoLastSeen, 0));
         if (DeviceUi.LastCallText(item, zoneName, true) is { } last) connection.Children.Add(Kit.Text(last, "Garvora.Text.Body", 0));
         // The time of the data is shown only when it is stale, as a warning that what follows may
         // be out of date.
