@@ -83,8 +83,9 @@ public sealed class LampEditPage : PhonePage
     {
         _row = row;
         // 60 matches the limit shown in the caption and in the save error.
-        _target = new TextBox { FontSize = 16, MinHeight = 36, MaxLength = 60, AcceptsReturn = false }.TestId("blf_edit_target");
-        _name = new TextBox { FontSize = 16, MinHeight = 36, MaxLength = LampRow.NameLimit }.TestId("blf_edit_name");
+        _target = new TextBox { Text = row?.Target ?? "", FontSize = 16, MinHeight = 36, MaxLength = 60, AcceptsReturn = false }.TestId("blf_edit_target");
+        // A spot without a name of its own carries its target as name, so its name box starts empty.
+        _name = new TextBox { Text = row?.Name == row?.Target ? "" : row?.Name ?? "", FontSize = 16, MinHeight = 36, MaxLength = LampRow.NameLimit }.TestId("blf_edit_name");
         _line = new ComboBox { MinHeight = 36 }.TestId("blf_edit_line");
         _error = new TextBlock { FontSize = 12, Visibility = System.Windows.Visibility.Collapsed }.TestId("blf_edit_save_info");
         Render();
