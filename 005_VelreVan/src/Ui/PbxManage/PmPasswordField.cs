@@ -37,7 +37,7 @@ internal sealed class PmPasswordField
         Root.Children.Add(_shown);
 
         var row = new WrapPanel();
-        _eye = Kit.TextButton(SsText.T(""), testId + "_eye", Toggle);
+        _eye = Kit.TextButton(SsText.T("pmPwdShow"), testId + "_eye", Toggle);
         _paste = Kit.TextButton(SsText.T("pmPaste"), testId + "_paste", () => PasteAsync());
         row.Children.Add(_eye);
         row.Children.Add(_paste);
