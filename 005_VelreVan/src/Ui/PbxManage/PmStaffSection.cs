@@ -555,11 +555,15 @@ internal sealed class PmStaffSection
             // onError runs after _error is set, so a caller's handler can overwrite or clear it.
             _error = e.Action == PbxErrorAction.ReloadCanon ? "pmErrChangedElsewhere" : e.Key;
             onError?.Invoke(e);
+            _busy = false;
+            Refresh();
             return false;
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
             _error = "pmErrGeneric";
+            _busy = false;
+            Refresh();
             return false;
         }
         finally { _busy = false; }
