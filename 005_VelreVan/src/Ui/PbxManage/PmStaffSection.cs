@@ -156,6 +156,15 @@ internal sealed class PmStaffSection
     public PmDeskPage Page(
         string? operatorId = null, bool add = false, string? deviceConnectionId = null)
     {
+        // As in Select: opening on another operator drops the shown password, message, error and
+        // an edit in progress.
+        if (_selected != operatorId)
+        {
+            WipeSecrets();
+            _message = null;
+            _error = null;
+            _card.Editing = false;
+        }
         _selected = operatorId;
         _sheet = Sheet.None;
         StopDevice();
