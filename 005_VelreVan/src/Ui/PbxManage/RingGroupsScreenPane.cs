@@ -124,7 +124,9 @@ sealed class RingGroupsScreenPane
         {
             if (_s?.GroupDraft is { } cur)
             {
-                _actions.GroupDraft(cur with { Name = nameBox.Text });
+                var typed = cur with { Name = nameBox.Text };
+                _s = _s with { GroupDraft = typed };
+                _actions.GroupDraft(typed);
             }
         };
         PmKit.Grey(nameBox, screen);
