@@ -99,6 +99,8 @@ internal sealed class RouteInboundScreenPane {
         }
     }
 
+    private PbxSimpleRoute Cur(PbxSimpleRoute d) => _s?.Draft ?? d;
+
     private void Who(StackPanel form, PbxRouteCanon c, PbxSimpleRoute d, PbxElementState edit) {
         form.Children.Add(Kit.Label(SsText.T(""), 4));
         var kind = d.Who switch {
@@ -113,7 +115,7 @@ internal sealed class RouteInboundScreenPane {
                 if (k == kind) {
                     return;
                 }
-                var rd = d with { Who = k switch {
+                var rd = Cur(d) with { Who = k switch {
                     "staff" => new PbxRouteWho.Staff(PbxRoutes.StaffChoices(c).FirstOrDefault().Ext ?? ""),
                     "group" => new PbxRouteWho.Group(PbxRoutes.GroupChoices(c).FirstOrDefault().Ext ?? ""),
                     "all" => new PbxRouteWho.All(),
@@ -125,9 +127,9 @@ internal sealed class RouteInboundScreenPane {
         Grey(seg, edit);
         form.Children.Add(seg);
         if (d.Who is PbxRouteWho.Staff st) {
-            form.Children.Add(ExtPicker(PbxRoutes.StaffChoices(c), st.Ext, c, edit, p => Set(d with { Who = new PbxRouteWho.Staff(p) })));
+            form.Children.Add(ExtPicker(PbxRoutes.StaffChoices(c), st.Ext, c, edit, p => Set(Cur(d) with { Who = new PbxRouteWho.Staff(p) })));
         } else if (d.Who is PbxRouteWho.Group gr) {
-            form.Children.Add(ExtPicker(PbxRoutes.GroupChoices(c), gr.Ext, c, edit, p => Set(d with { Who = new PbxRouteWho.Group(p) })));
+            form.Children.Add(ExtPicker(PbxRoutes.GroupChoices(c), gr.Ext, c, edit, p => Set(Cur(d) with { Who = new PbxRouteWho.Group(p) })));
         }
         if (edit.Why is { } why) {
             form.Children.Add(PmKit.WhyLine(why, _actions.Why, "pm_route_form_why"));
@@ -181,12 +183,12 @@ internal sealed class RouteInboundScreenPane {
         cb.SelectedItem = cb.Items.OfType<ComboBoxItem>().First(i => i.Tag is int v && v == d.WaitSec);
         cb.SelectionChanged += (_, _) => {
             if ((cb.SelectedItem as ComboBoxItem)?.Tag is int s && s != d.WaitSec) {
-                Set(d with { WaitSec = s });
+                Set(Cur(d) with { WaitSec = s });
             }
         };
         PmKit.Grey(cb, edit);
         form.Children.Add(cb);
-        var seg = Kit.Segmented([PbxRouteThen.Voicemail, PbxRouteThen.Hangup], d.Then, t => SsText.T(t == PbxRouteThen.Voicemail ? "pmRtWhoVoicemail" : "pmRtThenHangup"), t => { if (t != d.Then) { Set(d with { Then = t }); } }, "pm_route_then",
+        var seg = Kit.Segmented([PbxRouteThen.Voicemail, PbxRouteThen.Hangup], d.Then, t => SsText.T(t == PbxRouteThen.Voicemail ? "pmRtWhoVoicemail" : "pmRtThenHangup"), t => { if (t != d.Then) { Set(Cur(d) with { Then = t }); } }, "pm_route_then",
             t => t == PbxRouteThen.Voicemail ? "pm_route_then_voicemail" : "pm_route_then_hangup").TestId("pm_route_then");
         Grey(seg, edit);
         form.Children.Add(seg);
@@ -233,7 +235,7 @@ internal sealed class RouteInboundScreenPane {
             _forward = PmKit.Field(f.Number, "pm_route_after_number", 32);
             AutomationProperties.SetName(_forward, SsText.T("pmRtThenForward"));
             var box = _forward;
-            box.TextChanged += (_, _) => { if (_s?.Draft is { } dd) { _actions.Draft(dd with { AfterHours = new PbxAfterHours.Forward(PbxRoutes.CleanPhone(box.Text)) }); } };
+            box.TextChanged += (_, _) => { if (_s?.Draft is { } dd) { var typed = dd with { AfterHours = new PbxAfterHours.Forward(PbxRoutes.CleanPhone(box.Text)) }; _s = _s with { Draft = typed }; _actions.Draft(typed); } };
             PmKit.Grey(_forward, edit);
             form.Children.Add(_forward);
             if (focusForward) {
