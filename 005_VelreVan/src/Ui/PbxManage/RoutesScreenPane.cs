@@ -242,7 +242,7 @@ internal sealed class RoutesScreenPane
         _block = PmKit.Field(typed, "pm_routes_block_number", 32);
         AutomationProperties.SetName(_block, SsText.T("pmBlNumberHint"));
         _block.ToolTip = SsText.T("pmBlNumberHint");
-        var add = Kit.Button(SsText.T(PhoneUiElements.Id(PhoneUiElement.PmBlocklistEdit)), false, "pm_routes_block_add", () => { if (_block?.Text is { Length: > 0 } n) _a.BlockAdd(n); });
+        var add = Kit.Button(SsText.T("pmBlAdd"), false, "pm_routes_block_add", () => { if (_block?.Text is { Length: > 0 } n) _a.BlockAdd(n); });
         add.Margin = new Thickness(8, 0, 0, 0);
         PmKit.Grey(add, e);
         PmKit.Grey(_block, e);
