@@ -39,7 +39,7 @@ internal sealed class TrunkDiagScreenPane
         Root.Children.Add(Kit.Caption(v.TrunkName, 2));
         PbxElementState run = v.Running ? PbxElementState.Off("pmWhyBusy")
                                         : PbxHubModel.State("trunk.diag", v.Ctx, v.Overview);
-        Root.Children.Add(PmKit.Action(SsText.T(""), run,
+        Root.Children.Add(PmKit.Action(SsText.T("pmTrkDiagCollect"), run,
                                        PhoneUiElements.Id(PhoneUiElement.PmTrunkDiag), true, Actions.Run, Actions.Why));
         if (v.Running)
         {
