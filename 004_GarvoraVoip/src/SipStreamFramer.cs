@@ -10,7 +10,7 @@ public sealed class SipStreamFramer
 {
     private readonly List<byte> _buf = [];
 
-    /// <summary>Потолок заголовочной части. Без него буфер рос бы бесконечно.</summary>
+    /// <summary>Потолок заголовочной части и тела по Content-Length. Без него буфер рос бы бесконечно.</summary>
     public int MaxHead { get; set; } = 64 * 1024;
 
     public int Buffered => _buf.Count;
@@ -45,9 +45,9 @@ public sealed class SipStreamFramer
             }
             var head = Encoding.UTF8.GetString(_buf.GetRange(0, end).ToArray());
             var need = ContentLength(head);
-            // A negative Content-Length, or one where end + 4 + need would overflow int, cannot be
-            // framed, so the whole buffer is dropped.
-            if (need < 0 || need > int.MaxValue - end - 4)
+            // A negative Content-Length, one above MaxHead, or one where end + 4 + need would overflow
+            // int, cannot be framed, so the whole buffer is dropped.
+            if (need < 0 || need > MaxHead || need > int.MaxValue - end - 4)
             {
                 items.Add(new Item.Invalid($"Content-Length {need} недопустим — поток сброшен"));
                 _buf.Clear();
