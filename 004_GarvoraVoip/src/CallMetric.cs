@@ -84,7 +84,7 @@ public static class MediaPaths
 		"relay" => relayProtocol switch {
 			"udp" => MediaPath.TurnUdp,
 			"tcp" => MediaPath.TurnTcp,
-			"tls" => MediaPath.TurnTls,
+			"tls" or "turns" => MediaPath.TurnTls,
 			_ => null,
 		},
 		"host" or "srflx" or "prflx" => MediaPath.Direct,

@@ -21,7 +21,7 @@ public static class MediaPaths
         {
             "udp" => (MediaPath?)MediaPath.TurnUdp,
             "tcp" => MediaPath.TurnTcp,
-            "tls" => MediaPath.TurnTls,
+            "tls" or "turns" => MediaPath.TurnTls,
             _ => null,
         },
         "host" or "srflx" or "prflx" => (MediaPath?)MediaPath.Direct,

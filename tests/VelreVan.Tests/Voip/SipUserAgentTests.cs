@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using System.Threading.Channels;
 using Garvora.Voip;
 using Garvora.Voip.Rtp;
@@ -101,6 +102,19 @@ public class SipUserAgentTests
         Assert.Equal(488, final.StatusCode);
         var ended = await events.WaitFor<SipUaEvent.Call>(e => e.State == VoipCallState.Ended);
         Assert.Equal(488, ended.Code);
+    }
+
+    [Fact]
+    public void MediaOverARelayCandidateReportedAsTurnsTakesTheTlsRelayPath()
+    {
+        using var doc = JsonDocument.Parse("""
+            [{"id":"t","type":"transport","selectedCandidatePairId":"p"},
+             {"id":"p","type":"candidate-pair","localCandidateId":"l","remoteCandidateId":"r"},
+             {"id":"l","type":"local-candidate","candidateType":"relay","relayProtocol":"turns","address":"203.0.113.5"},
+             {"id":"r","type":"remote-candidate","candidateType":"host","address":"198.51.100.7"}]
+            """);
+        var stats = StatsSummary.Summarize(StatsSummary.FromJson(doc.RootElement), "connected");
+        Assert.Equal(MediaPath.TurnTls, stats.MediaPath);
     }
 
     private static SipUserAgent NewUa(out EventLog events, SipUserAgent.Timing? timing = null)
