@@ -33,8 +33,8 @@ public sealed class SecretPeerStore : IPeerStore
     private Dictionary<string, PairedPeer> Peers()
     {
         if (_peers is not null) return _peers;
-        _peers = new(StringComparer.Ordinal);
         var text = Secrets.Read(PeersName);
+        _peers = new(StringComparer.Ordinal);
         if (text is not null)
         {
             var o = PJson.ParseObject(text);

@@ -134,6 +134,22 @@ public class PeerNodeLoopbackTests
         Assert.DoesNotContain(b.Recent(), c => c.Id == blocked);
     }
 
+    /// <summary>The vault is locked at the store's first read of the paired peers; a device paired after that is
+    /// saved next to the peers already in the vault.</summary>
+    [Fact]
+    public void APeerPairedAfterTheVaultWasLockedAtFirstReadKeepsTheEarlierPeers()
+    {
+        var secrets = new MemorySecrets();
+        new SecretPeerStore(secrets).Put(Paired("Desk"));
+        var store = new SecretPeerStore(new LockedOnce(secrets));
+        Assert.Throws<InvalidOperationException>(() => store.List());
+
+        store.Put(Paired("Laptop"));
+        Assert.Equal(["Desk", "Laptop"], new SecretPeerStore(secrets).List().Select(p => p.Name).Order());
+    }
+
+    private static PairedPeer Paired(string name) => new(new PeerKeys(P256.Generate().Pub, P256.Generate().Pub), name, null, true, 1);
+
     private static async Task Until(Func<bool> done)
     {
         var until = DateTime.UtcNow.AddSeconds(10);
@@ -290,6 +306,20 @@ public class PeerNodeLoopbackTests
 
         private void Event(string ev, string s, (string K, string V) kv)
             => Message?.Invoke(new JsonObject { ["ev"] = ev, ["s"] = s, [kv.K] = kv.V }.ToJsonString());
+    }
+
+    /// <summary>A vault whose first read fails as a locked one does, then reads and writes through.</summary>
+    private sealed class LockedOnce(ISecretStore inner) : ISecretStore
+    {
+        private bool _locked = true;
+        public string? Read(string name)
+        {
+            if (!_locked) return inner.Read(name);
+            _locked = false;
+            throw new InvalidOperationException("vault locked");
+        }
+        public void Write(string name, string? value) => inner.Write(name, value);
+        public void Delete(string name) => inner.Delete(name);
     }
 
     private sealed class MemorySecrets : ISecretStore
