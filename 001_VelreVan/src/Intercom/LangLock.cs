@@ -44,9 +44,9 @@ public static partial class LangLock
     public static LangLockView View(LangLockState s) =>
         new(s.Locked?.Lang, s.Locked?.Cls, s.Offer, s.Notice, s.Off);
 
-    [GeneratedRegex(@"\p{IsHiragana}|\p{IsKatakana}|\p{IsHalfwidthandFullwidthForms}")]
+    [GeneratedRegex(@"\p{IsCJKUnifiedIdeographs}|\p{IsHiragana}|\p{IsKatakana}|\p{IsHalfwidthandFullwidthForms}")]
     private static partial Regex HanKana();
-    [GeneratedRegex(@"[\p{L}]")]
+    [GeneratedRegex(@"[\p{IsThai}\p{IsLao}\p{IsMyanmar}\p{IsKhmer}]")]
     private static partial Regex SeaLetter();
 
     // Weighted speech count per whitespace-separated token: han/kana count 1 per 2 matches, sea-language

@@ -53,4 +53,12 @@ public class IntercomGuestCodeTests
         Assert.Null(IntercomCode.Normalize("ABCD0345"));
         Assert.Null(IntercomCode.Normalize("ABCD234"));
     }
+
+    [Fact]
+    public void SpokenWordsCountOncePerLatinWordAndPerTwoHanOrKanaSigns()
+    {
+        Assert.Equal(2, LangLock.SpeechWords("hello world"));
+        Assert.Equal(3, LangLock.SpeechWords("こんにちは"));
+        Assert.Equal(2, LangLock.SpeechWords("你好世界"));
+    }
 }
