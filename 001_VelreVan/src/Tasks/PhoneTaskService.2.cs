@@ -209,9 +209,10 @@ public sealed class PhoneTaskService
         if (s.Sub is not { } actor || Outbox.Of(actor).All(e => e.Rejected)) return;
         var delivered = await Outbox.FlushAsync(actor, e =>
             _api.CallbacksCaseAsync(e.OwnerId, e.ItemId, JsonNode.Parse(e.Case) as JsonObject ?? new JsonObject())).ConfigureAwait(false);
-        // Only the last delivered result is stored, since each reply carries the whole list and
-        // the last one is the newest.
-        if (delivered.Count > 0) Put(s, delivered[^1].Result.List);
+        // Only the last delivered result for this scope is stored, since each reply carries its
+        // scope's whole list and the last one is the newest.
+        var mine = delivered.LastOrDefault(d => d.Entry.OwnerId == s.OwnerId && (d.Result.Item?.LocationId ?? s.LocationId) == s.LocationId);
+        if (mine.Result is not null) Put(s, mine.Result.List);
     }
 
     /// <summary>Права — упущенное: свежими дают и настройки Ошибки, что на них держатся, — путь кассы ошибки не ломает (ТЗ §17.11).</summary>

@@ -231,9 +231,11 @@ public sealed class PhoneTaskService {
             var body = JsonNode.Parse(e.Case) as JsonObject ?? new JsonObject();
             return api.CallbacksCaseAsync(e.OwnerId, e.ItemId, body);
         }).ConfigureAwait(false);
-        if (sent.Count > 0) {
-            // Stored under the flushing scope, even if entries came from other locations.
-            Put(s, sent[^1].Item2.List); // the newest picture wins
+        // Only an answer for this scope is stored: a write of another tenant or location answers
+        // with that scope's list.
+        var mine = sent.LastOrDefault(d => d.Entry.OwnerId == s.OwnerId && (d.Result.Item?.LocationId ?? s.LocationId) == s.LocationId);
+        if (mine.Result != null) {
+            Put(s, mine.Result.List); // the newest picture wins
         }
     }
 

@@ -102,6 +102,26 @@ public sealed class CallbackTaskTests : IDisposable
         Assert.Equal("claim:t1", Assert.Single(_tasks.Outbox.Of("me")).Key);
     }
 
+    /// <summary>Writes queued for another tenant or location of the same person are sent with a refresh, but their
+    /// answers, which carry their own scope's list, do not replace the inbox of the scope on screen.</summary>
+    [Fact]
+    public async Task QueuedWritesOfAnotherScopeDoNotReplaceTheCurrentInbox()
+    {
+        const string Other = """{"id":"t8","phone":"+15550108","source":"task","status":"new","locationId":"loc","missedAtMs":1}""";
+        const string Elsewhere = """{"id":"t9","phone":"+15550109","source":"task","status":"new","locationId":"loc-2","missedAtMs":1}""";
+        _tasks.Outbox.Submit("claim:t8", "me", "other-own", "t8", new JsonObject { ["op"] = "claim" });
+        _tasks.Outbox.Submit("claim:t9", "me", "own", "t9", new JsonObject { ["op"] = "claim" });
+        _answer = b => b["itemId"]!.GetValue<string>() == "t8"
+            ? (200, $$"""{"item":{{Other}},"items":[{{Other}}],"updatedAtMs":300,"me":"me"}""")
+            : (200, $$"""{"item":{{Elsewhere}},"items":[{{Elsewhere}}],"updatedAtMs":300,"me":"me"}""");
+
+        Assert.True(await _tasks.RefreshAsync());
+
+        Assert.Empty(_tasks.Outbox.Of("me"));
+        Assert.Equal(["t1"], _tasks.Current!.Items.Keys);
+        Assert.Equal(100, _tasks.Current.UpdatedAtMs);
+    }
+
     public void Dispose()
     {
         _server.Close();
